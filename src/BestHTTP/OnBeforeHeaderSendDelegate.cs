@@ -1,0 +1,4 @@
+namespace BestHTTP
+{
+	public delegate void OnBeforeHeaderSendDelegate(HTTPRequest req);
+}

@@ -1,0 +1,888 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class CombatantCardUI : AnimationStateManager
+{
+	public float HeroInfoOffscreenPos = 500f;
+
+	public float LimitBreakOffscreenPos = 500f;
+
+	public float CardOffScreenPos = 500f;
+
+	public float BoardBGOffscreenPos = 600f;
+
+	public float TraitFillSpeed = 2f;
+
+	public float CardOffscreenPos = -800f;
+
+	public float ShakeSpeed = 50f;
+
+	public float ShakeMagnitude = 100f;
+
+	public float ShakeRotation = 10f;
+
+	public float AppearTime = 0.2f;
+
+	public float AppearOverlap = 0.25f;
+
+	private State CurrentState { get; set; }
+
+	public override void Awake()
+	{
+		base.Awake();
+		IdleStateID = RegisterState("Base Layer.Idle");
+		HiddenStateID = RegisterState("Base Layer.Hidden");
+		HeroInfoDefaultPos = HeroInfo.transform.localPosition;
+		LimitBreakInfoDefaultPos = LimitBreakContainer.transform.localPosition;
+		BoardBGDefaultPos = BoardBG.transform.localPosition;
+		// The charging effect is created once here and kept for the object's lifetime.
+		// DontActuallyDestroy is set so that stopping it in Update does not remove it, because
+		// Update plays and stops it again on later frames.
+		GameObject gameObject = UnityEngine.Object.Instantiate(LimitBreakChargingPrefab);
+		gameObject.transform.SetParent(LimitBreakChargeFill.transform, false);
+		gameObject.transform.localPosition = Vector3.zero;
+		LimitBreakChargingParticles = gameObject.GetComponent<ParticleSystemAutoDestroy>();
+		LimitBreakChargingParticles.DontActuallyDestroy = true;
+		if ((bool)LimitBreakChargeFill)
+		{
+			LimitBreakChargeFill.fillAmount = 0f;
+		}
+		if ((bool)LimitBreakChargeText)
+		{
+			LimitBreakChargeText.text = "0%";
+		}
+		// This must run after the default positions above are cached, because it offsets HeroInfo
+		// and LimitBreakContainer from them. The hidden positions are HeroInfoOffscreenPos to the
+		// left and LimitBreakOffscreenPos downward.
+		SetHidden();
+		CardListCG = CardList.GetComponent<CanvasGroup>();
+	}
+
+	private void CreateLimitBreakChargedParticles()
+	{
+		GameObject gameObject = UnityEngine.Object.Instantiate(LimitBreakChargedPrefab);
+		gameObject.transform.SetParent(LimitBreakChargeFill.transform, false);
+		gameObject.transform.localPosition = Vector3.zero;
+		LimitBreakChargedParticles = gameObject.GetComponent<ParticleSystemAutoDestroy>();
+	}
+
+	public void ResetValues()
+	{
+	}
+
+	private void PlayShowHideAudio()
+	{
+		if ((bool)ShowHideAudio)
+		{
+			ShowHideAudio.PlayOneShot(ShowHideAudio.clip);
+		}
+	}
+
+	/// <summary>
+	/// Rebuilds the slots from scratch, one per HandSize. A null member gives zero slots but still
+	/// clears any old ones.
+	/// </summary>
+	public void SetUpUI(CombatTeamMember member)
+	{
+		int num = 0;
+		if (member != null)
+		{
+			num = member.Combatant.HandSize;
+			if ((bool)member.Archetype)
+			{
+				HeroIcon.sprite = member.Archetype.archetypeIcon;
+				PlayerName.text = member.Archetype.archetypeName.Localise();
+			}
+		}
+		base.transform.SetAsLastSibling();
+		if (CardSlots == null)
+		{
+			CardSlots = new List<CardSlot>();
+		}
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			cardSlot.Destroy();
+		}
+		CardSlots.Clear();
+		for (int i = 0; i < num; i++)
+		{
+			CardSlot cardSlot2 = new CardSlot();
+			cardSlot2.SlotContainer = (GameObject)UnityEngine.Object.Instantiate(CardSlotPrefab);
+			// The first Image under the slot prefab, inactive ones included, serves as the
+			// empty-slot placeholder.
+			Image[] componentsInChildren = cardSlot2.SlotContainer.GetComponentsInChildren<Image>(true);
+			if (componentsInChildren.Length > 0)
+			{
+				cardSlot2.EmptyImage = componentsInChildren[0].gameObject;
+			}
+			if (i < num)
+			{
+				cardSlot2.SlotContainer.transform.SetParent(CardList.transform, false);
+			}
+			CardSlots.Add(cardSlot2);
+			// Cards are parented to this inner object. The show/hide tweens move the Slot, while
+			// LateUpdate eases the card's own local position inside it, so both offsets add up.
+			cardSlot2.Slot = new GameObject();
+			cardSlot2.Slot.transform.SetParent(cardSlot2.SlotContainer.transform, false);
+		}
+		if (Combatant.GetLimitBreakCardPrefab() == null)
+		{
+			LimitBreakContent.SetActive(false);
+		}
+		BoardBG.GetComponent<Image>().sprite = Combatant.Archetype.archetypeBoard;
+	}
+
+	public CardSlot GetFreeSlot(bool limit_break = false)
+	{
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if (cardSlot.LimitBreak == limit_break && cardSlot.CardUI == null)
+			{
+				return cardSlot;
+			}
+		}
+		return null;
+	}
+
+	public CardSlot FindSlot(Card card)
+	{
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if ((bool)cardSlot.CardUI && cardSlot.CardUI.Card == card)
+			{
+				return cardSlot;
+			}
+		}
+		return null;
+	}
+
+	public bool HasFreeSlot(bool limit_break = false)
+	{
+		return GetFreeSlot(limit_break) != null;
+	}
+
+	/// <summary>
+	/// Limit-break cards never take a slot. They only restyle the limit-break panel and return.
+	/// </summary>
+	public void CreateCard(Card c, bool deal_card = true)
+	{
+		if (c.LimitBreak)
+		{
+			LimitBreakName.text = c.Title.Localise();
+			LimitBreakName.color = Combatant.Archetype.textColor;
+			LimitBreakBanner.sprite = Combatant.Archetype.achetypeBanner;
+			LimitBreakChargeFill.sprite = Combatant.Archetype.limitBreakChargeFill;
+			LimitBreakChargeFillDesat.sprite = Combatant.Archetype.limitBreakChargeFill;
+			LimitBreakButton.GetComponent<Image>().sprite = Combatant.Archetype.limitBreakBorder;
+			return;
+		}
+		CardSlot freeSlot = GetFreeSlot(c.LimitBreak);
+		if (freeSlot != null)
+		{
+			CreateCardInSlot(c, freeSlot, deal_card);
+		}
+		else
+		{
+			UnityEngine.Debug.LogError("Creating a card when there is no free slot");
+		}
+	}
+
+	private void CreateCardInSlot(Card c, CardSlot slot, bool deal_card)
+	{
+		if ((bool)slot.Slot)
+		{
+			GameObject gameObject = UnityEngine.Object.Instantiate(CardPrefab);
+			gameObject.AddComponent<CardButtonMovement>();
+			CardButton cardButton = gameObject.GetComponent<CardButton>();
+			if ((bool)cardButton)
+			{
+				cardButton.SetCard(c);
+				cardButton.levelAndXP.SetActive(false);
+				slot.CardUI = cardButton;
+			}
+			gameObject.transform.SetParent(slot.Slot.transform, false);
+			gameObject.transform.localPosition = Vector3.zero;
+			// Each slot settles vertically at its own rate. For example, Random.value 0.5 gives
+			// 1.0 and 0.9 gives 1.15.
+			slot.SpeedModifier = UnityEngine.Mathf.Lerp(0.75f, 1.25f, UnityEngine.Random.value);
+			float y = 0f;
+			// Dealt cards, or cards added while hidden, start at CardOffscreenPos below the slot,
+			// and LateUpdate eases them back to 0.
+			if (deal_card || IsInState(State.Hidden))
+			{
+				y = CardOffscreenPos;
+			}
+			gameObject.transform.localPosition = new Vector3(0f, y, 0f);
+			if (c.LimitBreak)
+			{
+				gameObject.SetActive(false);
+				LimitBreakName.text = c.Title;
+				LimitBreakName.color = Combatant.Archetype.textColor;
+				LimitBreakBanner.sprite = Combatant.Archetype.achetypeBanner;
+				LimitBreakChargeFill.sprite = Combatant.Archetype.limitBreakChargeFill;
+				LimitBreakChargeFillDesat.sprite = Combatant.Archetype.limitBreakChargeFill;
+			}
+		}
+		else
+		{
+			UnityEngine.Debug.LogError("Card slot not set up correctly");
+		}
+	}
+
+	/// <summary>
+	/// Clears every slot that holds this card. CardUI is nulled at once because Destroy only takes
+	/// effect at the end of the frame, and the slot must read as free immediately.
+	/// </summary>
+	public void RemoveCard(Card c)
+	{
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if ((bool)cardSlot.CardUI && cardSlot.CardUI.Card == c)
+			{
+				UnityEngine.Object.Destroy(cardSlot.CardUI.gameObject);
+				cardSlot.CardUI = null;
+			}
+		}
+	}
+
+	public void DestroyCards()
+	{
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if ((bool)cardSlot.CardUI)
+			{
+				UnityEngine.Object.Destroy(cardSlot.CardUI.gameObject);
+				cardSlot.CardUI = null;
+			}
+		}
+	}
+
+	public override void LateUpdate()
+	{
+		base.LateUpdate();
+		if (!CardList || !Combatant)
+		{
+			return;
+		}
+		int num = 0;
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+            // This is evaluated per slot, so a draw that changes readiness affects the slots that
+            // follow.
+            bool flag = Game.Instance.IsCombatantReadyToPlayCard(Combatant) && IsInState(State.Showing);
+			if (flag && cardSlot.CardUI == null)
+			{
+				Combatant.TakeCardFromDeck();
+				// This is true only if the draw just filled this particular slot. GetFreeSlot
+				// hands out the first free slot in list order.
+				if ((bool)cardSlot.CardUI)
+				{
+					iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f, 0f), "time", AppearTime, "delay", 0f, "easetype", iTween.EaseType.easeOutBack, "islocal", true));
+				}
+			}
+			// Cards that have been reparented away from their slot are left alone.
+			if ((bool)cardSlot.CardUI && (bool)cardSlot.Slot && cardSlot.CardUI.transform.parent == cardSlot.Slot.transform)
+			{
+				float cameraShake = GameCamera.GetCameraShake();
+				Vector3 zero = Vector3.zero;
+				// Perlin noise is sampled at time plus card position. The offsets 10, 66 and 101
+				// keep x and y from moving together, and subtracting 0.5 centres each axis around
+				// zero. For example, noise 0.7 with ShakeMagnitude 100 and camera shake 0.2 gives
+				// 0.2 * 100 * 0.2 = 4 units.
+				Vector3 vector = new Vector3((UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 10f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f, UnityEngine.Mathf.PerlinNoise(((Time.timeSinceLevelLoad + 66f + cardSlot.CardUI.transform.position.x) * ShakeSpeed), ((Time.timeSinceLevelLoad + 101f + cardSlot.CardUI.transform.position.y) * ShakeSpeed)) - 0.5f, 0f));
+				zero += vector * ShakeMagnitude * cameraShake;
+				if ((bool)InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
+				{
+					// The card shown in the info box is lifted 30 units and scaled to 1.1 below.
+					zero.y += 30f;
+				}
+				Vector3 localPosition = cardSlot.CardUI.transform.localPosition;
+				float num2 = 10f;
+				// num is the slot index. A slot the game should not show sends its card off-screen
+				// and shows the empty placeholder instead.
+				if (!Game.Instance.GameManager.ShouldShowCard(num))
+				{
+					cardSlot.EmptyImage.SetActive(true);
+					zero = new Vector3(0f, CardOffscreenPos, 0f);
+				}
+				else
+				{
+					cardSlot.EmptyImage.SetActive(false);
+				}
+				if (CurrentState == State.Showing)
+				{
+					// x eases at 20 per second, y at 10 times SpeedModifier, and z at 10. At a
+					// delta time of 0.016, x closes 32% of the gap that frame.
+					localPosition.x = UnityEngine.Mathf.Lerp(localPosition.x, zero.x, Time.deltaTime * num2 * 2f);
+					localPosition.y = UnityEngine.Mathf.Lerp(localPosition.y, zero.y, Time.deltaTime * num2 * cardSlot.SpeedModifier);
+					localPosition.z = UnityEngine.Mathf.Lerp(localPosition.z, zero.z, Time.deltaTime * num2);
+					cardSlot.CardUI.transform.localPosition = localPosition;
+					if ((bool)cardSlot.CardUI.Card)
+					{
+						PerkActivator component = cardSlot.CardUI.Card.GetComponent<PerkActivator>();
+						// The perk notice fires once, only after the card is within 1 unit of its
+						// target and its front is at rest. Clearing NeedsToInformOfPerk stops it
+						// from repeating.
+						if ((bool)component && component.PerkedUp && component.NeedsToInformOfPerk && (localPosition - zero).sqrMagnitude < 1f && cardSlot.CardUI.Front.transform.localPosition.sqrMagnitude < 1f)
+						{
+							component.NeedsToInformOfPerk = false;
+							Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.PERK_ACTIVATED);
+							cardSlot.CardUI.ShowPerked();
+							Vector3 position = cardSlot.CardUI.transform.position + Vector3.up * 120f;
+							CombatantLog.InstantiateFloater(null, position, Game.FloatyTextType.Generic, "EFFECT_PERK_ACTIVATE".Localise(), 0f, 0.3f, 0.7f, 0.3f);
+						}
+					}
+					cardSlot.CardUI.Front.transform.localPosition = Vector3.Lerp(cardSlot.CardUI.Front.transform.localPosition, Vector3.zero, Time.deltaTime * num2);
+				}
+				Vector3 one = Vector3.one;
+				if ((bool)InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
+				{
+					one = Vector3.one * 1.1f;
+				}
+				cardSlot.CardUI.transform.localScale = Vector3.Lerp(cardSlot.CardUI.transform.localScale, one, Time.deltaTime * num2);
+				// At full camera shake with ShakeRotation 10, the tilt stays within ±5 degrees.
+				float z = cameraShake * ShakeRotation * (UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + 36f + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 191f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f);
+				cardSlot.CardUI.transform.localRotation = Quaternion.AngleAxis(z, Vector3.forward);
+			}
+			num++;
+		}
+	}
+
+    public override void Update()
+	{
+		base.Update();
+		if (!CardList || !Combatant)
+		{
+			return;
+		}
+		bool active = false;
+		// The switch-hero button appears only when more than one player hero exists and more than
+		// one is ready to play.
+		if (Singleton<DungeonFlow>.Instance.PlayerTeam.GetNumberPlayerControlledHeroes() > 1 && Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards() > 1 && IsInState(State.Showing))
+		{
+			active = true;
+		}
+		SwitchHeroButton.gameObject.SetActive(active);
+		bool flag = Game.Instance.GameManager.IsCombatantReadyToPlayCard(Combatant);
+		if (IsInState(State.Hidden))
+		{
+			if (flag)
+			{
+				// The hand shows only if no other player hero's hand is out of the Hidden state. A
+				// hand still animating counts as visible, so only one hand is up at a time.
+				bool flag2 = true;
+				List<CombatTeamMember> playerControlledHeroes = Singleton<DungeonFlow>.Instance.PlayerTeam.GetPlayerControlledHeroes();
+				using (List<CombatTeamMember>.Enumerator enumerator = playerControlledHeroes.GetEnumerator())
+				{
+					while (enumerator.MoveNext())
+					{
+						CombatTeamMember current = enumerator.Current;
+						if (current.Combatant != Combatant && (bool)current.Combatant.CardUI && !current.Combatant.CardUI.IsInState(State.Hidden))
+						{
+							flag2 = false;
+						}
+					}
+				}
+				if (flag2)
+				{
+					SetTrigger("Show");
+				}
+			}
+			else if (!Game.Instance.GameManager.IsTeamMatePlayingCard(Combatant) && Game.Instance.GameManager.IsAllyWhoseHandShouldBeShown(Combatant) && Game.Instance.GameManager.ShouldShowCards())
+			{
+				SetTrigger("Show");
+			}
+		}
+		else if (IsInState(State.Showing) && !flag && (Game.Instance.GameManager.IsTeamMatePlayingCard(Combatant) || !Game.Instance.GameManager.IsAllyWhoseHandShouldBeShown(Combatant) || !Game.Instance.GameManager.ShouldShowCards()))
+		{
+			SetTrigger("Hide");
+		}
+		if (flag && IsInState(State.Showing))
+		{
+			if (Singleton<DungeonFlow>.Instance.PlayerTeam.GetNumberPlayerControlledHeroes() > 1)
+			{
+				Board.SetActive(true);
+			}
+			if (CardListCG != null)
+			{
+				CardListCG.alpha = 1f;
+				CardListCG.blocksRaycasts = true;
+			}
+			int num = 0;
+			bool flag3 = true;
+			// Until the DragCard onboarding step is complete, every card button and the
+			// limit-break button stay non-interactable.
+			if (!Singleton<Onboarding.OnboardingManager>.Instance.HasCompleted("DragCard"))
+			{
+				flag3 = false;
+			}
+			LimitBreakButton.interactable = flag3;
+			foreach (CardSlot cardSlot2 in CardSlots)
+			{
+				CardButton cardUI = cardSlot2.CardUI;
+				if ((bool)cardUI)
+				{
+					cardUI.WantsToShowDeckEffect = false;
+				}
+				if ((bool)cardUI && cardUI.Card != null)
+				{
+					Button button = cardUI.Button;
+					if (!flag3)
+					{
+						button.interactable = false;
+					}
+					else if (DraggedCard == null || DraggedCard == cardUI.Card)
+					{
+						if (cardUI.Card.IsDisabled())
+						{
+							if ((bool)cardUI.Card.CardButton)
+							{
+								cardUI.Card.CardButton.Desaturate = true;
+							}
+							button.interactable = false;
+						}
+						else
+						{
+							if ((bool)cardUI.Card.CardButton)
+							{
+								cardUI.Card.CardButton.Desaturate = false;
+							}
+							button.interactable = true;
+							num++;
+						}
+					}
+					else
+					{
+						if ((bool)cardUI.Card.CardButton)
+						{
+							cardUI.Card.CardButton.Desaturate = true;
+						}
+						button.interactable = false;
+					}
+				}
+			}
+			// This event is sent on every frame where more than one card is playable.
+			if (num > 1)
+			{
+				Singleton<Onboarding.OnboardingManager>.Instance.SendEvent("CardsReady");
+			}
+		}
+		else
+		{
+			// In any other case all buttons are locked. Desaturation is cleared only when Hidden,
+			// so the hand reappears at full colour.
+			LimitBreakButton.interactable = false;
+			foreach (CardSlot cardSlot4 in CardSlots)
+			{
+				if ((bool)cardSlot4.CardUI)
+				{
+					Button button3 = cardSlot4.CardUI.Button;
+					if ((bool)button3)
+					{
+						if (IsInState(State.Hidden) && (bool)cardSlot4.CardUI && (bool)cardSlot4.CardUI.Card && (bool)cardSlot4.CardUI.Card.CardButton)
+						{
+							cardSlot4.CardUI.Card.CardButton.Desaturate = false;
+						}
+						button3.interactable = false;
+					}
+				}
+			}
+		}
+        bool LimitBreakCharge = false;
+        float TimeUntilLimitBreakCharged = 0f;
+        int RemainingCharge = 0;
+        float num3 = this.Combatant.GetLimitBreakCharge(out LimitBreakCharge, out TimeUntilLimitBreakCharged, out RemainingCharge);
+		// The charging effect plays while the target charge leads the displayed fill by more than
+		// 0.01, that is, while the meter is still climbing.
+		if (num3 > this.LimitBreakChargeFill.fillAmount + 0.01f)
+		{
+			if (this.LimitBreakChargingParticles.isStopped)
+			{
+				this.LimitBreakChargingParticles.Play();
+			}
+		}
+		else if (!this.LimitBreakChargingParticles.isStopped)
+		{
+			this.LimitBreakChargingParticles.Stop();
+		}
+		if (LimitBreakChargeFill)
+		{
+			// In charge mode, a zero target snaps the fill to empty at once instead of easing
+			// down.
+			if (LimitBreakCharge)
+			{
+				if (num3 > 0f)
+				{
+					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num3, Time.deltaTime * TraitFillSpeed);
+				}
+				else
+				{
+					LimitBreakChargeFill.fillAmount = num3;
+				}
+			}
+			else if (num3 >= 1f)
+			{
+				LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num3, Time.deltaTime * 10f);
+			}
+			else
+			{
+				LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num3, Time.deltaTime * 10f);
+			}
+			// Lerp only approaches its target, so once within 0.01 of full the fill is set to
+			// exactly 1.
+			if (num3 >= 1f && LimitBreakChargeFill.fillAmount > 0.99f)
+			{
+				LimitBreakChargeFill.fillAmount = 1f;
+			}
+			// The percentage is floored from the displayed fill, so 0.456 shows "45%". Outside
+			// charge mode, the meter shows the remaining count when the time is 0; otherwise it
+			// shows seconds to one decimal, so 2.46 shows "2.5".
+			if (LimitBreakCharge)
+			{
+				LimitBreakChargeText.text = (int)Mathf.Floor(LimitBreakChargeFill.fillAmount * 100f) + "%";
+			}
+			else if (TimeUntilLimitBreakCharged == 0f)
+			{
+				LimitBreakChargeText.text = string.Format("{0}", RemainingCharge);
+			}
+			else
+			{
+				LimitBreakChargeText.text = string.Format(format: "{0:0.0}", arg0: TimeUntilLimitBreakCharged);
+			}
+			// At full charge, or outside charge mode, the ready icon is shown. The text is blanked
+			// in charge mode or while a limit-break card is in play.
+			if (LimitBreakCharge && num3 >= 1f || !LimitBreakCharge)
+			{
+				if ((bool)Combatant && (bool)Combatant.Archetype)
+				{
+					LimitBreakChargeFill.sprite = Combatant.Archetype.limitBreakIcon;
+					LimitBreakChargeFillDesat.sprite = Combatant.Archetype.limitBreakIcon;
+				}
+				if (LimitBreakCharge || (bool)Combatant.CardInPlay && Combatant.CardInPlay.LimitBreak)
+				{
+					LimitBreakChargeText.text = string.Empty;
+				}
+			}
+			else
+			{
+				LimitBreakChargeFill.sprite = Combatant.Archetype.limitBreakChargeFill;
+				LimitBreakChargeFillDesat.sprite = Combatant.Archetype.limitBreakChargeFill;
+			}
+		}
+		bool flag5 = false;
+		if (LimitBreakCharge && num3 >= 1f && flag)
+		{
+			flag5 = true;
+		}
+		if (flag5)
+		{
+			// A null reference marks the first ready frame, so the effect and the TRAIT_READY
+			// sound start once. Dropping the reference below re-arms them for the next time the
+			// meter is ready.
+			if (LimitBreakChargedParticles == null)
+			{
+				CreateLimitBreakChargedParticles();
+				LimitBreakChargedParticles.Play();
+				Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.TRAIT_READY);
+			}
+		}
+		else if ((bool)LimitBreakChargedParticles)
+		{
+			LimitBreakChargedParticles.Stop();
+			LimitBreakChargedParticles = null;
+		}
+		foreach (CardSlot cardSlot5 in CardSlots)
+		{
+			if (!cardSlot5.CardUI || !cardSlot5.Slot)
+			{
+				continue;
+			}
+			// Each active DestroyCard effect is advanced once per frame, and the perk badge is
+			// hidden while it runs.
+			List<DestroyCard> activeEffectsOfType = cardSlot5.CardUI.Card.GetActiveEffectsOfType<DestroyCard>(false);
+			for (int i = 0; i < activeEffectsOfType.Count; i++)
+			{
+				activeEffectsOfType[i].UpdateDestruction();
+				cardSlot5.CardUI.HidePerked();
+			}
+			if (!cardSlot5.LimitBreak)
+			{
+				continue;
+			}
+			Charge component = cardSlot5.CardUI.Card.GetComponent<Charge>();
+			if (!component)
+			{
+				continue;
+			}
+			bool LimitBreakCharge2 = false;
+			float TimeUntilLimitBreakCharged2 = 0f;
+			int RemainingCharge2 = 0;
+			float num4 = this.Combatant.GetLimitBreakCharge(out LimitBreakCharge2, out TimeUntilLimitBreakCharged2, out RemainingCharge2);
+			if ((bool)LimitBreakChargeFill)
+			{
+				if (LimitBreakCharge2)
+				{
+					if (num4 > 0f)
+					{
+						LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num4, Time.deltaTime * 10f);
+					}
+					else
+					{
+						LimitBreakChargeFill.fillAmount = num4;
+					}
+				}
+				else if (num4 >= 1f)
+				{
+					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num4, Time.deltaTime * 10f);
+				}
+				else
+				{
+					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num4, Time.deltaTime * 10f);
+				}
+				if (num4 >= 1f && LimitBreakChargeFill.fillAmount > 0.99f)
+				{
+					LimitBreakChargeFill.fillAmount = 1f;
+				}
+				if (LimitBreakCharge2)
+				{
+					LimitBreakChargeText.text = (int)Mathf.Floor(LimitBreakChargeFill.fillAmount * 100f) + "%";
+				}
+				else if (TimeUntilLimitBreakCharged2 == 0f)
+				{
+					LimitBreakChargeText.text = string.Format("{0}", RemainingCharge2);
+				}
+				else
+				{
+					LimitBreakChargeText.text = string.Format(format: "{0:0.0}", arg0: TimeUntilLimitBreakCharged2);
+				}
+			}
+			bool flag6 = false;
+			if (LimitBreakCharge2 && num4 >= 1f && flag)
+			{
+				flag6 = true;
+			}
+			if (flag6)
+			{
+				if ((bool)LimitBreakChargedParticles && LimitBreakChargedParticles.isStopped)
+				{
+					LimitBreakChargedParticles.Play();
+				}
+			}
+			else if ((bool)LimitBreakChargedParticles && !LimitBreakChargedParticles.isStopped)
+			{
+				LimitBreakChargedParticles.Stop();
+			}
+		}
+	}
+
+	protected override void OnAnimationStateChanged(int prev_state, int new_state)
+	{
+	}
+
+	/// <summary>
+	/// Builds card UI only for this combatant's cards that are still Inactive.
+	/// </summary>
+	public void TakeControlOfCards()
+	{
+		if (!Combatant)
+		{
+			return;
+		}
+		List<Card> list = Combatant.GetComponentsInChildren<Card>().ToList();
+		list.RemoveAll((Card x) => x.CurrentState != Card.ECardState.Inactive);
+		foreach (Card item in list)
+		{
+			CreateCard(item);
+		}
+	}
+
+	/// <summary>
+	/// With an enabled Animator, Showing maps to the Idle state, and Appearing or Hiding always
+	/// return false. Without one, the tween-driven CurrentState is compared.
+	/// </summary>
+	public bool IsInState(State state)
+	{
+		if ((bool)Animator && Animator.enabled)
+		{
+			switch (state)
+			{
+			case State.Hidden:
+				return IsInState(HiddenStateID);
+			case State.Showing:
+				return IsInState(IdleStateID);
+			}
+		}
+		else
+		{
+			return CurrentState == state;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// Without an Animator, only "Show" and "Hide" have an effect. Any other trigger is ignored.
+	/// </summary>
+	public override void SetTrigger(string trigger)
+	{
+		if ((bool)Animator && Animator.enabled)
+		{
+			base.SetTrigger(trigger);
+		}
+		else if (trigger == "Show")
+		{
+			Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.CARDS_APPEAR);
+			DoAppearAnimation();
+		}
+		else if (trigger == "Hide")
+		{
+			DoHideAnimation();
+		}
+	}
+
+	/// <summary>
+	/// This places the hidden layout instantly, with no tween.
+	/// </summary>
+	private void SetHidden()
+	{
+		HeroInfo.transform.localPosition = HeroInfoDefaultPos - new Vector3(HeroInfoOffscreenPos, 0f, 0f);
+		LimitBreakContainer.transform.localPosition = LimitBreakInfoDefaultPos - new Vector3(0f, LimitBreakOffscreenPos, 0f);
+		UpdateBoardAlpha(0f);
+		OnHidden();
+	}
+
+	/// <summary>
+	/// Slot moves are staggered by AppearTime * AppearOverlap, which is 0.2 * 0.25 = 0.05 s per
+	/// slot. Empty slots also advance the delay, so gaps keep the rhythm.
+	/// </summary>
+	private void DoAppearAnimation()
+	{
+		float num = 0f;
+		iTween.MoveTo(HeroInfo, iTween.Hash("position", HeroInfoDefaultPos, "islocal", true, "easetype", iTween.EaseType.easeInOutCubic, "time", AppearTime));
+		iTween.ValueTo(BoardBG, iTween.Hash("from", 0f, "to", 1f, "time", AppearTime, "onupdate", "UpdateBoardAlpha", "onupdatetarget", base.gameObject, "easetype", iTween.EaseType.easeInOutCubic));
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if ((bool)cardSlot.CardUI)
+			{
+				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f, 0f), "time", AppearTime, "delay", num, "easetype", iTween.EaseType.easeOutBack, "islocal", true));
+			}
+			num += AppearTime * AppearOverlap;
+		}
+		// The state stays Appearing until this tween completes and calls OnAppear.
+		iTween.MoveTo(LimitBreakContainer, iTween.Hash("position", LimitBreakInfoDefaultPos, "islocal", true, "easetype", iTween.EaseType.easeOutBack, "time", AppearTime, "oncomplete", "OnAppear", "oncompletetarget", base.gameObject));
+		CurrentState = State.Appearing;
+	}
+
+	private void OnAppear()
+	{
+		CurrentState = State.Showing;
+	}
+
+	private void DoHideAnimation()
+	{
+		CurrentState = State.Hiding;
+		float num = 0f;
+		iTween.MoveTo(HeroInfo, iTween.Hash("position", HeroInfoDefaultPos - new Vector3(HeroInfoOffscreenPos, 0f, 0f), "time", AppearTime, "easetype", iTween.EaseType.easeInOutExpo, "islocal", true, "oncompletetarget", base.gameObject));
+		iTween.ValueTo(BoardBG, iTween.Hash("from", 1f, "to", 0f, "time", AppearTime, "onupdate", "UpdateBoardAlpha", "onupdatetarget", base.gameObject, "easetype", iTween.EaseType.easeInOutCubic));
+		// time stays 0, so every card move has zero length and the per-slot delay never grows past
+		// 0.
+		float time = 0f;
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if ((bool)cardSlot.CardUI)
+			{
+				// 0 - CardOffScreenPos puts the slot at y = -500 with the default value.
+				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f - CardOffScreenPos, 0f), "time", time, "delay", num, "easetype", iTween.EaseType.easeInSine, "islocal", true));
+			}
+			num += time * AppearOverlap;
+		}
+		// Hidden is set when this tween finishes, after AppearTime * 0.25, which is 0.05 s by
+		// default.
+		iTween.MoveTo(LimitBreakContainer, iTween.Hash("position", LimitBreakInfoDefaultPos - new Vector3(0f, LimitBreakOffscreenPos, 0f), "easetype", iTween.EaseType.easeInOutExpo, "islocal", true, "time", AppearTime * 0.25f, "oncomplete", "OnHidden", "oncompletetarget", base.gameObject));
+	}
+
+	public void UpdateBoardAlpha(float alpha)
+	{
+		if ((bool)BoardBG)
+		{
+			CanvasGroup component = BoardBG.GetComponent<CanvasGroup>();
+			if ((bool)component)
+			{
+				component.alpha = alpha;
+			}
+		}
+	}
+
+	/// <summary>
+	/// The card is used only when it is fully charged in charge mode and the hero is ready.
+	/// Otherwise its info is shown, unless the info box already shows it.
+	/// </summary>
+	public void DoLimitBreak()
+	{
+		if ((bool)Combatant.LimitBreakCard)
+		{
+			bool LimitBreakCharge = false;
+			float TimeUntilLimitBreakCharged = 0f;
+			int RemainingCharge = 0;
+			float limitBreakCharge = Combatant.GetLimitBreakCharge(out LimitBreakCharge, out TimeUntilLimitBreakCharged, out RemainingCharge);
+			if (LimitBreakCharge && limitBreakCharge >= 1f && Game.Instance.GameManager.IsCombatantReadyToPlayCard(Combatant))
+			{
+				Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.TRAIT_ACTIVATED);
+				Combatant.SendMessage("UseCard", Combatant.LimitBreakCard);
+				// The activation burst is spawned only if the charged effect is currently present.
+				if ((bool)LimitBreakChargedParticles)
+				{
+					GameObject obj = UnityEngine.Object.Instantiate(LimitActivateParticlePrefab);
+					obj.transform.SetParent(Game.Instance.CardUI.transform, false);
+					obj.transform.position = LimitBreakChargeFill.transform.position;
+				}
+			}
+			else if (!InfoBoxUI.Instance || InfoBoxUI.Instance.InfoCard != Combatant.LimitBreakCard)
+			{
+				InfoBoxUI.Show(Combatant.LimitBreakCard);
+			}
+		}
+	}
+
+	private void OnHidden()
+	{
+		CurrentState = State.Hidden;
+	}
+
+	public bool WantsToShowDeckEffect()
+	{
+		foreach (CardSlot cardSlot in CardSlots)
+		{
+			if (cardSlot != null && cardSlot.CardUI != null && cardSlot.CardUI.WantsToShowDeckEffect)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	public partial class CardSlot
+	{
+		public CardSlot()
+		{
+			SpeedModifier = 1f;
+		}
+
+		/// <summary>
+		/// Destroying Slot also removes the card object parented under it.
+		/// </summary>
+		public void Destroy()
+		{
+			if (Slot != null)
+			{
+				UnityEngine.Object.Destroy(Slot);
+			}
+			if (CardUI != null)
+			{
+				UnityEngine.Object.Destroy(CardUI);
+			}
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public partial class DestroyOnGODestroyed : MonoBehaviour {
+
+    void Update() {
+      // Unity null check also catches a destroyed Target.
+      if (Target == null) {
+        CardEffectBase cardEffectBase = GetComponent<CardEffectBase>();
+        if (cardEffectBase) {
+          // Finish the effect before removal.
+          cardEffectBase.OnFinished();
+        }
+        Destroy(gameObject);
+      }
+    }
+}

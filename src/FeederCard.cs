@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using AdvancedInspector;
+using UnityEngine;
+
+public partial class FeederCard : MonoBehaviour, IConfigResource, ICardFeeder
+{
+	[Serializable]
+	public class ClassMultipliersDictionary : UDictionary<Archetype.Class, float>
+	{
+	}
+
+	[Serializable]
+	public class ElementalMultipliersDictionary : UDictionary<Card.ECardElement, float>
+	{
+	}
+
+	private partial class FeederCardConfig : ConfigBase
+	{
+		public FeederCardConfig()
+		{
+			classMultipliers = new Dictionary<Archetype.Class, float>();
+			elementalMultipliers = new Dictionary<Card.ECardElement, float>();
+		}
+	}
+
+	public string FeederName => cardName;
+
+	public Card.ECardElement FeederElement => Element;
+
+	public Card.ECardRarity FeederRarity => rarity;
+
+	public void GetConfig(ref ConfigBase o)
+	{
+		// Always builds a fresh config, ignoring any object passed in.
+		o = new FeederCardConfig();
+		FeederCardConfig obj = o as FeederCardConfig;
+		obj.baseValue = baseValue;
+		obj.cardName = cardName;
+		obj.rarity = rarity;
+		obj.feedingCost = feedingCost;
+		// Copies entries one by one so the config does not share the component's dictionaries.
+		foreach (Archetype.Class key in classMultipliers.Keys)
+		{
+			obj.classMultipliers[key] = classMultipliers[key];
+		}
+		foreach (Card.ECardElement key2 in elementalMultipliers.Keys)
+		{
+			obj.elementalMultipliers[key2] = elementalMultipliers[key2];
+		}
+	}
+
+	public void LoadConfig(object o)
+	{
+		FeederCardConfig feederCardConfig = o as FeederCardConfig;
+		rarity = feederCardConfig.rarity;
+		baseValue = feederCardConfig.baseValue;
+		cardName = feederCardConfig.cardName;
+		feedingCost = feederCardConfig.feedingCost;
+		// Replaces the dictionaries instead of merging, so keys absent from the config are
+		// dropped.
+		classMultipliers = new ClassMultipliersDictionary();
+		foreach (Archetype.Class key in feederCardConfig.classMultipliers.Keys)
+		{
+			classMultipliers[key] = feederCardConfig.classMultipliers[key];
+		}
+		elementalMultipliers = new ElementalMultipliersDictionary();
+		foreach (Card.ECardElement key2 in feederCardConfig.elementalMultipliers.Keys)
+		{
+			elementalMultipliers[key2] = feederCardConfig.elementalMultipliers[key2];
+		}
+	}
+
+	public string Id => (configId == null) ? null : configId.Value;
+
+	public void ResetId()
+	{
+		configId = new ConfigId();
+		configId.ResetValue();
+	}
+
+	private void Reset()
+	{
+		ResetId();
+	}
+
+	private void Awake()
+	{
+		ApplyConfigPatches();
+	}
+
+	public void ApplyConfigPatches()
+	{
+		if (Singleton<ConfigPatchManager>.Instance != null)
+		{
+			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<FeederCardConfig>(this);
+		}
+	}
+
+	/// <summary>
+	/// Multipliers stack multiplicatively and the result is floored, e.g. base 100, element 1.5,
+	/// class 1.2 gives 180.
+	/// </summary>
+	public int GetExperienceFeedValue(Card card)
+	{
+		float num = baseValue;
+		// A missing element or class entry leaves the value unscaled rather than zeroing it.
+		if (elementalMultipliers.ContainsKey(card.CardElement))
+		{
+			num *= elementalMultipliers[card.CardElement];
+		}
+		if (classMultipliers.ContainsKey(card.archetypeClass))
+		{
+			num *= classMultipliers[card.archetypeClass];
+		}
+		return (int)Mathf.Floor(num);
+	}
+
+	public int GetFeedingCost()
+	{
+		return feedingCost;
+	}
+
+	public override string ToString()
+	{
+		return $"{rarity} : {Element} : {cardName.Localise()}";
+	}
+}

@@ -1,0 +1,20 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class GuildWarLeaderboardEntryUI : GuildWarTopGuild
+{
+    public void OnTapMember()
+    {
+        if (leaderboardEntry != null)
+        {
+            // Sets opponentGuild before Populate because Populate branches on it.
+            GameObject guildStandingUIObj = GuildWarController.Instance.InstantiateUI(guildStandingPrefab);
+            if (guildStandingUIObj)
+            {
+                GuildWarGuildStanding popup = guildStandingUIObj.GetComponent<GuildWarGuildStanding>();
+                popup.opponentGuild = leaderboardEntry;
+                popup.Populate();
+            }
+        }
+    }
+}

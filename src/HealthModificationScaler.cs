@@ -1,0 +1,383 @@
+using System;
+using UnityEngine;
+using AdvancedInspector;
+using System.Collections.Generic;
+using System.Linq;
+
+[AdvancedInspector(InspectDefaultItems = true)]
+public abstract partial class HealthModificationScaler : CardEffectBase, ICardLevelUp, IDataChanged
+{
+	protected partial class HealthModificationScalerConfig : CardEffectBaseConfig
+	{
+	}
+
+	/// <summary>
+	/// True when the effect adds a flat amount instead of scaling; the shield mode counts as flat
+	/// too.
+	/// </summary>
+	public bool UseAbsoluteOrShieldValue()
+	{
+		return UseAbsoluteValue || UseCurrentShieldValue;
+	}
+
+	private bool DoesNotUseCurrentShieldValue()
+	{
+		return !UseCurrentShieldValue;
+	}
+
+	private bool UsesCurrentShieldValue()
+	{
+		return UseCurrentShieldValue;
+	}
+
+	/// <summary>
+	/// Shield mode takes priority over the absolute flag, so absolute means absolute and not
+	/// shield-based.
+	/// </summary>
+	private bool IsAbsolute()
+	{
+		return UseAbsoluteValue && !UseCurrentShieldValue;
+	}
+
+	private bool IsPercentage()
+	{
+		return !UseAbsoluteValue;
+	}
+
+	public override void GetConfig(ref ConfigBase o)
+	{
+		if (o == null)
+		{
+			o = new HealthModificationScalerConfig();
+		}
+		base.GetConfig(ref o);
+		HealthModificationScalerConfig healthModificationScalerConfig = o as HealthModificationScalerConfig;
+		healthModificationScalerConfig.percentageValue = PercentageValue;
+		healthModificationScalerConfig.absoluteValue = AbsoluteValue;
+		healthModificationScalerConfig.useAbsoluteValue = UseAbsoluteValue;
+		healthModificationScalerConfig.useCurrentShieldValue = UseCurrentShieldValue;
+		// The list is copied so the config never shares a list with the live component; a null
+		// list is saved as empty.
+		healthModificationScalerConfig.modifierTypes = ((ModifierTypes != null) ? new List<string>(ModifierTypes) : new List<string>());
+		healthModificationScalerConfig.levelUpData = levelUpData;
+	}
+
+	public override void LoadConfig(object o)
+	{
+		base.LoadConfig(o);
+		HealthModificationScalerConfig healthModificationScalerConfig = o as HealthModificationScalerConfig;
+		PercentageValue = healthModificationScalerConfig.percentageValue;
+		AbsoluteValue = healthModificationScalerConfig.absoluteValue;
+		UseAbsoluteValue = healthModificationScalerConfig.useAbsoluteValue;
+		UseCurrentShieldValue = healthModificationScalerConfig.useCurrentShieldValue;
+		levelUpData = healthModificationScalerConfig.levelUpData;
+		// Fails if the loaded config has a null list, because the copy constructor requires a
+		// source.
+		ModifierTypes = new List<string>(healthModificationScalerConfig.modifierTypes);
+	}
+
+	public override void ApplyConfigPatches()
+	{
+		if (Singleton<ConfigPatchManager>.Instance != null)
+		{
+			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<HealthModificationScalerConfig>(this);
+		}
+	}
+
+	public float GetPercentageValue(int level)
+	{
+		return levelUpData.ComputeLevelValue(level, PercentageValue);
+	}
+
+	/// <summary>
+	/// Uses the strongest shield on the parent combatant, scaled by PercentageValue. For example,
+	/// shields of 40 and 70 at 50% give 35, truncated toward zero. With no combatant or no shields
+	/// the result is 0.
+	/// </summary>
+	private int GetMaxShieldValue()
+	{
+		int num = 0;
+		Combatant componentInParent = GetComponentInParent<Combatant>();
+		if ((bool)componentInParent)
+		{
+			List<Shield> activeEffectsOfType = componentInParent.GetActiveEffectsOfType<Shield>();
+			for (int i = 0; i < activeEffectsOfType.Count; i++)
+			{
+				int currentHealth = activeEffectsOfType[i].CurrentHealth;
+				if (currentHealth > num)
+				{
+					num = currentHealth;
+				}
+			}
+		}
+		return (int)((float)num * PercentageValue * 0.01);
+	}
+
+	public int GetAbsoluteOrShieldValue(int level)
+	{
+		if (UseCurrentShieldValue)
+		{
+			return GetMaxShieldValue();
+		}
+		return levelUpData.ComputeLevelValue(level, AbsoluteValue);
+	}
+
+	public event GenericEventHandler OnDataChanged;
+
+	public void DataChanged()
+	{
+	}
+
+	/// <summary>
+	/// Rebuilds the tags from the passed buffs first, then from this effect's own BuffTypes,
+	/// skipping empty tags. Returns true only if the new list differs from the old one in content
+	/// or order.
+	/// </summary>
+	public bool UpdateModifiers(List<BuffType> buff_types)
+	{
+		List<string> list = new List<string>();
+		list.AddRange(ModifierTypes);
+		ModifierTypes.Clear();
+		if (buff_types != null)
+		{
+			foreach (BuffType buff_type in buff_types)
+			{
+				string tag = buff_type.GetTag();
+				if (tag != string.Empty)
+				{
+					ModifierTypes.Add(tag);
+				}
+			}
+		}
+		foreach (BuffType buffType in BuffTypes)
+		{
+			string tag2 = buffType.GetTag();
+			if (tag2 != string.Empty)
+			{
+				ModifierTypes.Add(tag2);
+			}
+		}
+		return !ModifierTypes.SequenceEqual(list);
+	}
+
+	protected override void Reset()
+	{
+		base.Reset();
+		Factor = 1f;
+		ModifierTypes = new List<string>();
+	}
+
+	public float Factor
+	{
+		get
+		{
+			return _Factor;
+		}
+		set
+		{
+			_Factor = value;
+		}
+	}
+
+	public int Damage
+	{
+		get
+		{
+			return _Damage;
+		}
+		set
+		{
+			_Damage = value;
+		}
+	}
+
+	public ModifierDirection Direction
+	{
+		get
+		{
+			return _Direction;
+		}
+		set
+		{
+			_Direction = value;
+		}
+	}
+
+	public bool Match(HealthModifier hm)
+	{
+		// An empty tag list matches every modifier.
+		return ModifierTypes.Count == 0 || hm.ModifierTypes.Intersect(ModifierTypes).Count() > 0;
+	}
+
+	/// <summary>
+	/// True if any buff condition holds: the combatant carries a matching status effect, or its
+	/// health is at or below the threshold. For example, 0.25 health against a threshold of 25
+	/// matches.
+	/// </summary>
+	public bool Match(Combatant c)
+	{
+		for (int i = 0; i < BuffTypes.Count; i++)
+		{
+			if (BuffTypes[i].TargetType == BuffType.EBuffType.HasStatusEffectApplied)
+			{
+				List<CardEffectBase> activeEffectsOfType = c.GetActiveEffectsOfType<CardEffectBase>();
+				for (int j = 0; j < activeEffectsOfType.Count; j++)
+				{
+					if (activeEffectsOfType[j].StatusEffectType == BuffTypes[i].StatusEffect)
+					{
+						return true;
+					}
+				}
+			}
+			else if (BuffTypes[i].TargetType == BuffType.EBuffType.HealthBelowThreshold && c.GetHealthDecimal() * 100f <= BuffTypes[i].HealthPercentThreshold)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	public bool Match(List<string> modifiers)
+	{
+		return ModifierTypes.Count == 0 || modifiers.Intersect(ModifierTypes).Count() > 0;
+	}
+
+	public override void Update()
+	{
+		base.Update();
+	}
+
+	/// <summary>
+	/// Shield-based scalers subtract their value, while absolute ones add Damage. Percentage
+	/// scalers contribute nothing here.
+	/// </summary>
+	public static int GetCombinedAbsoluteValue(List<HealthModificationScaler> scalers)
+	{
+		int num = 0;
+		foreach (HealthModificationScaler scaler in scalers)
+		{
+			if (scaler.UseCurrentShieldValue)
+			{
+				num -= scaler.GetMaxShieldValue();
+			}
+			else if (scaler.UseAbsoluteValue)
+			{
+				num += scaler.Damage;
+			}
+		}
+		return num;
+	}
+
+	/// <summary>
+	/// Percentage scalers combine additively around 1 rather than multiplying. For example, factors
+	/// of 1.2 and 1.3 give 1.5, and the result is clamped at 0.
+	/// </summary>
+	public static float GetCombinedFactor(List<HealthModificationScaler> scalers)
+	{
+		float num = 1f;
+		foreach (HealthModificationScaler scaler in scalers)
+		{
+			if (!scaler.UseAbsoluteValue && !scaler.UseCurrentShieldValue)
+			{
+				num += scaler.Factor - 1f;
+			}
+		}
+		return Mathf.Max(0f, num);
+	}
+
+	/// <summary>
+	/// Overwrites the stored value with its levelled result, so calling this twice levels the value
+	/// twice.
+	/// </summary>
+	public void ComputeLevelValues(int level)
+	{
+		if (UseCurrentShieldValue)
+		{
+			AbsoluteValue = GetMaxShieldValue();
+			ComputeDamage();
+		}
+		else if (UseAbsoluteValue)
+		{
+			AbsoluteValue = levelUpData.ComputeLevelValue(level, AbsoluteValue);
+			ComputeDamage();
+		}
+		else
+		{
+			PercentageValue = levelUpData.ComputeLevelValue(level, PercentageValue);
+			ComputeFactor();
+		}
+	}
+
+	public LevelUpData GetData()
+	{
+		return levelUpData;
+	}
+
+	public string GetLevelValueDescription(int level)
+	{
+		if (UseCurrentShieldValue)
+		{
+			int num = levelUpData.ComputeLevelValue(level, GetMaxShieldValue());
+			return num.ToString();
+		}
+		if (UseAbsoluteValue)
+		{
+			return levelUpData.ComputeLevelValue(level, AbsoluteValue).ToString();
+		}
+		return levelUpData.ComputeLevelValue(level, PercentageValue).ToString("0.#") + "%";
+	}
+
+	public override string GetEffectInfo(Targeting targeting, int level, bool active, bool maxed_out = false)
+	{
+		// A non-empty InfoOverride replaces the whole description and takes the value as its
+		// format argument.
+		string text = (InfoOverride == null || !(InfoOverride != string.Empty)) ? string.Empty : InfoOverride;
+		if (text != string.Empty)
+		{
+			if (UseCurrentShieldValue)
+			{
+				return string.Format(text.Localise(), GetMaxShieldValue());
+			}
+			if (IsAbsolute())
+			{
+				return string.Format(text.Localise(), AbsoluteValue);
+			}
+			string text2 = PercentageValue.ToString("0.#");
+			return string.Format(text.Localise(), text2 + "%");
+		}
+		string text3 = string.Empty;
+		if (permanent && BuffTypes.Count > 0 && Direction == ModifierDirection.Attack)
+		{
+			// The title is used as a format string for the health threshold; otherwise an
+			// element-specific key is used.
+			text3 = ((BuffTypes[0].TargetType != BuffType.EBuffType.HealthBelowThreshold) ? ("EFFECT_ATTACK_UP_" + BuffTypes[0].Element.ToString().ToUpper()).Localise() : string.Format(title.Localise(), BuffTypes[0].HealthPercentThreshold));
+		}
+		else
+		{
+			text3 = base.GetEffectInfo(targeting, level, active);
+		}
+		if (text3 != string.Empty)
+		{
+			if (UseCurrentShieldValue)
+			{
+				return string.Format("{0} +{1}", text3, GetMaxShieldValue());
+			}
+			if (IsAbsolute())
+			{
+				// Zero and negative values get no plus sign; negatives carry their own minus sign.
+				if (AbsoluteValue > 0)
+				{
+					return string.Format("{0} +{1}", text3, AbsoluteValue);
+				}
+				return string.Format("{0} {1}", text3, AbsoluteValue);
+			}
+			string text4 = PercentageValue.ToString("0.#");
+			if (PercentageValue > 0f)
+			{
+				return string.Format("{0} +{1}%", text3, text4);
+			}
+			return string.Format("{0} {1}%", text3, text4);
+		}
+		return text3;
+	}
+}

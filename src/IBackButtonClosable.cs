@@ -1,0 +1,7 @@
+/// <summary>
+/// Implemented by anything the back button can dismiss.
+/// </summary>
+public interface IBackButtonClosable
+{
+	void Close();
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.UI;
+using EasyMobile;
+
+/// <summary>
+/// Adds nothing to MessageBox; it exists so a prefab can carry this distinct component type.
+/// </summary>
+public class MessageBoxGems : MessageBox
+{
+}

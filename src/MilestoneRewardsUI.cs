@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class MilestoneRewardsUI : MonoBehaviour
+{
+  public MilestoneRewardsUI.Mode GameMode { get; set; }
+
+  public List<MilestoneReward> Milestones { get; set; }
+
+  public MilestoneRewardsController Controller { get; set; }
+    
+  public float CountingScore
+  {
+    set
+    {
+      this.countingScore = value;
+      // The displayed count never goes above MaxScore.
+      if ((double) this.countingScore > (double) this.MaxScore)
+        this.countingScore = (float) this.MaxScore;
+      this.Refresh();
+    }
+  }
+
+  public int Score { get; set; }
+
+  public int MaxScore { get; set; }
+
+  private void Update()
+  {
+    if ((bool) (UnityEngine.Object) this.milestoneContainerCanvas && this.waitingForGraphics != null)
+    {
+      // Iterates backwards so RemoveAt does not skip the next entry.
+      for (int index = this.waitingForGraphics.Count - 1; index >= 0; --index)
+      {
+        if (this.waitingForGraphics[index].isReadyToDisplay)
+          this.waitingForGraphics.RemoveAt(index);
+      }
+      // The milestone list fades out while any reward graphic is still loading and fades in once
+      // all are ready. Lerp by deltaTime * 20 makes the fade settle in a fraction of a second.
+      float target = this.waitingForGraphics.Count != 0 ? 0.0f : 1f;
+      this.milestoneContainerCanvas.alpha = Mathf.Lerp(this.milestoneContainerCanvas.alpha, target, Time.deltaTime * 20f);
+    }
+    if (!(bool) (UnityEngine.Object) this.progress)
+      return;
+    RectTransform transform1 = this.progress.transform.parent as RectTransform;
+    RectTransform transform2 = this.progress.transform as RectTransform;
+    float x = transform1.sizeDelta.x;
+    Vector2 sizeDelta = transform2.sizeDelta;
+    // Bar width is the parent's width scaled by overall progress.
+    sizeDelta.x = x * this.Controller.GetProgress(this.countingScore);
+    transform2.sizeDelta = sizeDelta;
+    this.score.text = ((int) this.countingScore).ToString();
+  }
+
+  private void Refresh()
+  {
+    if (!(bool) (UnityEngine.Object) this.Controller)
+      return;
+    foreach (MilestoneRewardUI componentsInChild in this.GetComponentsInChildren<MilestoneRewardUI>())
+    {
+      // Reached milestones show a tick instead of their title. Arena milestones are also
+      // desaturated.
+      if ((double) this.countingScore >= (double) componentsInChild.MilestoneReward.score)
+      {
+        if (this.GameMode == MilestoneRewardsUI.Mode.Pit)
+          componentsInChild.SetDesaturation(componentsInChild.inactiveDesat);
+        componentsInChild.title.gameObject.SetActive(false);
+        componentsInChild.tick.gameObject.SetActive(true);
+        componentsInChild.pointsIcon.gameObject.SetActive(false);
+      }
+      else if (this.GameMode == MilestoneRewardsUI.Mode.Pit)
+      {
+        componentsInChild.title.text = string.Format("{0}", (object) componentsInChild.MilestoneReward.score);
+        componentsInChild.pointsIcon.gameObject.SetActive(true);
+      }
+      else
+      {
+        componentsInChild.title.text = string.Format("Dungeon {0}".Localise("GAUNTLET_MILESTONE_TITLE"), (object) componentsInChild.MilestoneReward.score);
+        componentsInChild.pointsIcon.gameObject.SetActive(false);
+      }
+    }
+  }
+
+  private void Start()
+  {
+    this.waitingForGraphics = new List<IOnDemandDisplayStatus>();
+    this.milestoneContainerCanvas = ((Component) this.milestoneContentContainer).GetComponent<CanvasGroup>();
+    if ((UnityEngine.Object) this.milestoneContainerCanvas == (UnityEngine.Object) null)
+      this.milestoneContainerCanvas = ((Component) this.milestoneContentContainer).gameObject.AddComponent<CanvasGroup>();
+    RectTransform rt = (RectTransform) null;
+    for (int index = 0; index < this.Milestones.Count; ++index)
+    {
+      MilestoneReward x = this.Milestones[index];
+      GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.milestonePrefab);
+      gameObject.transform.SetParent(this.milestoneContainer, false);
+      MilestoneRewardUI component = gameObject.GetComponent<MilestoneRewardUI>();
+      component.doLargeWildcards = this.doLargeWildcards;
+      if ((UnityEngine.Object) this.pointsIconOverride != (UnityEngine.Object) null)
+        component.SetPointsIcon(this.pointsIconOverride);
+      this.waitingForGraphics.Add((IOnDemandDisplayStatus) component);
+      component.MilestoneReward = x;
+      component.Populate();
+      if (this.milestoneBackgroundTints.Count > 0)
+        component.background.color = this.milestoneBackgroundTints[index % this.milestoneBackgroundTints.Count];
+      // The scroll target is the first unreached milestone, or the last one when all are reached.
+      if ((UnityEngine.Object) rt == (UnityEngine.Object) null && (this.Score < x.score || index == this.Milestones.Count - 1))
+        rt = gameObject.transform as RectTransform;
+    }
+    if ((bool) (UnityEngine.Object) rt)
+    {
+      RectTransform rect1 = ((Component) this.scroll).transform as RectTransform;
+      RectTransform rectTransform = ((Component) this.milestoneContentContainer).transform as RectTransform;
+      // Extra canvas width beyond 2048 is split between both sides and scaled into the container's
+      // space. Example: width 2560 at scale 1 adds 256 to each side.
+      int num1 = (int) (((double) ((RectTransform) ((Component) Singleton<FrontEnd>.Instance.FrontEndCanvas).transform).rect.width - 2048.0) / (2.0 * (double) ((Transform) rectTransform).localScale.x));
+      LayoutGroup component = ((Component) rectTransform).gameObject.GetComponent<LayoutGroup>();
+      if ((bool) (UnityEngine.Object) component)
+      {
+        component.padding.left += num1;
+        component.padding.right += num1;
+      }
+      LayoutRebuilder.ForceRebuildLayoutImmediate(rectTransform);
+      Vector2 sizeDelta1 = this.frameRect.sizeDelta;
+      Vector2 sizeDelta2 = (((Component) this.milestoneContainer).transform as RectTransform).sizeDelta;
+      sizeDelta1.x = sizeDelta2.x + 10f;
+      this.frameRect.sizeDelta = sizeDelta1;
+      Vector2 sizeDelta3 = this.progressRect.sizeDelta;
+      Vector2 sizeDelta4 = (((Component) this.milestoneContainer).transform as RectTransform).sizeDelta;
+      sizeDelta3.x = sizeDelta4.x;
+      this.progressRect.sizeDelta = sizeDelta3;
+      float x = ((Transform) rt).localPosition.x * ((Transform) rectTransform).localScale.x;
+      // Half of how far the scaled content overflows the scroll view. It is 0 when the content
+      // fits, which keeps the content centred.
+      float num2 = (rectTransform.rect.width * ((Transform) rectTransform).localScale.x - rect1.rect.width) * 0.5f;
+      if ((double) num2 < 0.0)
+        num2 = 0.0f;
+      // Clamped so centring on the target never scrolls the content past either edge.
+      if ((double) x > (double) num2)
+        x = num2;
+      else if ((double) x < -(double) num2)
+        x = -num2;
+      Vector3 localPosition = ((Transform) rectTransform).localPosition;
+      localPosition.x = -x;
+      ((Transform) rectTransform).localPosition = localPosition;
+    }
+    this.Update();
+    if (this.Score == this.MaxScore)
+    {
+      this.subTitle.text = string.Empty;
+    }
+    else
+    {
+      // num is the first milestone score strictly above Score, or 0 when none is left. Example:
+      // milestones 5, 10, 20 and Score 12 give 20, so the next milestone is 8 points away.
+      List<int> scores = new List<int>();
+      this.Milestones.ForEach((Action<MilestoneReward>) (x => scores.Add(x.score)));
+      scores.Add(this.Score);
+      scores.Sort();
+      int num = 0;
+      for (int index = 0; index < scores.Count; ++index)
+      {
+        if (scores[index] > this.Score)
+        {
+          num = scores[index];
+          break;
+        }
+      }
+      if (this.GameMode == MilestoneRewardsUI.Mode.Pit)
+      {
+        if (num == 0)
+          this.subTitle.text = string.Format("ARENA_CURRENT_SCORE".Localise(), (object) this.Score);
+        else
+          this.subTitle.text = string.Format("Current Score: {0}. Next milestone in {1} points".Localise("ARENA_MILESTONES_UI_TITLE"), (object) this.Score, (object) (num - this.Score));
+        this.rankItems.SetActive(true);
+        this.infoItems.SetActive(false);
+      }
+      else
+      {
+        this.subTitle.text = string.Format("Complete Dungeon {0} for next reward".Localise("GAUNTLET_MILESTONES_UI_TITLE"), (object) num);
+        this.rankItems.SetActive(false);
+        this.infoItems.SetActive(true);
+      }
+    }
+    if ((UnityEngine.Object) this.milestoneContainerCanvas != (UnityEngine.Object) null)
+    {
+      for (int index = 0; index < this.waitingForGraphics.Count; ++index)
+      {
+        if (!this.waitingForGraphics[index].isReadyToDisplay)
+        {
+          // Starts hidden when any graphic is not yet ready, so Update fades the list in instead
+          // of showing it half-drawn.
+          this.milestoneContainerCanvas.alpha = 0.0f;
+          break;
+        }
+      }
+    }
+    this.Refresh();
+  }
+
+  public void SetPointsIcon(Sprite newPointsIcon)
+  {
+    // Stored so milestone rows created later in Start get the same icon.
+    this.pointsIconOverride = newPointsIcon;
+    this.pointsIcon.sprite = newPointsIcon;
+    foreach (MilestoneRewardUI componentsInChild in this.GetComponentsInChildren<MilestoneRewardUI>())
+      componentsInChild.SetPointsIcon(newPointsIcon);
+  }
+}

@@ -1,0 +1,39 @@
+using KongregateAPIEx;
+
+public class ObjectiveKongregateLogin : ObjectiveBase
+{
+	public override string Description
+	{
+		get
+		{
+			return StringExtension.Localise ("OBJECTIVE_KONGREGATE_LOGIN");
+		}
+	}
+
+	void Update()
+	{
+		// Polled every frame until complete. The quest is notified only when AddProgress reports a
+		// gain.
+		if (!Complete && Session.ShouldCompleteKongregateLoginObjective)
+		{
+			int num = AddProgress(1);
+
+			if (num > 0)
+			{
+				Quest q = GetComponent<Quest>();
+
+				if (q != null)
+				{
+					q.OnObjectiveProgress(this, num);
+				}
+			}
+		}
+	}
+
+	public override void Go()
+	{
+		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Quit");
+		
+		KongregateAPI.GetAPI().Mobile.OpenKongregateWindow();
+	}
+}

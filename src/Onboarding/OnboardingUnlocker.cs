@@ -1,0 +1,17 @@
+using UnityEngine;
+using AdvancedInspector;
+
+namespace Onboarding
+{	
+	[AdvancedInspector.AdvancedInspector(InspectDefaultItems = true)]
+	public partial class OnboardingUnlocker : MonoBehaviour 
+	{
+		public void Add()
+		{
+			// Destroy removes only this component, not its GameObject, so the unlock runs at most
+			// once.
+			Singleton<OnboardingManager>.Instance.UnlockStep(Step.name);
+			Destroy (this);
+		}
+	}
+}

@@ -1,0 +1,182 @@
+using AdvancedInspector;
+using UnityEngine;
+
+[AddComponentMenu("Card/PerkActivator")]
+[AdvancedInspector(InspectDefaultItems = true)]
+public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResource
+{
+	private partial class PerkActivatorConfig : ConfigBase
+	{
+	}
+
+	public string ActivationText
+	{
+		get
+		{
+			// Perk types listed as hidden give an empty string instead of a localised key.
+			if (!Singleton<CardManager>.Instance.HideActivationText.Contains(perkType))
+			{
+				return string.Format("EFFECT_{0}_ACTIVATE", perkType.ToString().ToUpper()).Localise();
+			}
+			return string.Empty;
+		}
+	}
+
+	public void GetConfig(ref ConfigBase o)
+	{
+		// Always builds a fresh config, ignoring any object passed in.
+		o = new PerkActivatorConfig();
+		PerkActivatorConfig obj = o as PerkActivatorConfig;
+		obj.probability = Probability;
+		obj.levelUpData = levelUpData;
+		obj.perkType = perkType;
+	}
+
+	public void LoadConfig(object o)
+	{
+		PerkActivatorConfig perkActivatorConfig = o as PerkActivatorConfig;
+		Probability = perkActivatorConfig.probability;
+		levelUpData = perkActivatorConfig.levelUpData;
+		perkType = perkActivatorConfig.perkType;
+	}
+
+	public string Id => (configId == null) ? null : configId.Value;
+
+	public void ResetId()
+	{
+		configId = new ConfigId();
+		configId.ResetValue();
+	}
+
+	private void Awake()
+	{
+		// Patches must apply before capturing BaseProbability, or evolution bonuses would build on
+		// the unpatched value.
+		ApplyConfigPatches();
+		BaseProbability = Probability;
+	}
+
+	public void ApplyConfigPatches()
+	{
+		if (Singleton<ConfigPatchManager>.Instance != null)
+		{
+			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<PerkActivatorConfig>(this);
+		}
+	}
+
+	private void Reset()
+	{
+		ResetId();
+	}
+
+	public void OnValidate()
+	{
+		if (levelUpData == null)
+		{
+			levelUpData = new LevelUpData();
+		}
+	}
+
+	public bool PerkedUp => _PerkedUp;
+
+	public void PerkUp()
+	{
+		// Rolls at most once per card, and only after the AllowPerks onboarding step.
+		if (!_PerkedUp && Singleton<global::Onboarding.OnboardingManager>.Instance.HasCompleted("AllowPerks"))
+		{
+			// The roll is 0 to 100; a perk happens when it is below the chance, so 100 or more
+			// always perks.
+			float num = Random.value * 100f;
+			float num2 = GetProbability(GetComponent<Card>().Level);
+			Card component = GetComponent<Card>();
+			if (global::ActionDebugger.IsActive() && (bool)component)
+			{
+				// With the debugger active the chance is forced to 0 or 100, though perk-chance
+				// effects are still added after.
+				num2 = ((!global::ActionDebugger.Instance.ShouldAlwaysPerk(component.Owner)) ? 0f : 100f);
+			}
+			if ((bool)component)
+			{
+				float num3 = 0f;
+				global::System.Collections.Generic.List<ModifyPerkChance> activeEffectsOfType = component.GetActiveEffectsOfType<ModifyPerkChance>();
+				for (int i = 0; i < activeEffectsOfType.Count; i++)
+				{
+					num3 += activeEffectsOfType[i].GetDirectedAmount();
+				}
+				num2 += num3;
+			}
+			_PerkedUp = num < num2;
+			if (_PerkedUp)
+			{
+				NeedsToInformOfPerk = true;
+				if ((bool)component && (bool)component.CardButton)
+				{
+					component.CardButton.UpdateAppearance();
+				}
+			}
+		}
+	}
+
+	public void ForcePerk()
+	{
+		_PerkedUp = true;
+		NeedsToInformOfPerk = true;
+		Card component = GetComponent<Card>();
+		if ((bool)component && (bool)component.CardButton)
+		{
+			component.CardButton.UpdateAppearance();
+		}
+	}
+
+	private int EvolutionProbability
+	{
+		get
+		{
+			float num = BaseProbability;
+			Card componentInParent = GetComponentInParent<Card>();
+			if (componentInParent != null)
+			{
+				for (int i = 0; i < componentInParent.EvolutionLevel; i++)
+				{
+					if (componentInParent.GetEvolutionResult(Id, i, out var result))
+					{
+						componentInParent.GetEvolutionMinMax(i, Id, out var min, out var max);
+						num += (float)min + (float)(max - min) * result;
+					}
+				}
+			}
+			return (int)num;
+		}
+	}
+
+	public int GetProbability(int level)
+	{
+		return levelUpData.ComputeLevelValue(level, EvolutionProbability);
+	}
+
+	/// <summary>
+	/// Unlike GetProbability this stores the levelled value into Probability.
+	/// </summary>
+	public void ComputeLevelValues(int level)
+	{
+		Probability = levelUpData.ComputeLevelValue(level, EvolutionProbability);
+	}
+
+	public LevelUpData GetData()
+	{
+		return levelUpData;
+	}
+
+	public string GetLevelValueDescription(int level)
+	{
+		return levelUpData.ComputeLevelValue(level, EvolutionProbability).ToString();
+	}
+
+	/// <summary>
+	/// Shows min and max as given, without the base class's range adjustment.
+	/// </summary>
+	public override string GetEvolveUpDescription(int min, int max)
+	{
+		return string.Format("APOTHECARY_PERK_CHANCE_INCREASE".Localise(), min, max);
+	}
+}

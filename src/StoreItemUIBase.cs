@@ -1,0 +1,23 @@
+using UnityEngine;
+
+public abstract partial class StoreItemUIBase : MonoBehaviour
+{
+	public virtual StoreItem StoreItem
+	{
+		set
+		{
+			storeItem = value;		
+		}
+	}
+
+	/// <summary>
+	/// Reports back so the owning item can drop its reference and unload the prefab.
+	/// </summary>
+	private void OnDestroy()
+	{
+		if (storeItem != null)
+		{
+			storeItem.OnUIDestroyed(this);
+		}
+	}
+}

@@ -1,0 +1,266 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class TargetingLine : MonoBehaviour
+{
+    private void Awake() => Components = new List<TargetLineComponents>();
+
+    private void Start()
+    {
+        Fire();
+        UpdateParts();
+    }
+
+    public bool HasTarget() => Components.Count > 0;
+
+    /// <summary>
+    /// A splash target needs a primary target already added; its line starts at the first target's
+    /// ProjectileTarget point rather than at this object.
+    /// </summary>
+    public void AddTarget(Combatant target, bool splash_target = false)
+    {
+        if (splash_target && Components.Count == 0)
+            return;
+        var new_target = new TargetLineComponents();
+        new_target.SplashTarget = splash_target;
+        new_target.Source = !new_target.SplashTarget ? base.transform : Components[0].Target;
+        new_target.Target = target.Performer.GetAttachment(AttachmentPoint.ProjectileTarget);
+        new_target.TargetBase = target.Performer.GetAttachment(AttachmentPoint.Root);
+        // If either attachment point is missing, the target is dropped without any error, and
+        // HasTarget stays false when nothing was added.
+        if ((bool)new_target.Target && (bool)new_target.TargetBase)
+        {
+            new_target.Sections = new List<GameObject>();
+            if (!JustReticule)
+            {
+                Vector3 diff = new_target.Source.transform.position - new_target.Target.position;
+                float dist = diff.magnitude;
+                // Margin is the fraction of the line trimmed at each end. It is capped at 0.3 so
+                // at least 40% of the line stays visible. For example, MarginDist 1 over 2 m gives
+                // 0.5, which is capped to 0.3.
+                new_target.Margin = MarginDist / dist;
+                new_target.Margin = Mathf.Min(0.3f, new_target.Margin);
+                // At least 4 sections are made, which keeps the divisor in UpdateParts above zero.
+                // For example, with 10 m, MarginDist 1 and 2 per metre, (10 - 2) * 2 gives 16
+                // sections.
+                int num = (int)Mathf.Max(4f, (dist - 2f * MarginDist) * SectionsPerMetre);
+                for (int i = 0; i < num; i++)
+                {
+                    GameObject obj = Instantiate(SectionPrefab);
+                    new_target.Sections.Add(obj);
+                    obj.transform.SetParent(base.transform, false);
+                }
+                new_target.Head = Instantiate(HeadPrefab);
+                new_target.Head.transform.SetParent(base.transform, false);
+            }
+            new_target.Reticule = !new_target.SplashTarget ? Instantiate(ReticulePrefab) : Instantiate(SplashReticulePrefab);
+            new_target.Reticule.transform.SetParent(base.transform, false);
+            Components.Add(new_target);
+        }
+    }
+
+    public Color BaseTargetColor { get; set; }
+    public bool ShowForever { get; set; }
+    public bool JustReticule { get; set; }
+    public bool RandomTarget { get; set; }
+
+    private void Update()
+    {
+        CurrentTime += Time.unscaledDeltaTime;
+        if (RandomTarget && CurrentTime > TotalTime * 0.5f)
+            Fire();
+        UpdateParts();
+    }
+
+    private void SetTransform(TargetLineComponents components, Transform t, float interp)
+    {
+        if (components.Source && components.Target)
+        {
+            Vector3 diff = components.Source.position - components.Target.position;
+            float num = diff.magnitude;
+            float num2 = !components.SplashTarget ? ArcAmount : ArcAmount;
+            Vector3 vector = Vector3.Lerp(components.Source.position, components.Target.position, interp);
+            // The arc peaks at interp 0.5 at a height of dist * ArcAmount above the straight line.
+            vector.y += Mathf.Sin(interp * 3.1415927f) * num * num2;
+            t.position = vector;
+            // The pitch runs from +180*ArcAmount at the source to -180*ArcAmount at the target, so
+            // each part tilts to follow the arc.
+            float num3 = Mathf.Cos(interp * 3.1415927f) * 90f * num2 * 2f;
+            Quaternion b = Quaternion.AngleAxis(num3, Vector3.right);
+            t.rotation = Quaternion.LookRotation(diff) * b;
+        }
+    }
+
+    private void UpdateParts()
+    {
+        for (int i = 0; i < Components.Count; i++)
+        {
+            TargetLineComponents component = Components[i];
+            component.Reticule.transform.position = component.TargetBase.transform.position;
+            Renderer[] componentsInChildren = component.Reticule.GetComponentsInChildren<Renderer>();
+            foreach (Renderer renderer in componentsInChildren)
+            {
+                Color value = BaseTargetColor;
+                value.a = ReticuleFade;
+                // In RandomTarget mode only the reticule at index RandomSection is visible.
+                if (RandomTarget && RandomSection != i)
+                    value.a = 0f;
+                renderer.material.SetColor("_Color", value);
+            }
+            component.Reticule.transform.rotation = Quaternion.EulerAngles(0f, CurrentTime, 0f);
+            if (!JustReticule)
+            {
+                float num = Mathf.Lerp(component.Margin, 1f - component.Margin, component.HeadInterp);
+                SetTransform(component, component.Head.transform, num);
+                Renderer[] componentsInChildren2 = component.Head.GetComponentsInChildren<Renderer>();
+                foreach (Renderer renderer2 in componentsInChildren2)
+                {
+                    Color value2 = BaseTargetColor;
+                    if (component.HeadInterp <= 0f)
+                        value2.a = 0f;
+                    else
+                        value2.a = LineFade;
+                    renderer2.material.SetColor("_Color", value2);
+                }
+                // Sections before this fraction are hidden. As LineFade falls to 0, the line
+                // erases from the source end.
+                float num2 = 1f - LineFade;
+                for (int j = 0; j < component.Sections.Count; j++)
+                {
+                    // The sections are spread evenly over 0..1, scrolled with time and wrapped by
+                    // the floor, so the pattern loops along the line.
+                    float interp = (float)j / (float)(component.Sections.Count - 1);
+                    interp += Time.unscaledTime * ScrollSpeed;
+                    interp -= Mathf.Floor(interp);
+                    float num3 = Mathf.Lerp(component.Margin, 1f - component.Margin, interp);
+                    Renderer component2 = component.Sections[j].GetComponent<Renderer>();
+                    if (component2)
+                    {
+                        // The sine is doubled and clamped, so sections are fully opaque for interp
+                        // 1/6..5/6 and fade out at the wrap point.
+                        float f = Mathf.Sin(interp * 3.1415927f);
+                        f *= 2f;
+                        f = Mathf.Clamp01(f);
+                        // Sections beyond the head are hidden, so the line grows behind the head
+                        // as it travels.
+                        if (num3 > num || num3 < num2)
+                            f = 0f;
+                        Color value3 = BaseTargetColor;
+                        value3.a = f * LineFade;
+                        component2.material.SetColor("_Color", value3);
+                    }
+                    SetTransform(component, component.Sections[j].transform, num3);
+                }
+            }
+        }
+    }
+
+    private void Fire()
+    {
+        CurrentTime = 0f;
+        LineFade = 1f;
+        ReticuleFade = 0f;
+        float num = TotalTime;
+        // The random target is chosen cyclically, one per Fire, and wraps to 0. It is also 0 when
+        // there are no components.
+        RandomSection++;
+        if (RandomSection > Components.Count - 1)
+            RandomSection = 0;
+        if (RandomTarget)
+            num *= 0.5f;
+        for (int i = 0; i < Components.Count; i++)
+        {
+            Components[i].HeadInterp = 0f;
+            if (!RandomTarget || RandomSection == i)
+            {
+                // Splash heads wait until the primary head has finished travelling, then start
+                // from the primary target.
+                float delay = !Components[i].SplashTarget ? 0f : num * LineMoveEnd;
+                // The tween packs the component index in x and progress in y, so one callback
+                // serves every target.
+                iTween.ValueTo(base.gameObject, iTween.Hash("from", new Vector3(i, 0f, 0f), "to", new Vector3((float)i, 1f, 0f), "time", num * LineMoveEnd, "delay", delay, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateHeadPos", "ignoretimescale", true, "easetype", iTween.EaseType.easeOutCubic));
+            }
+        }
+        float delay2 = num * ReticuleFadeIn.min;
+        float num2 = num * (ReticuleFadeIn.max - ReticuleFadeIn.min);
+        if (JustReticule)
+            delay2 = 0f;
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 0f, "to", 1f, "time", num2, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateReticuleFade", "delay", delay2));
+        // The fade-out is scheduled together with the fade-in; ShowForever only defers it until
+        // FadeOut is called explicitly.
+        if (!ShowForever)
+            FadeOut(LineFadeOut.min, ReticuleFadeOut.min);
+    }
+
+    public void FadeOut(float line_fade_out_pct = 0f, float reticule_fade_out_pct = 0f)
+    {
+        float delay = TotalTime * line_fade_out_pct;
+        float num = TotalTime * (LineFadeOut.max - LineFadeOut.min);
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", num, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateLineFade", "delay", delay));
+        float delay2 = TotalTime * reticule_fade_out_pct;
+        float num2 = TotalTime * (ReticuleFadeOut.max - ReticuleFadeOut.min);
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", num2, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateReticuleFade", "delay", delay2));
+        // This no-op tween runs as long as the later-ending fade, so OnFinished fires exactly once
+        // after both fades.
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", Mathf.Max(num2 + delay2, delay + num), "onupdatetarget", base.gameObject, "onupdate", "Dummy", "oncompletetarget", base.gameObject, "oncomplete", "OnFinished"));
+        ShowForever = false;
+    }
+
+    private void OnUpdateHeadPos(Vector3 head_pos)
+    {
+        int num = (int)Mathf.Round(head_pos.x);
+        Components[num].HeadInterp = head_pos.y;
+    }
+
+    private void OnUpdateLineFade(float fade)
+    {
+        LineFade = fade;
+    }
+
+    private void OnUpdateReticuleFade(float fade)
+    {
+        ReticuleFade = fade;
+    }
+
+    private void Dummy(float fade)
+    {
+    }
+
+    /// <summary>
+    /// Renderer.material creates a per-renderer copy, so those copies are destroyed here. Without a
+    /// Game instance the cycle restarts instead of ending.
+    /// </summary>
+    private void OnFinished()
+    {
+        if ((bool)Game.Instance)
+        {
+            foreach (TargetLineComponents component in Components)
+            {
+                Renderer[] componentsInChildren = component.Reticule.GetComponentsInChildren<Renderer>();
+                foreach (Renderer renderer in componentsInChildren)
+                    DestroyImmediate(renderer.material);
+                if (!JustReticule)
+                {
+                    componentsInChildren = component.Head.GetComponentsInChildren<Renderer>();
+                    foreach (Renderer renderer2 in componentsInChildren)
+                        DestroyImmediate(renderer2.material);
+                    for (int j = 0; j < component.Sections.Count; j++)
+                    {
+                        Renderer component2 = component.Sections[j].GetComponent<Renderer>();
+                        if ((bool)component2)
+                            DestroyImmediate(component2.material);
+                    }
+                }
+            }
+            Destroy(base.gameObject);
+        }
+        else
+        {
+            Fire();
+        }
+    }
+
+    private partial class TargetLineComponents
+    {
+    }
+}

@@ -1,0 +1,1269 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Onboarding;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class TeamOrderWindow : MonoBehaviour
+{
+	[Serializable]
+	public partial class TeamMember
+	{
+		/// <summary>
+		/// Each entry keeps the hero that fills one team slot. An empty slot is null in
+		/// SelectedTeam, not a TeamMember.
+		/// </summary>
+		public TeamMember(Archetype archetype)
+		{
+			Archetype = archetype;
+		}
+	}
+
+	public bool Displaying
+	{
+		get
+		{
+			// While the Pit leaderboard is up, the window counts as hidden even if displaying is
+			// still set.
+			if ((bool)Singleton<PitUI>.Instance && Singleton<PitUI>.Instance.showLeaderboard)
+			{
+				return false;
+			}
+			return displaying;
+		}
+	}
+
+	public DungeonFlow.EGameMode GameMode => gameMode;
+
+	private bool EditingTeam { get; set; }
+
+	public bool PreviewMode
+	{
+		get
+		{
+			if ((bool)Singleton<PitUI>.Instance && (Singleton<PitUI>.Instance.SM.CurrentState == "ChooseOpponent" || Singleton<PitUI>.Instance.SM.CurrentState == "MatchMaking"))
+			{
+				return true;
+			}
+			return false;
+		}
+	}
+
+	public void ToggleShowCollection()
+	{
+		showCollection = !showCollection;
+		collectionButtonText.text = (showCollection ? "MB_CLOSE".Localise() : "FE_SHOW_HEROES".Localise());
+	}
+
+	private void Start()
+	{
+		if (Singleton<Session>.Instance.iPhoneX)
+		{
+			CollectionList.GetComponent<Transform>().position = new Vector3(CollectionList.GetComponent<Transform>().position.x, CollectionList.GetComponent<Transform>().position.y + 10f, CollectionList.GetComponent<Transform>().position.z);
+		}
+		// Each object is shown while its predicate holds. Activation.Update runs these in
+		// LateUpdate.
+		Activation = new ActivationController();
+		Activation.Add(EditTeamButton.gameObject, () => AllowEditingTeam() && !EditingTeam);
+		Activation.Add(InfoPanel.gameObject, () => AllowEditingTeam() && EditingTeam);
+		if ((bool)CollectionPanel)
+		{
+			Activation.Add(CollectionPanel.gameObject, () => IsHeroCollectionActive());
+		}
+		Activation.Add(toggleShowCollectionButton.gameObject, () => PreviewMode);
+		Activation.Add(collectionButtonUpArrow, () => !showCollection);
+		Activation.Add(collectionButtonDownArrow, () => showCollection);
+		Activation.Add(MaskRect.gameObject, () => !PreviewMode);
+		EditTeamButton.onClick.RemoveAllListeners();
+		EditTeamButton.onClick.AddListener(delegate
+		{
+			EditingTeam = !EditingTeam;
+		});
+	}
+
+	public void ClearPartyRestriction()
+	{
+		Restriction = Quest.PartyRequirement.None;
+		ElementRestrictions = new List<Card.ECardElement>();
+	}
+
+	public void SetPartyRestriction(Quest.PartyRequirement restriction, Archetype archetypeRestriction)
+	{
+		Restriction = restriction;
+		ArchetypeRestriction = archetypeRestriction;
+		UpdateTeamList();
+	}
+
+	public void SetPartyRestriction(Quest.PartyRequirement restriction, Card.ECardElement elementRestrictions)
+	{
+		Restriction = restriction;
+		ElementRestrictions = new List<Card.ECardElement>
+		{
+			elementRestrictions
+		};
+		UpdateTeamList();
+	}
+
+	public void SetPartyRestriction(Quest.PartyRequirement restriction, List<Card.ECardElement> elementRestrictions)
+	{
+		Restriction = restriction;
+		ElementRestrictions = elementRestrictions;
+		UpdateTeamList();
+	}
+
+	/// <summary>
+	/// Unknown restriction kinds and a null archetype both fail. For ArchetypeElement the hero must
+	/// carry every listed element: with restrictions {A, B} and hero elements {A}, the intersection
+	/// has 1 item, not 2, so it fails.
+	/// </summary>
+	private bool DoesArchetypeSatisfyCurrentRestriction(Archetype archetype)
+	{
+		if (archetype != null)
+		{
+			switch (Restriction)
+			{
+			case Quest.PartyRequirement.None:
+				return true;
+			case Quest.PartyRequirement.ArchetypeElement:
+				return ElementRestrictions.Intersect(archetype.elements).Count() == ElementRestrictions.Count;
+			case Quest.PartyRequirement.SpecificArchetype:
+				return archetype.archetypeName == ArchetypeRestriction.archetypeName;
+			}
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// In the main dungeon, a one-slot team picked from a one-hero roster leaves nothing to choose,
+	/// so the collection stays hidden.
+	/// </summary>
+	private bool IsHeroCollectionActive()
+	{
+		if (!AllowEditingTeam())
+		{
+			return false;
+		}
+		if (gameMode == DungeonFlow.EGameMode.MainDungeon && SelectedTeam != null && SelectedTeam.Count == 1 && Archetypes.Count == 1)
+		{
+			return false;
+		}
+		return true;
+	}
+
+	private bool ShouldShowHeroCollection()
+	{
+		if (PreviewMode)
+		{
+			return showCollection;
+		}
+		return EditingTeam;
+	}
+
+	/// <summary>
+	/// Editing is refused in the main dungeon when the roster has one hero or the first dungeon
+	/// sequence is shown. In Catacombs it is refused while an attempt is running.
+	/// </summary>
+	private bool AllowEditingTeam()
+	{
+		if (gameMode == DungeonFlow.EGameMode.MainDungeon)
+		{
+			if (Archetypes.Count == 1)
+			{
+				return false;
+			}
+			if ((bool)Singleton<FrontEnd>.Instance.dungeonsUI && (bool)Singleton<FrontEnd>.Instance.dungeonsUI.DungeonSequence && Singleton<FrontEnd>.Instance.dungeonsUI.DungeonSequence.Id == Singleton<DungeonManager>.Instance.dungeonSequences[0].Id)
+			{
+				return false;
+			}
+			return true;
+		}
+		return gameMode != DungeonFlow.EGameMode.Catacombs || Singleton<Catacombs>.Instance.CurrentAttempt == null;
+	}
+
+	public void Show(DungeonFlow.EGameMode game_mode, int max_team_size, List<Archetype> archetypes, Button enter_battle_button, RectTransform layout_transform)
+	{
+		Debug.Log("Showing TeamOrderWindow");
+		if (gameMode == DungeonFlow.EGameMode.Pit)
+		{
+			showCollection = false;
+		}
+		CollectionPanel.GetComponent<UIShowHide>().SetInHiddenPos();
+		elementWheel.GetComponent<UIShowHide>().SetInHiddenPos();
+		TeamLocked = false;
+		displaying = true;
+		gameMode = game_mode;
+		Quest = null;
+		// Archetypes follows the order of ArchetypeManager's list and keeps only ids present in
+		// the passed list.
+		Archetypes.Clear();
+		foreach (Archetype global_archetype in Singleton<ArchetypeManager>.Instance.archetypes)
+		{
+			Archetype archetype = archetypes.Find((Archetype x) => x.Id == global_archetype.Id);
+			if (archetype != null)
+			{
+				Archetypes.Add(archetype);
+			}
+		}
+		// Initialise must run before any AddArchetypeToTeam call, because it rebuilds SelectedTeam
+		// to max_team_size nulls.
+		Initialise(max_team_size);
+		EnterBattleButton = enter_battle_button;
+		InfoText.text = "TAP_TO_ADD_TO_TEAM".Localise();
+		// A running Catacombs attempt fixes the team to that attempt's heroes.
+		if (game_mode == DungeonFlow.EGameMode.Catacombs && Singleton<Catacombs>.Instance.CurrentAttempt != null)
+		{
+			TeamLocked = true;
+			foreach (Archetype archetype3 in Singleton<Catacombs>.Instance.CurrentAttempt.archetypes)
+			{
+				AddArchetypeToTeam(archetype3);
+			}
+		}
+		// When the roster exactly fills the team, the team is filled automatically.
+		if (gameMode == DungeonFlow.EGameMode.MainDungeon)
+		{
+			if (max_team_size == 1 && Archetypes.Count == 1)
+			{
+				AddArchetypeToTeam(archetypes[0]);
+			}
+			else if (max_team_size == 2 && Archetypes.Count == 2)
+			{
+				for (int i = 0; i < Archetypes.Count; i++)
+				{
+					if (!IsInTeam(archetypes[i]))
+					{
+						AddArchetypeToTeam(archetypes[i]);
+					}
+				}
+			}
+		}
+		// Edit mode opens when a slot is empty or there are more heroes than slots to pick from.
+		EditingTeam = !HasCompleteTeam() || archetypes.Count > max_team_size;
+		MaskRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, layout_transform.rect.width);
+		MaskRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, layout_transform.rect.height);
+		MaskRect.position = layout_transform.position;
+		RectTransform rectTransform = TeamScroll.transform as RectTransform;
+		if ((bool)rectTransform)
+		{
+			rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, layout_transform.rect.width);
+		}
+	}
+
+	public void SetFooterRectLayout(RectTransform footerRectLayout, bool doMask)
+	{
+		if (!doMask)
+		{
+			FooterRect.SetParent(this.GetComponent<RectTransform>());
+		}
+		FooterRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, footerRectLayout.rect.width);
+		FooterRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, footerRectLayout.rect.height);
+		FooterRect.position = footerRectLayout.position;
+	}
+
+	public void OnEnable()
+	{
+		if ((bool)TeamScroll && (bool)TeamRect)
+		{
+			RectTransform rectTransform = MaskRect.transform as RectTransform;
+			if ((bool)rectTransform)
+			{
+				LayoutRebuilder.ForceRebuildLayoutImmediate(TeamRect);
+				Vector3 localPosition = TeamRect.transform.localPosition;
+				localPosition.x = 0f;
+				TeamRect.transform.localPosition = localPosition;
+			}
+		}
+		// Turning the scroll object off and on again re-runs its OnEnable, which forces the scroll
+		// to refresh its layout.
+		TeamScroll.gameObject.SetActive(false);
+		TeamScroll.gameObject.SetActive(true);
+	}
+
+	public void Close()
+	{
+		displaying = false;
+		if ((bool)EnterBattleButton)
+		{
+			UIPulse uIPulse = EnterBattleButton.GetComponent<UIPulse>();
+			if (uIPulse != null)
+			{
+				uIPulse.Remove();
+			}
+		}
+	}
+
+	public bool IsOpen()
+	{
+		return Displaying;
+	}
+
+	private List<Card.ECardElement> GetOpponentElements()
+	{
+		List<Card.ECardElement> list = new List<Card.ECardElement>();
+		if (gameMode == DungeonFlow.EGameMode.MainDungeon)
+		{
+			if ((bool)Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon)
+			{
+				return Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon.EnemyElements;
+			}
+		}
+		else if (gameMode == DungeonFlow.EGameMode.Pit)
+		{
+			if ((bool)Singleton<PitUI>.Instance)
+			{
+				Singleton<PitUI>.Instance.GetOpponentElements(ref list);
+			}
+		}
+		else if (gameMode == DungeonFlow.EGameMode.GuildDuel || gameMode == DungeonFlow.EGameMode.GuildWarBattle)
+		{
+			if ((bool)Singleton<GuildController>.Instance)
+			{
+				Singleton<GuildController>.Instance.GetOpponentElements(ref list);
+			}
+		}
+		return list;
+	}
+
+	/// <summary>
+	/// SelectedTeam and PreviewTeam are padded with nulls so that each list index equals a slot
+	/// index and matches TeamItems. A minTeamSize of -1 makes HasMinimumTeam require a full team.
+	/// </summary>
+	private void Initialise(int max_team_size)
+	{
+		minTeamSize = -1;
+		CollectionItems = new List<HeroCollectionItem>();
+		TeamItems = new List<NewHeroTeamItem>();
+		SelectedTeam = new List<TeamMember>();
+		PreviewTeam = new List<Archetype>();
+		for (int i = 0; i < max_team_size; i++)
+		{
+			SelectedTeam.Add(null);
+			PreviewTeam.Add(null);
+		}
+		foreach (Transform item in CollectionList.transform)
+		{
+			UnityEngine.Object.Destroy(item.gameObject);
+		}
+		foreach (Transform item2 in TeamList.transform)
+		{
+			UnityEngine.Object.Destroy(item2.gameObject);
+		}
+		for (int j = 0; j < Archetypes.Count; j++)
+		{
+			GameObject obj = UnityEngine.Object.Instantiate(CollectionItemPrefab);
+			obj.transform.SetParent(CollectionList.transform, false);
+			HeroCollectionItem heroCollectionItem = obj.GetComponent<HeroCollectionItem>();
+			heroCollectionItem.Archetype = Archetypes[j];
+			CollectionItems.Add(heroCollectionItem);
+			List<Card.ECardElement> opponentElements = GetOpponentElements();
+			heroCollectionItem.RateAgainstElements(opponentElements);
+			heroCollectionItem.Icon.sprite = Archetypes[j].archetypeIcon;
+			if (AllowEditingTeam())
+			{
+				heroCollectionItem.gameObject.AddComponent<HeroTeamMemberDragDrop>();
+			}
+		}
+		for (int k = 0; k < max_team_size; k++)
+		{
+			GameObject obj2 = UnityEngine.Object.Instantiate(TeamItemPrefab);
+			obj2.transform.SetParent(TeamList.transform, false);
+			NewHeroTeamItem component2 = obj2.GetComponent<NewHeroTeamItem>();
+			if (AllowEditingTeam())
+			{
+				component2.HeroDetails.gameObject.AddComponent<HeroTeamMemberDragDrop>();
+			}
+			component2.Index = k;
+			TeamItems.Add(component2);
+			if (gameMode == DungeonFlow.EGameMode.Catacombs && component2.HeroDetails.levelGroup != null && component2.HeroDetails.levelBarParent != null && component2.HeroDetails.healthBarParent != null)
+			{
+				component2.HeroDetails.levelGroup.SetActive(false);
+				component2.HeroDetails.levelBarParent.SetActive(false);
+				component2.HeroDetails.healthBarParent.SetActive(true);
+			}
+		}
+		int num = 0;
+		// The saved order is restored for every mode but Pit. Saved nulls keep their slot
+		// positions, and entries past max_team_size are dropped.
+		if (GameMode != DungeonFlow.EGameMode.Pit && Singleton<Session>.Instance.Player.TeamOrders.ContainsKey(GameMode) && Singleton<Session>.Instance.Player.TeamOrders[GameMode] != null)
+		{
+			foreach (Archetype item3 in Singleton<Session>.Instance.Player.TeamOrders[GameMode])
+			{
+				if (num < max_team_size)
+				{
+					SelectedTeam[num] = new TeamMember(item3);
+					num++;
+				}
+			}
+		}
+		UpdateTeamList();
+	}
+
+	public void SetMinTeamSize(int minTeamSize)
+	{
+		this.minTeamSize = minTeamSize;
+	}
+
+	public void RefreshRating()
+	{
+		HeroCollectionItem[] componentsInChildren = CollectionList.GetComponentsInChildren<HeroCollectionItem>();
+		foreach (HeroCollectionItem heroCollectionItem in componentsInChildren)
+		{
+			heroCollectionItem.RateAgainstElements(GetOpponentElements());
+		}
+	}
+
+	public bool IsInTeam(Archetype archetype)
+	{
+		foreach (TeamMember item in SelectedTeam)
+		{
+			if (item != null && item.Archetype == archetype)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	public int GetTeamIndex(Archetype archetype)
+	{
+		for (int i = 0; i < SelectedTeam.Count; i++)
+		{
+			if (SelectedTeam[i] != null && SelectedTeam[i].Archetype == archetype)
+			{
+				return i;
+			}
+		}
+		return -1;
+	}
+
+	/// <summary>
+	/// While a hero is being dragged, the slots show PreviewTeam rather than SelectedTeam. In the
+	/// collection, the dragged hero and every hero in the preview are greyed out.
+	/// </summary>
+	private void UpdateTeamList()
+	{
+		Singleton<BountiesUI>.Instance.ClearArchetypes();
+		for (int i = 0; i < TeamItems.Count; i++)
+		{
+			if ((bool)draggingTeamMember)
+			{
+				SetUpTeamItem(TeamItems[i], PreviewTeam[i]);
+			}
+			else if (SelectedTeam[i] != null)
+			{
+				SetUpTeamItem(TeamItems[i], SelectedTeam[i].Archetype);
+			}
+			else
+			{
+				SetUpTeamItem(TeamItems[i], null);
+			}
+			Archetype archetype = TeamItems[i].Archetype;
+			if ((archetype != null) && !Singleton<BountiesUI>.Instance.IsArchetypeInTeam(archetype))
+			{
+				Singleton<BountiesUI>.Instance.HandleArchetypeAdded(archetype);
+			}
+		}
+		for (int j = 0; j < Archetypes.Count; j++)
+		{
+			Button component = CollectionItems[j].GetComponent<Button>();
+			bool flag = false;
+			if ((bool)draggingTeamMember)
+			{
+				if (Archetypes[j] == draggingTeamMember || PreviewTeam.Contains(Archetypes[j]))
+				{
+					flag = true;
+				}
+			}
+			else
+			{
+				flag = IsInTeam(Archetypes[j]);
+			}
+			// A hero is disabled if it is already placed, fails the party restriction, or, while
+			// no team member meets the quest yet, fails the quest itself. Once one member meets
+			// the quest, other heroes become selectable again.
+			if (flag || !DoesArchetypeSatisfyCurrentRestriction(Archetypes[j]) || (!DoesTeamSatisfyQuestRequirements() && !DoesArchetypeSatisfyQuestRequirements(Archetypes[j])))
+			{
+				UIDesaturate component2 = CollectionItems[j].GetComponent<UIDesaturate>();
+				if ((bool)component2)
+				{
+					component2.SetDesaturation(1f);
+				}
+				component.interactable = false;
+			}
+			else
+			{
+				UIDesaturate component3 = CollectionItems[j].GetComponent<UIDesaturate>();
+				if ((bool)component3)
+				{
+					component3.SetDesaturation(0f);
+				}
+				if (TeamLocked)
+				{
+					component.interactable = true;
+				}
+				else
+				{
+					component.interactable = true;
+				}
+			}
+		}
+		if (!HasMinimumTeam())
+		{
+			InfoText.text = "TAP_TO_ADD_TO_TEAM".Localise();
+		}
+		else
+		{
+			InfoText.text = "TEAM_READY_FOR_BATTLE".Localise();
+		}
+	}
+
+	private void SetUpTeamItem(NewHeroTeamItem item, Archetype team_member)
+	{
+		if (team_member != null)
+		{
+			item.SetArchetype(team_member);
+			List<Card.ECardElement> opponentElements = GetOpponentElements();
+			item.RateAgainstElements(opponentElements);
+			item.EditDeckButton.onClick.RemoveAllListeners();
+			if (Singleton<OnboardingManager>.Instance.GetStep<UpgradeCard>() == null)
+			{
+				item.EditDeckButton.onClick.AddListener(delegate
+				{
+					EditDeck(team_member);
+				});
+			}
+			else
+			{
+				UIDesaturate uIDesaturate = item.EditDeckButton.gameObject.AddComponent<UIDesaturate>();
+				uIDesaturate.SetDesaturation(1f);
+				item.EditDeckButton.interactable = false;
+			}
+			item.HeroDetailsButton.onClick.RemoveAllListeners();
+			if (Singleton<OnboardingManager>.Instance.GetStep<UnlockTrait>() == null)
+			{
+				item.HeroDetailsButton.onClick.AddListener(delegate
+				{
+					EditHero(team_member);
+				});
+			}
+			else
+			{
+				UIDesaturate uIDesaturate2 = item.HeroDetailsButton.gameObject.AddComponent<UIDesaturate>();
+				uIDesaturate2.SetDesaturation(1f);
+				item.HeroDetailsButton.interactable = false;
+			}
+			// Everything below only sets the Catacombs health bar.
+			if (!(item.HeroDetails.healthBar != null) || !(Singleton<Catacombs>.Instance != null) || gameMode != DungeonFlow.EGameMode.Catacombs)
+			{
+				return;
+			}
+			Debug.Log(string.Concat(team_member, " ", Singleton<Catacombs>.Instance.GetHealth(team_member)));
+			// The bar shows current health over max health. For example, 30 of 120 gives 0.25. A
+			// hero at 0 is greyed out.
+			item.HeroDetails.healthBar.fillAmount = (float)Singleton<Catacombs>.Instance.GetHealth(team_member) / (float)team_member.Health;
+			UIDesaturate uIDesaturate3 = item.HeroDetails.GetComponent<UIDesaturate>();
+			if (uIDesaturate3 != null)
+			{
+				if (item.HeroDetails.healthBar.fillAmount <= 0f)
+				{
+					uIDesaturate3.SetDesaturation(1f);
+				}
+				else
+				{
+					uIDesaturate3.SetDesaturation(0f);
+				}
+			}
+		}
+		else
+		{
+			item.SetArchetype(null);
+		}
+	}
+
+	/// <summary>
+	/// The cooldown is in seconds, so 3725 formats as 01:02:05. The mode is read from DungeonFlow,
+	/// not from this window.
+	/// </summary>
+	public static string GetArchetypeCooldownString(Archetype a)
+	{
+		TimeSpan timeSpan = new TimeSpan(0, 0, (Singleton<DungeonFlow>.Instance.GameMode != DungeonFlow.EGameMode.Pit) ? Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(a) : Singleton<Pit>.Instance.GetArchetypeCooldown(a));
+		return string.Format("HC_COOLDOWN".Localise(), a.archetypeName.Localise(), timeSpan);
+	}
+
+	/// <summary>
+	/// Only the first empty slot is tried. If the hero isn't valid there, nothing is added.
+	/// </summary>
+	public void AddArchetypeToTeam(Archetype archetype)
+	{
+		for (int i = 0; i < SelectedTeam.Count; i++)
+		{
+			if (SelectedTeam[i] == null)
+			{
+				if (!IsAchetypeValidInSlot(i, archetype))
+				{
+					break;
+				}
+				Singleton<OnboardingManager>.Instance.SendEvent("AddTeamMember");
+				SelectedTeam[i] = new TeamMember(archetype);
+				UpdateTeamList();
+				break;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Validation runs before the occupancy check, so a dialog can appear and the onboarding event
+	/// fires even when the slot is already taken. In that case the occupant stays.
+	/// </summary>
+	public void DropArchetypeIntoTeamSlot(int slot, Archetype archetype)
+	{
+		Debug.Log("Archetype dropped");
+		if (IsAchetypeValidInSlot(slot, archetype))
+		{
+			Singleton<OnboardingManager>.Instance.SendEvent("AddTeamMember");
+			if ((bool)draggingTeamMember)
+			{
+				if (PreviewTeam[slot] == null)
+				{
+					PreviewTeam[slot] = archetype;
+				}
+			}
+			else if (SelectedTeam[slot] == null)
+			{
+				SelectedTeam[slot] = new TeamMember(archetype);
+			}
+			UpdateTeamList();
+		}
+	}
+
+	/// <summary>
+	/// This is not a pure check. On failure it may queue a message box or open a Boss Lair dialog.
+	/// Each cooldown box closes by itself once the cooldown reaches 0.
+	/// </summary>
+	private bool IsAchetypeValidInSlot(int slot, Archetype archetype)
+	{
+		switch (gameMode)
+		{
+		case DungeonFlow.EGameMode.Pit:
+			if (Singleton<Pit>.Instance.GetArchetypeCooldown(archetype) > 0)
+			{
+				Singleton<MessageBoxManager>.Instance.Enqueue(() => GetArchetypeCooldownString(archetype), true, new List<MessageBox.ButtonData>
+				{
+					new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
+				}, () => Singleton<Pit>.Instance.GetArchetypeCooldown(archetype) <= 0);
+				return false;
+			}
+			break;
+		case DungeonFlow.EGameMode.BossLair:
+			if (Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(archetype) > 0)
+			{
+				Singleton<BossLairUI>.Instance.OpenPushHeroUI(archetype, slot);
+				return false;
+			}
+			if (Singleton<BossLairManager>.Instance.NumAssignedHeroes >= Singleton<BossLairManager>.Instance.NumBossLairKeys)
+			{
+				Singleton<BossLairUI>.Instance.OpenNotEnoughKeysUI(slot, archetype);
+				return false;
+			}
+			break;
+		case DungeonFlow.EGameMode.Bounties:
+			// The party restriction only applies to bounties until bounty onboarding is complete.
+			if (!Singleton<OnboardingManager>.Instance.HasCompleted("BountyOnboarding") && !DoesArchetypeSatisfyCurrentRestriction(archetype))
+			{
+				return false;
+			}
+			if (!Singleton<BountyManager>.Instance.IsArchetypeAvailable(archetype))
+			{
+				// A hero out on a bounty is rejected without a message. Any other unavailable hero
+				// gets the cooldown box.
+				if (!Singleton<BountyManager>.Instance.IsArchetypeOnBounty(archetype))
+				{
+					Singleton<MessageBoxManager>.Instance.Enqueue(() => Singleton<BountyManager>.Instance.GetArchetypeCooldownString(archetype), true, new List<MessageBox.ButtonData>
+					{
+						new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
+					}, () => Singleton<BountyManager>.Instance.GetArchetypeCooldown(archetype) <= 0);
+				}
+				return false;
+			}
+			break;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Leaving a drag does not copy the preview back by itself. The preview reaches SelectedTeam
+	/// only through this call.
+	/// </summary>
+	public void CommitPreviewTeam()
+	{
+		for (int i = 0; i < PreviewTeam.Count; i++)
+		{
+			if ((bool)PreviewTeam[i])
+			{
+				SelectedTeam[i] = new TeamMember(PreviewTeam[i]);
+			}
+			else
+			{
+				SelectedTeam[i] = null;
+			}
+		}
+		UpdateTeamList();
+	}
+
+	public void RemoveArchetypeFromTeam(Archetype archetype)
+	{
+		EditingTeam = true;
+		if ((bool)draggingTeamMember)
+		{
+			for (int i = 0; i < PreviewTeam.Count; i++)
+			{
+				if (PreviewTeam[i] == archetype)
+				{
+					PreviewTeam[i] = null;
+				}
+			}
+		}
+		else
+		{
+			for (int j = 0; j < SelectedTeam.Count; j++)
+			{
+				if (SelectedTeam[j] != null && SelectedTeam[j].Archetype == archetype)
+				{
+					SelectedTeam[j] = null;
+				}
+			}
+		}
+		UpdateTeamList();
+	}
+
+	public bool IsTeamSlotFilled(int i)
+	{
+		if ((bool)draggingTeamMember)
+		{
+			if (i >= 0 && i < PreviewTeam.Count && PreviewTeam[i] != null)
+			{
+				return true;
+			}
+		}
+		else if (i >= 0 && i < SelectedTeam.Count && SelectedTeam[i] != null && SelectedTeam[i].Archetype != null)
+		{
+			return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// This only acts during a drag. It empties slot i by pushing its occupant toward a gap, trying
+	/// gaps before i first, and shifting each neighbour along until a null is reached. For example,
+	/// [A, null, B, C] with i = 2 becomes [A, B, null, C]. With no gap anywhere, the occupant is
+	/// simply removed from the preview.
+	/// </summary>
+	public void MakeSpaceAtSlot(int i)
+	{
+		if ((bool)draggingTeamMember)
+		{
+			bool flag = false;
+			bool flag2 = false;
+			if (PreviewTeam[i] == null)
+			{
+				return;
+			}
+			for (int j = 0; j < PreviewTeam.Count; j++)
+			{
+				if (PreviewTeam[j] == null)
+				{
+					if (j < i)
+					{
+						flag2 = true;
+					}
+					else if (j > i)
+					{
+						flag = true;
+					}
+				}
+			}
+			if (flag2)
+			{
+				Archetype value = PreviewTeam[i];
+				PreviewTeam[i] = null;
+				for (int num = i; num > 0; num--)
+				{
+					Archetype value2 = PreviewTeam[num - 1];
+					PreviewTeam[num - 1] = value;
+					value = value2;
+					if (!(value != null))
+					{
+						break;
+					}
+				}
+			}
+			else if (flag)
+			{
+				Archetype value3 = PreviewTeam[i];
+				PreviewTeam[i] = null;
+				for (int num2 = i; num2 < PreviewTeam.Count - 1; num2++)
+				{
+					Archetype value4 = PreviewTeam[num2 + 1];
+					PreviewTeam[num2 + 1] = value3;
+					value3 = value4;
+					if (!(value3 != null))
+					{
+						break;
+					}
+				}
+			}
+			else
+			{
+				PreviewTeam[i] = null;
+			}
+			UpdateTeamList();
+		}
+	}
+
+	/// <summary>
+	/// This only swaps inside the preview, using the last slot that holds a. If a is not in the
+	/// preview, nothing moves.
+	/// </summary>
+	public void SwapTeamMemberIntoIndex(Archetype a, int dest_index)
+	{
+		if ((bool)draggingTeamMember)
+		{
+			int num = -1;
+			for (int i = 0; i < PreviewTeam.Count; i++)
+			{
+				if (PreviewTeam[i] == a)
+				{
+					num = i;
+				}
+			}
+			if (num >= 0)
+			{
+				Archetype archetype = PreviewTeam[dest_index];
+				PreviewTeam[dest_index] = PreviewTeam[num];
+				PreviewTeam[num] = archetype;
+			}
+		}
+		UpdateTeamList();
+	}
+
+	/// <summary>
+	/// Starting a drag copies the current team into the preview without the dragged hero. Setting
+	/// null leaves the preview as it is, and the slots then show SelectedTeam again.
+	/// </summary>
+	public Archetype DraggingTeamMember
+	{
+		set
+		{
+			draggingTeamMember = value;
+			if ((bool)draggingTeamMember)
+			{
+				ResetPreviewTeam();
+			}
+			Refresh();
+			UpdateTeamList();
+		}
+	}
+
+	public void ResetPreviewTeam()
+	{
+		for (int i = 0; i < SelectedTeam.Count; i++)
+		{
+			// The dragged hero's own slot is left empty so it can be dropped somewhere else.
+			if (SelectedTeam[i] != null && SelectedTeam[i].Archetype != draggingTeamMember)
+			{
+				PreviewTeam[i] = SelectedTeam[i].Archetype;
+			}
+			else
+			{
+				PreviewTeam[i] = null;
+			}
+		}
+		UpdateTeamList();
+	}
+
+	private void ClearTeam()
+	{
+		for (int i = 0; i < SelectedTeam.Count; i++)
+		{
+			SelectedTeam[i] = null;
+		}
+		UpdateTeamList();
+	}
+
+	private void EditDeck(Archetype archetype)
+	{
+		Singleton<CardManagement>.Instance.Open(archetype, true);
+	}
+
+	private void EditHero(Archetype archetype)
+	{
+		Singleton<TavernUI>.Instance.OpenUpgradeScreen(archetype);
+	}
+
+	/// <summary>
+	/// Each hero goes through AddArchetypeToTeam, so the same slot checks and dialogs apply. This
+	/// method never sets TeamLocked.
+	/// </summary>
+	public void SetAndLockTeam(List<Archetype> archetypes)
+	{
+		foreach (Archetype archetype in archetypes)
+		{
+			AddArchetypeToTeam(archetype);
+		}
+	}
+
+	/// <summary>
+	/// With a minimum set, for example 2 of 3 slots, two filled slots are enough. Otherwise every
+	/// slot must be filled.
+	/// </summary>
+	public bool HasMinimumTeam()
+	{
+		if (minTeamSize > 0)
+		{
+			return NumArchetypesInTeam >= minTeamSize;
+		}
+		return HasCompleteTeam();
+	}
+
+	public bool HasCompleteTeam()
+	{
+		for (int i = 0; i < SelectedTeam.Count; i++)
+		{
+			if (SelectedTeam[i] == null || SelectedTeam[i].Archetype == null)
+			{
+				return false;
+			}
+		}
+		return true;
+	}
+
+	public int NumArchetypesInTeam
+	{
+		get
+		{
+			int num = 0;
+			for (int i = 0; i < SelectedTeam.Count; i++)
+			{
+				if (SelectedTeam[i] == null || SelectedTeam[i].Archetype == null)
+				{
+					continue;
+				}
+				num++;
+			}
+			return num;
+		}
+	}
+
+	private void LateUpdate()
+	{
+		bool activeSelf = MaskRect.gameObject.activeSelf;
+		Activation.Update();
+		// When the mask turns visible, the scroll is toggled so its layout is rebuilt.
+		if (!activeSelf && MaskRect.gameObject.activeSelf)
+		{
+			TeamScroll.gameObject.SetActive(false);
+			TeamScroll.gameObject.SetActive(true);
+		}
+		CanvasGroup component = GetComponent<CanvasGroup>();
+		if ((bool)component)
+		{
+			component.alpha = 1f;
+			if (Singleton<FrontEnd>.Instance.dungeons.CurrentState != "Inactive")
+			{
+				CanvasGroup component2 = Singleton<FrontEnd>.Instance.dungeonsUI.ui.GetComponent<CanvasGroup>();
+				if ((bool)component2)
+				{
+					// The window fades together with the dungeons UI and the choose-team canvas.
+					component.alpha = component2.alpha * Singleton<FrontEnd>.Instance.dungeonsUI.chooseTeamCanvas.alpha;
+				}
+			}
+		}
+	}
+
+	private void Update()
+	{
+		if ((bool)EnterBattleButton)
+		{
+			// The button is only enabled here once the CanEnterBattle onboarding step is complete.
+			// After that, an unready team only greys the button and leaves interactable as it is.
+			if (HasMinimumTeam() && Singleton<OnboardingManager>.Instance.HasCompleted("CanEnterBattle"))
+			{
+				EnterBattleButton.interactable = true;
+				EnterBattleButton.GetComponent<Image>().material = null;
+				UIPulse component = EnterBattleButton.GetComponent<UIPulse>();
+				if (component == null)
+				{
+					EnterBattleButton.gameObject.AddComponent<UIPulse>();
+				}
+				UIDesaturate uIDesaturate = EnterBattleButton.gameObject.GetComponent<UIDesaturate>();
+				if (uIDesaturate == null)
+				{
+					uIDesaturate = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
+				}
+				if ((bool)uIDesaturate)
+				{
+					uIDesaturate.SetDesaturation(0f);
+				}
+			}
+			else
+			{
+				if (!Singleton<OnboardingManager>.Instance.HasCompleted("CanEnterBattle"))
+				{
+					EnterBattleButton.interactable = false;
+				}
+				UIDesaturate uIDesaturate2 = EnterBattleButton.gameObject.GetComponent<UIDesaturate>();
+				if (uIDesaturate2 == null)
+				{
+					uIDesaturate2 = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
+				}
+				if ((bool)uIDesaturate2)
+				{
+					uIDesaturate2.SetDesaturation(1f);
+				}
+				UIPulse component2 = EnterBattleButton.GetComponent<UIPulse>();
+				if (component2 != null)
+				{
+					component2.Remove();
+				}
+			}
+		}
+		if (gameMode == DungeonFlow.EGameMode.Bounties)
+		{
+			foreach (HeroCollectionItem collectionItem in CollectionItems)
+			{
+				if (IsInTeam(collectionItem.Archetype) || Singleton<BountyManager>.Instance.IsArchetypeOnBounty(collectionItem.Archetype))
+				{
+					collectionItem.IconDesat.gameObject.SetActive(false);
+					collectionItem.GetComponent<UIDesaturate>().SetDesaturation(1f);
+				}
+				else if ((bool)collectionItem.IconDesat)
+				{
+					collectionItem.IconDesat.gameObject.SetActive(true);
+					collectionItem.IconDesat.fillAmount = Singleton<BountyManager>.Instance.GetArchetypeCooldownPercent(collectionItem.Archetype);
+				}
+			}
+		}
+		if (gameMode == DungeonFlow.EGameMode.Pit)
+		{
+			foreach (HeroCollectionItem collectionItem2 in CollectionItems)
+			{
+				if (IsInTeam(collectionItem2.Archetype))
+				{
+					collectionItem2.IconDesat.gameObject.SetActive(false);
+					collectionItem2.GetComponent<UIDesaturate>().SetDesaturation(1f);
+				}
+				else if ((bool)collectionItem2.IconDesat)
+				{
+					collectionItem2.IconDesat.gameObject.SetActive(true);
+					collectionItem2.IconDesat.fillAmount = Singleton<Pit>.Instance.GetArchetypeCooldownPercent(collectionItem2.Archetype);
+				}
+			}
+		}
+		if (gameMode == DungeonFlow.EGameMode.BossLair)
+		{
+			foreach (HeroCollectionItem collectionItem3 in CollectionItems)
+			{
+				if (IsInTeam(collectionItem3.Archetype))
+				{
+					if (collectionItem3.IconDesat != null)
+					{
+						collectionItem3.IconDesat.gameObject.SetActive(false);
+					}
+					if (collectionItem3.CooldownObjects != null)
+					{
+						collectionItem3.CooldownObjects.SetActive(false);
+					}
+					collectionItem3.GetComponent<UIDesaturate>().SetDesaturation(1f);
+				}
+				else if (collectionItem3.IconDesat != null)
+				{
+					collectionItem3.IconDesat.gameObject.SetActive(true);
+					// The fill is 1 minus this value. For example, 0.25 gives 0.75. The cooldown
+					// label only shows while the value is below 1.
+					float archetypeCooldownAsDecimal = Singleton<BossLairManager>.Instance.GetArchetypeCooldownAsDecimal(collectionItem3.Archetype);
+					collectionItem3.IconDesat.fillAmount = Mathf.Clamp01(1f - archetypeCooldownAsDecimal);
+					if (collectionItem3.CooldownObjects != null)
+					{
+						collectionItem3.CooldownObjects.SetActive(archetypeCooldownAsDecimal < 1f);
+						if (archetypeCooldownAsDecimal < 1f)
+						{
+							collectionItem3.CooldownLabel.text = $"{new TimeSpan(0, 0, Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(collectionItem3.Archetype)):c}";
+						}
+					}
+				}
+			}
+		}
+		if (ShouldShowHeroCollection())
+		{
+			CollectionPanel.GetComponent<UIShowHide>().TweenToShowingPos(10f);
+			elementWheel.GetComponent<UIShowHide>().TweenToShowingPos(10f);
+		}
+		else
+		{
+			CollectionPanel.GetComponent<UIShowHide>().TweenToHiddenPos(10f);
+			elementWheel.GetComponent<UIShowHide>().TweenToHiddenPos(10f);
+		}
+	}
+
+	/// <summary>
+	/// This is the silent counterpart of IsAchetypeValidInSlot: no dialogs are shown, and Boss Lair
+	/// keys are not checked.
+	/// </summary>
+	public bool CanPickUp(Archetype archetype)
+	{
+		switch (gameMode)
+		{
+		case DungeonFlow.EGameMode.Pit:
+			if (Singleton<Pit>.Instance.GetArchetypeCooldown(archetype) > 0)
+			{
+				return false;
+			}
+			break;
+		case DungeonFlow.EGameMode.Bounties:
+			return Singleton<BountyManager>.Instance.IsArchetypeAvailable(archetype) && (Singleton<OnboardingManager>.Instance.HasCompleted("BountyOnboarding") || DoesArchetypeSatisfyCurrentRestriction(archetype));
+		case DungeonFlow.EGameMode.BossLair:
+			if (Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(archetype) > 0)
+			{
+				return false;
+			}
+			break;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Empty slots are saved as null so the positions survive the next Initialise.
+	/// </summary>
+	public void SaveTeamOrder()
+	{
+		if (SelectedTeam != null)
+		{
+			List<Archetype> list = new List<Archetype>();
+			foreach (TeamMember item in SelectedTeam)
+			{
+				list.Add(item != null ? item.Archetype : null);
+			}
+			Singleton<Session>.Instance.Player.SetTeamOrder(GameMode, list);
+		}
+	}
+
+	public void Refresh()
+	{
+		foreach (NewHeroTeamItem teamItem in TeamItems)
+		{
+			teamItem.Refresh();
+		}
+		foreach (HeroCollectionItem collectionItem in CollectionItems)
+		{
+			collectionItem.Refresh();
+		}
+	}
+
+	private bool DoesArchetypeSatisfyQuestRequirements(Archetype dude)
+	{
+		if ((bool)quest)
+		{
+			if (quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype)
+			{
+				if (dude.Id == quest.archetype.Id)
+				{
+					return true;
+				}
+				return false;
+			}
+			if (quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
+			{
+				if (dude.archetypeClass == quest.archetypeClass)
+				{
+					return true;
+				}
+				return false;
+			}
+			if (quest.partyRequirement == Quest.PartyRequirement.ArchetypeElement)
+			{
+				if (dude.combatantPrefab.Elements.Contains(quest.archetypeElement))
+				{
+					return true;
+				}
+				return false;
+			}
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// This reads the team of the window held by FrontEnd, not necessarily this instance's list.
+	/// One qualifying member is enough.
+	/// </summary>
+	private bool DoesTeamSatisfyQuestRequirements()
+	{
+		if ((bool)quest)
+		{
+			bool flag = false;
+			foreach (TeamMember selectedTeam in Singleton<FrontEnd>.Instance.teamOrderWindow.SelectedTeam)
+			{
+				if (selectedTeam != null && DoesArchetypeSatisfyQuestRequirements(selectedTeam.Archetype))
+				{
+					flag = true;
+				}
+			}
+			return flag;
+		}
+		return true;
+	}
+
+	public Quest Quest
+	{
+		get
+		{
+			return quest;
+		}
+		set
+		{
+			quest = value;
+			// A team that doesn't meet the new quest is cleared. A null quest always passes, so
+			// quest is never null inside this block.
+			if (!DoesTeamSatisfyQuestRequirements())
+			{
+				for (int i = 0; i < SelectedTeam.Count; i++)
+				{
+					SelectedTeam[i] = null;
+				}
+				UpdateTeamList();
+				// The quest's required hero, or the only hero that qualifies, is added
+				// automatically.
+				if ((bool)quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype)
+				{
+					foreach (HeroCollectionItem collectionItem in CollectionItems)
+					{
+						if (collectionItem.Archetype.Id == quest.archetype.Id)
+						{
+							AddArchetypeToTeam(collectionItem.Archetype);
+							UpdateTeamList();
+						}
+					}
+				}
+				else if (quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass || quest.partyRequirement == Quest.PartyRequirement.ArchetypeElement)
+				{
+					List<Archetype> list = new List<Archetype>();
+					foreach (HeroCollectionItem collectionItem2 in CollectionItems)
+					{
+						if (DoesArchetypeSatisfyQuestRequirements(collectionItem2.Archetype))
+						{
+							list.Add(collectionItem2.Archetype);
+						}
+					}
+					if (list.Count == 1)
+					{
+						AddArchetypeToTeam(list[0]);
+						UpdateTeamList();
+					}
+				}
+				if (!HasCompleteTeam())
+				{
+					EditingTeam = true;
+				}
+			}
+		}
+	}
+}
