@@ -1,4 +1,3 @@
-using IronSourceJSON;
 using UnityEngine;
 
 public class Advertising : MonoBehaviour

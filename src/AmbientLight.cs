@@ -25,4 +25,8 @@ public partial class AmbientLight : MonoBehaviour
     void OnDisable()
     {
     }
+
+    public Color ambientLight;
+
+    public float ambientIntensity;
 }

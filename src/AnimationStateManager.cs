@@ -88,4 +88,16 @@ public abstract partial class AnimationStateManager : MonoBehaviour
             Animator.SetTrigger(trigger);
         }
     }
+
+    protected abstract void OnAnimationStateChanged(int prev_state, int new_state);
+
+    public Animator Animator;
+
+    protected int DefaultLayer;
+
+    protected int DefaultStateID;
+
+    protected int CurrentAnimationStateID;
+
+    private Dictionary<int, string> LookUpTable;
 }

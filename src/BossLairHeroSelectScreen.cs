@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using DungeonFlow;
+using static DungeonFlow;
 using Onboarding;
 
 /// <summary>

@@ -1,11 +1,10 @@
-using DungeonFlow;
+using static DungeonFlow;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using UnityEngine;
-using Handlers;
 
 public partial class BountiesUI : Singleton<BountiesUI>
 {

@@ -28,4 +28,18 @@ public partial class CampaignMapLocationLabel : MonoBehaviour
     // Unlike SetLocked, this leaves the lock icons unchanged.
     starsGroup.SetActive(false);
   }
+
+  public Text locationTitle;
+
+  public GameObject leftLock;
+
+  public GameObject rightLock;
+
+  public GameObject starsGroup;
+
+  public Text starsAmount;
+
+  public Color completeColor;
+
+  public Color incompleteColor;
 }

@@ -1,6 +1,4 @@
 using AdvancedInspector;
-using AnimationOrTween;
-using FileLoaderManager;
 using Newtonsoft.Json;
 using System;
 using System.Collections;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using Newtonsoft.Json;
-using ConfigSpace;
 
 public partial class CardManager : Singleton<CardManager>, IConfigResource
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Assertions;
-using DG.Tweening;
 using AdvancedInspector;
 
 /// <summary>

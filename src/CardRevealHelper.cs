@@ -20,6 +20,16 @@ public partial class CardRevealHelper : MonoBehaviour,IDragHandler, IPointerClic
 
     public partial class RevealableItem
     {
+        public int index;
+
+        public RectTransform rect;
+
+        public System.Action OnClick;
+
+        public System.Action OnReveal;
+
+        private bool revealed;
+
         public RevealableItem(int i, RectTransform r, System.Action on_reveal, System.Action on_click)
         {
             index = i;
@@ -175,4 +185,12 @@ public partial class CardRevealHelper : MonoBehaviour,IDragHandler, IPointerClic
 
         return true;
     }
+
+    public System.Action OnClickBG;
+
+    private List<RevealableItem> items;
+
+    private bool Dragging;
+
+    private Vector2 PreviousDragPt;
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using ConfigSpace;
 using UnityEngine;
 
 public partial class CardSpeeds : Singleton<CardSpeeds>, IConfigResource

@@ -15,4 +15,10 @@ public partial class ControlMaterial : MonoBehaviour {
 			mesh.SetBlendShapeWeight(0,b*100);
 		}
 	}
+
+	public Animator animator;
+
+	public SkinnedMeshRenderer mesh;
+
+	public int blendParamHash;
 }

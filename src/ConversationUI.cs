@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using I2.Loc;
 using AdvancedInspector;
 
 // conversations are items in a list messages spoken out of 1 of 2 speech bubbles

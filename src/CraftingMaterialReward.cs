@@ -1,4 +1,3 @@
-using SimpleJSON.Old;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

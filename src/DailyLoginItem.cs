@@ -95,4 +95,24 @@ public partial class DailyLoginItem : MonoBehaviour
 			effects.SetActive(false);
 		}
 	}
+
+	public Image bg;
+
+	public Image claimedImage;
+
+	public Text dateText;
+
+	public GameObject rewardContainer;
+
+	public GameObject effects;
+
+	public Color pastColor;
+
+	public Color currentColor;
+
+	public Color futureColor;
+
+	public float scaleGiftBox;
+
+	public float scaleReward;
 }

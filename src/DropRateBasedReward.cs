@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using UnityEngine;
-using SimpleJSON.Old;
 
 public abstract partial class DropRateBasedReward<T> : MonoBehaviour, IConfigResource, ISerializationCallbackReceiver where T : MonoBehaviour, IConfigResource {
     /// <summary>

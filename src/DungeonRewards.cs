@@ -1,5 +1,4 @@
 using UnityEngine;
-using SimpleJSON.Old;
 
 public partial class DungeonRewards : MonoBehaviour, IConfigResource
 {

@@ -6,7 +6,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using FrontEnd;
+using static FrontEnd;
 
 public partial class EvolutionUI : Singleton<EvolutionUI>
 {

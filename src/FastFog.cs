@@ -70,4 +70,18 @@ public partial class FastFog : MonoBehaviour
             cam.backgroundColor = cachedBGColor;
         }
     }
+
+    public Color fogColor;
+
+    public float startDist;
+
+    public float endDist;
+
+    public Color backgroundColor;
+
+    private GlobalFog ss_fog;
+
+    private Camera cam;
+
+    private Color cachedBGColor;
 }

@@ -13,4 +13,6 @@ public partial class FixHeight : MonoBehaviour
         pos.y = Height;
         this.transform.position = pos;
     }
+
+    public float Height;
 }

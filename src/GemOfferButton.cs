@@ -1,5 +1,4 @@
 using TMPro;
-using Soundsystem;
 using UnityEngine;
 using UnityEngine.UI;
 using System;

@@ -1,7 +1,6 @@
 using System.Collections.Generic ;
 using System ;
 using Prime31 ;
-using KongregateData ;
 using Newtonsoft.Json.Linq ;
 
 public class GemSubscriptionOffer : GemOffer

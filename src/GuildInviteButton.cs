@@ -1,10 +1,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
-using Logic;
-using UI;
 using UnityEngine.Events;
-using Net.Social;
 using TMPro;
 
 /// <summary>

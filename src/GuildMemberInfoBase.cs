@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
-using Logic;
-using UI;
 using UnityEngine.Events;
 using TMPro;
 

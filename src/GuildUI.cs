@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FrontEnd;
+using static FrontEnd;
 using Onboarding;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,8 +1,7 @@
 using System;
-using GuildWarController;
-using GuildWarController.ControllerHelpers;
+using static GuildWarController;
+using static GuildWarController.ControllerHelpers;
 using TMPro;
-using UI;
 using UnityEngine;
 
 public partial class GuildWarBattleInfoUI : MonoBehaviour

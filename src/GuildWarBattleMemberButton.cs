@@ -1,5 +1,5 @@
-using GuildWarController;
-using GuildWarController.ControllerHelpers;
+using static GuildWarController;
+using static GuildWarController.ControllerHelpers;
 using UnityEngine;
 using UnityEngine.UI;
 

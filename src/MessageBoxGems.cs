@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using EasyMobile;
 
 /// <summary>
 /// Adds nothing to MessageBox; it exists so a prefab can carry this distinct component type.

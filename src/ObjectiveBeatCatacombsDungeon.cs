@@ -1,5 +1,4 @@
 using System;
-using Facebook.MiniJSON;
 
 public class ObjectiveBeatCatacombsDungeon : ObjectiveCatacombs
 {

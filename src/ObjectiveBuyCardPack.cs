@@ -1,4 +1,3 @@
-using Facebook.MiniJSON;
 using Onboarding;
 
 public class ObjectiveBuyCardPack : ObjectiveBase

@@ -1,4 +1,3 @@
-using Facebook.MiniJSON;
 
 public class ObjectiveCollectCatacombsReward : ObjectiveCatacombs
 {

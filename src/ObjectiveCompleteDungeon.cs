@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Facebook.MiniJSON;
 using UnityEngine;
 
 public partial class ObjectiveCompleteDungeon : ObjectiveBase

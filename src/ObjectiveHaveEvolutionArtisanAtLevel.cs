@@ -1,5 +1,4 @@
 using System;
-using GameDataEditor;
 
 public class ObjectiveHaveEvolutionArtisanAtLevel : ObjectiveBase
 {

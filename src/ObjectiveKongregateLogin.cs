@@ -1,4 +1,3 @@
-using KongregateAPIEx;
 
 public class ObjectiveKongregateLogin : ObjectiveBase
 {

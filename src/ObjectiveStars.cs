@@ -1,4 +1,3 @@
-using NSUtils;
 using UnityEngine;
 using System;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Assets.Scripts.Common.Extensions;
 
 public partial class OnboardingMessageUI : MonoBehaviour 
 {

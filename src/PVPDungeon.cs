@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using AdvancedInspector;
-using Handlers;
 using UnityEngine;
 
 [AdvancedInspector.AdvancedInspector(true)]

@@ -69,4 +69,18 @@ public partial class Prop_DrivenTransform : MonoBehaviour, IDataChanged
             gameObject.transform.localRotation = Quaternion.Slerp(BeginRotation, EndRotation, Value);
         }
     }
+
+    public float Value;
+
+    public Vector3 BeginScale;
+
+    public Vector3 BeginPosition;
+
+    public Quaternion BeginRotation;
+
+    public Vector3 EndScale;
+
+    public Vector3 EndPosition;
+
+    public Quaternion EndRotation;
 }

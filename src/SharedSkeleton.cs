@@ -24,4 +24,6 @@ public partial class SharedSkeleton : MonoBehaviour {
 		}
 		skin.bones = newBones;
 	}
+
+	public SkinnedMeshRenderer SourceRenderer;
 }

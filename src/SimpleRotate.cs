@@ -6,4 +6,6 @@ public partial class SimpleRotate : MonoBehaviour {
 		// Scaling by deltaTime makes spinSpeed degrees per second about the local up axis.
 		transform.Rotate(Vector3.up, spinSpeed*Time.deltaTime );
 	}
+
+	public float spinSpeed;
 }

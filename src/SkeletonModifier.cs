@@ -7,6 +7,18 @@ using UnityEngine;
 // so we can play with those without disturbing the animator attached..
 public partial class SkeletonModifier : MonoBehaviour
 {
+	public enum EScaleMode
+	{
+		None,
+		Relative
+	}
+
+	public enum ETranslateMode
+	{
+		None,
+		Relative
+	}
+
 	[Serializable]
 	public partial class SkeletonModifierItem
 	{
@@ -17,6 +29,22 @@ public partial class SkeletonModifier : MonoBehaviour
 			Translation = Vector3.one;
 		}
 		public Transform Bone { get; set; }
+
+		public string BoneName;
+
+		public EScaleMode ScaleMode;
+
+		public float Scale;
+
+		public ETranslateMode TranslateMode;
+
+		public Vector3 Translation;
+
+		public Vector3 ParentCounterScale;
+
+		public Vector3 DefaultScale;
+
+		public Vector3 DefaultTranslation;
 
 		public bool HasScale()
 		{
@@ -162,4 +190,8 @@ public partial class SkeletonModifier : MonoBehaviour
 			}
 		}
 	}
+
+	public List<SkeletonModifier.SkeletonModifierItem> Modifiers;
+
+	private Dictionary<string, SkeletonModifier.SkeletonModifierItem> ModifierLookup;
 }

@@ -159,4 +159,23 @@ public partial class TMProCurvedText : MonoBehaviour {
         cr.SetMesh (mesh);
     }
 
+    public AnimationCurve Curve;
+
+    public float CurveHeight;
+
+    public float TextAngle;
+
+    public bool KeepLettersVertical;
+
+    public float BodgeCentre;
+
+    public float BodgeAdjust;
+
+    public int BodgeApplyCount;
+
+    private TextMeshProUGUI m_TextComponent;
+
+    private RectTransform rectTransform;
+
+    private Vector3[] cachedVertices;
 }

@@ -17,4 +17,8 @@ public partial class TakeScreenshot : MonoBehaviour
 		string name = string.Format("{0}/{1:D04} shot.png", folder, Time.frameCount);
 		ScreenCapture.CaptureScreenshot(name);
 	}
+
+	public string folder;
+
+	public int frameRate;
 }

@@ -125,5 +125,26 @@ public partial class ToastNotificationBase : MonoBehaviour
         return true;
     }
 
+    public enum State
+    {
+        Inactive,
+        PoppingIn,
+        Displaying,
+        PoppingOut,
+        Finished
+    }
 
+    public static float DisplayTime;
+
+    public RectTransform Content;
+
+    public bool PopFromRight;
+
+    public float PopInTime;
+
+    public float PopOutTime;
+
+    protected State CurrentState;
+
+    private float RemainingDisplayTime;
 };

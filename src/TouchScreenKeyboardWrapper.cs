@@ -48,4 +48,10 @@ public partial class TouchScreenKeyboardWrapper : Singleton<TouchScreenKeyboardW
         keyboard = TouchScreenKeyboard.Open(string.Empty);
         maxLength = max_length;
     }
+
+    private TouchScreenKeyboard keyboard;
+
+    private int maxLength;
+
+    private Action<string> onDone;
 }

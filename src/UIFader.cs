@@ -118,4 +118,22 @@ public partial class UIFader : MonoBehaviour
 			break;
 		}
 	}
+
+	public enum State
+	{
+		FadedOut,
+		FadingIn,
+		FadedIn,
+		FadingOut
+	}
+
+	private State CurrentState;
+
+	private CanvasGroup CG;
+
+	private float FadeTime;
+
+	private float DisplayTime;
+
+	private float FadeOutTime;
 }

@@ -84,4 +84,8 @@ public partial class UIPop : MonoBehaviour
 	{
 		return A + (B - A) * t;
 	}
+
+	private Vector3 DefaultScale;
+
+	private CanvasGroup CG;
 }

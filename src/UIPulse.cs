@@ -40,4 +40,18 @@ public partial class UIPulse : MonoBehaviour
 	{
 		ToBeRemoved = true;
 	}
+
+	public float PulseSpeed;
+
+	public float MaxScale;
+
+	public float FadeOutTime;
+
+	private Vector3 DefaultScale;
+
+	private bool ToBeRemoved;
+
+	private float timeCounter;
+
+	private float FadeOut;
 }

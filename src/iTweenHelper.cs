@@ -45,4 +45,6 @@ public partial class iTweenHelper : MonoBehaviour
 		}
 		
 	#endregion
+
+	public UnityEngine.Events.UnityEvent onComplete;
 }

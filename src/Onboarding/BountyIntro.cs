@@ -1,7 +1,7 @@
 namespace Onboarding
 {
-	using FrontEnd;
-	using StateMachine;
+	using static FrontEnd;
+	using static StateMachine;
 	using System;
 	using UnityEngine;
 	using UnityEngine.Events;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using StateMachine;
+using static StateMachine;
 
 namespace Onboarding
 {

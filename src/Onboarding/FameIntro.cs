@@ -1,5 +1,5 @@
 using UnityEngine;
-using StateMachine;
+using static StateMachine;
 
 namespace Onboarding
 {

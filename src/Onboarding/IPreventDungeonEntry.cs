@@ -1,4 +1,4 @@
-using FrontEnd;
+using static FrontEnd;
 
 namespace Onboarding
 {
