@@ -12,10 +12,6 @@ using UnityEngine;
  *          
  */
 
-public interface  IOnDemandReference
-{
-}
-
 [System.Serializable]
 public partial class OnDemandReference<REFERENCED_TYPE,LOADED_TYPE> : IOnDemandReference 
     where REFERENCED_TYPE : UnityEngine.Object
