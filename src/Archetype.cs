@@ -29,6 +29,15 @@ public partial class Archetype : TimedResource, IConfigResource
             abilities = new List<string>();
             initialCards = new List<string>();
         }
+
+        public string combatantId;
+        public ExperienceLevels experienceLevels;
+        public string archetypeName;
+        public Class archetypeClass;
+        public string description;
+        public List<string> abilities;
+        public List<string> initialCards;
+        public List<Card.ECardElement> elements;
     }
 
     public partial class ArchetypePersistence
@@ -36,7 +45,70 @@ public partial class Archetype : TimedResource, IConfigResource
         public ArchetypePersistence() {
             abilityLevels = new Dictionary<string, int> ();
         }
+
+        public string id;
+        public int experience;
+        public int level;
+        public Dictionary<string, int> abilityLevels;
+        public List<string> deck;
     }
+
+    /// <summary>
+    /// Hero classes. Might and Tank are other names the game uses for Melee (the UI calls Melee
+    /// "Might", and Ranged "Skill"). Arrays indexed by class follow this order, which is a guess.
+    /// </summary>
+    public enum Class
+    {
+        Melee,
+        Ranged,
+        Magic,
+        Might = Melee,
+        Tank = Melee
+    }
+
+    /// <summary>
+    /// Element names used by the collection filters: Generic cards are the neutral ones.
+    /// </summary>
+    public static class Element
+    {
+        public const Card.ECardElement Generic = Card.ECardElement.Neutral;
+    }
+
+    /// <summary>
+    /// Weapons whose object name contains Family (any case) are scaled uniformly by
+    /// ScaleModifier when this hero holds them.
+    /// </summary>
+    [Serializable]
+    public class WeaponScale
+    {
+        public string Family;
+        public float ScaleModifier = 1f;
+    }
+
+    public ExperienceLevels experienceLevels;
+    public string archetypeName;
+    public Class archetypeClass;
+    public string description;
+    public Combatant combatantPrefab;
+    public List<ArchetypeAbility> abilities = new List<ArchetypeAbility>();
+    public List<Card> initialCards = new List<Card>();
+    public List<OnDemandConfigResource> onDemandInitialCards = new List<OnDemandConfigResource>();
+    public List<Card.ECardElement> elements = new List<Card.ECardElement>();
+
+    public Sprite archetypeIcon;
+    public Sprite achetypeBanner;
+    public Sprite limitBreakChargeFill;
+    public Color textColor = Color.white;
+    public List<WeaponReplacement> WeaponReplacements = new List<WeaponReplacement>();
+    public List<WeaponScale> WeaponFamilyScale = new List<WeaponScale>();
+
+    /// <summary>
+    /// The cards this hero takes into battle, drawn from the player's collection.
+    /// </summary>
+    public List<Card> Deck { get; private set; }
+
+    private int level;
+    private int experience;
 
     /// <summary>
     /// Only abilities at Level 0 or above are saved. Dictionary.Add throws if two abilities share

@@ -5,7 +5,48 @@ public partial class ArchetypeAbility : MonoBehaviour, IConfigResource
 {
     partial class ArchetypeAbilityConfig : ConfigBase
     {
+        public LevelUpDataWithBaseIntValue upgradeGoldCosts;
+        public LevelUpDataWithBaseIntValue upgradeMaterialCosts;
+        public int unlockGoldCost;
+        public int unlockMaterialCost;
+        public string craftingMaterial;
+        public int unlockLevel;
+        public string abilityName;
+        public AbilityType abilityType;
+        public string performerPrefabId;
+        public bool overrideEffectInfo;
     }
+
+    public enum AbilityType
+    {
+        Trait,
+        Active,
+        Passive
+    }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    public string abilityName;
+    public AbilityType abilityType;
+    public Sprite icon;
+    /// <summary>
+    /// The hero level at which the ability can be unlocked.
+    /// </summary>
+    public int unlockLevel;
+    public int unlockGoldCost;
+    public int unlockMaterialCost;
+    /// <summary>
+    /// The material spent to unlock and upgrade the ability.
+    /// </summary>
+    public CraftingMaterial craftingMaterial;
+    public LevelUpDataWithBaseIntValue upgradeGoldCosts;
+    public LevelUpDataWithBaseIntValue upgradeMaterialCosts;
+    public ArchetypeAbilityPerformer performerPrefab;
+    /// <summary>
+    /// When set, effects of this ability describe themselves with the ability's own text.
+    /// </summary>
+    public bool overrideEffectInfo;
 
     /// <summary>
     /// Unlike the performer subclasses, this always replaces o with a fresh config.

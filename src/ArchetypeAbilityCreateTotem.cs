@@ -6,7 +6,15 @@ public partial class ArchetypeAbilityCreateTotem : ArchetypeAbilityPerformer
 {
     partial class ArchetypeAbilityCreateTotemConfig : ArchetypeAbilityPerformerConfig
     {
+        public string combatantID;
+        public string cardID;
     }
+
+    /// <summary>
+    /// The totem summoned beside the hero, and the card it plays.
+    /// </summary>
+    public Combatant CombatantPrefab;
+    public Card TotemCard;
 
     /// <summary>
     /// A config is made only when none is passed, so the base fills this subtype's object.

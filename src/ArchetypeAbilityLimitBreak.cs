@@ -5,7 +5,13 @@ public partial class ArchetypeAbilityLimitBreak : ArchetypeAbilityPerformer
 {
     partial class ArchetypeAbilityLimitBreakConfig : ArchetypeAbilityPerformerConfig
     {
+        public string cardID;
     }
+
+    /// <summary>
+    /// The limit break card the hero plays once its charge is full.
+    /// </summary>
+    public Card Card;
 
     /// <summary>
     /// A config is made only when none is passed, so the base fills this subtype's object. Card

@@ -2,6 +2,10 @@ using UnityEngine;
 using Onboarding;
 
 public partial class ArchetypeReward : MonoBehaviour, IConfigResource {
+    [SerializeField] private ConfigId configId;
+
+    public Archetype archetype;
+
     /// <summary>
     /// Always replaces o with a fresh config, whatever the caller passed in, and then writes only
     /// the archetype id.
@@ -69,5 +73,6 @@ public partial class ArchetypeReward : MonoBehaviour, IConfigResource {
 	}
 
     private partial class ArchetypeRewardConfig : ConfigBase {
+        public string archetype;
 	}
 }

@@ -4,6 +4,16 @@ using System;
 
 public partial class ArenaLeaderboardEntryUI : MonoBehaviour
 {
+    public Image bg;
+    public Text playerRank;
+    public Text playerName;
+    public Text score;
+    public Color currentPlayerTextColor = Color.white;
+    public Color otherPlayerTextColor = Color.white;
+    public Image rankIcon;
+    public Image pointsIcon;
+    public GameObject premiumTime;
+
     public void SetCurrentPlayer(bool current, bool premium = false)
     {
         bg.enabled = current;

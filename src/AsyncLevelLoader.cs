@@ -14,6 +14,57 @@ using UnityEngine.UI;
 public class AsyncLevelLoader : Singleton<AsyncLevelLoader>
 
 {
+    public enum ELoadingState
+    {
+        Inactive,
+        Loading,
+        FinishedLoading,
+        Failed,
+        Retry
+    }
+
+    // The loading screen, kept across scene loads, with its background, progress bar and text.
+    public GameObject LoadingUI;
+
+    public GameObject loadingGroup;
+
+    public Image background;
+
+    public Image progressImage;
+
+    public Text loadingText;
+
+    // With an animator, showing and hiding the loading screen runs through its states.
+    public bool useAnimation;
+
+    public bool Ready { get; private set; }
+
+    public ELoadingState LoadingState { get; private set; }
+
+    public List<string> LevelsToLoad { get; private set; }
+
+    public float StartTime { get; private set; }
+
+    public Dictionary<string, object> OnDemandReferences { get; private set; }
+
+    private bool initialLoad;
+
+    private bool rebooting;
+
+    private string levelLoaded;
+
+    private List<string> bundlesToUnload;
+
+    private int DefaultLayer;
+
+    private int DefaultStateID;
+
+    private int CurrentAnimationStateID;
+
+    private int HiddenStateID;
+
+    private int LoadStateID;
+
 
     /// <summary>
     /// initialLoad makes the first Hide report the app start.

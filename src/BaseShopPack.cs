@@ -3,6 +3,47 @@ using UnityEngine;
 
 public abstract partial class BaseShopPack : MonoBehaviour, IConfigResource
 {
+	/// <summary>
+	/// Which of the shop's stock pack images (ShopUI.PackSprites) a pack without its own sprite
+	/// shows. The order follows the pack tiers of Shop.AvailableInPacks (a guess).
+	/// </summary>
+	public enum PackSpriteType
+	{
+		Bronze,
+		Silver,
+		Gold,
+		Diamond
+	}
+
+	[SerializeField] private ConfigId configId;
+
+	public string PackName;
+
+	public int Price;
+
+	public int FragmentsPrice;
+
+	public PackSpriteType SpriteType;
+
+	/// <summary>
+	/// The pack's own image, streamed on demand; when unset ShopUI.PackSprites[SpriteType] is used.
+	/// </summary>
+	public OnDemandSprite sprite;
+
+	public List<ExtraReward> extraRewards = new List<ExtraReward>();
+
+	public int order;
+
+	public bool isFreePack;
+
+	/// <summary>How often a free pack can be claimed again.</summary>
+	public int packFrequencyInSeconds;
+
+	/// <summary>
+	/// The text shown under the pack's name in its details box.
+	/// </summary>
+	public abstract string Description { get; }
+
 	public bool IsFreePack()
 	{
 		return this.isFreePack;
@@ -86,6 +127,18 @@ public abstract partial class BaseShopPack : MonoBehaviour, IConfigResource
     [System.Serializable]
     public partial class ExtraReward
     {
+        public Reward.RewardType type;
+
+        public CraftingMaterial craftingMaterial;
+
+        public PremiumTimeItem premiumTimeItem;
+
+        public float percentageChance;
+
+        public int min;
+
+        public int max;
+
         public bool IsCraftingMaterial()
         {
             return this.type == Reward.RewardType.CraftingMaterial;
@@ -99,10 +152,41 @@ public abstract partial class BaseShopPack : MonoBehaviour, IConfigResource
 
     public partial class ExtraRewardConfig
     {
+        public Reward.RewardType type;
+
+        public string craftingMaterial;
+
+        public string premiumTimeItem;
+
+        public float percentageChance;
+
+        public int min;
+
+        public int max;
     }
 
     public partial class BaseShopPackConfig : ConfigBase
     {
+        public string packName;
+
+        public int price;
+
+        public int fragmentsPrice;
+
+        public List<ExtraRewardConfig> extraRewards;
+
+        public int order;
+
+        public bool isFreePack;
+
+        public int packFrequencyInSeconds;
+
+        public string playerRequirements;
+
+        public string recurrenceAvailability;
+
+        public string timeIntervalLimit;
+
 	    public BaseShopPackConfig()
 	    {
             // Initialised here so GetConfig can Add to a fresh config, and so the string fields
@@ -155,5 +239,16 @@ public abstract partial class BaseShopPack : MonoBehaviour, IConfigResource
 	protected virtual void Awake()
 	{
 		this.ApplyConfigPatches();
+	}
+
+	/// <summary>
+	/// Subclasses with their own config type override this to patch through that type.
+	/// </summary>
+	public virtual void ApplyConfigPatches()
+	{
+		if (Singleton<ConfigPatchManager>.Instance != null)
+		{
+			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<BaseShopPackConfig>(this, false);
+		}
 	}
 }

@@ -3,9 +3,45 @@ using System.Text;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Element = Card.ECardElement;
 
 public partial class BossLairBossDetailsPanel : BossLairUIElement
 {
+    private const string BOSS_MINIONS_TEXT_KEY = "BL_BOSS_MINIONS";
+    private const string BOSS_MINIONS_KILLED_TEXT_KEY = "BL_BOSS_MINIONS_KILLED";
+    private const string BOSS_DPS_TEXT_KEY = "BL_BOSS_DAMAGE_PER_TURN";
+    private const string BOSS_DEFEATED_TEXT_KEY = "BL_BOSS_DEFEATED";
+    private const string BOSS_AURA_TEXT_KEY = "BL_BOSS_AURA";
+
+    public GameObject bossActiveElements;
+    public GameObject bossOnCooldownElements;
+    public TextMeshProUGUI bossDefeatedText;
+    public TextMeshProUGUI bossMinionsText;
+    public TextMeshProUGUI minionsKilledText;
+    public RectTransform bossVisualPosition;
+    public RectTransform minionVisualPosition;
+    public bool doBossVisualHeadshot;
+    public TextMeshProUGUI bossNameValueText;
+    public TextMeshProUGUI bossLevelValueText;
+    public TextMeshProUGUI bossHPValueText;
+    public TextMeshProUGUI bossDmgValueText;
+    public Image healthBarFG;
+    public Image bossElementImage;
+    public TextMeshProUGUI bossElementText;
+    public Image[] bannerImages;
+    public Image[] elementColourPanels;
+    public TextMeshProUGUI bossBattlegroundEffectText;
+    public TextMeshProUGUI[] bossPassiveTexts;
+    public Button[] bossPassiveInfoButtons;
+    public TextMeshProUGUI bossSinglePassiveText;
+
+    private string rawMinionsText;
+    private string rawMinionsKilledText;
+    private string rawDPSText;
+    private string rawAuraString;
+    private StringBuilder sb;
+    private static Color[] rainbow;
+
 	/// <summary>
 	/// The builder is reused by the rainbow aura text every frame to avoid a new allocation each
 	/// time.

@@ -11,6 +11,18 @@ using TMPro;
 /// </summary>
 public partial class BossLairCardOfferPopup : BossLairUIElement {
 
+    private const string CARD_PACK_LOC_KEY = "BL_CARD_OFFER_PACK";
+
+    public TextMeshProUGUI subTitle;
+    public TextMeshProUGUI gemValueLabel;
+    public TextMeshProUGUI offerTimerText;
+    public List<GameObject> cardContainers;
+    public List<GameObject> cardNotLoadedContainers;
+    public List<TextMeshProUGUI> cardRarityTexts;
+
+    private string rawCardPackText;
+    private Card[] displayedCards;
+
     private void Awake()
     {
         rawCardPackText = StringExtension.Localise(CARD_PACK_LOC_KEY);

@@ -21,6 +21,10 @@ public partial class BossLairDamageLeaderboardScreen : BossLairUIElement
     /// </summary>
     public partial class LeaderboardEntries
     {
+        public List<LeaderBoardEntry> players;
+
+        public int totalPlayers;
+
         public LeaderboardEntries()
         {
             players = new List<LeaderBoardEntry>();
@@ -29,8 +33,47 @@ public partial class BossLairDamageLeaderboardScreen : BossLairUIElement
 
     public partial class LeaderBoardEntry
     {
+        public string id;
 
+        public string name;
+
+        public int rank;
+
+        public int score;
+
+        public bool premiumTime;
     }
+
+    // {0} is the number of entries, {1} the boss event id.
+    private const string LEADERBOARD_URI = "v1/bosslair/leaderboard?count={0}&bossEventId={1}";
+    private const string LEADERBOARD_FINISH_TIME_URI = "v1/bosslair/leaderboardfinishtime?count={0}&bossEventId={1}";
+    private const string START_PLAYER = "&rootPlayer={0}";
+    private const string START_IDX = "&start={0}";
+    private const string GUILD_ID = "&guildId={0}";
+    private const string DO_PAGES = "&pages={0}";
+    private const int NUM_ENTRIES_TO_SHOW = 10;
+
+    public ArenaLeaderboardEntryUI[] leaderboardEntries;
+    public GameObject leaderboardLoadingUI;
+    public Text totalText;
+    public Button globalsButton;
+    public Button guildButton;
+    public Button topPlayersButton;
+    public Button meButton;
+    public Button pageUpButton;
+    public Button pageDownButton;
+    public Button damageButton;
+    public Button finishTimeButton;
+    public GameObject damageIcon;
+    public GameObject timeIcon;
+
+    private int startIdx;
+    private int maxEntries;
+    private bool doStartRelativeToPlayer;
+    private bool doPages;
+    private bool doDamage;
+    private bool doGuildFilter;
+    private bool isRequestInProgress;
 
     public BossLairDamageLeaderboardScreen()
     {

@@ -6,6 +6,22 @@ using UnityEngine.UI;
 
 public partial class BossLairGuildHeroSelectPopup : BossLairUIElement
 {
+    private const string GUILD_HERO_NAME_LOC_KEY = "GW_GUILDMATE_HERO";
+
+    // Set by BossLairGuildMemberSelectPopup before this popup is shown.
+    public static GuildMember guildMemberToDisplay;
+
+    private static Card.ECardElement[] elementDisplayOrder;
+
+    public Text titleText;
+    public GameObject loadingUI;
+    public GameObject playerHeroesUI;
+    public Transform playerHeroesUIListContent;
+    public GameObject heroUIPrefab;
+
+    private string locHeroText;
+    private Player loadedGuildMember;
+    private HeroCollectionItem[] heroUIObjects;
 
     static BossLairGuildHeroSelectPopup()
     {

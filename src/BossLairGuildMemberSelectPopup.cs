@@ -9,6 +9,10 @@ using Newtonsoft.Json;
 /// </summary>
 public partial class BossLairGuildMemberSelectPopup : BossLairUIElement
 {
+    public RectTransform guildMemberList;
+    public GameObject guildMemberButtonPrefab;
+    public GameObject loadingUIContainer;
+    public GameObject noResultsUIContainer;
 
     private Guild Guild
     {

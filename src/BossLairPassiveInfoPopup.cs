@@ -2,6 +2,18 @@ using UnityEngine;
 
 public partial class BossLairPassiveInfoPopup : BossLairUIElement
 {
+	// Set by BossLairUI.OpenPassiveInfoUI before the popup is enabled.
+	public static ArchetypeAbilityPerformer abilityToShow;
+
+	private static Color[] rainbow;
+
+	public UnityEngine.UI.Text titleLabel;
+	public UnityEngine.UI.Text passiveLabel;
+	public UnityEngine.UI.Image abilityBadge;
+
+	private string rawAuraString;
+	private System.Text.StringBuilder sb;
+
 	public BossLairPassiveInfoPopup()
 	{
 		sb = new System.Text.StringBuilder();

@@ -8,6 +8,49 @@ using UnityEngine;
 
 public partial class BountiesUI : Singleton<BountiesUI>
 {
+	// Reward categories under which BountyManager files a bounty's guaranteed and bonus rewards
+	// with ReceivedRewardsManager; the guaranteed one is also the rewarded-video placement.
+	private const string GuaranteedRewardCategory = "bounties";
+	private const string BonusRewardCategory = "bounties_bonus";
+
+	public GameObject UI;
+	public Button BackButton;
+	public Button DimmerButton;
+	public GameObject BountyScrollRect;
+	public RectTransform BountyList;
+	public GameObject BountyButtonPrefab;
+	public GameObject ClearedBountiesButtonPrefab;
+	/// <summary>A Bounty prefab that BountyButton copies as a placeholder before real data arrives.</summary>
+	public GameObject BountyPrefab;
+	public GameObject ChosenBounty;
+	public RectTransform ChooseTeamPanel;
+	public RectTransform ChooseTeamLayout;
+	public Button DispatchButton;
+	public Button MoreLootButton;
+	public GameObject bonusLootOn;
+	public GameObject BonusLootLevel;
+	public Text BonusLootLevelText;
+	public Text NewBountiesText;
+	public Text NewBountiesTimerText;
+	public GameObject GuaranteedRewardsReceivedUIPrefab;
+	public GameObject BonusRewardsReceivedUIPrefab;
+	public GameObject EmptyBonusRewardsReceivedUIPrefab;
+
+	private ActivationController ActivationController;
+	private List<GameObject> CurrentBountyCards;
+	private List<Archetype> Archetypes;
+	private bool BonusLootIsDirty;
+	private int BonusLootPercentage;
+	private int BonusLootLevelPercentage;
+	private int BonusLootElementalPercentage;
+
+	public StateMachine StateMachine { get; private set; }
+
+	public bool IsOpen { get; private set; }
+
+	/// <summary>The bounty the last rewarded video was started for.</summary>
+	public string BonusLootVideoBountyId { get; private set; }
+
 	public BountiesUI() 
 	{ 
 		ActivationController = new ActivationController();

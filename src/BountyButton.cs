@@ -5,6 +5,36 @@ using UnityEngine.UI;
 
 public partial class BountyButton : MonoBehaviour
 {
+  //Inspector references
+  public Text                 Title;
+  public Text                 Subtitle;
+  public GameObject           Rarity;
+  public Image                RewardImage;
+  public Text                 RewardAmount;
+  public Text                 TimeRemaining;
+  public GameObject           FillBar;
+  public GameObject           Alert;
+  public Button               CollectButton;
+  public GameObject           CompletedBar;
+  public GameObject           CompletedTick;
+  public List<GameObject>     Elements              = new List<GameObject>();
+  public List<GameObject>     HeroesRequired        = new List<GameObject>();
+
+  //State
+  private static int          MaximumAllowedHeroes;
+  private Button              SelfButton;
+  private RealtimeManager     TimeManager;
+  private bool                IsActiveBounty;
+  private long                RemainingDuration;
+  private bool                ElementsAreDirty;
+  private bool                RarityIsDirty;
+  private bool                NumberOfHeroesIsDirty;
+  private bool                TitleIsDirty;
+  private bool                RewardAmountIsDirty;
+  private bool                SubtitleIsDirty;
+  private bool                DurationIsDirty;
+  private bool                BarFillIsDirty;
+
   //Properties
   public bool         IsInitialised         { get; private set; }
   public string       BountyId              { get { return Info != null ? Info.Id : null; } }

@@ -3,6 +3,13 @@ using UnityEngine;
 
 public partial class BragBase : MonoBehaviour, IConfigResource
 {
+    [SerializeField] private ConfigId configId;
+
+    /// <summary>
+    /// Set by a subclass when the battle breaks the brag's condition; cleared at battle end.
+    /// </summary>
+    protected bool Failed { get; set; }
+
     #region IConfigResource
     /// <summary>
     /// Always replaces the passed config with a new empty BragConfig, since the base brag saves no

@@ -15,6 +15,16 @@ public class BragManager : Singleton<BragManager>
     /// </summary>
     public List<BragBase> ActiveDailyQuestBrags;
 
+    /// <summary>
+    /// Battle keys the guild-war server has awarded for the current brag, as last reported.
+    /// </summary>
+    public int TotalBattleKeysAwarded { get; set; }
+
+    /// <summary>
+    /// Whether the last guild-war battle raised TotalBattleKeysAwarded.
+    /// </summary>
+    public bool WasAwardedBattleKey { get; set; }
+
     public BragManager()
         : base()
     {

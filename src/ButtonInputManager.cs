@@ -7,6 +7,8 @@ using Onboarding;
 /// </summary>
 public partial class ButtonInputManager : Singleton<ButtonInputManager>
 {
+	private List<IBackButtonClosable> uisToClose;
+
 	public ButtonInputManager()
 	{
 		// Built in the constructor so the list exists before any Update or AddUIToClose call.

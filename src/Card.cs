@@ -1369,7 +1369,7 @@ public partial class Card : EffectTarget, IConfigResource, ICardFeeder {
 		return null;
 	}
 	
-	public void GetInfoItems(ref List<InfoItem> card_effects, ref List<InfoItem> status_effects, bool card_in_play, bool maxed_out = false)
+	public void GetInfoItems(ref List<InfoItem> card_effects, ref List<InfoItem> status_effects, bool card_in_play = false, bool maxed_out = false)
 	{
 		int level_to_use = 0;
 		if (maxed_out)
@@ -2043,5 +2043,270 @@ public partial class Card : EffectTarget, IConfigResource, ICardFeeder {
 		}
 
 		return retVal;
+	}
+
+	#region enums
+	// Numeric order matters: CardManager's per-rarity lists and the rarity icon arrays are indexed
+	// by (int)rarity, and ShopPack walks down from Mythic to Common.
+	public enum ECardRarity
+	{
+		Common,
+		Uncommon,
+		Rare,
+		SuperRare,
+		SSRare,
+		Mythic
+	}
+
+	// Neutral is index 0 of ElementSprites (left out of the element tint cycle) and the five
+	// elements follow; the order of the five is a guess. None and the upper-case spellings name
+	// the same "no element" value.
+	public enum ECardElement
+	{
+		Neutral,
+		Fire,
+		Earth,
+		Air,
+		Spirit,
+		Water,
+		None = Neutral,
+		NEUTRAL = Neutral,
+		NONE = Neutral
+	}
+
+	// CombatantAI loops from 0 up to NumCardTypes, so NumCardTypes stays last; the order of the
+	// others is a guess.
+	public enum ECardType
+	{
+		Attack,
+		Defense,
+		Buff,
+		DeBuff,
+		Action,
+		Tactic,
+		NumCardTypes
+	}
+
+	// Indexes CardManager.PerkIcons and damageOverTimeRampStartPercent, so None is 0; the order
+	// of the rest is a guess.
+	public enum ECardEffect
+	{
+		None,
+		Bleed,
+		Burn,
+		Chill,
+		Poison,
+		Shock,
+		Drown,
+		Sap,
+		Regen,
+		Leech,
+		Counter,
+		CriticalHit,
+		DefenceUp,
+		Flurry,
+		PerfectShot,
+		Recoil,
+		ShieldBreak,
+		ShieldPierce,
+		Splash,
+		Extend_Bleed,
+		Extend_Burn,
+		Extend_Chill,
+		Extend_Poison,
+		Extend_Shock
+	}
+
+	public enum ECardState
+	{
+		Inactive,
+		Charging,
+		PerformingAction,
+		WaitingToFinish
+	}
+
+	// Indexes CardManager.CardTypeGraphics.
+	public enum ECardTypeIcon
+	{
+		Attack,
+		Defend,
+		Heal
+	}
+
+	public enum ECardDefenseType
+	{
+		None,
+		Shield,
+		Heal
+	}
+
+	// Only Actionless is named by the game's code; Action is the ordinary case.
+	public enum ECardAttackType
+	{
+		Action,
+		Actionless
+	}
+
+	// Normal is the ordinary case; the others are the special damage kinds the combat code tests.
+	public enum ECardDamageType
+	{
+		Normal,
+		Pierce,
+		ShieldSmash,
+		PerfectShot
+	}
+
+	// Indexes CardManager.BuffDirectionIcons.
+	public enum EBuffDirection
+	{
+		Plus,
+		Minus
+	}
+
+	/// <summary>
+	/// Element names used by ability code; an ability's element is a card element, and None means
+	/// the ability has none of its own.
+	/// </summary>
+	public static class EAbilityElement
+	{
+		public const ECardElement None = ECardElement.None;
+	}
+
+	/// <summary>
+	/// Older names for card states: a card "in the deck" is one that is not being played.
+	/// </summary>
+	public static class State
+	{
+		public const ECardState InDeck = ECardState.Inactive;
+		public const ECardState Deck = ECardState.Inactive;
+	}
+
+	/// <summary>
+	/// Debug menu switches. While Black2 is on, every card level costs 1 experience.
+	/// </summary>
+	public static class BMT
+	{
+		public static class Menu
+		{
+			public static bool Black2;
+		}
+	}
+	#endregion
+
+	#region fields
+	[SerializeField]
+	private ConfigId configId;
+
+	public string Title;
+	public string CardSpeed;
+	public int ChargeTurns;
+	public bool LimitBreak;
+	public bool Brag;
+	public ECardType CardType;
+	public ECardRarity CardRarity;
+	public ECardElement CardElement;
+	public Archetype.Class archetypeClass;
+	public ECardAttackType AttackType;
+	public ECardDefenseType DefenseType;
+	public EBuffDirection BuffDirection;
+	public string BuffText;
+	public string RelevantSRConfigId;
+	public string RelevantSSRConfigId;
+	[SerializeField]
+	private string description;
+	public LevelUpDataWithBaseIntValue experienceLevels;
+	public LevelUpDataWithBaseIntValue experienceFeedLevels;
+	public LevelUpDataWithBaseIntValue goldFeedingCostLevels;
+	public LevelUpDataWithBaseIntValue goldResaleLevels;
+	public List<EvolutionLevel> evolutionLevels = new List<EvolutionLevel>();
+	/// <summary>
+	/// The card's effects that evolution recipes improve; index 1 is shown as the card bonus.
+	/// </summary>
+	public List<CardEffectBase> evolutionRecipeTargets = new List<CardEffectBase>();
+	public bool heroDeckCard;
+	public bool availableInShop;
+	/// <summary>
+	/// Set on cards that abilities play rather than the hero's deck.
+	/// </summary>
+	public bool AbilityCard;
+
+	public OnDemandSprite OnDemandIconImage;
+	public OnDemandGameObject onDemandWeaponPrefab;
+
+	public bool Disabled { get; set; }
+	public Combatant Owner { get; set; }
+	public GameObject Prefab { get; set; }
+	public ActionBase ActionInstance { get; set; }
+	public CardButton CardButton { get; set; }
+	public PerkActivator PerkActivator { get; private set; }
+	public ECardState CurrentState { get; private set; }
+	public List<GameObject> EffectsToCast { get; private set; }
+
+	private CardSequencer _Sequencer;
+	private bool hasDoneInit;
+
+	// persistent state
+	private string id;
+	private int level;
+	private int experience;
+	private int evolutionLevel;
+	private long addedTime;
+	private bool isNew;
+	/// <summary>
+	/// The stat gains rolled at each evolution, per evolution target.
+	/// </summary>
+	[NonSerialized]
+	public List<EvolutionResult> evolutionResults = new List<EvolutionResult>();
+	#endregion
+
+	public partial class EvolutionResult
+	{
+		public string target;
+		public Levels statIncreases;
+	}
+
+	public partial class CardPersistence
+	{
+		public string configId;
+		public string id;
+		public int level;
+		public int experience;
+		public int evolutionLevel;
+		public long addedTime;
+		public bool isNew;
+		public Dictionary<string, Dictionary<int, float>> evolutionResults;
+	}
+
+	private partial class CardConfig
+	{
+		public string cardSpeed;
+		public int chargeTurns;
+		public bool limitBreak;
+		public bool brag;
+		public string title;
+		public ECardType cardType;
+		public ECardRarity cardRarity;
+		public string relevantSRConfigId;
+		public string relevantSSRConfigId;
+		public EBuffDirection buffDirection;
+		public string buffText;
+		public Archetype.Class archetypeClass;
+		public ECardElement cardElement;
+		public ECardAttackType attackType;
+		public ECardDefenseType defenseType;
+		public string description;
+		public LevelUpDataWithBaseIntValue experienceLevels;
+		public LevelUpDataWithBaseIntValue experienceFeedLevels;
+		public LevelUpDataWithBaseIntValue goldFeedingCostLevels;
+		public LevelUpDataWithBaseIntValue goldResaleLevels;
+		public List<EvolutionLevel> evolutionLevels;
+		public bool heroDeckCard;
+		public bool availableInShop;
+	}
+
+	public partial class InfoItem
+	{
+		public Sprite Icon;
+		public string Description;
 	}
 }

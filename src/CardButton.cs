@@ -7,6 +7,100 @@ using System.Linq;
 [AdvancedInspector.AdvancedInspector(InspectDefaultItems=true)]
 public partial class CardButton : MonoBehaviour, IOnDemandDisplayStatus
 {
+    /// <summary>
+    /// Progress of the card art, which is streamed in on demand while the button is enabled.
+    /// </summary>
+    public enum LoadingState
+    {
+        Unloaded,
+        Loading,
+        Loaded,
+        Unloading
+    }
+
+    /// <summary>
+    /// Named particle effects the card can show, e.g. "Buffed", "Debuffed", "Targeted".
+    /// </summary>
+    [System.Serializable]
+    public class ParticleDictionary : AdvancedInspector.UDictionary<string, CardParticleItem>
+    {
+    }
+
+    public Card Card { get; set; }
+
+    public CanvasGroup MasterGroup;
+    public CanvasGroup LevelAndXPGroup;
+    public CanvasGroup CardValueGroup;
+    public CanvasGroup BuffGroup;
+    public GameObject Front;
+    public GameObject Back;
+    public GameObject levelAndXP;
+    public GameObject StatusIcons;
+    public GameObject Corners;
+    public GameObject AlertContainer;
+    public GameObject AlertBadge;
+    public GameObject quantity;
+    public GameObject selected;
+    public GameObject note;
+    public Button removeButton;
+    public Transform ParticlePos;
+
+    public Image Icon;
+    public Image Base;
+    public Image Shadow;
+    public Image CardBorder;
+    public Image IconBorder;
+    public Image ElementBorder;
+    public Image Element;
+    public Image Banner;
+    public Image BannerBG;
+    public Image BannerBGBrag;
+    public Image BragEmblem;
+    public Image InfoBG;
+    public Image Tip;
+    public Image TopTip;
+    public Image SSRBorder;
+    public Image CornerTL;
+    public Image CornerTR;
+    public Image CornerBL;
+    public Image CornerBR;
+    public Image StarBase;
+    public Image SpeedBorder;
+    public Image RarityIcon;
+    public Image RarityIconBG;
+    public Image TypeIcon;
+    public Image BuffDirection;
+    public Image RequiresHeroIcon;
+    public Image experienceBar;
+
+    public TMPro.TextMeshProUGUI Title;
+    public TMPro.TextMeshProUGUI ValueText;
+    public TMPro.TextMeshProUGUI SpeedText;
+    public TMPro.TextMeshProUGUI BuffText;
+    public TMPro.TextMeshProUGUI levelText;
+    public TMPro.TextMeshProUGUI noteText;
+
+    public Color DefaultValueColor = Color.white;
+    public Color BuffedValueColor = Color.green;
+    public Color DebuffedValueColor = Color.red;
+
+    public GameObject StatusIconPrefab;
+    public GameObject PerkIconPrefab;
+    public GameObject PerkHighlight;
+    public ParticleDictionary Particles = new ParticleDictionary();
+    public AudioClip PickUpSound;
+    public AudioClip DropSound;
+
+    /// <summary>
+    /// Greys the card out (e.g. not selectable), fading toward DesaturateAmount.
+    /// </summary>
+    public bool Desaturate;
+    public float DesaturateAmount = 1f;
+
+    List<CardParticleItem> ParticlesFastList;
+    LoadingState cardImageLoadingState = LoadingState.Unloaded;
+    bool FaceDownUntilLoaded;
+
     public float DesiredCardAlpha { get; set; }
 
     float PostLoadFader { get; set; }
@@ -421,11 +515,11 @@ public partial class CardButton : MonoBehaviour, IOnDemandDisplayStatus
                 }
             }
 
-            int base_value;
-            int modified_value;
-            bool is_percentage;
+            int base_value = 0;
+            int modified_value = 0;
+            bool is_percentage = false;
 
-            Card.GetValue(out base_value, out modified_value, out is_percentage);
+            Card.GetValue(ref base_value, ref modified_value, ref is_percentage);
 
             Color value_base_col = DefaultValueColor;
 
@@ -533,12 +627,12 @@ public partial class CardButton : MonoBehaviour, IOnDemandDisplayStatus
 
     public void ShowMaxValueForCurrentEvoLevel()
     {
-        int base_value;
-        int modified_value;
-        bool is_percentage;
+        int base_value = 0;
+        int modified_value = 0;
+        bool is_percentage = false;
         // Asks for the value at the last level of this rarity, so with 5 total levels the level
         // index is 4. The unmodified base value is shown.
-        Card.GetValue(Singleton<CardManager>.Instance.GetTotalLevels(Card.CardRarity) - 1, out base_value, out modified_value, out is_percentage);
+        Card.GetValue(Singleton<CardManager>.Instance.GetTotalLevels(Card.CardRarity) - 1, ref base_value, ref modified_value, ref is_percentage);
         ValueText.text = base_value.ToString();
     }
 
@@ -779,7 +873,7 @@ public partial class CardButton : MonoBehaviour, IOnDemandDisplayStatus
             if(Singleton<Session>.Instance && Singleton<Session>.Instance.Player && !Singleton<Session>.Instance.Player.CanEquip(card)
                 && Singleton<DungeonFlow>.Instance.GameMode != DungeonFlow.EGameMode.BossLair)
             {
-                if(card.archetypeClass == ArcheTypeClass.MIGHT && card.CardElement == Card.ECardElement.Air)
+                if(card.archetypeClass == Archetype.Class.Might && card.CardElement == Card.ECardElement.Air)
                 {
                     // The loop does not stop at the first match, so if several archetypes qualify,
                     // the last one's icon is shown.

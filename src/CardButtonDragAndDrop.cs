@@ -8,6 +8,16 @@ using UnityEngine.UI;
 /// </summary>
 public partial class CardButtonDragAndDrop : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPointerExitHandler, IDragHandler, IBeginDragHandler, IEndDragHandler
 {
+    private System.Action<GameObject, GameObject> dropAction;
+
+    /// <summary>
+    /// True once the gesture has become a card drag rather than a scroll of the list.
+    /// </summary>
+    private bool DraggingCard { get; set; }
+    private bool disableDragging;
+    private Vector2 accumulatedDelta;
+    private ScrollRect ScrollPanel { get; set; }
+    private GameObject clone;
 
     public System.Action<GameObject, GameObject> DropAction
     {

@@ -4,6 +4,20 @@ using System.Collections.Generic;
 
 public abstract partial class UIVisibilityProxy<T> : MonoBehaviour where T : class
 {
+	/// <summary>
+	/// The button made under this proxy while it is on screen.
+	/// </summary>
+	public GameObject prefab;
+
+	/// <summary>
+	/// Buttons of proxies that went off screen, kept for reuse by any proxy of this kind.
+	/// </summary>
+	static List<GameObject> pool = new List<GameObject>();
+
+	RectTransform rectTransform;
+	bool destroyed;
+	bool hideNextFrame;
+	
 	public RectTransform ParentRectTransform { get; set; }
 	public System.Action ExecuteOnVisible { get; set; }
 	

@@ -11,6 +11,42 @@ using Onboarding;
 
 public partial class CardDetails : MonoBehaviour, IBackButtonClosable
 {
+	public CardDetailsSharedElements detailsElements;
+
+	public Button upgradeButton;
+	public Button mergeButton;
+	public Button sellButton;
+	public Button sellDupesButton;
+	public Button confirmSellButton;
+	public Button tapToContinue;
+	/// <summary>
+	/// Shown only on the evolution result window.
+	/// </summary>
+	public Button evolveMoreButton;
+	public Button toCardManagementButton;
+
+	public GameObject dupesSection;
+	public TextMeshProUGUI dupesMessage;
+	public GameObject sliderSection;
+	public Slider dupesSlider;
+	public TextMeshProUGUI maxDupes;
+
+	/// <summary>
+	/// The confirmation panel listing what a sale gives back.
+	/// </summary>
+	public GameObject sellPreview;
+	public TextMeshProUGUI sellTitle;
+	public RewardCollection rewardCollection;
+	public GameObject rewardsPrefab;
+
+	/// <summary>
+	/// Called when the window is closed, by whoever opened it.
+	/// </summary>
+	public System.Action onClose;
+
+	private Card card;
+	private CanvasGroup mainCanvas;
+
 	public void Close() {
 		if (onClose != null) {
 			onClose.Invoke();
@@ -476,7 +512,7 @@ public partial class CardDetails : MonoBehaviour, IBackButtonClosable
 						newFeedersAwarded.Add(feederCard, feederCardRewarded);
 					}
 					
-					if (feederCard.rarity == Rarity.COMMON) { // no more exp needed
+					if (feederCard.rarity == Card.ECardRarity.Common) { // no more exp needed
 						break;
 					}
 				}

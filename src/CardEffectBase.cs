@@ -872,4 +872,84 @@ public abstract partial class CardEffectBase : EvolutionTarget, IConfigResource
 			}
 		}
 	}
+
+	// Events the effect can react to through OnEvent (see CardManager's terminate table).
+	public enum EEffectEvent
+	{
+		HealthDamageTaken
+	}
+
+	// The kind of attack a damage effect makes; its upper-case name is one of the damage tags.
+	public enum EAttackType
+	{
+		None,
+		Melee,
+		Ranged,
+		Magic
+	}
+
+	// Config
+	[SerializeField]
+	private ConfigId configId;
+
+	// Inspector values
+	public string title = string.Empty;
+
+	[SerializeField]
+	private string infoOverride = string.Empty;
+
+	public Card.ECardEffect StatusEffectType = Card.ECardEffect.None;
+
+	public bool isStatusEffectIncurable;
+
+	public bool StatusEffectAttached;
+
+	public AttachmentPoint StatusEffectAttachment = AttachmentPoint.Root;
+
+	public bool permanent;
+
+	public bool Hidden;
+
+	public bool DisplayTargetTypeInInfo;
+
+	public bool UseCustomIdle;
+
+	public Material CustomMaterial;
+
+	public OnDemandGameObject onDemandStatusEffectPrefab;
+
+	[SerializeField]
+	private GameObject statusEffectPrefab;
+
+	// Runtime state
+	[NonSerialized]
+	public ArchetypeAbility Ability;
+
+	[NonSerialized]
+	public CardSequencer Sequencer;
+
+	private Combatant _Owner;
+
+	private Combatant AffectedCombatant;
+
+	private bool applied;
+
+	protected ParticleSystemAutoDestroy StatusEffect { get; private set; }
+
+	public void Terminate(EStatusEffectDestroyMode destroy_mode)
+	{
+		Terminate(destroy_mode, string.Empty, null);
+	}
+
+	/// <summary>
+	/// Patches the base effect values. Subclasses with a config type of their own override this
+	/// with that type, so their extra fields survive the JSON round trip.
+	/// </summary>
+	public virtual void ApplyConfigPatches()
+	{
+		if (ConfigPatchManager.Instance != null)
+		{
+			ConfigPatchManager.Instance.ApplyConfigPatches<CardEffectBaseConfig>(this, false);
+		}
+	}
 }

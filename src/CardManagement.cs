@@ -51,6 +51,65 @@ public partial class CardManagement : Singleton<CardManagement>
 
     public long FramesInState { private set; get; }
 
+    /// <summary>
+    /// The hero whose deck is being looked at; null on the collection alone.
+    /// </summary>
+    public Archetype Archetype { get; private set; }
+
+    /// <summary>
+    /// Cards that can go into a hero's deck (one of each kind, at its best copy) and the spare
+    /// copies left over.
+    /// </summary>
+    public List<Card> EquipableCards { get; private set; }
+    public List<Card> Duplicates { get; private set; }
+
+    private bool ShortcutToDeck { get; set; }
+    private Filter currentFilter = Filter.All;
+    private Card selectedCard;
+    private bool comingFromUpgrade;
+
+    public GameObject deckManagementUI;
+    public GameObject collectionUI;
+    public CardUpgradeUI upgradeUI;
+    public GameObject cardDetails;
+    public GameObject iPhoneX;
+    public GameObject info;
+    public GameObject collectionAlert;
+    public GameObject editDeckAlert;
+    public GameObject cardProxyPrefab;
+    public HeroCollectionItem heroPrefab;
+
+    public Transform heroes;
+    public Transform deckList;
+    public Transform deckScreenCollectionList;
+    public Transform collectionScreenCollectionList;
+    public ScrollRect deckScreenCollectionScrollRect;
+    public ScrollRect collectionScreenCollectionScrollRect;
+
+    public HeroCollectionItem hero;
+    public Image heroBanner;
+    public Image heroPanel;
+    public TextMeshProUGUI heroName;
+    public TextMeshProUGUI title;
+    public TextMeshProUGUI sortText;
+
+    public Button backButton;
+    public Button storeButton;
+    public Button collectionBackButton;
+    public Button collectionStoreButton;
+    public Button doneButton;
+    public Button sortButton;
+    public Button collectionSortButton;
+    public Button heroAbilitiesButton;
+    public Button collectionButton;
+    public Button editDeckButton;
+
+    public Toggle sparesToggle;
+    public Toggle mightToggle;
+    public Toggle magicToggle;
+    public Toggle skillToggle;
+    public Toggle duplicatesToggle;
+
     protected override void Awake()
     {
         base.Awake();

@@ -35,6 +35,103 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
         }
     }
 
+    /// <summary>
+    /// An older name for the perk icon index: perk icons are indexed by card effect.
+    /// </summary>
+    public static class EPerkIconType
+    {
+        public const Card.ECardEffect None = Card.ECardEffect.None;
+    }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    private static Material feederCardDesaturationMaterial;
+
+    #region Tuning
+    public float StandardWeaknessPercentage { get; private set; }
+    public float StandardResistancePercentage { get; private set; }
+    public float StandardCriticalPercentage { get; private set; }
+    public float StandardShieldBreakPercentage { get; private set; }
+
+    /// <summary>
+    /// Sell value range, in percent of the evolution materials spent, from level 0 to the top
+    /// level.
+    /// </summary>
+    public float minResaleMaterialsPercentage;
+    public float maxResaleMaterialsPercentage;
+    public float resaleXPCardPercentage;
+    public float resaleEvoMaterialPercentage;
+    /// <summary>
+    /// Experience multiplier when a card is fed one of its own element.
+    /// </summary>
+    public float MatchingCardElementFeederScalar = 1f;
+    /// <summary>
+    /// Legendary (SSRare) cards can be equipped once the hero's level is above this.
+    /// </summary>
+    public int archetypeLevelToEquipLegendary;
+
+    /// <summary>
+    /// Per rarity, in ECardRarity order.
+    /// </summary>
+    public List<int> totalLevels = new List<int>();
+    public List<int> resaleGemAmount = new List<int>();
+    public List<int> resaleFragmentAmount = new List<int>();
+
+    public List<Card.ECardEffect> NotBlockedByShields = new List<Card.ECardEffect>();
+    public List<Card.ECardEffect> DontTerminateSelf = new List<Card.ECardEffect>();
+    public List<Card.ECardEffect> CurableEffects = new List<Card.ECardEffect>();
+    public List<Card.ECardEffect> HideActivationText = new List<Card.ECardEffect>();
+    /// <summary>
+    /// Per card effect, in ECardEffect order.
+    /// </summary>
+    public List<int> damageOverTimeRampStartPercent = new List<int>();
+
+    public List<EvolutionStatIncrease> evolutionStatIncreaseValues = new List<EvolutionStatIncrease>();
+    /// <summary>
+    /// How much an evolution material counts toward the result, per material rarity.
+    /// </summary>
+    public float[] evolutionMaterialStatIncreaseWeights;
+
+    /// <summary>
+    /// Per element, in ECardElement order.
+    /// </summary>
+    public StatusEffectImmunityList[] ElementalImmunities;
+    public List<StatusEffectImmunityPair> StatusEffectImmunities = new List<StatusEffectImmunityPair>();
+    private Dictionary<Card.ECardEffect, List<Card.ECardEffect>> StatusEffectImmunitiesLookup;
+    public List<StatusEffectTerminateData> StatusEffectTerminators = new List<StatusEffectTerminateData>();
+    #endregion
+
+    #region Graphics
+    /// <summary>
+    /// Per element, in ECardElement order.
+    /// </summary>
+    public ElementalSprites[] ElementSprites;
+    /// <summary>
+    /// Per rarity, in ECardRarity order.
+    /// </summary>
+    public CardBorderComponents[] CardRarityGraphics;
+    public RarityIcons[] rarityIcons;
+    public Color[] RarityTextColors;
+    /// <summary>
+    /// In ECardTypeIcon order.
+    /// </summary>
+    public Sprite[] CardTypeGraphics;
+    /// <summary>
+    /// In EBuffDirection order.
+    /// </summary>
+    public Sprite[] BuffDirectionIcons;
+    /// <summary>
+    /// Icon and localisation key of each card effect, in ECardEffect order.
+    /// </summary>
+    public Sprite[] PerkIcons;
+    public string[] PerkCardDetailsString;
+    public Sprite MultiTargetFriendlyIcon;
+    public Sprite MultiTargetEnemyIcon;
+    public Sprite RandomTargetFriendlyIcon;
+    public Sprite RandomTargetEnemyIcon;
+    #endregion
+
     #region Config
     /// <summary>
     /// Each list index i is written under rarity (ECardRarity)i, so the list order must follow the
@@ -141,6 +238,25 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
             hideActivationText = new List<Card.ECardEffect>();
             damageOverTimeRampStartPercent = new List<int>();
         }
+
+        public Dictionary<Card.ECardRarity, int> totalLevels;
+        public Dictionary<Card.ECardRarity, int> resaleGemAmount;
+        public Dictionary<Card.ECardRarity, int> resaleFragmentAmount;
+        public float standardCriticalPercentage;
+        public float standardResistancePercentage;
+        public float standardWeaknessPercentage;
+        public float standardShieldBreakPercentage;
+        public float minResaleMaterialsPercentage;
+        public float maxResaleMaterialsPercentage;
+        public float resaleXPCardPercentage;
+        public float resaleEvoMaterialPercentage;
+        public List<Card.ECardEffect> notBlockedByShields;
+        public List<Card.ECardEffect> dontTerminateSelf;
+        public List<Card.ECardEffect> curableEffects;
+        public List<Card.ECardEffect> hideActivationText;
+        public List<int> damageOverTimeRampStartPercent;
+        public float matchingCardElementFeederScalar;
+        public int archetypeLevelToEquipLegendary;
     }
     #endregion
 
@@ -335,19 +451,45 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
     [Serializable]
     public class CardRarityStuff
     {
-
+        public Sprite ElementBorder;
+        public Color BaseTint = Color.white;
+        public Color BannerBGTint = Color.white;
+        public Color BorderTint = Color.white;
+        public Color CardBorderTint = Color.white;
+        public Color StarBaseTint = Color.white;
+        public Color ElementBGTint = Color.white;
     }
 
     [Serializable]
     public class CardGraphics
     {
-
+        public Sprite Banner;
+        public Sprite InfoBG;
+        public Sprite Tip;
+        public Sprite SSRBorder;
+        public Sprite Corner;
+        /// <summary>
+        /// Per hero class, in Archetype.Class order.
+        /// </summary>
+        public Sprite[] SpeedBorder;
+        /// <summary>
+        /// Per rarity, in ECardRarity order.
+        /// </summary>
+        public CardRarityStuff[] RarityGraphics;
     }
 
     [Serializable]
     public partial class ElementalSprites
     {
-
+        public Sprite ElementIcon;
+        public Sprite Banner;
+        public Sprite BragEmblem;
+        public CardGraphics CardGraphics;
+        public Color dungeonInfoColor = Color.white;
+        public Color feederBorderTint = Color.white;
+        public Color feederTitleTint = Color.white;
+        public Color feederRarityTint = Color.white;
+        public Color feederGlowTint = Color.white;
     }
 
     [Serializable]
@@ -355,8 +497,10 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
     {
         public StatusEffectImmunityList()
         {
-
+            ImmuneTo = new List<Card.ECardEffect>();
         }
+
+        public List<Card.ECardEffect> ImmuneTo;
 
         /// <summary>
         /// Effect names are joined in upper case. For example, two effects A and B give "Immune to:
@@ -392,6 +536,9 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
             ImmuneTo = new List<Card.ECardEffect>();
         }
 
+        public Card.ECardEffect ActiveEffect;
+        public List<Card.ECardEffect> ImmuneTo;
+
         public override string ToString()
         {
             string result = string.Empty;
@@ -417,6 +564,23 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
         {
             EffectsToTerminate = new List<Item>();
         }
+
+        /// <summary>
+        /// What ends the listed effects: damage of an element, another effect arriving, or an
+        /// event.
+        /// </summary>
+        public enum ETriggerType
+        {
+            ElementType,
+            EffectType,
+            EventType
+        }
+
+        public ETriggerType TriggerType;
+        public Card.ECardElement IncomingElementalDamage;
+        public Card.ECardEffect IncomingEffect;
+        public CardEffectBase.EEffectEvent IncomingEvent;
+        public List<Item> EffectsToTerminate;
 
         bool IsElemental()
         {
@@ -465,8 +629,16 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
         {
             public Item()
             {
-
+                TextTag = string.Empty;
             }
+
+            public Card.ECardEffect EffectType;
+            public EStatusEffectDestroyMode DestroyMode;
+            /// <summary>
+            /// Localisation key floated over the combatant when the effect ends; empty for none.
+            /// </summary>
+            public string TextTag;
+            public AudioClip SoundEffect;
 
             public override string ToString()
             {
@@ -479,19 +651,28 @@ public partial class CardManager : Singleton<CardManager>, IConfigResource
     [Serializable]
     public class RarityIcons
     {
-
+        /// <summary>
+        /// One filled icon per evolution level reached.
+        /// </summary>
+        public List<Sprite> filledIcons = new List<Sprite>();
+        public Sprite bgIcon;
     }
 
     [Serializable]
     public class CardBorderComponents
     {
-
+        public Sprite Base;
+        public Sprite Shadow;
+        public Sprite CardBorder;
+        public Sprite IconBorder;
     }
 
     [Serializable]
     public partial class EvolutionStatIncrease
     {
-
+        public string evolutionStatIncreaseCategory;
+        public int minStatIncrease;
+        public int maxStatIncrease;
     }
     #endregion
 }

@@ -16,6 +16,59 @@ public partial class CardOpeningUI : Singleton<CardOpeningUI> {
     public float ArcHeight = 200f;
     public float MaxArcAngle = 45f;
 
+    // Screens toggled by the state machine
+    public GameObject CardOpeningScreens;
+    public GameObject PackScreen;
+    public GameObject CardsScreen;
+    public GameObject Background;
+    public GameObject swipeToReveal;
+    public GameObject tapToContinue;
+
+    // Pack screen
+    public Image CardPackImage;
+    public Text openPackText;
+
+    // Card reveal
+    public RectTransform CardLayout;
+    public CardRevealHelper RevealHelper;
+    public GameObject materialPrefab;
+    /// <summary>Glow effect per rarity, indexed by the rarity enum value; a null entry shows no glow.</summary>
+    public GameObject[] RarityGlowPrefabs;
+
+    // Effects
+    public GameObject PackBackgroundEffectPrefab;
+    public GameObject PackOpenForegroundEffectPrefab;
+    public GameObject PackOpenBackgroundEffectPrefab;
+
+    // Bonus rewards shown under the cards
+    public Text BonusItemsTitle;
+    public RewardCollection rewardCollection;
+    public float RewardAppearTime = 0.3f;
+    public float PerRewardDelay = 0.2f;
+    public AudioClip RewardAudio;
+
+    /// <summary>
+    /// Set by the purchase that opened the pack when it also filed bonus rewards under
+    /// "pack_purchase", so they are shown once every card is revealed.
+    /// </summary>
+    public bool RewardsToShow { get; set; }
+
+    /// <summary>Set with RewardsToShow when the bonus rewards include fragments.</summary>
+    public bool FragmentsReceived { get; set; }
+
+    private StateMachine _SM;
+    private BaseShopPack Pack;
+    private List<Card> CardsInPack = new List<Card>();
+    private List<KeyValuePair<FeederCard, int>> feederCardsInPack = new List<KeyValuePair<FeederCard, int>>();
+    private List<Wildcard> wildcardsInPack = new List<Wildcard>();
+    private Dictionary<CraftingMaterial, int> materialsInPack = new Dictionary<CraftingMaterial, int>();
+    private int CardsToReveal;
+    private int RewardsToReveal;
+    private bool SSRAwarded;
+    private GameObject PackBackgroundEffect;
+    private GameObject PackOpenForegroundEffect;
+    private GameObject PackOpenBackgroundEffect;
+
     private ActivationController activation = new ActivationController();
 
     public StateMachine SM { get { return _SM; } }

@@ -683,7 +683,7 @@ public partial class CardSequencer : MonoBehaviour, IDataChanged
                         CreateFloatyText create_floaty = effect.GetComponent<CreateFloatyText>();
                         Perk perk = effect.GetComponent<Perk>();
 
-                        if (create_floaty == null && perk == null && cardEffect.StatusEffectType != CardEffectBase.EStatusType.None)
+                        if (create_floaty == null && perk == null && cardEffect.StatusEffectType != Card.ECardEffect.None)
                         {
                             CombatantLog.CreateFloater(Game.FloatyTextType.Generic, combatant, cardEffect.StatusEffectActivate);
                         }
@@ -838,4 +838,24 @@ public partial class CardSequencer : MonoBehaviour, IDataChanged
 
         return targets;
     }
+
+    public enum TriggerType
+    {
+        OnCast,
+        OnCharged,
+        OnOwnerDeath,
+        OnPerk,
+        ActionEvent,
+        EffectFinished
+    }
+
+    public List<CardSequenceElement> Sequencer = new List<CardSequenceElement>();
+
+    private List<CardSequenceElement> NewSequencerElements;
+
+    private List<GameObject> SpawnedEffects = new List<GameObject>();
+
+    private Card _Card;
+
+    private ActionBase _Action;
 }

@@ -53,6 +53,21 @@ public partial class CardTargeting : Targeting
 
             return s;
         }
+
+        public enum ECardTargetType
+        {
+            CardType,
+            AttackType,
+            Element
+        }
+
+        public ECardTargetType TargetType;
+
+        public Card.ECardType CardType;
+
+        public AttackType AttackType = AttackType.ANY;
+
+        public Card.ECardElement Element;
     }
 
     public CardTargeting():base() 
@@ -182,5 +197,29 @@ public partial class CardTargeting : Targeting
         return CachedTargetList;
     }
 
-    private partial class CardTargetingConfig : TargetingConfig {}
+    private partial class CardTargetingConfig : TargetingConfig
+    {
+        public string deckEffectorText;
+    }
+
+    /// <summary>
+    /// The attack kinds a card target can be filtered by, as CardEffectBase.EAttackType names them;
+    /// ANY gives no tag.
+    /// </summary>
+    public enum AttackType
+    {
+        ANY,
+        Melee,
+        Ranged,
+        Magic
+    }
+
+    /// <summary>Targets only the card this effect sits on.</summary>
+    public bool ApplyToSelf;
+
+    /// <summary>Name of the particle effect shown on an affected card's button; empty or "None" for none.</summary>
+    public string DeckEffectorParticles = string.Empty;
+
+    /// <summary>Localisation key describing the effect on an affected card.</summary>
+    public string DeckEffectorText = string.Empty;
 }

@@ -5,12 +5,29 @@ public partial class Challenge : MonoBehaviour, IConfigResource
 	// Config output class
 	public partial class ChallengeConfig : ConfigBase
 	{
+		public string dateAvailability;
+		public string onboardingEvent;
+		public bool alwaysNightTime;
+
 		public ChallengeConfig()
 		{
 			dateAvailability = string.Empty;
 			onboardingEvent = string.Empty;
 		}
 	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	// Onboarding event sent before the challenge opens for the first time
+	public string onboardingEvent = string.Empty;
+	public bool alwaysNightTime;
+
+	// Building that replaces the Gauntlet location's mesh while the challenge runs
+	public GameObject buildingPrefab;
+	public DungeonSequence dungeonSequence;
+	// UI shown by ChallengesUI while the challenge's dungeon sequence is open
+	public GameObject uiPrefab;
 
 	/// <summary>
 	/// Looked up on every access, so it finds the sequence only after InstantiateDungeonSequence

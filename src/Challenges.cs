@@ -10,7 +10,20 @@ using Onboarding;
 public partial class Challenges : Singleton<Challenges>, IConfigResource
 {
 	public partial class ChallengesConfig : ConfigBase
-	{ }
+	{
+		public int fameLevelRequired;
+	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	// Fame level (zero-based) the player must have reached before the Gauntlet opens
+	public int fameLevelRequired;
+
+	public Challenge ActiveChallenge { get; private set; }
+	// Seconds until the active challenge ends; -1 while no countdown runs
+	public int SecondsToChallengeEnd { get; private set; }
+	public bool WaitingForOnboardingToFinish { get; private set; }
 
 	// IConfigResource implementation
 	public string Id { get { return configId != null ? configId.Value : null; } }

@@ -2,6 +2,8 @@ using UnityEngine;
 
 public partial class ChallengesUI : Singleton<ChallengesUI>
 {
+	public GameObject ui;
+
 	private Challenge activeChallenge = null;
 	public Challenge ActiveChallenge
 	{

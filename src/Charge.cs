@@ -72,7 +72,12 @@ public abstract partial class Charge : MonoBehaviour, ICardLevelUp, IConfigResou
         }
     }
     
-    protected partial class ChargeConfig : ConfigBase {}
+    protected partial class ChargeConfig : ConfigBase
+    {
+        public float startValue;
+        public float endValue;
+        public LevelUpData levelUpData;
+    }
 
     /// <summary>
     /// Normalised progress; 1.0 or more counts as fully charged.
@@ -251,5 +256,79 @@ public abstract partial class Charge : MonoBehaviour, ICardLevelUp, IConfigResou
     public void SetEndDelta(int delta)
     {
         EndValue = Mathf.Max( 0.0f, BaseEndValue + delta);
+    }
+
+    /// <summary>
+    /// Counts from StartValue towards EndValue. NormalizedValue is CurrentValue over EndValue, so
+    /// 1 means fully charged; an EndValue of 0 or less counts as charged at once.
+    /// </summary>
+    [System.Serializable]
+    public class Counter
+    {
+        public float StartValue;
+        public float EndValue = 1f;
+        public float CurrentValue;
+
+        public float NormalizedValue
+        {
+            get
+            {
+                if (EndValue <= 0f)
+                {
+                    return 1f;
+                }
+                return CurrentValue / EndValue;
+            }
+            set
+            {
+                CurrentValue = value * Mathf.Max(0f, EndValue);
+            }
+        }
+
+        /// <summary>
+        /// Adds d. Counting up stops at EndValue (a counter already past a lowered EndValue keeps its
+        /// value); counting down is not limited.
+        /// </summary>
+        public void Count(float d)
+        {
+            if (d > 0f)
+            {
+                CurrentValue = Mathf.Min(CurrentValue + d, Mathf.Max(EndValue, CurrentValue));
+            }
+            else
+            {
+                CurrentValue += d;
+            }
+        }
+    }
+
+    public Counter ChargeCounter = new Counter();
+
+    public LevelUpData levelUpData = new LevelUpData();
+
+    [SerializeField]
+    private ConfigId configId;
+
+    protected Card _Card;
+
+    private float _CurrentValue;
+
+    private List<IChargeNotify> NotifyCallbacks;
+
+    public virtual void ApplyConfigPatches()
+    {
+        if (Singleton<ConfigPatchManager>.Instance != null)
+        {
+            Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<ChargeConfig>(this, false);
+        }
+    }
+
+    /// <summary>
+    /// The localisation key used to describe the charge's duration, e.g. a number of turns; empty
+    /// when the charge has no duration to show.
+    /// </summary>
+    public virtual string GetDurationTag()
+    {
+        return string.Empty;
     }
 }

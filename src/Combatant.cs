@@ -2370,7 +2370,7 @@ public class Combatant : EffectTarget, IConfigResource
 		return 0.0f;
 	}
 
-	public void GetChargeNotches(ref int num_notches, ref int curr_notches)
+	public void GetChargeNotches(out int num_notches, out int curr_notches)
 	{
 		num_notches = 0;
 		curr_notches = 0;

@@ -826,7 +826,7 @@ public partial class CombatantCardUI : AnimationStateManager
 			bool LimitBreakCharge = false;
 			float TimeUntilLimitBreakCharged = 0f;
 			int RemainingCharge = 0;
-			float limitBreakCharge = Combatant.GetLimitBreakCharge(out LimitBreakCharge, out TimeUntilLimitBreakCharged, out RemainingCharge);
+			float limitBreakCharge = Combatant.GetLimitBreakCharge(ref LimitBreakCharge, ref TimeUntilLimitBreakCharged, ref RemainingCharge);
 			if (LimitBreakCharge && limitBreakCharge >= 1f && Game.Instance.GameManager.IsCombatantReadyToPlayCard(Combatant))
 			{
 				Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.TRAIT_ACTIVATED);

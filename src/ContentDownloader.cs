@@ -9,6 +9,27 @@ using BestHTTP;
 
 public partial class ContentDownloader : Singleton<ContentDownloader>, IConfigResource
 {
+	// Bundle names are lower case (IsRemoteBundle lower-cases before looking up).
+	public List<string> remoteBundles = new List<string>();
+
+	public List<string> webglRemoteBundles = new List<string>();
+
+	// The content version, the folder of the content server the bundles come from.
+	public string version;
+
+	public int expirationDelay;
+
+	[SerializeField]
+	private ConfigId configId;
+
+	private bool patched;
+
+	private Dictionary<string, long> bundleSizes;
+
+	public bool Downloading { get; private set; }
+
+	public bool Initialised { get; private set; }
+
 	/// <summary>
 	/// Backs IsRemoteBundle and the download loops; entries must be lower case, since
 	/// IsRemoteBundle lower-cases its argument before the lookup.
@@ -331,5 +352,9 @@ public partial class ContentDownloader : Singleton<ContentDownloader>, IConfigRe
 
     private partial class ContentDownloaderConfig : ConfigBase
     {
+        public List<string> remoteBundles;
+        public List<string> webglRemoteBundles;
+        public string version;
+        public int expirationDelay;
     }
 }

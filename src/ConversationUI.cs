@@ -8,9 +8,41 @@ using AdvancedInspector;
 
 public partial class ConversationUI : MonoBehaviour
 {
+	public enum ESide
+	{
+		Left,	// ActorUI[0]
+		Right,	// ActorUI[1]
+		None
+	}
+
+	public enum EState
+	{
+		Inactive,
+		WaitingToStart,
+		Intro,
+		WaitingForMovement,
+		ShowingNewItem,
+		ReadyForNext,
+		Outro
+	}
+
 	[System.Serializable]
 	public partial class Item
 	{
+		public enum EType
+		{
+			Dialogue,
+			Enter,
+			Leave
+		}
+
+		public EType Type;
+		public ESide Side;
+		public Onboarding.OnboardingStep.ENarrator Narrator;
+		public string BodyText;
+		public int YPos;
+		public int BubbleYPos;
+
 		private bool IsDialogue()
 		{
 			return Type == EType.Dialogue;
@@ -21,6 +53,21 @@ public partial class ConversationUI : MonoBehaviour
 	[System.Serializable]
 	public partial class Actor
 	{
+		public RectTransform Container;
+		public Image NarratorIcon;
+		public Image NarratorBanner;
+		public Text NarratorName;
+		public Text MessageBody;
+		public UIShowHide Bubble;
+
+		// Looked up and captured in ConversationUI.Awake.
+		public Image BubbleImage {get;set;}
+		public UIDesaturate CharacterDesaturate {get;set;}
+		public HorizontalLayoutGroup CharacterLayout {get;set;}
+		public UIShowHide CharacterShowHide {get;set;}
+		public Vector3 DefaultScale {get;set;}
+		public Vector2 BubbleDefaultPos {get;set;}
+
 		public ConversationUI Conversation {get;set;}
 
 		public void Set(Item item)
@@ -81,6 +128,28 @@ public partial class ConversationUI : MonoBehaviour
 		}		
 	}
 	
+	public Actor[] ActorUI;
+	public GameObject NextButton;
+	// Portrait scale of the side that is not speaking, and how fast portraits ease to it.
+	public float InactiveScale = 0.8f;
+	public float ActiveScaleSpeed = 5f;
+
+	// Narrator presentation used outside onboarding, indexed by OnboardingStep.ENarrator.
+	public string[] NarratorName;
+	public Color[] NarratorTextColor;
+	public Color[] NarratorBodyTextColor;
+	public Color[] NarratorBubbleTint;
+	public Sprite[] NarratorIcon;
+	public Sprite[] NarratorBanner;
+	public int[] CharacterHorizontalOffset;
+
+	private List<Item> Items;
+	private int CurrentItem;
+	private EState CurrentState = EState.Inactive;
+	private ESide ActiveSide = ESide.None;
+	private System.Action OnFinished;
+	private System.Action<int> OnAdvance;
+
 	public bool LeaveLetterboxed {get;set;}
 	
 	private void Awake()

@@ -9,8 +9,27 @@ public partial class Crafting : Singleton<Crafting>, IConfigResource
 	[Serializable]
 	public partial class RarityRequirement
 	{
-		
+		/// <summary>
+		/// The rarity of the wildcard made. It takes numCardsRequired cards of the rarity below,
+		/// plus the base cost, and the extra cost when there is one.
+		/// </summary>
+		public Card.ECardRarity rarity;
+		public int numCardsRequired;
+		public Globals.ECurrency baseCurrency;
+		public int baseCost;
+		public Globals.ECurrency extraCurrency;
+		public int extraCost;
 	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public List<RarityRequirement> craftingRequirements = new List<RarityRequirement>();
+
+	/// <summary>
+	/// The category under which crafted wildcards are shown as received rewards.
+	/// </summary>
+	public string rewardCategory { get; private set; }
 		
 	public Crafting()
 	{
@@ -165,5 +184,8 @@ public partial class Crafting : Singleton<Crafting>, IConfigResource
 			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<CraftingConfig>(this, false);
 	}
 
-	private partial class CraftingConfig : ConfigBase {}
+	private partial class CraftingConfig : ConfigBase
+	{
+		public List<RarityRequirement> craftingRequirements;
+	}
 }

@@ -2,6 +2,38 @@ using UnityEngine;
 
 public partial class CraftingMaterial : MonoBehaviour, IConfigResource
 {
+	/// <summary>
+	/// Evolution materials are spent evolving cards; hero crystals and hero runes (one kind per
+	/// hero) unlock and upgrade hero abilities. HeroCrystal and HeroRune are the names the UI
+	/// code uses. Packs index per-type tables by this order, which is a guess.
+	/// </summary>
+	public enum MaterialType
+	{
+		EvolutionMaterial,
+		HeroMaterial,
+		UniqueHeroMaterial,
+		HeroCrystal = HeroMaterial,
+		HeroRune = UniqueHeroMaterial
+	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public string materialName;
+	public Card.ECardRarity rarity;
+	public MaterialType materialType;
+	public Card.ECardElement element;
+	/// <summary>
+	/// Gold paid for each one used in an evolution.
+	/// </summary>
+	public int goldCostToUse;
+	public int goldSalePrice;
+	[SerializeField]
+	private bool availableInShop;
+	[SerializeField]
+	private bool availableInRandomRewards;
+	public OnDemandSprite onDemandUISprite;
+
 	public bool AvailableInShop()
 	{
 		return availableInShop;
@@ -76,7 +108,17 @@ public partial class CraftingMaterial : MonoBehaviour, IConfigResource
             ConfigPatchManager.Instance.ApplyConfigPatches<CraftingMaterialConfig>(this);
     }	
 
-	private partial class CraftingMaterialConfig : ConfigBase {}
+	private partial class CraftingMaterialConfig : ConfigBase
+	{
+		public string materialName;
+		public Card.ECardRarity rarity;
+		public int goldCostToUse;
+		public int goldSalePrice;
+		public MaterialType materialType;
+		public Card.ECardElement element;
+		public bool availableInShop;
+		public bool availableInRandomRewards;
+	}
 
 	public float EvolutionWeight
 	{

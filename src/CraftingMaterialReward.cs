@@ -4,6 +4,11 @@ using UnityEngine;
 
 public partial class CraftingMaterialReward : DropRateBasedReward<CraftingMaterial> {
     /// <summary>
+    /// Reward lists show one generic icon for this reward instead of every material it can drop.
+    /// </summary>
+    public bool dontShowIndividualMaterials;
+
+    /// <summary>
     /// Creates the derived config before calling base. Otherwise base would make a plain
     /// DropRateBasedRewardConfig and the cast below would give null.
     /// </summary>
@@ -114,5 +119,7 @@ public partial class CraftingMaterialReward : DropRateBasedReward<CraftingMateri
         }
     }
 
-    protected partial class CraftingMaterialRewardConfig : DropRateBasedRewardConfig {}
+    protected partial class CraftingMaterialRewardConfig : DropRateBasedRewardConfig {
+        public bool dontShowIndividualMaterials;
+    }
 }

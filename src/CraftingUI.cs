@@ -32,6 +32,53 @@ public partial class CraftingUI : Singleton<CraftingUI>
 
     private ActivationController activation = new ActivationController();
 
+    /// <summary>
+    /// The wildcard being crafted, what it takes, and how many cards are picked for it so far.
+    /// </summary>
+    private Wildcard SelectedWildcard { get; set; }
+    private Crafting.RarityRequirement craftingRequirement;
+    private int numCardsSelected;
+
+    public GameObject ui;
+    public GameObject WCSelection;
+    public GameObject CraftingOverview;
+    public GameObject CardsSelection;
+
+    public Button backButton;
+    public Button shopButton;
+    public Button ReadyButton;
+    public Button CraftingButton;
+    public Button SelectCardsButton;
+
+    public GameObject OwnedWCList;
+    public GameObject OwnedWCPrefab;
+
+    public Transform WCOverviewPosition;
+    public TextMeshProUGUI OverviewText;
+    public GameObject UncommonOverviewLayout;
+    public GameObject RareOverviewLayout;
+    public GameObject SuperRareOverviewLayout;
+    public TextMeshProUGUI BaseCostText;
+    public Image BaseCurrencyIcon;
+    public GameObject ExtraCurrencyGO;
+    public TextMeshProUGUI ExtraCostText;
+    public Image ExtraCurrencyIcon;
+
+    public Transform WCCardsSelectionPosition;
+    public TextMeshProUGUI CardsSelectionText;
+    public Transform CardsList;
+    public ScrollRect CardsScrollRect;
+    public GameObject CardsScrollbar;
+    /// <summary>
+    /// One pip per card needed, showing SelectedImage or NotSelectedImage.
+    /// </summary>
+    public Transform CardsSelectedList;
+    public Sprite SelectedImage;
+    public Sprite NotSelectedImage;
+    public GameObject cardProxyPrefab;
+
+    public GameObject rewardsPopUpPrefab;
+
     private void Start()
     {
         // The root stays hidden while the shop or the gold conversion is open, so they are not

@@ -7,14 +7,66 @@ using Newtonsoft.Json.Linq;
 
 public partial class DailyLogin : Singleton<DailyLogin>, IConfigResource 
 {
+	/// <summary>
+	/// The player's calendar state as the server keeps it.
+	/// </summary>
 	public partial class DailyLoginPersistence
 	{
-		
+		public int currentDay;
+		public int currentMonth;
+		public bool canCollectReward;
+		public long secondsToNextDailyBonus;
+		/// <summary>One entry per day of the current month: whether that day's reward is claimed.</summary>
+		public List<bool> dailyRewards = new List<bool>();
+		/// <summary>Reward container ids granted so far this month, in day order.</summary>
+		public List<string> claimedDailyRewards = new List<string>();
+		/// <summary>Months whose last-day SR card has been claimed.</summary>
+		public List<int> claimedSRCards = new List<int>();
 	}
 
 	protected partial class DailyLoginConfig : ConfigBase 
 	{
+		public List<string> loginRewardIds;
+		public List<OnDemandConfigResource.OnDemandConfigResourceConfig> cards;
+		public string onboardingStepRequirement;
+		public int dailyIntervalInSeconds;
+		public int numDaysPerMonth;
+		public List<int> gemRewardDays;
+		public List<string> gemRewardIds;
+		public List<int> wildcardRewardDays;
+		public List<string> wildcardRewardIds;
+		public bool dailyLoginActive;
 	}
+
+	[SerializeField] private ConfigId configId;
+
+	/// <summary>Rewards the server picks from for ordinary days.</summary>
+	public List<RewardContainer> loginRewards = new List<RewardContainer>();
+
+	/// <summary>The SR cards offered on the last day of a month.</summary>
+	public List<OnDemandCard> cards = new List<OnDemandCard>();
+
+	/// <summary>The calendar only shows once the player has completed this step.</summary>
+	public Onboarding.OnboardingStep onboardingStepRequirement;
+
+	public int dailyIntervalInSeconds = 86400;
+	public int numDaysPerMonth = 30;
+
+	/// <summary>1-based days that give gems, each paired with the entry of gemRewards at the same index.</summary>
+	public List<int> gemRewardDays = new List<int>();
+	public List<RewardContainer> gemRewards = new List<RewardContainer>();
+
+	/// <summary>1-based days that give a wildcard, paired by index with wildcardRewards.</summary>
+	public List<int> wildcardRewardDays = new List<int>();
+	public List<RewardContainer> wildcardRewards = new List<RewardContainer>();
+
+	public bool dailyLoginActive = true;
+
+	/// <summary>Owner key of the "reward ready" local notification.</summary>
+	public string notificationOwner { get; private set; }
+
+	private DailyLoginPersistence playerInfo = new DailyLoginPersistence();
+	private long secondsToNextCollection;
 	
 	/// <summary>
 	/// Captures the current settings into a new config object. Reward containers and the onboarding

@@ -10,6 +10,31 @@ public partial class DailyLoginUI : Singleton<DailyLoginUI> {
   public int numCols = 6;
   bool ShouldShowEffects = true;
 
+  // Calendar window
+  public GameObject ui;
+  public Button backButton;
+  public Button claimButton;
+  public GameObject rewardPrefab;
+  public GameObject rewardsList;
+  public GameObject rewardsScrollRect;
+  public GameObject rewardsScrollbar;
+  public Text progressText;
+  public Image progressBar;
+  public GameObject cardContainer;
+  public GameObject srPreviewContainer;
+  public GameObject effects;
+
+  // First-time (onboarding) window
+  public GameObject onboardingWindow;
+  public Button onboardingClaimNowButton;
+
+  // Reward pop-up
+  public RewardsReceivedUI rewardPopUp;
+  public GameObject srCardPostion;
+
+  StateMachine _SM;
+  GameObject awardedSRCard;
+
   public StateMachine SM {
     get { return _SM; }
   }

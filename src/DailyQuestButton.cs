@@ -3,6 +3,21 @@ using UnityEngine;
 using UnityEngine.UI;
 public partial class DailyQuestButton : MonoBehaviour
 {
+	public Button button;
+	public Image BG;
+	public Sprite normalSprite;
+	public Sprite selectedSprite;
+	public Text title;
+	public Image icon;
+	public Image progress;
+	public Button collectButton;
+	public Button goButton;
+	public Image collectedIcon;
+	public GameObject newAlert;
+
+	private Quest quest;
+	private ActivationController Activation;
+
 	public bool RewardCollected { get; set; }
 
 	public Quest Quest

@@ -12,6 +12,18 @@ public partial class DailyQuestsUI : Singleton<DailyQuestsUI>
 	public ActivationController activation = new ActivationController();
 	public bool firstTime = true;
 
+	public GameObject ui;
+	public Button backButton;
+	public Text expiryText;
+	public GameObject easyQuestsList;
+	public ScrollRect scrollRect;
+	public GameObject questButtonPrefab;
+	public GameObject rewardsLayout;
+	public QuestRewardsReceivedUI rewardsReceived;
+	public GameObject celebrateEffect;
+
+	private StateMachine _SM;
+
 	protected override void Awake()
     {
         base.Awake();

@@ -3,6 +3,26 @@ using UnityEngine;
 
 public partial class DateAvailability : MonoBehaviour, IConfigResource, ISerializationCallbackReceiver
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	public bool hasStartDate;
+
+	public bool hasEndDate;
+
+	// Milliseconds since 1970-01-01, kept in step with startDate and endDate.
+	[SerializeField]
+	private double start;
+
+	[SerializeField]
+	private double end;
+
+	[NonSerialized]
+	public DateTime startDate;
+
+	[NonSerialized]
+	public DateTime endDate;
+
 	bool HasStartDate()
 	{
 		return hasStartDate;
@@ -139,7 +159,12 @@ public partial class DateAvailability : MonoBehaviour, IConfigResource, ISeriali
 	}
 
 	private partial class DateAvailabilityConfig : ConfigBase
-	{ 
+	{
+		public bool hasStartDate;
+		public long start;
+		public bool hasEndDate;
+		public long end;
+
 		public DateAvailabilityConfig()
 		{
 

@@ -73,7 +73,7 @@ public abstract partial class DealDamageBase : HealthModifier
         temp_modifiers.Remove("DEFENSE");
 
         // Damage type override
-        if( damageType != PlayerStatistics.EDamageType.Unknown )
+        if( damageType != Card.ECardDamageType.Normal )
         {
             temp_modifiers.Add(damageType.ToString().ToUpper());
         }

@@ -2,6 +2,9 @@ using UnityEngine;
 
 public partial class DestroyOnGODestroyed : MonoBehaviour {
 
+    // Once this object is gone, this one is destroyed too.
+    public GameObject Target;
+
     void Update() {
       // Unity null check also catches a destroyed Target.
       if (Target == null) {

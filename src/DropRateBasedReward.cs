@@ -3,6 +3,22 @@ using System;
 using UnityEngine;
 
 public abstract partial class DropRateBasedReward<T> : MonoBehaviour, IConfigResource, ISerializationCallbackReceiver where T : MonoBehaviour, IConfigResource {
+    [SerializeField] private ConfigId configId;
+
+    /// <summary>Percent chance (before the player's loot multiplier) that anything drops at all.</summary>
+    public float probability = 100f;
+
+    /// <summary>Fewest and most picks made from the drop rates when the reward drops.</summary>
+    public int min = 1;
+    public int max = 1;
+
+    /// <summary>The weighted choices; kept through the rewards/weights lists when serialized.</summary>
+    [NonSerialized]
+    public List<DropRate> dropRates = new List<DropRate>();
+
+    [SerializeField] private List<T> rewards = new List<T>();
+    [SerializeField] private List<float> weights = new List<float>();
+
     /// <summary>
     /// Filled only by OnBeforeSerialize, so it reflects dropRates as of the last serialization.
     /// </summary>
@@ -205,17 +221,31 @@ public abstract partial class DropRateBasedReward<T> : MonoBehaviour, IConfigRes
 
     [Serializable]
     public partial class DropRate {
+        public T reward;
+        public float weight;
     }
 
     [Serializable]
     public partial class DropRateConfig {
+        public string reward;
+        public float weight;
     }
+
+    /// <summary>
+    /// Credits the picked rewards (reward -> count) to the player under the giver's category.
+    /// </summary>
+    protected abstract void GiveReward(string giver, Dictionary<T, int> rewards);
 
     //-----
     // Private
     //-----
 
     protected partial class DropRateBasedRewardConfig : ConfigBase {
+        public int min;
+        public int max;
+        public float probability;
+        public List<DropRateConfig> dropRates;
+
         public DropRateBasedRewardConfig() {
             // Guarantees a non-null list so GetConfig can append to it.
             dropRates = new List<DropRateConfig>();

@@ -6,6 +6,8 @@ using UnityEngine;
 
 public partial class Dungeon : DungeonBase
 {
+	public List<Room> rooms = new List<Room>();
+
 	public Dungeon()
     {
 		
@@ -52,6 +54,8 @@ public partial class Dungeon : DungeonBase
 
 	protected partial class RoomConfig
     {
+        public List<CombatantDataConfig> combatants;
+
         public RoomConfig()
         {
             combatants = new List<CombatantDataConfig>();
@@ -60,6 +64,8 @@ public partial class Dungeon : DungeonBase
 
     protected partial class DungeonConfig : DungeonBaseConfig
     {
+        public List<RoomConfig> rooms;
+
         public DungeonConfig()
 		{
 			rooms = new List<RoomConfig>();

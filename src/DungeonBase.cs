@@ -6,6 +6,58 @@ using Newtonsoft.Json;
 
 public abstract partial class DungeonBase : MonoBehaviour, IConfigResource
 {
+	// Compared with < and >, so the order runs from easiest to hardest; the int value also
+	// indexes challengeValues, difficultyOffsets and rewardOffsets.
+	public enum EDungeonDifficulty
+	{
+		NORMAL,
+		ELITE,
+		EPIC
+	}
+
+	// None leaves the choice to the dungeon's sequence.
+	public enum MultiplayerMode
+	{
+		None,
+		SinglePlayer
+	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public string dungeonName;
+	public int attackOrder;
+	public int level;
+	public MultiplayerMode multiplayerMode;
+	public string sceneName;
+	[SerializeField]
+	private bool overrideScene;
+	public EnvironmentTheme environmentTheme;
+	[SerializeField]
+	private bool overrideEnvironmentTheme;
+	public ChallengeValues[] challengeValues;
+	public int[] rewardOffsets;
+	public int[] difficultyOffsets;
+	[SerializeField]
+	private bool overrideStaminaCost;
+	public int staminaCost;
+	public List<DungeonRewards> normalRewards = new List<DungeonRewards>();
+	public List<DungeonRewards> eliteRewards = new List<DungeonRewards>();
+	public List<DungeonRewards> epicRewards = new List<DungeonRewards>();
+
+	public abstract int GetRoomCount();
+
+	public abstract Room GetRoom(int i);
+
+	public abstract List<Card.ECardElement> EnemyWeaknesses { get; }
+
+	public abstract List<Card.ECardElement> EnemyElements { get; }
+
+	/// <summary>
+	/// Every combatant prefab the dungeon can put into a battle, for preloading.
+	/// </summary>
+	public abstract List<Combatant> GetCombatantPrefabs();
+
 	public string DungeonNameElite { get { return dungeonName.Localise() + " (" + "QS_ELITE".Localise() + ")"; } }
 
 	public string DungeonNameWithDifficulty(EDungeonDifficulty difficulty)
@@ -184,6 +236,11 @@ public abstract partial class DungeonBase : MonoBehaviour, IConfigResource
 	[Serializable]
 	public partial class CombatantData
 	{
+		public Combatant combatant;
+		public int levelOffset;
+		// At most this many of the combatant in one room; 0 means no limit.
+		public int maxInRoom;
+
 		public override string ToString()
 		{
 			string output = string.Empty;
@@ -203,11 +260,15 @@ public abstract partial class DungeonBase : MonoBehaviour, IConfigResource
 	[Serializable]
 	public class Room
 	{
+		public List<CombatantData> combatants = new List<CombatantData>();
 	}
 
 	[Serializable]
 	public partial class ChallengeValues
     {
+		public int maxTurns;
+		public int requiredHealthPercent;
+
 		public ChallengeValues() { }
 
 		public ChallengeValues(int max_turns, int required_health)
@@ -219,12 +280,29 @@ public abstract partial class DungeonBase : MonoBehaviour, IConfigResource
 
 	protected class CombatantDataConfig
 	{
- 
+		public string combatant;
+		public int levelOffset;
 	}
 
     protected class DungeonBaseConfig : ConfigBase
     {
-      
+		public string dungeonName;
+		public int attackOrder;
+		public int level;
+		public MultiplayerMode multiplayerMode;
+		public string sceneName;
+		public bool overrideScene;
+		public string environmentThemeId;
+		public bool overrideEnvironmentTheme;
+		public List<int> maxTurns;
+		public List<int> requiredHealthPercent;
+		public int[] rewardOffsets;
+		public int[] difficultyOffsets;
+		public bool overrideStaminaCost;
+		public int staminaCost;
+		public List<string> normalRewards;
+		public List<string> eliteRewards;
+		public List<string> epicRewards;
     }
 
     public virtual void GetConfig(ref ConfigBase o)

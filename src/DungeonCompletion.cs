@@ -4,6 +4,11 @@ using System.Collections.Generic;
 
 public partial class DungeonCompletion : Singleton< DungeonCompletion >
 {
+	// Recorded when the run starts, so the completion screen can show what changed.
+	public int startingStars { get; private set; }
+	public int kills { get; private set; }
+	public Dictionary< Archetype, float > StartingLevels { get; private set; }
+
 	public void OnStateMachineStateChange( StateMachine.StateChange change )
 	{
 		if( change.To == "DungeonCrawling" )

@@ -2,6 +2,9 @@ using UnityEngine;
 
 public partial class DungeonRewards : MonoBehaviour, IConfigResource
 {
+    [SerializeField]
+    private ConfigId configId;
+
     public string Id {
         get {
             return configId != null ? configId.Value : null;

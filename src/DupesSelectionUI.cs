@@ -5,6 +5,9 @@ using UnityEngine.UI;
 
 public partial class DupesSelectionUI : MonoBehaviour {
 
+	public GameObject cardsList;
+	public Button tapToContinue;
+
 
 	/// <summary>
 	/// Builds one entry per distinct evolution level and rarity pair, then one shared wildcard

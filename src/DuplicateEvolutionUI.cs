@@ -7,6 +7,20 @@ using UnityEngine.SceneManagement;
 
 public partial class DuplicateEvolutionUI : MonoBehaviour
 {
+	public GameObject UI;
+	/// <summary>
+	/// Where to get more copies of the card: one tab per source, and buttons to the other
+	/// screens that give cards or wildcards.
+	/// </summary>
+	public GameObject AvailabilityContainer;
+	public GameObject AvailabilityTabPrefab;
+	public GameObject ButtonContainer;
+	public GameObject WildcardButtonPrefab;
+	public GameObject CardPosition;
+
+	private StateMachine StateMachine { get; set; }
+	private ActivationController ActivationController = new ActivationController();
+
 	protected void Awake()
 	{
 		Debug.Log("Awake called for DuplicateEvolutionUI");

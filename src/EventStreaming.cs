@@ -10,8 +10,18 @@ using BestHTTP;
 
 public partial class EventStreaming : MonoBehaviour
 {
+    private static bool debugBuild;
+
+    private static string platform;
+
+    private static Logger logger;
+
     private partial class Logger
     {
+        private object fileLock;
+
+        private Action<List<Dictionary<string, object>>> SendAction;
+
         public string LogDirectory { get; private set; }
         public string LogFile { get; private set; }
         /// <summary>

@@ -4,6 +4,25 @@ using UnityEngine;
 public partial class EvoOnboardingUI : Singleton<EvoOnboardingUI>
 {
 	private ActivationController activation = new ActivationController();
+	private StateMachine _SM;
+
+	public GameObject ui;
+	public GameObject onboardingPanel;
+	public GameObject text1;
+	public UnityEngine.UI.Text text2;
+	public UnityEngine.UI.Button collectRewardsButton;
+
+	/// <summary>
+	/// The onboarding step whose reward containers are previewed, and the evolution onboarding
+	/// steps the player goes through.
+	/// </summary>
+	public GameObject evoStep1Prefab;
+	public System.Collections.Generic.List<Onboarding.OnboardingStep> evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep>();
+	public GameObject rewardsPreview;
+	public GameObject rewardsPopUpPrefab;
+
+	private bool populated;
+	private string nextStep;
 
 	public StateMachine SM
 	{

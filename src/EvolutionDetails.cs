@@ -5,6 +5,16 @@ using UnityEngine.UI;
 
 public partial class EvolutionDetails : MonoBehaviour {
 
+	/// <summary>
+	/// What the evolution gives, the list of materials it takes (one EvolutionMaterialUI
+	/// each), and the slots for the duplicates it takes.
+	/// </summary>
+	public Text result;
+	public GameObject materials;
+	public GameObject dupesContainer;
+	public GameObject dupesList;
+	public Button goButton;
+
 	public void ShowDupes()
 	{
 		dupesContainer.gameObject.SetActive (true);

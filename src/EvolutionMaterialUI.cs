@@ -4,6 +4,22 @@ using UnityEngine.UI;
 
 public partial class EvolutionMaterialUI : MonoBehaviour
 {
+	public CraftingMaterial material;
+
+	public Image materialIcon;
+	public TextMeshProUGUI materialName;
+	public TextMeshProUGUI minQuantity;
+	public TextMeshProUGUI maxQuantity;
+	public TextMeshProUGUI ownQuantity;
+	public Slider slider;
+	/// <summary>
+	/// Opens the list of places to get more of the material.
+	/// </summary>
+	public Button goButton;
+	public GameObject info;
+
+	private ActivationController activation = new ActivationController();
+	private bool showInfo;
 	private void Start()
 	{
 		activation.Add(info, () => showInfo, true);
@@ -22,10 +38,12 @@ public partial class EvolutionMaterialUI : MonoBehaviour
 
 	public void ShowInfo()
 	{
+		showInfo = true;
 	}
 
 	public void HideInfo()
 	{
+		showInfo = false;
 	}
 
 	public void GetMore()

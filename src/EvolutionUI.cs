@@ -10,6 +10,71 @@ using static FrontEnd;
 
 public partial class EvolutionUI : Singleton<EvolutionUI>
 {
+	public StateMachine SM { get; private set; }
+
+	private ActivationController activation;
+
+	/// <summary>
+	/// The card being evolved, and its state from before any preview so it can be put back.
+	/// </summary>
+	private Card SelectedCard { get; set; }
+	private int evolutionLevelCached;
+	private int levelCached;
+	private int experienceCached;
+	private List<Card.EvolutionResult> evolutionResultsCached = new List<Card.EvolutionResult>();
+
+	private EvoDupesRequirement.DupesRequirement dupesRequirement;
+	private bool canEvolve;
+	/// <summary>
+	/// Per evolution target, the amount of each material (by id) the player has put on its
+	/// sliders; and the total of each material put on any slider.
+	/// </summary>
+	private Dictionary<EvolutionTarget, Dictionary<string, int>> materialQuantities;
+	private Dictionary<string, int> materialQuantitiesUsed;
+	private CardButton cardButton;
+	private GameObject instancedUpgradeFX;
+
+	public GameObject ui;
+	public GameObject introPanel;
+	public GameObject artisanInfo;
+	public GameObject evolutionInfo;
+	public GameObject cardListContainer;
+	public Transform cardContainer;
+	public GameObject detailsPanel;
+	public GameObject detailsGroup;
+	public GameObject cardButtonPosition;
+	public GameObject dupesSection;
+	public GameObject dupeRequiredText;
+	public GameObject bonusEffect;
+	public TextMeshProUGUI bonusEffectText;
+	public GameObject perkEffect;
+	public TextMeshProUGUI perkEffectText;
+	public GameObject duplicateEvolutionUI;
+	/// <summary>
+	/// The evolution result window: a card details window in EvolutionResult mode.
+	/// </summary>
+	public CardDetails resultWindow;
+
+	public TextMeshProUGUI artisanLevel;
+	public TextMeshProUGUI maxEvolutionLevel;
+	public TextMeshProUGUI trainingCost;
+	public TextMeshProUGUI goldCost;
+	public TextMeshProUGUI evolveButtonText;
+	public TextMeshProUGUI evolveShortcutText;
+
+	public Button backButton;
+	public Button dimmer;
+	public Button trainButton;
+	public Button evolveButton;
+	public Button craftWCButton;
+
+	public GameObject cardPrefab;
+	public GameObject dupePrefab;
+	public GameObject evolutionDetailsPrefab;
+	public GameObject materialPrefab;
+	public GameObject dupesSelectionUI;
+	public GameObject upgradeFX;
+
 	public EvolutionUI()
 	{
 		this.activation = new ActivationController();

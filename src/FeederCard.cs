@@ -22,7 +22,32 @@ public partial class FeederCard : MonoBehaviour, IConfigResource, ICardFeeder
 			classMultipliers = new Dictionary<Archetype.Class, float>();
 			elementalMultipliers = new Dictionary<Card.ECardElement, float>();
 		}
+
+		public string cardName;
+		public Card.ECardRarity rarity;
+		public int baseValue;
+		public int feedingCost;
+		public Dictionary<Archetype.Class, float> classMultipliers;
+		public Dictionary<Card.ECardElement, float> elementalMultipliers;
 	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public string cardName;
+	public Card.ECardRarity rarity;
+	public Card.ECardElement Element;
+	public OnDemandSprite onDemandSprite;
+	/// <summary>
+	/// Experience given to the card it is fed to, before the element and class multipliers.
+	/// </summary>
+	public int baseValue;
+	/// <summary>
+	/// Gold paid to feed it.
+	/// </summary>
+	public int feedingCost;
+	public ClassMultipliersDictionary classMultipliers = new ClassMultipliersDictionary();
+	public ElementalMultipliersDictionary elementalMultipliers = new ElementalMultipliersDictionary();
 
 	public string FeederName => cardName;
 

@@ -3,6 +3,20 @@ using UnityEngine.UI;
 
 public partial class FeederCardButton : MonoBehaviour, IOnDemandDisplayStatus
 {
+	public Text title;
+	public Image icon;
+	public Image rarity;
+	public Image elementGem;
+	public Image border;
+	public Image titleBG;
+	public Image rarityBG;
+	public Image glow;
+	public CanvasGroup FrontCanvas;
+	public GameObject Back;
+
+	private FeederCard card;
+	private SpriteStreamer streamer;
+
 	public ICardFeeder Feeder => Card;
 
 	public bool isReadyToDisplay

@@ -11,6 +11,8 @@ public class FrontEnd : Singleton<FrontEnd>
 {
     public enum MapLocation
     {
+        // A map item that stands for no location.
+        None = -1,
         Campaign = 0,
         Apothecary,
         DoomTower,
@@ -20,7 +22,19 @@ public class FrontEnd : Singleton<FrontEnd>
         Guild,
         Bounty,
         HeroHire,
-        BossLair
+        BossLair,
+
+        // Earlier names of the same locations, still used by objective code.
+        BattleTower = DoomTower,
+        TownAlley = Guild
+    }
+
+    /// <summary>
+    /// Location numbers for OnLocationTapped(int), under their earlier names.
+    /// </summary>
+    public static class Locations
+    {
+        public const int CARD_GALLERY = (int)MapLocation.Apothecary;
     }
 
     public Canvas FrontEndCanvas;
@@ -770,6 +784,11 @@ public class FrontEnd : Singleton<FrontEnd>
         }
 
         return false;
+    }
+
+    public void OnLocationTapped(MapLocation l)
+    {
+        OnLocationTapped((int)l);
     }
 
     /// <summary>

@@ -6,6 +6,25 @@ using UnityEngine.UI;
 
 public partial class UIDesaturate : MonoBehaviour
 {
+	public enum State
+	{
+		FullySaturated,
+		FullyDesaturated,
+		Transitioning
+	}
+
+	// The greyed colour is the element's luminance times this tint.
+	public Color DesaturatedTint = Color.white;
+
+	// Only this object's own Images and texts are greyed, not its children's.
+	public bool excludeChildren;
+
+	private State CurrentState = State.FullySaturated;
+	private float _CurrentDesaturation;
+	private bool awake;
+	private Dictionary<TextMeshProUGUI, DesaturateColorPair> TextColors;
+	private Dictionary<Image, MaterialDesaturateColorPair> ImageMaterials;
+
 	/// <summary>
 	/// Holds a colour at full saturation and its greyed-out version, so a panel can be blended
 	/// between them by the current desaturation amount.
@@ -39,6 +58,8 @@ public partial class UIDesaturate : MonoBehaviour
 
 	public partial class MaterialDesaturateColorPair : DesaturateColorPair
 	{
+		public Material Material;
+
 		public MaterialDesaturateColorPair()
 		{
 			Material = null;

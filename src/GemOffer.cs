@@ -5,13 +5,45 @@ using Newtonsoft.Json.Linq ;
 
 public class GemOffer : IAPOffer
 {
+	/// <summary>
+	/// Which of the shop's gem images (ShopUI.GemOfferSprites) the offer shows, smallest to
+	/// largest (names and order are a guess).
+	/// </summary>
+	public enum GemOfferSpriteType
+	{
+		Handful,
+		Pouch,
+		Sack,
+		Chest,
+		Cart
+	}
+
 	protected class GemOfferConfig : IAPOfferConfig
 	{
+		public int quantity;
+		public int displayedQuantity;
+		public bool oneOff;
+		public List<string> hidesOffers;
+
 		public GemOfferConfig()
 		{
 			hidesOffers = new List<string>() ;
 		}
 	}
+
+	/// <summary>Gems the offer gives (the server's reply decides what is credited).</summary>
+	public int quantity ;
+
+	/// <summary>Gems shown on the button, which may include a bonus.</summary>
+	public int displayedQuantity ;
+
+	/// <summary>Can be bought only once.</summary>
+	public bool oneOff ;
+
+	/// <summary>Offers that this one replaces in the shop while it is on sale.</summary>
+	public List<GemOffer> hidesOffers = new List<GemOffer>() ;
+
+	public GemOfferSpriteType spriteType ;
 
 	public override void GetConfig( ref ConfigBase o )
 	{

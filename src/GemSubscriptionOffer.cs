@@ -7,10 +7,31 @@ public class GemSubscriptionOffer : GemOffer
 {
 	private class GemSubscriptionOfferConfig : GemOfferConfig
 	{
+		public int durationInSeconds;
+		public int collectionIntervalInSeconds;
+		public int secondsLeftToDisplayDiscountedOffer;
+		public string discountedOffer;
+		public int maxStaminaIncreasePercentage;
+
 		public GemSubscriptionOfferConfig()
 		{
 		}
 	}
+
+	/// <summary>How long one subscription lasts.</summary>
+	public int durationInSeconds ;
+
+	/// <summary>How often its gems can be collected.</summary>
+	public int collectionIntervalInSeconds ;
+
+	/// <summary>How long before the end the renewal (discounted) offer is shown.</summary>
+	public int secondsLeftToDisplayDiscountedOffer ;
+
+	/// <summary>The cheaper offer shown to renew this subscription.</summary>
+	public GemSubscriptionOffer discountedOffer ;
+
+	/// <summary>Extra maximum stamina, in percent, while subscribed.</summary>
+	public int maxStaminaIncreasePercentage ;
 
 	public int DurationInDays {
 		// Whole days, truncated: 172800 seconds gives 2, and 100000 gives 1.

@@ -7,6 +7,15 @@ using System.Linq;
 
 public partial class GoToDungeonButton : MonoBehaviour
 {
+	public Text title;
+	public GameObject elementsAndStars;
+	public Image[] elementIcons;
+	public GameObject stars;
+	public Image[] starIcons;
+
+	private GoToRelevantDungeonUI.LocationEntry location;
+	private GoToRelevantDungeonUI parentUI;
+
 	public void Init(GoToRelevantDungeonUI.LocationEntry loc, GoToRelevantDungeonUI parent_ui)
 	{
 		location = loc;
@@ -77,6 +86,22 @@ public partial class GoToDungeonButton : MonoBehaviour
 
 public partial class GoToRelevantDungeonUI : MonoBehaviour
 {
+	// How a dungeon can be replayed, from least to most convenient; the keys run from 0 to Raid.
+	private enum EDungeonStatus
+	{
+		Open,
+		AutoBattle,
+		Raid
+	}
+
+	// The list that is open, if any.
+	public static GoToRelevantDungeonUI Instance { get; private set; }
+
+	public GameObject dungeonButtonPrefab;
+	public GameObject dungeonList;
+
+	private Action goAction;
+
 	public void Close()
 	{
 		Destroy(gameObject);
@@ -148,6 +173,10 @@ public partial class GoToRelevantDungeonUI : MonoBehaviour
 
 	public partial class FeederCardRequirements
 	{
+		// Without a specific rarity, any feeder card counts.
+		public bool SpecificRarity;
+		public Card.ECardRarity Rarity;
+
 		public FeederCardRequirements()
 		{
 		}

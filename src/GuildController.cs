@@ -118,6 +118,30 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
 
     private partial class GuildConfig : ConfigBase
     {
+        public int fameLevelRequired;
+        public int maximumSize;
+        public int createGuildCost;
+        public int secondsBetweenBoosterCardRequests;
+        public int numberOfBoostersToRequest;
+        public Card.ECardRarity maxGiftRarity;
+        public int giftPointsRequiredForReward;
+        public int messageAllExpirationInSeconds;
+        public int activityTimeoutInSeconds;
+        public int heartBeatPeriodInSeconds;
+        public int maxBoosterDonationsPerInterval;
+        public int boosterDonationIntervalInSeconds;
+        public int secondsBetweenMessageAll;
+        public int giftPointsIntervalInSeconds;
+        public int giftPointsIntervalWarningInSeconds;
+        public int maxMessagesToShow;
+        public bool disableGuilds;
+        public string dungeon;
+        public string sceneName;
+        public int partySize;
+        public int joinRequestExpirationInSeconds;
+        public int maxJoinRequests;
+        public Dictionary<Card.ECardRarity, int> giftPointsPerRarity;
+
         public GuildConfig()
         {
             giftPointsPerRarity = new Dictionary<Card.ECardRarity, int>();
@@ -199,7 +223,7 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
 
         SecondsToNextMessageAll = 0;
 
-        SecondsToNextGiftPointsInterval = SecondsToNextGiftPointsInterval;
+        SecondsToNextGiftPointsInterval = giftPointsIntervalInSeconds;
         PlayerJoinRequests = new HashSet<string>();
 
         GiftCollections = 0;
@@ -1462,10 +1486,15 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
     {
         protected ChatItemBase()
         { }
+
+        // Milliseconds; orders messages, booster requests and join requests in one chat history
+        public abstract long TimeStamp { get; }
     }
 
     public partial class ChatItemMessage : ChatItemBase
     {
+        private Chat.Message message;
+
         public ChatItemMessage(Chat.Message m)
         {
             message = m;
@@ -1487,6 +1516,8 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
 
     public partial class ChatItemBoosterRequest : ChatItemBase
     {
+        private GuildBoosterCardRequest request;
+
         public ChatItemBoosterRequest(GuildBoosterCardRequest r)
         {
             request = r;
@@ -1502,6 +1533,8 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
 
     public partial class ChatItemJoinRequest : ChatItemBase
     {
+        private GuildJoinRequest request;
+
         public ChatItemJoinRequest(GuildJoinRequest req)
         {
             request = req;
@@ -1673,4 +1706,67 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
             opponent_elements.Add(opponentArchetype2.elements[0]);
         }
     }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    // Config (patched through GuildConfig)
+    public int fameLevelRequired;
+    public int maximumSize;
+    public int createGuildCost;
+    public int secondsBetweenBoosterCardRequests;
+    public int numberOfBoostersToRequest;
+    // Highest card rarity that may be donated to a booster request
+    public Card.ECardRarity maxGiftRarity;
+    public int giftPointsRequiredForReward;
+    public int messageAllExpirationInSeconds;
+    public int activityTimeoutInSeconds;
+    public int heartBeatPeriodInSeconds = 60;
+    public int maxBoosterDonationsPerInterval;
+    public int boosterDonationIntervalInSeconds;
+    public int secondsBetweenMessageAll;
+    public int giftPointsIntervalInSeconds;
+    public int giftPointsIntervalWarningInSeconds;
+    public int maxMessagesToShow = 50;
+    public bool disableGuilds;
+    // Guild duel battle: dungeon, battle scene and team size
+    public PVPDungeon dungeon;
+    public string sceneName;
+    public int partySize;
+    public int joinRequestExpirationInSeconds;
+    public int maxJoinRequests;
+    // Gift points a donation earns, indexed by (int)Card.ECardRarity
+    public List<int> giftPointsPerRarity = new List<int>();
+
+    // Rank badge per EGuildPosition, indexed by (int)position
+    public List<Sprite> memberStars;
+
+    public StateMachine SM { get; private set; }
+
+    private Guild playerGuild;
+
+    public List<Guild> GuildInvitations { get; private set; }
+    public List<Guild> GuildsToJoin { get; private set; }
+    // Guild ids this player has asked to join
+    public HashSet<string> PlayerJoinRequests { get; private set; }
+
+    public List<ChatItemMessage> MessageChatItems { get; private set; }
+    public List<ChatItemBoosterRequest> BoosterRequestChatItems { get; private set; }
+    public List<ChatItemJoinRequest> JoinRequestChatItems { get; private set; }
+
+    // Guild members seen active recently, never below 1 (this player)
+    public int ActiveMembers { get; private set; }
+    public int BoosterDonationsLeft { get; private set; }
+    public int GiftCollections { get; private set; }
+
+    // Countdowns in seconds, driven by RealtimeManager and reset by Pull
+    public int SecondsToNextRequest { get; private set; }
+    public int SecondsToNextBoosterDonationsInterval { get; private set; }
+    public int SecondsToNextMessageAll { get; private set; }
+    public int SecondsToNextGiftPointsInterval { get; private set; }
+
+    // The member being duelled and the two heroes chosen to face
+    public Matchmaking.Opponent opponentPlayer;
+    public Archetype opponentArchetype1;
+    public Archetype opponentArchetype2;
 }

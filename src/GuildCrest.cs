@@ -3,6 +3,10 @@ using UnityEngine.UI;
 
 public partial class GuildCrest : MonoBehaviour
 {
+	public Image bg;
+	public Image bgBorder;
+	public Image icon;
+
 	public Guild Guild
 	{
 		set

@@ -5,6 +5,60 @@ using UnityEngine.UI;
 
 public partial class GuildDuelUI : MonoBehaviour
 {
+	/// <summary>
+	/// The guild-mate's donated hero offered in guild war team selection.
+	/// </summary>
+	public class DonatedArchetypeItem : MonoBehaviour
+	{
+		public NewHeroTeamItem teamItem;
+		public Text donor;
+		// Buys the hero for the battle; hidden once bought
+		public GameObject button;
+	}
+
+	public GameObject ui;
+	public RectTransform mainPanel;
+	public Image backgroundPanel;
+	public Sprite normalSprite;
+	public Sprite guildWarsSprite;
+
+	// Opponent choice
+	public GameObject guildMembersContainer;
+	public RectTransform guildMembersList;
+	public GameObject guildDuelMemberButtonPrefab;
+	public GameObject guildWarBattleMemberButtonPrefab;
+	public GameObject normalBattleTitle;
+	public GameObject guildWarsBattleHeader;
+	public GameObject guildWarsBattleTitle;
+	public GameObject guildWarsImage;
+	public GameObject shieldTitleImage;
+
+	// Team choice
+	public GameObject duelContainer;
+	public GameObject selectedOpponentContainer;
+	public RectTransform chooseTeamLayout;
+	public GameObject shieldSideImage;
+	public Button battleButton;
+	public Text battleButtonText;
+	public Text opponentRankText;
+	public DonatedArchetypeItem donatedArchetypeUI;
+
+	// Guild war battle conditions
+	public GameObject bragObjectiveContainer;
+	public Text bragObjectiveText;
+	public GameObject battlegroundEffectContainer;
+	public Text battlegroundEffectText;
+	public Image battlegroundEffectIcon;
+
+	private StateMachine _SM;
+	private ActivationController activation;
+
+	// Set by SetUpDungeon
+	private DungeonFlow.EGameMode gameMode;
+	private PVPDungeon dungeon;
+	private string sceneName;
+	private int partySize;
+
 	public StateMachine SM
 	{
 		get { return _SM; }

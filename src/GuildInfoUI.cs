@@ -8,6 +8,117 @@ using UnityEngine.Events;
 
 public class GuildInfoUI : GuildInfoBase 
 {
+    public GuildUI guildUI;
+
+    // Guild header
+    public GameObject guildInfoElements;
+    public Text title;
+    public GuildCrest crest;
+    public GameObject mottoContainer;
+    public Text motto;
+    public Text language;
+    public Text minFameLevel;
+    public Text accessType;
+    public List<GameObject> editIcons;
+    public GameObject editNameIcon;
+    public Button saveButton;
+
+    // Per-state groups
+    public GameObject guildItems;
+    public GameObject searchItems;
+    public GameObject createGuildElements;
+    public GameObject guildEmptyElements;
+    public GameObject joinGuildElements;
+    public GameObject guildHubElements;
+    public GameObject manageGuildElements;
+    public GameObject chatElements;
+
+    // Tabs
+    public GameObject guildTabs;
+    public GameObject chatTabBar;
+    public UIDesaturate chatTabDesat;
+    public GameObject myGuildTabBar;
+    public UIDesaturate myGuildTabDesat;
+    public GameObject searchTabBar;
+    public UIDesaturate searchTabDesat;
+    public GameObject guildTabBar;
+    public UIDesaturate guildTabDesat;
+
+    // Joining
+    public Button joinButton;
+    public Text joinButtonText;
+    public GameObject denyButton;
+
+    // Members
+    public RectTransform guildMemberList;
+    public GameObject guildMemberButtonPrefab;
+    public GameObject memberInfoElements;
+    public GuildMemberInfo memberInfo;
+    public GameObject inviteButton;
+    public GameObject messageAllButton;
+
+    // Player search (invites)
+    public InputField searchInput;
+    public Button searchButton;
+    public Transform searchResultsList;
+    public GameObject guildInviteButtonPrefab;
+    public Text playerSearchMinFameText;
+    public Text playerSearchLanguage;
+
+    // Duels
+    public GameObject duelButton;
+    public GameObject guildDuelPrefab;
+    public GuildDuelUI guildDuel;
+
+    // Chat
+    public Transform chatHistoryItems;
+    public RectTransform chatViewport;
+    public GameObject infoChatPrefab;
+    public GameObject playerChatPrefab;
+    public GameObject neutralChatPrefab;
+    public GameObject requestBoosterPrefab;
+    public GameObject requestJoinPrefab;
+    public GameObject onlineGroup;
+    public Text onlineText;
+    public GameObject numRequestsAboveContainer;
+    public Text numRequestsAboveText;
+    public GameObject numRequestsBelowContainer;
+    public Text numRequestsBelowText;
+
+    // Booster requests and donations
+    public Button requestButton;
+    public Text requestButtonText;
+    public GameObject requestBoostersWindow;
+    public GameObject requestBoosterButtonPrefab;
+    public Transform requestBoosterList;
+    public GameObject donateBoostersWindow;
+    public CanvasGroup donateBoosterCanvas;
+    public Transform donateBoosterList;
+    public Transform boosterDonorList;
+    public GameObject boosterDonorPrefab;
+    public GameObject boosterRequestReceivingTitle;
+    public GameObject boosterRequestDonatingTitle;
+
+    // Gift box
+    public Button giftCollectButton;
+    public Image giftPointsBarFill;
+    public Text giftPointsResetTimer;
+
+    public StateMachine SM { get; private set; }
+    private ActivationController activation;
+
+    // Feeder card buttons still loading in the donation window
+    private List<IOnDemandDisplayStatus> loadingItems;
+    // Snapshot taken on entering Manage, restored when the edit is not saved
+    private Guild preEditedGuildData;
+    // The booster request whose donation window is open
+    private GuildBoosterCardRequest boosterRequestDonatingTo;
+    private bool requestingBoosters;
+    // Set while the chat history is rebuilt, so single additions don't each scroll
+    private bool isRebuildingChat;
+    private int numRequestsAbove;
+    private int numRequestsBelow;
+
     private void Awake()
     {
         loadingItems = new List<IOnDemandDisplayStatus>();
@@ -502,6 +613,28 @@ public class GuildInfoUI : GuildInfoBase
     protected override void Refresh()
     {
         RebuildMemberList();
+    }
+
+    /// <summary>
+    /// Redraws the header from the shown guild: name, motto, crest, language, minimum fame level
+    /// (shown one-based) and membership type.
+    /// </summary>
+    private void RefreshUIElements()
+    {
+        if (Guild == null)
+        {
+            return;
+        }
+
+        title.text = Guild.name;
+        motto.text = Guild.motto;
+        if (crest)
+        {
+            crest.Guild = Guild;
+        }
+        language.text = Guild.language;
+        minFameLevel.text = string.Format("{0}+", Guild.minFameLevel + 1);
+        accessType.text = string.Format("GUILD_MEMBERSHIP_TYPE_{0}", Guild.accessType.ToString().ToUpper()).Localise();
     }
 
     public void RebuildMemberList()

@@ -14,7 +14,7 @@ public class GuildInviteButton : MonoBehaviour
 
     [SerializeField] private TextMeshProUGUI playerName;
 
-    [SerializeField] private Button inviteButton;
+    public Button inviteButton;
 
     private PlayerInfo player;
 

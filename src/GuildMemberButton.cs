@@ -3,6 +3,10 @@ using UnityEngine.UI;
 
 public class GuildMemberButton : GuildMemberInfoBase
 {
+	public Button button;
+	// Shown on rows the viewer may promote, demote or kick
+	public GameObject editIcon;
+
 	public void OnTapMember()
 	{
 		if (GuildMember != null && infoUI && infoUI.Guild != null)

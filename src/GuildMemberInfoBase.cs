@@ -76,6 +76,13 @@ public class GuildMemberInfoBase : MonoBehaviour
     }
 
     /// <summary>
+    /// War score display; rows outside a guild war show none, so the base row ignores it.
+    /// </summary>
+    public virtual void SetUpScores(GuildWar.GuildWarGuildMemberScore score)
+    {
+    }
+
+    /// <summary>
     /// Sprite and rank title are refreshed every frame so a promotion or demotion shows without
     /// reassigning GuildMember.
     /// </summary>

@@ -7,6 +7,78 @@ using UnityEngine.UI;
 
 public partial class GuildUI : Singleton<GuildUI>
 {
+    // Which list the join screen shows: none yet, guilds to join, or invitations
+    public enum EShowJoinType
+    {
+        None,
+        Normal,
+        Invite
+    }
+
+    public GameObject ui;
+    public CanvasGroup uiCanvas;
+    public Text windowTitle;
+    public GuildInfoUI guildInfo;
+
+    // Join / search lists
+    public ScrollRect guildScrollRect;
+    public RectTransform guildList;
+    public GameObject guildButtonPrefab;
+    public GameObject joinGuildTabs;
+    public GameObject joinGuildElements;
+    public GameObject inviteElements;
+    public GameObject invitationsPip;
+    public GameObject guildsTabBar;
+    public UIDesaturate guildsTabDesat;
+    public GameObject guildInvitationsTabBar;
+    public UIDesaturate guildInvitationsTabDesat;
+    public float tabDesaturateAmount = 1f;
+    public Toggle blockInvitesToggle;
+
+    // Guild search
+    public GameObject searchGuild;
+    public GameObject noSearchResults;
+    public InputField searchInput;
+    public Button searchButton;
+    public Toggle searchJoinableToggle;
+    public Text searchMinFameText;
+    public Text searchGuildLanguage;
+    // Zero-based minimum fame level of the guild and player searches
+    public int searchMinFame;
+
+    // Guild creation
+    public Button createGuild;
+    public Text createGuildCost;
+
+    // Language picker
+    public GameObject languages;
+    public Toggle anyLanguageToggle;
+    private bool selectLanguage;
+    private string editingLanguage = string.Empty;
+    // Language filter of the searches; empty means any language
+    public string SearchLanguage { get; private set; }
+
+    // Crest picker; a guild's crest fields index these lists
+    public GameObject selectCrestWindow;
+    public GameObject crestList;
+    public GameObject guildCrestPrefab;
+    public List<Sprite> crestBackgrounds;
+    public List<Sprite> crestBackgroundBorders;
+    public List<Color> crestBackgroundColours;
+    public List<OnDemandSprite> crestIcons;
+    private bool selectCrest;
+
+    public Button toGuildWarsButton;
+    public GameObject messageAllPrefab;
+    public GameObject rewardsReceivedPrefab;
+
+    public StateMachine SM { get; private set; }
+    public EShowJoinType showJoinType = EShowJoinType.None;
+
+    private ActivationController activation;
+    // Loads the crest icons while the screen opens; null once loaded
+    private OnDemandReferenceLoader onDemandReferenceLoader;
+
     public GuildUI()
     {
         activation = new ActivationController();

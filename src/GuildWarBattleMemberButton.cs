@@ -1,10 +1,17 @@
 using static GuildWarController;
 using static GuildWarController.ControllerHelpers;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
 public class GuildWarBattleMemberButton : GuildMemberInfoBase
 {
+	// Wins / losses / defensive wins line, and the war score
+	public Text wldwText;
+	public Text scoreText;
+	// Strike marks, at least three
+	public List<Image> Strikes;
+
 	public void OnTapMember()
 	{
 		if (this.GuildMember != null)

@@ -3,6 +3,8 @@ using UnityEngine.UI;
 
 public partial class GuildWarMemberButton : GuildWarBattleMemberButton
 {
+    public Text spinsText;
+
     public override void SetUpScores(GuildWar.GuildWarGuildMemberScore score)
     {
         base.SetUpScores(score);

@@ -9,6 +9,24 @@ using Newtonsoft.Json;
 
 public partial class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfigResource
 {
+	private static byte[] serverKey;
+
+	private static string headerName;
+
+	public int maxRequestRetries;
+
+	public float minSecondsBetweenRetries;
+
+	public int maxNetworkFailures;
+
+	[SerializeField]
+	private ConfigId configId;
+
+	// "connect", "login" or "loggedin": which requests may go out (see SendRequests).
+	private string mode;
+
+	private List<RetryRequest> requests;
+
 	public HTTPRequestManager()
 	{
 		this.maxRequestRetries = 3;
@@ -27,6 +45,10 @@ public partial class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfig
 	#region Config
 	private partial class HTTPRequestManagerConfig : ConfigBase
 	{
+		public int maxRequestRetries;
+		public float minSecondsBetweenRetries;
+		public int maxNetworkFailures;
+
 		public HTTPRequestManagerConfig()
 		{
 			this.maxNetworkFailures = 1;
@@ -419,6 +441,13 @@ public partial class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfig
 	
 	private partial class RetryRequest
 	{
+		public HTTPRequest request;
+		public bool checkServerSignature;
+		public int retries;
+		public int networkFailures;
+		public bool inFlight;
+		public float lastRetryTime;
+
 		public RetryRequest()
 		{
 			this.checkServerSignature = true;

@@ -9,6 +9,12 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 {
 	protected partial class HealthModificationScalerConfig : CardEffectBaseConfig
 	{
+		public float percentageValue;
+		public int absoluteValue;
+		public bool useAbsoluteValue;
+		public bool useCurrentShieldValue;
+		public List<string> modifierTypes = new List<string>();
+		public LevelUpData levelUpData;
 	}
 
 	/// <summary>
@@ -379,5 +385,64 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 			return string.Format("{0} {1}%", text3, text4);
 		}
 		return text3;
+	}
+
+	/// <summary>
+	/// Which damage the scaler acts on: damage its combatant receives, or damage it deals. Attack
+	/// is the name the attack-up descriptions use for dealing.
+	/// </summary>
+	public enum ModifierDirection
+	{
+		Receiving,
+		Dealing,
+		Attack = Dealing
+	}
+
+	/// <summary>
+	/// Older direction names: outgoing is damage dealt, incoming is damage received.
+	/// </summary>
+	public static class EScalerDirection
+	{
+		public const ModifierDirection Outgoing = ModifierDirection.Dealing;
+		public const ModifierDirection Incoming = ModifierDirection.Receiving;
+	}
+
+	/// <summary>Percent of change, e.g. 20 for a 20% increase.</summary>
+	public float PercentageValue;
+
+	/// <summary>Flat amount, used instead of the percentage when UseAbsoluteValue is set.</summary>
+	public int AbsoluteValue;
+
+	public bool UseAbsoluteValue;
+
+	/// <summary>Takes the flat amount from the combatant's strongest shield (scaled by PercentageValue).</summary>
+	public bool UseCurrentShieldValue;
+
+	public List<BuffType> BuffTypes = new List<BuffType>();
+
+	/// <summary>Damage tags this scaler applies to; empty applies to all.</summary>
+	public List<string> ModifierTypes = new List<string>();
+
+	public LevelUpData levelUpData = new LevelUpData();
+
+	[SerializeField]
+	private float _Factor = 1f;
+
+	[SerializeField]
+	private int _Damage;
+
+	[SerializeField]
+	private ModifierDirection _Direction = ModifierDirection.Receiving;
+
+	/// <summary>The flat damage change: by default the absolute value as it is.</summary>
+	public virtual void ComputeDamage()
+	{
+		Damage = AbsoluteValue;
+	}
+
+	/// <summary>The scaling factor: by default a percentage increase, e.g. 20 gives 1.2.</summary>
+	public virtual void ComputeFactor()
+	{
+		Factor = 1.0f + PercentageValue / 100.0f;
 	}
 }

@@ -11,6 +11,11 @@ public abstract partial class HealthModifier : CardEffectBase, IChargeNotify
             : base()
         {
         }
+
+        public HealthModifier.ModificationMode mode;
+        public List<string> modifierTypes = new List<string>();
+        public LevelUpData levelUpData;
+        public bool canCritical;
     }
 
     protected HealthModifier()
@@ -430,4 +435,52 @@ public abstract partial class HealthModifier : CardEffectBase, IChargeNotify
             ApplyDamageOverCharge(true);
         }
     }
+
+    public enum ModificationMode
+    {
+        // Settled in OnApply: OverCharge with a charge component, otherwise OneOff.
+        Undefined,
+        OneOff,
+        OverCharge,
+        SingleEffect,
+        Modify,
+        SetValue
+    }
+
+    public ModificationMode Mode = ModificationMode.Undefined;
+
+    public List<string> ModifierTypes = new List<string>();
+
+    public LevelUpData levelUpData = new LevelUpData();
+
+    public bool CanCritical;
+
+    public Card.ECardElement Element = Card.ECardElement.None;
+
+    /// <summary>Extra tags added to ModifierTypes for the attack calculations only.</summary>
+    [NonSerialized]
+    public List<string> AdditionalModifiers = new List<string>();
+
+    [NonSerialized]
+    public float BuffFactor = 1f;
+
+    [NonSerialized]
+    public int BuffAbsolute;
+
+    /// <summary>Each extension of the effect adds 1, scaling the buffed value up by that much again.</summary>
+    [NonSerialized]
+    public float ExtendFactor;
+
+    /// <summary>Told how much health this modifier actually changed (e.g. a leech that heals its caster).</summary>
+    [NonSerialized]
+    public HealthModifier LinkedHealthModifier;
+
+    protected Charge ChargeComponent;
+
+    protected Combatant CombatantTarget;
+
+    protected float _LastChargeValue;
+
+    /// <summary>The signed amount of the modification: negative for damage, positive for healing.</summary>
+    public abstract int Value { get; }
 }

@@ -10,10 +10,36 @@ public abstract class IAPOffer : TimedResource, IConfigResource
 
 	protected class IAPOfferConfig : TimedResourceConfig
 	{
+		public string iap;
+		public int order;
+		public bool isDiscountedOffer;
+		public int discountPercentage;
+		public bool isPromotion;
+		public int promotionPercentage;
+		public string premiumTimePrize;
+
 		public IAPOfferConfig()
 		{
 		}
 	}
+
+	/// <summary>Localisation key of the offer's name.</summary>
+	public string offerName;
+
+	/// <summary>The store's product id.</summary>
+	public string iap;
+
+	/// <summary>Position in the shop's list of offers.</summary>
+	public int order;
+
+	public bool isDiscountedOffer;
+	public int discountPercentage;
+
+	public bool isPromotion;
+	public int promotionPercentage;
+
+	/// <summary>Premium time the server gifts with this purchase, if any.</summary>
+	public PremiumTimeItem premiumTimePrize;
 
 	private bool IsDiscountedOffer() { return isDiscountedOffer ; }
 
@@ -87,6 +113,12 @@ public abstract class IAPOffer : TimedResource, IConfigResource
 			return string.Empty ;
 		}
 	}
+
+	/// <summary>
+	/// Called by the shop once the store reports this offer's product as bought; the subclass
+	/// has the game server validate the receipt and credit the player.
+	/// </summary>
+	public abstract void OnPurchase( GooglePurchase transaction ) ;
 
 	/// <summary>
 	/// The receipt and signature come straight from the Google purchase so the server can check

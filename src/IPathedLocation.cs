@@ -7,5 +7,10 @@ public interface IPathedLocation
 	/// </summary>
 	void ShowPath(float time);
 
+	/// <summary>
+	/// Shows the path at once.
+	/// </summary>
+	void ShowPath();
+
 	void HidePath();
 }

@@ -9,6 +9,29 @@ using TMPro;
 
 public partial class InfoBoxUI : MonoBehaviour
 {
+    public GameObject boxContainer;
+    public Image titleBanner;
+    public Image elementIcon;
+    public TextMeshProUGUI title;
+    // Page 1, page 2 and the health rows.
+    public GameObject infoItems;
+    public GameObject statusEffectItems;
+    public GameObject healthItems;
+    // The button that switches pages, and its "1/2" label.
+    public GameObject moreInfo;
+    public TextMeshProUGUI moreInfoText;
+    public GameObject InfoBoxStatusItemPrefab;
+
+    // Puts a combatant's box just under the combatant rather than at the bottom of the screen.
+    public bool PositionInfoWithCombatant = true;
+    public float CombatantInfoOffsetPosY;
+    // Height of a card's box, in canvas units.
+    public float CardInfoPosY;
+
+    // What the box shows: a card or a combatant.
+    public Card InfoCard { get; private set; }
+    public Combatant InfoCombatant { get; private set; }
+
     /// <summary>
     /// Holds the one open popup. Show closes any existing one before it creates a new one, so at
     /// most one is registered at a time.

@@ -6,4 +6,5 @@ using UnityEngine.UI;
 /// </summary>
 public class InfoItemSimple : InfoItemBase
 {
+    public Text Text;
 }

@@ -1,9 +1,20 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
 public partial class InfoItemTargeting : InfoItemBase
 {
+    public Text AttackerText;
+    public Text DefenderText;
+
+    // The texts DefenderText rotates through, and how long each shows.
+    public List<string> DefenderTexts = new List<string>();
+    public float DefenderTextTime;
+
+    private int CurrDefenderText;
+    private float CurrDefenderTextTime;
+
     public InfoItemTargeting()
     {
         DefenderTextTime = 3.0F;

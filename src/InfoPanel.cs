@@ -5,6 +5,17 @@ using UnityEngine.UI;
 
 public partial class InfoPanel : MonoBehaviour
 {
+    // The items are laid out under ItemsRect; BackgroundRect is sized to their height.
+    public RectTransform ItemsRect;
+    public RectTransform BackgroundRect;
+
+    public InfoItemTargeting TargetingInfoPrefab;
+    public InfoItemSimple TargetingAdditionalInfoPrefab;
+    public InfoItemSimple PlayerTurnInfoPrefab;
+
+    private List<InfoItemBase> InfoItems;
+    private bool Dirty;
+
 	private void Awake()
     {
         InfoItems = new List<InfoItemBase>();
@@ -115,6 +126,9 @@ public partial class InfoPanel : MonoBehaviour
     private T CreateInfoItem<T>(T prefab) where T : InfoItemBase
     {
         Dirty = true;
-        return null;
+        T item = Instantiate(prefab);
+        item.transform.SetParent(ItemsRect, false);
+        InfoItems.Add(item);
+        return item;
     }
 }

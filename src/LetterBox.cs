@@ -5,6 +5,14 @@ using UnityEngine.UI;
 
 public partial class LetterBox : Singleton<LetterBox>
 {
+    // The top and bottom bars.
+    public GameObject Top;
+    public GameObject Bottom;
+
+    // Bar height now, and the height the bars are easing to (0 off, 150 on).
+    private float CurrentHeight;
+    private float DesiredHeight;
+
     protected override bool Persistent
     {
         get { return false; }

@@ -46,4 +46,9 @@ public partial class LocalisationFontSwitcher : MonoBehaviour
             Debug.LogError("LocalisationFontSwitcher without Text: " + name);
         }
     }
+
+    // With outline set, the font material whose outline colour matches outlineColor is used.
+    public bool outline;
+
+    public Color outlineColor;
 }

@@ -9,6 +9,17 @@ public partial class LocalisationPackage : MonoBehaviour
 {
 	[Serializable] 
 	public class SSDictionary : UDictionary<string, string> {}
+
+	// The language's key, e.g. "French", and its name in its own tongue, e.g. "Français".
+	public string language;
+
+	public string localName;
+
+	public SSDictionary lookUp = new SSDictionary();
+
+	public OnDemandReference<TMP_FontAsset, TMP_FontAsset> font;
+
+	public List<OnDemandReference<Material, Material>> materials = new List<OnDemandReference<Material, Material>>();
 	
 	/// <summary>
 	/// Coroutine that loads the font and materials; Font and Materials are only usable once it has

@@ -6,8 +6,16 @@ using AdvancedInspector;
 [AdvancedInspector(InspectDefaultItems = true)]
 public partial class Location : MonoBehaviour, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	public string locationName;
+
 	#region Config
-	private class LocationConfig : ConfigBase {}
+	private class LocationConfig : ConfigBase
+	{
+		public string locationName;
+	}
 	
 	/// <summary>
 	/// Replaces o with a new LocationConfig; locationName is the only value carried.

@@ -9,6 +9,39 @@ using AdvancedInspector;
 	
 public abstract partial class LocationBase : MonoBehaviour 
 {	
+	public enum ELockState
+	{
+		Unlocked,
+		Locked,
+		// Available, but held back by an onboarding step.
+		OnboardingLocked
+	}
+
+	// Where the alert badge is placed over the location.
+	public GameObject AlertPosition;
+
+	protected GameObject AlertUI;
+	protected GameObject _UI;
+	protected ELockState LockState;
+	protected Animator Animator { get; private set; }
+
+	// What SetLocked turned off and the materials it replaced, for SetUnlocked to restore.
+	private List<GameObject> LockedGameObjects;
+	private Dictionary<MeshRenderer, List<Material>> CachedMaterials;
+
+	/// <summary>
+	/// The localisation key of the location's name.
+	/// </summary>
+	protected abstract string GetTextTag();
+
+	protected abstract ELockState GetLockState();
+
+	public abstract void OnClick(bool zoom_in = true);
+
+	public abstract void ZoomIn();
+
+	public abstract void ZoomOut(bool force_in = false);
+
 	/// <summary>
 	/// Locked locations are greyed here. If UI is not yet assigned, the UI setter applies the
 	/// locked look when it is.

@@ -4,6 +4,19 @@ using Onboarding;
 
 public partial class MapLocation : LocationBase
 {
+    // The boss event value that means no seasonal decoration.
+    private static class SeasonalEventType
+    {
+        public const Globals.ESeasonalEventType NONE = Globals.ESeasonalEventType.NO_SEASONAL_EVENT;
+    }
+
+    public FrontEnd.MapLocation location;
+    // Localisation key of the location's name label.
+    public string LocationTag;
+
+    // The seasonal decoration currently shown on the Boss Lair.
+    private GameObject mapAdditions;
+
     protected override string GetTextTag()
     {
         return LocationTag;

@@ -3,12 +3,28 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using BestHTTP;
+using Newtonsoft.Json;
 
 public partial class Matchmaking : Singleton<Matchmaking>
 {
+    /// <summary>
+    /// A matched arena opponent: who it is, its loaded player (heroes and decks) and its
+    /// difficulty tier, which indexes Pit's win and loss points.
+    /// </summary>
     public partial class Opponent
     {
+        public string playerId;
+        public int difficulty;
+        public Player player;
     }
+
+    // Player prefab that opponents' data is loaded into
+    public Player playerPrefab;
+    // Fraction of card levels used when building opponent decks
+    public float cardLevelPercent;
+
+    // The last matchmaking result; null while a search runs
+    public List<Opponent> Opponents { get; private set; }
 
     public Matchmaking()
     {
@@ -56,6 +72,31 @@ public partial class Matchmaking : Singleton<Matchmaking>
     IEnumerator OnFoundMatches(HTTPResponse response, Action on_match)
     {
         yield return null;
+
+        // Each match carries the opponent's id, difficulty tier and player data; the player is
+        // loaded under this object, so the next search destroys it.
+        List<Opponent> opponents = new List<Opponent>();
+        List<Dictionary<string, object>> matches = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response.DataAsText);
+        if (matches != null)
+        {
+            foreach (Dictionary<string, object> match in matches)
+            {
+                Opponent opponent = new Opponent();
+                opponent.playerId = Convert.ToString(match["playerId"]);
+                opponent.difficulty = match.ContainsKey("difficulty") ? Convert.ToInt32(match["difficulty"]) : 0;
+
+                GameObject go = Instantiate(playerPrefab.gameObject);
+                go.transform.SetParent(transform);
+                yield return StartCoroutine(go.GetComponent<Player>().Deserialize(JsonConvert.SerializeObject(match["player"])));
+                opponent.player = go.GetComponent<Player>();
+
+                opponents.Add(opponent);
+            }
+        }
+
+        ValidateDecks(opponents);
+        Opponents = opponents;
+        Singleton<ConnectingUI>.Instance.Pop();
 
         if(on_match != null)
             on_match();

@@ -5,6 +5,12 @@ using UnityEngine.UI;
 
 public partial class MessageBox : MonoBehaviour
 {
+    public TextMeshProUGUI body;
+    public GameObject buttons;
+    public GameObject buttonPrefab;
+    public Sprite cancelButtonSprite;
+    public GameObject customContentContainer;
+
     public Data BoxData { get; set; }
 
     public void OnAction(ButtonData b)
@@ -115,10 +121,25 @@ public partial class MessageBox : MonoBehaviour
 
     public partial class Data
     {
+        public Func<string> message;
+        public System.Collections.Generic.List<ButtonData> buttonsAndMessages;
+        public GameObject customContent;
+        public Func<bool> autoDismiss;
+        public bool canDismiss;
     }
 
     public partial class ButtonData
     {
+        public enum ButtonType
+        {
+            Generic,
+            Cancel
+        }
+
+        public string text;
+        public ButtonType buttonType;
+        public bool dismissOnClick;
+
         public ButtonData(string t, ButtonType bt = ButtonType.Generic)
         {
             // Every button dismisses the box unless dismissOnClick is cleared afterwards.
@@ -133,6 +154,8 @@ public partial class MessageBox : MonoBehaviour
 
     public partial class ButtonDataAction : ButtonData
     {
+        public Action<ButtonData> action;
+
         ///<summary>
         ///This constructor automatically sets dismissOnClick to true.
         ///</summary>

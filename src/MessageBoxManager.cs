@@ -5,6 +5,12 @@ using UnityEngine.UI;
 
 public partial class MessageBoxManager : Singleton<MessageBoxManager>
 {
+    // The default message box prefab.
+    public GameObject ui;
+
+    private Queue<GameObject> data;
+    private GameObject activeMessageBox;
+
     #region Constructor
     public MessageBoxManager()
     {

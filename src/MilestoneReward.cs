@@ -3,6 +3,11 @@ using System;
 using UnityEngine;
 
 public partial class MilestoneReward : MonoBehaviour, IConfigResource {
+    [SerializeField] private ConfigId configId;
+
+    /// <summary>The score (arena points, gauntlet dungeon, boss level) at which this milestone is reached.</summary>
+    public int score;
+
     public virtual void GetConfig(ref ConfigBase o) {
         if (o == null) {
             o = new MilestoneRewardConfig();
@@ -166,5 +171,7 @@ public partial class MilestoneReward : MonoBehaviour, IConfigResource {
         return false;
     }
 
-    protected partial class MilestoneRewardConfig : ConfigBase {}
+    protected partial class MilestoneRewardConfig : ConfigBase {
+        public int score;
+    }
 }

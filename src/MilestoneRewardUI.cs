@@ -5,6 +5,22 @@ using System.Linq;
 
 public partial class MilestoneRewardUI : MonoBehaviour, IOnDemandDisplayStatus
 {
+	public Text title;
+	public Image background;
+	public Image pointsIcon;
+	public GameObject tick;
+	/// <summary>Small reward icons (currencies, materials, and wildcards unless doLargeWildcards).</summary>
+	public RewardCollection rewardCollection;
+	/// <summary>Card-sized rewards (previewable cards and feeders, and wildcards when doLargeWildcards).</summary>
+	public RewardCollection cardRewardCollection;
+	/// <summary>Desaturation used while the milestone is not yet reached.</summary>
+	public float inactiveDesat = 1f;
+	/// <summary>Wildcards are shown as cards in cardRewardCollection rather than as small icons.</summary>
+	public bool doLargeWildcards;
+
+	protected List<UIDesaturate> itemDesaturations = new List<UIDesaturate>();
+	protected List<CardButton> cardDesaturations = new List<CardButton>();
+
 	public MilestoneReward MilestoneReward { get; set; }
 
 	void Start()

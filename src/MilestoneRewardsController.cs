@@ -8,6 +8,23 @@ using UnityEngine;
 
 public partial class MilestoneRewardsController : MonoBehaviour
 {
+  /// <summary>The milestone screen (a MilestoneRewardsUI) built on each count.</summary>
+  public GameObject uiPrefab;
+
+  /// <summary>The RewardsReceivedUI shown once milestone rewards have been given.</summary>
+  public GameObject rewardsReceivedPrefab;
+
+  /// <summary>Category under which the milestones' rewards are filed with ReceivedRewardsManager.</summary>
+  public string rewardCategory = "milestone";
+
+  /// <summary>Give each milestone's rewards as soon as its score is reached (arena), rather than
+  /// all at once when they are banked (gauntlet).</summary>
+  public bool giveRewardsAutomatically;
+
+  private bool isBossLair;
+
+  private int score;
+
   public GameObject UI { get; set; }
     
   public GameObject RewardsReceivedUI { get; set; }

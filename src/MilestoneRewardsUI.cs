@@ -5,6 +5,43 @@ using UnityEngine.UI;
 
 public partial class MilestoneRewardsUI : MonoBehaviour
 {
+  /// <summary>Which feature's milestones are shown: arena points or gauntlet dungeons.</summary>
+  public enum Mode
+  {
+    Pit,
+    Catacombs
+  }
+
+  public Text title;
+  public Text subTitle;
+  public Text score;
+  public Image pointsIcon;
+  public Button bankRewards;
+  public Button continueButton;
+  public Button backButton;
+  public Button dimmerButton;
+  /// <summary>Shown under the bar in arena mode (rank info) and gauntlet mode (info) respectively.</summary>
+  public GameObject rankItems;
+  public GameObject infoItems;
+
+  // Milestone list
+  public GameObject milestonePrefab;
+  public RectTransform milestoneContainer;
+  public RectTransform milestoneContentContainer;
+  public ScrollRect scroll;
+  public RectTransform frameRect;
+  public RectTransform progressRect;
+  /// <summary>The progress bar; its width follows the controller's progress.</summary>
+  public Image progress;
+  /// <summary>Background colours cycled through the milestone rows.</summary>
+  public List<Color> milestoneBackgroundTints = new List<Color>();
+  public bool doLargeWildcards;
+
+  private float countingScore;
+  private Sprite pointsIconOverride;
+  private CanvasGroup milestoneContainerCanvas;
+  private List<IOnDemandDisplayStatus> waitingForGraphics;
+
   public MilestoneRewardsUI.Mode GameMode { get; set; }
 
   public List<MilestoneReward> Milestones { get; set; }

@@ -6,6 +6,26 @@ using Newtonsoft.Json;
 //Identifies monster for quest dialogs and objective completion checks
 public partial class MonsterInfo : MonoBehaviour, IConfigResource
 {
+	// DontCare matches either value.
+	public enum MonsterBoss
+	{
+		DontCare,
+		Yes,
+		No
+	}
+
+	public enum MonsterSize
+	{
+		DontCare,
+		Normal,
+		Giant
+	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public MonsterInfoData Data = new MonsterInfoData();
+
 	/// <summary>
 	/// Replaces whatever o holds with a new config built from Data. The patch manager serializes
 	/// it, patches the JSON and passes the result to LoadConfig.
@@ -30,6 +50,14 @@ public partial class MonsterInfo : MonoBehaviour, IConfigResource
 
 	public partial class MonsterInfoDataConfig
 	{
+		public string family;
+		public MonsterSize size;
+		public MonsterBoss boss;
+
+		public MonsterInfoDataConfig()
+		{
+		}
+
 		public MonsterInfoDataConfig(MonsterInfoData data)
 		{
 			family		= data.Family;
@@ -41,6 +69,12 @@ public partial class MonsterInfo : MonoBehaviour, IConfigResource
 	[System.Serializable]
 	public partial class MonsterInfoData : AdvancedInspector.IDataChanged
 	{
+		public MonsterBoss Boss;
+		public MonsterSize Size;
+		// "Any" or empty leaves the family or type unset.
+		public string Family = string.Empty;
+		public string Type = string.Empty;
+
 	    	public event GenericEventHandler OnDataChanged;
 
 		public void DataChanged()
@@ -153,7 +187,7 @@ public partial class MonsterInfo : MonoBehaviour, IConfigResource
 
 	private partial class MonsterInfoConfig : ConfigBase
 	{
-		
+		public MonsterInfoDataConfig data;
 	}
 
 	/// <summary>

@@ -6,7 +6,18 @@ using UnityEngine;
 public partial class NotificationManager : Singleton<NotificationManager>
 {
 	private partial class NotificationConfiguration
-	{}
+	{
+		public DateTime fireDate;
+		public string bodyText;
+	}
+
+	/// <summary>Reminders waiting to be scheduled with the OS when the app goes to the background, by owner.</summary>
+	private Dictionary<string, NotificationConfiguration> localNotificationConfigurations;
+
+	/// <summary>Request codes of the notifications handed to the OS, cancelled when the app returns.</summary>
+	private List<int> localNotificationsInFlight;
+
+	private bool Paused { get; set; }
 	
 	public NotificationManager()
 	{

@@ -5,7 +5,26 @@ using UnityEngine;
 
 public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 {
+	[SerializeField] private ConfigId configId;
+
+	/// <summary>How much progress completes the objective.</summary>
+	public int quantity = 1;
+
+	/// <summary>Localisation key shown instead of Description when not empty.</summary>
+	public string OverrideDescription = string.Empty;
+
+	/// <summary>For daily quests: progress only counts in battles that also meet brag.</summary>
+	public bool withBrag;
+
+	public BragBase brag;
+
 	public int Progress { get; set; }
+
+	/// <summary>The objective's text, as shown in the quest screens and toasts.</summary>
+	public abstract string Description { get; }
+
+	/// <summary>Takes the player to where the objective can be worked on.</summary>
+	public abstract void Go();
 
 	/// <summary>
 	/// Stores only Progress and the config Id; quantity and the other settings come back from
@@ -226,6 +245,9 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 
 	public partial class Persistence
 	{
+		public string configId;
+		public int progress;
+
 		public override string ToString()
 		{
 			return string.Format("Objective persistence:\nConfigId:{0}\nProgress:{1}", this.configId, this.progress);
@@ -234,5 +256,9 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 
 	protected class ObjectiveConfig : ConfigBase
 	{
+		public int quantity;
+		public string overrideDescription;
+		public bool withBrag;
+		public string bragId;
 	}
 }

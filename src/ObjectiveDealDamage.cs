@@ -3,7 +3,11 @@ public class ObjectiveDealDamage : ObjectiveBase
 	[System.Serializable]
 	protected class ObjectiveDealDamageConfig : ObjectiveBase.ObjectiveConfig
 	{
+		public MonsterInfo.MonsterInfoData monsterData;
 	}
+
+	/// <summary>The kind of monster the damage has to be dealt to.</summary>
+	public MonsterInfo.MonsterInfoData monsterData;
 
 	/// <summary>
 	/// The config is created here only when the caller passes null, so a subclass can pass in its

@@ -4,7 +4,12 @@ public partial class ObjectiveKill : ObjectiveBase
 {
 	protected partial class ObjectiveKillConfig : ObjectiveConfig
 	{
+		public MonsterInfo.MonsterInfoData monsterData;
 	}
+
+	/// <summary>The kind of monster to kill.</summary>
+	public MonsterInfo.MonsterInfoData monsterData;
+
 	public ObjectiveKill()
 	{
 	}

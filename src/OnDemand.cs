@@ -17,6 +17,27 @@ public partial class OnDemandReference<REFERENCED_TYPE,LOADED_TYPE> : IOnDemandR
     where REFERENCED_TYPE : UnityEngine.Object
     where LOADED_TYPE : UnityEngine.Object
     {
+    [SerializeField]
+    protected string name = string.Empty;
+
+    [SerializeField]
+    protected string assetBundleName = string.Empty;
+
+    [SerializeField]
+    protected string guid = string.Empty;
+
+    [SerializeField]
+    protected REFERENCED_TYPE reference;
+
+    [NonSerialized]
+    protected LOADED_TYPE loadedReference;
+
+    [NonSerialized]
+    private bool finished;
+
+    [NonSerialized]
+    private int refCount;
+
     public string GUID
     {
         get { return guid; }
@@ -145,7 +166,20 @@ public class OnDemandAudioClip : OnDemandReference<AudioClip,AudioClip>
 [System.Serializable]
 public partial class OnDemandConfigResource : OnDemandReference<GameObject,GameObject>
 {
-	public partial class OnDemandConfigResourceConfig {}
+	public partial class OnDemandConfigResourceConfig
+	{
+		public string name;
+		public string assetBundleName;
+		public string resourceType;
+		public string id;
+		public string guid;
+	}
+
+	[SerializeField]
+	private string id = string.Empty;
+
+	[SerializeField]
+	private string resourceType = string.Empty;
 	
 	public string Id { get { return id; } }
 	
@@ -220,10 +254,55 @@ public class OnDemandCard : OnDemandConfigResource
 [System.Serializable]
 public partial class RuntimeReference<REFERENCED_TYPE> where REFERENCED_TYPE : UnityEngine.Object
 {
+    [NonSerialized]
+    private REFERENCED_TYPE reference;
+
     [AdvancedInspector.Inspect]
     public REFERENCED_TYPE Reference
     {
         get { return reference; }
         set { reference = value; }
+    }
+}
+
+/// <summary>
+/// An on-demand config resource seen as holding a T: the registry's untyped entry converts to it
+/// implicitly, and loading, unloading and the loaded object all go through that entry.
+/// </summary>
+public class OnDemandConfigResource<T> : IOnDemandReference where T : class
+{
+    private readonly OnDemandConfigResource resource;
+
+    private OnDemandConfigResource(OnDemandConfigResource r)
+    {
+        resource = r;
+    }
+
+    public static implicit operator OnDemandConfigResource<T>(OnDemandConfigResource r)
+    {
+        return r == null ? null : new OnDemandConfigResource<T>(r);
+    }
+
+    public bool IsLoaded { get { return resource.IsLoaded; } }
+
+    public bool IsNull { get { return resource.IsNull; } }
+
+    public string GUID { get { return resource.GUID; } }
+
+    public bool Finished { get { return resource.Finished; } }
+
+    public IEnumerator Load(MonoBehaviour parent)
+    {
+        return resource.Load(parent);
+    }
+
+    public void Unload(bool destroy = true)
+    {
+        resource.Unload(destroy);
+    }
+
+    public GameObject GetReference()
+    {
+        return resource.GetReference();
     }
 }

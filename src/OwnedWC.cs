@@ -2,6 +2,9 @@ using UnityEngine;
 using UnityEngine.UI;
 
 public partial class OwnedWC : MonoBehaviour {
+    public Transform wildcardPosition;
+    public Text ownedCardsText;
+
     public int numOwnedCards { get; set; }
     public Wildcard card { get; set; }
 

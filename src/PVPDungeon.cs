@@ -85,4 +85,7 @@ public class PVPDungeon : DungeonBase
         {
         }
     }
+
+    // The single arena room, made by DungeonFlow on first use
+    private DungeonBase.Room room;
 }

@@ -3,6 +3,9 @@ using Onboarding;
 
 public class PathedMapLocation : MapLocation, IPathedLocation {
 
+    // The path drawn on the map from the parent location to this one.
+    public MapPath PathTo;
+
     protected override ELockState GetLockState() {
         // Availability is checked before onboarding, so a location that fails both reports Locked.
         if (!FrontEnd.IsLocationAvailable(location))
@@ -22,6 +25,10 @@ public class PathedMapLocation : MapLocation, IPathedLocation {
             else
                 PathTo.ShowDull(time);
         }
+    }
+
+    public void ShowPath() {
+        ShowPath(0f);
     }
 
     public void HidePath() {

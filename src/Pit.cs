@@ -15,19 +15,99 @@ public partial class Pit : Singleton<Pit>, IConfigResource
     public int MaxStamina { get{ return staminaLevels.ComputeLevelValue(0); } }
     private partial class PitConfig : ConfigBase
     {
+        public int fameLevelRequired;
+        public string dungeon;
+        public string sceneName;
+        public LevelUpDataWithBaseIntValue staminaLevels;
+        public int staminaPointRefillTime;
+        public LevelUpDataWithBaseIntValue staminaCost;
+        public List<int> winPoints;
+        public List<int> lossPoints;
+        public LevelUpDataWithBaseIntValue winStreakBonus;
+        public int winStreakTime;
+        public int minutesBeforeWarningEventEnd;
+        public int secondsBeforeWarningWinStreak;
+        public int archetypeCooldownTime;
+        public List<string> pitEvents;
+
         public PitConfig()
         {
             pitEvents = new List<string>();
         }
     }
 
+    /// <summary>
+    /// The player's arena state as v1/player/pit sends it. Event fields hold PitEvent config ids
+    /// (null for none); ranks are zero-based, negative for unranked.
+    /// </summary>
     private partial class PitPersistence
     {
+        public int stamina;
+        public int purchasedStamina;
+        public int secondsToMoreStamina;
+        public string currentEvent;
+        public string nextEvent;
+        public string playerEvent;
+        public int secondsToCurrentEventEnd;
+        public int secondsToNextEventStart;
+        public int score;
+        public int currentEventRank = -1;
+        public int playerEventRank = -1;
+        public int winStreak;
+        public int secondsToWinStreakEnd;
+        // Seconds until each hero (by archetype id) may fight again
+        public Dictionary<string, int> archetypeCooldowns = new Dictionary<string, int>();
+
         public PitPersistence()
         {
 
         }
     }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    // Config (patched through PitConfig)
+    public int fameLevelRequired;
+    public PVPDungeon dungeon;
+    public string sceneName;
+    // Key cap is the level-0 value
+    public LevelUpDataWithBaseIntValue staminaLevels;
+    public int staminaPointRefillTime;
+    // Gem price of a refill, by number of refills bought
+    public LevelUpDataWithBaseIntValue staminaCost;
+    // Points for a win or loss, indexed by the opponent's difficulty
+    public List<int> winPoints = new List<int>();
+    public List<int> lossPoints = new List<int>();
+    public LevelUpDataWithBaseIntValue winStreakBonus;
+    public int winStreakTime;
+    public int minutesBeforeWarningEventEnd;
+    public int secondsBeforeWarningWinStreak;
+    public int archetypeCooldownTime;
+
+    // Screens, loaded on demand while the arena is open
+    public OnDemandGameObject mainUI;
+    public OnDemandGameObject eventDetailUI;
+    public PitOpponentUI opponentPrefab;
+    public GameObject dungeonCompletionUI;
+    public MilestoneRewardsController milestoneRewardsController;
+
+    private PitPersistence persistence;
+    private PitEvent playerEvent;
+    private PitEvent currentEvent;
+    private PitEvent nextEvent;
+    private bool loadingError;
+
+    // The opponent chosen for the current fight
+    public Matchmaking.Opponent Opponent { get; set; }
+    // Quest that sent the player to the arena, shown in team selection
+    public Quest PitQuest { get; set; }
+    // Set when the player quits a fight from the settings
+    public bool Quit { get; set; }
+    private bool PauseWinStreakTimer { get; set; }
+    public int RankBeforeFight { get; set; }
+    public int LastMatchPoints { get; private set; }
+    public int PreviousWinStreak { get; private set; }
 
     public void GetConfig(ref ConfigBase o)
     {

@@ -54,7 +54,7 @@ public partial class PitUI : Singleton<PitUI>
     /// UI VS
     public GameObject vsUI = null;
 
-    private PlayerProfile opponentPlayer;
+    private Player opponentPlayer;
 
     private Archetype opponentArchetype1;
 
@@ -99,6 +99,52 @@ public partial class PitUI : Singleton<PitUI>
     public GameObject milestonePrefab = null;
 
     public RectTransform TeamOrderLayout = null;
+
+    public GameObject sidePanel = null;
+
+    public Button backButton = null;
+
+    public Button eventDetailsButton = null;
+
+    public Button arenaRewardsButton = null;
+
+    public Button tournamentRewardsButton = null;
+
+    /// Rank / score display
+    public Text rank = null;
+
+    public Text rankTitle = null;
+
+    public Image rankIcon = null;
+
+    public Sprite rankIconSprite = null;
+
+    public Sprite scoreIconSprite = null;
+
+    /// Leaderboard
+    public Button leaderboardButton = null;
+
+    public Button myRankButton = null;
+
+    public Button prevLeaderboardTierButton = null;
+
+    public Button nextLeaderboardTierButton = null;
+
+    public int NumLeaderboardEntries = 10;
+
+    public bool showLeaderboard { get; private set; }
+
+    /// <summary>
+    /// Zero-based rank the leaderboard page starts from, and the ranked reward tier it shows.
+    /// </summary>
+    private int LeaderboardRankToShow = 0;
+
+    private int DisplayTier = 0;
+
+    /// <summary>
+    /// Set when Battle was pressed without keys, so the fight starts once a key is bought.
+    /// </summary>
+    private bool battleAfterBuy = false;
 
     /// <summary>
     /// A value of -1 means the leaderboard size is not yet known.

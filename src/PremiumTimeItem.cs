@@ -4,7 +4,28 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 
 public partial class PremiumTimeItem : MonoBehaviour, IConfigResource {
-	protected partial class PremiumTimeItemConfig : ConfigBase {}
+	/// <summary>Unit of duration; Seconds is also what any other value is read as (order a guess).</summary>
+	public enum EDurationUnit {
+		Seconds,
+		Minutes,
+		Days
+	}
+
+	protected partial class PremiumTimeItemConfig : ConfigBase {
+		public EDurationUnit unit;
+		public int duration;
+		public Globals.ECurrency currency;
+		public int price;
+	}
+
+	[SerializeField] private ConfigId configId;
+
+	public EDurationUnit unit = EDurationUnit.Days;
+	public int duration;
+
+	/// <summary>What the item costs when sold in the shop.</summary>
+	public Globals.ECurrency currency = Globals.ECurrency.Gems;
+	public int price;
 
 	/// <summary>
 	/// Copies the current fields into a fresh config object so patches can be applied to it and

@@ -19,9 +19,25 @@ public partial class PreviewableCardReward : MonoBehaviour, IConfigResource
 	}
 	//=========================================
 
+	[SerializeField] private ConfigId configId;
+
+	/// <summary>Give this exact card rather than a random shop card of the rarity.</summary>
+	public bool giveSpecificCard;
+
+	public Card card;
+
+	public Card.ECardRarity rarity;
+
+	public int quantity = 1;
+
 	[System.Serializable]
 	private class PreviewableCardRewardConfig : ConfigBase
 	{
+		public Card.ECardRarity rarity;
+		public string card;
+		public int quantity;
+		public bool giveSpecificCard;
+
 		public PreviewableCardRewardConfig() 
 		{ 
 			card = string.Empty; 

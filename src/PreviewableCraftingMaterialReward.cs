@@ -23,9 +23,33 @@ public partial class PreviewableCraftingMaterialReward : MonoBehaviour, IConfigR
 	}
 	//==========================================
 
+	[SerializeField] private ConfigId configId;
+
+	/// <summary>Percent chance (before the player's loot multiplier) that the reward drops.</summary>
+	public float probability = 100f;
+
+	/// <summary>How many materials are picked.</summary>
+	public int quantity = 1;
+
+	public CraftingMaterial.MaterialType materialType;
+
+	/// <summary>Only used for evolution materials.</summary>
+	public Card.ECardRarity rarity;
+
+	/// <summary>Restrict the pick to materials of element.</summary>
+	public bool specificElement;
+
+	public Card.ECardElement element;
+
 	[System.Serializable]
 	private class PreviewableCraftingMaterialRewardConfig : ConfigBase
 	{
+		public int quantity;
+		public float probability;
+		public CraftingMaterial.MaterialType materialType;
+		public Card.ECardRarity rarity;
+		public bool specificElement;
+		public Card.ECardElement element;
 	}
 
 	/// <summary>

@@ -18,9 +18,25 @@ public partial class PreviewableFeederCardReward : MonoBehaviour, IConfigResourc
 	}
 	//=========================================
 
+	[SerializeField] private ConfigId configId;
+
+	/// <summary>Give this exact feeder card rather than a random one of the rarity.</summary>
+	public bool giveSpecificCard;
+
+	public FeederCard card;
+
+	public Card.ECardRarity rarity;
+
+	public int quantity = 1;
+
 	[System.Serializable]
 	private class PreviewableFeederCardRewardConfig : ConfigBase
 	{
+		public Card.ECardRarity rarity;
+		public string card;
+		public int quantity;
+		public bool giveSpecificCard;
+
 		public PreviewableFeederCardRewardConfig() 
 		{ 
 			card = string.Empty; 

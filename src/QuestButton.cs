@@ -4,6 +4,20 @@ using UnityEngine.UI;
 
 public partial class QuestButton : MonoBehaviour
 {
+	/// <summary>The collect button, shown once the quest is complete.</summary>
+	public Button button;
+	public Image arrow;
+	public Image BG;
+	public Sprite normalSprite;
+	public Sprite completeSprite;
+	public Text title;
+	public Image icon;
+	public Image progress;
+	public GameObject newAlert;
+
+	private Quest quest;
+	private ActivationController Activation;
+
 	public Quest Quest
 	{
 		set

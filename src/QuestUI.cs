@@ -9,6 +9,74 @@ using UnityEngine.EventSystems;
 // Controls the Quest UI screen.
 public partial class QuestUI : Singleton<QuestUI>
 {
+	public GameObject ui;
+	public Button backButton;
+	public Button dimmerButton;
+	public Text windowTitle;
+	public Text loreText;
+
+	// Tabs and lists
+	public GameObject QuestsTab;
+	public GameObject AchievementTab;
+	public GameObject QuestRewardAlert;
+	public GameObject AchievementRewardAlert;
+	public GameObject questList;
+	public GameObject questListContainer;
+	public RectTransform questListScroll;
+	public GameObject questScrollBar;
+	public GameObject questButton;
+	public GameObject achievementsList;
+	public GameObject achievementButtonPrefab;
+
+	// Chapter header
+	public Text chapterTitle;
+	public GameObject chapterProgressContainer;
+	public Image chapterProgress;
+	public Text chapterProgressText;
+	public GameObject chapterRewardsPrefab;
+
+	// Quest details
+	public GameObject questDetails;
+	public Text title;
+	public Image icon;
+	public Text description;
+	public Text partyRequirement;
+	public RectTransform objectiveList;
+	public RectTransform objectiveListScrollRect;
+	public GameObject objectiveScrollBar;
+	public GameObject objectiveButton;
+	public Transform rewardsList;
+	public RewardCollection rewardCollection;
+
+	// Achievement details
+	public GameObject achievementDetails;
+	public Text AchievementTitle;
+	public Text AchievementDesc;
+	public Text AchievementProgress;
+	public Text AchievementReward;
+	public Image AchievementRewardIcon;
+	public Button AchievementCollectButton;
+	public Button AchievementGoButton;
+
+	// Rewards
+	public QuestRewardsReceivedUI rewardsReceivedUI;
+	public GameObject rewardTextContainer;
+	public Text rewardText;
+	public GameObject CelebrateEffect;
+
+	public StateMachine SM { get; private set; }
+
+	/// <summary>Set to open the screen as soon as nothing else blocks it.</summary>
+	public bool WantsToOpen { get; set; }
+
+	private ActivationController activation;
+	private Quest Quest;
+	private UIDesaturate backDesat;
+	private CanvasGroup questDetailsCanvas;
+	private float ChapterProgress;
+	private bool hidden;
+	private bool showingAchievements;
+
 	public QuestUI()
 	{
 		activation = new ActivationController();

@@ -4,6 +4,28 @@ using UnityEngine;
 
 public partial class RandomRewardSet : MonoBehaviour, IConfigResource
 {
+    /// <summary>
+    /// The kind of thing the server picks at random when this set is granted.
+    /// </summary>
+    public enum RewardSetType
+    {
+        EvolutionMaterial,
+        HeroRune,
+        HeroCrystal,
+        BoosterCard,
+        BattleCard
+    }
+
+    [SerializeField] private ConfigId configId;
+
+    public RewardSetType RewardSet;
+
+    /// <summary>Rarity of the picked item.</summary>
+    public Card.ECardRarity Rarity;
+
+    /// <summary>How many of the picked item one set gives.</summary>
+    public int Quantity = 1;
+
     public string Id
     {
         get
@@ -70,6 +92,9 @@ public partial class RandomRewardSet : MonoBehaviour, IConfigResource
 
     public partial class RandomRewardSetConfig : ConfigBase
     {
+        public RewardSetType rewardSet;
+        public Card.ECardRarity rarity;
+        public int quantity;
     }
     #endregion
 }

@@ -1,7 +1,20 @@
+using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 public partial class RankedRewardUI : MilestoneRewardUI
 {
+    /// <summary>How many players the tier covers.</summary>
+    public Text tierSize;
+
+    /// <summary>Elements shown only on the player's current tier.</summary>
+    public List<GameObject> onlyVisibleWhenCurrent = new List<GameObject>();
+
+    public UIDesaturate desaturate;
+
+    /// <summary>Whether this is the tier the player's rank falls in.</summary>
+    public bool isCurrent;
+
     public override void Populate()
     {
         RankedReward reward = (this.MilestoneReward as RankedReward);

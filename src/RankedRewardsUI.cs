@@ -10,6 +10,16 @@ using RectTransformUnity = UnityEngine.RectTransform;
 
 partial class RankedRewardsUI : MonoBehaviour
 {
+    public Button backButton;
+    public Text currentRank;
+    public Image rankIcon;
+    public Text unranked;
+    public GameObject milestonePrefab;
+    public RectTransformUnity milestoneContainer;
+    public RectTransformUnity milestoneContentContainer;
+    public ScrollRect scroll;
+    public RectTransformUnity frameRect;
+
     public List<RankedReward> Rewards { get; set; }
 
     private int Tier

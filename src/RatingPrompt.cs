@@ -1,7 +1,23 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 public partial class RatingPrompt : Singleton<RatingPrompt>
 {
+    public GameObject DialogBox;
+    public Text MentorText;
+    /// <summary>Shown while asking for a rating.</summary>
+    public GameObject RatingBanner;
+    /// <summary>Shown with the feedback field after a low rating.</summary>
+    public GameObject Spacer;
+    public GameObject ProvideFeedbackButton;
+    public InputField MessageText;
+    /// <summary>Where the dialog moves while the on-screen keyboard is up.</summary>
+    public Vector3 KeyboardOpenPos;
+
+    private ActivationController activation;
+    private bool GettingRating;
+    private bool Editing;
+
     /// <summary>
     /// Starts in rating mode, so the banner shows and the spacer and feedback button stay hidden
     /// until a low rating flips GettingRating.

@@ -3,6 +3,12 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public partial class RealtimeManager : MonoBehaviour {
+    private DateTime startTime;
+
+    private List<Action<int>> Items;
+
+    private int lastTransmittedSeconds;
+
     private void Awake() {
         startTime = DateTime.Now;
         Items = new List<Action<int>>();
@@ -56,6 +62,8 @@ public partial class RealtimeManager : MonoBehaviour {
     //-----
 
     private partial struct TimerItem {
+        public Action<int> updateFunc;
+
         public TimerItem(Action<int> update_func) {
             updateFunc = update_func;
         }

@@ -1,7 +1,16 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 public partial class RewardUI : MonoBehaviour, IOnDemandDisplayStatus
 {
+  public Image BG;
+  public Image icon;
+  public Text quantity;
+  public GameObject quantityContainer;
+  /// <summary>For flippable rewards: the face's canvas group and the card back.</summary>
+  public CanvasGroup FrontCanvas;
+  public GameObject Back;
+
   public bool isReadyToDisplay
   {
     get

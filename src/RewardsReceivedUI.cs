@@ -5,6 +5,38 @@ using System.Collections.Generic;
 
 public partial class RewardsReceivedUI : MonoBehaviour
 {
+  public Text title;
+  /// <summary>Parent of loose reward views; its children are cleared before each GenerateUI.</summary>
+  public GameObject rewards;
+  /// <summary>When set, GenerateUI fills this collection with every reward of the clients.</summary>
+  public RewardCollection ownRewardCollection;
+  public bool addBG = true;
+  /// <summary>Large panels lay the rewards out and reveal them one by one.</summary>
+  public bool large;
+  public Button dimmer;
+  public Button tapToContinue;
+
+  // Used by panels that reveal their rewards into rewardCollection themselves (quest rewards)
+  public RewardCollection rewardCollection;
+  public float RewardAppearTime = 0.3f;
+  public float PerRewardDelay = 0.2f;
+  public AudioClip RewardAudio;
+
+  // Fame bar of the quest reward panel
+  public Text FameLevel;
+  public Image FameLevlBar;
+  /// <summary>Fame, as a fractional level, before and after the rewards were given.</summary>
+  public float previousFame;
+  public float newFame;
+  protected int PreviousLevelI;
+
+  // Rewards read in GenerateUI and shown on the next Update while AddRewards is set
+  protected bool AddRewards;
+  protected Dictionary<Reward.RewardType, int> GenericRewards;
+  protected Dictionary<Card, int> CardRewards;
+  protected Dictionary<FeederCard, int> FeederCardRewards;
+  protected Dictionary<CraftingMaterial, int> CraftingMaterialRewards;
+
   /// <summary>
   /// Wraps a single client in a list so both overloads share one path.
   /// </summary>

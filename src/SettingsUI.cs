@@ -6,6 +6,57 @@ using System.Xml.Serialization;
 
 public partial class Settings : Singleton<Settings>
 {
+    public GameObject ui;
+
+    // Battle-only controls
+    public Button resume;
+    public Button quitDungeon;
+    public GameObject arenaPanel;
+    public Text arenaOpponentName;
+    public Button reportCheat;
+
+    // Sound and graphics
+    public Slider musicVolume;
+    public Slider masterVolume;
+    public Slider qualityLevel;
+    public Toggle powerSaveToggle;
+
+    // Accounts and content
+    public Button facebookButton;
+    public Button facebookSignOutButton;
+    public Button googlePlaySignInButton;
+    public Button googlePlaySignOutButton;
+    public Button achievementsButton;
+    public Button clearCacheButton;
+    public Button downloadAllButton;
+
+    // Debug options (kept hidden)
+    public Toggle soakTestToggle;
+    public Toggle useCollectionCardsToggle;
+
+    // Languages
+    public Button languagesButton;
+    public GameObject languagesPanel;
+    public Toggle english;
+    public Toggle french;
+    public Toggle german;
+    public Toggle italian;
+    public Toggle spanish;
+    public Toggle portuguese;
+    public Toggle turkish;
+    public Toggle russian;
+    public Toggle traditionalChinese;
+    public Toggle simplifiedChinese;
+    public Toggle korean;
+    public Toggle japanese;
+
+    private ActivationController activation;
+    private StateMachine sm;
+    private UIDesaturate quitDesat;
+    private bool powerSave;
+    /// <summary>The current arena opponent has been reported; the button hides.</summary>
+    private bool CheatReported;
+
     public Settings()
     {
         activation = new ActivationController();

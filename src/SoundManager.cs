@@ -2,6 +2,25 @@ using UnityEngine;
 
 public partial class SoundManager : Singleton<SoundManager>
 {
+    // Each value but None indexes Sounds; the order of the others is a guess.
+    public enum ESound
+    {
+        None = -1,
+        BUTTON_GENERIC,
+        CARD_FLIP,
+        CARD_GRAB,
+        CARD_DROP,
+        CARDS_APPEAR,
+        ATTACK_MISSED,
+        PERK_ACTIVATED,
+        TRAIT_READY,
+        TRAIT_ACTIVATED,
+        SPEECH_BUBBLE
+    }
+
+    // One clip per ESound value, in enum order.
+    public AudioClip[] Sounds;
+
     // Use this for initialization
     private void Start()
     {

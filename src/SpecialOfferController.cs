@@ -1,6 +1,13 @@
 using UnityEngine;
 
 public partial class SpecialOfferController : Singleton<SpecialOfferController> {
+	// Offer screens used when the offer has no screen of its own, by number of wildcards
+	public GameObject NormalSpecialOfferPrefab;
+	public GameObject OneWildcardSpecialOfferPrefab;
+	public GameObject TwoWildcardsSpecialOfferPrefab;
+
+	private GameObject CurrentSpecialOfferUI;
+
 	public bool IsActive () {
 		return (CurrentSpecialOfferUI != null);
 	}

@@ -5,6 +5,21 @@ using UnityEngine.UI;
 
 public partial class SpriteStreamer : MonoBehaviour, IOnDemandDisplayStatus
 {
+    private enum LoadingState
+    {
+        Unloaded,
+        Loading,
+        Loaded,
+        Unloading
+    }
+
+    [SerializeField]
+    private OnDemandSprite sprite;
+
+    private LoadingState loadingState;
+
+    private Image image;
+
     public OnDemandSprite Sprite
     {
         get

@@ -3,6 +3,24 @@ using UnityEngine.UI;
 
 public partial class SubscriptionUI : Singleton<SubscriptionUI>
 {
+	public GameObject ui;
+	public Button dimmerButton;
+	/// <summary>Shows the offer's gems and price.</summary>
+	public GemOfferButton offerButton;
+	public Text topText;
+	public Text bottomText;
+	public Text bonusDungeonKeys;
+	public Text gemsQuantity;
+	// Purchase state
+	public Button buyButton;
+	public Button noThanksButton;
+	// Collection state
+	public Button collectButton;
+	public Button renewButton;
+
+	private ActivationController activation;
+	private GemSubscriptionOffer SubscriptionToBuy;
+
 	public SubscriptionUI()
 	{
 		this.activation = new ActivationController();

@@ -10,6 +10,16 @@ using UnityEngine;
 /// </summary>
 public partial class SubscriptionsManager : Singleton<SubscriptionsManager>
 {
+    /// <summary>The player's active subscription, or null.</summary>
+    public GemSubscriptionOffer Subscription { get; private set; }
+
+    /// <summary>Whether the subscription's gems can be collected now.</summary>
+    public bool Collect { get; private set; }
+
+    public long SecondsToSubscriptionEnd { get; private set; }
+
+    public long SecondsToNextCollection { get; private set; }
+
     public void Initialise(Dictionary<string, object> values)
     {
         // A null "subscription" value means no active subscription, so Subscription is also left

@@ -1434,4 +1434,47 @@ public partial class
     {
         return false;
     }
+
+    /// <summary>
+    /// The phases of a round. Intro until the fight begins; then SelectingCards, Charging and
+    /// PerformingActions in turn; WaitingForReplacement while a new wave comes in; then the death
+    /// and celebration animations and the completion screen.
+    /// </summary>
+    public enum State
+    {
+        Invalid,
+        Intro,
+        SelectingCards,
+        Charging,
+        PerformingActions,
+        WaitingForReplacement,
+        WaitingForDeathAnimations,
+        WaitingForCelebrationAnimations,
+        CompletionScreen
+    }
+
+    private List<SynchronizedGameParticipant> CardPlayList;
+
+    private List<SynchronizedGameParticipant> ChargeList;
+
+    private List<SynchronizedGameParticipant> PerformActionList;
+
+    /// <summary>Measures one notch of time while charging; when full it sends OnFullyCharged here.</summary>
+    private TimeCharge Timer;
+
+    private Onboarding.ICardController OnboardingCardController;
+
+    /// <summary>True while the casts made at the start of a round are being performed.</summary>
+    private bool PerformingStartOfRoundActions;
+
+    /// <summary>Set when a notch passed while someone became ready to act; its notch effects run once the actions are done.</summary>
+    private bool NotchAdvanced;
+
+    /// <summary>
+    /// The number of the player's (faction 0) combatants waiting to pick a card.
+    /// </summary>
+    public int GetNumberOfCombatantsReadyToPlayCards()
+    {
+        return GetNumberOfCombatantsReadyToPlayCards(0);
+    }
 }

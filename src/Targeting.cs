@@ -78,7 +78,14 @@ public abstract partial class Targeting : MonoBehaviour , IConfigResource
 		Tags = new List<string>() ;		
 	}
 
-	protected partial class TargetingConfig : ConfigBase {}
+	protected partial class TargetingConfig : ConfigBase
+	{
+		public ETargetFaction targetFaction;
+		public ETargetMode targetMode;
+		public List<string> tags = new List<string>();
+		public int maxTargets;
+		public bool excludeSelf;
+	}
 
 	public bool IsSameType(Targeting rhs)
 	{
@@ -338,5 +345,91 @@ public abstract partial class Targeting : MonoBehaviour , IConfigResource
 	public void ClearCachedTargets()
 	{
 		CachedTargetList = null;
+	}
+
+	// The first value is the caster's own side: a boss's passive buffs with faction 0 are
+	// reapplied to the minions it summons.
+	public enum ETargetFaction
+	{
+		Ally,
+		Enemy,
+		Allied = Ally,
+		Friendly = Ally
+	}
+
+	public enum ETargetMode
+	{
+		Single,
+		Multi,
+		Self,
+		Random,
+		Splash
+	}
+
+	/// <summary>
+	/// Element names as the targeting code knows them: None is a card with no element of its own.
+	/// </summary>
+	public static class EElement
+	{
+		public const Card.ECardElement None = Card.ECardElement.None;
+	}
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public ETargetFaction TargetFaction = ETargetFaction.Enemy;
+
+	public ETargetMode TargetMode = ETargetMode.Single;
+
+	public List<string> Tags = new List<string>();
+
+	/// <summary>Zero or less means no cap.</summary>
+	public int MaxTargets = -1;
+
+	public bool ExcludeSelf;
+
+	/// <summary>A random targeting synced with another takes that one's pick instead of rolling its own.</summary>
+	public Targeting SyncWith;
+
+	public Combatant Caster { get; set; }
+
+	protected List<GameObject> CachedTargetList;
+
+	public virtual void ApplyConfigPatches()
+	{
+		if (ConfigPatchManager.Instance != null)
+		{
+			ConfigPatchManager.Instance.ApplyConfigPatches<TargetingConfig>(this, false);
+		}
+	}
+
+	/// <summary>
+	/// The objects this targeting applies its effect to, cached until ClearCachedTargets. The
+	/// base class targets combatants: a synced random targeting shares SyncWith's pick, otherwise
+	/// the candidates are filtered by tag and capped at MaxTargets at random.
+	/// </summary>
+	public virtual List<GameObject> GetTargets()
+	{
+		if (CachedTargetList != null)
+		{
+			return CachedTargetList;
+		}
+
+		if (!NotSynchronised())
+		{
+			CachedTargetList = SyncWith.GetTargets();
+			return CachedTargetList;
+		}
+
+		CachedTargetList = GetCombatantTargets().FindAll(x => CategoryMatch(x));
+		if (MaxTargets > 0)
+		{
+			while (CachedTargetList.Count > MaxTargets)
+			{
+				CachedTargetList.RemoveAt(Random.Range(0, CachedTargetList.Count));
+			}
+		}
+
+		return CachedTargetList;
 	}
 }

@@ -5,6 +5,12 @@ using AdvancedInspector;
 
 public partial class TextTag : MonoBehaviour
 {
+    // The localisation key.
+    [SerializeField]
+    private string _Tag;
+
+    private bool initialised;
+
     /// <summary>
     /// Localise the Tag
     /// </summary>

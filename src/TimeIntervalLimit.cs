@@ -4,6 +4,18 @@ using UnityEngine;
 
 public partial class TimeIntervalLimit : MonoBehaviour, IConfigResource, ISerializationCallbackReceiver
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	// How many times something may happen within each interval.
+	public int limit;
+
+	[SerializeField]
+	private double intervalSeconds;
+
+	[NonSerialized]
+	public TimeSpan interval;
+
 	/// <summary>
 	/// The interval is held as a double of seconds for serialization and turned back into a
 	/// TimeSpan after loading.
@@ -61,5 +73,9 @@ public partial class TimeIntervalLimit : MonoBehaviour, IConfigResource, ISerial
 	{
 	}
 
-	private partial class TimeIntervalLimitConfig : ConfigBase {}
+	private partial class TimeIntervalLimitConfig : ConfigBase
+	{
+		public double intervalSeconds;
+		public int limit;
+	}
 }

@@ -6,6 +6,28 @@ using UnityEngine.UI;
 // a resource that becomes available in certain time window
 public abstract partial class TimedResource : MonoBehaviour, IConfigResource, ISerializationCallbackReceiver
 {
+    [SerializeField]
+    private ConfigId configId;
+
+    public bool hasStartDate;
+
+    public bool hasEndDate;
+
+    // Milliseconds since 1970-01-01, kept in step with startDate and endDate.
+    [SerializeField]
+    private double start;
+
+    [SerializeField]
+    private double end;
+
+    [NonSerialized]
+    public DateTime startDate;
+
+    [NonSerialized]
+    public DateTime endDate;
+
+    public abstract void ApplyConfigPatches();
+
     private bool HasStartDate()
     {
         return hasStartDate;
@@ -117,5 +139,7 @@ public abstract partial class TimedResource : MonoBehaviour, IConfigResource, IS
 
     protected class TimedResourceConfig : ConfigBase
     {
+        public long start;
+        public long end;
     }
 }

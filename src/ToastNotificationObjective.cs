@@ -5,6 +5,19 @@ using System;
 
 public partial class ToastNotificationObjective : ToastNotificationBase
 {
+    public Text Description;
+    /// <summary>Bar and count, hidden for plain-text toasts.</summary>
+    public GameObject ProgressElements;
+    public Image Progress;
+    public Text ProgressText;
+
+    /// <summary>The objective whose progress is shown, or null for a plain-text toast.</summary>
+    public ObjectiveBase Objective { get; private set; }
+
+    private bool doShowProgress;
+    private float DisplayValue;
+    private float TargetValue;
+
     public ToastNotificationObjective()
     {
         doShowProgress = true;

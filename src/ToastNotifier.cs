@@ -5,6 +5,22 @@ using UnityEngine.UI;
 
 public partial class ToastNotifier : MonoBehaviour
 {
+    /// <summary>The notifier of the loaded screen, or null.</summary>
+    public static ToastNotifier Instance { get; private set; }
+
+    /// <summary>A ToastNotificationObjective prefab.</summary>
+    public GameObject toastPrefab;
+
+    /// <summary>Show one toast at a time instead of stacking them.</summary>
+    public bool OneAtATime;
+
+    /// <summary>Vertical gap between stacked toasts.</summary>
+    public float Padding = 10f;
+
+    public bool PopFromRight;
+
+    private List<ToastNotificationBase> Messages;
+
     void Awake()
     {
         Instance = this;

@@ -27,6 +27,20 @@ public partial class TouchCamera : MonoBehaviour
 
     public Collider DefaultCameraBounds;
 
+    // Named camera presets (for example "MapZoomIn", "DungeonZoomOut").
+    public CameraOverrideDictionary CameraOverrides = new CameraOverrideDictionary();
+
+    // Fraction of the drag momentum kept each frame after the finger lifts.
+    public float friction = 0.9f;
+    // How far past the bounds a drag may pull the camera before it stops moving.
+    public float maxDistOutsideBounds = 5f;
+    // Per-frame fraction of the way back into the bounds.
+    public float stayInBoundsForce = 0.1f;
+
+    private Vector3 inertia;
+    private Vector2?[] oldTouchPositions = new Vector2?[2];
+    private Vector3? oldRaycastPosition;
+
     private Collider ActiveCameraBounds;
 
     private static List<RaycastResult> tempRaycastResults = new List<RaycastResult>();

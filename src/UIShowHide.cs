@@ -4,6 +4,40 @@ using AdvancedInspector;
 
 public partial class UIShowHide : MonoBehaviour
 {
+	public enum EState
+	{
+		Hidden,
+		Appearing,
+		Showing,
+		Disappearing
+	}
+
+	public EState InitialState = EState.Hidden;
+
+	// Position offsets are fractions of the panel size, from its anchored position.
+	[SerializeField] private bool usePosition = true;
+	public Vector2 ShowingPosNormalized = Vector2.zero;
+	public Vector2 HiddenPosNormalized = new Vector2(0f, -1f);
+	public iTween.EaseType ShowPositionEaseType = iTween.EaseType.easeOutBack;
+	public iTween.EaseType HidePositionEaseType = iTween.EaseType.easeInCubic;
+
+	[SerializeField] private bool useScale;
+	public Vector3 ShowingScale = Vector3.one;
+	public Vector3 HiddenScale = Vector3.zero;
+	public iTween.EaseType ShowScaleEaseType = iTween.EaseType.easeOutBack;
+	public iTween.EaseType HideScaleEaseType = iTween.EaseType.easeInCubic;
+
+	public float TransitionTime = 0.3f;
+	public float ShowDelay;
+	// Fades the CanvasGroup, if there is one, along with the transition.
+	public bool FadeWhenHidden = true;
+
+	private bool Initialised;
+	private EState State = EState.Hidden;
+	private RectTransform rt;
+	private Vector2 AnchorPos;
+	private CanvasGroup Fader;
+
 	private bool UsePosition()
 	{
 		return usePosition;

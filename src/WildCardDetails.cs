@@ -2,6 +2,12 @@ using UnityEngine;
 
 public partial class WildCardDetails : MonoBehaviour
 {
+	public Transform wildcardLocation;
+	public UnityEngine.UI.Text titleText;
+	public UnityEngine.UI.Text descriptionText;
+	public UnityEngine.UI.Button tapToContinue;
+
+	private Wildcard card;
 	
 	public Wildcard Card
 	{

@@ -2,6 +2,17 @@ using UnityEngine;
 
 public partial class Wildcard : MonoBehaviour, IConfigResource
 {
+  [SerializeField]
+  private ConfigId configId;
+
+  /// <summary>
+  /// A wildcard stands in for any one card of its rarity when evolving or crafting.
+  /// </summary>
+  public Card.ECardRarity rarity;
+  public int saleGoldAmount;
+  public string title;
+  public OnDemandSprite sprite;
+
   public void GetConfig(ref ConfigBase configBase)
   {
     // Create the config if we need to.
@@ -66,5 +77,7 @@ public partial class Wildcard : MonoBehaviour, IConfigResource
   
   protected partial class WildcardConfig : ConfigBase
   {
+    public Card.ECardRarity rarity;
+    public int saleGoldAmount;
   }
 }

@@ -1,7 +1,20 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 public partial class WildcardButton : MonoBehaviour, IOnDemandDisplayStatus
 {
+    public Text title;
+    public Image image;
+    public CanvasGroup canvas;
+    public CanvasGroup FrontCanvas;
+    public GameObject Back;
+    public GameObject amountLeft;
+    public GameObject selected;
+    public Button removeButton;
+
+    private Wildcard card;
+    private SpriteStreamer streamer;
+
     public bool isReadyToDisplay { get { return streamer != null && streamer.isReadyToDisplay; } }
     
     public Wildcard Card {

@@ -5,8 +5,22 @@ namespace Onboarding
 {
     public partial class ElementalFirstDungeon : OnboardingStep, IOverrideDeck, IModifyPlayerCapabilities, ICardController
         {
+            private DungeonSequence dungeonSequence;
+            private Dungeon dungeon;
+            // The fixed deck the player fights this first battle with.
+            private List<GameObject> deck = new List<GameObject>();
+
+            // The card given as this dungeon's reward.
+            public Card RewardCard;
+            public GameObject amethystIntroBackground;
+            private GameObject amethystIntroBackgroundInstance;
+
             private partial class ElementalFirstDungeonConfig : OnboardingStepConfig
             {
+                public string dungeonSequence;
+                public string dungeon;
+                public List<string> deck;
+
                 /// <summary>
                 /// Start with an empty deck list so a config with no cards saves an empty list
                 /// rather than null.

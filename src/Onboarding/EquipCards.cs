@@ -8,8 +8,18 @@ namespace Onboarding
 {
 	public partial class EquipCards : OnboardingStep
 	{
+		// Cards the player is led to put into and take out of the deck.
+		public List<Card> swapIn = new List<Card>();
+		public List<Card> swapOut = new List<Card>();
+		// The quest whose objective this step walks through.
+		public Quest equipCardsQuest;
+
 		protected partial class EquipCardsConfig : OnboardingStepConfig
 		{
+			public List<string> swapIn;
+			public List<string> swapOut;
+			public string equipCardsQuestId;
+
 			/// <summary>
 			/// Both lists start empty so GetConfig can append ids straight away and a config with
 			/// no cards still serialises as empty lists.

@@ -8,9 +8,16 @@ namespace Onboarding
 	/// </summary>
 	public class HireBree : OnboardingStep, IDisableMapItems, IOverrideTavernHeroes
 	{
+		// The only hero the tavern offers during this step.
+		public Archetype ForcedArchetype;
+		public Quest hireBreeQuest;
+		public GameObject GodRayPrefab;
+		private GameObject GodRay;
+
 		protected class HireBreeConfig : OnboardingStepConfig
 		{
-			
+			public string forcedArchetype;
+			public string hireBreeQuestId;
 		}
 
 		/// <summary>

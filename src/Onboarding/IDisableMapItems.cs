@@ -7,6 +7,6 @@ namespace Onboarding
 	/// </summary>
 	public interface IDisableMapItems
 	{
-		bool IsDisabled(MapLocation location);
+		bool IsDisabled(FrontEnd.MapLocation location);
 	}
 }

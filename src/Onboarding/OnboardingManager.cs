@@ -26,7 +26,48 @@ namespace Onboarding
 		[Serializable]
 		public class SkipData
 		{
+			// Steps marked complete and dungeons given full stars when the training ground is
+			// skipped.
+			public List<OnboardingStep> steps = new List<OnboardingStep>();
+			public List<DungeonBase> dungeons = new List<DungeonBase>();
 		}
+
+		[SerializeField]
+		private ConfigId configId;
+
+		[SerializeField]
+		private List<OnboardingStep> steps = new List<OnboardingStep>();
+		[SerializeField]
+		private List<OnboardingStep> unlockedSteps = new List<OnboardingStep>();
+		[SerializeField]
+		private DungeonBase dungeonToAllowRating;
+		[SerializeField]
+		private int numArchetypesToAllowRating;
+
+		public List<Archetype> SkipArchetypes = new List<Archetype>();
+		public List<DungeonBase> SkipDungeons = new List<DungeonBase>();
+		[SerializeField]
+		private SkipData trainingGroundSkip = new SkipData();
+
+		// Narrator presentation, indexed by OnboardingStep.ENarrator.
+		public string[] NarratorName;
+		public Color[] NarratorTextColor;
+		public Color[] NarratorBodyTextColor;
+		public Color[] NarratorBubbleTint;
+		public Sprite[] NarratorIcon;
+		public Sprite[] NarratorIconSmall;
+		public Sprite[] NarratorBanner;
+		public int[] CharacterHorizontalOffset;
+
+		public GameObject ConversationUIPrefab;
+		public GameObject HighlightPrefab;
+
+		public ConversationUI ActiveConversation { get; set; }
+		public OnboardingMessageUI ActiveMessage { get; set; }
+
+		private Dictionary<string, GameObject> PooledUIObjects;
+		private List<OnboardingStep> activeSteps;
+		private Dictionary<string, OnboardingString> activeStrings;
 
 		public OnboardingManager()
 		{
@@ -134,6 +175,11 @@ namespace Onboarding
 
 		private partial class OnboardingManagerConfig : ConfigBase
         {
+			public List<string> steps;
+			public List<string> unlockedSteps;
+			public string dungeonToAllowRatingId;
+			public int numArchetypesToAllowRating;
+
 			public OnboardingManagerConfig()
 			{
                 steps = new List<string>();

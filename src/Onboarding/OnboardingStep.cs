@@ -8,23 +8,74 @@ namespace Onboarding
 	[AdvancedInspector.AdvancedInspector(InspectDefaultItems = true)]
 	public abstract partial class OnboardingStep : MonoBehaviour, IConfigResource
 	{
+		// The order is a guess: the narrator value only indexes the OnboardingManager's (and
+		// ConversationUI's) parallel narrator arrays, which are filled in the same order.
+		public enum ENarrator
+		{
+			Amethyst,
+			Bree,
+			Brom,
+			Monty
+		}
+
 		[Serializable]
 		public class SubStepAnalytics
 		{
-
+			// The state whose entry completes this sub-step.
+			public string stateName;
+			public string eventName;
 		}
 
 		[Serializable]
 		public class OnboardingMessage
 		{
-
+			public OnboardingMessageUI UIPrefab;
+			public ENarrator Narrator;
+			public string BodyText;
+			public bool LetterBox;
+			public bool OkButton = true;
+			public bool UseDimmer = true;
+			public bool ChainNextMessage;
+			public List<GameObject> ExtraUIElements = new List<GameObject>();
+			// Zero keeps the prefab's width and position.
+			public float OverrideWidth;
+			public Vector2 OverridePos;
 		}
 
 		[Serializable]
 		public class ConversationList
 		{
-
+			public List<ConversationUI.Item> Items = new List<ConversationUI.Item>();
+			public bool ExplicitClose;
 		}
+
+		[SerializeField]
+		private ConfigId configId;
+
+		public List<OnboardingStep> FollowOnSteps = new List<OnboardingStep>();
+		public List<OnboardingStep> MustAlsoCompleteSteps = new List<OnboardingStep>();
+		public OnboardingStep requiredActiveStep;
+		public bool analyticsStep;
+		public string tutorialType;
+		public string tutorialDescription;
+		public bool isFinal;
+
+		public List<SubStepAnalytics> subSteps = new List<SubStepAnalytics>();
+		public List<OnboardingMessage> Messages = new List<OnboardingMessage>();
+		public List<ConversationList> Converstations = new List<ConversationList>();
+		public OnboardingManager.OnboardingStringDictionary Strings;
+
+		protected StateMachine SM;
+		protected int CurrentMessage;
+		protected int CurrentConversation;
+		protected GameObject UIElementInstance;
+		protected OnboardingMessageUI OnboardingMessageUIInstance;
+		protected GameObject Highlighter;
+
+		/// <summary>
+		/// Passes an onboarding event to this step; true when the step handled it.
+		/// </summary>
+		public abstract bool SendEvent(string e);
 
 		public bool IsShowingOnboardingMessage()
 		{
@@ -375,6 +426,11 @@ namespace Onboarding
 			return Messages.Count > 0 && !(CurrentMessage+1 > Messages.Count);
 		}
 
+		protected OnboardingMessageUI CreateNextMessageUI()
+		{
+			return CreateNextMessageUI(null);
+		}
+
 		protected OnboardingMessageUI CreateNextMessageUI(Action on_click_ok)
 		{
 			// Post-increment shows the message at CurrentMessage and then advances it, so
@@ -627,6 +683,14 @@ namespace Onboarding
 
         protected partial class OnboardingStepConfig: ConfigBase
 		{
+            public List<string> followOnSteps;
+            public List<string> mustAlsoCompleteSteps;
+            public string requiredActiveStep;
+            public bool analyticsStep;
+            public string tutorialType;
+            public string tutorialDescription;
+            public bool isFinal;
+
             public OnboardingStepConfig()
             {
                 // Both lists start empty so GetConfig can add to them without a null check.

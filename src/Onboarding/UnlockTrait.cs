@@ -7,8 +7,15 @@ namespace Onboarding
 {
     public partial class UnlockTrait : OnboardingStep, IOverrideTavernHeroes, IDisableMapItems
     {
+        // The hero whose trait the player is led to unlock.
+        public Archetype ForcedArchetype;
+        public Quest unlockQuest;
+
         protected partial class UnlockTraitConfig : OnboardingStepConfig
         {
+            public string forcedArchetype;
+            public string unlockQuestId;
+
             public UnlockTraitConfig()
             {
             }

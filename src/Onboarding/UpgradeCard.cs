@@ -6,8 +6,28 @@ namespace Onboarding
 {
 	public partial class UpgradeCard : OnboardingStep, IDisableMapItems
 	{
+		// The value is the index of the message shown for it; Intro and Invalid show none.
+		private enum EMessageState
+		{
+			Invalid = -1,
+			Intro = 0,
+			TapCard = 1,
+			ChooseFeeders = 2
+		}
+
+		// The card the player is led to upgrade, with which feeder card, once this dungeon is won.
+		public Card forceUpgradeCard;
+		public FeederCard feederCardToUse;
+		public Dungeon dungeonToHaveCompleted;
+
+		private EMessageState CurrentMessageState = EMessageState.Invalid;
+
 		protected partial class UpgradeCardConfig : global::Onboarding.OnboardingStep.OnboardingStepConfig
 		{
+			public string forceUpgradeCard;
+			public string feederCardToUse;
+			public string dungeonToHaveCompleted;
+
 			public UpgradeCardConfig()
 			{
 				forceUpgradeCard = string.Empty;

@@ -105,6 +105,7 @@ namespace GameServer
             Route("POST", "/v1/player/configpatch", r => { ReceivedConfigPatches.Add(r.Json ?? new JValue(r.Body)); return ApiReply.Json(new JObject()); });
             Route("POST", "/v1/check/log", r => { ReceivedLogs.Add(r.Json ?? new JValue(r.Body)); return ApiReply.Json(new JObject()); });
             Route("POST", "/v1/packet/execute", ExecutePackets);
+            Route("POST", "/v1/player/login", Login);
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
@@ -153,6 +154,37 @@ namespace GameServer
             }
         }
 
+        /// <summary>The current session's key: a new one at each login.</summary>
+        public string SessionKey { get; private set; }
+
+        public int SessionNumber { get; private set; }
+
+        public string PlayerId
+        {
+            get { return (string)PlayerState["id"] ?? "player-1"; }
+        }
+
+        // ---- v1/player/login ----
+
+        /// <summary>
+        /// Form fields device_id and version: starts a session for the one player and hands out its
+        /// data: {"player", "sessionKey", "sessionNumber", "playerData"}.
+        /// </summary>
+        private ApiReply Login(ApiRequest r)
+        {
+            if (string.IsNullOrEmpty(r.Form?["device_id"]))
+                return ApiReply.Error(400, "expected device_id");
+            SessionKey = Guid.NewGuid().ToString("N");
+            SessionNumber++;
+            return ApiReply.Json(new JObject
+            {
+                ["player"] = PlayerId,
+                ["sessionKey"] = SessionKey,
+                ["sessionNumber"] = SessionNumber,
+                ["playerData"] = PlayerState,
+            });
+        }
+
         // ---- v1/packet/execute ----
 
         private ApiReply ExecutePackets(ApiRequest r)
@@ -160,6 +192,8 @@ namespace GameServer
             JObject payload = r.Json as JObject;
             if (payload == null || !(payload["packets"] is JArray packets))
                 return ApiReply.Error(400, "expected {player, sessionKey, packets}");
+            if (SessionKey == null || (string)payload["sessionKey"] != SessionKey || (string)payload["player"] != PlayerId)
+                return ApiReply.Error(401, "not logged in");
 
             var reply = new JObject();
             foreach (JToken token in packets)

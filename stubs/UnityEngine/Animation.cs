@@ -50,29 +50,19 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         int m_FullPath;
-        int m_Name;
         float m_NormalizedTime;
         float m_Length;
 
-        internal AnimatorStateInfo(int fullPath, int shortName, float normalizedTime, float length)
+        internal AnimatorStateInfo(int fullPath, float normalizedTime, float length)
         {
             m_FullPath = fullPath;
-            m_Name = shortName;
             m_NormalizedTime = normalizedTime;
             m_Length = length;
         }
 
         public int fullPathHash { get { return m_FullPath; } }
-        public int shortNameHash { get { return m_Name; } }
         public float normalizedTime { get { return m_NormalizedTime; } }
         public float length { get { return m_Length; } }
-
-        /// <summary>Whether the state has that name, given as a full path ("Layer.State") or a short name.</summary>
-        public bool IsName(string name)
-        {
-            int h = Animator.StringToHash(name);
-            return h == m_FullPath || h == m_Name;
-        }
     }
 
     public struct AnimatorTransitionInfo
@@ -89,7 +79,7 @@ namespace UnityEngine
 
     public class AnimationClip : Object
     {
-        public AnimationClip()
+        internal AnimationClip()
         {
             name = "";
         }
@@ -106,7 +96,6 @@ namespace UnityEngine
         sealed class LayerState
         {
             internal int fullPathHash;
-            internal int shortNameHash;
             internal float normalizedTime;
         }
 
@@ -190,17 +179,10 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
         public void SetFloat(int id, float value) { FindOrAdd(id, AnimatorControllerParameterType.Float).floatValue = value; }
-        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
         public float GetFloat(int id) { return Find(id)?.floatValue ?? 0f; }
 
-        public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
-        public void SetInteger(int id, int value) { FindOrAdd(id, AnimatorControllerParameterType.Int).intValue = value; }
-        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
         public int GetInteger(int id) { return Find(id)?.intValue ?? 0; }
 
-        public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
-        public void SetBool(int id, bool value) { FindOrAdd(id, AnimatorControllerParameterType.Bool).boolValue = value; }
-        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
         public bool GetBool(int id) { return Find(id)?.boolValue ?? false; }
 
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
@@ -255,9 +237,7 @@ namespace UnityEngine
             LayerState state = Layer(layer, true);
             int dot = stateName.LastIndexOf('.');
             string fullPath = dot >= 0 ? stateName : GetLayerName(layers.IndexOf(state)) + "." + stateName;
-            string shortName = dot >= 0 ? stateName.Substring(dot + 1) : stateName;
             state.fullPathHash = StringToHash(fullPath);
-            state.shortNameHash = StringToHash(shortName);
             state.normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
         }
 
@@ -275,7 +255,6 @@ namespace UnityEngine
             }
             LayerState state = Layer(layer, true);
             state.fullPathHash = stateNameHash;
-            state.shortNameHash = stateNameHash;
             state.normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
         }
 
@@ -288,7 +267,7 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             LayerState state = Layer(layerIndex, false);
-            return state == null ? default(AnimatorStateInfo) : new AnimatorStateInfo(state.fullPathHash, state.shortNameHash, state.normalizedTime, 0f);
+            return state == null ? default(AnimatorStateInfo) : new AnimatorStateInfo(state.fullPathHash, state.normalizedTime, 0f);
         }
 
         /// <summary>Nothing is ever in transition, so there is no next state.</summary>
@@ -324,12 +303,6 @@ namespace UnityEngine
         float m_Time;
         float m_Value;
 
-        public Keyframe(float time, float value)
-        {
-            m_Time = time;
-            m_Value = value;
-        }
-
         public float time { get { return m_Time; } set { m_Time = value; } }
         public float value { get { return m_Value; } set { m_Value = value; } }
     }
@@ -340,14 +313,9 @@ namespace UnityEngine
     {
         [SerializeField] Keyframe[] m_Curve;
 
-        public AnimationCurve()
+        internal AnimationCurve()
         {
             m_Curve = new Keyframe[0];
-        }
-
-        public AnimationCurve(params Keyframe[] keys)
-        {
-            this.keys = keys;
         }
 
         /// <summary>A copy of the keys, in time order.</summary>
@@ -399,7 +367,7 @@ namespace UnityEngine
     /// <summary>An event placed on an animation clip; the engine passes it to the named method.</summary>
     public sealed class AnimationEvent
     {
-        public AnimationEvent()
+        internal AnimationEvent()
         {
             functionName = "";
             stringParameter = "";

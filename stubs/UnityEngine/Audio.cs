@@ -14,9 +14,13 @@ namespace UnityEngine
             set { m_audioClip = value; }
         }
 
+        public bool loop { get; set; }
+
+        public float volume { get; set; } = 1f;
+
         public bool isPlaying
         {
-            get { return playing && Time.time < endTime; }
+            get { return playing && (loop || Time.time < endTime); }
         }
 
         public void Play()

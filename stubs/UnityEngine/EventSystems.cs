@@ -35,11 +35,6 @@ namespace UnityEngine.EventSystems
         {
             m_Used = false;
         }
-
-        public virtual void Use()
-        {
-            m_Used = true;
-        }
     }
 
     public class BaseEventData : AbstractEventData
@@ -58,7 +53,6 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public GameObject pointerDrag { get; set; }
-        public GameObject pointerPress { get; set; }
 
         /// <summary>Always null: every canvas is a screen-space overlay, where screen and world points agree.</summary>
         public Camera pressEventCamera

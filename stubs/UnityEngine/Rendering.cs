@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -13,14 +13,13 @@ namespace UnityEngine
 
     /// <summary>
     /// A renderer keeps its materials. As in Unity, reading material or materials gives this renderer
-    /// its own copies of shared materials (once), and sharedMaterial leaves them shared.
+    /// its own copies of shared materials (once).
     /// </summary>
     public class Renderer : Component
     {
         [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
         [SerializeField] string m_SortingLayerName = "Default";
-        [SerializeField] int m_SortingOrder;
         [SerializeField] ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
         [SerializeField] bool m_ReceiveShadows = true;
         [SerializeField] bool m_UseLightProbes = true;
@@ -65,28 +64,10 @@ namespace UnityEngine
             }
         }
 
-        public Material sharedMaterial
-        {
-            get { return m_Materials.Length == 0 ? null : m_Materials[0]; }
-            set { SetSlot0(value); }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get { return (Material[])m_Materials.Clone(); }
-            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
-        }
-
         public string sortingLayerName
         {
             get { return m_SortingLayerName; }
             set { m_SortingLayerName = value; }
-        }
-
-        public int sortingOrder
-        {
-            get { return m_SortingOrder; }
-            set { m_SortingOrder = value; }
         }
 
         public ShadowCastingMode shadowCastingMode
@@ -151,11 +132,6 @@ namespace UnityEngine
         {
             blendShapeWeights[index] = value;
         }
-
-        public float GetBlendShapeWeight(int index)
-        {
-            return blendShapeWeights.TryGetValue(index, out float w) ? w : 0f;
-        }
     }
 
     /// <summary>A line renderer keeps its points and widths (SetPosition past the end adds points).</summary>
@@ -164,12 +140,6 @@ namespace UnityEngine
         [SerializeField] Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         [SerializeField] float m_StartWidth = 1f;
         [SerializeField] float m_EndWidth = 1f;
-
-        public int positionCount
-        {
-            get { return m_Positions.Length; }
-            set { System.Array.Resize(ref m_Positions, Mathf.Max(0, value)); }
-        }
 
         public void SetPosition(int index, Vector3 position)
         {
@@ -197,12 +167,6 @@ namespace UnityEngine
     {
         [SerializeField] Mesh m_Mesh;
         Mesh ownMesh;
-
-        public Mesh sharedMesh
-        {
-            get { return m_Mesh; }
-            set { m_Mesh = value; }
-        }
 
         public Mesh mesh
         {
@@ -239,11 +203,6 @@ namespace UnityEngine
     {
         [SerializeField] bool m_PlayOnAwake = true;
         bool playing;
-
-        public bool isPlaying
-        {
-            get { return playing; }
-        }
 
         public bool isStopped
         {
@@ -320,7 +279,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         [SerializeField] Color m_BackGroundColor = new Color(0.192156866f, 0.3019608f, 0.4745098f, 0f);
-        [SerializeField] bool m_Orthographic;
         [SerializeField] float m_OrthographicSize = 5f;
         [SerializeField] float m_FieldOfView = 60f;
         [SerializeField] float m_NearClipPlane = 0.3f;
@@ -350,28 +308,10 @@ namespace UnityEngine
             set { m_BackGroundColor = value; }
         }
 
-        public bool orthographic
-        {
-            get { return m_Orthographic; }
-            set { m_Orthographic = value; }
-        }
-
         public float orthographicSize
         {
             get { return m_OrthographicSize; }
             set { m_OrthographicSize = value; }
-        }
-
-        public float fieldOfView
-        {
-            get { return m_FieldOfView; }
-            set { m_FieldOfView = value; }
-        }
-
-        public float nearClipPlane
-        {
-            get { return m_NearClipPlane; }
-            set { m_NearClipPlane = value; }
         }
 
         /// <summary>Where on the screen the camera draws, in pixels; the whole screen unless set.</summary>
@@ -402,11 +342,6 @@ namespace UnityEngine
             float ny = r.height > 0f ? (pos.y - r.y) / r.height * 2f - 1f : 0f;
             Transform t = transform;
             Quaternion rot = t.rotation;
-            if (m_Orthographic)
-            {
-                Vector3 local = new Vector3(nx * m_OrthographicSize * aspect, ny * m_OrthographicSize, m_NearClipPlane);
-                return new Ray(t.position + rot * local, rot * Vector3.forward);
-            }
             float tanHalf = Mathf.Tan(m_FieldOfView * 0.5f * Mathf.Deg2Rad);
             Vector3 dir = new Vector3(nx * tanHalf * aspect, ny * tanHalf, 1f);
             return new Ray(t.position + rot * (dir * m_NearClipPlane), rot * dir);
@@ -431,7 +366,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
 
     /// <summary>The scene's fog and ambient light settings, kept and not drawn.</summary>
     public static class RenderSettings

@@ -170,6 +170,7 @@ namespace UnityEngine
 
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { return Values.TryGetValue(key, out object v) && !(v is string) ? Convert.ToInt32(v) : defaultValue; }
+        public static string GetString(string key, string defaultValue) { return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static float GetFloat(string key) { return Values.TryGetValue(key, out object v) && !(v is string) ? Convert.ToSingle(v) : 0f; }
 
         public static void SetInt(string key, int value) { Values[key] = value; }
@@ -203,7 +204,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        None = 0, Return = 13, Escape = 27,
         UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276
     }
 

@@ -433,7 +433,6 @@ namespace UnityEngine.UI
 
         [SerializeField] float m_MinValue;
         [SerializeField] float m_MaxValue = 1f;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] protected float m_Value;
         SliderEvent m_OnValueChanged = new SliderEvent();
 
@@ -470,32 +469,15 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool wholeNumbers
-        {
-            get { return m_WholeNumbers; }
-            set
-            {
-                if (m_WholeNumbers != value)
-                {
-                    m_WholeNumbers = value;
-                    Set(m_Value);
-                }
-            }
-        }
-
         public virtual float value
         {
-            get { return m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; }
+            get { return m_Value; }
             set { Set(value); }
         }
 
         void Set(float input)
         {
             float clamped = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers)
-            {
-                clamped = Mathf.Round(clamped);
-            }
             if (m_Value == clamped)
             {
                 return;
@@ -733,32 +715,20 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
 
         public class OnChangeEvent : UnityEvent<string>
-        {
-        }
-
-        public class SubmitEvent : UnityEvent<string>
         {
         }
 
         [SerializeField] protected string m_Text = string.Empty;
         [SerializeField] LineType m_LineType = LineType.SingleLine;
         OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        SubmitEvent m_OnEndEdit = new SubmitEvent();
 
         public OnChangeEvent onValueChanged
         {
             get { return m_OnValueChanged; }
             set { m_OnValueChanged = value; }
-        }
-
-        /// <summary>Kept for listeners; there is no keyboard editing, so nothing ends an edit.</summary>
-        public SubmitEvent onEndEdit
-        {
-            get { return m_OnEndEdit; }
-            set { m_OnEndEdit = value; }
         }
 
         public LineType lineType

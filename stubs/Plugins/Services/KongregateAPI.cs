@@ -1,6 +1,8 @@
 // Stand-in for the publisher's SDK (Kongregate), the analytics, stats and account-window service,
 // which is not rebuilt: there are no analytics resources (so no A/B tests or analytics patches),
-// purchases and stats are dropped, and the Kongregate window never opens. No network.
+// purchases and stats are dropped, the Kongregate window never opens, and the player is never
+// signed in (a guest, user id 0). Analytics events are kept in memory, as the SDK would queue them
+// for upload; nothing is uploaded. No network.
 using System.Collections.Generic;
 
 public class KongregateAPI
@@ -18,6 +20,8 @@ public class KongregateAPI
 
     public KongregateStats Stats { get; } = new KongregateStats();
 
+    public KongregateServices Services { get; } = new KongregateServices();
+
     public class KongregateAnalytics
     {
         /// <summary>The analytics resources as a JSON array of names: none.</summary>
@@ -33,6 +37,30 @@ public class KongregateAPI
 
         public void FinishPurchase(string resultCode, string transactionId, Dictionary<string, object> gameFields, string dataSignature)
         {
+        }
+
+        /// <summary>The events handed over, oldest first (the last thousand).</summary>
+        public List<KeyValuePair<string, Dictionary<string, object>>> Events { get; } = new List<KeyValuePair<string, Dictionary<string, object>>>();
+
+        public void AddEvent(string name, Dictionary<string, object> fields)
+        {
+            lock (Events)
+            {
+                Events.Add(new KeyValuePair<string, Dictionary<string, object>>(name, fields));
+                if (Events.Count > 1000)
+                {
+                    Events.RemoveAt(0);
+                }
+            }
+        }
+    }
+
+    public class KongregateServices
+    {
+        /// <summary>The signed-in Kongregate user's id; 0 for a guest, which the player always is.</summary>
+        public long GetUserId()
+        {
+            return 0;
         }
     }
 

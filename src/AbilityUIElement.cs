@@ -1,0 +1,2 @@
+// SKELETON
+public class AbilityUIElement : UnityEngine.MonoBehaviour { }

@@ -1,0 +1,2 @@
+// SKELETON
+public class Catacombs : Singleton<Catacombs> { }

@@ -1,0 +1,2 @@
+// SKELETON
+public class DungeonCompletionUI : UnityEngine.MonoBehaviour { }

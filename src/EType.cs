@@ -1,0 +1,1 @@
+public enum EType { Location, NormalDungeon, EliteDungeon, EpicDungeon }

@@ -1,0 +1,1 @@
+public enum EventObjectManagementAction { None, Create, Destroy, Replace }

@@ -1,0 +1,6 @@
+public class GuildWar
+{
+    public class GuildWarGuildMemberScore { }
+    public class GuildWarParticipant { }
+    public class GuildWarArchetypeRequest { }
+}

@@ -1,0 +1,2 @@
+// SKELETON
+public class PlayerProfileUI : Singleton<PlayerProfileUI> { }

@@ -1,0 +1,2 @@
+// SKELETON
+public class ProgressEvents : Singleton<ProgressEvents> { }

@@ -1,0 +1,2 @@
+// SKELETON
+public class RecurrenceAvailability : UnityEngine.MonoBehaviour { }

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class RewardContainer : MonoBehaviour, IConfigResource
+{
+	public string Id { get { return null; } } public void GetConfig(ref ConfigBase o) {} public void LoadConfig(object o) {} public void ResetId() {}
+}
