@@ -4,6 +4,7 @@ public partial class AccuracyModifier : CardEffectLevelUpBase
 {
     protected partial class AccuracyModifierConfig : CardEffectLevelUpBaseConfig
     {
+        public AccuracyModifier.EMode mode;
     }
 
     public override void GetConfig(ref ConfigBase o)
@@ -89,4 +90,13 @@ public partial class AccuracyModifier : CardEffectLevelUpBase
 	{
 		return LevelUpData.ComputeLevelValue(level).ToString();
 	}
+
+    // "Descrease" is the name the game's data uses.
+    public enum EMode
+    {
+        Increase,
+        Descrease
+    }
+
+    public EMode Mode = EMode.Increase;
 }

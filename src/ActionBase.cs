@@ -1,4 +1,4 @@
-using System.Collections;
+﻿using System.Collections;
 using System.Collections.Generic;
 using System.Xml.XPath;
 using UnityEngine;
@@ -777,7 +777,9 @@ public partial class ActionBase : MonoBehaviour
         Charged,
         PerformingAction,
         ShutingDown,
-        CleaningUp
+        CleaningUp,
+        // Cleaned-up actions return to Inactive, which is what the sequencer waits for.
+        Finished = Inactive
     }
 
     public virtual void Update()
@@ -1778,4 +1780,83 @@ public partial class ActionBase : MonoBehaviour
         }
     }
 
+
+    // Names of the standard props the editor helpers add.
+    public const string ImpactTargetProp = "ImpactTarget";
+    public const string ImpactWeaponProp = "ImpactWeapon";
+    public const string ProjectileName = "Projectile";
+
+    [Serializable]
+    public class PropDictionary : UDictionary<string, Prop> { }
+
+    [Serializable]
+    public class EventDictionary : UDictionary<string, string> { }
+
+    /// <summary>The objects this action spawns, by name: particles, impacts, projectiles.</summary>
+    public PropDictionary Props = new PropDictionary();
+
+    /// <summary>Action events (key) that fire the card sequencer's action triggers (value).</summary>
+    public EventDictionary CustomEvents = new EventDictionary();
+
+    /// <summary>Events re-sent as other events, optionally after a delay.</summary>
+    public List<EventRouteItem> EventRouting = new List<EventRouteItem>();
+
+    /// <summary>Camera shots the action can blend to with "CustomCamera BlendIn n".</summary>
+    public List<CustomCameraBundle> CustomCameras = new List<CustomCameraBundle>();
+
+    /// <summary>Shake strength over normalised time, played by the "CameraShake length" event.</summary>
+    public AnimationCurve CameraShake;
+
+    /// <summary>Blend value for the limit-break camera's attack animation.</summary>
+    public float CameraAttackAnim;
+
+    public bool ForceMelee;
+
+    public bool CloneProjectileWeapon;
+
+    public bool AllowImpactIfMiss;
+
+    public bool AllowImpactIfBlocked;
+
+    public bool ControlLights;
+
+    public float LightsFadeOutStartTime;
+
+    public float LightsFadeOutLength;
+
+    public float LightsFadeInStartTime;
+
+    public float LightsFadeInLength;
+
+    public bool ControlEnvTheme;
+
+    public float EnvThemeFadeOutStartTime;
+
+    public float EnvThemeFadeOutLength;
+
+    public float EnvThemeFadeInStartTime;
+
+    public float EnvThemeFadeInLength;
+
+    public Performer Performer { get; private set; }
+
+    public Card Card { get; set; }
+
+    private State _CurrentState = State.Inactive;
+
+    private List<Performer> targetList = new List<Performer>();
+
+    private List<ParticleProjectile> ActiveProjectiles = new List<ParticleProjectile>();
+
+    private Animator CameraAnim;
+
+    private static readonly int CameraCelebrateStateID = Animator.StringToHash("Base Layer.Celebrate");
+
+    private bool IsSplash;
+
+    private bool HasBreached;
+
+    private int FrameCount;
+
+    private int RunningCoroutines;
 }

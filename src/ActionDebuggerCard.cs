@@ -1,2 +1,28 @@
 using UnityEngine;
-public class ActionDebuggerCard : MonoBehaviour { }
+using UnityEngine.UI;
+
+/// <summary>One card in an action debugger panel's card list; clicking it picks the card to play.</summary>
+public class ActionDebuggerCard : MonoBehaviour
+{
+	public Text Title;
+
+	public Button Button;
+
+	public Card Card { get; private set; }
+
+	public void SetCard(Card card, ActionDebuggerCharacter owner)
+	{
+		Card = card;
+		if (Title && card)
+		{
+			Title.text = card.Title.Localise();
+		}
+
+		Button button = Button ? Button : GetComponent<Button>();
+		if (button)
+		{
+			button.onClick.RemoveAllListeners();
+			button.onClick.AddListener(() => owner.SetSelectedCard(card));
+		}
+	}
+}

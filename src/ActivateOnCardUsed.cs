@@ -42,4 +42,7 @@ public partial class ActivateOnCardUsed : CardEffectBase {
         if(ConfigPatchManager.Instance != null)                
             ConfigPatchManager.Instance.ApplyConfigPatches<ActivateOnCardUsedConfig>(this);
     }
+
+    /// <summary>The effect (kept disabled until then) applied each time the owner uses a card.</summary>
+    public CardEffectBase Target;
 }

@@ -6,6 +6,8 @@ public partial class ActivationCondition : CardEffectBase {
 
     private partial class ActivationConditionConfig : CardEffectBaseConfig
     {
+        public bool allTargets;
+        public List<string> mustHaveTags = new List<string>();
     }
 
     public override void GetConfig(ref ConfigBase o)
@@ -65,4 +67,10 @@ public partial class ActivationCondition : CardEffectBase {
         }
         return base.IsValidTarget(target, ref text_tag, card);
     }
+
+    /// <summary>When set, every target must pass, or the effect applies to none.</summary>
+    public bool AllTargets;
+
+    /// <summary>Tags an active effect on the target must all carry.</summary>
+    public List<string> MustHaveTags = new List<string>();
 }

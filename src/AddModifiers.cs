@@ -6,6 +6,7 @@ using System.Linq;
 public partial class AddModifiers : CardEffectBase, AdvancedInspector.IDataChanged {
     protected partial class AddModifiersConfig : CardEffectBaseConfig
     {
+        public List<string> modifierTypes = new List<string>();
     }
 
     public event AdvancedInspector.GenericEventHandler OnDataChanged;
@@ -81,4 +82,10 @@ public partial class AddModifiers : CardEffectBase, AdvancedInspector.IDataChang
 
         return result;
     }
+
+    /// <summary>The tags this effect adds, rebuilt by UpdateModifiers.</summary>
+    public List<string> Modifiers = new List<string>();
+
+    /// <summary>The effect's own buff types, whose tags follow those passed in.</summary>
+    public List<BuffType> ModifierTypes = new List<BuffType>();
 }

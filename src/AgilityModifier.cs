@@ -8,6 +8,7 @@ public partial class AgilityModifier : CardEffectLevelUpBase
 
     protected partial class AgilityModifierConfig : CardEffectLevelUpBaseConfig
     {
+        public AgilityModifier.EMode mode;
     }
 
     public override void GetConfig(ref ConfigBase o)
@@ -60,4 +61,13 @@ public partial class AgilityModifier : CardEffectLevelUpBase
         // Reports the computed value for the given level.
         return LevelUpData.ComputeLevelValue(level).ToString();
     }
+
+    // "Descrease" is the name the game's data uses (as for AccuracyModifier).
+    public enum EMode
+    {
+        Increase,
+        Descrease
+    }
+
+    public EMode Mode = EMode.Increase;
 }

@@ -96,6 +96,7 @@ public partial class Archetype : TimedResource, IConfigResource
     public List<Card.ECardElement> elements = new List<Card.ECardElement>();
 
     public Sprite archetypeIcon;
+    public Sprite archetypeBodyIcon;
     public Sprite achetypeBanner;
     public Sprite limitBreakChargeFill;
     public Color textColor = Color.white;

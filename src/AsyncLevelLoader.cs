@@ -350,7 +350,7 @@ public class AsyncLevelLoader : Singleton<AsyncLevelLoader>
     /// </summary>
     private void GetItemsToLoad(ref HashSet<IOnDemandReference> items_to_load)
     {
-        Dungeon dungeon = Singleton<DungeonFlow>.Instance.Dungeon;
+        DungeonBase dungeon = Singleton<DungeonFlow>.Instance.Dungeon;
         foreach (Combatant c in dungeon.GetCombatantPrefabs())
         {
             this.GetItemsToLoad(c, ref items_to_load);

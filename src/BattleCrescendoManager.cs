@@ -8,10 +8,15 @@ public partial class BattleCrescendoManager : Singleton<BattleCrescendoManager>,
     [Serializable]
     public partial class AbilityLevelAtTurn
     {
+        /// <summary>From this game turn on, the crescendo ability has AbilityLevel.</summary>
+        public int GameTurn;
+        public int AbilityLevel;
     }
     
     partial class BattleCrescendoManagerConfig : ConfigBase
     {
+        public List<AbilityLevelAtTurn> abilityLevelsAtTurn = new List<AbilityLevelAtTurn>();
+        public string crescendoBuffId;
     }
 
     public bool IsValidGameMode(DungeonFlow.EGameMode gameMode)
@@ -170,4 +175,13 @@ public partial class BattleCrescendoManager : Singleton<BattleCrescendoManager>,
             ConfigPatchManager.Instance.ApplyConfigPatches<BattleCrescendoManagerConfig>(this, false);
         }
     }
+
+    /// <summary>The levels the crescendo buff reaches as the battle's turns go by.</summary>
+    public List<AbilityLevelAtTurn> AbilityLevelsAtTurns = new List<AbilityLevelAtTurn>();
+
+    /// <summary>The ability every combatant gets in the modes that use the crescendo.</summary>
+    public ArchetypeAbility CrescendoBuff;
+
+    [SerializeField]
+    private ConfigId configId;
 }

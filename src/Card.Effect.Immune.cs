@@ -35,6 +35,7 @@ public class Immune : CardEffectBase
 
     private class ImmuneConfig : CardEffectBaseConfig
     {
+        public Card.ECardEffect[] immuneTo;
     }
 
     public override string GetEffectInfo(Targeting targeting, int level, bool active, bool maxed_out = false)
@@ -98,4 +99,7 @@ public class Immune : CardEffectBase
             return base.GetEffectInfo(targeting, level, active, maxed_out);
         }
     }
+
+    /// <summary>The status effects the character can't be given while this lasts.</summary>
+    public Card.ECardEffect[] ImmuneToEffects = new Card.ECardEffect[0];
 }

@@ -2059,8 +2059,8 @@ public partial class Card : EffectTarget, IConfigResource, ICardFeeder {
 	}
 
 	// Neutral is index 0 of ElementSprites (left out of the element tint cycle) and the five
-	// elements follow; the order of the five is a guess. None and the upper-case spellings name
-	// the same "no element" value.
+	// elements follow; the order of the five is a guess. All (a boss of every element) has no
+	// sprite of its own. None and the upper-case spellings name the same "no element" value.
 	public enum ECardElement
 	{
 		Neutral,
@@ -2069,6 +2069,7 @@ public partial class Card : EffectTarget, IConfigResource, ICardFeeder {
 		Air,
 		Spirit,
 		Water,
+		All,
 		None = Neutral,
 		NEUTRAL = Neutral,
 		NONE = Neutral

@@ -640,7 +640,7 @@ public partial class CardButton : MonoBehaviour, IOnDemandDisplayStatus
     {
         if (Card != null)
         {
-            if (cardImageLoadingState == LoadingState.Unloaded)
+            if (cardImageLoadingState == LoadingState.Loading)
             {
                 if (!Card.OnDemandIconImage.IsNull)
                 {

@@ -541,4 +541,48 @@ public partial class CardButtonMovement : MonoBehaviour, IPointerClickHandler, I
     {
         // this has been overriden by the above 2 functions.
     }
+
+    /// <summary>The card follows the pointer while dragged; otherwise a line is drawn from it.</summary>
+    public bool MoveCard = true;
+
+    /// <summary>How much pointer movement tilts the dragged card.</summary>
+    public float MovementToRotation = 0.1f;
+
+    private Card Card;
+
+    private Combatant Combatant;
+
+    /// <summary>Set while a press turned into a drag, so its release does not open the card's info.</summary>
+    private bool Dragged;
+
+    /// <summary>The card being dragged (this card's object while a drag is on).</summary>
+    private GameObject group;
+
+    private Transform CachedParent;
+
+    private Vector2 movement;
+
+    private Vector2 previous_pos;
+
+    /// <summary>Where the card was grabbed, relative to its middle; eased to zero while dragging.</summary>
+    private Vector2 FingerOffset;
+
+    private Vector3 FingerPos;
+
+    private Targeting PrimaryTargetingEffect;
+
+    /// <summary>The combatant panel the card is held over.</summary>
+    private CombatantUI Target;
+
+    private List<Combatant> CurrentTargets;
+
+    private Vector3 GroupTargetPos;
+
+    private GameObject TargetGroupEffect;
+
+    private List<GameObject> TargetIndividualEffects;
+
+    private List<InfoItemTargeting> TargetInfo;
+
+    private ParticleTargetHoming TargetingParticles;
 }

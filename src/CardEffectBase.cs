@@ -932,7 +932,7 @@ public abstract partial class CardEffectBase : EvolutionTarget, IConfigResource
 
 	private Combatant AffectedCombatant;
 
-	private bool applied;
+	protected bool applied;
 
 	protected ParticleSystemAutoDestroy StatusEffect { get; private set; }
 
@@ -951,5 +951,11 @@ public abstract partial class CardEffectBase : EvolutionTarget, IConfigResource
 		{
 			ConfigPatchManager.Instance.ApplyConfigPatches<CardEffectBaseConfig>(this, false);
 		}
+	}
+
+	/// <summary>The effect's description for a card that is not in play.</summary>
+	public string GetEffectInfo(Targeting targeting, int level)
+	{
+		return GetEffectInfo(targeting, level, false);
 	}
 }

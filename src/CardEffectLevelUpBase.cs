@@ -5,6 +5,7 @@ public abstract partial class CardEffectLevelUpBase : CardEffectBase, ICardLevel
 {
 	protected partial class CardEffectLevelUpBaseConfig : CardEffectBaseConfig
 	{
+		public LevelUpDataWithBaseIntValue levelUpData;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -63,4 +64,10 @@ public abstract partial class CardEffectLevelUpBase : CardEffectBase, ICardLevel
 	{
 		return LevelUpData.ComputeLevelValue(level).ToString();
 	}
+
+	/// <summary>How the effect's value grows with level.</summary>
+	public LevelUpDataWithBaseIntValue LevelUpData = new LevelUpDataWithBaseIntValue();
+
+	/// <summary>The effect's value at the level last computed.</summary>
+	public int Value;
 }

@@ -43,7 +43,7 @@ public partial class CardManagement : Singleton<CardManagement>
 
     public bool CardWasScrolled { get; set; }
 
-    private StateMachine SM;
+    public StateMachine SM { get; private set; }
 
     private Sorting currentSorting = Sorting.New;
     private string stateBeforeDetails = string.Empty;

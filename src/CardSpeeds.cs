@@ -38,6 +38,9 @@ public partial class CardSpeeds : Singleton<CardSpeeds>, IConfigResource
         {
 
         }
+
+        public List<CardSpeedEntry> speeds = new List<CardSpeedEntry>();
+        public float secondsPerNotch;
     }
     #endregion
 
@@ -132,4 +135,13 @@ public partial class CardSpeeds : Singleton<CardSpeeds>, IConfigResource
         Debug.LogError("Unknown card speed \"" + card.CardSpeed + "\" in card \"" + card.name + "\"");
         return Color.white;
     }
+
+    /// <summary>The speeds a card can have and what each costs.</summary>
+    public List<CardSpeedEntry> Speeds;
+
+    /// <summary>Seconds one notch of charging lasts at normal pace.</summary>
+    public float SecondsPerNotch = 2f;
+
+    [SerializeField]
+    private ConfigId configId;
 }

@@ -287,6 +287,32 @@ public partial class CardStatsModifier : CardEffectBase, AdvancedInspector.IData
 
     protected class CardStatsModifierConfig : CardEffectBase.CardEffectBaseConfig
     {
-
+        public float percentageValue;
+        public int absoluteValue;
+        public bool useAbsoluteValue;
+        public List<string> modifierTypes = new List<string>();
+        public LevelUpData levelUpData;
     }
+
+    /// <summary>Percent the card's stats change by, e.g. 25 for +25%.</summary>
+    public float PercentageValue;
+
+    /// <summary>Flat amount the card's stats change by, used when UseAbsoluteValue is set.</summary>
+    public int AbsoluteValue;
+
+    public bool UseAbsoluteValue;
+
+    /// <summary>The effect's own buff types, whose tags follow those passed to UpdateModifiers.</summary>
+    public List<BuffType> BuffTypes = new List<BuffType>();
+
+    /// <summary>Tags of the card stats this applies to; empty applies to all.</summary>
+    public List<string> ModifierTypes = new List<string>();
+
+    public LevelUpData levelUpData = new LevelUpData();
+
+    [SerializeField]
+    private float _Factor;
+
+    [SerializeField]
+    private int _Value;
 }

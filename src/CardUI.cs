@@ -311,5 +311,52 @@ public partial class CardUI : MonoBehaviour
 			}
 			this.ActivationAmount = Mathf.Clamp01(this.ActivationAmount);
 		}
+
+		public Transform Container;
+
+		public Image Icon;
+
+		public Image Banner;
+
+		public Text Title;
+
+		public Combatant Combatant { get; private set; }
+
+		public CombatantAI AI { get; private set; }
+
+		public UIDesaturate Saturation { get; private set; }
+
+		/// <summary>0 while the hero waits, 1 while it is the one to play.</summary>
+		public float ActivationAmount { get; private set; }
 	}
+
+	/// <summary>Where the panel slides to while no cards are shown.</summary>
+	public Vector3 OffscreenPos = new Vector3(0f, -600f, 0f);
+
+	public Image BoardContainer;
+
+	public GameObject SingleHeroElemets;
+
+	public GameObject TwoHeroElemets;
+
+	public HeroEntry SingleHeroUI;
+
+	public HeroEntry[] TwoHeroUI = new HeroEntry[2];
+
+	/// <summary>Switches which hero plays (or which AI the controls show).</summary>
+	public Button SwitchHeroButton;
+
+	/// <summary>Shown while heroes auto-play: the AI's settings.</summary>
+	public GameObject AIControls;
+
+	public Toggle AutoUseTrait;
+
+	public Slider AgressionSlider;
+
+	private UIDesaturate SwitchHeroButtonDesaturate;
+
+	private bool SinglePlayer;
+
+	/// <summary>The auto-playing hero whose settings the AI controls show.</summary>
+	private CombatantAI SelectedAI;
 }

@@ -82,5 +82,14 @@ public partial class CardUsageCharge : Charge
         }
     }
 
-    private partial class CardUsageChargeConfig : ChargeConfig { }
+    private partial class CardUsageChargeConfig : ChargeConfig {
+        public List<string> cardTypes = new List<string>();
+    }
+
+    /// <summary>The kinds of card whose use charges this; none charges on every card.</summary>
+    public List<BuffType> cardTypes = new List<BuffType>();
+
+    /// <summary>The tags of cardTypes, rebuilt by UpdateModifiers.</summary>
+    [SerializeField]
+    private List<string> cardTypeTags = new List<string>();
 }

@@ -313,4 +313,12 @@ public partial class CombatantAI : MonoBehaviour {
 
         return ret;
     }
+
+    public Combatant Combatant { get; private set; }
+
+    /// <summary>The AI's opinion of each card in its hand.</summary>
+    private Dictionary< Card, CardScore > CardScores = new Dictionary< Card, CardScore >();
+
+    /// <summary>Seconds spent thinking about the current pick.</summary>
+    private float ThinkingTime;
 }

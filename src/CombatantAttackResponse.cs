@@ -293,5 +293,35 @@ public partial class CombatantAttackResponse : CardEffectBase
         public CombatantAttackResponseConfig()
         {
         }
+
+        public CombatantAttackResponse.EMode mode;
+        public string triggeredEffectID;
+        public List<string> modifierTypes = new List<string>();
     }
+
+    /// <summary>What the response reacts to: being struck, or an enemy coming close (a melee attack).</summary>
+    public enum EMode
+    {
+        OnAttacked,
+        OnCentreBreached
+    }
+
+    public EMode Mode = EMode.OnAttacked;
+
+    /// <summary>The effect (on the same card) copied onto the attacker.</summary>
+    public CardEffectBase TriggeredEffect;
+
+    /// <summary>When set, this response ends with that effect (see CardSequencer).</summary>
+    public CardEffectBase LinkLifetimeToEffect;
+
+    /// <summary>Particles shown at the defender when the response fires.</summary>
+    public GameObject ParticleEffectPrefab;
+
+    /// <summary>The effect's own buff types, whose tags follow those passed to UpdateModifiers.</summary>
+    public List<BuffType> BuffTypes = new List<BuffType>();
+
+    /// <summary>Tags of the attacks this responds to; empty responds to all.</summary>
+    public List<string> ModifierTypes = new List<string>();
+
+    private HashSet<Combatant> AlreadyAttacked = new HashSet<Combatant>();
 }

@@ -494,7 +494,7 @@ public partial class CombatantCardUI : AnimationStateManager
         bool LimitBreakCharge = false;
         float TimeUntilLimitBreakCharged = 0f;
         int RemainingCharge = 0;
-        float num3 = this.Combatant.GetLimitBreakCharge(out LimitBreakCharge, out TimeUntilLimitBreakCharged, out RemainingCharge);
+        float num3 = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge, ref TimeUntilLimitBreakCharged, ref RemainingCharge);
 		// The charging effect plays while the target charge leads the displayed fill by more than
 		// 0.01, that is, while the meter is still climbing.
 		if (num3 > this.LimitBreakChargeFill.fillAmount + 0.01f)
@@ -620,7 +620,7 @@ public partial class CombatantCardUI : AnimationStateManager
 			bool LimitBreakCharge2 = false;
 			float TimeUntilLimitBreakCharged2 = 0f;
 			int RemainingCharge2 = 0;
-			float num4 = this.Combatant.GetLimitBreakCharge(out LimitBreakCharge2, out TimeUntilLimitBreakCharged2, out RemainingCharge2);
+			float num4 = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge2, ref TimeUntilLimitBreakCharged2, ref RemainingCharge2);
 			if ((bool)LimitBreakChargeFill)
 			{
 				if (LimitBreakCharge2)
@@ -884,5 +884,97 @@ public partial class CombatantCardUI : AnimationStateManager
 				UnityEngine.Object.Destroy(CardUI);
 			}
 		}
+
+		/// <summary>The slot's object in the card list, its placeholder image, and the object the card sits under.</summary>
+		public GameObject SlotContainer;
+
+		public GameObject EmptyImage;
+
+		public GameObject Slot;
+
+		/// <summary>The card shown in the slot; null while the slot is free.</summary>
+		public CardButton CardUI;
+
+		/// <summary>A slot kept for the limit break card.</summary>
+		public bool LimitBreak;
+
+		/// <summary>How fast the card settles into the slot, relative to the others.</summary>
+		public float SpeedModifier;
 	}
+
+	/// <summary>Where the hand is, when it moves by tweens rather than by an animator.</summary>
+	public enum State
+	{
+		Inactive,
+		Hidden,
+		Appearing,
+		Showing,
+		Hiding
+	}
+
+	/// <summary>The hero whose hand this is.</summary>
+	public Combatant Combatant;
+
+	/// <summary>The card being dragged out of this hand, if any (one at a time).</summary>
+	public Card DraggedCard { get; set; }
+
+	public GameObject CardPrefab;
+
+	public GameObject CardSlotPrefab;
+
+	public GameObject CardList;
+
+	public GameObject Board;
+
+	public GameObject BoardBG;
+
+	public GameObject HeroInfo;
+
+	public Image HeroIcon;
+
+	public Text PlayerName;
+
+	public Button SwitchHeroButton;
+
+	public AudioSource ShowHideAudio;
+
+	public GameObject LimitBreakContainer;
+
+	public GameObject LimitBreakContent;
+
+	public Button LimitBreakButton;
+
+	public Image LimitBreakBanner;
+
+	public Text LimitBreakName;
+
+	public Image LimitBreakChargeFill;
+
+	public Image LimitBreakChargeFillDesat;
+
+	public Text LimitBreakChargeText;
+
+	public GameObject LimitBreakChargingPrefab;
+
+	public GameObject LimitBreakChargedPrefab;
+
+	public GameObject LimitActivateParticlePrefab;
+
+	public List<CardSlot> CardSlots = new List<CardSlot>();
+
+	private CanvasGroup CardListCG;
+
+	private ParticleSystemAutoDestroy LimitBreakChargingParticles;
+
+	private ParticleSystemAutoDestroy LimitBreakChargedParticles;
+
+	private Vector3 HeroInfoDefaultPos;
+
+	private Vector3 LimitBreakInfoDefaultPos;
+
+	private Vector3 BoardBGDefaultPos;
+
+	private int IdleStateID;
+
+	private int HiddenStateID;
 }

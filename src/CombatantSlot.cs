@@ -46,4 +46,10 @@ public partial class CombatantSlot : GenericSlot {
 		// Free only if unoccupied and no combatant is casting into it.
 		return base.IsFree() && (CombatantCastingInto == null);
 	}
+
+	/// <summary>A combatant summoning into this slot, holding it until the summon arrives.</summary>
+	[System.NonSerialized]
+	public Combatant CombatantCastingInto;
+
+	private List<TotemSlot> TotemSlots = new List<TotemSlot>();
 }

@@ -93,5 +93,16 @@ public partial class CreateFloatyText : CardEffectBase
         public CreateFloatyTextConfig()
         {
         }
+
+        public bool onTarget;
+        public string text;
     }
+
+    /// <summary>Localisation key of the text to float.</summary>
+    public string Text = string.Empty;
+
+    /// <summary>Over the target rather than over the card's owner.</summary>
+    public bool OnTarget;
+
+    public Color TextColor;
 }

@@ -19,7 +19,8 @@ public partial class DailyQuestsUI : Singleton<DailyQuestsUI>
 	public ScrollRect scrollRect;
 	public GameObject questButtonPrefab;
 	public GameObject rewardsLayout;
-	public QuestRewardsReceivedUI rewardsReceived;
+	/// <summary>The quest rewards panel (a QuestRewardsReceivedUI, which animates the fame bar).</summary>
+	public RewardsReceivedUI rewardsReceived;
 	public GameObject celebrateEffect;
 
 	private StateMachine _SM;

@@ -157,5 +157,16 @@ public partial class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
         public DealBaseDamagePercentageConfig()
         {
         }
+
+        public float percentage;
     }
+
+    /// <summary>Percent of the base damage this deals, e.g. 50 for half.</summary>
+    public float Percentage = 100f;
+
+    /// <summary>The damage effect on the same card this is a percentage of; let go once its value is locked in.</summary>
+    public DealDamage BaseDamage;
+
+    /// <summary>The base damage taken when the card was used or locked in.</summary>
+    private int CachedAmount;
 }

@@ -18,6 +18,7 @@ public partial class DealDamage : DealDamageBase, ICardLevelUp
 			: base()
 		{
 		}
+		public int damage;
 	};
 
 	/// <summary>
@@ -294,4 +295,13 @@ public partial class DealDamage : DealDamageBase, ICardLevelUp
     }
 
     #endregion
+
+	/// <summary>Damage dealt at the card's current level, as a positive number.</summary>
+	public int Damage;
+
+	/// <summary>The configured damage before levels and evolutions.</summary>
+	private int BaseDamage;
+
+	/// <summary>Percentage-based damage effects that follow this one's damage.</summary>
+	private List<DealBaseDamagePercentage> damageChangeNotifies;
 }

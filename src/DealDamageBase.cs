@@ -14,6 +14,7 @@ public abstract partial class DealDamageBase : HealthModifier
             : base()
         {
         }
+        public Card.ECardDamageType damageType;
     }
 
     protected DealDamageBase()
@@ -275,4 +276,10 @@ public abstract partial class DealDamageBase : HealthModifier
 
         return base.GetEffectInfo( targeting, level, active );
     }
+
+    /// <summary>The kind of attack; its name is one of the damage's tags.</summary>
+    public CardEffectBase.EAttackType AttackType = CardEffectBase.EAttackType.None;
+
+    /// <summary>Pierce, shield smash and perfect shot damage behave specially.</summary>
+    public Card.ECardDamageType damageType = Card.ECardDamageType.Normal;
 }

@@ -69,4 +69,7 @@ public class DestroyCard : DisableCard
     {
 
     }
+
+    /// <summary>Seconds of the fade-out so far.</summary>
+    private float DestructionProgress;
 }

@@ -33,4 +33,7 @@ public class DisableCard : CardEffectBase
     {
 
     }
+
+    /// <summary>The card the effect acts on, found when it is applied.</summary>
+    protected Card TargetCard;
 }

@@ -102,6 +102,18 @@ public abstract partial class DungeonBase : MonoBehaviour, IConfigResource
 		return overrideScene;
 	}
 
+	/// <summary>
+	/// The scene the dungeon is fought in: its own when it overrides its location's.
+	/// </summary>
+	public string GetSceneName(DungeonSequence sequence)
+	{
+		if (OverrideScene() || sequence == null)
+		{
+			return sceneName;
+		}
+		return sequence.sceneName;
+	}
+
 	private bool OverrideEnvironmentTheme()
     {
 		return overrideEnvironmentTheme;

@@ -33,6 +33,8 @@ public class DungeonSequence : MonoBehaviour, IConfigResource
 	public bool lockHighestDifficulty;
 	public bool useOwnColour;
 	public Color colour = Color.white;
+	// The location's map label shows no stars.
+	public bool stepClose;
 
 	private class DungeonSequenceConfig : ConfigBase
 	{
@@ -44,6 +46,7 @@ public class DungeonSequence : MonoBehaviour, IConfigResource
 		public bool lockHighestDifficulty;
 		public bool useOwnColour;
 		public float[] colour;
+		public bool stepClose;
 	}
 
 	public string Id
@@ -77,6 +80,7 @@ public class DungeonSequence : MonoBehaviour, IConfigResource
 		c.lockHighestDifficulty = lockHighestDifficulty;
 		c.useOwnColour = useOwnColour;
 		c.colour = new float[] { colour.r, colour.g, colour.b, colour.a };
+		c.stepClose = stepClose;
 	}
 
 	public void LoadConfig(object o)
@@ -89,6 +93,7 @@ public class DungeonSequence : MonoBehaviour, IConfigResource
 		amethystSequence = c.amethystSequence;
 		lockHighestDifficulty = c.lockHighestDifficulty;
 		useOwnColour = c.useOwnColour;
+		stepClose = c.stepClose;
 		if (c.colour != null && c.colour.Length == 4)
 		{
 			colour = new Color(c.colour[0], c.colour[1], c.colour[2], c.colour[3]);

@@ -1,1 +1,10 @@
-public enum EType { Location, NormalDungeon, EliteDungeon, EpicDungeon }
+/// <summary>
+/// What a star objective counts stars of: a whole location, or dungeons of one difficulty.
+/// </summary>
+public enum EType
+{
+	Location,
+	NormalDungeon,
+	EliteDungeon,
+	EpicDungeon
+}

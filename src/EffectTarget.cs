@@ -66,4 +66,12 @@ public abstract partial class EffectTarget : MonoBehaviour {
 		}
 		return _Effects.Contains(g);
 	}
+	/// <summary>The effects on this target only, without those of its parent.</summary>
+	public List<T> GetActiveEffectsOfType<T>() where T : CardEffectBase {
+		return GetActiveEffectsOfType<T>(false);
+	}
+	/// <summary>The target whose effects also count for this one, e.g. a card's owner.</summary>
+	[System.NonSerialized]
+	public EffectTarget ParentEffectTarget;
+	private List<GameObject> _Effects = new List<GameObject>();
 }

@@ -32,6 +32,13 @@ public partial class EvolutionUI : Singleton<EvolutionUI>
 	private Dictionary<EvolutionTarget, Dictionary<string, int>> materialQuantities;
 	private Dictionary<string, int> materialQuantitiesUsed;
 	private CardButton cardButton;
+
+	/// <summary>
+	/// The card's top value and perk chance from before the last evolution, for comparison with
+	/// the evolved card.
+	/// </summary>
+	public int PreviousMaxValue { get; private set; }
+	public int PreviousPerkTriggerChance { get; private set; }
 	private GameObject instancedUpgradeFX;
 
 	public GameObject ui;

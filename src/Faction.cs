@@ -16,4 +16,8 @@ public class Faction : EffectTarget
         base.OnEffectRemoved(effect);
         Debug.Log("Faction OnEffectRemoved " + effect);
     }
+
+    // Faction numbers as combatants carry them.
+    public const int Player = 0;
+    public const int Enemy = 1;
 }

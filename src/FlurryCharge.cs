@@ -128,6 +128,15 @@ public class FlurryCharge : Charge
 
     private class FlurryChargeConfig : Charge.ChargeConfig
     {
-        
+        public float chanceToHit;
     }
+
+    /// <summary>Percent chance (0-100) each strike of the flurry hits, before accuracy.</summary>
+    public float chanceToHit = 100f;
+
+    /// <summary>Which strikes hit, rolled when the effect is applied.</summary>
+    private bool[] Hits = new bool[0];
+
+    /// <summary>Set once the flurry's action has completed.</summary>
+    private bool Finished;
 }

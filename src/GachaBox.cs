@@ -7,6 +7,38 @@ using UnityEngine.UI;
 public partial class GachaBox : TimedResource, IConfigResource
 {
 	/// <summary>
+	/// Rarity tier of a box item, used to order the preview and to pick its glow. It follows the
+	/// order of Card.ECardRarity, so a tier indexes the same per-rarity prefab arrays (the names
+	/// above Rare are a guess).
+	/// </summary>
+	public enum RarityRank
+	{
+		Common,
+		Uncommon,
+		Rare,
+		Epic,
+		Legendary
+	}
+
+	/// <summary>Gems for one pull from the box.</summary>
+	public int dipPrice;
+
+	/// <summary>Once emptied the box refills instead of closing.</summary>
+	public bool resetOnEmpty;
+
+	/// <summary>The guild-war box rather than the wishing well.</summary>
+	public bool warBox;
+
+	public List<BoxRewardItem> rewardItems = new List<BoxRewardItem>();
+	public List<BoxCardItem> cardItems = new List<BoxCardItem>();
+	public List<BoxFeederItem> feederItems = new List<BoxFeederItem>();
+	public List<BoxMaterialItem> materialItems = new List<BoxMaterialItem>();
+	public List<BoxWildcardItem> wildcardItems = new List<BoxWildcardItem>();
+
+	/// <summary>Items left in the box, as set by SetItems.</summary>
+	public int totalItemsRemaining { get; private set; }
+
+	/// <summary>
 	/// Assigns fresh GUIDs to every item. SetItems matches server counts by item Id, so counts
 	/// saved under the old Ids will no longer match and those items will read as zero remaining.
 	/// </summary>
@@ -93,6 +125,14 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public partial class GachaRewardItemConfig
 	{
+		/// <summary>The box item's own id, which the server's remaining counts are keyed by.</summary>
+		public string id;
+		/// <summary>Id of the reward, card, feeder, material or wildcard it holds.</summary>
+		public string itemId;
+		public int quantity;
+		public RarityRank rarity;
+		public int packSize;
+
 		public GachaRewardItemConfig()
 		{
 			//empty
@@ -120,6 +160,15 @@ public partial class GachaBox : TimedResource, IConfigResource
 
 	protected partial class GachaBoxConfig : TimedResourceConfig
 	{
+		public int dipPrice;
+		public bool resetOnEmpty;
+		public bool warBox;
+		public List<GachaRewardItemConfig> rewardItems;
+		public List<GachaRewardItemConfig> cardItems;
+		public List<GachaRewardItemConfig> feederItems;
+		public List<GachaRewardItemConfig> materialItems;
+		public List<GachaRewardItemConfig> wildcardItems;
+
 		public GachaBoxConfig()
 		{
 			rewardItems = new List<GachaRewardItemConfig>();
@@ -274,6 +323,17 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public abstract partial class BoxItemBase
 	{
+		public string Id;
+		public RarityRank rarity;
+		/// <summary>How many of this item a full box holds.</summary>
+		public int quantityInBox;
+		/// <summary>How many are left, from the server.</summary>
+		[NonSerialized]
+		public int quantityRemaining;
+
+		/// <summary>Id of the thing the item gives.</summary>
+		public abstract string GetItemId();
+
 		public void ResetId()
 		{
 			Id = System.Guid.NewGuid().ToString();
@@ -300,6 +360,9 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public abstract partial class BoxItemWithQuantity : BoxItemBase
 	{
+		/// <summary>How many units one pull of this item gives.</summary>
+		public int packSize;
+
 		/// <summary>
 		/// Defaults to a pack size of 1, so one pull grants one unit.
 		/// </summary>
@@ -319,6 +382,8 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public partial class BoxRewardItem : BoxItemBase
 	{
+		public Reward reward;
+
 		public BoxRewardItem()
 			: base()
 		{
@@ -356,6 +421,7 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public partial class BoxCardItem : BoxItemWithQuantity
 	{
+		public Card card;
 		
 		public BoxCardItem()
 			: base()
@@ -387,6 +453,7 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public partial class BoxFeederItem : BoxItemWithQuantity
 	{
+		public FeederCard feeder;
 		
 		public BoxFeederItem()
 			: base()
@@ -418,6 +485,7 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public partial class BoxMaterialItem : BoxItemWithQuantity
 	{
+		public CraftingMaterial material;
 		
 		public BoxMaterialItem()
 			: base()
@@ -449,6 +517,7 @@ public partial class GachaBox : TimedResource, IConfigResource
 	[Serializable]
 	public partial class BoxWildcardItem : BoxItemWithQuantity
 	{
+		public Wildcard wildcard;
 		
 		public BoxWildcardItem()
 			: base()
@@ -477,8 +546,14 @@ public partial class GachaBox : TimedResource, IConfigResource
 
 	}
 
+	/// <summary>The box's state on the server.</summary>
 	public partial class GachaBoxData
 	{
+		/// <summary>Whether pulls have been made since the box was last full.</summary>
+		public bool inProgress;
+		/// <summary>Remaining counts by category ("rewards", "cards", "feeders", "materials", "wildcards") and item id.</summary>
+		public Dictionary<string, Dictionary<string, int>> items;
+
 		public GachaBoxData() {}
 	}
 

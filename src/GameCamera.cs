@@ -146,6 +146,27 @@ public partial class GameCamera : MonoBehaviour
             }
 
         }
+
+        public GameCamera CameraObject;
+
+        public Animator CameraAnimator;
+
+        /// <summary>How much of this camera's shot shows, 0 to 1.</summary>
+        public float Alpha;
+
+        public float BlendInTime;
+
+        public float BlendOutTime;
+
+        private bool WantsToBlendOut;
+
+        private bool hasOwner;
+
+        private Combatant owner;
+
+        private Vector3 LastPosition;
+
+        private Quaternion LastOrientation = Quaternion.identity;
     }
 
     public GameObject Root
@@ -878,4 +899,104 @@ public partial class GameCamera : MonoBehaviour
     {
         LookInterp = f;
     }
+
+    /// <summary>Seconds a custom shot takes to blend in and out.</summary>
+    public float BlendInTime = 0.5f;
+
+    public float BlendOutTime = 0.5f;
+
+    /// <summary>Seconds to turn to a combatant, back to the arena, and back while a card is dragged.</summary>
+    public float TimeToLookAtCharacter = 0.75f;
+
+    public float TimeToLookAtNeutral = 1.5f;
+
+    public float TimeToLookAtNeutralWhenDragging = 0.5f;
+
+    /// <summary>Seconds the camera must be still before a card may be picked, or an action start.</summary>
+    public float PlayCardStaticTime = 0.1f;
+
+    public float PreActionStaticTime = 0.25f;
+
+    /// <summary>Eases a look from where it was to where it goes (over 0..1).</summary>
+    public AnimationCurve LookAtCurve;
+
+    /// <summary>Keeps looking at a moving target.</summary>
+    public bool TrackTarget = true;
+
+    /// <summary>The idle camera turns towards who is acting, by up to this share of the angle.</summary>
+    public bool AdjustCameraOrientation = true;
+
+    public float MaxAdjustTowardActivePlayer = 0.25f;
+
+    /// <summary>Sideways shift per degree turned.</summary>
+    public float AngleToTranslation = 0.01f;
+
+    /// <summary>The idle camera rises and pitches for tall enemies (text points between MinHeight and MaxHeight).</summary>
+    public bool AdjustForHeight = true;
+
+    public float MinHeight = 2f;
+
+    public float MaxHeight = 4f;
+
+    public float MaxHeightOffset = 1f;
+
+    /// <summary>Pitch in radians at the highest adjustment.</summary>
+    public float MaxAngleOffset = 0.1f;
+
+    public float CamHeightAdjustSpeed = 2f;
+
+    /// <summary>Name of the idle clip and full path of the idle state of the camera's animator.</summary>
+    public string IdleAnimName = "Idle";
+
+    public int IdleStateID = Animator.StringToHash("Base Layer.Idle");
+
+    public bool NoiseShake = true;
+
+    public float ShakeFreqMin = 50f;
+
+    public float ShakeFreqMax = 200f;
+
+    /// <summary>Shake angles in degrees at no and at full shake.</summary>
+    public float ShakeAngleMin = 0f;
+
+    public float ShakeAngleMax = 3f;
+
+    public float ShakeAngleXMul = 1f;
+
+    public float ShakeAngleYMul = 1f;
+
+    public int ShakeOctaves = 3;
+
+    public bool PosShake;
+
+    public float PosShakeMaxY = 0.1f;
+
+    public float PosShakeTime = 0.1f;
+
+    /// <summary>The strongest shake asked for this frame.</summary>
+    private static float CameraShake;
+
+    private Transform LookAtTarget;
+
+    private Vector3 OldLookPos;
+
+    private Vector3 NewLookPos;
+
+    private float LookInterp;
+
+    private float StaticTime;
+
+    private Vector3 IdlePos;
+
+    private float IdleWeight;
+
+    private float CamHeightAdjust;
+
+    private List<float> rollingMaxHeights = new List<float>();
+
+    private float Shaker;
+
+    private PerlinNoise noise;
+
+    private HashSet<Performer> hiddenPerformers;
 }

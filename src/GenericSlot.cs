@@ -6,4 +6,8 @@ public partial class GenericSlot : MonoBehaviour {
 		// A slot counts as free only while nothing occupies it.
 		return Occupant == null;
 	}
+
+	/// <summary>The combatant standing in this slot.</summary>
+	[System.NonSerialized]
+	public Combatant Occupant;
 }

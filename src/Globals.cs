@@ -60,6 +60,10 @@ public class Globals : Singleton<Globals>
 
 	public GameObject cardRewardUIPrefab;
 
+	public GameObject rewardUIPrefab;
+
+	public GameObject craftingMaterialRewardUIPrefab;
+
 	public GameObject wildcardRewardUIPrefab;
 
 	public GameObject feederCardRewardUIPrefab;

@@ -40,6 +40,108 @@ public partial class GuildWarController : Singleton<GuildWarController>, IConfig
         return null;
     }
 
+    // Inspector-set screens
+    public GameObject eventPopUpPrefab;
+    public GameObject rewardsUIPrefab;
+    public GameObject rewardWheelUIPrefab;
+    // Show the periodic announcement every N sessions
+    public int showAnnouncementEveryNSessions = 1;
+    public List<GuildWarController.IntensityProperties> eventIntensities = new List<GuildWarController.IntensityProperties>();
+
+    [SerializeField]
+    private ConfigId configId;
+
+    // Config (patched through GuildWarConfig)
+    public int announcementSecondsBeforeEventStart;
+    public int pointsForWinning;
+    public int pointsForLosing;
+    public int pointsForDefensiveWin;
+    public int guildWinBonusPointsPercentage;
+    public GuildWarController.PointsNamedMember namedGuildMemberBonusPoints;
+    public GuildWarController.PointsStrikes strikesPointsLoss;
+    public GuildWarController.PointsHealth healthBonusPoints;
+    public GuildWarController.PointsTurns turnsBonusPoints;
+    public GuildWarController.PointsFameLevel fameLevelPoints;
+    // War battle: dungeon, battle scene and team size
+    public PVPDungeon dungeon;
+    public string sceneName;
+    public int partySize;
+    public int battleKeyGemsCost;
+    // Buff given to heroes of the active event's element
+    public GuildWarController.ElementalAbilityDictionary elementalBuffs = new GuildWarController.ElementalAbilityDictionary();
+    public int minSpinsPerGuildMember;
+    public int maxSpinsPerGuildMember;
+    public int numSpinsContributedPerMember;
+    // Seconds between two hero requests
+    public long archetypeRequestCooldown;
+    public int maxArchetypeDonationsPerWar;
+    public int useDonatedArchetypeKeyCost;
+    public int battleKeyCost;
+    public int secondsAfterEventStartToNotify;
+    public int secondsBeforeNotifyingAboutRewards;
+    public int secondsBeforeAskingAboutDeclaration;
+    public int secondsBeforeStartOfEventNotify;
+    public int secondsAfterWarStartedToNotify;
+    public int secondsToNotifyAboutNextWar;
+    public int secondsBeforeWarEndToNotify;
+    public long secondsBeforeWarEndPurchasingNotPermitted;
+    public int maxBattleLogEntries;
+    public int maxDonationLogEntries;
+    public int guildPointsResetInterval;
+    public int minScoreForSpins;
+
+    // Event slots: running, announced, and the previous one whose results are still shown
+    public GuildWarEvent ActiveGuildWarEvent { get; private set; }
+    public GuildWarEvent GuildWarEventToAnnounce { get; private set; }
+    public GuildWarEvent PreviousGuildWarEvent { get; private set; }
+
+    // The war being fought, and the last war seen (kept for EndBattle after a pull drops it)
+    public GuildWar CurrentGuildWar { get; private set; }
+    public GuildWar CachedGuildWar { get; private set; }
+
+    // Countdowns in seconds; -1 when not running
+    public int SecondsToEventStart { get; private set; }
+    public int SecondsToEventEnd { get; private set; }
+    public int SecondsToEndOfWar { get; private set; }
+    public int SecondsToNextWar { get; private set; }
+    public int SecondsToAnnounceWinners { get; private set; }
+    public int SecondsToNextEventStart { get; private set; }
+    public int SecondsToNextArchetypeRequest { get; private set; }
+
+    public bool SignedUp { get; private set; }
+    public bool JoinedGuildDuringEvent { get; private set; }
+    public bool HasShownPeriodicAnnouncement { get; private set; }
+
+    // Zero-based guild rank in the event; -1 unknown
+    public long Rank { get; private set; }
+    public long EventScore { get; private set; }
+    public int NumSignedUpGuilds { get; private set; }
+    public GuildWar.GuildWarGuildMemberScore PlayerScore { get; private set; }
+
+    // Zero-based rank of this player in their guild; -1 unknown
+    public int RankWithinGuild { get; private set; }
+    public List<GuildRankingEntry> GuildMembersRanks { get; private set; }
+    public List<GuildRankingEntry> OpponentGuildMembersRanks { get; private set; }
+    public List<LeaderboardEntry> LeaderboardEntries { get; private set; }
+    public List<LeaderboardEntry> EventWinners { get; private set; }
+    // First zero-based rank of the leaderboard page to fetch
+    public int LeaderboardRankToShow { get; set; }
+
+    public List<GuildWar.GuildWarArchetypeRequest> ArchetypeRequests { get; private set; }
+    // The guildmate whose donated hero this player may use
+    public Player Donor { get; private set; }
+    public string DonorId { get; private set; }
+
+    private GuildWarEventPopUp eventPopUp;
+    private bool pullingWinners;
+
+    // Bonuses the server reported for the last war battle
+    private bool currentBattleDidCompleteBrag;
+    private int currentBattleBragScore;
+    private bool currentBattleDidUseBragCard;
+    private int currentBattleBragCardScore;
+    private int currentBattlePlayerScore;
+
     public GameObject RewardsUIInstance { get; set; }
 
     public GameObject RewardWheelUIInstance { get; set; }
@@ -2334,9 +2436,30 @@ public partial class GuildWarController : Singleton<GuildWarController>, IConfig
     {
     }
 
+    /// <summary>
+    /// How strongly an event weighs on guilds (guessed order, weakest first).
+    /// </summary>
+    public enum Intensity
+    {
+        Low,
+        Medium,
+        High
+    }
+
+    /// <summary>
+    /// Imported with "using static" by the war screens; holds no members of its own.
+    /// </summary>
+    public static class ControllerHelpers
+    {
+    }
+
     [Serializable]
     public partial class PointsFameLevel
     {
+        // Points for beating a player above (true) or below this player's fame level
+        public bool above;
+        public bool hasMaxNumLevels;
+
         /// <summary>
         /// Both flags default to true for new instances.
         /// </summary>
@@ -2354,10 +2477,35 @@ public partial class GuildWarController : Singleton<GuildWarController>, IConfig
     [Serializable]
     public partial class IntensityProperties
     {
+        public GuildWarController.Intensity intensity;
     }
 
+    /// <summary>
+    /// One line of the war battlelog.
+    /// </summary>
     public partial class LogItemMessage
     {
+        public enum MessageType
+        {
+            Battle,
+            Brag,
+            ArchetypeRequest,
+            Info
+        }
+
+        public MessageType messageType;
+        public string message;
+        // Crest of the guild the line is about; -1 when none
+        public int crest_bg;
+        public int crest_bgBorder;
+        public int crest_icon;
+        // Milliseconds since 1970 (UTC); 0 when the line has no time
+        public long timestamp;
+        // The hero request of an ArchetypeRequest line
+        public GuildWar.GuildWarArchetypeRequest request;
+        // When set, rebuilds the text every frame (e.g. a countdown)
+        public Func<string> dynamicMessage;
+
         public LogItemMessage() {
             messageType = MessageType.Battle;
             message = string.Empty;
@@ -2367,13 +2515,76 @@ public partial class GuildWarController : Singleton<GuildWarController>, IConfig
         }
     }
 
+    /// <summary>
+    /// A guild member's line of the war ranking within their guild.
+    /// </summary>
     public partial class GuildRankingEntry {
+        public string id;
+        public string name;
+        public int fameLevel;
+        public EGuildPosition position;
+        // Zero-based
+        public int rank;
+        public int score;
+        public int wins;
+        public int losses;
+        public int defensiveWins;
+        public int strikes;
+        public int totalSpins;
+        public int remainingSpins;
     }
 
+    /// <summary>
+    /// A guild's line of the event leaderboard.
+    /// </summary>
     public class LeaderboardEntry { 
+        public string id;
+        public string name;
+        // Zero-based
+        public int rank;
+        public long score;
+        public int wins;
+        public int losses;
+        public int crest_bg;
+        public int crest_bgBorder;
+        public int crest_icon;
     }
 
     private partial class GuildWarConfig : ConfigBase
     {
+        public int announcementSecondsBeforeEventStart;
+        public int pointsForWinning;
+        public int pointsForLosing;
+        public int pointsForDefensiveWin;
+        public int guildWinBonusPointsPercentage;
+        public GuildWarController.PointsNamedMember namedGuildMemberBonusPoints;
+        public GuildWarController.PointsStrikes strikesPointsLoss;
+        public GuildWarController.PointsHealth healthBonusPoints;
+        public GuildWarController.PointsTurns turnsBonusPoints;
+        public GuildWarController.PointsFameLevel fameLevelPoints;
+        public string dungeon;
+        public string sceneName;
+        public int partySize;
+        public int battleKeyGemsCost;
+        public Dictionary<Card.ECardElement, string> elementalBuffIds = new Dictionary<Card.ECardElement, string>();
+        public int minSpinsPerGuildMember;
+        public int maxSpinsPerGuildMember;
+        public int numSpinsContributedPerMember;
+        public long archetypeRequestCooldown;
+        public int maxArchetypeDonationsPerWar;
+        public int useDonatedArchetypeKeyCost;
+        public int battleKeyCost;
+        public int secondsAfterEventStartToNotify;
+        public int secondsBeforeNotifyingAboutRewards;
+        public int secondsBeforeAskingAboutDeclaration;
+        public int secondsBeforeStartOfEventNotify;
+        public int secondsAfterWarStartedToNotify;
+        public int secondsToNotifyAboutNextWar;
+        public int secondsBeforeWarEndToNotify;
+        public long secondsBeforeEndOfWarPurchasingNotPermitted;
+        public int maxBattleLogEntries;
+        public int maxDonationLogEntries;
+        public int guildPointsResetInterval;
+        public int minScoreForSpins;
     }
 }

@@ -6,7 +6,47 @@ public partial class GuildWarEvent : TimedResource, IConfigResource
 {
 	protected class GuildWarEventConfig : TimedResourceConfig
 	{
+		public string id;
+		public string eventName;
+		public int minPlayersGuild;
+		public GuildWarController.Intensity intensity;
+		public long warDurationSeconds;
+		public long cooldownSeconds;
+		public long cooldownAfterEndSeconds;
+		public Card.ECardElement eventElement;
+		public int elementBuff;
+		public int bragCardBonusPointsPercentage;
+		public string eventBragId;
+		public int pointsForBragCompletion;
+		public int maximumPurchasableBattleKeys;
+		public int maximumBragBattleKeysAwardable;
+		public int battleKeyRefillCount;
 	}
+
+	// Localisation key of the event's name
+	public string eventName = string.Empty;
+	// Fewest members a guild needs to take part (production only)
+	public int minPlayersGuild;
+	public GuildWarController.Intensity intensity;
+	// Length of one war, and the pauses between wars and after the last one
+	public long warDurationSeconds;
+	public long cooldownSeconds;
+	public long cooldownAfterEndSeconds;
+	// The battleground's element, whose heroes get elementBuff
+	public Card.ECardElement eventElement;
+	public int elementBuff;
+	// The event's brag card earns this many percent extra points
+	public Card bragCard;
+	public int bragCardBonusPointsPercentage;
+	public BragBase eventBrag;
+	public int pointsForBragCompletion;
+	public int maximumPurchasableBattleKeys;
+	public int maximumBragBattleKeysAwardable;
+	public int battleKeyRefillCount;
+	// Reward tier prefabs, best first; InstantiateRewards clones them into RewardTiers
+	public List<GuildWarEventRewardsTier> rewardTiers = new List<GuildWarEventRewardsTier>();
+
+	public List<GuildWarEventRewardsTier> RewardTiers { get; private set; }
 
 	public double EventDurationSeconds => (endDate - startDate).TotalSeconds;
 

@@ -6,6 +6,80 @@ using UnityEngine.UI;
 
 public partial class GuildWarEventPopUp : MonoBehaviour
 {
+	public GameObject ui;
+
+	// Main screen
+	public GameObject mainScreen;
+	public Button backButton;
+	public Button infoButton;
+	public Button rewardsButton;
+	public Button helpButton;
+	public Button warButton;
+	public Button joinGuildButton;
+	public Button signUpButton;
+	public Button goToGuildButton;
+	public Text eventNameText;
+	public Text countdownText;
+	public Text eventStartedText;
+	public GameObject startBox;
+	public Text startText;
+	public GameObject endBox;
+	public Text endText;
+	public GameObject importantInfoContainer;
+	public Text importantInfoText;
+	public Text extraInfoText;
+	public Text noteDescriptionText;
+	public Text bragObjectiveText;
+	public Text battlegroundEffectText;
+	public Image battlegroundEffectIcon;
+	public GameObject helpCardPosition;
+	public GameObject bestRewardPosition;
+
+	// Info box
+	public GameObject infoPopUp;
+	public Text infoBragText;
+	public Text infoSpecialCardText;
+	public Button infoCloseButton;
+
+	// Not enough members
+	public GameObject warningPopUp;
+	public Text warningMinPlayersText;
+	public Button warningCloseButton;
+	public Button recruitButton;
+
+	// Guild declared
+	public GameObject declaredPopUp;
+	public Text guildmasterText;
+	public Text pointsMultiplierText;
+	public GameObject bragCardPosition;
+	public Text eventStartCountdownText;
+	public Button declaredCloseButton;
+	public Button tellGuildButton;
+	public Button warBoxButton;
+
+	// End of event
+	public GameObject endOfEventPopUp;
+	public Text endGuildmasterText;
+	public Button endCloseButton;
+	public Button endRewardsButton;
+
+	// Winners announced
+	public GameObject winnersAnnouncedPopUp;
+	public Text winnersCongratsText;
+	public GameObject topWinnersEntries;
+	public GameObject topWinnersPrefab;
+	public Button winnersCloseButton;
+	public Button winnersRewardsButton;
+
+	private StateMachine _SM;
+	private ActivationController activation = new ActivationController();
+	// Loads the crest icons while the pop-up is open; null once loaded
+	private OnDemandReferenceLoader onDemandReferenceLoader;
+	// The featured card and best reward are built
+	private bool Ready;
+	// The winners panel has been filled
+	private bool AlreadySet;
+
 	public StateMachine SM
 	{
 		get

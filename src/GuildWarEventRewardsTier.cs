@@ -1,7 +1,23 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 public partial class GuildWarEventRewardsTier : MonoBehaviour, IConfigResource
 {
+    [SerializeField]
+    private ConfigId configId;
+
+    // Localisation key of the tier's title
+    public string tierName = string.Empty;
+    // Rank tier: one-based, inclusive guild ranks
+    public int minRank;
+    public int maxRank;
+    // Percentage tier: share of the signed-up guilds
+    public float minPercentage;
+    public float maxPercentage;
+    public bool isPercentage;
+    // What the tier's reward wheel can give, best first
+    public List<RewardContainer> rewards = new List<RewardContainer>();
+
     /// <summary>
     /// A tier is either rank-based or percentage-based; IsRank and IsPercentage are always
     /// opposite.
@@ -30,7 +46,15 @@ public partial class GuildWarEventRewardsTier : MonoBehaviour, IConfigResource
         configId.ResetValue();
     }
 
-    public partial class GuildWarEventRewardsTierConfig : ConfigBase { }
+    public partial class GuildWarEventRewardsTierConfig : ConfigBase
+    {
+        public string tierName;
+        public int minRank;
+        public int maxRank;
+        public float minPercentage;
+        public float maxPercentage;
+        public bool isPercentage;
+    }
 
     /// <summary>
     /// Creates the config object when the caller passes null, then copies every serialized tier

@@ -4,6 +4,15 @@ using System.Collections.Generic;
 
 public partial class GuildWarGuildStanding : MonoBehaviour
 {
+    public Button closeButton;
+    public Text guildCurrentRewardText;
+    // Crest and name, shown only for another guild
+    public GameObject guildInfoContainer;
+    public GuildCrest guildCrest;
+    public Text guildName;
+    public GameObject playersList;
+    public GameObject playersListEntryPrefab;
+
     public GuildWarController.LeaderboardEntry opponentGuild { get; set; }
 
     void Start()

@@ -3,6 +3,21 @@ using UnityEngine.UI;
 
 public partial class GuildWarLeaderboard : MonoBehaviour
 {
+    public Button closeButton;
+    public GameObject leaderboardEntries;
+    public GameObject leaderboardEntryPrefab;
+    public GameObject leaderboardUpButtonPrefab;
+    public GameObject leaderboardDownButtonPrefab;
+    public int numLeaderboardEntries = 10;
+    public Button tierUpButton;
+    public Button tierDownButton;
+    public Button topGuildsButton;
+    public Button myGuildButton;
+    // The prize of the tier being shown
+    public GuildWarRewardUI topPrize;
+
+    private int displayTier;
+
     public bool TopPrizeButtonActive { get; set; }
 
     // Use this for initialization

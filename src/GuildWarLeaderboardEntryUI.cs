@@ -3,6 +3,10 @@ using UnityEngine.UI;
 
 public partial class GuildWarLeaderboardEntryUI : GuildWarTopGuild
 {
+    public Text scoreText;
+    public Text winsLossesText;
+    public GameObject guildStandingPrefab;
+
     public void OnTapMember()
     {
         if (leaderboardEntry != null)

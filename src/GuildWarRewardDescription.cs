@@ -3,6 +3,13 @@ using UnityEngine.UI;
 
 public partial class GuildWarRewardDescription : MonoBehaviour
 {
+    public Image bg;
+    public Color evenNumberColor = Color.white;
+    public Color oddNumberColor = Color.white;
+    public Text numberText;
+    public Text descriptionText;
+    public Transform iconPosition;
+
     /// <summary>
     /// The number sets the row colour, with even and odd rows alternating, and is also shown as the
     /// row label.

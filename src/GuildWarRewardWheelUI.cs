@@ -7,6 +7,28 @@ using UnityEngine.UI;
 
 public partial class GuildWarRewardWheelUI : MonoBehaviour
 {
+	public GameObject ui;
+	public Text title;
+	public SpinningWheel wheel;
+	public GameObject arrow;
+	public Button spinButton;
+	public GameObject infoContainer;
+	public Text numSpinsText;
+	public Text rankText;
+	public Transform rewardDescriptions;
+	public GameObject rewardDescriptionPrefab;
+	public Button leaderboardButton;
+	public GameObject leaderboardPrefab;
+	public Button guildRanksButton;
+	public GameObject guildStandingPrefab;
+	public RewardsReceivedUI rewardPopUp;
+	public GameObject rewardPopUpEffects;
+	public string rewardCategory = "guild_war_wheel";
+
+	private StateMachine _SM;
+	private ActivationController activation = new ActivationController();
+	private int remainingSpins;
+
 	public GuildWarEventRewardsTier RewardsTier { get; set; }
 	public StateMachine SM
 	{

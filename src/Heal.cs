@@ -149,5 +149,12 @@ public class Heal : HealBase, ICardLevelUp
 
     private class HealConfig : HealBaseConfig
     {
+        public float amount;
     }
+
+    /// <summary>Health restored at the card's current level.</summary>
+    public float Amount;
+
+    /// <summary>The configured amount before levels and evolutions.</summary>
+    private float BaseAmount;
 }

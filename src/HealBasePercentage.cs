@@ -6,6 +6,7 @@ public class HealBasePercentage : HealBase, ICardLevelUp
 {
     private class HealBasePercentageConfig : HealBaseConfig
     {
+        public float percentage;
     }
 
     /// <summary>
@@ -161,4 +162,13 @@ public class HealBasePercentage : HealBase, ICardLevelUp
             return base.GetNameAndValue( level );
         }
     }
+
+    /// <summary>Percent of the base heal this restores, e.g. 50 for half.</summary>
+    public float Percentage = 100f;
+
+    /// <summary>The heal on the same card this is a percentage of; let go once its value is locked in.</summary>
+    public Heal BaseHeal;
+
+    /// <summary>The base heal's amount taken when the card was used or locked in.</summary>
+    private int CachedAmount;
 }

@@ -47,5 +47,19 @@ public partial class HealthData : MonoBehaviour, IConfigResource
 
     private partial class HealthDataConfig : ConfigBase
     {
+        public string baseValueCategory;
+        public int baseValueOffset;
+        public LevelUpData levelUpData;
     }
+
+    /// <summary>The Globals base value the health starts from, e.g. a monster family's.</summary>
+    [SerializeField]
+    private string baseValueCategory = string.Empty;
+
+    /// <summary>Added to the base value before levelling.</summary>
+    [SerializeField]
+    private int baseValueOffset;
+
+    [SerializeField]
+    private LevelUpData levelUpData = new LevelUpData();
 }

@@ -445,4 +445,10 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	{
 		Factor = 1.0f + PercentageValue / 100.0f;
 	}
+
+	/// <summary>Rebuilds the tags from this effect's own BuffTypes only.</summary>
+	public bool UpdateModifiers()
+	{
+		return UpdateModifiers(null);
+	}
 }

@@ -7,6 +7,35 @@ using System;
 // Represents a single hero in the hero collection tray
 public partial class HeroCollectionItem : MonoBehaviour
 {
+	private Archetype _Archetype;
+
+	public Image Icon;
+	/// <summary>
+	/// A greyed copy of the icon, filled over it to show how long the hero is still away.
+	/// </summary>
+	public Image IconDesat;
+	public Image ElementIcon;
+	public TextMeshProUGUI HeroLevel;
+	public Image LevelBar;
+	public GameObject levelGroup;
+	public GameObject levelBarParent;
+	public GameObject healthBarParent;
+	public Image healthBar;
+	/// <summary>
+	/// Shows "level/cap" rather than the level alone.
+	/// </summary>
+	public bool showMaxLevel;
+	public UIShowHide LevelUp;
+	public GameObject alertBadge;
+	public Image rating;
+	public Sprite ratingHigh;
+	public Sprite ratingLow;
+	public GameObject CooldownObjects;
+	public TextMeshProUGUI CooldownLabel;
+	public UIDesaturate Desaturate;
+
+	private float PreviousLevel;
+
 	/// <summary>
 	/// Assigning null leaves the icons unchanged and skips Refresh.
 	/// </summary>
@@ -118,7 +147,7 @@ public partial class HeroCollectionItem : MonoBehaviour
 		if (integer > Singleton<Session>.Instance.Player.ArchetypeLevelCap + 1) {
 			fraction = 1.0f;
 			integer = Singleton<Session>.Instance.Player.ArchetypeLevelCap + 1;
-			if (LevelUp.GetState() == LevelUp.State.Hidden) {
+			if (LevelUp.GetState() == UIShowHide.EState.Hidden) {
 					this.Invoke("DisplayLevelCapped", 0.1f);
 			}
 		}

@@ -5,6 +5,29 @@ using System.Collections.Generic;
 
 public partial class HeroTeamMemberDragDrop : MonoBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler, IDropHandler, IPointerEnterHandler, IPointerExitHandler, IDragHandler, IBeginDragHandler, IEndDragHandler
 {
+    /// <summary>
+    /// Speed at which the item slides back into place after a drag.
+    /// </summary>
+    public float ReturnToDefaultSpeed = 10f;
+
+    private Archetype Archetype;
+    // The item in the tray, and the copy that follows the finger while dragged.
+    private HeroCollectionItem StaticCollectionItem;
+    private HeroCollectionItem CloneCollectionItem;
+    private RectTransform Content;
+    private ScrollRect ScrollPanel;
+    private bool StartedDragging;
+    private bool PickedUp;
+    private bool Scrolling;
+    private Vector2 AccumulatedDelta;
+    private Vector2 previous_pos;
+    private Vector3 FingerPos;
+    private float FingerStrength;
+    // The team slot under the finger, and where on it the hero would land.
+    private NewHeroTeamItem DropTeamItem;
+    private Transform DropTarget;
+    private bool RemoveFromTeam;
+
     private void Awake()
     {
         StaticCollectionItem = gameObject.GetComponent<HeroCollectionItem>();

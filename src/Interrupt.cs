@@ -6,6 +6,7 @@ public partial class Interrupt : CardEffectBase
 {
 	protected partial class InterruptConfig : CardEffectBaseConfig
 	{
+		public int numNotches;
 	}
 
 	/// <summary>
@@ -78,4 +79,7 @@ public partial class Interrupt : CardEffectBase
 		base.OnApply(target);
 		DoInterrupt();
 	}
+
+	/// <summary>Notches of charge taken off the target's card; negative clears all of it.</summary>
+	public int NumNotches;
 }

@@ -9,6 +9,40 @@ using UnityEngine.UI;
 
 public partial class MergeLegendaryUI : Singleton<MergeLegendaryUI> 
 {
+    private StateMachine _SM;
+    private ActivationController activation;
+
+    /// <summary>
+    /// The legendary card being merged, the super rare duplicate chosen to merge into it, and
+    /// their buttons.
+    /// </summary>
+    private Card Card { get; set; }
+    private CardButton CardButton { get; set; }
+    private Card SelectedDupe { get; set; }
+    private CardButton SelectedDupeCardButton { get; set; }
+    private System.Action callback;
+
+    private int evolutionLevelCached;
+    private int levelCached;
+    private int experienceCached;
+    private List<Card.EvolutionResult> evolutionResultsCached = new List<Card.EvolutionResult>();
+
+    public GameObject ui;
+    public GameObject cardsSelection;
+    public GameObject cardsList;
+    public GameObject cardButtonPosition;
+    public GameObject selectedCardPosition;
+    public TextMeshProUGUI loreText;
+    public GameObject perkEffect;
+    public TextMeshProUGUI perkEffectText;
+    public TextMeshProUGUI bonusEffectText;
+    public RewardsReceivedUI rewardPopUp;
+
+    public Button backButton;
+    public Button shopButton;
+    public Button closeButton;
+    public Button mergeButton;
+
     public MergeLegendaryUI()
     {
         activation = new ActivationController();

@@ -1,4 +1,7 @@
-using UnityEngine;
-public class MilestoneUI : MonoBehaviour
+/// <summary>
+/// The ranked reward tier shown beside the arena leaderboard: the tier's title, its rank range and
+/// rewards, at full colour only when it is the player's current tier (isCurrent).
+/// </summary>
+public class MilestoneUI : RankedRewardUI
 {
 }

@@ -7,6 +7,10 @@ public partial class ModifyMaxHealth : CardEffectBase, ICardLevelUp
 {
 	private partial class ModifyMaxHealthConfig : CardEffectBaseConfig
 	{
+		public int amount;
+		public int percentage;
+		public bool usePercentageValue;
+		public ModifyMaxHealth.ModifyMode mode;
 	}
 
 	public ModifyMaxHealth()
@@ -145,4 +149,31 @@ public partial class ModifyMaxHealth : CardEffectBase, ICardLevelUp
 		}
 		return 0;
 	}
+
+	public enum ModifyMode
+	{
+		Increase,
+		Decrease
+	}
+
+	/// <summary>
+	/// Older mode names: an Instant change is an increase, which the combatant also receives as
+	/// health at once.
+	/// </summary>
+	public static class EMode
+	{
+		public const ModifyMode Instant = ModifyMode.Increase;
+	}
+
+	public ModifyMode Mode = ModifyMode.Increase;
+
+	/// <summary>Flat change to the maximum health.</summary>
+	public int Amount;
+
+	/// <summary>Percent change to the maximum health, used when UsePercentageValue is set.</summary>
+	public int Percentage;
+
+	public bool UsePercentageValue;
+
+	public LevelUpData levelUpData = new LevelUpData();
 }

@@ -6,6 +6,7 @@ public class ModifyPerkChance : CardEffectBase, ICardLevelUp
 {
 	private class ModifyPerkChanceConfig : CardEffectBaseConfig
 	{
+		public ModifyPerkChance.CardEffectMode mode;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -87,4 +88,15 @@ public class ModifyPerkChance : CardEffectBase, ICardLevelUp
 		}
 		return -100;
 	}
+
+	/// <summary>Whether the effect makes perks certain (Adder) or impossible.</summary>
+	public enum CardEffectMode
+	{
+		Adder,
+		Remover
+	}
+
+	public CardEffectMode Mode = CardEffectMode.Adder;
+
+	public LevelUpData levelUpData = new LevelUpData();
 }

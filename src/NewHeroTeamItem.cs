@@ -3,6 +3,23 @@ using UnityEngine;
 
 public partial class NewHeroTeamItem : MonoBehaviour {
 
+    /// <summary>
+    /// The hero in this team slot, shown as a collection item, and the placeholders shown while
+    /// the slot is empty.
+    /// </summary>
+    public HeroCollectionItem HeroDetails;
+    public GameObject HeroDetailContent;
+    public GameObject EmptyItems;
+    public GameObject Buttons;
+    public UnityEngine.UI.Button EditDeckButton;
+    public UnityEngine.UI.Button HeroDetailsButton;
+    public bool HideButtons;
+
+    /// <summary>
+    /// The slot's place in the team.
+    /// </summary>
+    public int Index { get; set; }
+
     public Archetype Archetype
     {
         get { return HeroDetails.Archetype; }

@@ -677,5 +677,97 @@ public partial class ParticleProjectile : MonoBehaviour
         public ParticlesData()
         {
         }
+
+        public GameObject ChargingEffectPrefab;
+        public GameObject TravelEffectPrefab;
+        public GameObject ImpactEffectPrefab;
+        public List<AudioClip> ChargingSoundEffects = new List<AudioClip>();
+        public List<AudioClip> TravelSoundEffects = new List<AudioClip>();
+        public List<AudioClip> ImpactSoundEffects = new List<AudioClip>();
     }
+
+    /// <summary>The projectile's particles and sounds: [0] normal, [1] perked, [2] (optional) a miss.</summary>
+    public ParticlesData[] Effects = new ParticlesData[] { new ParticlesData(), new ParticlesData() };
+
+    /// <summary>Shows its charging particles as soon as it starts (weapons wait to be equipped).</summary>
+    public bool AutoCharge;
+
+    public bool PlayBothChargeSounds;
+
+    public bool PlayBothImpactSounds;
+
+    /// <summary>Units per second, on top of the per-projectile speed variation.</summary>
+    public float Speed = 10f;
+
+    /// <summary>Random speed spread as a fraction, e.g. 0.1 for ±10%.</summary>
+    public float SpeedVariationPercent;
+
+    /// <summary>Height of the arc the projectile flies in.</summary>
+    public float RiseAmount;
+
+    /// <summary>How much the projectile pitches with its arc.</summary>
+    public float RotateAmount;
+
+    /// <summary>Hops along the way; 1 or less is a single arc.</summary>
+    public float ArcRepeat = 1f;
+
+    public Quaternion RotationOffset = Quaternion.identity;
+
+    /// <summary>Flies along the ground.</summary>
+    public bool LockToGround;
+
+    /// <summary>Aims at the middle of all its targets instead of the first.</summary>
+    public bool TargetAveragePos;
+
+    /// <summary>How deep a missed projectile sticks into the ground.</summary>
+    public float PlantDepth;
+
+    /// <summary>Where the impact effect appears on each target; Invalid puts it where the projectile is.</summary>
+    public AttachmentPoint AttachImpactEffectTo = AttachmentPoint.ProjectileTarget;
+
+    /// <summary>What it flies at, and who launched it.</summary>
+    public GameObject Target { get; set; }
+
+    public Performer Owner { get; set; }
+
+    /// <summary>Everyone it hits: the first is the one it flies at.</summary>
+    public List<Performer> TargetPerformers = new List<Performer>();
+
+    public bool HasHit { get; private set; }
+
+    private bool Active;
+
+    private bool Miss;
+
+    private bool Blocked;
+
+    private bool ReadyToLaunch;
+
+    private bool LightningHack;
+
+    private Action onImpact;
+
+    private Animator Animator;
+
+    private ParticleSystemAutoDestroy Destroyer;
+
+    private GameObject AttachedParticleEffect;
+
+    private float VariedSpeed = 1f;
+
+    private Vector3 StartPos;
+
+    private Vector3 EndPos;
+
+    private Vector3 PreviousPos;
+
+    private Quaternion BaseRotation = Quaternion.identity;
+
+    private float PlantedAngle;
+
+    private float CurrentTime;
+
+    private float TotalTime;
+
+    private float DistanceToTarget;
 }

@@ -100,7 +100,7 @@ public class ParticleSystemAutoDestroy : MonoBehaviour
 		{
 			if (fadingLights)
 			{
-				light.intensity = Mathf.MoveTowards(light.intensity, 0f, fadeSpeed * Time.deltaTime);
+				light.intensity = Mathf.Max(0f, light.intensity - fadeSpeed * Time.deltaTime);
 			}
 			if (light.intensity > 0f)
 			{

@@ -48,4 +48,17 @@ public partial class ParticleTargetHoming : MonoBehaviour
         }
         Active = false;
     }
+
+    /// <summary>Units per second the particle travels.</summary>
+    public float Speed = 10f;
+
+    private bool Active;
+
+    private float CurrentTime;
+
+    private float TotalTime;
+
+    private Vector3 StartPos;
+
+    private Vector3 EndPos;
 }

@@ -7,6 +7,9 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 {
 	private partial class PerkActivatorConfig : ConfigBase
 	{
+		public int probability;
+		public LevelUpData levelUpData;
+		public Card.ECardEffect perkType;
 	}
 
 	public string ActivationText
@@ -179,4 +182,23 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 	{
 		return string.Format("APOTHECARY_PERK_CHANCE_INCREASE".Localise(), min, max);
 	}
+
+	/// <summary>Percent chance (0-100) the card is perked when drawn, at its current level.</summary>
+	public int Probability;
+
+	/// <summary>The perk the card gets.</summary>
+	public Card.ECardEffect perkType = Card.ECardEffect.None;
+
+	public LevelUpData levelUpData = new LevelUpData();
+
+	/// <summary>Set when the card becomes perked, until the player has been shown it.</summary>
+	public bool NeedsToInformOfPerk { get; set; }
+
+	/// <summary>The configured probability, before levels and evolutions.</summary>
+	private int BaseProbability;
+
+	private bool _PerkedUp;
+
+	[SerializeField]
+	private ConfigId configId;
 }

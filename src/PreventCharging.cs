@@ -5,6 +5,7 @@ public partial class PreventCharging : CardEffectBase
 {
 	protected partial class PreventChargingConfig : CardEffectBaseConfig
 	{
+		public string text;
 	}
 	
 	public override void GetConfig(ref ConfigBase o)
@@ -48,4 +49,7 @@ public partial class PreventCharging : CardEffectBase
 
 		Destroy(gameObject);
 	}
+
+	/// <summary>Localisation key shown as what the combatant does while it can't charge (e.g. stunned).</summary>
+	public string Text = string.Empty;
 }

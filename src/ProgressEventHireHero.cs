@@ -3,6 +3,11 @@ using UnityEngine.UI;
 using static ProgressEvents;
 
 public partial class ProgressEventHireHero : MonoBehaviour {
+    public GameObject HeroPrefab;
+    public GameObject HeroLayout;
+    public Text heroName;
+    public Image heroBanner;
+
     private ProgressEvent ProgressEvent { get; set; }
 
     public void SetProgressEvent(ProgressEvent p)

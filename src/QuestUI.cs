@@ -59,7 +59,8 @@ public partial class QuestUI : Singleton<QuestUI>
 	public Button AchievementGoButton;
 
 	// Rewards
-	public QuestRewardsReceivedUI rewardsReceivedUI;
+	/// <summary>The quest rewards panel (a QuestRewardsReceivedUI, which animates the fame bar).</summary>
+	public RewardsReceivedUI rewardsReceivedUI;
 	public GameObject rewardTextContainer;
 	public Text rewardText;
 	public GameObject CelebrateEffect;

@@ -39,7 +39,7 @@ public partial class Resurrect : CardEffectLevelUpBase
 		
 		if (TargetCombatant)
 		{
-			CardEffectBase[] current_effects = TargetCombatant.GetActiveEffectsOfType<CardEffectBase>();
+			CardEffectBase[] current_effects = TargetCombatant.GetActiveEffectsOfType<CardEffectBase>().ToArray();
 			
 			foreach (CardEffectBase e in current_effects)
 			{
@@ -122,4 +122,7 @@ public partial class Resurrect : CardEffectLevelUpBase
 		
 		Destroy(this);
 	}
+
+	/// <summary>The fallen combatant this brings back.</summary>
+	private Combatant TargetCombatant;
 }

@@ -9,6 +9,11 @@ public partial class Shield : CardEffectBase, ICardLevelUp
 {
 	private partial class ShieldConfig : CardEffectBaseConfig
 	{
+		public int health;
+		public List<string> modifierTypes = new List<string>();
+		public LevelUpData levelUpData;
+		public bool canCritical;
+		public Card.ECardElement element;
 	}
 	
 	/// <summary>
@@ -335,7 +340,7 @@ public partial class Shield : CardEffectBase, ICardLevelUp
 	
 	public override string GetEffectName()
 	{
-		if (StatusEffectType != EStatusEffectType.NONE)
+		if (StatusEffectType != Card.ECardEffect.None)
 		{
 			return base.GetEffectName();
 		}
@@ -478,4 +483,29 @@ public partial class Shield : CardEffectBase, ICardLevelUp
 			max_pct = (int)(100f * (max / base_pre - 1));
 		}
 	}
+
+	/// <summary>Health of the shield at the card's current level.</summary>
+	public int Health;
+
+	/// <summary>Tags of the damage the shield stops; empty stops all.</summary>
+	public List<string> ModifierTypes = new List<string>();
+
+	public LevelUpData levelUpData = new LevelUpData();
+
+	/// <summary>A perked card's shield is stronger by the standard critical percentage.</summary>
+	public bool CanCritical;
+
+	/// <summary>The shield's element: damage of the element that beats it breaks it faster.</summary>
+	public Card.ECardElement Element = Card.ECardElement.Neutral;
+
+	/// <summary>The configured health before levels and evolutions.</summary>
+	private int BaseHealth;
+
+	private float _BuffFactor = 1f;
+
+	private float _BuffAbsolute;
+
+	private int _CurrentHealth;
+
+	private int _TotalHealth;
 }

@@ -6,6 +6,52 @@ using System.Collections.Generic;
 
 public partial class SpecialOfferUI : MonoBehaviour
 {
+	public GameObject ui;
+	public Text title;
+	public Text subTitle;
+	public Text price;
+	public Button buyButton;
+	public GameObject badge;
+	public Text badgeText;
+	public GameObject offerEnds;
+	public Text timeLeft;
+	public GameObject detailsWindow;
+
+	// Heroes and class
+	public Image hero1;
+	public Image hero2;
+	public Image classIconLeft;
+	public Image classIconRight;
+
+	// Hero reward (offers with an ArchetypeReward)
+	public GameObject archetypeContainer;
+	public Image archetypeRewardImage;
+	public Text archetypeRewardTitle;
+	public Text archetypeRewardSpeech;
+	public GameObject whenInTavernContainer;
+	public Text whenInTavernTime;
+
+	// Content
+	public GameObject cardPrefab;
+	public List<GameObject> cardContainers = new List<GameObject>();
+	public Text cardsText;
+	public GameObject wildcardPrefab;
+	public GameObject firstWildcardContainer;
+	public GameObject secondWildcardContainer;
+	public Text wildcardText;
+	public GameObject feederCardPrefab;
+	public List<GameObject> feederCardContainers = new List<GameObject>();
+	public Text feederCardsText;
+	public List<Image> materialImages = new List<Image>();
+	public Text materialsText;
+	public Text goldText;
+	public Text gemsText;
+
+	private ActivationController activation = new ActivationController();
+	private bool isArchetypeOffer;
+	/// <summary>Material images still waiting for their sprite to stream in.</summary>
+	private List<SpriteStreamer> streamers = new List<SpriteStreamer>();
+
 	SpecialOffer SpecialOffer { get; set; }
 
 	/// <summary>

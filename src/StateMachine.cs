@@ -80,6 +80,14 @@ public class StateMachine : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Whether the event would change the state now.
+    /// </summary>
+    public bool HasTransition(string e)
+    {
+        return transitions.Exists(x => (x.From == CurrentState || x.From == "*") && x.Event == e);
+    }
+
     public IEnumerator SendEventNextFrame(string e)
     {
         yield return null;

@@ -5,6 +5,7 @@ public partial class SummonCombatant : CardEffectBase
 {
 	private partial class SummonCombatantConfig : CardEffectBaseConfig
 	{
+		public string combatant;
 	}
 	
 	public override void GetConfig(ref ConfigBase o)
@@ -171,4 +172,10 @@ public partial class SummonCombatant : CardEffectBase
 	{
 		
 	}
+
+	/// <summary>The combatant summoned.</summary>
+	public Combatant Combatant;
+
+	/// <summary>The slot held for the summon from the card's use until it arrives.</summary>
+	private CombatantSlot ReservedSlot;
 }

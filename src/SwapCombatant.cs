@@ -5,6 +5,7 @@ public partial class SwapCombatant : CardEffectBase
 {
 	private partial class SwapCombatantConfig : CardEffectBaseConfig
 	{
+		public string combatant;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -64,7 +65,7 @@ public partial class SwapCombatant : CardEffectBase
 			t.Performer = cardPlayerGo.GetComponentInChildren<Performer>();
 			t.Performer.Combatant = t;
 			
-			CardEffectBase[] current_effects = t.GetActiveEffectsOfType<CardEffectBase>();
+			CardEffectBase[] current_effects = t.GetActiveEffectsOfType<CardEffectBase>().ToArray();
 			
 			foreach (CardEffectBase e in current_effects)
 			{
@@ -146,4 +147,13 @@ public partial class SwapCombatant : CardEffectBase
 	{
 		
 	}
+
+	/// <summary>The combatant the target turns into.</summary>
+	public Combatant Combatant;
+
+	/// <summary>Shown where the target stands as it changes.</summary>
+	public GameObject Effect;
+
+	/// <summary>The transform action played for the change (see Performer.TransformUsing).</summary>
+	public GameObject TweenPrefab;
 }

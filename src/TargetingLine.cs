@@ -262,5 +262,75 @@ public partial class TargetingLine : MonoBehaviour
 
     private partial class TargetLineComponents
     {
+        public bool SplashTarget;
+        public Transform Source;
+        public Transform Target;
+        public Transform TargetBase;
+        public List<GameObject> Sections = new List<GameObject>();
+        public GameObject Head;
+        public GameObject Reticule;
+        /// <summary>Fraction of the line left out at each end.</summary>
+        public float Margin;
+        /// <summary>Where the head is along the line, 0 to 1.</summary>
+        public float HeadInterp;
     }
+
+    /// <summary>A part of the line's cycle, as fractions of TotalTime.</summary>
+    [System.Serializable]
+    public struct TimeRange
+    {
+        public float min;
+        public float max;
+
+        public TimeRange(float min, float max)
+        {
+            this.min = min;
+            this.max = max;
+        }
+    }
+
+    public GameObject SectionPrefab;
+
+    public GameObject HeadPrefab;
+
+    public GameObject ReticulePrefab;
+
+    public GameObject SplashReticulePrefab;
+
+    public Color FriendlyTargetColor = Color.green;
+
+    public Color EnemyTargetColor = Color.red;
+
+    /// <summary>Seconds of one cycle: the head travels, the reticule fades in, then everything fades out.</summary>
+    public float TotalTime = 1.5f;
+
+    /// <summary>Fraction of the cycle the head takes to reach the target.</summary>
+    public float LineMoveEnd = 0.5f;
+
+    public TimeRange ReticuleFadeIn = new TimeRange(0.4f, 0.6f);
+
+    public TimeRange LineFadeOut = new TimeRange(0.7f, 1f);
+
+    public TimeRange ReticuleFadeOut = new TimeRange(0.8f, 1f);
+
+    /// <summary>Height of the line's arc per metre of its length.</summary>
+    public float ArcAmount = 0.1f;
+
+    /// <summary>Metres left out at each end of the line.</summary>
+    public float MarginDist = 0.5f;
+
+    public float SectionsPerMetre = 2f;
+
+    /// <summary>How fast the sections scroll along the line.</summary>
+    public float ScrollSpeed = 0.5f;
+
+    private List<TargetLineComponents> Components = new List<TargetLineComponents>();
+
+    private float CurrentTime;
+
+    private float LineFade;
+
+    private float ReticuleFade;
+
+    private int RandomSection;
 }

@@ -6,6 +6,34 @@ using TMPro;
 // Manages the tavern: the UI for training new heroes and upgrading ones already trained
 public partial class TavernUI : Singleton<TavernUI>
 {
+	public StateMachine SM { get; private set; }
+
+	private ActivationController activation;
+
+	/// <summary>
+	/// The hero chosen on the board; ShowParty is set when the board lists the player's own
+	/// heroes rather than the ones for hire.
+	/// </summary>
+	private Archetype Archetype { get; set; }
+	private bool ShowParty { get; set; }
+	private bool goldConversionWasOpen;
+
+	public GameObject ui;
+	public GameObject heroBoard;
+	public GameObject archetypesList;
+	public GameObject archetypeItemPrefab;
+	/// <summary>
+	/// Holds the hire or train dialog of the chosen hero and its abilities.
+	/// </summary>
+	public RectTransform content;
+	public GameObject hireHeroPrefab;
+	public GameObject trainHeroPrefab;
+	public GameObject abilityElementPrefab;
+	public TextMeshProUGUI title;
+	public TextMeshProUGUI statusText;
+	public Button backButton;
+	public Button dimmerButton;
+
 	public TavernUI()
 	{
 		activation = new ActivationController();

@@ -18,7 +18,55 @@ public partial class TeamOrderWindow : MonoBehaviour
 		{
 			Archetype = archetype;
 		}
+
+		public Archetype Archetype;
 	}
+
+	/// <summary>
+	/// The heroes the player may pick from, the team as chosen (one entry per slot, null for an
+	/// empty slot), and the team as it would be after the drag in progress.
+	/// </summary>
+	public List<Archetype> Archetypes { get; private set; } = new List<Archetype>();
+	public List<TeamMember> SelectedTeam { get; private set; } = new List<TeamMember>();
+	public List<Archetype> PreviewTeam { get; private set; } = new List<Archetype>();
+	/// <summary>
+	/// Set while a team member is being dragged, so no second one can be picked up.
+	/// </summary>
+	public bool PreventDraggingTeamMember { get; set; }
+
+	public GameObject CollectionPanel;
+	public GameObject CollectionList;
+	public GameObject CollectionItemPrefab;
+	public Button toggleShowCollectionButton;
+	public Text collectionButtonText;
+	public GameObject collectionButtonUpArrow;
+	public GameObject collectionButtonDownArrow;
+	public GameObject elementWheel;
+
+	public GameObject TeamList;
+	public GameObject TeamItemPrefab;
+	public ScrollRect TeamScroll;
+	public RectTransform TeamRect;
+	public RectTransform MaskRect;
+	public RectTransform FooterRect;
+	public Button EditTeamButton;
+	public GameObject InfoPanel;
+	public Text InfoText;
+
+	private ActivationController Activation;
+	private List<HeroCollectionItem> CollectionItems = new List<HeroCollectionItem>();
+	private List<NewHeroTeamItem> TeamItems = new List<NewHeroTeamItem>();
+	private Button EnterBattleButton;
+	private DungeonFlow.EGameMode gameMode;
+	private Quest quest;
+	private Quest.PartyRequirement Restriction;
+	private Archetype ArchetypeRestriction;
+	private List<Card.ECardElement> ElementRestrictions = new List<Card.ECardElement>();
+	private Archetype draggingTeamMember;
+	private int minTeamSize = -1;
+	private bool TeamLocked;
+	private bool displaying;
+	private bool showCollection;
 
 	public bool Displaying
 	{

@@ -97,5 +97,26 @@ public partial class TimeCharge : Charge
         return "SECONDS_DURATION";
     }
 
-    private partial class TimeChargeConfig : ChargeConfig { }
+    private partial class TimeChargeConfig : ChargeConfig {
+        public TimeCharge.EChargeTurn chargeTurn;
+    }
+
+    /// <summary>
+    /// Whose turn the time counts in: NONE during the charging phase, Mine while the combatant's
+    /// side picks cards, Theirs while it does not.
+    /// </summary>
+    public enum EChargeTurn
+    {
+        NONE,
+        Mine,
+        Theirs
+    }
+
+    public EChargeTurn ChargeTurn = EChargeTurn.NONE;
+
+    private Targeting Targeting;
+
+    private SynchronizedGame SynchronizedGameParent;
+
+    private Combatant CombatantParent;
 }

@@ -87,7 +87,7 @@ public partial class TimeLine : MonoBehaviour
                 if (CreateEnemyIconsAtTheirLocation)
                 {
                     Vector3 pos = new_item.Container.transform.localPosition;
-                    if (Game.Instance.WorldPosToUI(new_item.Combatant.Performer.transform.position, out pos))
+                    if (Game.Instance.WorldPosToUI(new_item.Combatant.Performer.transform.position, ref pos))
                     {
                         new_item.Container.transform.localPosition = pos;
                     }

@@ -146,5 +146,5 @@ public partial class ToastNotificationBase : MonoBehaviour
 
     protected State CurrentState;
 
-    private float RemainingDisplayTime;
+    protected float RemainingDisplayTime;
 };

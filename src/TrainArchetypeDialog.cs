@@ -8,6 +8,24 @@ public partial class TrainArchetypeDialog : MonoBehaviour
 {
 	private Archetype Archetype { get; set; }
 
+	/// <summary>
+	/// Set when the dialog offers the hero for hire rather than training an owned hero.
+	/// </summary>
+	private bool Hiring { get; set; }
+
+	public Image BG;
+	public Image TitleBanner;
+	public TMPro.TextMeshProUGUI TitleText;
+	public List<Image> classImages = new List<Image>();
+	public TMPro.TextMeshProUGUI cardClass;
+	public Image element;
+	public TMPro.TextMeshProUGUI elementName;
+	public TMPro.TextMeshProUGUI health;
+	public TMPro.TextMeshProUGUI gold;
+	public Color costDefaultColor = Color.white;
+	public Color costNotEnoughColor = Color.red;
+	public Button trainButton;
+
 	private void Start() { }
 
 	public void SetArchetype(Archetype a, bool hiring)

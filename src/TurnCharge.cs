@@ -65,5 +65,18 @@ public partial class TurnCharge : Charge
         return "TURNS_DURATION";
     }
 
-    private partial class TurnChargeConfig : ChargeConfig { }
+    private partial class TurnChargeConfig : ChargeConfig {
+        public TurnCharge.EWhichCombatant whichCombatant;
+    }
+
+    /// <summary>Whose completed actions count: the caster of the card, or the combatant the effect is on.</summary>
+    public enum EWhichCombatant
+    {
+        Caster,
+        Target
+    }
+
+    public EWhichCombatant WhichCombatant;
+
+    private Combatant _ChargeCombatant;
 }

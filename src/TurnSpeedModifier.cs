@@ -6,6 +6,10 @@ public abstract partial class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 {
 	protected partial class TurnSpeedModifierConfig : CardEffectBaseConfig
 	{
+		public float percentageValue;
+		public int numNotches;
+		public LevelUpData levelUpData;
+		public bool useNotches;
 	}
 
 	public int DirectedNotches
@@ -145,4 +149,24 @@ public abstract partial class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 		// Percentage mode shows the raw number with a percent sign, not a localised string.
 		return levelUpData.ComputeLevelValue(level, percentageValue) + "%";
 	}
+
+	/// <summary>Changes the card's charge by whole notches; otherwise it scales charge speed by a percentage.</summary>
+	public bool UseNotches;
+
+	/// <summary>Notches of change (notch mode).</summary>
+	[SerializeField]
+	protected int numNotches;
+
+	/// <summary>Percent of change (percentage mode).</summary>
+	[SerializeField]
+	protected float percentageValue;
+
+	[SerializeField]
+	protected LevelUpData levelUpData = new LevelUpData();
+
+	/// <summary>The signed notches applied: negative speeds the card up, positive slows it.</summary>
+	protected int directedNotches;
+
+	/// <summary>The charge speed factor applied: above 1 speeds up, below 1 slows down.</summary>
+	protected float factor = 1f;
 }

@@ -13,7 +13,7 @@ namespace Onboarding
 		/// <summary>
 		/// Category tag passed with every reward this manager grants.
 		/// </summary>
-		private static string rewardCategory = "onboarding";
+		public static string rewardCategory = "onboarding";
 
 		[Serializable]
 		public class OnboardingStringDictionary : UDictionary<string,OnboardingString>{}

@@ -531,6 +531,11 @@ namespace Onboarding
 			return null;
 		}
 
+		protected ConversationUI CreateNextConversation()
+		{
+			return CreateNextConversation(null);
+		}
+
 		protected ConversationUI CreateNextConversation(Action on_click_ok, Action<int> onAdvance = null)
 		{
 			return CreateConversationUI (CurrentConversation++, on_click_ok, onAdvance);

@@ -18,6 +18,8 @@ namespace UnityEngine
 
         public float volume { get; set; } = 1f;
 
+        public float pitch { get; set; } = 1f;
+
         public bool isPlaying
         {
             get { return playing && (loop || Time.time < endTime); }
