@@ -592,4 +592,47 @@ public partial class ActionDebuggerCharacter : MonoBehaviour
 
 		SlowDownText.text = string.Format("{0}x",ActionDebugger.Instance.SlowDownSpeeds[ActionDebugger.Instance.SlowDown]);
 	}
+
+	public Text CharacterName;
+
+	public Text CardName;
+
+	public Text SlowDownText;
+
+	/// <summary>Filters the combatant list by name.</summary>
+	public InputField CombatantFilterText;
+
+	/// <summary>Holds a row per card of the combatant, made from CardListItemPrefab.</summary>
+	public Transform CardList;
+
+	public GameObject CardListItemPrefab;
+
+	/// <summary>Holds a row per archetype or monster to swap in, made from CombatantListItemPrefab.</summary>
+	public Transform CombatantList;
+
+	public GameObject CombatantListItemPrefab;
+
+	public Toggle KeepAliveToggle;
+
+	public Toggle PreventChargingToggle;
+
+	public Toggle AlwaysPerkToggle;
+
+	public Toggle MaxCardToggle;
+
+	public Slider AccuracyModifierSlider;
+
+	public Slider AgilityModifierSlider;
+
+	private ActionDebugger ActionDebugger;
+
+	private Combatant MyCombatant;
+
+	/// <summary>The cards this combatant can play here, the limit break card last.</summary>
+	private List<Card> CardPrefabs = new List<Card>();
+
+	private Card SelectedCard;
+
+	/// <summary>The card made by CreateCardInstance, waiting to be played or cancelled.</summary>
+	private GameObject CardInstance;
 }

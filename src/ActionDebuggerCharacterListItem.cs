@@ -53,4 +53,20 @@ public partial class ActionDebuggerCharacterListItem : MonoBehaviour {
 		character.SelectCharacter(combatantIndex);
 	}
 
+
+	public Text title;
+
+	public Button button;
+
+	/// <summary>The row's background, tinted unselectedColor.</summary>
+	public Image bg;
+
+	public Color unselectedColor = Color.white;
+
+	private LayoutElement layout;
+
+	private CanvasGroup canvas;
+
+	/// <summary>The row's preferred height when shown.</summary>
+	private float DefaultHeight;
 }

@@ -8,6 +8,13 @@ public partial class AnimationEventTemplates : MonoBehaviour {
 		public AnimEventInfo() {
 		}
 
+		public List<string> functionNames = new List<string>();
+
+		public List<string> stringParameters = new List<string>();
+
+		/// <summary>The event passes an object instead of a string parameter.</summary>
+		public bool objectEvent;
+
 		public bool IsStringEvent() {
 			return !objectEvent;
 		}
@@ -123,4 +130,6 @@ public partial class AnimationEventTemplates : MonoBehaviour {
 			}
 		}
 	}
+
+	public List<AnimEventInfo> eventTemplates = new List<AnimEventInfo>();
 }

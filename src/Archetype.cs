@@ -99,6 +99,8 @@ public partial class Archetype : TimedResource, IConfigResource
     public Sprite archetypeBodyIcon;
     public Sprite achetypeBanner;
     public Sprite limitBreakChargeFill;
+    public Sprite archetypeBoard;
+    public Sprite limitBreakBorder;
     public Color textColor = Color.white;
     public List<WeaponReplacement> WeaponReplacements = new List<WeaponReplacement>();
     public List<WeaponScale> WeaponFamilyScale = new List<WeaponScale>();

@@ -165,4 +165,24 @@ public partial class BattleArena : Singleton<BattleArena>
 		// undo this.
 		DirectionalLight.intensity = DefaultHouseLightsIntensity * amount;
 	}
+
+	/// <summary>The arena's own lighting and fog, eased back to whenever no override is set.</summary>
+	public EnvironmentTheme DefaultTheme;
+
+	public Light PointLight;
+
+	/// <summary>The house lights.</summary>
+	public Light DirectionalLight;
+
+	/// <summary>A theme blended over the default, e.g. while an action controls the environment.</summary>
+	private EnvironmentTheme OverrideTheme;
+
+	/// <summary>0 shows the default theme, 1 the override.</summary>
+	private float OverrideThemeStrength;
+
+	private float DefaultHouseLightsIntensity;
+
+	private FastFog _fastFog;
+
+	private GlobalFog _globalFog;
 }

@@ -1,8 +1,18 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
 public partial class BoosterCardLootTable : MonoBehaviour, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	/// <summary>How many cards a booster rolled from this table holds.</summary>
+	public int Quantity;
+
+	/// <summary>The weighted entries; each is a config resource of its own and saves its own values.</summary>
+	public List<BoosterCardLootTableItem> LootTableItems = new List<BoosterCardLootTableItem>();
+
 	/// <summary>
 	/// Sum of all item weights, 0 when the table is empty; weights 70, 25 and 5 give 100.
 	/// </summary>
@@ -61,5 +71,6 @@ public partial class BoosterCardLootTable : MonoBehaviour, IConfigResource
 
     public partial class BoosterCardLootTableConfig : ConfigBase
     {
+        public int quantity;
     }
 }

@@ -2,6 +2,14 @@ using UnityEngine;
 
 public partial class BoosterCardLootTableItem : MonoBehaviour, IConfigResource
 {
+    [SerializeField]
+    private ConfigId configId;
+
+    public Card.ECardRarity Rarity;
+
+    /// <summary>Relative chance of this entry against the table's total weighting.</summary>
+    public int Weight;
+
     /// <summary>
     /// Fills configBase when given; when null, a new config is created and returned through the
     /// ref.
@@ -58,5 +66,7 @@ public partial class BoosterCardLootTableItem : MonoBehaviour, IConfigResource
 
     public partial class BoosterCardLootTableItemConfig : ConfigBase
     {
+        public Card.ECardRarity rarity;
+        public int weight;
     }
 }

@@ -4,6 +4,16 @@ using UnityEngine.UI;
 
 public partial class BossLairBattlegroundHeader : MonoBehaviour {
 
+    private const string BOSS_AURA_TEXT_KEY = "BL_BOSS_AURA";
+
+    [SerializeField] private Text _bossNameText;
+    [SerializeField] private Text _battlegroundText;
+    [SerializeField] private Image _bannerBackgroundImage;
+
+    private string[] auraStrings;
+    private Color[] auraStringColours;
+    private readonly System.Text.StringBuilder sb = new System.Text.StringBuilder();
+
     private void OnEnable()
     {
         _bossNameText.text = Singleton<BossLairManager>.Instance.BossLocName;

@@ -3,6 +3,10 @@ using UnityEngine.EventSystems;
 	
 public partial class ButtonSound : MonoBehaviour, IPointerClickHandler
 {
+    public SoundManager.ESound Sound;
+
+    private UnityEngine.UI.Button button;
+
     private void Start()
     {
         button = GetComponent<UnityEngine.UI.Button>();

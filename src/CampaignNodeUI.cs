@@ -4,6 +4,24 @@ using UnityEngine.UI;
 
 public partial class CampaignNodeUI : MonoBehaviour
 {
+    public Image Background;
+    public GameObject FlourishContainer;
+    public GameObject EliteFlourish;
+    public GameObject EpicFlourish;
+    public Image[] FilledStars;
+    public Text DungeonNumber;
+    public Text DungeonName;
+    public Text NumBattles;
+    public Text NumHeroes;
+    public Image[] ElementIcons;
+    public Image[] LootIcons;
+    public Image[] WeaknessIcons;
+    public GameObject completed;
+    public GameObject current;
+
+    private DungeonBase dungeon;
+    private ActivationController activation = new ActivationController();
+
     public DungeonBase Dungeon
     {
         get

@@ -4,6 +4,12 @@ using UnityEngine.UI;
 
 public partial class CampaignObjectivesPopUp : MonoBehaviour, IBackButtonClosable
 {
+    public CanvasGroup contentCanvas;
+    public RewardCollection rewardCollection;
+    public Image[] ObjectiveStars;
+    public Image[] TopStars;
+    public Text[] ObjectiveText;
+
     private void Update()
     {
         // The content fades in once the rewards are ready. At 60 fps, deltaTime * 20 closes about

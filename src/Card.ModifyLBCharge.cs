@@ -40,7 +40,7 @@ public class ModifyLBCharge : CardEffectLevelUpBase, IChargeNotify
 
     protected class ModifyLBChargeConfig : CardEffectLevelUpBaseConfig
     {
-
+        public HealthModifier.ModificationMode ChangeMode;
     }
 
     public override string GetLevelValueDescription(int level)
@@ -157,4 +157,19 @@ public class ModifyLBCharge : CardEffectLevelUpBase, IChargeNotify
             }
         }
     }
+
+    /// <summary>OverCharge scales the change by the limit break charge's base over current end value.</summary>
+    public HealthModifier.ModificationMode ChangeMode = HealthModifier.ModificationMode.Undefined;
+
+    /// <summary>Modify takes the value off the limit break charge; any other mode adds it.</summary>
+    public HealthModifier.ModificationMode Mode = HealthModifier.ModificationMode.Undefined;
+
+    /// <summary>How the change is applied, settled in OnApply: over the charge or all at once.</summary>
+    protected HealthModifier.ModificationMode ModMode;
+
+    protected Charge ChargeComponent;
+
+    protected Combatant CombatantTarget;
+
+    private float _lastChargeValue;
 }

@@ -5,6 +5,7 @@ public abstract partial class CardEffectLevelUpWithFactor : CardEffectLevelUpBas
 {
 	protected partial class CardEffectLevelUpWithFactorConfig : CardEffectLevelUpBaseConfig
 	{
+		public bool useAbsoluteValue;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -58,4 +59,10 @@ public abstract partial class CardEffectLevelUpWithFactor : CardEffectLevelUpBas
 		// Unlike the factor calculation, this shows the raw percent.
 		return string.Format("{0}%", LevelUpData.ComputeFloatLevelValue(level));
 	}
+
+	/// <summary>When set, the level value is added as a whole number instead of used as a percent.</summary>
+	public bool UseAbsoluteValue;
+
+	/// <summary>The multiplier worked out by ComputeLevelValues when UseAbsoluteValue is off.</summary>
+	public float Factor { get; protected set; } = 1f;
 }

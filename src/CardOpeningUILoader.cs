@@ -3,6 +3,17 @@ using System.Collections;
 
 public partial class CardOpeningUILoader : Singleton<CardOpeningUILoader>
 {
+    public OnDemandGameObject ui;
+
+    /// <summary>The card opening backdrop, loaded beside the screen and placed under backgroundCanvas.</summary>
+    public OnDemandGameObject background;
+
+    public Transform backgroundCanvas;
+
+    // The opened screen and its backdrop; null while nothing is loaded.
+    private GameObject uiInstance;
+    private GameObject backgroundInstance;
+
     public void Load(System.Action<CardOpeningUI> action)
     {
         StartCoroutine(DoLoad(action));

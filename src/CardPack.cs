@@ -32,8 +32,15 @@ public partial class CardPack : ShopPack, IConfigResource
 
     private partial class CardPackConfig : ShopPackConfig
 	{
-
+		public float actionCardProbability;
+		public int minimumActionCards;
     }
+
+	/// <summary>Chance that each slot past the minimum is an action card rather than a feeder card.</summary>
+	public float actionCardProbability;
+
+	/// <summary>How many action cards the pack always holds.</summary>
+	public int minimumActionCards;
 
     private void Awake()
     {

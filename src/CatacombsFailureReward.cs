@@ -53,4 +53,6 @@ public partial class CatacombsFailureReward : MonoBehaviour, IConfigResource {
     }
 
 	public class CatacombsFailureRewardConfig : ConfigBase {}
+
+    [SerializeField] private ConfigId configId;
 }

@@ -28,8 +28,15 @@ public partial class CraftingMaterialPack : ShopPack, IConfigResource
 
     private partial class CraftingMaterialPackConfig : ShopPackConfig
 	{
-
+		public List<float> materialTypeProbabilities;
+		public List<int> materialTypeMinimums;
     }
+
+	/// <summary>Chance of each material type per random slot, indexed by (int)CraftingMaterial.MaterialType.</summary>
+	public List<float> materialTypeProbabilities = new List<float>();
+
+	/// <summary>Guaranteed count of each material type, indexed by (int)CraftingMaterial.MaterialType.</summary>
+	public List<int> materialTypeMinimums = new List<int>();
 
     private void Awake()
     {

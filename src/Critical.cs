@@ -63,5 +63,13 @@ public partial class Critical : DealDamageBase
         public CriticalConfig()
         {
         }
+
+        public float amount;
     }
+
+    /// <summary>The damage that the linked base damage's critical adds.</summary>
+    public DealDamage BaseDamage;
+
+    /// <summary>The critical's amount, worked out from BaseDamage on each use.</summary>
+    public float Amount;
 }

@@ -115,5 +115,20 @@ public partial class Cure : CardEffectBase
         public CureConfig()
         {
         }
+
+        public List<Card.ECardEffect> curedEffects = new List<Card.ECardEffect>();
+
+        public EStatusEffectDestroyMode destroyMode;
+
+        public string textTag;
     }
+
+    /// <summary>The status effect types this cure removes; empty means every curable type.</summary>
+    public List<Card.ECardEffect> CuredEffects = new List<Card.ECardEffect>();
+
+    /// <summary>How each cured effect is ended.</summary>
+    public EStatusEffectDestroyMode DestroyMode = EStatusEffectDestroyMode.Terminate;
+
+    /// <summary>Text shown over the combatant for each cured effect; empty shows none.</summary>
+    public string TextTag = string.Empty;
 }

@@ -3,6 +3,9 @@ using UnityEngine.UI;
 
 public partial class CurrenciesUI : MonoBehaviour
 {
+	public Text gold;
+	public Text gems;
+
 	void Start ()
 	{
 	

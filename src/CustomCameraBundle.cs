@@ -11,4 +11,7 @@ public partial class CustomCameraBundle : MonoBehaviour
     {
         return this.HideTeam;
     }
+
+    /// <summary>Hides the player's team while this camera is blended in.</summary>
+    public bool HideTeam;
 }

@@ -93,5 +93,26 @@ public partial class DamageCharge : Charge
         return string.Empty;
     }
 
-    private partial class DamageChargeConfig : ChargeConfig { }
+    private partial class DamageChargeConfig : ChargeConfig
+    {
+        public float damageDealtMultiplier;
+        public float damageTakenMultiplier;
+        public float shieldDamageTakenMultiplier;
+        public float shieldDamageDealtMultiplier;
+    }
+
+    /// <summary>Charge gained per point of damage the owner's combatant takes.</summary>
+    public float DamageTakenMultiplier;
+
+    /// <summary>Charge gained per point of damage the owner's combatant deals.</summary>
+    public float DamageDealtMultiplier;
+
+    /// <summary>Charge gained per point of shield damage the owner's combatant takes.</summary>
+    public float ShieldDamageTakenMultiplier;
+
+    /// <summary>Charge gained per point of shield damage the owner's combatant deals.</summary>
+    public float ShieldDamageDealtMultiplier;
+
+    /// <summary>The card this charge belongs to, found in Start.</summary>
+    private Card Owner;
 }

@@ -7,6 +7,10 @@ public class Discount : StoreItemDuration
 
 	private class DiscountConfig : StoreItemDurationConfig
 	{
+		public int discountPercentage;
+		public int discountedCost;
+		public float order;
+
 		public DiscountConfig()
 		{
 		}
@@ -39,6 +43,15 @@ public class Discount : StoreItemDuration
 		order = config.order ;
 	}
 	#endregion
+
+	/// <summary>Shown on the item's badge, e.g. 30 for "30% off".</summary>
+	public int discountPercentage;
+
+	/// <summary>The gem cost while the discount is active.</summary>
+	public int discountedCost;
+
+	/// <summary>Replaces the item's own sort key in the shop list while the discount is active.</summary>
+	public float order;
 
 	public override void ApplyConfigPatches()
 	{

@@ -3,6 +3,9 @@ using UnityEngine.UI;
 
 public partial class DungeonButton : MonoBehaviour
 {
+	public Text title;
+	public Text inset;
+	public Image dungeonImage;
 
 	public Dungeon Dungeon
 	{

@@ -8,6 +8,7 @@ public partial class EffectTargeting : Targeting
 {
 	private partial class EffectTargetingConfig : TargetingConfig
 	{
+		public EEffectType effectType;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -88,4 +89,14 @@ public partial class EffectTargeting : Targeting
 		}
 		return list;
 	}
+
+	/// <summary>Which effects are targeted: all, only a combatant's feats, or only card effects.</summary>
+	public enum EEffectType
+	{
+		All,
+		Feats,
+		CardEffect
+	}
+
+	public EEffectType EffectType = EEffectType.All;
 }

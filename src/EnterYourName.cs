@@ -6,6 +6,14 @@ using UnityEngine.UI;
 
 public partial class EnterYourName : MonoBehaviour
 {
+	public InputField inputField;
+
+	/// <summary>The text typed into inputField.</summary>
+	public TextMeshProUGUI result;
+
+	/// <summary>Confirms the name; enabled only while result holds some text.</summary>
+	public Button okButton;
+
 	private void Update()
 	{
 		// OK stays enabled only when the name has some non-whitespace text. For example, "   "

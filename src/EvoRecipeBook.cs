@@ -6,6 +6,8 @@ public partial class EvoRecipeBook : MonoBehaviour
     [System.Serializable]
     public partial class NamedRecipe
     {
+        public string name;
+
         public NamedRecipe()
         {
         }

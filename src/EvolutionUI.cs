@@ -196,7 +196,7 @@ public partial class EvolutionUI : Singleton<EvolutionUI>
     /// Activates the screen first; a card that can evolve then passes through the list straight to
     /// its details.
     /// </summary>
-    public void Open(Card card)
+    public void Open(Card card = null)
     {
         EvolutionUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
 

@@ -3,6 +3,15 @@ using UnityEngine;
 
 public partial class GachaBoxButton : MonoBehaviour
 {
+	public TextMeshProUGUI title;
+	public TextMeshProUGUI cost;
+	public TextMeshProUGUI timeRemaining;
+
+	/// <summary>Shows the box's best item.</summary>
+	public GameObject itemContainer;
+
+	private GachaBox box;
+
 	public GachaBox Box
 	{
 		get { return box; }

@@ -6,6 +6,86 @@ using UnityEngine;
 
 public partial class GachaBoxUI : MonoBehaviour
 {
+	#region Inspector
+
+	// One panel per state: the intro, the box's content, the well while drawing, the revealed prize.
+	public GameObject gachaBoxIntro;
+	/// <summary>Shown on top of the intro when leaving does not return to the shop.</summary>
+	public GameObject gachaBoxIntroNoShop;
+	public GameObject gachaBoxContent;
+	public GameObject gachaBoxOpen;
+	public GameObject gachaBoxReveal;
+
+	/// <summary>The draw buttons; hidden once the box is empty.</summary>
+	public List<Button> dipButtons;
+	/// <summary>Every label that shows the price of one draw.</summary>
+	public List<TextMeshProUGUI> gachaBoxPrice;
+	/// <summary>Every label that shows the time left before the box goes away.</summary>
+	public List<TextMeshProUGUI> gachaBoxEndTime;
+
+	// The host of the intro: the mentor for the wishing well, the guild master for a war box.
+	public Image mentor;
+	public Image guildMaster;
+	public TextMeshProUGUI bubbleText;
+
+	public TextMeshProUGUI introTitle;
+	public TextMeshProUGUI previewTitle;
+	public Image introPanel;
+	public Image previewPanel;
+	public Sprite wishingWellPanelSprite;
+	public Sprite warBoxPanelSprite;
+
+	/// <summary>Holds the box's best item on the intro.</summary>
+	public GameObject bestItemContainer;
+	/// <summary>Lays out the preview of every item left in the box.</summary>
+	public LayoutGroup gachaBoxPreviewLayout;
+	/// <summary>Fades the content in once every preview graphic is ready.</summary>
+	public CanvasGroup gachaBoxContentFader;
+	/// <summary>Shown while the content waits for its graphics.</summary>
+	public GameObject contentSpinner;
+
+	public Image wellSprite;
+	/// <summary>Local y of the well when it is out of sight.</summary>
+	public float wellOffscreenY;
+	/// <summary>Parent of the drawn prize and its effect.</summary>
+	public GameObject gachaBoxRevealedItemHolder;
+	public GameObject pulledItemEffectPrefab;
+	public GameObject pulledItemSplashEffectPrefab;
+	/// <summary>The buttons under the revealed prize, faded in after it appears.</summary>
+	public CanvasGroup prizeRevealButtonFader;
+
+	/// <summary>Local y the prize starts from before it moves into view.</summary>
+	public float prizeOffscreenY;
+	public float prizeInitialScale;
+	/// <summary>Seconds the prize takes to move, grow and spin into place.</summary>
+	public float prizeAppearTime;
+	/// <summary>Full turns the prize spins down from as it appears.</summary>
+	public int prizeNumSpins;
+
+	// Shown when the drawn card belongs to a hero the player has not hired.
+	public GameObject unhiredHeroElements;
+	public Image unhiredHeroIcon;
+	public TextMeshProUGUI unhiredHeroText;
+
+	#endregion
+
+	#region Runtime state
+
+	private ActivationController activation = new ActivationController();
+
+	/// <summary>Preview graphics still loading; the content stays hidden until it is empty.</summary>
+	private List<IOnDemandDisplayStatus> waitingForGraphics;
+
+	/// <summary>The drawn prize and the effect that came with it.</summary>
+	private GameObject prize;
+	private GameObject effect;
+	/// <summary>The prize's display; the prize is shown once it is ready.</summary>
+	private IOnDemandDisplayStatus prizeDisplay;
+	/// <summary>Set when the drawn card is legendary, for the onboarding event after the reveal.</summary>
+	private bool ssrAwarded;
+
+	#endregion
+
 	#region Properties
 
 	public GachaBox previewGachaBox

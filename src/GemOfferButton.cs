@@ -5,6 +5,28 @@ using System;
 
 public partial class GemOfferButton : MonoBehaviour
 {
+	public TextMeshProUGUI title;
+	public TextMeshProUGUI price;
+	/// <summary>Optional: the number of gems the offer shows.</summary>
+	public TextMeshProUGUI gems;
+	public Image image;
+
+	// Optional: the banners of a one-off offer.
+	public GameObject topBanner;
+	public GameObject bottomBanner;
+	/// <summary>Optional: the subscription's length, shown on subscription offers.</summary>
+	public TextMeshProUGUI middleBannerText;
+
+	// Optional: the time left on an offer with an end date.
+	public GameObject timer;
+	public TextMeshProUGUI timerText;
+
+	// Optional: the discount or promotion badge.
+	public GameObject badge;
+	public TextMeshProUGUI badgeText;
+
+	private GemOffer offer;
+
 	#region Properties
 	public GemOffer Offer
 	{

@@ -4,6 +4,13 @@ using UnityEngine;
 
 public partial class GemPurchase : MonoBehaviour, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	/// <summary>The price in gems without a discount; see Cost.</summary>
+	[SerializeField]
+	private int cost;
+
 	public virtual void GetConfig(ref ConfigBase o)
 	{ 
 		if (o == null)
@@ -135,6 +142,8 @@ public partial class GemPurchase : MonoBehaviour, IConfigResource
 		
 	partial class GemPurchaseConfig : ConfigBase
 	{ 
+		public int cost;
+
 		public GemPurchaseConfig()
 		{
 

@@ -4,6 +4,9 @@ using AdvancedInspector;
 [AdvancedInspector(InspectDefaultItems = true)]
 public partial class GoldenMonster : MonoBehaviour, IConfigResource
 {
+    // Gold paid per point of damage dealt to this monster by the player team.
+    public float DamageToGoldMultiplier;
+
     #region Configuration
 
     public void GetConfig(ref ConfigBase o)
@@ -70,5 +73,6 @@ public partial class GoldenMonster : MonoBehaviour, IConfigResource
 
     private partial class RewardConfig : ConfigBase
     {
+        public float damageToGoldMultiplier;
     }
 }

@@ -385,7 +385,7 @@ public partial class GuildController : Singleton<GuildController>, IConfigResour
     /// front end. A non-null on_pulled also marks a foreground pull: it shows the connecting
     /// overlay and is popped again before the callback runs.
     /// </summary>
-    public void Pull(System.Action on_pulled, bool show_ui = false)
+    public void Pull(System.Action on_pulled = null, bool show_ui = false)
     {
         if (disableGuilds)
         {

@@ -139,4 +139,8 @@ public class GuildMemberInfo : GuildMemberInfoBase
 			}
 		}
 	}
+
+	[SerializeField] private Button kickButton, demoteButton, PromoteButton;
+
+	private ActivationController activation;
 }

@@ -3,6 +3,7 @@ using static GuildWarController;
 using static GuildWarController.ControllerHelpers;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public partial class GuildWarBattleInfoUI : MonoBehaviour
 {
@@ -117,4 +118,23 @@ public partial class GuildWarBattleInfoUI : MonoBehaviour
 		DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 		return dateTime.AddMilliseconds((double)milliseconds);
 	}
+
+	public GameObject ui;
+
+	public GameObject dummy;
+
+	public TextMeshProUGUI message;
+
+	public TextMeshProUGUI timestamp;
+
+	public GuildCrest crest;
+
+	public Button button;
+
+	private LogItemMessage infoMessage;
+
+	private bool active;
+
+	// Built here rather than in Start, which registers its entries on it first thing.
+	private ActivationController activation = new ActivationController();
 }

@@ -5,6 +5,11 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 
 public partial class GuildWarRewardUI : MonoBehaviour {
+    public Text tierName;
+    public Text tierSize;
+    public GameObject topPrizePosition;
+    public Button button;
+
     public GuildWarEventRewardsTier RewardsTier { get; set; }
 
     public bool ButtonActive { get; set; }

@@ -3,6 +3,11 @@ using UnityEngine.UI;
 
 public partial class GuildWarRewardsUI : MonoBehaviour
 {
+    public Button backButton;
+    public GameObject rewardPrefab;
+    public Transform rewardsContainer;
+    public ScrollRect scroll;
+
     void OnDestroy()
     {
         if (GuildWarController.Instance != null)

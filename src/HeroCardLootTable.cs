@@ -1,9 +1,19 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 
 public partial class HeroCardLootTable : MonoBehaviour, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	/// <summary>The weighted card entries; each is a config resource of its own and saves its own values.</summary>
+	public List<HeroCardLootTableItem> LootTableItems = new List<HeroCardLootTableItem>();
+
+	/// <summary>The weighted wildcard entries, rolled against the same total as the card entries.</summary>
+	public List<WildcardLootTableItem> WildcardTableItems = new List<WildcardLootTableItem>();
+
 	/// <summary>
 	/// Sum of every entry's weight, wildcard entries included, so a weighted roll should range over
 	/// this whole total; an empty table gives zero.

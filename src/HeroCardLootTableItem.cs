@@ -3,6 +3,21 @@ using UnityEngine;
 
 public partial class HeroCardLootTableItem : MonoBehaviour, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	public Card.ECardType CardType;
+
+	public Card.ECardRarity Rarity;
+
+	/// <summary>Relative chance of this entry against the table's total weighting.</summary>
+	public int Weight;
+
+	/// <summary>The element the card must have; only used when specificElement is set.</summary>
+	public Card.ECardElement element;
+
+	public bool specificElement;
+
 	bool HasSpecificElement()
 	{
 		return specificElement;
@@ -72,6 +87,12 @@ public partial class HeroCardLootTableItem : MonoBehaviour, IConfigResource
 
 	public partial class HeroCardLootTableItemConfig : ConfigBase
 	{ 
+		public Card.ECardType cardType;
+		public Card.ECardRarity rarity;
+		public int weight;
+		public Card.ECardElement element;
+		public bool specificElement;
+
 		public HeroCardLootTableItemConfig()
 		{
 			

@@ -3,6 +3,20 @@ using UnityEngine.UI;
 
 public partial class HeroTeamItem : MonoBehaviour {
 
+    public Image Icon;
+    public Sprite NoHeroImage;
+    public Text HeroName;
+    public Text HeroLevel;
+    public Text HeroHealth;
+    public Text HeroXP;
+    public Text Title;
+    public Button RemoveButton;
+    public Button AutoPlayButton;
+    public Button EditDeckButton;
+
+    private int currentFlags;
+    private Archetype archetype;
+
     public int CurrentFlags
     {
         get { return currentFlags; }

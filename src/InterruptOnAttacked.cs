@@ -51,4 +51,7 @@ public partial class InterruptOnAttacked : Interrupt
 			DoInterrupt();
 		}
 	}
+
+	/// <summary>Set until the first Update after creation.</summary>
+	private bool _FirstFrame;
 }

@@ -5,6 +5,21 @@ using TMPro;
 
 public partial class InventoryItemUI : MonoBehaviour {
 
+	public Button button;
+	public Image BG;
+	public Sprite SelectedBG;
+	public Sprite UnselectedBG;
+	public float SelectedScale = 1.1f;
+	public Image rarityIcon;
+	public Image MaterialIcon;
+	public Image CrytsalOrRuneIcon;
+	public TextMeshProUGUI Amount;
+
+	private CraftingMaterial _craftingMaterial;
+	private Wildcard wildcard;
+	private int _keyType;
+	private bool fragments;
+
 	public void Awake () {
 	
 	}

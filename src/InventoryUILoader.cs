@@ -3,6 +3,11 @@ using UnityEngine;
 
 public partial class InventoryUILoader : Singleton<InventoryUILoader>
 {
+    public OnDemandGameObject ui;
+
+    // The opened screen; null while nothing is loaded.
+    private GameObject instance;
+
     public void Open()
     {
         StartCoroutine(LoadAndOpen());

@@ -3,6 +3,16 @@ using UnityEngine;
 
 public partial class KillArchetypesWithEffectBrag : BragBase
 {
+    /// <summary>The effect enemies must die from.</summary>
+    public Card.ECardEffect Effect;
+
+    /// <summary>When set, one kill by Effect is enough; otherwise every kill must be by Effect.</summary>
+    public bool killOnlyOne;
+
+    // The battle's deaths, and the heroes among them that Effect killed.
+    private List<Archetype> DeadArchetypes;
+    private List<Archetype> ArchetypesKilledByEffect;
+
     public KillArchetypesWithEffectBrag()
         : base()
     {

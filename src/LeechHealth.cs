@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using AdvancedInspector;
 
@@ -5,6 +6,7 @@ public class LeechHealth : HealthModifier
 {
 	private class LeechHealthConfig : HealthModifierConfig
 	{
+		public float amount;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -65,4 +67,10 @@ public class LeechHealth : HealthModifier
 	/// Truncated toward zero, so 3.9 becomes 3.
 	/// </summary>
 	public override int Value => (int)Amount;
+
+	/// <summary>The damage effects whose dealt damage this effect leeches.</summary>
+	public List<DealDamageBase> DamageEffects = new List<DealDamageBase>();
+
+	/// <summary>The health leeched so far in this use.</summary>
+	public float Amount;
 }

@@ -23,4 +23,18 @@ public class LevelUpDataWithBaseIntValue
 
 		return levelUpData.ComputeLevelValue(level, baseValue);
 	}
+
+	/// <summary>
+	/// The unrounded value at the given level, e.g. a percentage. Without a curve the base value
+	/// holds at every level.
+	/// </summary>
+	public float ComputeFloatLevelValue(int level)
+	{
+		if (levelUpData == null)
+		{
+			return baseValue;
+		}
+
+		return levelUpData.ComputeFloatLevelValue(level, baseValue);
+	}
 }

@@ -151,4 +151,28 @@ public partial class LimitBreakAnnounceUI : MonoBehaviour
 	{
 		this.gameObject.SetActive(false);
 	}
+
+	public CanvasGroup CG;
+
+	/// <summary>Slides in from the right and out to the left.</summary>
+	public Text Title;
+
+	/// <summary>Slides in from the left and out to the right.</summary>
+	public GameObject Item;
+
+	public Text ItemDesc;
+
+	/// <summary>Seconds each fade takes.</summary>
+	public float FadeTime = 0.25f;
+
+	/// <summary>Seconds each slide in or out takes.</summary>
+	public float SlideTime = 0.5f;
+
+	/// <summary>Seconds the banner stays on screen between sliding in and out.</summary>
+	public float DisplayTime = 1.5f;
+
+	/// <summary>Where the effect is spawned once the slide-in ends; without it no effect plays.</summary>
+	public Transform EffectPos;
+
+	public GameObject EffectPrefab;
 }

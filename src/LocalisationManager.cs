@@ -71,7 +71,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
 	/// </summary>
 	public string LanguageInLocalToLanguageInEnglish(string localName)
 	{
-		LocalisationPackage package = packages.Find(x => x.localName == localName);
+		LocalisationPackage package = packages.Find(x => x.languageString == localName);
 		return package == null ? localName : package.language;
 	}
 }

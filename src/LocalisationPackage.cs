@@ -13,7 +13,7 @@ public partial class LocalisationPackage : MonoBehaviour
 	// The language's key, e.g. "French", and its name in its own tongue, e.g. "Français".
 	public string language;
 
-	public string localName;
+	public string languageString;
 
 	public SSDictionary lookUp = new SSDictionary();
 

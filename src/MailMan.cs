@@ -9,11 +9,19 @@ public partial class MailMan : Singleton<MailMan>, IConfigResource
         /// Starts with an empty list so a mailbox saved with no messages still serializes an empty
         /// list.
         /// </summary>
+        public List<string> messages;
+
         public MailManConfig()
         {
             this.messages = new List<string>();
         }
     }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    /// <summary>Every message the game can send, in order.</summary>
+    public List<MailMessage> messages = new List<MailMessage>();
 
     public void GetConfig(ref ConfigBase o)
     {

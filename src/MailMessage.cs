@@ -5,10 +5,37 @@ public partial class MailMessage : MonoBehaviour, IConfigResource
 {
     private partial class MailMessageConfig : ConfigBase
     {
+        public string messageType;
+        public string titleTag;
+        public string textTag;
+        public string prerequisiteLocation;
+        public List<string> prerequisiteQuests;
+        public int prerequisiteFameLevel;
+        public string prerequisiteOnboardingStep;
+
         public MailMessageConfig()
         {
         }
     }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    /// <summary>The kind of message, as the mailbox names it.</summary>
+    public string messageType;
+
+    /// <summary>Localisation keys of the message's title and body.</summary>
+    public string titleTag;
+    public string textTag;
+
+    // The message is delivered only once every prerequisite set here is met; see ArePrerequisitesMet.
+    /// <summary>A location that must be open; null for none.</summary>
+    public DungeonSequence prerequisiteLocation;
+    /// <summary>Quests that must all be completed.</summary>
+    public List<Quest> prerequisiteQuests = new List<Quest>();
+    public int prerequisiteFameLevel;
+    /// <summary>An onboarding step that must be completed; null for none.</summary>
+    public Onboarding.OnboardingStep prerequisiteOnboardingStep;
 
     public void GetConfig(ref ConfigBase o)
     {

@@ -4,6 +4,37 @@ using UnityEngine;
 
 public partial class MapPath : MonoBehaviour
 {
+    public enum EState
+    {
+        Hidden,
+        Dull,
+        Bright
+    }
+
+    public Material material;
+    public Color unlitColor = Color.white;
+    public Color litColor = Color.white;
+    // The path is drawn as numDashes dashes, each a strip of numDashSubdivs samples (at least 2).
+    public int numDashes = 10;
+    public int numDashSubdivs = 4;
+    // Share of each dash's length left empty, half at each end.
+    public float gapSize = 0.2f;
+    // Strip width in hundredths of a unit.
+    public float width = 10f;
+    // Handle count GenerateHandles makes from a lone end point (at least 4).
+    public int numHandlesToGenerate = 6;
+
+    [SerializeField]
+    private List<Transform> splinePoints = new List<Transform>();
+
+    public EState CurrentState { get; private set; }
+
+    private MeshFilter meshFilter;
+    private MeshRenderer meshRender;
+    // Dashes with an index below litDash are not drawn yet while the path is filling in.
+    private int litDash;
+    private bool shouldUpdateColours;
+
     void Awake()
     {
         // Starts hidden, with colours flagged for the first Update so the fresh mesh is painted

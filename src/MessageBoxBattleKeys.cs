@@ -5,6 +5,17 @@ using UnityEngine.Events;
 
 public partial class MessageBoxBattleKeys : MonoBehaviour
 {
+    public Text Description;
+    public Text KeysRemaining;
+    public Text TimeRemaining;
+    public Text SingleKeyBuyAmount;
+    public Text SingleKeyCount;
+    public Button SingleKeyBuyButton;
+    public GameObject MaxKeyLayout;
+    public Text MaxKeyBuyAmount;
+    public Text MaxKeyCount;
+    public Button MaxKeyBuyButton;
+
     #region Mono
     private void OnDestroy()
     {

@@ -109,4 +109,23 @@ public partial class MonsterLoopedAction : MonsterAction
             Performer.DoEvent("PerformAction");
         }
     }
+
+    public enum LoopedActionState
+    {
+        Into,
+        Looping,
+        WaitForParticleShutdown,
+        OutOf
+    }
+
+    /// <summary>Seconds the combat loop runs before the action leaves it.</summary>
+    public float LoopTime;
+
+    /// <summary>Props whose particles are stopped and left to die out when the loop ends.</summary>
+    public List<string> PropParticlesToShutdown;
+
+    private LoopedActionState LoopState;
+
+    /// <summary>Seconds spent in the combat loop so far.</summary>
+    private float CurrLoopTime;
 }

@@ -175,6 +175,14 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 		return 0;
 	}
 
+	/// <summary>
+	/// Counts one more step towards quantity; see AddProgress(int).
+	/// </summary>
+	public int AddProgress()
+	{
+		return this.AddProgress(1);
+	}
+
 	public void DeregisterBrag()
 	{
 		if (this.withBrag && this.brag != null)

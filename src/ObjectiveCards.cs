@@ -19,7 +19,21 @@ public abstract class ObjectiveCards : ObjectiveBase
 	[System.Serializable]
 	protected class ObjectiveCardsConfig : ObjectiveBase.ObjectiveConfig
 	{
+		public bool specificCardType;
+		public Card.ECardType cardType;
+		public bool specificRarity;
+		public Card.ECardRarity rarity;
 	}
+
+	/// <summary>When set, only cards of cardType count.</summary>
+	public bool specificCardType;
+
+	public Card.ECardType cardType;
+
+	/// <summary>When set, only cards of rarity count.</summary>
+	public bool specificRarity;
+
+	public Card.ECardRarity rarity;
 
 	/// <summary>
 	/// The config is created only when it is null, so ObjectiveHaveCards can pass in its own

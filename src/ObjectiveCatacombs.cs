@@ -6,7 +6,15 @@ public abstract class ObjectiveCatacombs : ObjectiveBase
 {
     protected class ObjectiveCatacombsConfig : ObjectiveConfig
     {
+        public bool specificLevel;
+        public int level;
     }
+
+    /// <summary>When set, only the catacombs floor level counts.</summary>
+    public bool specificLevel;
+
+    /// <summary>The catacombs floor, zero-based.</summary>
+    public int level;
 
     protected ObjectiveCatacombs()
     {

@@ -4,6 +4,27 @@ using UnityEngine;
 
 public partial class ObjectiveCompleteDungeon : ObjectiveBase
 {
+	/// <summary>The one dungeon that counts; null for any dungeon.</summary>
+	public Dungeon specificDungeon;
+
+	/// <summary>Only runs where no hero fell count.</summary>
+	public bool wholePartyAlive;
+
+	/// <summary>Only runs that end with at least this team health, in percent, count; 0 for any.</summary>
+	public int minPartyHealth;
+
+	/// <summary>The difficulty the dungeon must be played on.</summary>
+	public global::DungeonBase.EDungeonDifficulty difficulty;
+
+	/// <summary>Kept in the config only; difficulty decides what counts.</summary>
+	public bool elite;
+
+	/// <summary>Only runs with at least one auto-playing hero count.</summary>
+	public bool autoPlay;
+
+	/// <summary>Only raids count; otherwise raids do not count.</summary>
+	public bool raid;
+
 	private bool NotRaid()
 	{
 		return !this.raid;
@@ -67,6 +88,14 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 
 	protected partial class ObjectiveCompleteDungeonConfig : ObjectiveBase.ObjectiveConfig
 	{
+		public string specificDungeon;
+		public bool wholePartyAlive;
+		public int minPartyHealth;
+		public global::DungeonBase.EDungeonDifficulty difficulty;
+		public bool elite;
+		public bool autoPlay;
+		public bool raid;
+
 		/// <summary>
 		/// Defaults to empty so a config without this field reads as any dungeon.
 		/// </summary>
@@ -89,7 +118,7 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 			if (this.specificDungeon == null)
 			{
 				string arg = string.Empty;
-				if (this.difficulty != global::DungeonBase.EDungeonDifficulty.Normal)
+				if (this.difficulty != global::DungeonBase.EDungeonDifficulty.NORMAL)
 				{
 					arg = "_" + this.difficulty.ToString();
 				}
@@ -118,7 +147,7 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 			if (this.specificDungeon == null)
 			{
 				string arg2 = string.Empty;
-				if (this.difficulty != global::DungeonBase.EDungeonDifficulty.Normal)
+				if (this.difficulty != global::DungeonBase.EDungeonDifficulty.NORMAL)
 				{
 					arg2 = "_" + this.difficulty.ToString();
 				}
@@ -145,7 +174,7 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 		else if (this.specificDungeon == null)
 		{
 			string arg3 = string.Empty;
-			if (this.difficulty != global::DungeonBase.EDungeonDifficulty.Normal)
+			if (this.difficulty != global::DungeonBase.EDungeonDifficulty.NORMAL)
 			{
 				arg3 = "_" + this.difficulty.ToString();
 			}
@@ -194,7 +223,7 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 		{
 			// This is an ordering test on the enum, unlike the != Normal test in the regular
 			// description.
-			if (this.difficulty > global::DungeonBase.EDungeonDifficulty.Normal)
+			if (this.difficulty > global::DungeonBase.EDungeonDifficulty.NORMAL)
 			{
 				arg = string.Format("DM_COMPLETE_{0}_DUNGEONS", this.difficulty.ToString());
 			}

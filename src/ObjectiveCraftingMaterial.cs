@@ -2,6 +2,15 @@ using UnityEngine;
 
 public abstract partial class ObjectiveCraftingMaterial : ObjectiveBase
 {
+	/// <summary>The material the objective counts.</summary>
+	public CraftingMaterial craftingMaterial;
+
+	/// <summary>
+	/// Called by QuestManager when the player collects a crafting material; returns how much
+	/// progress it made.
+	/// </summary>
+	public abstract int OnCollectCraftingMaterial(CraftingMaterial material, int amount);
+
 	/// <summary>
 	/// The derived config is created here, before the base call, so the base fills the fields it
 	/// shares and the cast below gets the right type. This needs craftingMaterial to be set.
@@ -50,5 +59,6 @@ public abstract partial class ObjectiveCraftingMaterial : ObjectiveBase
 
 	protected class ObjectiveCraftingMaterialConfig : ObjectiveBase.ObjectiveConfig
 	{
+		public string craftingMaterial;
 	}
 }

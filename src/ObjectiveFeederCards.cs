@@ -6,7 +6,19 @@ public abstract partial class ObjectiveFeederCards : ObjectiveBase
 {
 	protected partial class ObjectiveHaveFeederCardsConfig : ObjectiveConfig
 	{
+		public bool specificRarity;
+		public Card.ECardRarity rarity;
 	}
+
+	/// <summary>When set, only feeder cards of rarity count.</summary>
+	public bool specificRarity;
+
+	public Card.ECardRarity rarity;
+
+	/// <summary>
+	/// Called by QuestManager when the player gains a feeder card; returns how much progress it made.
+	/// </summary>
+	public abstract int OnAddFeederCard(FeederCard c);
 
 	protected ObjectiveFeederCards ()
 	{

@@ -10,7 +10,7 @@ public class ObjectiveGetStars : ObjectiveStars
 	/// </summary>
 	public override int OnCollectStars(DungeonBase collect_dungeon, int stars)
 	{
-		if (type == QuestType.Location)
+		if (type == EType.Location)
 		{
 			if (location)
 			{
@@ -116,7 +116,7 @@ public class ObjectiveGetStars : ObjectiveStars
 
 	string GetRegularQuestDescription()
 	{
-		if (type == QuestType.Location)
+		if (type == EType.Location)
 		{
 			if (this.location)
 			{
@@ -155,7 +155,7 @@ public class ObjectiveGetStars : ObjectiveStars
 		string desc = "DM_3STARS_SPECIFIC_DUNGEON_";
 		Quest currentQuest = GetComponent<Quest>();
 
-		if (type != QuestType.Location && this.dungeon != null)
+		if (type != EType.Location && this.dungeon != null)
 		{
 			if (withBrag && brag != null)
 			{

@@ -4,7 +4,11 @@ public class ObjectiveGoldConversion : ObjectiveBase
 {
     class ObjectiveGoldConversionConfig : ObjectiveBase.ObjectiveConfig
     {
+        public bool multiUse;
     }
+
+    /// <summary>When set, only multi-use gold conversions count.</summary>
+    public bool multiUse;
 
     public override void GetConfig(ref ConfigBase o)
     {

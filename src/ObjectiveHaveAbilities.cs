@@ -5,7 +5,11 @@ public class ObjectiveHaveAbilities : ObjectiveBase
 	[System.Serializable]
 	protected class ObjectiveHaveAbilityConfig : ObjectiveBase.ObjectiveConfig
 	{
+		public ArchetypeAbility.AbilityType abilityType;
 	}
+
+	/// <summary>The kind of ability that counts.</summary>
+	public ArchetypeAbility.AbilityType abilityType;
 
 	public override void GetConfig(ref ConfigBase o)
 	{

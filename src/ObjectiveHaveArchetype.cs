@@ -5,7 +5,11 @@ public class ObjectiveHaveArchetype : ObjectiveArchetype
 {
     protected class ObjectiveHaveArchetypeConfig : ObjectiveBase.ObjectiveConfig
     {
+        public int level;
     }
+
+    /// <summary>The zero-based hero level a hero must have reached to count; 0 for any.</summary>
+    public int level;
 
     public override void GetConfig(ref ConfigBase o)
     {

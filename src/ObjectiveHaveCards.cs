@@ -5,7 +5,11 @@ public class ObjectiveHaveCards : ObjectiveCards
 	[System.Serializable]
 	protected class ObjectiveHaveCardsConfig : ObjectiveCards.ObjectiveCardsConfig
 	{
+		public int level;
 	}
+
+	/// <summary>The zero-based card level a card must have reached to count; 0 for any.</summary>
+	public int level;
 
 	public override void GetConfig(ref ConfigBase o)
 	{

@@ -2,7 +2,11 @@ public class ObjectiveRequestElementalBoostersGuild : ObjectiveRequestBoostersGu
 {
 	protected class ObjectiveRequestElementalBoostersGuildConfig : ObjectiveBase.ObjectiveConfig
 	{
+		public Card.ECardElement element;
 	}
+
+	/// <summary>The element whose booster requests count.</summary>
+	public Card.ECardElement element;
 
 	/// <summary>
 	/// Creates this subclass's config when none is passed, so the base fills shared fields and the

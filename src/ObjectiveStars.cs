@@ -5,7 +5,19 @@ public abstract partial class ObjectiveStars : ObjectiveBase
 {
 	protected partial class ObjectiveStarsConfig : ObjectiveConfig
 	{
+		public EType type;
+		public string dungeon;
+		public string location;
 	}
+
+	/// <summary>Whether stars are counted over a location or in dungeons of one difficulty.</summary>
+	public EType type;
+
+	/// <summary>For a dungeon type: the one dungeon that counts, or null for any dungeon.</summary>
+	public Dungeon dungeon;
+
+	/// <summary>For the Location type: the location whose dungeons count.</summary>
+	public DungeonSequence location;
 	
 	protected ObjectiveStars ()
 	{

@@ -9,11 +9,17 @@ public class ObjectiveUnlockAbility : ObjectiveBase
 {
     protected class ObjectiveUnlockAbilityConfig : ObjectiveConfig
     {
+        /// <summary>Id of the ability; empty for any ability.</summary>
+        public string ability;
+
         public ObjectiveUnlockAbilityConfig()
         {
             this.ability = string.Empty;
         }
     }
+
+    /// <summary>The ability whose unlock counts; null for any ability.</summary>
+    public ArchetypeAbility ability;
 
     public ObjectiveUnlockAbility()
     {

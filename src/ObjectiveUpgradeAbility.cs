@@ -8,11 +8,17 @@ public class ObjectiveUpgradeAbility : ObjectiveBase
 {
     protected class ObjectiveUpgradeAbilityConfig : ObjectiveConfig
     {
+        /// <summary>Id of the ability; empty for any ability.</summary>
+        public string ability;
+
         public ObjectiveUpgradeAbilityConfig()
         {
             this.ability = string.Empty;
         }
     }
+
+    /// <summary>The ability whose upgrade counts; null for any ability.</summary>
+    public ArchetypeAbility ability;
 
     public ObjectiveUpgradeAbility()
     {

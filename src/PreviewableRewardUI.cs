@@ -7,6 +7,10 @@ public class PreviewableRewardUI : RewardUI
 {
 	public System.Func<GameObject> CreateCustomContent { get; set; }
 
+	/// <summary>The heading and text of the box opened by a click; empty shows none.</summary>
+	public string Title = string.Empty;
+	public string Body = string.Empty;
+
 	void Start()
 	{
 

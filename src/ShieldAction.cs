@@ -74,4 +74,7 @@ public partial class ShieldAction : ActionBase
     {
         base.CleanUp();
     }
+
+    /// <summary>Set while the held shield is being sheathed, before the new one is drawn.</summary>
+    private bool SheathingShield;
 }

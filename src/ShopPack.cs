@@ -5,7 +5,60 @@ public abstract partial class ShopPack : MonoBehaviour, IConfigResource
 {
 	 protected partial class ShopPackConfig : ConfigBase
 	 {
+		 public string packName;
+		 public int price;
+		 public List<float> probabilities;
+		 public int quantity;
+		 public List<int> minimumOfRarity;
+		 public float raidTicketsPercentageChance;
+		 public int minRaidTickets;
+		 public int maxRaidTickets;
+		 public float dungeonKeysPercentageChance;
+		 public int minDungeonKeys;
+		 public int maxDungeonKeys;
+		 public float pitKeysPercentageChance;
+		 public int minPitKeys;
+		 public int maxPitKeys;
      }
+
+	[SerializeField]
+	private ConfigId configId;
+
+	public string packName;
+
+	public int price;
+
+	/// <summary>Chance of each rarity per random slot, indexed by (int)Card.ECardRarity.</summary>
+	public List<float> probabilities = new List<float>();
+
+	/// <summary>How many items the pack holds.</summary>
+	public int quantity;
+
+	/// <summary>Guaranteed count of each rarity, indexed by (int)Card.ECardRarity.</summary>
+	public List<int> minimumOfRarity = new List<int>();
+
+	public float raidTicketsPercentageChance;
+
+	public int minRaidTickets;
+
+	public int maxRaidTickets;
+
+	public float dungeonKeysPercentageChance;
+
+	public int minDungeonKeys;
+
+	public int maxDungeonKeys;
+
+	public float pitKeysPercentageChance;
+
+	public int minPitKeys;
+
+	public int maxPitKeys;
+
+	/// <summary>
+	/// The text shown under the pack's name: its contents and the chances of each rarity.
+	/// </summary>
+	public abstract string Description { get; }
 
 	 public virtual void GetConfig(ref ConfigBase o)
 	 {

@@ -7,6 +7,29 @@ public partial class ShopPackButton : MonoBehaviour
 {
     private BaseShopPack pack;
 
+    public Text title;
+    public Image packImage;
+
+    /// <summary>The price label, and the currency icons beside it.</summary>
+    public Text inset;
+    public GameObject gemsImage;
+    public GameObject fragmentsImage;
+    public Color gemsTextColor = Color.white;
+    public Color fragmentsTextColor = Color.white;
+
+    /// <summary>The price block, hidden on free packs.</summary>
+    public GameObject price;
+
+    /// <summary>The countdown of a limited-time pack.</summary>
+    public GameObject timerParent;
+    public Text timeLeft;
+
+    /// <summary>A free pack's countdown to its next claim, or the claim prompt.</summary>
+    public GameObject freePackInfo;
+    public Text freePackInfoText;
+    public Color countdownColor = Color.white;
+    public Color claimColor = Color.white;
+
     public BaseShopPack Pack
     {
         get { return pack; }

@@ -5,6 +5,28 @@ using System;
 public partial class SpecialOfferButton : MonoBehaviour
 {
 	SpecialOffer offer = null;
+
+	public Text title;
+	public Text price;
+
+	/// <summary>The offer's own button art, when it has one.</summary>
+	public Image buttonImage;
+
+	// Class offers: a strap and the class badge.
+	public GameObject classStrap;
+	public Image classBadge;
+
+	// Hero offers: one hero, or two side by side.
+	public Image singleHero;
+	public Image doubleHeroes1;
+	public Image doubleHeroes2;
+
+	public GameObject timer;
+	public Text timerText;
+
+	public GameObject badge;
+	public Text badgeText;
+
 	/// <summary>
 	/// Assigning refreshes every visual on the button; assigning null only clears the stored offer
 	/// and leaves the previous visuals showing.

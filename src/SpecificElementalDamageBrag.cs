@@ -3,6 +3,19 @@ using System.Linq;
 
 public class SpecificElementalDamageBrag : BragBase
 {
+    /// <summary>The element the party's attacks must deal.</summary>
+    public Card.ECardElement Element;
+
+    /// <summary>
+    /// When set, attacks of other elements are allowed as long as one attack of Element is made;
+    /// otherwise every attack must be of Element.
+    /// </summary>
+    public bool AllowNonElementalDamage;
+
+    // Whether the battle saw an elemental attack, and one of Element.
+    private bool ElementalDamageDealt;
+    private bool MatchingElementalDamageDealt;
+
     public override string TextTag
     {
         get

@@ -7,6 +7,42 @@ public partial class SpinningWheel : MonoBehaviour
 {
     [HideInInspector] public List<RewardContainer> Rewards { get; set; }
 
+    /// <summary>Where the wheel is in its spin: each spin runs Starting, then Spinning until told to stop, then Stopping.</summary>
+    public enum Status
+    {
+        Stopped,
+        Starting,
+        Spinning,
+        Stopping
+    }
+
+    /// <summary>The wheel's slices, one per reward, in the order of Rewards.</summary>
+    public List<GameObject> slices = new List<GameObject>();
+
+    // Full turns and seconds of each spin segment, with the curve the angle follows over it.
+    public int startNumSpins;
+    public float startTotalTime;
+    public AnimationCurve animationCurveStarting;
+
+    public int continueNumSpins;
+    public float continueTotalTime;
+    public AnimationCurve animationCurveKeepSpinning;
+
+    public int stopNumSpins;
+    public float stopTotalTime;
+    public AnimationCurve animationCurveStopping;
+
+    private Status status;
+
+    /// <summary>Set once the prize is known, so the running segment ends the spin.</summary>
+    private bool stopSpinning;
+
+    /// <summary>Degrees of one slice.</summary>
+    private int anglePerItem;
+
+    /// <summary>Reward ids in slice order.</summary>
+    private List<string> prizes = new List<string>();
+
     // Use this for initialization
     private void Start()
     {

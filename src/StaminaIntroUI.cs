@@ -2,6 +2,8 @@ using UnityEngine;
 
 public partial class StaminaIntroUI : MonoBehaviour
 {
+    public UnityEngine.UI.Text staminaText;
+
     /// <summary>
     /// Refreshed every frame. The localised format must keep {0} for current stamina and {1} for
     /// maximum stamina.

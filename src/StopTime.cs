@@ -5,6 +5,8 @@ public abstract class StopTime : CardEffectBase, ICardLevelUp
 {
 	protected class TurnSpeedModifierConfig : CardEffectBaseConfig
 	{
+		public int numNotches;
+		public LevelUpData levelUpData;
 	}
 
 	public override void GetConfig(ref ConfigBase o)
@@ -60,4 +62,11 @@ public abstract class StopTime : CardEffectBase, ICardLevelUp
 	{
 		return levelUpData.ComputeLevelValue(level, numNotches).ToString();
 	}
+
+	/// <summary>Notches the time stop lasts.</summary>
+	[SerializeField]
+	protected int numNotches;
+
+	[SerializeField]
+	protected LevelUpData levelUpData = new LevelUpData();
 }

@@ -9,6 +9,26 @@ using Onboarding;
 
 public partial class StoreItem : MonoBehaviour, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	/// <summary>An item that can be bought only once.</summary>
+	public bool oneOff;
+
+	/// <summary>Sort key in the shop list; see Order.</summary>
+	public float order;
+
+	/// <summary>Localisation key of the item's name.</summary>
+	public string itemName;
+
+	/// <summary>The item's row in the shop list, and the detail view opened from it.</summary>
+	public OnDemandGameObject listItemPrefab;
+	public OnDemandGameObject contentUIPrefab;
+
+	// The instances made from those prefabs; null while not shown.
+	private GameObject listItem;
+	private GameObject contentUI;
+
 	/// <summary>
 	/// Fills the caller's config object with this item's settings, creating one when none is passed
 	/// in. Only oneOff, order and itemName are copied here.
@@ -44,6 +64,16 @@ public partial class StoreItem : MonoBehaviour, IConfigResource
 		/// String fields start empty and rewards starts as an empty list, so a fresh config never
 		/// holds null for them.
 		/// </summary>
+		public bool oneOff;
+		public float order;
+		public string itemName;
+		// Ids of the item's other config components.
+		public string dateAvailability;
+		public string duration;
+		public string playerRequirements;
+		public string discount;
+		public List<string> rewards;
+
 		public StoreItemConfig()
 		{
 			itemName = string.Empty;
@@ -233,7 +263,7 @@ public partial class StoreItem : MonoBehaviour, IConfigResource
 		gold = 0;
 		foreach (RewardContainer rewardContainer in GetComponents<RewardContainer>())
 		{
-			if (rewardContainer.IsBasicReward() && rewardContainer.basicReward.rewardType == BasicReward.RewardType.Gold)
+			if (rewardContainer.IsBasicReward() && rewardContainer.basicReward.rewardType == Reward.RewardType.Gold)
 			{
 				gold += rewardContainer.basicReward.GetReward();
 			}

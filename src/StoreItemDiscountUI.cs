@@ -3,6 +3,10 @@ using UnityEngine.UI;
 
 public partial class StoreItemDiscountUI : StoreItemUIBase
 {
+	/// <summary>The discount badge, hidden when the item has no active discount.</summary>
+	public GameObject discountElement;
+	public Text discountText;
+
 	public override StoreItem StoreItem
 	{
 		set

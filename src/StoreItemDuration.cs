@@ -5,6 +5,15 @@ using Newtonsoft.Json.Linq;
 
 public partial class StoreItemDuration : MonoBehaviour, ISerializationCallbackReceiver, IConfigResource
 {
+	[SerializeField]
+	private ConfigId configId;
+
+	/// <summary>How long the item stays on sale, in seconds, from the shop's stamp for it.</summary>
+	[SerializeField]
+	protected double totalSeconds;
+
+	private TimeSpan timeSpan;
+
 	/// <summary>
 	/// Unity cannot serialize TimeSpan, so it is stored as a double of seconds and rebuilt after
 	/// loading.
@@ -86,6 +95,8 @@ public partial class StoreItemDuration : MonoBehaviour, ISerializationCallbackRe
 
 	protected partial class StoreItemDurationConfig : ConfigBase
 	{
+		public double totalSeconds;
+
 		public StoreItemDurationConfig() {}
 	}
 }

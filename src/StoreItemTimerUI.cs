@@ -4,6 +4,9 @@ using UnityEngine.UI;
 
 public partial class StoreItemTimerUI : StoreItemUIBase
 {
+	public GameObject timer;
+	public Text timerText;
+
 	public override StoreItem StoreItem
 	{
 		set

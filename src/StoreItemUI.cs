@@ -3,6 +3,9 @@ using UnityEngine.UI;
 
 public partial class StoreItemUI : StoreItemUIBase
 {
+	public Text title;
+	public Text cost;
+
 	public override StoreItem StoreItem
 	{
 		set

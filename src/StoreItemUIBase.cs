@@ -2,6 +2,9 @@ using UnityEngine;
 
 public abstract partial class StoreItemUIBase : MonoBehaviour
 {
+	/// <summary>The item this view shows; set by the item when it builds the view.</summary>
+	protected StoreItem storeItem;
+
 	public virtual StoreItem StoreItem
 	{
 		set

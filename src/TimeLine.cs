@@ -328,4 +328,38 @@ public partial class TimeLine : MonoBehaviour
 
         return r;
     }
+
+    public GameObject TimeLineIconPrefab;
+
+    /// <summary>Scale of each icon; also scales the spacing unit taken from the prefab size.</summary>
+    public float ItemScale = 1.0f;
+
+    /// <summary>Spacing between icons of the same turn, in icon sizes.</summary>
+    public float HorizontalSpread = 1.0f;
+
+    /// <summary>Spacing between turns, in icon sizes.</summary>
+    public float VerticalSpread = 1.0f;
+
+    /// <summary>Lays the turns out along x instead of down y.</summary>
+    public bool Horizontal;
+
+    /// <summary>How fast icons ease toward their slots.</summary>
+    public float MoveSpeed = 5.0f;
+
+    /// <summary>Speed of the pulse on the icon of a combatant that is acting.</summary>
+    public float ActionFlashSpeed = 10.0f;
+
+    /// <summary>Enemy icons without an archetype start at the enemy's screen spot and ease into their slot.</summary>
+    public bool CreateEnemyIconsAtTheirLocation;
+
+    private List<Item> Items;
+
+    /// <summary>Participants grouped by the turns before they act.</summary>
+    private Dictionary<int, List<SynchronizedGameParticipant>> TimeLineList;
+
+    /// <summary>Every participant shown, in the order added.</summary>
+    private List<SynchronizedGameParticipant> FlatList;
+
+    /// <summary>The spacing unit: the icon prefab's size times ItemScale.</summary>
+    private Vector2 IconSize;
 };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public partial class TipOfTheDay : Singleton<TipOfTheDay>, IConfigResource
@@ -6,7 +7,15 @@ public partial class TipOfTheDay : Singleton<TipOfTheDay>, IConfigResource
     [Serializable]
     public partial class TipOfTheDayItem
     {
+        /// <summary>Localisation keys of the tip's heading and text.</summary>
+        public string Title;
+        public string Body;
     }
+
+    [SerializeField]
+    private ConfigId configId;
+
+    public List<TipOfTheDayItem> Items = new List<TipOfTheDayItem>();
 
     public void GetConfig(ref ConfigBase o)
     {
@@ -63,5 +72,6 @@ public partial class TipOfTheDay : Singleton<TipOfTheDay>, IConfigResource
 
     private partial class TipOfTheDayConfig : ConfigBase
     {
+        public List<TipOfTheDayItem> items;
     }
 }

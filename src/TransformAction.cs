@@ -100,4 +100,10 @@ public partial class TransformAction : ActionBase
         // CleaningUp.
         Destroy(gameObject);
     }
+
+    /// <summary>The performer's mesh, hidden while the transform tween plays.</summary>
+    private SkinnedMeshRenderer SMR;
+
+    /// <summary>The Animator on this action's object that plays the transform tween.</summary>
+    private Animator TweenAnimator;
 }

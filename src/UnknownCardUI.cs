@@ -1,7 +1,12 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 public partial class UnknownCardUI : MonoBehaviour
 {
+	public Image rarityImage;
+
+	private Card.ECardRarity rarity;
+
 	public Card.ECardRarity Rarity
 	{
 		set

@@ -4,6 +4,9 @@ using UnityEngine;
 
 public class UseOnlyTargetModeCardsBrag : BragBase
 {
+    /// <summary>The targeting modes the cards used in battle may have.</summary>
+    public List<Targeting.ETargetMode> TargetingModes;
+
     /// <summary>
     /// Splash plus Multi wins over Single, so a list holding all three reports as multi-or-splash.
     /// </summary>

@@ -2,6 +2,14 @@ using UnityEngine;
 
 public partial class WildcardLootTableItem : MonoBehaviour, IConfigResource
 {
+    [SerializeField]
+    private ConfigId configId;
+
+    public Card.ECardRarity Rarity;
+
+    /// <summary>Relative chance of this entry against the table's total weighting.</summary>
+    public int Weight;
+
     public virtual void GetConfig(ref ConfigBase configBase)
     {
         if (configBase == null)
@@ -58,5 +66,7 @@ public partial class WildcardLootTableItem : MonoBehaviour, IConfigResource
 
     public class WildcardLootTableItemConfig : ConfigBase
     {
+        public Card.ECardRarity rarity;
+        public int weight;
     }
 }

@@ -4,6 +4,11 @@ using UnityEngine.UI;
 
 public partial class WinStreakUI : MonoBehaviour
 {
+    public Text winStreak;
+    public Text winStreakBonus;
+    public Text winStreakEnd;
+
+    private ActivationController activation = new ActivationController();
 
     // Use this for initialization
     void Start()

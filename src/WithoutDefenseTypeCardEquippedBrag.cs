@@ -3,6 +3,9 @@ using System.Linq;
 
 public class WithoutDefenseTypeCardEquippedBrag : BragBase
 {
+    /// <summary>The kind of defense card the chosen decks must not hold.</summary>
+    public Card.ECardDefenseType DefenseType;
+
     public override string TextTag
     {
         get

@@ -5,8 +5,12 @@ namespace Onboarding
 {
 	public class BreeToKnollsWood : OnboardingStep, IDisableMapItems
 	{
+		// The step completes once the quest chapter has moved past this one.
+		public Chapter prologueChapter;
+
 		protected class BreeToKnollsWoodConfig : OnboardingStepConfig
 		{
+			public string prologueChapterId;
 		}
 		public override void GetConfig (ref ConfigBase o)
 		{

@@ -4,7 +4,22 @@ using UnityEngine.UI;
 
 namespace Onboarding {
 	public abstract class BuyCards : OnboardingStep {
+		// The cards and feeder cards the guided pack gives.
+		public List<Card> cardsInPack = new List<Card> ();
+		public List<FeederCard> feederCardsInPack = new List<FeederCard> ();
+		// The onboarding event sent once the pack is bought.
+		public string giveGemsStep;
+		// The shop pack the player is guided to buy.
+		public BaseShopPack pack;
+		public Quest buyCardsQuest;
+
 		protected class BuyCardsConfig : OnboardingStepConfig {
+			public List<string> cardsInPack;
+			public List<string> feederCardsInPack;
+			public string giveGemsStep;
+			public string pack;
+			public string buyCardsQuestId;
+
 			/// <summary>
 			/// Lists start empty so GetConfig can append ids and a loaded config never holds null
 			/// lists.

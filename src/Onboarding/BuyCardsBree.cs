@@ -1,9 +1,15 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace Onboarding {
 	public class BuyCardsBree : BuyCards {
+		// Cards of the opened pack that the step waits on and pulses.
+		private FeederCardButton FeederCardToReveal;
+		private List<CardButton> ActionCardsToReveal;
+		private CardButton ActionCardToPulse;
+
 		public override bool SendEvent(string e) {
 			// close buttons on map
 			if (e == "Map") {

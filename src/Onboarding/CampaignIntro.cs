@@ -11,6 +11,11 @@ namespace Onboarding
 	/// </summary>
 	public class CampaignIntro : OnboardingStep, IDisableMapItems
 	{
+		// The quest whose completion also completes this step.
+		public Quest QuestCompletesStep;
+		public GameObject GodRayPrefab;
+		private GameObject GodRay;
+
 		public CampaignIntro()
 		{
 		}
@@ -18,6 +23,7 @@ namespace Onboarding
 		protected class CampaignIntroConfig : OnboardingStep.OnboardingStepConfig
 		{
 			public CampaignIntroConfig ():base(){}
+			public string questCompletesStep;
 		}
 
 		public override void GetConfig(ref ConfigBase o)

@@ -5,8 +5,15 @@ namespace Onboarding
 {
     public partial class ElementsIntro : OnboardingStep, IOverrideDeck, ICardController
     {
+        // The player's deck for the guided battle.
+        public List<Card> deck = new List<Card>();
+        public GameObject ElementsIntroUIPrefab;
+        private GameObject ElementsIntroUI;
+
         private partial class ElementsIntroConfig : OnboardingStepConfig
         {
+            public List<string> deck;
+
             /// <summary>
             /// Start with an empty deck list so a config with no cards saves an empty list rather
             /// than null.

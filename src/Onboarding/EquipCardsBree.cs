@@ -6,6 +6,16 @@ namespace Onboarding
 {
     public partial class EquipCardsBree : OnboardingStep
     {
+        // Cards the player is led to put into and take out of the deck.
+        public System.Collections.Generic.List<Card> swapIn = new System.Collections.Generic.List<Card>();
+        public System.Collections.Generic.List<Card> swapOut = new System.Collections.Generic.List<Card>();
+        // The quest whose objective this step walks through.
+        public Quest equipCardsQuest;
+        // The hero whose deck is edited.
+        public Archetype archetype;
+        // The feeder card given once the deck has been edited.
+        public FeederCard RewardFeeder;
+
         public EquipCardsBree()
         {
         }
@@ -378,6 +388,10 @@ namespace Onboarding
         }
         protected partial class EquipCardsConfig : OnboardingStep.OnboardingStepConfig
         {
+            public System.Collections.Generic.List<string> swapIn;
+            public System.Collections.Generic.List<string> swapOut;
+            public string equipCardsQuestId;
+
             /// <summary>
             /// Both lists start empty so GetConfig can append to them straight away.
             /// </summary>

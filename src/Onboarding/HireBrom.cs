@@ -8,8 +8,14 @@ namespace Onboarding
 	/// </summary>
 	public class HireBrom : OnboardingStep, IOverrideTavernHeroes
 	{
+		// The only hero the tavern offers while QuestThatActivates is active.
+		public Archetype ForcedArchetype;
+		public Quest QuestThatActivates;
+
 		protected class HireBromConfig : OnboardingStepConfig
 		{
+			public string forcedArchetype;
+			public string questThatActivates;
 			
 		}
 

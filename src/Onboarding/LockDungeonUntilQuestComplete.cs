@@ -8,8 +8,13 @@ namespace Onboarding
     /// </summary>
     public class LockDungeonUntilQuestComplete : OnboardingStep, IPreventDungeonEntry
 	{
+		public Quest QuestToComplete;
+		public Dungeon DungeonToLock;
+
 		protected class LockDungeonUntilQuestCompleteConfig : OnboardingStepConfig
 		{
+			public string questToComplete;
+			public string dungeonToLock;
 			
 		}
 

@@ -10,6 +10,10 @@ namespace Onboarding
     /// </summary>
     public class MapIntro : OnboardingStep
     {
+        // The world map's sun, faded in from dark to its own intensity during the intro.
+        private Light SunLight;
+        private float SunIntensity;
+
         public override bool SendEvent(string e)
         {
             if (e == "Map" && Singleton<OnboardingManager>.Instance.GetStep<ElementalFirstDungeon>() != null)

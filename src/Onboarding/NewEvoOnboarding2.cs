@@ -9,6 +9,10 @@ namespace Onboarding
     /// </summary>
     public class NewEvoOnboarding2 : OnboardingStep
     {
+        public GameObject GodRayPrefab;
+        private GameObject GodRay;
+        // The first evolution step's prefab; its RewardContainer names the card to evolve.
+        public GameObject evoStep1Prefab;
     
         public override bool SendEvent(string e)
         {

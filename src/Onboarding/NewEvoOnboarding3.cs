@@ -4,6 +4,8 @@ using System.Collections;
 namespace Onboarding
 {    public class NewEvoOnboarding3 : OnboardingStep
     {
+        // The first evolution step's prefab; its RewardContainer names the card to evolve.
+        public GameObject evoStep1Prefab;
     
         public override bool SendEvent(string e)
         {

@@ -4,6 +4,9 @@ namespace Onboarding
 {
 	public class OnboardingDungeonIntro : OnboardingStep
 	{
+		// The dungeon sequence this step introduces.
+		public DungeonSequence dungeonSequence;
+
 		/// <summary>
 		/// The derived config must be created before the base fills shared fields, so the stored
 		/// type carries dungeonSequence.
@@ -59,6 +62,7 @@ namespace Onboarding
 		
 		protected class OnboardingDungeonIntroConfig : OnboardingStepConfig
 		{
+			public string dungeonSequence;
 		}
 	}
 }

@@ -655,7 +655,7 @@ namespace Onboarding
 
             if (rewardContainers.Count == 0)
             {
-                foreach (Reward reward in Reward.GetSortedRewards(s))
+                foreach (Reward reward in Reward.GetSortedRewards(s.gameObject))
                 {
                     reward.GiveReward(rewardCategory, false);
                     rewardIds.Add(reward.Id);

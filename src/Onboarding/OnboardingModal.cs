@@ -4,8 +4,13 @@ namespace Onboarding
 {
     public partial class OnboardingModal : OnboardingStep
 {
+        // The onboarding event that shows this modal.
+        public string ActivateEvent;
+
         protected partial class OnboardingModalConfig : OnboardingStep.OnboardingStepConfig
-        {}
+        {
+            public string activateEvent;
+        }
 
         public OnboardingModal()
         {

@@ -5,8 +5,12 @@ namespace Onboarding
 {
 	public partial class OnboardingReward : OnboardingStep
     {
+        // The onboarding event this step answers to.
+        public string Identifier;
+
 		protected partial class OnboardingRewardConfig : OnboardingStep.OnboardingStepConfig
         {
+            public string identifier;
         }
 
         public OnboardingReward()

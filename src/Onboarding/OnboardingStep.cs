@@ -167,6 +167,18 @@ namespace Onboarding
             isFinal = c.isFinal;
         }
 
+        // Steps turn the ids in their configs back into resources with these, as ConfigBase.Load
+        // does.
+        protected static T Load<T>(string id) where T : class
+        {
+            return ConfigBase.Load<T>(id);
+        }
+
+        protected static List<T> Load<T>(List<string> ids) where T : class
+        {
+            return ConfigBase.Load<T>(ids);
+        }
+
         public string Id
         {
             get

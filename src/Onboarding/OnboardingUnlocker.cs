@@ -6,6 +6,9 @@ namespace Onboarding
 	[AdvancedInspector.AdvancedInspector(InspectDefaultItems = true)]
 	public partial class OnboardingUnlocker : MonoBehaviour 
 	{
+		// The step unlocked, by name, when Add is called.
+		public OnboardingStep Step;
+
 		public void Add()
 		{
 			// Destroy removes only this component, not its GameObject, so the unlock runs at most

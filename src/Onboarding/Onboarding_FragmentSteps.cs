@@ -2,6 +2,10 @@ using UnityEngine;
 using UnityEngine.UI;
 
 public partial class FameIntroUI : MonoBehaviour {
+	public Text fameLevel;
+	public Image fameProgress;
+	public Text playerName;
+
 	// Update is called once per frame
 	private void Update () {
 		// FameLevel is shown one higher than stored, so a stored level of 0 displays as "1".

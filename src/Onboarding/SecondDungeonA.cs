@@ -5,6 +5,14 @@ namespace Onboarding
 {
 	public partial class SecondDungeonA : OnboardingStep, IOverrideDeck, IModifyPlayerCapabilities, ICardController
 	{
+		// The dungeon this step scripts; events from other dungeons are ignored.
+		public Dungeon dungeon;
+		// The fixed decks used in its battle.
+		public List<GameObject> playerDeck = new List<GameObject>();
+		public List<GameObject> enemyDeck = new List<GameObject>();
+		// The cards given as the dungeon's reward.
+		public List<Card> RewardCards = new List<Card>();
+
 		public List<GameObject> GetPlayerDeck(Archetype a)
 		{
 			return playerDeck;

@@ -6,6 +6,19 @@ namespace Onboarding
 {
     public partial class SecondDungeonB : OnboardingStep, IOverrideDeck, IModifyPlayerCapabilities, ICardController
     {
+        // The dungeon this step scripts; events from other dungeons are refused.
+        public Dungeon dungeon;
+        // The fixed decks used in its battles: enemyDeck for the first enemy team, secondEnemyDeck
+        // for the others.
+        public List<GameObject> playerDeck = new List<GameObject>();
+        public List<GameObject> enemyDeck = new List<GameObject>();
+        public List<GameObject> secondEnemyDeck = new List<GameObject>();
+        // Effects spawned over the combatants while the battle is scripted.
+        public GameObject tauntPrefab;
+        public GameObject forceMissEffect;
+        // The card given as the dungeon's reward.
+        public Card RewardCard;
+
         public SecondDungeonB()
         {
 

@@ -6,8 +6,16 @@ namespace Onboarding
 {
     public partial class SellCardsLocked : OnboardingStep
     {
+        // Selling cards stays locked until these quests are completed.
+        public System.Collections.Generic.List<Quest> equipCardsQuests = new System.Collections.Generic.List<Quest>();
+        // The fame level at which selling unlocks.
+        public int sellCardsFameLevel;
+
         protected partial class SellCardsLockedConfig : OnboardingStepConfig
         {
+            public System.Collections.Generic.List<string> equipCardsQuestsId;
+            public int sellCardsFameLevel;
+
             public SellCardsLockedConfig()
             {
             }

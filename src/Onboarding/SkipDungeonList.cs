@@ -5,6 +5,9 @@ namespace Onboarding
 {
     public partial class SkipDungeonList : OnboardingStep
     {
+        // Opening any of these dungeons completes the step.
+        public System.Collections.Generic.List<Dungeon> dungeonsThatWillCompleteThis = new System.Collections.Generic.List<Dungeon>();
+
         public SkipDungeonList()
         {
 

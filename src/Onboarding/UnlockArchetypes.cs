@@ -6,8 +6,13 @@ namespace Onboarding
 {
     public partial class UnlockArchetypes : OnboardingStep
     {
+        // The heroes this step unlocks.
+        public List<Archetype> archetypes = new List<Archetype>();
+
         private partial class UnlockArchetypesConfig : OnboardingStepConfig
         {
+            public List<string> archetypes;
+
             public UnlockArchetypesConfig()
             {
             }

@@ -33,7 +33,7 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
 
         internal float floatValue;
-        internal int intValue;
+        internal int intValue = 0;
         internal bool boolValue;
 
         /// <summary>A parameter known only by its hash (its name is found if the hash came from StringToHash).</summary>
