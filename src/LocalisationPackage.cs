@@ -17,7 +17,7 @@ public partial class LocalisationPackage : MonoBehaviour
 
 	public SSDictionary lookUp = new SSDictionary();
 
-	public OnDemandReference<TMP_FontAsset, TMP_FontAsset> font;
+	public OnDemandReference<TMP_FontAsset, TMP_FontAsset> font = new OnDemandReference<TMP_FontAsset, TMP_FontAsset>();
 
 	public List<OnDemandReference<Material, Material>> materials = new List<OnDemandReference<Material, Material>>();
 	

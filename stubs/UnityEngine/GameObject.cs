@@ -151,6 +151,7 @@ namespace UnityEngine
         internal Component AttachComponent(Type componentType)
         {
             Component c = (Component)Activator.CreateInstance(componentType, true);
+            Cloner.FillSerializedFields(c, c.GetType(), 0);
             c.owner = this;
             components.Add(c);
             if (c is Transform t && transform == null)
@@ -445,6 +446,41 @@ namespace UnityEngine
                 fields = list.ToArray();
                 fieldCache[type] = fields;
                 return fields;
+            }
+        }
+
+        /// <summary>
+        /// As the engine's serializer does, a serialized string, list, array or serializable class
+        /// field is never null: an empty one stands in.
+        /// </summary>
+        internal static void FillSerializedFields(object target, Type type, int depth)
+        {
+            foreach (FieldInfo f in SerializedFields(type))
+            {
+                if (f.GetValue(target) != null)
+                {
+                    continue;
+                }
+                Type t = f.FieldType;
+                if (t == typeof(string))
+                {
+                    f.SetValue(target, "");
+                }
+                else if (t.IsArray && t.GetArrayRank() == 1)
+                {
+                    f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+                }
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    f.SetValue(target, Activator.CreateInstance(t));
+                }
+                else if (depth < 7 && t.IsClass && !t.IsAbstract && !typeof(Object).IsAssignableFrom(t)
+                    && t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    object value = Activator.CreateInstance(t);
+                    FillSerializedFields(value, t, depth + 1);
+                    f.SetValue(target, value);
+                }
             }
         }
 

@@ -77,6 +77,10 @@ namespace UnityEngine
             {
                 string prefix = type == LogType.Log ? "" : type + ": ";
                 Console.Out.WriteLine(prefix + text);
+                if (type == LogType.Exception && !string.IsNullOrEmpty(stackTrace))
+                {
+                    Console.Out.WriteLine(stackTrace);
+                }
                 Console.Out.Flush();
             }
             Application.RaiseLog(text, stackTrace ?? "", type);

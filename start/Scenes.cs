@@ -1,0 +1,277 @@
+// The host's part: the scenes the game loads by name, built the way the engine would load them
+// from its scene files, with the game's own components, the references the scenes would hold, and
+// the game data (config resources, localisation) read from data/.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Onboarding;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Start
+{
+    public static class Scenes
+    {
+        static string dataDir;
+        static string serverUri;
+
+        /// <summary>Registers the scenes; the game will talk to the server at serverUri.</summary>
+        public static void Register(string data_dir, string server_uri)
+        {
+            dataDir = data_dir;
+            serverUri = server_uri;
+            SceneManager.RegisterScene("startup", BuildStartup);
+            SceneManager.RegisterScene("empty", () => { });
+            SceneManager.RegisterScene("eventsystem", () => new GameObject("EventSystem").AddComponent<EventSystem>());
+        }
+
+        /// <summary>The first scene: the level loader with its loading screen, which loads "startup".</summary>
+        public static void BuildFirstScene()
+        {
+            SceneManager.RegisterScene("first", () =>
+            {
+                GameObject loader = new GameObject("AsyncLevelLoader");
+                AsyncLevelLoader component = loader.AddComponent<AsyncLevelLoader>();
+                GameObject ui = new GameObject("LoadingUI");
+                GameObject group = Child(ui, "LoadingGroup");
+                component.LoadingUI = ui;
+                component.loadingGroup = group;
+                component.background = Child(ui, "Background").AddComponent<Image>();
+                component.progressImage = Child(group, "Progress").AddComponent<Image>();
+                component.loadingText = Child(group, "Text").AddComponent<Text>();
+            });
+            SceneManager.LoadScene("first");
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        /// <summary>A scene object with one of the game's managers; its values, if data/managers holds
+        /// them, are loaded once the scene's managers are awake.</summary>
+        static T Manager<T>(string name) where T : Component
+        {
+            T manager = new GameObject(name).AddComponent<T>();
+            string file = Path.Combine(dataDir, "managers", typeof(T).Name + ".json");
+            if (File.Exists(file))
+            {
+                PlayerLoop.RunOnMainThread(() => LoadConfig((IConfigResource)manager, file));
+            }
+            return manager;
+        }
+
+        /// <summary>
+        /// The persistent managers: the session and its state machine, networking, config data,
+        /// content, localisation and the shared UI they use.
+        /// </summary>
+        static void BuildStartup()
+        {
+            GameObject session_go = new GameObject("Session");
+            StateMachine machine = session_go.AddComponent<StateMachine>();
+            machine.initialState = Session.STATE_CHECK_CONNECTION;
+            machine.transitions = SessionTransitions();
+            Session session = session_go.AddComponent<Session>();
+            session.serverUri = serverUri;
+            session.LocalServerIP = "127.0.0.1";
+            session.serverType = Session.ServerType.Local;
+            session.playerPrefab = Prefab<Player>("Player");
+
+            Manager<HTTPRequestManager>("HTTPRequestManager");
+            Manager<CommandManager>("CommandManager");
+            Manager<ConfigPatchManager>("ConfigPatchManager");
+            Manager<EventStreaming>("EventStreaming");
+            ConnectingUI connecting = Manager<ConnectingUI>("ConnectingUI");
+            connecting.ui = Child(connecting.gameObject, "Spinner");
+            connecting.ui.SetActive(false);
+            MessageBoxManager messages = Manager<MessageBoxManager>("MessageBoxManager");
+            messages.ui = Child(messages.gameObject, "UI");
+
+            Manager<CardManager>("CardManager");
+            ConfigResourceManager resources = Manager<ConfigResourceManager>("ConfigResourceManager");
+            resources.onDemandResources = new List<OnDemandConfigResource>();
+            LoadConfigResources(resources);
+
+            ContentDownloader content = Manager<ContentDownloader>("ContentDownloader");
+            content.version = "1";
+
+            LocalisationManager localisation = Manager<LocalisationManager>("LocalisationManager");
+            localisation.packages = LoadLocalisation(localisation.transform);
+        }
+
+        /// <summary>The session's states: the boot chain, and the failures with their retry.</summary>
+        static List<StateMachine.Transition> SessionTransitions()
+        {
+            List<StateMachine.Transition> t = new List<StateMachine.Transition>
+            {
+                new StateMachine.Transition(Session.STATE_CHECK_CONNECTION, "Success", Session.STATE_DOWNLOAD_CONTENT),
+                new StateMachine.Transition(Session.STATE_DOWNLOAD_CONTENT, "Success", Session.STATE_LOGIN),
+                new StateMachine.Transition(Session.STATE_LOGIN, "Success", Session.STATE_LOGGED_IN),
+                new StateMachine.Transition("*", "NetworkFailure", "NetworkError"),
+                new StateMachine.Transition("*", "Failure", "Error"),
+                new StateMachine.Transition("*", "DownloadFailed", "DownloadError"),
+                new StateMachine.Transition("*", "Maintenance", "Maintenance"),
+                new StateMachine.Transition("*", "BadVersion", "BadVersion"),
+                new StateMachine.Transition("*", "Banned", "Banned"),
+                new StateMachine.Transition("*", "Reboot", Session.STATE_RESETTING),
+                new StateMachine.Transition(Session.STATE_RESETTING, "Reset", Session.STATE_CHECK_CONNECTION),
+            };
+            foreach (string problem in new[] { "NetworkError", "Error", "DownloadError", "Maintenance" })
+            {
+                t.Add(new StateMachine.Transition(problem, "Retry", Session.STATE_RESETTING));
+            }
+            return t;
+        }
+
+        /// <summary>A prefab: an object kept inactive under a persistent root, never woken itself.</summary>
+        static T Prefab<T>(string name) where T : Component
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(PrefabRoot.transform, false);
+            return go.AddComponent<T>();
+        }
+
+        static GameObject prefabRoot;
+
+        static GameObject PrefabRoot
+        {
+            get
+            {
+                if (prefabRoot == null)
+                {
+                    prefabRoot = new GameObject("Prefabs");
+                    prefabRoot.SetActive(false);
+                    UnityEngine.Object.DontDestroyOnLoad(prefabRoot);
+                }
+                return prefabRoot;
+            }
+        }
+
+        /// <summary>
+        /// The config resources: data/configs/&lt;component type&gt;/&lt;id&gt;.json, each the component's
+        /// config record as its GetConfig writes it, loaded through its own LoadConfig.
+        /// </summary>
+        static void LoadConfigResources(ConfigResourceManager manager)
+        {
+            List<MonoBehaviour> list = new List<MonoBehaviour>();
+            manager.resources = list;
+            string root = Path.Combine(dataDir, "configs");
+            List<KeyValuePair<MonoBehaviour, string>> loaded = new List<KeyValuePair<MonoBehaviour, string>>();
+            foreach (string dir in Directory.GetDirectories(root).OrderBy(x => x))
+            {
+                Type type = typeof(Session).Assembly.GetType(Path.GetFileName(dir), true);
+                foreach (string file in Directory.GetFiles(dir, "*.json").OrderBy(x => x))
+                {
+                    GameObject go = new GameObject(Path.GetFileNameWithoutExtension(file));
+                    go.transform.SetParent(PrefabRoot.transform, false);
+                    MonoBehaviour resource = (MonoBehaviour)go.AddComponent(type);
+                    SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
+                    list.Add(resource);
+                    loaded.Add(new KeyValuePair<MonoBehaviour, string>(resource, file));
+                    // "_with": the other components of the prefab, each with its id and config.
+                    JArray with = JObject.Parse(File.ReadAllText(file))["_with"] as JArray;
+                    foreach (JObject part in with ?? new JArray())
+                    {
+                        Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
+                        if (part["id"] != null)
+                        {
+                            SetConfigId(component, (string)part["id"]);
+                            list.Add((MonoBehaviour)component);
+                            PlayerLoop.RunOnMainThread(() => ((IConfigResource)component).LoadConfig(part["config"].ToObject(ConfigType(component, (string)part["config"]["configType"]))));
+                        }
+                    }
+                }
+            }
+            // Configs name each other by id, so every resource exists before any is loaded; they
+            // are loaded once the scene's managers are awake, before anything starts.
+            PlayerLoop.RunOnMainThread(() =>
+            {
+                foreach (KeyValuePair<MonoBehaviour, string> pair in loaded)
+                {
+                    LoadConfig((IConfigResource)pair.Key, pair.Value);
+                }
+            });
+        }
+
+        /// <summary>Gives a config resource the id the scene would have saved with it.</summary>
+        static void SetConfigId(object resource, string id)
+        {
+            ConfigId config_id = new ConfigId();
+            typeof(ConfigId).GetField("value", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(config_id, id);
+            for (Type t = resource.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField("configId", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (field != null && field.FieldType == typeof(ConfigId))
+                {
+                    field.SetValue(resource, config_id);
+                    return;
+                }
+            }
+            throw new InvalidOperationException(resource.GetType() + " holds no config id");
+        }
+
+        /// <summary>Reads a config record (its "configType" names the record's class) into a component.</summary>
+        static void LoadConfig(IConfigResource resource, string file)
+        {
+            if (!File.Exists(file))
+            {
+                return;
+            }
+            JObject json = JObject.Parse(File.ReadAllText(file));
+            resource.LoadConfig(json.ToObject(ConfigType(resource, (string)json["configType"])));
+        }
+
+        static Type ConfigType(object resource, string config_type)
+        {
+            for (Type t = resource.GetType(); t != null; t = t.BaseType)
+            {
+                Type type = t.GetNestedType(config_type, BindingFlags.Public | BindingFlags.NonPublic);
+                if (type != null)
+                {
+                    return type;
+                }
+            }
+            throw new InvalidOperationException("no config class " + config_type + " in " + resource.GetType());
+        }
+
+        /// <summary>Points an on-demand reference at an asset in a bundle, as the scene would hold it.</summary>
+        static void SetReference(object reference, string bundle, string asset, string guid)
+        {
+            foreach (KeyValuePair<string, string> field in new Dictionary<string, string> { { "assetBundleName", bundle }, { "name", asset }, { "guid", guid } })
+            {
+                reference.GetType().GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(reference, field.Value);
+            }
+        }
+
+        /// <summary>data/localisation/&lt;language&gt;.json: {"language", "languageString", "strings": {tag: text}}.</summary>
+        static List<LocalisationPackage> LoadLocalisation(Transform parent)
+        {
+            List<LocalisationPackage> packages = new List<LocalisationPackage>();
+            foreach (string file in Directory.GetFiles(Path.Combine(dataDir, "localisation"), "*.json").OrderBy(x => x))
+            {
+                JObject json = JObject.Parse(File.ReadAllText(file));
+                GameObject go = new GameObject((string)json["language"]);
+                go.transform.SetParent(parent, false);
+                LocalisationPackage package = go.AddComponent<LocalisationPackage>();
+                package.language = (string)json["language"];
+                package.languageString = (string)json["languageString"];
+                JObject font = (JObject)json["font"];
+                SetReference(package.font, (string)font["assetBundleName"], (string)font["name"], (string)font["guid"]);
+                foreach (JProperty p in ((JObject)json["strings"]).Properties())
+                {
+                    package.lookUp[p.Name] = (string)p.Value;
+                }
+                packages.Add(package);
+            }
+            return packages;
+        }
+    }
+}
