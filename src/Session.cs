@@ -115,8 +115,8 @@ public class Session : Singleton<Session>
 	}
 
 	/// <summary>
-	/// Drops what belongs to the session that ended: the player's state, the session's ids and the
-	/// requests still waiting.
+	/// Drops what belongs to the session that ended: the player's state and the session key (the
+	/// next login hands out a new one, which the requests still waiting are given).
 	/// </summary>
 	public void DestroySessionObjects()
 	{
@@ -125,13 +125,8 @@ public class Session : Singleton<Session>
 			Destroy(Player.gameObject);
 			Player = null;
 		}
-		PlayerId = null;
 		SessionKey = null;
 		HasSentSessionStartEvent = false;
-		if (HTTPRequestManager.Instance != null)
-		{
-			HTTPRequestManager.Instance.ClearPendingRequests();
-		}
 	}
 
 	public void OnStateMachineStateChange(StateMachine.StateChange change)

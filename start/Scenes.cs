@@ -115,15 +115,19 @@ namespace Start
                 new StateMachine.Transition(Session.STATE_CHECK_CONNECTION, "Success", Session.STATE_DOWNLOAD_CONTENT),
                 new StateMachine.Transition(Session.STATE_DOWNLOAD_CONTENT, "Success", Session.STATE_LOGIN),
                 new StateMachine.Transition(Session.STATE_LOGIN, "Success", Session.STATE_LOGGED_IN),
-                new StateMachine.Transition("*", "NetworkFailure", "NetworkError"),
-                new StateMachine.Transition("*", "Failure", "Error"),
-                new StateMachine.Transition("*", "DownloadFailed", "DownloadError"),
-                new StateMachine.Transition("*", "Maintenance", "Maintenance"),
-                new StateMachine.Transition("*", "BadVersion", "BadVersion"),
-                new StateMachine.Transition("*", "Banned", "Banned"),
                 new StateMachine.Transition("*", "Reboot", Session.STATE_RESETTING),
                 new StateMachine.Transition(Session.STATE_RESETTING, "Reset", Session.STATE_CHECK_CONNECTION),
             };
+            // A problem is told once: while one is shown, the failures that follow it wait for the retry.
+            foreach (string running in new[] { Session.STATE_CHECK_CONNECTION, Session.STATE_DOWNLOAD_CONTENT, Session.STATE_LOGIN, Session.STATE_LOGGED_IN })
+            {
+                t.Add(new StateMachine.Transition(running, "NetworkFailure", "NetworkError"));
+                t.Add(new StateMachine.Transition(running, "Failure", "Error"));
+                t.Add(new StateMachine.Transition(running, "DownloadFailed", "DownloadError"));
+                t.Add(new StateMachine.Transition(running, "Maintenance", "Maintenance"));
+                t.Add(new StateMachine.Transition(running, "BadVersion", "BadVersion"));
+                t.Add(new StateMachine.Transition(running, "Banned", "Banned"));
+            }
             foreach (string problem in new[] { "NetworkError", "Error", "DownloadError", "Maintenance" })
             {
                 t.Add(new StateMachine.Transition(problem, "Retry", Session.STATE_RESETTING));
