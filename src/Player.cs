@@ -44,7 +44,10 @@ using UnityEngine;
 ///   "onboardingSteps": [ "step_intro" ],
 ///   "introducedLocations": [ "sequence_1" ],
 ///   "purchasedOffers": [],
-///   "teamOrders": { "Campaign": [ "arch_knight", null, null ] }
+///   "teamOrders": { "Campaign": [ "arch_knight", null, null ] },
+///   "dailyLogin": { "currentDay": 0, "currentMonth": 0, "canCollectReward": true,
+///                   "secondsToNextDailyBonus": 0, "dailyRewards": [], "claimedDailyRewards": [],
+///                   "claimedSRCards": [] }
 /// }
 /// Dungeon stars are a bit mask per dungeon: bits 0-2 NORMAL, 3-5 ELITE, 6-8 EPIC.
 /// Team orders are keyed by DungeonFlow.EGameMode name; null keeps an empty slot.
@@ -68,6 +71,7 @@ public class Player : MonoBehaviour
 	/// </summary>
 	public class PlayerPersistence
 	{
+		public DailyLogin.DailyLoginPersistence dailyLogin;
 		public string id;
 		public string name;
 		public int gold;
@@ -329,6 +333,12 @@ public class Player : MonoBehaviour
 		completedOnboardingSteps = data.onboardingSteps != null ? new HashSet<string>(data.onboardingSteps) : new HashSet<string>();
 		IntroducedLocations = data.introducedLocations != null ? new List<string>(data.introducedLocations) : new List<string>();
 		purchasedOffers = data.purchasedOffers != null ? new List<string>(data.purchasedOffers) : new List<string>();
+
+		// The local player's daily-login calendar starts from the login's state.
+		if (data.dailyLogin != null && DailyLogin.Instance != null && Singleton<Session>.Instance != null && Singleton<Session>.Instance.Player == this)
+		{
+			DailyLogin.Instance.Initialise(data.dailyLogin);
+		}
 
 		// Cards first: the heroes' decks name cards of the collection.
 		if (data.cards != null)

@@ -96,6 +96,8 @@ namespace Start
             messages.ui = Child(messages.gameObject, "UI");
 
             Manager<CardManager>("CardManager");
+            Manager<NotificationManager>("NotificationManager");
+            Manager<DailyLogin>("DailyLogin");
             ConfigResourceManager resources = Manager<ConfigResourceManager>("ConfigResourceManager");
             resources.onDemandResources = new List<OnDemandConfigResource>();
             LoadConfigResources(resources);
