@@ -12,10 +12,12 @@ namespace Game.Tests
     {
         public readonly GameServer.Server Server;
 
+        readonly string prefs;
+
         public GameHost()
         {
             EngineLoop.Reset();
-            string prefs = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+            prefs = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", prefs);
             string data = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data");
             Server = new GameServer.Server(data);
@@ -46,6 +48,10 @@ namespace Game.Tests
         {
             Server.Stop();
             EngineLoop.Reset();
+            if (Directory.Exists(prefs))
+            {
+                Directory.Delete(prefs, true);
+            }
         }
     }
 }
