@@ -146,12 +146,7 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			Dictionary<Card, int> cards;
-			Dictionary<FeederCard, int> feeders;
-			Dictionary<Wildcard, int> wildcards;
-			Dictionary<CraftingMaterial, int> materials;
-			int tickets;
-			GetContent(out cards, out feeders, out wildcards, out materials, out tickets);
+			GetContent(out _, out Dictionary<FeederCard, int> feeders, out _, out _, out _);
 			return feeders;
 		}
 	}
@@ -160,12 +155,7 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			Dictionary<Card, int> cards;
-			Dictionary<FeederCard, int> feeders;
-			Dictionary<Wildcard, int> wildcards;
-			Dictionary<CraftingMaterial, int> materials;
-			int tickets;
-			GetContent(out cards, out feeders, out wildcards, out materials, out tickets);
+			GetContent(out _, out _, out Dictionary<Wildcard, int> wildcards, out _, out _);
 			return wildcards;
 		}
 	}
@@ -174,12 +164,7 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			Dictionary<Card, int> cards;
-			Dictionary<FeederCard, int> feeders;
-			Dictionary<Wildcard, int> wildcards;
-			Dictionary<CraftingMaterial, int> materials;
-			int tickets;
-			GetContent(out cards, out feeders, out wildcards, out materials, out tickets);
+			GetContent(out _, out _, out _, out Dictionary<CraftingMaterial, int> materials, out _);
 			return materials;
 		}
 	}
