@@ -149,9 +149,14 @@ public class Session : Singleton<Session>
 				break;
 			case STATE_LOGGED_IN:
 				HTTPRequestManager.Instance.SetLoggedInMode();
-				// There are no analytics patches to wait for once the SDK has answered.
+				// There are no analytics patches to wait for once the SDK has answered. The map
+				// loads once the server's patches are in, so that what it builds is patched.
 				ConfigPatchManager.Instance.SwrvePatchesReady = true;
-				ConfigPatchManager.Instance.ServerPatchesReady = true;
+				ConfigPatchManager.Instance.PullServerPatches(() =>
+				{
+					ConfigPatchManager.Instance.ServerPatchesReady = true;
+					AsyncLevelLoader.Instance.LoadLevel(DungeonFlow.Instance.MapSceneName);
+				});
 				EventStreaming.Send();
 				break;
 			case STATE_RESETTING:
@@ -231,6 +236,7 @@ public class Session : Singleton<Session>
 		Player = Instantiate(playerPrefab);
 		Player.transform.SetParent(transform, false);
 		yield return StartCoroutine(Player.Deserialize(player_data));
+		Onboarding.OnboardingManager.Instance.Initialise();
 		stateMachine.SendEvent("Success");
 	}
 

@@ -52,7 +52,7 @@ namespace Start
                 {
                     continue;
                 }
-                if (loggedInAt >= 0f && Time.time - loggedInAt > 3f && Boot.PatchesApplied())
+                if (loggedInAt >= 0f && Time.time - loggedInAt > 3f && Boot.MapOpened())
                 {
                     Console.WriteLine("Logged in as " + Session.Instance.PlayerId + "; " + server.ReceivedPackets.Count + " command packets reached the server.");
                     break;
@@ -96,9 +96,10 @@ namespace Start
             return SessionState() == Session.STATE_LOGGED_IN;
         }
 
-        public static bool PatchesApplied()
+        /// <summary>The map is loaded (which happens once the patches are in) and its loading screen is gone.</summary>
+        public static bool MapOpened()
         {
-            return ConfigPatchManager.Instance != null && ConfigPatchManager.Instance.ServerPatchesReady && ConfigPatchManager.Instance.SwrvePatchesReady;
+            return FrontEnd.Instance != null && !AsyncLevelLoader.Instance.LoadingUI.activeSelf;
         }
     }
 }

@@ -29,6 +29,7 @@ namespace Start
             SceneManager.RegisterScene("startup", BuildStartup);
             SceneManager.RegisterScene("empty", () => { });
             SceneManager.RegisterScene("eventsystem", () => new GameObject("EventSystem").AddComponent<EventSystem>());
+            SceneManager.RegisterScene("map", MapScene.Build);
         }
 
         /// <summary>The first scene: the level loader with its loading screen, which loads "startup".</summary>
@@ -51,9 +52,7 @@ namespace Start
 
         static GameObject Child(GameObject parent, string name)
         {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
+            return Layout.Child(parent, name);
         }
 
         /// <summary>A scene object with one of the game's managers; its values, if data/managers holds
@@ -83,7 +82,7 @@ namespace Start
             session.serverUri = serverUri;
             session.LocalServerIP = "127.0.0.1";
             session.serverType = Session.ServerType.Local;
-            session.playerPrefab = Prefab<Player>("Player");
+            session.playerPrefab = PrefabValues(Prefab<Player>("Player"));
 
             Manager<HTTPRequestManager>("HTTPRequestManager");
             Manager<CommandManager>("CommandManager");
@@ -93,7 +92,11 @@ namespace Start
             connecting.ui = Child(connecting.gameObject, "Spinner");
             connecting.ui.SetActive(false);
             MessageBoxManager messages = Manager<MessageBoxManager>("MessageBoxManager");
-            messages.ui = Child(messages.gameObject, "UI");
+            MessageBox box = Layout.Prefab<MessageBox>("MessageBox");
+            box.gameObject.AddComponent<Button>();
+            box.gameObject.AddComponent<CanvasGroup>();
+            box.buttonPrefab = Layout.ButtonPrefab("MessageBoxButton");
+            messages.ui = box.gameObject;
 
             Manager<CardManager>("CardManager");
             Manager<NotificationManager>("NotificationManager");
@@ -101,6 +104,42 @@ namespace Start
             ConfigResourceManager resources = Manager<ConfigResourceManager>("ConfigResourceManager");
             resources.onDemandResources = new List<OnDemandConfigResource>();
             LoadConfigResources(resources);
+
+            // The game's persistent managers, which the map and the battles use.
+            Manager<Globals>("Globals");
+            Manager<DungeonFlow>("DungeonFlow");
+            Manager<DungeonManager>("DungeonManager");
+            Manager<DungeonCompletion>("DungeonCompletion");
+            Manager<OnboardingManager>("OnboardingManager");
+            Manager<QuestManager>("QuestManager");
+            Manager<MissionManager>("MissionManager");
+            Manager<DailyQuests>("DailyQuests");
+            Manager<ProgressEvents>("ProgressEvents");
+            Manager<ArchetypeManager>("ArchetypeManager");
+            Manager<CardSpeeds>("CardSpeeds");
+            Manager<Crafting>("Crafting");
+            Manager<EvoDupesRequirement>("EvoDupesRequirement");
+            Manager<Shop>("Shop");
+            Manager<SpecialOfferController>("SpecialOfferController");
+            Manager<SubscriptionsManager>("SubscriptionsManager");
+            Manager<PremiumTime>("PremiumTime");
+            Manager<GoldConversion>("GoldConversion");
+            Manager<Challenges>("Challenges");
+            Manager<Catacombs>("Catacombs");
+            Manager<Pit>("Pit");
+            Manager<Matchmaking>("Matchmaking");
+            Manager<BountyManager>("BountyManager");
+            Manager<BossLairManager>("BossLairManager");
+            Manager<GuildController>("GuildController");
+            Manager<GuildWarController>("GuildWarController");
+            Manager<MailMan>("MailMan");
+            Manager<ReceivedRewardsManager>("ReceivedRewardsManager");
+            Manager<BattleCrescendoManager>("BattleCrescendoManager");
+            Manager<MusicManager>("MusicManager");
+            Manager<SoundManager>("SoundManager");
+            Manager<ButtonInputManager>("ButtonInputManager");
+            Manager<TouchScreenKeyboardWrapper>("TouchScreenKeyboardWrapper");
+            Manager<FacebookWrapperAPP>("FacebookWrapperAPP");
 
             ContentDownloader content = Manager<ContentDownloader>("ContentDownloader");
             content.version = "1";
@@ -145,9 +184,16 @@ namespace Start
             return go.AddComponent<T>();
         }
 
+        /// <summary>A prefab's own values, as its prefab file holds them: data/prefabs/&lt;type&gt;.json.</summary>
+        internal static T PrefabValues<T>(T prefab) where T : Component
+        {
+            JsonConvert.PopulateObject(File.ReadAllText(Path.Combine(dataDir, "prefabs", typeof(T).Name + ".json")), prefab);
+            return prefab;
+        }
+
         static GameObject prefabRoot;
 
-        static GameObject PrefabRoot
+        internal static GameObject PrefabRoot
         {
             get
             {

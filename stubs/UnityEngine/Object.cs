@@ -105,10 +105,16 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (!IsNull(go))
+            if (IsNull(go))
             {
-                go.transform.root.gameObject.scene = SceneManagement.SceneManager.DontDestroyOnLoadScene;
+                return;
             }
+            if (go.transform.parent != null)
+            {
+                Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+                return;
+            }
+            go.scene = SceneManagement.SceneManager.DontDestroyOnLoadScene;
         }
 
         public static T FindObjectOfType<T>() where T : Object

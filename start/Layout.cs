@@ -1,0 +1,209 @@
+// The host's part: what a scene or prefab file would hold beyond the objects a builder names. Each
+// unset view reference of a component (a GameObject, Transform, the engine's UI components, the
+// game's own UI components) gets a blank child object of that type, as the scene would have given
+// it one; a reference to one of the game's singletons points at its instance; a prefab reference
+// gets a blank prefab. Data references (cards, heroes, dungeons: the config resources) are never
+// made blank: the builders set them from data/.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Start
+{
+    public static class Layout
+    {
+        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        /// <summary>A child object of the parent (a root when parent is null).</summary>
+        public static GameObject Child(GameObject parent, string name)
+        {
+            GameObject go = new GameObject(name);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent.transform, false);
+            }
+            return go;
+        }
+
+        /// <summary>A child object holding a component, with its StateMachine when transitions are given.</summary>
+        public static T Add<T>(GameObject parent, string name, params StateMachine.Transition[] transitions) where T : Component
+        {
+            GameObject go = Child(parent, name);
+            if (transitions.Length > 0)
+            {
+                Machine(go, transitions);
+            }
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>A StateMachine on the object, starting Inactive, with the transitions its code implies.</summary>
+        public static StateMachine Machine(GameObject go, params StateMachine.Transition[] transitions)
+        {
+            StateMachine machine = go.AddComponent<StateMachine>();
+            machine.transitions = transitions.ToList();
+            return machine;
+        }
+
+        /// <summary>from -(on)-> to.</summary>
+        public static StateMachine.Transition T(string from, string on, string to)
+        {
+            return new StateMachine.Transition(from, on, to);
+        }
+
+        static GameObject[] scene = new GameObject[0];
+
+        /// <summary>
+        /// Gives every component under the roots (and those the blanks bring) its unset view
+        /// references; a singleton reference points at the instance among the roots, or the live one.
+        /// </summary>
+        public static void Fill(params GameObject[] roots)
+        {
+            scene = roots;
+            foreach (GameObject root in roots)
+            {
+                foreach (Component c in root.GetComponentsInChildren<Component>(true))
+                {
+                    Fill(c, 0);
+                }
+            }
+        }
+
+        /// <summary>An inactive object kept for Instantiate, with a component filled as Fill fills it.</summary>
+        public static T Prefab<T>(string name) where T : Component
+        {
+            GameObject go = Child(Scenes.PrefabRoot, name);
+            T component = typeof(T) == typeof(Transform) ? (T)(Component)go.transform : go.AddComponent<T>();
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                Fill(c, 0);
+            }
+            return component;
+        }
+
+        /// <summary>A button prefab: a Button with its Image and a text child.</summary>
+        public static GameObject ButtonPrefab(string name)
+        {
+            Button button = Prefab<Button>(name);
+            button.gameObject.AddComponent<Image>();
+            Add<TextMeshProUGUI>(button.gameObject, "Text");
+            return button.gameObject;
+        }
+
+        static void Fill(Component c, int depth)
+        {
+            if (!(c is MonoBehaviour))
+            {
+                return;
+            }
+            for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                if (t.Assembly == typeof(Component).Assembly)
+                {
+                    continue;
+                }
+                foreach (FieldInfo f in t.GetFields(Fields))
+                {
+                    if (f.IsInitOnly || f.IsStatic || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), false))
+                    {
+                        continue;
+                    }
+                    if (!typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || (UnityEngine.Object)f.GetValue(c) != null)
+                    {
+                        continue;
+                    }
+                    UnityEngine.Object blank = Blank(c, f, depth);
+                    if (blank != null)
+                    {
+                        f.SetValue(c, blank);
+                    }
+                }
+            }
+        }
+
+        /// <summary>What an unset reference of this field's type gets; null for data and assets.</summary>
+        static UnityEngine.Object Blank(Component owner, FieldInfo field, int depth)
+        {
+            Type type = field.FieldType;
+            bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+            if (IsSingleton(type))
+            {
+                return Singletons(type).FirstOrDefault();
+            }
+            if (type != typeof(GameObject) && !IsView(type))
+            {
+                return null;
+            }
+            if (depth > 3)
+            {
+                return null;
+            }
+            GameObject go = prefab ? Child(Scenes.PrefabRoot, field.Name) : Child(owner.gameObject, field.Name);
+            UnityEngine.Object made = go;
+            if (type == typeof(Transform))
+            {
+                made = go.transform;
+            }
+            else if (type != typeof(GameObject))
+            {
+                made = go.AddComponent(type);
+            }
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                Fill(c, depth + 1);
+            }
+            return made;
+        }
+
+        static bool IsView(Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface)
+            {
+                return false;
+            }
+            if (type.Assembly == typeof(Component).Assembly)
+            {
+                return type.Namespace == "UnityEngine.UI" || type.Namespace == "TMPro" || type == typeof(Transform) || type == typeof(RectTransform)
+                    || type == typeof(Canvas) || type == typeof(CanvasGroup) || type == typeof(Animator) || type == typeof(Camera);
+            }
+            // The game's own components, but not its data (config resources) nor its managers.
+            return typeof(MonoBehaviour).IsAssignableFrom(type) && !typeof(IConfigResource).IsAssignableFrom(type) && !IsSingleton(type);
+        }
+
+        static bool IsSingleton(Type type)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Singleton<>))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>The live objects of a singleton type, including those still being built.</summary>
+        static IEnumerable<UnityEngine.Object> Singletons(Type type)
+        {
+            PropertyInfo instance = type.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
+            UnityEngine.Object current = instance == null ? null : (UnityEngine.Object)instance.GetValue(null);
+            if (current != null)
+            {
+                yield return current;
+            }
+            foreach (GameObject root in scene)
+            {
+                foreach (Component c in root.GetComponentsInChildren<Component>(true))
+                {
+                    if (type.IsInstanceOfType(c))
+                    {
+                        yield return c;
+                    }
+                }
+            }
+        }
+    }
+}
