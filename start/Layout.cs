@@ -25,6 +25,11 @@ namespace Start
             if (parent != null)
             {
                 go.transform.SetParent(parent.transform, false);
+                // An object of a UI is laid out by a RectTransform, as its parent is.
+                if (parent.transform is RectTransform)
+                {
+                    go.AddComponent<RectTransform>();
+                }
             }
             return go;
         }
@@ -37,7 +42,9 @@ namespace Start
             {
                 Machine(go, transitions);
             }
-            return go.AddComponent<T>();
+            T component = go.AddComponent<T>();
+            Fill(component, 0);
+            return component;
         }
 
         /// <summary>A StateMachine on the object, starting Inactive, with the transitions its code implies.</summary>
@@ -76,6 +83,7 @@ namespace Start
         public static T Prefab<T>(string name) where T : Component
         {
             GameObject go = Child(Scenes.PrefabRoot, name);
+            go.AddComponent<RectTransform>();
             T component = typeof(T) == typeof(Transform) ? (T)(Component)go.transform : go.AddComponent<T>();
             foreach (Component c in go.GetComponents<Component>())
             {
@@ -142,6 +150,10 @@ namespace Start
                 return null;
             }
             GameObject go = prefab ? Child(Scenes.PrefabRoot, field.Name) : Child(owner.gameObject, field.Name);
+            if (prefab)
+            {
+                go.AddComponent<RectTransform>();
+            }
             UnityEngine.Object made = go;
             if (type == typeof(Transform))
             {
@@ -149,6 +161,12 @@ namespace Start
             }
             else if (type != typeof(GameObject))
             {
+                // One of the game's own parts waits inactive, as a panel of a screen does, until
+                // its screen's code shows it.
+                if (type.Assembly != typeof(Component).Assembly && !prefab)
+                {
+                    go.SetActive(false);
+                }
                 made = go.AddComponent(type);
             }
             foreach (Component c in go.GetComponents<Component>())

@@ -18,6 +18,7 @@ namespace Start
             eventSystem.AddComponent<EventSystem>();
 
             GameObject canvasObject = new GameObject("FrontEndCanvas");
+            canvasObject.AddComponent<RectTransform>();
             Canvas canvas = canvasObject.AddComponent<Canvas>();
             FrontEnd frontEnd = Add<FrontEnd>(null, "FrontEnd");
             frontEnd.FrontEndCanvas = canvas;
@@ -71,6 +72,9 @@ namespace Start
             WorldMap world = root.AddComponent<WorldMap>();
             world.TouchCamera = Add<TouchCamera>(root, "MapCamera");
             world.TouchCamera.gameObject.AddComponent<Camera>();
+            BoxCollider bounds = Child(root, "CameraBounds").AddComponent<BoxCollider>();
+            bounds.size = new Vector3(200f, 50f, 200f);
+            world.TouchCamera.DefaultCameraBounds = bounds;
             foreach (FrontEnd.MapLocation location in new[] { FrontEnd.MapLocation.Campaign, FrontEnd.MapLocation.Apothecary, FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Tavern, FrontEnd.MapLocation.KingsArena, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Bounty, FrontEnd.MapLocation.HeroHire, FrontEnd.MapLocation.BossLair })
             {
                 GameObject building = Child(root, location.ToString());
@@ -86,9 +90,105 @@ namespace Start
 
         static void Screens(FrontEnd frontEnd, GameObject parent)
         {
-            // The location's dungeon screen runs on the front end's "dungeons" machine.
+            // The location's dungeon screen runs on the front end's "dungeons" machine (DungeonsUI
+            // sets its own transitions).
             frontEnd.dungeonsUI = Add<DungeonsUI>(parent, "DungeonsUI");
             frontEnd.dungeons = Machine(frontEnd.dungeonsUI.gameObject);
+
+            // The game-mode windows: the team window, with the arena's key popup beside it.
+            frontEnd.gameModeWindows = Child(parent, "GameModeWindows");
+            frontEnd.teamOrderWindow = Add<TeamOrderWindow>(frontEnd.gameModeWindows, "TeamOrderWindow");
+            frontEnd.teamOrderWindow.CollectionPanel = Child(frontEnd.teamOrderWindow.gameObject, "CollectionPanel");
+            frontEnd.teamOrderWindow.CollectionPanel.AddComponent<UIShowHide>();
+            frontEnd.teamOrderWindow.elementWheel = Child(frontEnd.teamOrderWindow.gameObject, "ElementWheel");
+            frontEnd.teamOrderWindow.elementWheel.AddComponent<UIShowHide>();
+            Add<BuyMoreKeysUI>(frontEnd.gameModeWindows, "NoMoreKeysPit").gameObject.SetActive(false);
+
+            TavernUI tavern = Add<TavernUI>(parent, "TavernUI",
+                T("Inactive", "HireScreen", "HireScreen"), T("Inactive", "UpgradeScreen", "UpgradeScreen"),
+                T("HireScreen", "HireScreen", "HireScreen"), T("HireScreen", "UpgradeScreen", "UpgradeScreen"),
+                T("UpgradeScreen", "UpgradeScreen", "UpgradeScreen"), T("UpgradeScreen", "HireScreen", "HireScreen"),
+                T("*", "Back", "Inactive"));
+            tavern.backButton = BackButton(tavern.gameObject);
+
+            CardManagement cards = Add<CardManagement>(parent, "CardManagement",
+                T("Inactive", "Activate", "ChooseHero"),
+                T("ChooseHero", "Deck", "Deck"), T("ChooseHero", "Collection", "Collection"),
+                T("Deck", "ChooseHero", "ChooseHero"), T("Collection", "ChooseHero", "ChooseHero"),
+                T("ChooseHero", "Details", "CardDetails"), T("Deck", "Details", "CardDetails"), T("Collection", "Details", "CardDetails"),
+                T("CardDetails", "ChooseHero", "ChooseHero"), T("CardDetails", "CloseDetails", "Deck"), T("CardDetails", "Collection", "Collection"),
+                T("CardDetails", "Upgrade", "Upgrade"), T("Upgrade", "Back", "CardDetails"),
+                T("Deck", "Back", "ChooseHero"), T("Collection", "Back", "ChooseHero"), T("ChooseHero", "Back", "Inactive"),
+                T("*", "Quit", "Inactive"));
+            cards.backButton = Add<Button>(cards.gameObject, "BackButton");
+            cards.backButton.onClick.AddListener(cards.Back);
+
+            EvolutionUI evolution = Add<EvolutionUI>(parent, "EvolutionUI",
+                T("Inactive", "Activate", "Active"), T("Active", "CardList", "CardList"), T("Active", "Dupes", "Dupes"),
+                T("CardList", "Details", "Details"), T("Details", "Result", "Results"), T("Details", "Dupes", "Dupes"),
+                T("Results", "Back", "CardList"), T("Details", "Back", "CardList"), T("Dupes", "Back", "Active"),
+                T("CardList", "Back", "Active"), T("Active", "Back", "Inactive"), T("*", "Quit", "Inactive"));
+
+            QuestUI quests = Add<QuestUI>(parent, "QuestUI",
+                T("Inactive", "Activate", "QuestList"), T("Inactive", "ChapterIntro", "ChapterIntro"), T("ChapterIntro", "Activate", "QuestList"),
+                T("QuestList", "Details", "QuestDetails"), T("QuestDetails", "Back", "QuestList"),
+                T("QuestList", "ToggleAchievements", "AchievementList"), T("AchievementList", "ToggleAchievements", "QuestList"),
+                T("AchievementList", "Details", "AchievementDetails"), T("AchievementDetails", "Back", "AchievementList"),
+                T("QuestList", "ShowRewards", "ShowRewards"), T("QuestDetails", "QuestRewards", "ShowRewards"), T("ShowRewards", "CloseQuestRewards", "QuestList"),
+                T("AchievementDetails", "ShowRewards", "ShowAchievementRewards"), T("ShowAchievementRewards", "CloseQuestRewards", "AchievementList"),
+                T("QuestList", "Refresh", "QuestList"), T("AchievementList", "Back", "QuestList"),
+                T("QuestList", "Back", "Inactive"), T("*", "Quit", "Inactive"), T("*", "CloseQuestScreen", "Inactive"));
+            frontEnd.missions = quests.GetComponent<StateMachine>();
+            quests.backButton.onClick.AddListener(() => quests.SM.SendEvent("Back"));
+
+            Add<DailyQuestsUI>(parent, "DailyQuestsUI",
+                T("Inactive", "Activate", "Active"), T("Active", "ShowRewards", "ShowRewards"), T("ShowRewards", "Back", "Active"),
+                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
+            Add<MailBoxUI>(parent, "MailBoxUI").gameObject.AddComponent<StateMachine>();
+            Add<BountiesUI>(parent, "BountiesUI",
+                T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
+                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
+            Add<CatacombsUI>(parent, "CatacombsUI").gameObject.AddComponent<StateMachine>();
+            Add<ChallengesUI>(parent, "ChallengesUI");
+            Add<BossLairUI>(parent, "BossLairUI",
+                T("Inactive", "Activate", "LandingScreen"), T("Inactive", "Appeared", "BossIsBackPopup"), T("BossIsBackPopup", "Activate", "LandingScreen"),
+                T("LandingScreen", "ChooseTeam", "HeroSelectScreen"), T("LandingScreen", "Purchase", "BuyCardOfferPopup"),
+                T("LandingScreen", "ShowRewards", "MilestoneRewardsScreen"), T("LandingScreen", "Details", "BossLairInfoPopup"),
+                T("LandingScreen", "ShowLeaderboard", "DamageLeaderboardScreen"), T("*", "NotEnoughKeys", "NotEnoughKeysPopup"),
+                T("HeroSelectScreen", "ShowGuild", "GuildMemberSelectPopup"), T("GuildMemberSelectPopup", "ChooseHero", "GuildHeroSelectPopup"),
+                T("GuildHeroSelectPopup", "ArchetypeSelected", "HeroSelectScreen"),
+                T("LandingScreen", "Back", "Inactive"), T("BossIsBackPopup", "Back", "Inactive"), T("*", "Back", "LandingScreen"),
+                T("*", "Deactivate", "Inactive"));
+
+            GuildUI guild = Add<GuildUI>(parent, "GuildUI",
+                T("Inactive", "Activate", "Active"), T("Active", "OpenGuild", "Active"), T("Active", "JoinGuild", "JoinGuild"),
+                T("JoinGuild", "SearchGuild", "SearchGuild"), T("SearchGuild", "Back", "JoinGuild"), T("JoinGuild", "CreateGuild", "CreateGuild"),
+                T("CreateGuild", "Back", "JoinGuild"), T("CreateGuild", "GuildCreated", "Active"), T("*", "InvitePlayers", "InvitePlayers"),
+                T("InvitePlayers", "Back", "Active"), T("JoinGuild", "Back", "Inactive"), T("Active", "Back", "Inactive"), T("*", "Quit", "Inactive"));
+            guild.guildInfo = Add<GuildInfoUI>(guild.gameObject, "GuildInfoUI",
+                T("Inactive", "OpenGuild", "GuildHub"), T("*", "SearchGuild", "SearchGuild"), T("GuildHub", "Manage", "Manage"),
+                T("GuildHub", "Chat", "Chat"), T("Chat", "GuildHub", "GuildHub"), T("Manage", "GuildHub", "GuildHub"),
+                T("*", "Back", "GuildHub"), T("*", "Quit", "Inactive"));
+            guild.guildInfo.guildUI = guild;
+            Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
+            Add<SpecialOfferUI>(parent, "SpecialOfferUI", T("Inactive", "Activate", "Active"), T("*", "Deactivate", "Inactive"));
+            DailyLoginUI login = Add<DailyLoginUI>(parent, "DailyLoginUI",
+                T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Onboarding", "OK", "Active"),
+                T("Active", "ShowRewardPopUp", "RewardPopUp"), T("RewardPopUp", "Back", "Active"),
+                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
+            Settings settings = Add<Settings>(parent, "Settings",
+                T("Inactive", "Activate", "Active"), T("Active", "Languages", "Languages"), T("Languages", "Back", "Active"),
+                T("Active", "Deactivate", "Inactive"), T("*", "Quit", "Inactive"));
+            Wired(frontEnd.header, "SettingsButton", () => Singleton<Settings>.Instance.SM.SendEvent("Activate"));
+        }
+
+        /// <summary>A screen's back button (the scene wires it to the screen's "Back").</summary>
+        static Button BackButton(GameObject screen)
+        {
+            Button back = Add<Button>(screen, "BackButton");
+            StateMachine machine = screen.GetComponent<StateMachine>();
+            back.onClick.AddListener(() => machine.SendEvent("Back"));
+            return back;
         }
     }
 }

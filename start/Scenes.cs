@@ -109,7 +109,8 @@ namespace Start
             Manager<Globals>("Globals");
             Manager<DungeonFlow>("DungeonFlow");
             Manager<DungeonManager>("DungeonManager");
-            Manager<DungeonCompletion>("DungeonCompletion");
+            Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
+                Layout.T("Inactive", "Start", "DungeonCrawling"), Layout.T("DungeonCrawling", "ShowUI", "ShowUI"), Layout.T("*", "Deactivate", "Inactive"));
             Manager<OnboardingManager>("OnboardingManager");
             Manager<QuestManager>("QuestManager");
             Manager<MissionManager>("MissionManager");
@@ -119,7 +120,9 @@ namespace Start
             Manager<CardSpeeds>("CardSpeeds");
             Manager<Crafting>("Crafting");
             Manager<EvoDupesRequirement>("EvoDupesRequirement");
-            Manager<Shop>("Shop");
+            Shop shop = Manager<Shop>("Shop");
+            Layout.Machine(shop.gameObject, Layout.T("Inactive", "Open", "ShopOpen"), Layout.T("ShopOpen", "Close", "Inactive"));
+            shop.gameObject.AddComponent<Advertising>();
             Manager<SpecialOfferController>("SpecialOfferController");
             Manager<SubscriptionsManager>("SubscriptionsManager");
             Manager<PremiumTime>("PremiumTime");

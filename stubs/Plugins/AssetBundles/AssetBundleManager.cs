@@ -4,8 +4,9 @@
 //   file at `source + N`, fetched once into the cache folder `persistentDataPath/AssetBundles/`;
 // - the manifest is JSON at `source + Utility.GetPlatformName()`, e.g. http://host:port/Linux,
 //   listing the bundles: {"bundles": ["a", "b"]}; once it is loaded, a bundle it does not list fails;
-// - a loaded bundle's assets are blank placeholders of the asked type named after the asset, and a
-//   level in a bundle is the scene of that name that the host registered with SceneManager.
+// - a loaded bundle's assets are blank placeholders of the asked type named after the asset, but a
+//   prefab the host registered (RegisterPrefab) is built by the host, and a level in a bundle is the
+//   scene of that name that the host registered with SceneManager.
 // Loads are counted per bundle: each DownloadAsync / LoadAssetAsync / LoadLevelAsync takes one
 // reference and each UnloadAssetBundle gives one back. The manager is a hidden DontDestroyOnLoad
 // object whose Update advances downloads and operations.
@@ -40,7 +41,11 @@ namespace AssetBundles
                 return found;
             }
             UnityEngine.Object asset;
-            if (type == typeof(GameObject))
+            if (type == typeof(GameObject) && AssetBundleManager.prefabs.TryGetValue(assetName, out Func<GameObject> build))
+            {
+                asset = build();
+            }
+            else if (type == typeof(GameObject))
             {
                 GameObject go = new GameObject(assetName);
                 UnityEngine.Object.DontDestroyOnLoad(go);
@@ -90,6 +95,17 @@ namespace AssetBundles
         static readonly Dictionary<string, Download> downloads = new Dictionary<string, Download>();
         static readonly Dictionary<string, string> errors = new Dictionary<string, string>();
         static readonly List<AssetBundleLoadOperation> inProgress = new List<AssetBundleLoadOperation>();
+
+        internal static readonly Dictionary<string, Func<GameObject>> prefabs = new Dictionary<string, Func<GameObject>>();
+
+        /// <summary>
+        /// The host names a prefab a bundle holds and the method that builds it (an inactive object
+        /// kept for Instantiate), as it registers scenes; other GameObject assets are blank.
+        /// </summary>
+        public static void RegisterPrefab(string assetName, Func<GameObject> build)
+        {
+            prefabs[assetName] = build;
+        }
 
         /// <summary>True once a manifest has been loaded.</summary>
         public static bool Initialised
