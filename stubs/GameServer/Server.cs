@@ -2,8 +2,9 @@
 // calls (ping, config patches, logs, v1/packet/execute), signs every reply the way HTTPRequestManager
 // checks it, and keeps one player's state in memory. It is a plain stand-in, not the real server: it
 // computes no game rule of its own (the client computes them); command answers are empty unless a
-// handler is added to Commands. An optional second listener serves static content files (the
-// asset-bundle host of the "Local" server mode).
+// handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands). An
+// optional second listener serves static content files (the asset-bundle host of the "Local" server
+// mode).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -59,7 +60,7 @@ namespace GameServer
         }
     }
 
-    public class Server
+    public partial class Server
     {
         public const string HeaderName = "X-APP-Sign";
 
@@ -106,6 +107,7 @@ namespace GameServer
             Route("POST", "/v1/check/log", r => { ReceivedLogs.Add(r.Json ?? new JValue(r.Body)); return ApiReply.Json(new JObject()); });
             Route("POST", "/v1/packet/execute", ExecutePackets);
             Route("POST", "/v1/player/login", Login);
+            RegisterPulls();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
