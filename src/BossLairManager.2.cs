@@ -98,8 +98,8 @@ public class Bounty : MonoBehaviour, IConfigResource
 	public int NumberOfHeroesRequired;
 	public int Rarity;
 	public RewardContainer GuaranteedReward;
-	public Duration Duration = new Duration();
-	public Duration Cooldown = new Duration();
+	public Duration Duration;
+	public Duration Cooldown;
 	public BountyRewardPool BonusLootRewardPool;
 
 	public string Id

@@ -63,6 +63,24 @@ namespace Start
 
         static GameObject[] scene = new GameObject[0];
 
+        static GameObject scenePrefabs;
+
+        /// <summary>
+        /// Where the prefabs a scene holds are kept: an inactive root of the scene being built
+        /// (gone with the scene), or the persistent prefab root outside a scene.
+        /// </summary>
+        static GameObject PrefabParent
+        {
+            get { return scenePrefabs != null ? scenePrefabs : Scenes.PrefabRoot; }
+        }
+
+        /// <summary>Starts a scene's layout: its prefabs go under a root of its own.</summary>
+        public static void BeginScene()
+        {
+            scenePrefabs = new GameObject("ScenePrefabs");
+            scenePrefabs.SetActive(false);
+        }
+
         /// <summary>
         /// Gives every component under the roots (and those the blanks bring) its unset view
         /// references; a singleton reference points at the instance among the roots, or the live one.
@@ -77,12 +95,13 @@ namespace Start
                     Fill(c, 0);
                 }
             }
+            scenePrefabs = null;
         }
 
         /// <summary>An inactive object kept for Instantiate, with a component filled as Fill fills it.</summary>
         public static T Prefab<T>(string name) where T : Component
         {
-            GameObject go = Child(Scenes.PrefabRoot, name);
+            GameObject go = Child(PrefabParent, name);
             go.AddComponent<RectTransform>();
             T component = typeof(T) == typeof(Transform) ? (T)(Component)go.transform : go.AddComponent<T>();
             foreach (Component c in go.GetComponents<Component>())
@@ -90,6 +109,22 @@ namespace Start
                 Fill(c, 0);
             }
             return component;
+        }
+
+        /// <summary>An inactive object kept for Instantiate, holding these components, each filled.</summary>
+        public static GameObject Prefab(string name, params Type[] components)
+        {
+            GameObject go = Child(PrefabParent, name);
+            go.AddComponent<RectTransform>();
+            foreach (Type type in components)
+            {
+                go.AddComponent(type);
+            }
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                Fill(c, 0);
+            }
+            return go;
         }
 
         /// <summary>A button prefab: a Button with its Image and a text child.</summary>
@@ -149,7 +184,9 @@ namespace Start
             {
                 return null;
             }
-            GameObject go = prefab ? Child(Scenes.PrefabRoot, field.Name) : Child(owner.gameObject, field.Name);
+            // Each part stands in a row of its own, as a scene's parts do, so that its parent is
+            // not the component that names it.
+            GameObject go = prefab ? Child(PrefabParent, field.Name) : Child(Child(owner.gameObject, field.Name + "Row"), field.Name);
             if (prefab)
             {
                 go.AddComponent<RectTransform>();
@@ -168,6 +205,12 @@ namespace Start
                     go.SetActive(false);
                 }
                 made = go.AddComponent(type);
+            }
+            // A button shows its label.
+            if (made is Button)
+            {
+                Add<TextMeshProUGUI>(go, "Label");
+                Add<Text>(go, "Text");
             }
             foreach (Component c in go.GetComponents<Component>())
             {

@@ -14,6 +14,7 @@ namespace Start
     {
         public static void Build()
         {
+            BeginScene();
             GameObject eventSystem = new GameObject("EventSystem");
             eventSystem.AddComponent<EventSystem>();
 
@@ -33,6 +34,36 @@ namespace Start
             Screens(frontEnd, screens);
 
             Fill(eventSystem, canvasObject, frontEnd.gameObject, world.gameObject);
+        }
+
+        /// <summary>The screens that the "ui" bundle holds, loaded on demand.</summary>
+        public static void RegisterPrefabs()
+        {
+            AssetBundles.AssetBundleManager.RegisterPrefab("InventoryUI", () =>
+            {
+                GameObject prefab = Prefab("InventoryUI", typeof(InventoryUI));
+                Machine(prefab, T("Inactive", "Activate", "Active"), T("Active", "Back", "Inactive"));
+                prefab.GetComponent<InventoryUI>().itemPrefab = Prefab("InventoryItem", typeof(Button), typeof(InventoryItemUI));
+                return prefab;
+            });
+            AssetBundles.AssetBundleManager.RegisterPrefab("PitUI", () =>
+            {
+                GameObject prefab = Prefab("PitUI", typeof(PitUI));
+                Machine(prefab,
+                    T("Inactive", "Activate", "Entry"), T("Entry", "Matchmaking", "MatchMaking"), T("MatchMaking", "ChooseOpponent", "ChooseOpponent"),
+                    T("ChooseOpponent", "VS", "VS"), T("ChooseOpponent", "Back", "Entry"), T("MatchMaking", "Back", "Entry"),
+                    T("Entry", "GetExtraKey", "GetExtraKey"), T("GetExtraKey", "Back", "Entry"),
+                    T("Inactive", "Victory", "Victory"), T("Inactive", "Defeat", "Defeat"), T("Victory", "Again", "MatchMaking"), T("Defeat", "Again", "MatchMaking"),
+                    T("Entry", "Back", "Inactive"), T("Victory", "Back", "Inactive"), T("Defeat", "Back", "Inactive"), T("*", "Close", "Inactive"));
+                return prefab;
+            });
+            AssetBundles.AssetBundleManager.RegisterPrefab("PitEventUI", () =>
+            {
+                GameObject prefab = Prefab("PitEventUI", typeof(PitEventUI));
+                Machine(prefab, T("Inactive", "Activate", "Active"), T("*", "ShowResults", "ShowResults"), T("*", "Deactivate", "Inactive"));
+                prefab.GetComponent<PitEventUI>().cardIconPrefab = Prefab("CardIcon", typeof(Image));
+                return prefab;
+            });
         }
 
         /// <summary>The side buttons: those whose listener the front end adds hold a Button; the others are wired as the scene wires them.</summary>
@@ -65,7 +96,11 @@ namespace Start
             return holder;
         }
 
-        /// <summary>The world map: a building for each location, with its animator and tap target.</summary>
+        /// <summary>
+        /// The world map: a building for each location, with its animator and tap target; the
+        /// hero hire and the bounty board stand in the tavern's view, and each campaign location of
+        /// the dungeon manager in the campaign's.
+        /// </summary>
         static WorldMap Map()
         {
             GameObject root = new GameObject("WorldMap_All");
@@ -75,17 +110,37 @@ namespace Start
             BoxCollider bounds = Child(root, "CameraBounds").AddComponent<BoxCollider>();
             bounds.size = new Vector3(200f, 50f, 200f);
             world.TouchCamera.DefaultCameraBounds = bounds;
-            foreach (FrontEnd.MapLocation location in new[] { FrontEnd.MapLocation.Campaign, FrontEnd.MapLocation.Apothecary, FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Tavern, FrontEnd.MapLocation.KingsArena, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Bounty, FrontEnd.MapLocation.HeroHire, FrontEnd.MapLocation.BossLair })
+            foreach (FrontEnd.MapLocation location in new[] { FrontEnd.MapLocation.Campaign, FrontEnd.MapLocation.Apothecary, FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Tavern, FrontEnd.MapLocation.KingsArena, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.BossLair })
             {
-                GameObject building = Child(root, location.ToString());
-                building.AddComponent<Animator>();
-                MapLocation tap = Add<MapLocation>(building, "Location");
+                world.mapLocations.Add(Building<MapLocation>(root, location));
+            }
+            GameObject tavern = world.mapLocations.Find(x => x.location == FrontEnd.MapLocation.Tavern).transform.parent.gameObject;
+            foreach (FrontEnd.MapLocation location in new[] { FrontEnd.MapLocation.HeroHire, FrontEnd.MapLocation.Bounty })
+            {
+                world.tavernSubLocations.Add(Building<PathedMapLocation>(tavern, location));
+            }
+            GameObject campaign = Child(root, "CampaignLocations");
+            foreach (DungeonSequence sequence in Singleton<DungeonManager>.Instance.dungeonSequences)
+            {
+                GameObject place = Child(campaign, sequence.Id);
+                place.AddComponent<Animator>();
+                DungeonSequenceLocation tap = Add<DungeonSequenceLocation>(place, "Location");
                 tap.gameObject.AddComponent<BoxCollider>();
-                tap.location = location;
-                tap.LocationTag = "MAP_" + location.ToString().ToUpperInvariant();
-                world.mapLocations.Add(tap);
+                tap.dungeonSequence = sequence;
+                world.dungeonSequenceLocations.Add(tap);
             }
             return world;
+        }
+
+        static T Building<T>(GameObject parent, FrontEnd.MapLocation location) where T : MapLocation
+        {
+            GameObject building = Child(parent, location.ToString());
+            building.AddComponent<Animator>();
+            T tap = Add<T>(building, "Location");
+            tap.gameObject.AddComponent<BoxCollider>();
+            tap.location = location;
+            tap.LocationTag = "MAP_" + location.ToString().ToUpperInvariant();
+            return tap;
         }
 
         static void Screens(FrontEnd frontEnd, GameObject parent)
@@ -110,6 +165,10 @@ namespace Start
                 T("UpgradeScreen", "UpgradeScreen", "UpgradeScreen"), T("UpgradeScreen", "HireScreen", "HireScreen"),
                 T("*", "Back", "Inactive"));
             tavern.backButton = BackButton(tavern.gameObject);
+            tavern.archetypeItemPrefab = HeroItemPrefab();
+            tavern.hireHeroPrefab = TrainPrefab("HireHero");
+            tavern.trainHeroPrefab = TrainPrefab("TrainHero");
+            tavern.abilityElementPrefab = Prefab("AbilityElement", typeof(AbilityUIElement), typeof(UIDesaturate));
 
             CardManagement cards = Add<CardManagement>(parent, "CardManagement",
                 T("Inactive", "Activate", "ChooseHero"),
@@ -122,6 +181,10 @@ namespace Start
                 T("*", "Quit", "Inactive"));
             cards.backButton = Add<Button>(cards.gameObject, "BackButton");
             cards.backButton.onClick.AddListener(cards.Back);
+            cards.storeButton.gameObject.AddComponent<UIDesaturate>();
+            cards.heroPrefab = HeroItemPrefab().GetComponent<HeroCollectionItem>();
+            cards.cardProxyPrefab = Prefab("CardProxy", typeof(CardButtonProxy));
+            cards.cardProxyPrefab.GetComponent<CardButtonProxy>().prefab = Singleton<Globals>.Instance.cardPrefab;
 
             EvolutionUI evolution = Add<EvolutionUI>(parent, "EvolutionUI",
                 T("Inactive", "Activate", "Active"), T("Active", "CardList", "CardList"), T("Active", "Dupes", "Dupes"),
@@ -143,8 +206,10 @@ namespace Start
 
             Add<DailyQuestsUI>(parent, "DailyQuestsUI",
                 T("Inactive", "Activate", "Active"), T("Active", "ShowRewards", "ShowRewards"), T("ShowRewards", "Back", "Active"),
-                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
+                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"))
+                .questButtonPrefab = Prefab("DailyQuestButton", typeof(DailyQuestButton));
             Add<MailBoxUI>(parent, "MailBoxUI").gameObject.AddComponent<StateMachine>();
+            Add<PlayerProfileUI>(parent, "PlayerProfileUI").gameObject.AddComponent<StateMachine>();
             Add<BountiesUI>(parent, "BountiesUI",
                 T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
@@ -165,21 +230,40 @@ namespace Start
                 T("JoinGuild", "SearchGuild", "SearchGuild"), T("SearchGuild", "Back", "JoinGuild"), T("JoinGuild", "CreateGuild", "CreateGuild"),
                 T("CreateGuild", "Back", "JoinGuild"), T("CreateGuild", "GuildCreated", "Active"), T("*", "InvitePlayers", "InvitePlayers"),
                 T("InvitePlayers", "Back", "Active"), T("JoinGuild", "Back", "Inactive"), T("Active", "Back", "Inactive"), T("*", "Quit", "Inactive"));
+            GameObject boosterButton = Layout.Prefab("RequestBoosterButton", typeof(Button), typeof(GuildBoosterButton));
             guild.guildInfo = Add<GuildInfoUI>(guild.gameObject, "GuildInfoUI",
                 T("Inactive", "OpenGuild", "GuildHub"), T("*", "SearchGuild", "SearchGuild"), T("GuildHub", "Manage", "Manage"),
                 T("GuildHub", "Chat", "Chat"), T("Chat", "GuildHub", "GuildHub"), T("Manage", "GuildHub", "GuildHub"),
                 T("*", "Back", "GuildHub"), T("*", "Quit", "Inactive"));
             guild.guildInfo.guildUI = guild;
+            guild.guildInfo.requestBoosterButtonPrefab = boosterButton;
             Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
             Add<SpecialOfferUI>(parent, "SpecialOfferUI", T("Inactive", "Activate", "Active"), T("*", "Deactivate", "Inactive"));
             DailyLoginUI login = Add<DailyLoginUI>(parent, "DailyLoginUI",
                 T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Onboarding", "OK", "Active"),
                 T("Active", "ShowRewardPopUp", "RewardPopUp"), T("RewardPopUp", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
+            login.claimButton.gameObject.AddComponent<UIDesaturate>();
+            login.rewardPrefab = Prefab("DailyLoginItem", typeof(DailyLoginItem));
+            Add<Button>(login.rewardPrefab, "Button");
             Settings settings = Add<Settings>(parent, "Settings",
                 T("Inactive", "Activate", "Active"), T("Active", "Languages", "Languages"), T("Languages", "Back", "Active"),
                 T("Active", "Deactivate", "Inactive"), T("*", "Quit", "Inactive"));
             Wired(frontEnd.header, "SettingsButton", () => Singleton<Settings>.Instance.SM.SendEvent("Activate"));
+        }
+
+        /// <summary>A hero of a list: its picture, level and alert, tapped as a button.</summary>
+        internal static GameObject HeroItemPrefab()
+        {
+            return Prefab("HeroItem", typeof(Button), typeof(HeroCollectionItem), typeof(UIDesaturate));
+        }
+
+        /// <summary>A hire or train dialog of the tavern, with its hero.</summary>
+        static GameObject TrainPrefab(string name)
+        {
+            GameObject prefab = Prefab(name, typeof(TrainArchetypeDialog));
+            Add<HeroCollectionItem>(prefab, "Hero");
+            return prefab;
         }
 
         /// <summary>A screen's back button (the scene wires it to the screen's "Back").</summary>

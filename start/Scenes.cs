@@ -30,6 +30,7 @@ namespace Start
             SceneManager.RegisterScene("empty", () => { });
             SceneManager.RegisterScene("eventsystem", () => new GameObject("EventSystem").AddComponent<EventSystem>());
             SceneManager.RegisterScene("map", MapScene.Build);
+            MapScene.RegisterPrefabs();
         }
 
         /// <summary>The first scene: the level loader with its loading screen, which loads "startup".</summary>
@@ -59,7 +60,7 @@ namespace Start
         /// them, are loaded once the scene's managers are awake.</summary>
         static T Manager<T>(string name) where T : Component
         {
-            T manager = new GameObject(name).AddComponent<T>();
+            T manager = Layout.Add<T>(null, name);
             string file = Path.Combine(dataDir, "managers", typeof(T).Name + ".json");
             if (File.Exists(file))
             {
@@ -98,7 +99,7 @@ namespace Start
             box.buttonPrefab = Layout.ButtonPrefab("MessageBoxButton");
             messages.ui = box.gameObject;
 
-            Manager<CardManager>("CardManager");
+            PrefabValues(Manager<CardManager>("CardManager"));
             Manager<NotificationManager>("NotificationManager");
             Manager<DailyLogin>("DailyLogin");
             ConfigResourceManager resources = Manager<ConfigResourceManager>("ConfigResourceManager");
@@ -106,9 +107,9 @@ namespace Start
             LoadConfigResources(resources);
 
             // The game's persistent managers, which the map and the battles use.
-            Manager<Globals>("Globals");
+            GlobalPrefabs(Manager<Globals>("Globals"));
             Manager<DungeonFlow>("DungeonFlow");
-            Manager<DungeonManager>("DungeonManager");
+            PrefabValues(Manager<DungeonManager>("DungeonManager"));
             Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
                 Layout.T("Inactive", "Start", "DungeonCrawling"), Layout.T("DungeonCrawling", "ShowUI", "ShowUI"), Layout.T("*", "Deactivate", "Inactive"));
             Manager<OnboardingManager>("OnboardingManager");
@@ -123,23 +124,36 @@ namespace Start
             Shop shop = Manager<Shop>("Shop");
             Layout.Machine(shop.gameObject, Layout.T("Inactive", "Open", "ShopOpen"), Layout.T("ShopOpen", "Close", "Inactive"));
             shop.gameObject.AddComponent<Advertising>();
+            shop.shopUIPrefab = ShopUIPrefab();
             Manager<SpecialOfferController>("SpecialOfferController");
             Manager<SubscriptionsManager>("SubscriptionsManager");
             Manager<PremiumTime>("PremiumTime");
             Manager<GoldConversion>("GoldConversion");
             Manager<Challenges>("Challenges");
-            Manager<Catacombs>("Catacombs");
-            Manager<Pit>("Pit");
+            Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
+            Pit pit = Manager<Pit>("Pit");
+            pit.gameObject.AddComponent<MilestoneRewardsController>();
+            UI(pit.mainUI, "PitUI");
+            UI(pit.eventDetailUI, "PitEventUI");
+            UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");
             Manager<Matchmaking>("Matchmaking");
             Manager<BountyManager>("BountyManager");
-            Manager<BossLairManager>("BossLairManager");
+            Manager<BossLairManager>("BossLairManager").gameObject.AddComponent<MilestoneRewardsController>();
             Manager<GuildController>("GuildController");
-            Manager<GuildWarController>("GuildWarController");
+            GuildWarController guildWars = Manager<GuildWarController>("GuildWarController");
+            guildWars.eventPopUpPrefab = Layout.Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));
+            Layout.Machine(guildWars.eventPopUpPrefab,
+                Layout.T("Inactive", "ShowMainScreen", "MainScreen"), Layout.T("Inactive", "ShowEndOfEvent", "EndOfEvent"),
+                Layout.T("Inactive", "ShowWinnersAnnounced", "WinnersAnnounced"), Layout.T("MainScreen", "ShowInfoPopUp", "InfoPopUp"),
+                Layout.T("MainScreen", "ShowDeclaredPopUp", "DeclaredPopUp"), Layout.T("MainScreen", "ShowWarningPopUp", "WarningPopUp"),
+                Layout.T("InfoPopUp", "Back", "MainScreen"), Layout.T("DeclaredPopUp", "Back", "MainScreen"), Layout.T("WarningPopUp", "Back", "MainScreen"),
+                Layout.T("*", "Back", "Inactive"), Layout.T("*", "Inactivate", "Inactive"));
             Manager<MailMan>("MailMan");
             Manager<ReceivedRewardsManager>("ReceivedRewardsManager");
             Manager<BattleCrescendoManager>("BattleCrescendoManager");
+            Manager<BragManager>("BragManager");
             Manager<MusicManager>("MusicManager");
-            Manager<SoundManager>("SoundManager");
+            PrefabValues(Manager<SoundManager>("SoundManager"));
             Manager<ButtonInputManager>("ButtonInputManager");
             Manager<TouchScreenKeyboardWrapper>("TouchScreenKeyboardWrapper");
             Manager<FacebookWrapperAPP>("FacebookWrapperAPP");
@@ -149,6 +163,48 @@ namespace Start
 
             LocalisationManager localisation = Manager<LocalisationManager>("LocalisationManager");
             localisation.packages = LoadLocalisation(localisation.transform);
+        }
+
+        /// <summary>The prefabs every screen shares: cards, rewards, details windows.</summary>
+        static void GlobalPrefabs(Globals globals)
+        {
+            globals.cardPrefab = Layout.Prefab("Card", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
+            globals.cardPrefab.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
+            globals.wildcardPrefab = Layout.Prefab("Wildcard", typeof(Button), typeof(WildcardButton));
+            globals.feederCardPrefab = Layout.Prefab("FeederCard", typeof(Button), typeof(FeederCardButton));
+            globals.cardRewardUIPrefab = Layout.Prefab("CardReward", typeof(RewardUI));
+            Layout.Add<CardButton>(globals.cardRewardUIPrefab, "Card").gameObject.AddComponent<Button>();
+            globals.rewardUIPrefab = Layout.Prefab("Reward", typeof(RewardUI));
+            globals.craftingMaterialRewardUIPrefab = Layout.Prefab("CraftingMaterialReward", typeof(RewardUI));
+            Layout.Add<CraftingMaterialButton>(globals.craftingMaterialRewardUIPrefab, "Material");
+            globals.wildcardRewardUIPrefab = Layout.Prefab("WildcardReward", typeof(RewardUI));
+            Layout.Add<WildcardButton>(globals.wildcardRewardUIPrefab, "Wildcard").gameObject.AddComponent<Button>();
+            globals.feederCardRewardUIPrefab = Layout.Prefab("FeederCardReward", typeof(RewardUI));
+            Layout.Add<FeederCardButton>(globals.feederCardRewardUIPrefab, "FeederCard").gameObject.AddComponent<Button>();
+            globals.specialOfferRewardsUIPrefab = Layout.Prefab("RewardsReceived", typeof(RewardsReceivedUI));
+            globals.characterInfoUIPrefab = Layout.Prefab("CharacterInfo", typeof(InfoBoxUI));
+            globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
+            globals.ratingPromptPrefab = Layout.Prefab("RatingPrompt", typeof(RatingPrompt));
+            globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
+            globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
+        }
+
+        /// <summary>The shop screen, made while the shop is open: its tabs' item buttons and the gacha box.</summary>
+        static GameObject ShopUIPrefab()
+        {
+            GameObject prefab = Layout.Prefab("ShopUI");
+            GachaBoxUI gacha = Layout.Add<GachaBoxUI>(prefab, "GachaBoxUI",
+                Layout.T("Inactive", "Activate", "GachaBoxIntro"), Layout.T("GachaBoxIntro", "Content", "GachaBoxContent"),
+                Layout.T("GachaBoxContent", "Back", "GachaBoxIntro"), Layout.T("GachaBoxIntro", "Open", "GachaBoxOpen"),
+                Layout.T("GachaBoxOpen", "Reveal", "GachaBoxReveal"), Layout.T("GachaBoxReveal", "Back", "GachaBoxIntro"),
+                Layout.T("*", "Back", "Inactive"), Layout.T("*", "Close", "Inactive"));
+            ShopUI shop = prefab.AddComponent<ShopUI>();
+            shop.gachaBoxUI = gacha;
+            shop.packButtonPrefab = Layout.Prefab("PackButton", typeof(Button), typeof(ShopPackButton));
+            shop.gemOfferButtonPrefab = Layout.Prefab("GemOfferButton", typeof(Button), typeof(GemOfferButton));
+            shop.specialOfferButtonPrefab = Layout.Prefab("SpecialOfferButton", typeof(Button), typeof(SpecialOfferButton));
+            Layout.Fill(prefab);
+            return prefab;
         }
 
         /// <summary>The session's states: the boot chain, and the failures with their retry.</summary>
@@ -187,11 +243,41 @@ namespace Start
             return go.AddComponent<T>();
         }
 
-        /// <summary>A prefab's own values, as its prefab file holds them: data/prefabs/&lt;type&gt;.json.</summary>
+        /// <summary>
+        /// A prefab's own values, as its prefab file holds them: data/prefabs/&lt;type&gt;.json, where a
+        /// config resource (a card, a hero, a dungeon) is named by its id. They are set once every
+        /// config resource exists, before anything starts.
+        /// </summary>
         internal static T PrefabValues<T>(T prefab) where T : Component
         {
-            JsonConvert.PopulateObject(File.ReadAllText(Path.Combine(dataDir, "prefabs", typeof(T).Name + ".json")), prefab);
+            string json = File.ReadAllText(Path.Combine(dataDir, "prefabs", typeof(T).Name + ".json"));
+            PlayerLoop.RunOnMainThread(() => JsonConvert.PopulateObject(json, prefab, new JsonSerializerSettings { Converters = { new ConfigReference() } }));
             return prefab;
+        }
+
+        /// <summary>Reads a config resource reference from its id.</summary>
+        class ConfigReference : JsonConverter
+        {
+            public override bool CanConvert(Type type)
+            {
+                return typeof(MonoBehaviour).IsAssignableFrom(type) && typeof(IConfigResource).IsAssignableFrom(type);
+            }
+
+            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer)
+            {
+                string id = (string)reader.Value;
+                return ConfigResourceManager.Instance.resources.Find(x => type.IsInstanceOfType(x) && ((IConfigResource)x).Id == id);
+            }
+
+            public override bool CanWrite
+            {
+                get { return false; }
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                throw new NotSupportedException();
+            }
         }
 
         static GameObject prefabRoot;
@@ -219,41 +305,53 @@ namespace Start
             List<MonoBehaviour> list = new List<MonoBehaviour>();
             manager.resources = list;
             string root = Path.Combine(dataDir, "configs");
-            List<KeyValuePair<MonoBehaviour, string>> loaded = new List<KeyValuePair<MonoBehaviour, string>>();
+            List<Action> loads = new List<Action>();
             foreach (string dir in Directory.GetDirectories(root).OrderBy(x => x))
             {
                 Type type = typeof(Session).Assembly.GetType(Path.GetFileName(dir), true);
                 foreach (string file in Directory.GetFiles(dir, "*.json").OrderBy(x => x))
                 {
-                    GameObject go = new GameObject(Path.GetFileNameWithoutExtension(file));
-                    go.transform.SetParent(PrefabRoot.transform, false);
-                    MonoBehaviour resource = (MonoBehaviour)go.AddComponent(type);
-                    SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
-                    list.Add(resource);
-                    loaded.Add(new KeyValuePair<MonoBehaviour, string>(resource, file));
-                    // "_with": the other components of the prefab, each with its id and config.
-                    JArray with = JObject.Parse(File.ReadAllText(file))["_with"] as JArray;
-                    foreach (JObject part in with ?? new JArray())
+                    list.AddRange(ConfigPrefab(type, file, loads));
+                    // An on-demand reference to it finds the same prefab in a bundle ("configs").
+                    AssetBundles.AssetBundleManager.RegisterPrefab(Path.GetFileNameWithoutExtension(file), () =>
                     {
-                        Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
-                        if (part["id"] != null)
-                        {
-                            SetConfigId(component, (string)part["id"]);
-                            list.Add((MonoBehaviour)component);
-                            PlayerLoop.RunOnMainThread(() => ((IConfigResource)component).LoadConfig(part["config"].ToObject(ConfigType(component, (string)part["config"]["configType"]))));
-                        }
-                    }
+                        List<Action> load = new List<Action>();
+                        GameObject copy = ConfigPrefab(type, file, load)[0].gameObject;
+                        load.ForEach(x => x());
+                        return copy;
+                    });
                 }
             }
             // Configs name each other by id, so every resource exists before any is loaded; they
             // are loaded once the scene's managers are awake, before anything starts.
-            PlayerLoop.RunOnMainThread(() =>
+            PlayerLoop.RunOnMainThread(() => loads.ForEach(x => x()));
+        }
+
+        /// <summary>
+        /// A config resource's prefab from its file, with the other components its "_with" lists
+        /// (each with its id and config); its loads are added to loads. The resources come first
+        /// in the returned list.
+        /// </summary>
+        static List<MonoBehaviour> ConfigPrefab(Type type, string file, List<Action> loads)
+        {
+            GameObject go = new GameObject(Path.GetFileNameWithoutExtension(file));
+            go.transform.SetParent(PrefabRoot.transform, false);
+            MonoBehaviour resource = (MonoBehaviour)go.AddComponent(type);
+            SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
+            List<MonoBehaviour> resources = new List<MonoBehaviour> { resource };
+            JArray with = JObject.Parse(File.ReadAllText(file))["_with"] as JArray;
+            foreach (JObject part in with ?? new JArray())
             {
-                foreach (KeyValuePair<MonoBehaviour, string> pair in loaded)
+                Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
+                if (part["id"] != null)
                 {
-                    LoadConfig((IConfigResource)pair.Key, pair.Value);
+                    SetConfigId(component, (string)part["id"]);
+                    resources.Add((MonoBehaviour)component);
+                    loads.Add(() => ((IConfigResource)component).LoadConfig(part["config"].ToObject(ConfigType(component, (string)part["config"]["configType"]))));
                 }
-            });
+            }
+            loads.Add(() => LoadConfig((IConfigResource)resource, file));
+            return resources;
         }
 
         /// <summary>Gives a config resource the id the scene would have saved with it.</summary>
@@ -297,6 +395,12 @@ namespace Start
             throw new InvalidOperationException("no config class " + config_type + " in " + resource.GetType());
         }
 
+        /// <summary>Points an on-demand reference at a screen prefab of the "ui" bundle (MapScene registers them).</summary>
+        static void UI(object reference, string asset)
+        {
+            SetReference(reference, "ui", asset, "ui-" + asset);
+        }
+
         /// <summary>Points an on-demand reference at an asset in a bundle, as the scene would hold it.</summary>
         static void SetReference(object reference, string bundle, string asset, string guid)
         {
@@ -306,25 +410,32 @@ namespace Start
             }
         }
 
-        /// <summary>data/localisation/&lt;language&gt;.json: {"language", "languageString", "strings": {tag: text}}.</summary>
+        /// <summary>data/localisation/&lt;language&gt;*.json: {"language", "languageString", "font", "strings": {tag: text}}; a language's first file names its font.</summary>
         static List<LocalisationPackage> LoadLocalisation(Transform parent)
         {
             List<LocalisationPackage> packages = new List<LocalisationPackage>();
             foreach (string file in Directory.GetFiles(Path.Combine(dataDir, "localisation"), "*.json").OrderBy(x => x))
             {
                 JObject json = JObject.Parse(File.ReadAllText(file));
-                GameObject go = new GameObject((string)json["language"]);
-                go.transform.SetParent(parent, false);
-                LocalisationPackage package = go.AddComponent<LocalisationPackage>();
-                package.language = (string)json["language"];
-                package.languageString = (string)json["languageString"];
-                JObject font = (JObject)json["font"];
-                SetReference(package.font, (string)font["assetBundleName"], (string)font["name"], (string)font["guid"]);
+                // More strings of a language stand in files of their own ("English.shop.json").
+                LocalisationPackage package = packages.Find(x => x.language == (string)json["language"]);
+                if (package == null)
+                {
+                    GameObject go = new GameObject((string)json["language"]);
+                    go.transform.SetParent(parent, false);
+                    package = go.AddComponent<LocalisationPackage>();
+                    package.language = (string)json["language"];
+                    packages.Add(package);
+                }
+                if (json["font"] is JObject font)
+                {
+                    package.languageString = (string)json["languageString"];
+                    SetReference(package.font, (string)font["assetBundleName"], (string)font["name"], (string)font["guid"]);
+                }
                 foreach (JProperty p in ((JObject)json["strings"]).Properties())
                 {
                     package.lookUp[p.Name] = (string)p.Value;
                 }
-                packages.Add(package);
             }
             return packages;
         }

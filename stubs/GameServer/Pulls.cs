@@ -30,6 +30,9 @@ namespace GameServer
             Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
             Pull("/v1/player/dailyquests", DailyQuests);
             Route("GET", "/v1/player/socialprogress", SocialProgress);
+            // Presence: the player alone is counted active (the stand-in plays no other member).
+            Route("POST", "/v1/player/heartbeat", r => r.Form["sessionKey"] == SessionKey && r.Form["player"] == PlayerId
+                ? ApiReply.Json(new JObject { ["active_guild_members"] = 1 }) : ApiReply.Error(401, "not logged in"));
 
             Commands["start_daily_login"] = StartDailyLogin;
             Commands["claim_daily_reward"] = ClaimDailyReward;

@@ -138,10 +138,23 @@ namespace UnityEngine
             }
         }
 
+        static readonly List<KeyCode> pressedKeys = new List<KeyCode>();
+
+        /// <summary>A key (e.g. the Back button, Escape) is pressed before the next frame and let go in the one after.</summary>
+        public static void PressKey(KeyCode key)
+        {
+            pressedKeys.Add(key);
+        }
+
         /// <summary>Runs one frame of deltaTime seconds.</summary>
         public static void Step(float deltaTime)
         {
             Time.Advance(deltaTime);
+            Input.keysUp.Clear();
+            Input.keysUp.UnionWith(Input.keysDown);
+            Input.keysDown.Clear();
+            Input.keysDown.UnionWith(pressedKeys);
+            pressedKeys.Clear();
             RunMainThreadQueue();
             foreach (Component c in components.ToArray())
             {
@@ -196,6 +209,9 @@ namespace UnityEngine
             coroutines.Clear();
             invocations.Clear();
             pendingDestroys.Clear();
+            pressedKeys.Clear();
+            Input.keysDown.Clear();
+            Input.keysUp.Clear();
             lock (mainThreadQueue)
             {
                 mainThreadQueue.Clear();

@@ -14,8 +14,12 @@ namespace Game.Tests
 
         readonly string prefs;
 
+        /// <summary>Errors and exceptions the game logged, in order.</summary>
+        public readonly System.Collections.Generic.List<string> Errors = new System.Collections.Generic.List<string>();
+
         public GameHost()
         {
+            Application.logMessageReceivedThreaded += OnLog;
             EngineLoop.Reset();
             prefs = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", prefs);
@@ -39,13 +43,36 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>Boots on to the map, with its loading screen gone and its pulls answered.</summary>
+        public void BootToMap()
+        {
+            BootToLoggedIn();
+            if (!RunUntil(Start.Boot.MapOpened))
+            {
+                throw new InvalidOperationException("the map did not open; the session is in " + Start.Boot.SessionState());
+            }
+            RunUntil(() => false, 1f);
+        }
+
         public string SessionState
         {
             get { return Start.Boot.SessionState(); }
         }
 
+        void OnLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error || type == LogType.Exception)
+            {
+                lock (Errors)
+                {
+                    Errors.Add(condition + "\n" + stackTrace);
+                }
+            }
+        }
+
         public void Dispose()
         {
+            Application.logMessageReceivedThreaded -= OnLog;
             Server.Stop();
             EngineLoop.Reset();
             if (Directory.Exists(prefs))
