@@ -2,10 +2,13 @@
 // 127.0.0.1 (with its content on the port the game's local content address names), registers the
 // scenes, builds the first one and steps the engine's player loop; the game logs to standard output.
 // Usage: Start [--data DIR] [--forever]
-// Without --forever it stops a few seconds after the player is logged in and the config patches
-// are applied, and fails if that does not happen within a minute.
+// Once logged in and the config patches are in, the game opens the map; the start prints that the
+// map opened and the pulls its opening made, and (without --forever) stops a few seconds later. It
+// fails if the map does not open within a minute.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 
@@ -37,29 +40,33 @@ namespace Start
             Scenes.Register(data, "http://127.0.0.1:" + server.Port + "/");
             Scenes.BuildFirstScene();
 
-            float loggedInAt = -1f;
+            bool onMap = false;
             int frame = 0;
             while (!PlayerLoop.QuitRequested)
             {
                 Thread.Sleep(16);
                 PlayerLoop.Step(1f / 60f);
                 frame++;
-                if (loggedInAt < 0f && Boot.IsLoggedIn())
+                if (!onMap && Boot.MapOpened())
                 {
-                    loggedInAt = Time.time;
+                    onMap = true;
+                    frame = 0;
                 }
-                if (forever)
+                else if (onMap && frame == 5 * 60)
                 {
-                    continue;
+                    // The map's pulls have had a few seconds to be answered; a failed one would
+                    // have put the session in a failure state.
+                    Console.WriteLine("The map opened for " + Session.Instance.PlayerId + "; the session is " + Boot.SessionState() + ".");
+                    Console.WriteLine("Pulls answered: " + string.Join(", ", Boot.Pulls(server)));
+                    Console.WriteLine(server.ReceivedPackets.Count + " command packets reached the server.");
+                    if (!forever)
+                    {
+                        break;
+                    }
                 }
-                if (loggedInAt >= 0f && Time.time - loggedInAt > 3f && Boot.MapOpened())
+                else if (!onMap && frame > 60 * 60)
                 {
-                    Console.WriteLine("Logged in as " + Session.Instance.PlayerId + "; " + server.ReceivedPackets.Count + " command packets reached the server.");
-                    break;
-                }
-                if (loggedInAt < 0f && frame > 60 * 60)
-                {
-                    Console.WriteLine("Not logged in after a minute; the session is in " + Boot.SessionState());
+                    Console.WriteLine("The map did not open within a minute; the session is in " + Boot.SessionState());
                     server.Stop();
                     return 1;
                 }
@@ -89,6 +96,15 @@ namespace Start
         public static string SessionState()
         {
             return Session.Instance == null ? "(no session)" : Session.Instance.GetComponent<StateMachine>().CurrentState;
+        }
+
+        /// <summary>The paths the game pulled from the server (GETs other than the connection check).</summary>
+        public static IEnumerable<string> Pulls(GameServer.Server server)
+        {
+            lock (server.SyncRoot)
+            {
+                return server.RequestLog.Where(x => x.StartsWith("GET /v1/") && !x.StartsWith("GET /v1/config/")).Select(x => x.Substring(4).Split('?')[0]).Distinct().ToList();
+            }
         }
 
         public static bool IsLoggedIn()

@@ -41,6 +41,8 @@ namespace Start
                 GameObject loader = new GameObject("AsyncLevelLoader");
                 AsyncLevelLoader component = loader.AddComponent<AsyncLevelLoader>();
                 GameObject ui = new GameObject("LoadingUI");
+                ui.AddComponent<RectTransform>();
+                ui.AddComponent<Canvas>();
                 GameObject group = Child(ui, "LoadingGroup");
                 component.LoadingUI = ui;
                 component.loadingGroup = group;
@@ -138,7 +140,7 @@ namespace Start
             UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");
             Manager<Matchmaking>("Matchmaking");
             Manager<BountyManager>("BountyManager");
-            Manager<BossLairManager>("BossLairManager").gameObject.AddComponent<MilestoneRewardsController>();
+            PrefabValues(Manager<BossLairManager>("BossLairManager")).gameObject.AddComponent<MilestoneRewardsController>();
             Manager<GuildController>("GuildController");
             GuildWarController guildWars = Manager<GuildWarController>("GuildWarController");
             guildWars.eventPopUpPrefab = Layout.Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));
@@ -158,8 +160,7 @@ namespace Start
             Manager<TouchScreenKeyboardWrapper>("TouchScreenKeyboardWrapper");
             Manager<FacebookWrapperAPP>("FacebookWrapperAPP");
 
-            ContentDownloader content = Manager<ContentDownloader>("ContentDownloader");
-            content.version = "1";
+            Manager<ContentDownloader>("ContentDownloader");
 
             LocalisationManager localisation = Manager<LocalisationManager>("LocalisationManager");
             localisation.packages = LoadLocalisation(localisation.transform);
@@ -251,8 +252,30 @@ namespace Start
         internal static T PrefabValues<T>(T prefab) where T : Component
         {
             string json = File.ReadAllText(Path.Combine(dataDir, "prefabs", typeof(T).Name + ".json"));
-            PlayerLoop.RunOnMainThread(() => JsonConvert.PopulateObject(json, prefab, new JsonSerializerSettings { Converters = { new ConfigReference() } }));
+            PlayerLoop.RunOnMainThread(() => JsonConvert.PopulateObject(json, prefab, new JsonSerializerSettings { Converters = { new ConfigReference() }, ContractResolver = new SerializedFields() }));
             return prefab;
+        }
+
+        /// <summary>The fields the engine serializes: public ones and those marked [SerializeField].</summary>
+        class SerializedFields : Newtonsoft.Json.Serialization.DefaultContractResolver
+        {
+            protected override List<MemberInfo> GetSerializableMembers(Type type)
+            {
+                List<MemberInfo> fields = new List<MemberInfo>();
+                for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+                {
+                    fields.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && !f.IsDefined(typeof(NonSerializedAttribute), false)));
+                }
+                return fields;
+            }
+
+            protected override Newtonsoft.Json.Serialization.JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                Newtonsoft.Json.Serialization.JsonProperty property = base.CreateProperty(member, memberSerialization);
+                property.Writable = true;
+                return property;
+            }
         }
 
         /// <summary>Reads a config resource reference from its id.</summary>

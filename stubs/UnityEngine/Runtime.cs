@@ -293,9 +293,18 @@ namespace UnityEngine
     {
         public static int expirationDelay { get; set; }
 
+        /// <summary>
+        /// Empties the bundle cache: the folder AssetBundles/ under the persistent data path, where
+        /// downloaded bundles are kept. True when it is empty afterwards.
+        /// </summary>
         public static bool ClearCache()
         {
-            return true;
+            string folder = System.IO.Path.Combine(Application.persistentDataPath, "AssetBundles");
+            if (System.IO.Directory.Exists(folder))
+            {
+                System.IO.Directory.Delete(folder, true);
+            }
+            return !System.IO.Directory.Exists(folder);
         }
     }
 

@@ -12,17 +12,22 @@ namespace Game.Tests
     {
         public readonly GameServer.Server Server;
 
-        readonly string prefs;
+        /// <summary>The folder of the game's PlayerPrefs and persistent data.</summary>
+        public readonly string PrefsFolder;
+
+        /// <summary>The next start keeps this folder, for another GameHost to take.</summary>
+        public bool KeepPrefs { get; set; }
 
         /// <summary>Errors and exceptions the game logged, in order.</summary>
         public readonly System.Collections.Generic.List<string> Errors = new System.Collections.Generic.List<string>();
 
-        public GameHost()
+        /// <summary>A start of the game; given the folder of an earlier start, it keeps that one's PlayerPrefs and cache.</summary>
+        public GameHost(string prefs = null)
         {
             Application.logMessageReceivedThreaded += OnLog;
             EngineLoop.Reset();
-            prefs = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", prefs);
+            PrefsFolder = prefs ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PrefsFolder);
             string data = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data");
             Server = new GameServer.Server(data);
             Server.Start(0, Start.Program.ContentPort);
@@ -75,9 +80,9 @@ namespace Game.Tests
             Application.logMessageReceivedThreaded -= OnLog;
             Server.Stop();
             EngineLoop.Reset();
-            if (Directory.Exists(prefs))
+            if (!KeepPrefs && Directory.Exists(PrefsFolder))
             {
-                Directory.Delete(prefs, true);
+                Directory.Delete(PrefsFolder, true);
             }
         }
     }

@@ -289,6 +289,22 @@ namespace AssetBundles
             }
         }
 
+        /// <summary>The manager's state lives as long as its driver: a new run of the engine starts without it.</summary>
+        void OnDestroy()
+        {
+            if (driver == this)
+            {
+                driver = null;
+                manifest = null;
+                loaded.Clear();
+                downloads.Clear();
+                errors.Clear();
+                inProgress.Clear();
+                ManualDownloadSizeMode = false;
+                TotalDownloadSize = 0;
+            }
+        }
+
         void Update()
         {
             foreach (KeyValuePair<string, Download> entry in downloads.ToArray())
