@@ -6,40 +6,47 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The mailbox: messages the server holds for the player, and the messages of the player's guild.
-/// Its state machine runs Inactive and Active; the map's mail side button shows while there is
-/// mail.
+/// The mailbox: the messages of MailMan whose prerequisites the player meets and that the player
+/// has not read yet (v1/player/mail names the read ones), and the messages of the player's guild.
+/// Tapping a message reads it: what it carries (the rewards on its object) is collected and shown
+/// in the rewards popup, and the server is told (read_mail). Its state machine runs Inactive and
+/// Active; the map's mail side button shows while there is mail.
 /// </summary>
 public class MailBoxUI : Singleton<MailBoxUI>
 {
 	private const string STATE_INACTIVE = "Inactive";
 	private const string STATE_ACTIVE = "Active";
 
+	/// <summary>The rewards category the messages' rewards are filed under.</summary>
+	public const string RewardCategory = "mail";
+
 	/// <summary>
-	/// One message, as v1/player/mail sends it.
+	/// One message of the list: one of MailMan's, or a guild message (no message, plain text).
 	/// </summary>
 	public class MailItem
 	{
-		public string id;
+		public MailMessage message;
 		// Localisation keys, or plain text for guild messages.
 		public string title;
 		public string text;
-		public long timestamp;
 	}
 
+	/// <summary>The mail state as v1/player/mail sends it: the ids of the messages read.</summary>
 	private class MailPersistence
 	{
-		public List<MailItem> messages = new List<MailItem>();
+		public List<string> read = new List<string>();
 	}
 
 	public GameObject ui;
 	public Transform messageList;
-	// A message row: its first Text takes the title, the second the text.
+	// A message row, tapped to read it: its first Text takes the title, the second the text.
 	public GameObject messagePrefab;
 	public Button backButton;
 
-	private readonly List<MailItem> mail = new List<MailItem>();
+	private readonly List<string> read = new List<string>();
 	private readonly List<MailItem> guildMail = new List<MailItem>();
+	// Nothing of MailMan's is listed until the server has said which messages were read.
+	private bool pulled;
 	private StateMachine SM;
 	private ActivationController activation = new ActivationController();
 
@@ -67,15 +74,6 @@ public class MailBoxUI : Singleton<MailBoxUI>
 	private void Start()
 	{
 		activation.Add(ui, () => SM != null && SM.CurrentState != STATE_INACTIVE, false);
-
-		if (Singleton<FrontEnd>.Instance != null && Singleton<FrontEnd>.Instance.mailBoxSideButton != null)
-		{
-			Button[] buttons = Singleton<FrontEnd>.Instance.mailBoxSideButton.GetComponentsInChildren<Button>(true);
-			if (buttons.Length > 0)
-			{
-				buttons[0].onClick.AddListener(Open);
-			}
-		}
 	}
 
 	private void Update()
@@ -88,7 +86,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 	/// </summary>
 	public bool IsValidToShow()
 	{
-		return mail.Count > 0 || guildMail.Count > 0;
+		return GetMail().Count > 0;
 	}
 
 	public void Open()
@@ -100,7 +98,28 @@ public class MailBoxUI : Singleton<MailBoxUI>
 	}
 
 	/// <summary>
-	/// Reads the player's mail from the server.
+	/// MailMan's messages that the player may read now and has not read, in MailMan's order, then
+	/// the guild's.
+	/// </summary>
+	public List<MailItem> GetMail()
+	{
+		List<MailItem> all = new List<MailItem>();
+		if (pulled && Singleton<MailMan>.Instance != null)
+		{
+			foreach (MailMessage message in Singleton<MailMan>.Instance.messages)
+			{
+				if (message != null && !read.Contains(message.Id) && message.ArePrerequisitesMet())
+				{
+					all.Add(new MailItem { message = message, title = message.titleTag, text = message.textTag });
+				}
+			}
+		}
+		all.AddRange(guildMail);
+		return all;
+	}
+
+	/// <summary>
+	/// Reads which messages the player has read from the server.
 	/// </summary>
 	public void Pull()
 	{
@@ -112,11 +131,12 @@ public class MailBoxUI : Singleton<MailBoxUI>
 				return;
 			}
 			MailPersistence persistence = JsonConvert.DeserializeObject<MailPersistence>(response.DataAsText);
-			mail.Clear();
-			if (persistence != null && persistence.messages != null)
+			read.Clear();
+			if (persistence != null && persistence.read != null)
 			{
-				mail.AddRange(persistence.messages);
+				read.AddRange(persistence.read);
 			}
+			pulled = true;
 			if (SM != null && SM.CurrentState == STATE_ACTIVE)
 			{
 				BuildList();
@@ -139,7 +159,6 @@ public class MailBoxUI : Singleton<MailBoxUI>
 			if (!string.IsNullOrEmpty(message) && !guildMail.Exists(x => x.text == message))
 			{
 				MailItem item = new MailItem();
-				item.id = "guild_" + guildMail.Count;
 				item.title = "MAIL_GUILD_MESSAGE".Localise();
 				item.text = message;
 				guildMail.Add(item);
@@ -149,6 +168,56 @@ public class MailBoxUI : Singleton<MailBoxUI>
 		{
 			BuildList();
 		}
+	}
+
+	/// <summary>
+	/// Reads one of MailMan's messages: its rewards are given under the mail's category and shown,
+	/// and the server keeps it read. A guild message carries nothing.
+	/// </summary>
+	public void Read(MailItem item)
+	{
+		if (item.message == null || read.Contains(item.message.Id))
+		{
+			return;
+		}
+		read.Add(item.message.Id);
+
+		CommandManager.Command command = new CommandManager.Command();
+		command.cmd = "read_mail";
+		command.args.Add("message", item.message.Id);
+		CommandManager.Packet packet = new CommandManager.Packet();
+		packet.commands.Add(command);
+		CommandManager.Instance.AddPacket(packet);
+
+		foreach (Reward reward in Reward.GetSortedRewards(item.message.gameObject))
+		{
+			reward.GiveReward(RewardCategory, false);
+		}
+		foreach (CraftingMaterialReward reward in item.message.GetComponents<CraftingMaterialReward>())
+		{
+			reward.GiveReward(RewardCategory);
+		}
+		if (Singleton<ReceivedRewardsManager>.Instance.HasRewards(RewardCategory))
+		{
+			ShowRewards();
+		}
+		BuildList();
+	}
+
+	/// <summary>The rewards popup over the front end; dismissing it forgets the rewards shown.</summary>
+	private void ShowRewards()
+	{
+		GameObject go = Instantiate(Singleton<Globals>.Instance.specialOfferRewardsUIPrefab);
+		go.transform.SetParent(Singleton<FrontEnd>.Instance.FrontEndCanvas.transform, false);
+		Singleton<FrontEnd>.Instance.activeRewardsReceivedUI = go;
+		RewardsReceivedUI rewards_ui = go.GetComponent<RewardsReceivedUI>();
+		rewards_ui.GenerateUI(RewardCategory);
+		rewards_ui.SetupDismissButtons(() =>
+		{
+			Destroy(go);
+			Singleton<FrontEnd>.Instance.activeRewardsReceivedUI = null;
+		});
+		Singleton<ReceivedRewardsManager>.Instance.Clear(RewardCategory);
 	}
 
 	public void OnStateMachineStateChange(StateMachine.StateChange change)
@@ -174,11 +243,9 @@ public class MailBoxUI : Singleton<MailBoxUI>
 		{
 			Destroy(child.gameObject);
 		}
+		messageList.DetachChildren();
 	}
 
-	/// <summary>
-	/// Newest first.
-	/// </summary>
 	private void BuildList()
 	{
 		ClearList();
@@ -187,14 +254,11 @@ public class MailBoxUI : Singleton<MailBoxUI>
 			return;
 		}
 
-		List<MailItem> all = new List<MailItem>(mail);
-		all.Sort((a, b) => b.timestamp.CompareTo(a.timestamp));
-		all.AddRange(guildMail);
-
-		foreach (MailItem item in all)
+		foreach (MailItem item in GetMail())
 		{
 			GameObject go = Instantiate(messagePrefab);
 			go.transform.SetParent(messageList, false);
+			go.SetActive(true);
 			Text[] texts = go.GetComponentsInChildren<Text>(true);
 			if (texts.Length > 0)
 			{
@@ -203,6 +267,12 @@ public class MailBoxUI : Singleton<MailBoxUI>
 			if (texts.Length > 1)
 			{
 				texts[1].text = item.text.Localise();
+			}
+			MailItem tapped = item;
+			Button button = go.GetComponent<Button>();
+			if (button != null)
+			{
+				button.onClick.AddListener(() => Read(tapped));
 			}
 		}
 	}

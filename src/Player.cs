@@ -29,7 +29,7 @@ using UnityEngine;
 ///   "totalGoldEarned": 0, "totalGemsEarned": 0, "totalGemsBought": 0, "totalGemsSpent": 0,
 ///   "totalBattleKeysBought": 0, "totalBattleKeysSpent": 0, "totalGuildPointsEarned": 0,
 ///   "totalPremiumTimeGifted": 0, "premiumTimeEnd": 0, "premiumTimeRemaining": 0,
-///   "lootMultiplier": 100, "cheater": false, "blockInvites": false, "showRatingPrompt": false,
+///   "lootMultiplier": 1, "cheater": false, "blockInvites": false, "showRatingPrompt": false,
 ///   "guildForWarEvent": null,
 ///   "cards": [ { "configId": "card_sword", "id": "c1", "level": 0, "experience": 0,
 ///                "evolutionLevel": 0, "addedTime": 1500000000, "isNew": false,
@@ -96,7 +96,7 @@ public class Player : MonoBehaviour
 		public long totalPremiumTimeGifted;
 		public long premiumTimeEnd;
 		public long premiumTimeRemaining;
-		public float lootMultiplier = 100f;
+		public float lootMultiplier = 1f;
 		public bool cheater;
 		public bool blockInvites;
 		public bool showRatingPrompt;
@@ -173,7 +173,7 @@ public class Player : MonoBehaviour
 	public long PremiumTimeRemaining { get; set; }
 
 	/// <summary>
-	/// Drop chances are scaled by this percentage (100 leaves them as configured).
+	/// Rewards and drop chances are scaled by this factor (1 leaves them as configured).
 	/// </summary>
 	public float LootMultiplier { get; private set; }
 	public bool Cheater { get; private set; }
@@ -207,7 +207,7 @@ public class Player : MonoBehaviour
 		Archetypes = new List<Archetype>();
 		TeamOrders = new Dictionary<DungeonFlow.EGameMode, List<Archetype>>();
 		IntroducedLocations = new List<string>();
-		LootMultiplier = 100f;
+		LootMultiplier = 1f;
 		MasterVolume = 1f;
 		MusicVolume = 1f;
 	}

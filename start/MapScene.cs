@@ -208,8 +208,7 @@ namespace Start
                 T("Inactive", "Activate", "Active"), T("Active", "ShowRewards", "ShowRewards"), T("ShowRewards", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"))
                 .questButtonPrefab = Prefab("DailyQuestButton", typeof(DailyQuestButton));
-            Add<MailBoxUI>(parent, "MailBoxUI").gameObject.AddComponent<StateMachine>();
-            Add<PlayerProfileUI>(parent, "PlayerProfileUI").gameObject.AddComponent<StateMachine>();
+            SettingsScreens.Build(frontEnd, parent);
             Add<BountiesUI>(parent, "BountiesUI",
                 T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
@@ -246,10 +245,6 @@ namespace Start
             login.claimButton.gameObject.AddComponent<UIDesaturate>();
             login.rewardPrefab = Prefab("DailyLoginItem", typeof(DailyLoginItem));
             Add<Button>(login.rewardPrefab, "Button");
-            Settings settings = Add<Settings>(parent, "Settings",
-                T("Inactive", "Activate", "Active"), T("Active", "Languages", "Languages"), T("Languages", "Back", "Active"),
-                T("Active", "Deactivate", "Inactive"), T("*", "Quit", "Inactive"));
-            Wired(frontEnd.header, "SettingsButton", () => Singleton<Settings>.Instance.SM.SendEvent("Activate"));
         }
 
         /// <summary>A hero of a list: its picture, level and alert, tapped as a button.</summary>

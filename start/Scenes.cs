@@ -149,6 +149,7 @@ namespace Start
                 Layout.T("InfoPopUp", "Back", "MainScreen"), Layout.T("DeclaredPopUp", "Back", "MainScreen"), Layout.T("WarningPopUp", "Back", "MainScreen"),
                 Layout.T("*", "Back", "Inactive"), Layout.T("*", "Inactivate", "Inactive"));
             Manager<MailMan>("MailMan");
+            Manager<TipOfTheDay>("TipOfTheDay");
             Manager<ReceivedRewardsManager>("ReceivedRewardsManager");
             Manager<BattleCrescendoManager>("BattleCrescendoManager");
             Manager<BragManager>("BragManager");
@@ -172,19 +173,9 @@ namespace Start
             globals.cardPrefab.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
             globals.wildcardPrefab = Layout.Prefab("Wildcard", typeof(Button), typeof(WildcardButton));
             globals.feederCardPrefab = Layout.Prefab("FeederCard", typeof(Button), typeof(FeederCardButton));
-            globals.cardRewardUIPrefab = Layout.Prefab("CardReward", typeof(RewardUI));
-            Layout.Add<CardButton>(globals.cardRewardUIPrefab, "Card").gameObject.AddComponent<Button>();
-            globals.rewardUIPrefab = Layout.Prefab("Reward", typeof(RewardUI));
-            globals.craftingMaterialRewardUIPrefab = Layout.Prefab("CraftingMaterialReward", typeof(RewardUI));
-            Layout.Add<CraftingMaterialButton>(globals.craftingMaterialRewardUIPrefab, "Material");
-            globals.wildcardRewardUIPrefab = Layout.Prefab("WildcardReward", typeof(RewardUI));
-            Layout.Add<WildcardButton>(globals.wildcardRewardUIPrefab, "Wildcard").gameObject.AddComponent<Button>();
-            globals.feederCardRewardUIPrefab = Layout.Prefab("FeederCardReward", typeof(RewardUI));
-            Layout.Add<FeederCardButton>(globals.feederCardRewardUIPrefab, "FeederCard").gameObject.AddComponent<Button>();
-            globals.specialOfferRewardsUIPrefab = Layout.Prefab("RewardsReceived", typeof(RewardsReceivedUI));
+            SettingsScreens.GlobalPrefabs(globals);
             globals.characterInfoUIPrefab = Layout.Prefab("CharacterInfo", typeof(InfoBoxUI));
             globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
-            globals.ratingPromptPrefab = Layout.Prefab("RatingPrompt", typeof(RatingPrompt));
             globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
             globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
         }
@@ -339,7 +330,13 @@ namespace Start
             MonoBehaviour resource = (MonoBehaviour)go.AddComponent(type);
             SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
             List<MonoBehaviour> resources = new List<MonoBehaviour> { resource };
-            JArray with = JObject.Parse(File.ReadAllText(file))["_with"] as JArray;
+            JObject json = JObject.Parse(File.ReadAllText(file));
+            // Its art is named by bundle, asset and guid: "_references": {field: {assetBundleName, name, guid}}.
+            foreach (JProperty art in (json["_references"] as JObject ?? new JObject()).Properties())
+            {
+                SetReference(type.GetField(art.Name).GetValue(resource), (string)art.Value["assetBundleName"], (string)art.Value["name"], (string)art.Value["guid"]);
+            }
+            JArray with = json["_with"] as JArray;
             foreach (JObject part in with ?? new JArray())
             {
                 Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
@@ -406,7 +403,12 @@ namespace Start
         {
             foreach (KeyValuePair<string, string> field in new Dictionary<string, string> { { "assetBundleName", bundle }, { "name", asset }, { "guid", guid } })
             {
-                reference.GetType().GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(reference, field.Value);
+                Type type = reference.GetType();
+                while (type.GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic) == null)
+                {
+                    type = type.BaseType;
+                }
+                type.GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(reference, field.Value);
             }
         }
 

@@ -146,6 +146,15 @@ namespace UnityEngine
             pressedKeys.Add(key);
         }
 
+        /// <summary>The app goes to the background (paused) or comes back: OnApplicationPause reaches every behaviour.</summary>
+        public static void PauseApplication(bool paused)
+        {
+            foreach (Component c in components.ToArray())
+            {
+                Messages.Call(c, "OnApplicationPause", paused);
+            }
+        }
+
         /// <summary>Runs one frame of deltaTime seconds.</summary>
         public static void Step(float deltaTime)
         {
@@ -217,6 +226,7 @@ namespace UnityEngine
                 mainThreadQueue.Clear();
             }
             QuitRequested = false;
+            Application.OpenedURLs.Clear();
             SceneManagement.SceneManager.ResetScenes();
         }
 

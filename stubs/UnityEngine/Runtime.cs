@@ -126,9 +126,13 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The addresses OpenURL was asked to open, oldest first (nothing is opened).</summary>
+        public static readonly List<string> OpenedURLs = new List<string>();
+
         public static void OpenURL(string url)
         {
             Debug.Log("OpenURL: " + url);
+            OpenedURLs.Add(url);
         }
 
         /// <summary>Sends OnApplicationQuit to every behaviour and tells the host to stop stepping.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the Facebook SDK (Facebook.Unity), the sign-in service, which is not rebuilt: Init
-// completes at once, nobody is ever logged in, and a login is answered as cancelled by the player.
-// No network.
+// completes at once, nobody is logged in, and a login is answered as cancelled by the player, unless
+// a test's own call (FB.AcceptNextLogin) has a user sign in at the next login. No network.
 using System.Collections.Generic;
 
 namespace Facebook.Unity
@@ -26,13 +26,10 @@ namespace Facebook.Unity
 
     public class AccessToken
     {
-        /// <summary>Always null: there is never a signed-in user.</summary>
-        public static AccessToken CurrentAccessToken
-        {
-            get { return null; }
-        }
+        /// <summary>The signed-in user's token; null while nobody is signed in.</summary>
+        public static AccessToken CurrentAccessToken { get; internal set; }
 
-        public string UserId { get; private set; }
+        public string UserId { get; internal set; }
     }
 
     public static class FB
@@ -55,11 +52,50 @@ namespace Facebook.Unity
             }
         }
 
+        sealed class SignedIn : ILoginResult
+        {
+            public bool Cancelled
+            {
+                get { return false; }
+            }
+
+            public string Error
+            {
+                get { return null; }
+            }
+
+            public string RawResult { get; internal set; }
+        }
+
+        /// <summary>The user a test's own call lets sign in at the next login; null: the login is cancelled.</summary>
+        static string acceptedUser;
+
         public static bool IsInitialized { get; private set; }
 
         public static bool IsLoggedIn
         {
-            get { return false; }
+            get { return AccessToken.CurrentAccessToken != null; }
+        }
+
+        /// <summary>A test's own sign-in: the next login signs this user in.</summary>
+        public static void AcceptNextLogin(string userId)
+        {
+            acceptedUser = userId;
+        }
+
+        static void LogIn(FacebookDelegate<ILoginResult> callback)
+        {
+            ILoginResult result = new CancelledLogin();
+            if (acceptedUser != null)
+            {
+                AccessToken.CurrentAccessToken = new AccessToken { UserId = acceptedUser };
+                result = new SignedIn { RawResult = "{\"user_id\":\"" + acceptedUser + "\"}" };
+                acceptedUser = null;
+            }
+            if (callback != null)
+            {
+                callback(result);
+            }
         }
 
         public static void Init(InitDelegate onInitComplete = null, HideUnityDelegate onHideUnity = null, string authResponse = null)
@@ -73,22 +109,17 @@ namespace Facebook.Unity
 
         public static void LogInWithReadPermissions(IEnumerable<string> permissions = null, FacebookDelegate<ILoginResult> callback = null)
         {
-            if (callback != null)
-            {
-                callback(new CancelledLogin());
-            }
+            LogIn(callback);
         }
 
         public static void LogInWithPublishPermissions(IEnumerable<string> permissions = null, FacebookDelegate<ILoginResult> callback = null)
         {
-            if (callback != null)
-            {
-                callback(new CancelledLogin());
-            }
+            LogIn(callback);
         }
 
         public static void LogOut()
         {
+            AccessToken.CurrentAccessToken = null;
         }
     }
 }

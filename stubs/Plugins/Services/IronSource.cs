@@ -1,20 +1,48 @@
-// Stand-in for the IronSource SDK, the ads service, which is not rebuilt: no rewarded video is ever
-// available, showing one does nothing, and its events are never raised. No network.
+// Stand-in for the IronSource SDK, the ads service, which is not rebuilt: no rewarded video is
+// available and showing one does nothing, unless a test's own call makes one available
+// (IronSource.MakeVideoAvailable); that video opens when shown and, when the test's own call ends it
+// (IronSource.FinishVideo), is reported watched for its placement and closes. No network.
 using System;
 
 public class IronSource
 {
     public static IronSourceIAgent Agent { get; } = new NoAds();
 
+    static bool available;
+    static string playing;
+
+    /// <summary>A test's own video: one rewarded video becomes available.</summary>
+    public static void MakeVideoAvailable()
+    {
+        available = true;
+        IronSourceEvents.AvailabilityChanged(true);
+    }
+
+    /// <summary>The video being shown is watched to its end: it ends, is rewarded and closes.</summary>
+    public static void FinishVideo()
+    {
+        string placement = playing;
+        playing = null;
+        IronSourceEvents.Watched(new IronSourcePlacement(placement));
+    }
+
     sealed class NoAds : IronSourceIAgent
     {
         public bool isRewardedVideoAvailable()
         {
-            return false;
+            return available;
         }
 
         public void showRewardedVideo(string placementName)
         {
+            if (!available)
+            {
+                return;
+            }
+            available = false;
+            playing = placementName;
+            IronSourceEvents.AvailabilityChanged(false);
+            IronSourceEvents.Opened();
         }
     }
 }
@@ -26,7 +54,7 @@ public interface IronSourceIAgent
     void showRewardedVideo(string placementName);
 }
 
-#pragma warning disable CS0067 // the events are never raised: no ad is ever shown
+#pragma warning disable CS0067 // a video never fails to show
 public static class IronSourceEvents
 {
     public static event Action onRewardedVideoAdOpenedEvent;
@@ -36,6 +64,24 @@ public static class IronSourceEvents
     public static event Action onRewardedVideoAdEndedEvent;
     public static event Action<IronSourcePlacement> onRewardedVideoAdRewardedEvent;
     public static event Action<IronSourceError> onRewardedVideoAdShowFailedEvent;
+
+    internal static void AvailabilityChanged(bool available)
+    {
+        onRewardedVideoAvailabilityChangedEvent?.Invoke(available);
+    }
+
+    internal static void Opened()
+    {
+        onRewardedVideoAdOpenedEvent?.Invoke();
+        onRewardedVideoAdStartedEvent?.Invoke();
+    }
+
+    internal static void Watched(IronSourcePlacement placement)
+    {
+        onRewardedVideoAdEndedEvent?.Invoke();
+        onRewardedVideoAdRewardedEvent?.Invoke(placement);
+        onRewardedVideoAdClosedEvent?.Invoke();
+    }
 }
 #pragma warning restore CS0067
 

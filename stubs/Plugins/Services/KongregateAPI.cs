@@ -1,7 +1,7 @@
 // Stand-in for the publisher's SDK (Kongregate), the analytics, stats and account-window service,
 // which is not rebuilt: there are no analytics resources (so no A/B tests or analytics patches),
-// purchases and stats are dropped, the Kongregate window never opens, and the player is never
-// signed in (a guest, user id 0). Analytics events are kept in memory, as the SDK would queue them
+// purchases and stats are dropped, the Kongregate window is only counted, and the player is a guest
+// (user id 0) unless a test's own call signs a user in (Services.SignIn). Analytics events are kept in memory, as the SDK would queue them
 // for upload; nothing is uploaded. No network.
 using System.Collections.Generic;
 
@@ -57,17 +57,29 @@ public class KongregateAPI
 
     public class KongregateServices
     {
-        /// <summary>The signed-in Kongregate user's id; 0 for a guest, which the player always is.</summary>
+        long userId;
+
+        /// <summary>The signed-in Kongregate user's id; 0 for a guest.</summary>
         public long GetUserId()
         {
-            return 0;
+            return userId;
+        }
+
+        /// <summary>A test's own sign-in (0 signs out).</summary>
+        public void SignIn(long id)
+        {
+            userId = id;
         }
     }
 
     public class KongregateMobile
     {
+        /// <summary>How often the window was asked for (it never opens).</summary>
+        public int WindowOpenings { get; private set; }
+
         public void OpenKongregateWindow()
         {
+            WindowOpenings++;
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Prime31's Android plugins, which are not rebuilt: Google Play billing (GoogleIAB,
 // GooglePurchase) answers unpaid, so nothing is ever bought unless a test builds a GooglePurchase
-// itself and hands it to the game; local notifications (EtceteraAndroid) are accepted and never shown.
+// itself and hands it to the game; local notifications (EtceteraAndroid) are kept until cancelled and
+// never shown.
 // No network.
 namespace Prime31
 {
@@ -33,22 +34,35 @@ namespace Prime31
     {
         public int requestCode;
 
-        /// <summary>The notification is never shown, so its time and texts are not kept.</summary>
+        public readonly long secondsFromNow;
+        public readonly string title;
+        public readonly string subtitle;
+        public readonly string tickerText;
+
         public AndroidNotificationConfiguration(long secondsFromNow, string title, string subtitle, string tickerText)
         {
+            this.secondsFromNow = secondsFromNow;
+            this.title = title;
+            this.subtitle = subtitle;
+            this.tickerText = tickerText;
         }
     }
 
     public class EtceteraAndroid
     {
-        /// <summary>Accepts the notification without showing it; returns its request code as the id.</summary>
+        /// <summary>The notifications scheduled and not cancelled, by request code (none is ever shown).</summary>
+        public static readonly System.Collections.Generic.Dictionary<int, AndroidNotificationConfiguration> Scheduled = new System.Collections.Generic.Dictionary<int, AndroidNotificationConfiguration>();
+
+        /// <summary>Keeps the notification without showing it; returns its request code as the id.</summary>
         public static int scheduleNotification(AndroidNotificationConfiguration config)
         {
+            Scheduled[config.requestCode] = config;
             return config.requestCode;
         }
 
         public static void cancelNotification(int notificationId)
         {
+            Scheduled.Remove(notificationId);
         }
     }
 }

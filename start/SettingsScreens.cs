@@ -1,0 +1,147 @@
+// The host's part: the screens of the settings area as the map scene and the Globals prefabs hold
+// them: the mailbox, the settings panel (its sliders, toggles and buttons wired to the handlers the
+// scene wires them to), the player's profile with its name entry, the rating prompt, and the
+// rewards popup and reward views that every screen shares.
+using System;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using static Start.Layout;
+
+namespace Start
+{
+    public static class SettingsScreens
+    {
+        /// <summary>The area's screens on the map.</summary>
+        public static void Build(FrontEnd frontEnd, GameObject parent)
+        {
+            MailBoxUI mail = Add<MailBoxUI>(parent, "MailBoxUI");
+            mail.gameObject.AddComponent<StateMachine>();
+            mail.messagePrefab = Prefab("MailMessage", typeof(Button));
+            Add<Text>(mail.messagePrefab, "Title");
+            Add<Text>(mail.messagePrefab, "Text");
+
+            Profile(parent);
+            SettingsPanel(frontEnd, parent);
+        }
+
+        /// <summary>The player's profile; its name entry holds the profile's name field and OK button.</summary>
+        static void Profile(GameObject parent)
+        {
+            PlayerProfileUI profile = Add<PlayerProfileUI>(parent, "PlayerProfileUI");
+            profile.gameObject.AddComponent<StateMachine>();
+            EnterYourName entry = Add<EnterYourName>(profile.ui, "EnterYourName");
+            entry.okButton.gameObject.AddComponent<Image>();
+            // The field shows what is typed in the entry's text.
+            entry.inputField.onValueChanged.AddListener(text => entry.result.text = text);
+            profile.nameInput = entry.inputField;
+            profile.saveNameButton = entry.okButton;
+        }
+
+        static void SettingsPanel(FrontEnd frontEnd, GameObject parent)
+        {
+            Settings settings = Add<Settings>(parent, "Settings",
+                T("Inactive", "Activate", "Active"), T("Active", "Languages", "Languages"), T("Languages", "Back", "Active"),
+                T("Active", "Deactivate", "Inactive"), T("*", "Quit", "Inactive"));
+            Button open = Child(frontEnd.header, "SettingsButton").AddComponent<Button>();
+            open.onClick.AddListener(() => settings.SM.SendEvent("Activate"));
+
+            settings.masterVolume.onValueChanged.AddListener(v => settings.OnMasterVolumeChanged());
+            settings.musicVolume.onValueChanged.AddListener(v => settings.OnMusicVolumeChanged());
+            settings.qualityLevel.onValueChanged.AddListener(v => settings.OnQualityChanged());
+            settings.powerSaveToggle.onValueChanged.AddListener(on => settings.OnPowerSaveChanged());
+            // The language toggles are one group: turning one on turns the others off.
+            Toggle[] languages = { settings.english, settings.french, settings.german, settings.italian, settings.spanish, settings.portuguese,
+                settings.turkish, settings.russian, settings.traditionalChinese, settings.simplifiedChinese, settings.korean, settings.japanese };
+            foreach (Toggle language in languages)
+            {
+                Toggle toggle = language;
+                toggle.onValueChanged.AddListener(on =>
+                {
+                    foreach (Toggle other in languages)
+                    {
+                        if (on && other != toggle)
+                        {
+                            other.isOn = false;
+                        }
+                    }
+                });
+                toggle.onValueChanged.AddListener(on => settings.OnLanguageChanged());
+            }
+            settings.languagesButton.onClick.AddListener(() => settings.SM.SendEvent("Languages"));
+            Add<Button>(settings.languagesPanel, "BackButton").onClick.AddListener(() => settings.SM.SendEvent("Back"));
+            settings.facebookButton.onClick.AddListener(settings.OnFacebookButtonPressed);
+            settings.facebookSignOutButton.onClick.AddListener(settings.OnFacebookSignoutButtonPressed);
+            settings.achievementsButton.onClick.AddListener(settings.OpenPlatformAchievements);
+            Add<Button>(settings.ui, "KongregateButton").onClick.AddListener(settings.OpenKongregateWindow);
+            settings.resume.onClick.AddListener(() => settings.SM.SendEvent("Deactivate"));
+            settings.quitDungeon.onClick.AddListener(settings.QuitDungeon);
+            settings.reportCheat.onClick.AddListener(settings.ReportCheat);
+            Add<Button>(settings.ui, "CloseButton").onClick.AddListener(() => settings.SM.SendEvent("Deactivate"));
+        }
+
+        /// <summary>The Globals prefabs of the rewards (the views a reward is shown by, and the
+        /// rewards-received popup) and the rating prompt.</summary>
+        public static void GlobalPrefabs(Globals globals)
+        {
+            globals.cardRewardUIPrefab = Prefab("CardReward", typeof(RewardUI));
+            Add<CardButton>(globals.cardRewardUIPrefab, "Card").gameObject.AddComponent<Button>();
+            // A plain reward's view opens its preview when tapped.
+            globals.rewardUIPrefab = Prefab("Reward", typeof(Button), typeof(PreviewableRewardUI));
+            Call(globals.rewardUIPrefab, globals.rewardUIPrefab.GetComponent<PreviewableRewardUI>(), "OnPointerClick");
+            globals.craftingMaterialRewardUIPrefab = Prefab("CraftingMaterialReward", typeof(RewardUI));
+            Add<CraftingMaterialButton>(globals.craftingMaterialRewardUIPrefab, "Material");
+            globals.wildcardRewardUIPrefab = Prefab("WildcardReward", typeof(RewardUI));
+            Add<WildcardButton>(globals.wildcardRewardUIPrefab, "Wildcard").gameObject.AddComponent<Button>();
+            globals.feederCardRewardUIPrefab = Prefab("FeederCardReward", typeof(RewardUI));
+            Add<FeederCardButton>(globals.feederCardRewardUIPrefab, "FeederCard").gameObject.AddComponent<Button>();
+
+            GameObject received = Prefab("RewardsReceived");
+            RewardCollection collection = Add<RewardCollection>(received, "Rewards");
+            RewardsReceivedUI popup = received.AddComponent<RewardsReceivedUI>();
+            popup.ownRewardCollection = collection;
+            Fill(received);
+            globals.specialOfferRewardsUIPrefab = received;
+
+            GameObject rating = Prefab("RatingPrompt", typeof(RatingPrompt));
+            RatingPrompt prompt = rating.GetComponent<RatingPrompt>();
+            // One to three stars ask for feedback; four and five open the store.
+            for (int stars = 1; stars <= 5; stars++)
+            {
+                Call(Child(prompt.RatingBanner, "Star" + stars), prompt, stars <= 3 ? "BadRating" : "GoodRating", stars);
+            }
+            Call(prompt.ProvideFeedbackButton, prompt, "ProvideFeedback");
+            Call(Child(rating, "CloseButton"), prompt, "Close");
+            globals.ratingPromptPrefab = rating;
+        }
+
+        /// <summary>A button of a prefab that calls a handler of the prefab (a persistent listener).</summary>
+        static void Call(GameObject go, MonoBehaviour target, string method, int argument = -1)
+        {
+            PersistentCall call = go.AddComponent<PersistentCall>();
+            call.button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
+            call.target = target;
+            call.method = method;
+            call.argument = argument;
+        }
+    }
+
+    /// <summary>
+    /// A persistent listener as a prefab file keeps it: a copy of the prefab's button calls the
+    /// handler on the copy of its target, with its argument (-1: none).
+    /// </summary>
+    public class PersistentCall : MonoBehaviour
+    {
+        public Button button;
+        public MonoBehaviour target;
+        public string method;
+        public int argument;
+
+        void Awake()
+        {
+            MethodInfo handler = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public);
+            button.onClick.AddListener(() => handler.Invoke(target, handler.GetParameters().Length == 1 ? new object[] { argument } : null));
+        }
+    }
+}

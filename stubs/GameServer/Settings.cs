@@ -1,0 +1,77 @@
+// Stand-in for the game's server: the commands of the settings area, the mail and the shared rewards
+// (set_language, set_player_name, set_kongregate_id, report_cheat, read_mail, give_reward,
+// add_crafting_materials). Each books what the command says in the player's state; a reward named
+// by its id (give_reward) is looked up in data/configs (a config's "_with" parts) only to learn which
+// currency it is. No game rule is computed here.
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+    public partial class Server
+    {
+        private void RegisterSettings()
+        {
+            Commands["set_language"] = (args, s) => { s["language"] = args["language"]; return new JObject(); };
+            Commands["set_player_name"] = (args, s) => { s["name"] = args["name"]; return new JObject(); };
+            Commands["set_kongregate_id"] = (args, s) => { s["kongregateId"] = args["kongregate_id"]; return new JObject(); };
+            Commands["report_cheat"] = (args, s) => new JObject();
+            Commands["read_mail"] = ReadMail;
+            Commands["give_reward"] = GiveReward;
+            Commands["add_crafting_materials"] = AddCraftingMaterials;
+        }
+
+        /// <summary>read_mail {message}: the message is read (v1/player/mail lists it under "read").</summary>
+        private static JObject ReadMail(JObject args, JObject state)
+        {
+            if (!(state["mail"] is JObject mail))
+                state["mail"] = mail = new JObject();
+            if (!(mail["read"] is JArray read))
+                mail["read"] = read = new JArray();
+            string id = (string)args["message"];
+            if (!read.Any(x => (string)x == id))
+                read.Add(id);
+            return new JObject();
+        }
+
+        /// <summary>give_reward {reward, giver, amount}: the amount is added to the reward's currency.</summary>
+        private JObject GiveReward(JObject args, JObject state)
+        {
+            string key = null;
+            switch ((string)RewardConfig((string)args["reward"])?["rewardType"])
+            {
+                case "Gold": key = "gold"; break;
+                case "Gems":
+                case "Gem": key = "gems"; break;
+                case "Fragments": key = "fragments"; break;
+            }
+            if (key != null)
+                state[key] = ((int?)state[key] ?? 0) + ((int?)args["amount"] ?? 0);
+            return new JObject();
+        }
+
+        /// <summary>A reward's config, from the "_with" part of a config file that has its id.</summary>
+        private JObject RewardConfig(string id)
+        {
+            string root = Path.Combine(DataDir, "configs");
+            foreach (string file in Directory.GetFiles(root, "*.json", SearchOption.AllDirectories))
+            {
+                JObject part = (JObject.Parse(File.ReadAllText(file))["_with"] as JArray)?.OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
+                if (part != null)
+                    return part["config"] as JObject;
+            }
+            return null;
+        }
+
+        /// <summary>add_crafting_materials {material, quantity}: the player holds that many more.</summary>
+        private static JObject AddCraftingMaterials(JObject args, JObject state)
+        {
+            if (!(state["craftingMaterials"] is JObject materials))
+                state["craftingMaterials"] = materials = new JObject();
+            string id = (string)args["material"];
+            materials[id] = ((int?)materials[id] ?? 0) + ((int?)args["quantity"] ?? 0);
+            return new JObject();
+        }
+    }
+}
