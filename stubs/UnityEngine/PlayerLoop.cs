@@ -227,6 +227,7 @@ namespace UnityEngine
             }
             QuitRequested = false;
             Application.OpenedURLs.Clear();
+            PlayerPrefs.Reload();
             SceneManagement.SceneManager.ResetScenes();
         }
 

@@ -1,5 +1,7 @@
 using System.Linq;
+using Facebook.Unity;
 using Newtonsoft.Json.Linq;
+using Prime31;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -55,6 +57,222 @@ namespace Game.Tests
                 Assert.True(popup == null);
                 Assert.False(side.activeSelf);
                 Assert.Empty(game.Errors);
+            }
+        }
+
+        static Settings OpenSettings(GameHost game)
+        {
+            FrontEnd.Instance.header.transform.Find("SettingsButton").GetComponent<Button>().onClick.Invoke();
+            game.RunUntil(() => false, 0.2f);
+            Assert.True(Settings.Instance.ui.activeSelf);
+            return Settings.Instance;
+        }
+
+        static bool Sent(GameHost game, string cmd, string arg, string value)
+        {
+            lock (game.Server.SyncRoot)
+            {
+                return game.Server.ReceivedPackets.Any(p => p["commands"].Any(c => (string)c["cmd"] == cmd && (arg == null || (string)c["args"][arg] == value)));
+            }
+        }
+
+        [Fact]
+        public void SettingsKeepTheVolumesQualityAndPowerSavingAndApplyThem()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                Settings settings = OpenSettings(game);
+                settings.masterVolume.value = 0.5f;
+                settings.musicVolume.value = 0.4f;
+                settings.qualityLevel.value = 1f;
+                settings.powerSaveToggle.OnPointerClick(null);
+                game.RunUntil(() => false, 1f);
+
+                Assert.Equal(0.2f, MusicManager.Instance.GetComponent<AudioSource>().volume, 3);
+                Assert.Equal(1, QualitySettings.GetQualityLevel());
+                Assert.Equal(1, PlayerPrefs.GetInt("GraphicsQuality"));
+                Assert.Equal(15, Application.targetFrameRate);
+                Assert.Equal(1, PlayerPrefs.GetInt("PowerSave"));
+                Assert.False(PlayerPrefs.HasKey("audio_master_volume") && PlayerPrefs.GetFloat("audio_master_volume") == 0.5f);
+
+                settings.ui.transform.Find("CloseButton").GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.False(settings.ui.activeSelf);
+                Assert.Equal(0.5f, PlayerPrefs.GetFloat("audio_master_volume"));
+                Assert.Equal(0.4f, PlayerPrefs.GetFloat("audio_music_volume"));
+
+                settings.powerSaveToggle.OnPointerClick(null);
+                Assert.Equal(30, Application.targetFrameRate);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void ChangingTheLanguageReachesTheServerAndTheMailShown()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                Settings settings = OpenSettings(game);
+                settings.languagesButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.True(settings.languagesPanel.activeSelf);
+                Assert.True(settings.english.isOn);
+                settings.french.OnPointerClick(null);
+                Assert.True(game.RunUntil(() => (string)State(game, "language") == "French", 5f));
+                Assert.Equal("French", LocalisationManager.Instance.ActiveLanguage);
+                Assert.False(settings.english.isOn);
+                Assert.Equal("French", PlayerPrefs.GetString("language", null));
+
+                settings.SM.SendEvent("Back");
+                settings.SM.SendEvent("Deactivate");
+                FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.Equal("Bienvenue, héros !", MailBoxUI.Instance.messageList.GetComponentInChildren<Text>().text);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void FacebookSignInIsCancelledUntilTheAccountSignsInAndThenBindsIt()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                Settings settings = OpenSettings(game);
+                Assert.True(settings.facebookButton.gameObject.activeSelf);
+                settings.facebookButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.5f);
+                Assert.False(FB.IsLoggedIn);
+                Assert.True(settings.facebookButton.gameObject.activeSelf);
+                Assert.False(Sent(game, "bind_social_account", null, null));
+
+                FB.AcceptNextLogin("fb-42");
+                settings.facebookButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(game, "socialAccounts")?.Values<string>().Contains("fb-42") == true, 5f));
+                Assert.Equal("fb-42", PlayerPrefs.GetString("bound_facebook_id", null));
+                Assert.Contains(game.Server.RequestLog, x => x.Contains("socialprogress") && x.Contains("fb-42"));
+                game.RunUntil(() => false, 0.2f);
+                Assert.True(settings.facebookSignOutButton.gameObject.activeSelf);
+
+                settings.facebookSignOutButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.False(FB.IsLoggedIn);
+                Assert.Equal("", FacebookWrapperAPP.Instance.FacebookUserId);
+                Assert.True(settings.facebookButton.gameObject.activeSelf);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheProfileSavesANameOnlyWhenItIsNotBlank()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                PlayerProfileUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
+                game.RunUntil(() => false, 0.2f);
+                EnterYourName entry = PlayerProfileUI.Instance.GetComponentInChildren<EnterYourName>();
+                entry.inputField.text = "   ";
+                game.RunUntil(() => false, 0.1f);
+                Assert.False(entry.okButton.interactable);
+                entry.okButton.OnPointerClick(null);
+
+                entry.inputField.text = " Aria ";
+                game.RunUntil(() => false, 0.1f);
+                Assert.True(entry.okButton.interactable);
+                entry.okButton.OnPointerClick(null);
+                Assert.True(game.RunUntil(() => (string)State(game, "name") == "Aria", 5f));
+                Assert.Equal("Aria", Session.Instance.Player.PlayerName);
+                Assert.False(Sent(game, "set_player_name", "name", "   "));
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheRatingPromptOpensTheStoreOrAsksForFeedback()
+        {
+            using (GameHost game = new GameHost())
+            {
+                lock (game.Server.SyncRoot)
+                {
+                    game.Server.PlayerState["showRatingPrompt"] = true;
+                    game.Server.PlayerState["completedDungeons"] = new JArray("dungeon_meadow_1");
+                }
+                game.BootToMap();
+                Assert.True(Session.Instance.Player.ShowRatingPrompt);
+                Onboarding.OnboardingManager.Instance.ImmediatePromptForRatingIfAppropriate();
+                game.RunUntil(() => false, 0.2f);
+                RatingPrompt prompt = RatingPrompt.Instance;
+                Assert.Equal("Enjoying the game? Tell us how many stars you'd give it!", prompt.MentorText.text);
+
+                prompt.RatingBanner.transform.Find("Star2").GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.Equal("Sorry to hear that. What could we do better?", prompt.MentorText.text);
+                Assert.True(prompt.ProvideFeedbackButton.activeSelf);
+                Assert.False(prompt.RatingBanner.activeSelf);
+                prompt.MessageText.text = "More heroes";
+                prompt.ProvideFeedbackButton.GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => Sent(game, "rate_game", "message", "More heroes"), 5f));
+                game.RunUntil(() => false, 0.2f);
+                Assert.True(RatingPrompt.Instance == null);
+                Assert.False((bool)State(game, "showRatingPrompt"));
+                Assert.False(Session.Instance.Player.ShowRatingPrompt);
+                Assert.Empty(Application.OpenedURLs);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheNotificationsAreScheduledWhenTheAppGoesAwayAndCancelledWhenItComesBack()
+        {
+            using (GameHost game = new GameHost())
+            {
+                lock (game.Server.SyncRoot)
+                {
+                    game.Server.PlayerState["dailyLogin"]["canCollectReward"] = false;
+                    game.Server.PlayerState["dailyLogin"]["secondsToNextDailyBonus"] = 3600;
+                    game.Server.PlayerState["pit"]["winStreak"] = 2;
+                    game.Server.PlayerState["pit"]["secondsToWinStreakEnd"] = 7200;
+                    game.Server.PlayerState["pit"]["archetypeCooldowns"] = new JObject { ["hero_knight"] = 600 };
+                }
+                game.BootToMap();
+                EtceteraAndroid.Scheduled.Clear();
+                PlayerLoop.PauseApplication(true);
+                // The arena's keys are full, so no key notification; the boss lair adds its own.
+                Assert.Equal("Your daily reward is waiting for you!", EtceteraAndroid.Scheduled[DailyLogin.Instance.notificationOwner.GetHashCode()].subtitle);
+                Assert.Equal("Your heroes are again ready to fight in the King's Arena!", EtceteraAndroid.Scheduled["pit_cooldown".GetHashCode()].subtitle);
+                Assert.InRange(EtceteraAndroid.Scheduled["pit_win_streak".GetHashCode()].secondsFromNow, 7190, 7200);
+                Assert.False(EtceteraAndroid.Scheduled.ContainsKey("pit_stamina".GetHashCode()));
+                PlayerLoop.PauseApplication(false);
+                Assert.Empty(EtceteraAndroid.Scheduled);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void ATipIsDrawnFromTheTipsData()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                Assert.Equal("<color=#00ff00>Elements:</color>\n\nFire beats nature, nature beats water, and water beats fire.", TipOfTheDay.Instance.GetTip());
+            }
+        }
+
+        [Fact]
+        public void TheKongregateObjectiveWaitsForTheSignInAndCompletesWithIt()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                Settings settings = OpenSettings(game);
+                int opened = KongregateAPI.GetAPI().Mobile.WindowOpenings;
+                settings.ui.transform.Find("KongregateButton").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(opened + 1, KongregateAPI.GetAPI().Mobile.WindowOpenings);
+                Assert.False(Session.ShouldCompleteKongregateLoginObjective);
+                Assert.False(Sent(game, "set_kongregate_id", null, null));
             }
         }
     }
