@@ -137,7 +137,8 @@ namespace Game.Tests
         [Fact]
         public void FacebookSignInIsCancelledUntilTheAccountSignsInAndThenBindsIt()
         {
-            using (GameHost game = new GameHost())
+            GameHost game = new GameHost();
+            try
             {
                 game.BootToMap();
                 Settings settings = OpenSettings(game);
@@ -150,8 +151,8 @@ namespace Game.Tests
 
                 FB.AcceptNextLogin("fb-42");
                 settings.facebookButton.onClick.Invoke();
-                Assert.True(game.RunUntil(() => State(game, "socialAccounts")?.Values<string>().Contains("fb-42") == true, 5f));
-                Assert.Equal("fb-42", PlayerPrefs.GetString("bound_facebook_id", null));
+                Assert.True(game.RunUntil(() => PlayerPrefs.GetString("bound_facebook_id", null) == "fb-42", 5f));
+                Assert.Contains("fb-42", State(game, "socialAccounts").Values<string>());
                 Assert.Contains(game.Server.RequestLog, x => x.Contains("socialprogress") && x.Contains("fb-42"));
                 game.RunUntil(() => false, 0.2f);
                 Assert.True(settings.facebookSignOutButton.gameObject.activeSelf);
@@ -162,6 +163,11 @@ namespace Game.Tests
                 Assert.Equal("", FacebookWrapperAPP.Instance.FacebookUserId);
                 Assert.True(settings.facebookButton.gameObject.activeSelf);
                 Assert.Empty(game.Errors);
+            }
+            finally
+            {
+                game.Dispose();
+                FB.LogOut();
             }
         }
 
@@ -264,6 +270,7 @@ namespace Game.Tests
         [Fact]
         public void TheKongregateObjectiveWaitsForTheSignInAndCompletesWithIt()
         {
+            NewRun();
             using (GameHost game = new GameHost())
             {
                 game.BootToMap();
@@ -273,6 +280,53 @@ namespace Game.Tests
                 Assert.Equal(opened + 1, KongregateAPI.GetAPI().Mobile.WindowOpenings);
                 Assert.False(Session.ShouldCompleteKongregateLoginObjective);
                 Assert.False(Sent(game, "set_kongregate_id", null, null));
+            }
+
+            // Signed in at the publisher, the next run of the app tells the server and completes the objective.
+            KongregateAPI.GetAPI().Services.SignIn(77);
+            NewRun();
+            try
+            {
+                using (GameHost game = new GameHost())
+                {
+                    game.BootToMap();
+                    Assert.True(game.RunUntil(() => (long?)State(game, "kongregateId") == 77, 5f));
+                    Assert.True(Session.ShouldCompleteKongregateLoginObjective);
+                }
+            }
+            finally
+            {
+                KongregateAPI.GetAPI().Services.SignIn(0);
+                NewRun();
+            }
+        }
+
+        /// <summary>A new run of the app starts with the statics of a new process.</summary>
+        static void NewRun()
+        {
+            typeof(FrontEnd).GetField("KongIdAdded", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+            Session.ShouldCompleteKongregateLoginObjective = false;
+        }
+
+        [Fact]
+        public void ARewardedVideoPlaysOnlyWhenOneIsAvailableMutingTheGameUntilWatched()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                Advertising ads = Shop.Instance.GetComponent<Advertising>();
+                Assert.False(ads.IsAvailable());
+                ads.ShowRewardedVideo("bounties");
+                Assert.Equal(1f, Session.Instance.Player.MasterVolume);
+
+                IronSource.MakeVideoAvailable();
+                Assert.True(ads.IsAvailable());
+                ads.ShowRewardedVideo("bounties");
+                Assert.Equal(0f, Session.Instance.Player.MasterVolume);
+                Assert.False(ads.IsAvailable());
+                IronSource.FinishVideo();
+                Assert.Equal(1f, Session.Instance.Player.MasterVolume);
+                Assert.True(game.RunUntil(() => Sent(game, "watch_incentivised_video", null, null), 5f));
             }
         }
     }

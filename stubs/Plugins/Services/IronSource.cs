@@ -67,20 +67,43 @@ public static class IronSourceEvents
 
     internal static void AvailabilityChanged(bool available)
     {
-        onRewardedVideoAvailabilityChangedEvent?.Invoke(available);
+        Raise(onRewardedVideoAvailabilityChangedEvent, available);
     }
 
     internal static void Opened()
     {
-        onRewardedVideoAdOpenedEvent?.Invoke();
-        onRewardedVideoAdStartedEvent?.Invoke();
+        Raise(onRewardedVideoAdOpenedEvent);
+        Raise(onRewardedVideoAdStartedEvent);
     }
 
     internal static void Watched(IronSourcePlacement placement)
     {
-        onRewardedVideoAdEndedEvent?.Invoke();
-        onRewardedVideoAdRewardedEvent?.Invoke(placement);
-        onRewardedVideoAdClosedEvent?.Invoke();
+        Raise(onRewardedVideoAdEndedEvent);
+        Raise(onRewardedVideoAdRewardedEvent, placement);
+        Raise(onRewardedVideoAdClosedEvent);
+    }
+
+    // A handler of a game object destroyed with an earlier run of the game (a host runs several in
+    // one process) is not called.
+    static void Raise(Action e)
+    {
+        foreach (Action a in Live(e))
+            a();
+    }
+
+    static void Raise<T>(Action<T> e, T value)
+    {
+        foreach (Action<T> a in Live(e))
+            a(value);
+    }
+
+    static System.Collections.Generic.IEnumerable<D> Live<D>(D e) where D : Delegate
+    {
+        foreach (Delegate d in e?.GetInvocationList() ?? new Delegate[0])
+        {
+            if (!(d.Target is UnityEngine.Object o) || o != null)
+                yield return (D)d;
+        }
     }
 }
 #pragma warning restore CS0067
