@@ -329,5 +329,22 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Sent(game, "watch_incentivised_video", null, null), 5f));
             }
         }
+
+        [Fact]
+        public void AMailMessageShowsOnceItsFameLevelIsReachedAndNotAfterItIsRead()
+        {
+            using (GameHost game = new GameHost())
+            {
+                lock (game.Server.SyncRoot)
+                {
+                    game.Server.PlayerState["fameLevel"] = 2;
+                    game.Server.PlayerState["mail"]["read"] = new JArray("mail_welcome");
+                }
+                game.BootToMap();
+                FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.Equal(new[] { "A veteran's reward" }, MailBoxUI.Instance.messageList.GetComponentsInChildren<Button>().Select(x => x.GetComponentInChildren<Text>().text));
+            }
+        }
     }
 }
