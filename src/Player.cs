@@ -44,6 +44,8 @@ using UnityEngine;
 ///   "onboardingSteps": [ "step_intro" ],
 ///   "introducedLocations": [ "sequence_1" ],
 ///   "purchasedOffers": [],
+///   "subscription": { "subscription": "sub_offer", "collect": true,
+///                     "secondsToSubscriptionEnd": 2592000, "secondsToNextCollection": 0 },
 ///   "teamOrders": { "Campaign": [ "arch_knight", null, null ] },
 ///   "dailyLogin": { "currentDay": 0, "currentMonth": 0, "canCollectReward": true,
 ///                   "secondsToNextDailyBonus": 0, "dailyRewards": [], "claimedDailyRewards": [],
@@ -72,6 +74,8 @@ public class Player : MonoBehaviour
 	public class PlayerPersistence
 	{
 		public DailyLogin.DailyLoginPersistence dailyLogin;
+		/// <summary>The gem subscription: { subscription (offer id or null), collect, secondsToSubscriptionEnd, secondsToNextCollection }.</summary>
+		public Dictionary<string, object> subscription;
 		public string id;
 		public string name;
 		public int gold;
@@ -338,6 +342,10 @@ public class Player : MonoBehaviour
 		if (data.dailyLogin != null && DailyLogin.Instance != null && Singleton<Session>.Instance != null && Singleton<Session>.Instance.Player == this)
 		{
 			DailyLogin.Instance.Initialise(data.dailyLogin);
+		}
+		if (data.subscription != null && SubscriptionsManager.Instance != null && Singleton<Session>.Instance != null && Singleton<Session>.Instance.Player == this)
+		{
+			SubscriptionsManager.Instance.Initialise(data.subscription);
 		}
 
 		// Cards first: the heroes' decks name cards of the collection.
@@ -748,6 +756,11 @@ public class Player : MonoBehaviour
 		{
 			purchasedOffers.Add(offer_id);
 		}
+	}
+
+	public bool HasPurchasedOffer(string offer_id)
+	{
+		return purchasedOffers.Contains(offer_id);
 	}
 
 	#endregion

@@ -465,6 +465,16 @@ public class QuestManager : Singleton<QuestManager>
 		Count<ObjectiveGoldConversion>(o => o.OnConvertGold(multi_use));
 	}
 
+	public void OnBuyCardPack()
+	{
+		Count<ObjectiveBuyCardPack>(o => o.OnBuyCardPack());
+	}
+
+	public void OnFreePackOpened()
+	{
+		Count<ObjectiveOpenFreePack>(o => o.OnFreePackOpened());
+	}
+
 	public void OnCollectGold(int amount)
 	{
 		Count<ObjectiveCollectGold>(o => o.OnCollectGold(amount));

@@ -12,8 +12,8 @@ using UnityEngine;
 /// time stamps, the gacha boxes (wishing well and guild-war box), and real-money offers (IAP).
 /// The shop screen (ShopUI) exists while the shop is open; the Shop's StateMachine is in
 /// "ShopOpen" then ("Open" and "Close" move it in and out). State comes from v1/player/shop.
-/// Google Play billing is a stand-in that never takes payment, so BuyIAP always ends unpaid; a
-/// purchase reported through OnPurchaseSucceeded is validated with the server by its offer.
+/// Real-money offers go to Google Play billing (GoogleIAB), whose answers come back through
+/// GoogleIABManager's events: a completed purchase is validated with the server by its offer.
 /// </summary>
 public class Shop : Singleton<Shop>
 {
@@ -96,6 +96,15 @@ public class Shop : Singleton<Shop>
 	{
 		base.Awake();
 		SM = GetComponent<StateMachine>();
+		GoogleIABManager.purchaseSucceededEvent += OnPurchaseSucceeded;
+		GoogleIABManager.purchaseFailedEvent += OnBillingFailed;
+	}
+
+	protected override void OnDestroy()
+	{
+		GoogleIABManager.purchaseSucceededEvent -= OnPurchaseSucceeded;
+		GoogleIABManager.purchaseFailedEvent -= OnBillingFailed;
+		base.OnDestroy();
 	}
 
 	private void Start()
@@ -382,9 +391,10 @@ public class Shop : Singleton<Shop>
 
 	public void OnStateMachineStateChange(StateMachine.StateChange change)
 	{
-		// The screen goes with the open state.
+		// The screen goes with the open state, and the card opening screen with it.
 		if (change.From == "ShopOpen" && change.To != "ShopOpen" && Singleton<ShopUI>.Instance != null)
 		{
+			Singleton<CardOpeningUILoader>.Instance.Unload();
 			Destroy(Singleton<ShopUI>.Instance.gameObject);
 			Singleton<Onboarding.OnboardingManager>.Instance.SendEvent("ShopClosed");
 		}
@@ -396,13 +406,15 @@ public class Shop : Singleton<Shop>
 
 	/// <summary>
 	/// Pulls once from the box for its dip price. on_opened gets the prize ids the server drew and
-	/// the cards it added; without enough gems on_not_enough_gems runs instead. Command
+	/// the cards it added; without enough gems the player is offered the gem shop and
+	/// on_not_enough_gems runs instead. Command
 	/// open_gacha_box { box } answers { prizes: [item ids], added_cards, gems (spent), box: GachaBoxData }.
 	/// </summary>
 	public void OpenGachaBox(GachaBox box, Action<List<string>, List<Card.CardPersistence>> on_opened, Action on_not_enough_gems)
 	{
 		if (Singleton<Session>.Instance.Player.Gems < box.dipPrice)
 		{
+			OfferGems();
 			if (on_not_enough_gems != null)
 			{
 				on_not_enough_gems();
@@ -455,8 +467,179 @@ public class Shop : Singleton<Shop>
 	}
 
 	/// <summary>
-	/// Asks the store to sell the offer. Only one purchase runs at a time. The Google Play billing
-	/// in this build is a stand-in that never takes payment, so the purchase ends unpaid at once.
+	/// Buys a card pack for its gem or fragment price, or claims a free pack once its timer has
+	/// run out; without the price the player is told so (and offered the gem shop). Command
+	/// buy_pack { pack, currency } answers { gems, fragments (spent), added_cards (the cards the
+	/// server drew from the pack's loot table), extra_rewards: [{ type, item, amount }] (the bonus
+	/// items it drew), seconds_to_next_free_pack, premiumTimeEnd, premiumTimeRemaining }. The
+	/// cards are revealed in the card opening screen, the bonus items after them.
+	/// </summary>
+	public void BuyPack(BaseShopPack pack, Globals.ECurrency currency)
+	{
+		Player player = Singleton<Session>.Instance.Player;
+		long seconds_to_free_pack;
+		if (pack.isFreePack)
+		{
+			if (ServerSecondsToNextFreePacks.TryGetValue(pack.Id, out seconds_to_free_pack) && seconds_to_free_pack > 0)
+			{
+				Singleton<MessageBoxManager>.Instance.Enqueue(string.Format("FREE_PACK_NOT_READY".Localise(), new TimeSpan(0, 0, (int)seconds_to_free_pack)), true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic) });
+				return;
+			}
+		}
+		else if (currency == Globals.ECurrency.Fragments)
+		{
+			if (player.Fragments < pack.FragmentsPrice)
+			{
+				Singleton<MessageBoxManager>.Instance.Enqueue("NOT_ENOUGH_FRAGMENTS".Localise(), true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic) });
+				return;
+			}
+		}
+		else if (player.Gems < pack.Price)
+		{
+			OfferGems();
+			return;
+		}
+
+		Singleton<ConnectingUI>.Instance.Push();
+		Analytics.OnNavAction("store", "pack", NavActionOrigin, "start_purchase " + pack.Id);
+
+		CommandManager.Command command = new CommandManager.Command();
+		command.cmd = "buy_pack";
+		command.args.Add("pack", pack.Id);
+		command.args.Add("currency", currency.ToString());
+
+		CommandManager.Packet packet = new CommandManager.Packet();
+		packet.commands.Add(command);
+		packet.validate = response =>
+		{
+			Singleton<ConnectingUI>.Instance.Pop();
+			Debug.Log("Server  response: " + response);
+
+			JObject resp = (response as JArray)[0]["resp"] as JObject;
+			int gems = (int)resp["gems"];
+			player.Gems -= gems;
+			player.TotalGemsSpent += gems;
+			player.Fragments -= (int)resp["fragments"];
+			if (resp["seconds_to_next_free_pack"] != null)
+			{
+				ServerSecondsToNextFreePacks[pack.Id] = (long)resp["seconds_to_next_free_pack"];
+			}
+
+			List<Card> cards = new List<Card>();
+			foreach (JToken added in resp["added_cards"] as JArray ?? new JArray())
+			{
+				Card.CardPersistence persistence = JsonConvert.DeserializeObject<Card.CardPersistence>(JsonConvert.SerializeObject(added));
+				Card card = Singleton<ConfigResourceManager>.Instance.GetResource<Card>(persistence.configId);
+				if (card == null)
+				{
+					Debug.LogError("No card " + persistence.configId + " for pack " + pack.Id);
+					continue;
+				}
+				player.AddCardToCollectionWithoutNotifyingServer(card, persistence);
+				cards.Add(card);
+			}
+
+			bool fragments_received;
+			bool bonus = GiveExtraRewards(resp["extra_rewards"] as JArray, out fragments_received);
+			if (resp["premiumTimeEnd"] != null)
+			{
+				player.PremiumTimeEnd = (long)resp["premiumTimeEnd"];
+				player.PremiumTimeRemaining = (long)resp["premiumTimeRemaining"];
+			}
+
+			if (pack.isFreePack)
+			{
+				Singleton<QuestManager>.Instance.OnFreePackOpened();
+			}
+			else
+			{
+				Singleton<QuestManager>.Instance.OnBuyCardPack();
+			}
+			Singleton<QuestManager>.Instance.OnRefreshCardCount();
+			Analytics.OnNavAction("store", "pack", NavActionOrigin, "complete_purchase " + pack.Id);
+
+			// The screen of a pack opened before is let go first: one is shown at a time.
+			if (Singleton<CardOpeningUI>.Instance != null)
+			{
+				Singleton<CardOpeningUILoader>.Instance.Unload();
+			}
+			Singleton<CardOpeningUILoader>.Instance.Load(ui =>
+			{
+				ui.OpenCards(pack, cards, new List<KeyValuePair<FeederCard, int>>(), new List<Wildcard>());
+				ui.RewardsToShow = bonus;
+				ui.FragmentsReceived = fragments_received;
+			});
+			return true;
+		};
+		Singleton<CommandManager>.Instance.SendImmediate(packet);
+	}
+
+	/// <summary>
+	/// Gives a pack's bonus items as the server drew them, filed under "pack_purchase" for the
+	/// card opening screen; false when there were none.
+	/// </summary>
+	private bool GiveExtraRewards(JArray rewards, out bool fragments_received)
+	{
+		const string giver = "pack_purchase";
+		Player player = Singleton<Session>.Instance.Player;
+		ReceivedRewardsManager received = Singleton<ReceivedRewardsManager>.Instance;
+		received.Clear(giver);
+		fragments_received = false;
+		if (rewards == null || rewards.Count == 0)
+		{
+			return false;
+		}
+
+		foreach (JToken reward in rewards)
+		{
+			Reward.RewardType type = (Reward.RewardType)Enum.Parse(typeof(Reward.RewardType), (string)reward["type"]);
+			int amount = (int)reward["amount"];
+			switch (type)
+			{
+				case Reward.RewardType.CraftingMaterial:
+					CraftingMaterial material = Singleton<ConfigResourceManager>.Instance.GetResource<CraftingMaterial>((string)reward["item"]);
+					player.AddCraftingMaterials(material, amount);
+					received.AddCraftingMaterialReward(giver, material, amount);
+					continue;
+				case Reward.RewardType.PremiumTimeItem:
+					PremiumTimeItem item = Singleton<ConfigResourceManager>.Instance.GetResource<PremiumTimeItem>((string)reward["item"]);
+					player.TotalPremiumTimeGifted += item.GetDurationInSeconds() * amount;
+					received.AddPremiumTimeReward(giver, item, amount);
+					continue;
+				case Reward.RewardType.Gold:
+					player.Gold += amount;
+					player.TotalGoldEarned += amount;
+					break;
+				case Reward.RewardType.Gems:
+					player.Gems += amount;
+					player.TotalGemsEarned += amount;
+					break;
+				case Reward.RewardType.Fragments:
+					player.Fragments += amount;
+					fragments_received = true;
+					break;
+				default:
+					Debug.LogError("Pack bonus of type " + type + " is not given");
+					continue;
+			}
+			received.AddReward(giver, type, amount);
+		}
+		return true;
+	}
+
+	/// <summary>Too few gems: the player is offered the gem shop.</summary>
+	private void OfferGems()
+	{
+		Singleton<MessageBoxManager>.Instance.Enqueue("NOT_ENOUGH_GEMS_USE_SHOP".Localise(), false, new List<MessageBox.ButtonData>
+		{
+			new MessageBox.ButtonDataAction("FE_YES".Localise(), o => OpenShop(ShopUI.ShopContentFilter.Gems, NavActionOrigin), MessageBox.ButtonData.ButtonType.Generic),
+			new MessageBox.ButtonDataAction("FE_NO".Localise(), o => { }, MessageBox.ButtonData.ButtonType.Cancel)
+		});
+	}
+
+	/// <summary>
+	/// Asks the store to sell the offer. Only one purchase runs at a time; the store answers
+	/// through OnPurchaseSucceeded or OnPurchaseFailed.
 	/// </summary>
 	public void BuyIAP(IAPOffer offer)
 	{
@@ -471,7 +654,12 @@ public class Shop : Singleton<Shop>
 		pendingOffer = offer;
 		Analytics.OnNavAction("store", "iap", NavActionOrigin, "start_purchase " + offer.iap);
 
-		OnPurchaseFailed("Google Play billing is not available");
+		GoogleIAB.purchaseProduct(offer.iap);
+	}
+
+	private void OnBillingFailed(string error, int response)
+	{
+		OnPurchaseFailed(error);
 	}
 
 	/// <summary>

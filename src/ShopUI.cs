@@ -99,6 +99,11 @@ public class ShopUI : Singleton<ShopUI>
 		{
 			button.onClick.AddListener(() =>
 			{
+				// A box opened from its tab goes back to the shop when left.
+				if (gachaBoxUI != null)
+				{
+					gachaBoxUI.CanReturnToShop = true;
+				}
 				ContentFilter = filter;
 				Refresh();
 			});
@@ -208,8 +213,10 @@ public class ShopUI : Singleton<ShopUI>
 	private void AddGemOffers()
 	{
 		Shop shop = Singleton<Shop>.Instance;
+		// A one-off offer is no longer sold once bought.
+		Player player = Singleton<Session>.Instance.Player;
 		List<GemOffer> offers = Singleton<ConfigResourceManager>.Instance.GetResources<GemOffer>()
-			.FindAll(x => x.IsAvailable(shop.ServerTimeSeconds));
+			.FindAll(x => x.IsAvailable(shop.ServerTimeSeconds) && !(x.oneOff && player.HasPurchasedOffer(x.Id)));
 
 		// An offer on sale hides the offers it replaces.
 		List<string> hidden = offers.SelectMany(x => x.hidesOffers).Where(x => x != null).Select(x => x.Id).ToList();
@@ -226,6 +233,12 @@ public class ShopUI : Singleton<ShopUI>
 			{
 				button.onClick.AddListener(() =>
 				{
+					// A subscription is bought from its own window, which tells its terms.
+					if (offer_copy is GemSubscriptionOffer)
+					{
+						Singleton<SubscriptionUI>.Instance.ShowPurchaseUI((GemSubscriptionOffer)offer_copy);
+						return;
+					}
 					Singleton<ConnectingUI>.Instance.Push();
 					Singleton<Shop>.Instance.BuyIAP(offer_copy);
 				});
@@ -274,10 +287,12 @@ public class ShopUI : Singleton<ShopUI>
 			pack_button.Pack = pack;
 			pack_button.ShowPrice(currency);
 
-			Button button = go.GetComponentInChildren<Button>();
+			// A tap on the pack buys it (its details open from its own info button).
+			BaseShopPack pack_copy = pack;
+			Button button = go.GetComponent<Button>();
 			if (button)
 			{
-				button.onClick.AddListener(pack_button.ShowDetails);
+				button.onClick.AddListener(() => Singleton<Shop>.Instance.BuyPack(pack_copy, currency));
 			}
 		}
 	}

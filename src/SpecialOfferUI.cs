@@ -143,6 +143,7 @@ public partial class SpecialOfferUI : MonoBehaviour
     {
         yield return Singleton<MonsterBrewTavern>.Instance.PreloadForArchetypes(new List<string>{SpecialOffer.GetFlavourArchetypeId()});   
         yield return null;
+        GetComponent<StateMachine>().SendEvent("Activate");
     }
 	public void Deactivate()
 	{

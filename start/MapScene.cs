@@ -39,6 +39,7 @@ namespace Start
         /// <summary>The screens that the "ui" bundle holds, loaded on demand.</summary>
         public static void RegisterPrefabs()
         {
+            ShopScreens.RegisterPrefabs();
             AssetBundles.AssetBundleManager.RegisterPrefab("InventoryUI", () =>
             {
                 GameObject prefab = Prefab("InventoryUI", typeof(InventoryUI));
@@ -238,7 +239,7 @@ namespace Start
             guild.guildInfo.guildUI = guild;
             guild.guildInfo.requestBoosterButtonPrefab = boosterButton;
             Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
-            Add<SpecialOfferUI>(parent, "SpecialOfferUI", T("Inactive", "Activate", "Active"), T("*", "Deactivate", "Inactive"));
+            ShopScreens.MapScreens(frontEnd, parent);
             DailyLoginUI login = Add<DailyLoginUI>(parent, "DailyLoginUI",
                 T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Onboarding", "OK", "Active"),
                 T("Active", "ShowRewardPopUp", "RewardPopUp"), T("RewardPopUp", "Back", "Active"),

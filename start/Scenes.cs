@@ -18,7 +18,7 @@ namespace Start
 {
     public static class Scenes
     {
-        static string dataDir;
+        internal static string dataDir;
         static string serverUri;
 
         /// <summary>Registers the scenes; the game will talk to the server at serverUri.</summary>
@@ -58,7 +58,7 @@ namespace Start
 
         /// <summary>A scene object with one of the game's managers; its values, if data/managers holds
         /// them, are loaded once the scene's managers are awake.</summary>
-        static T Manager<T>(string name) where T : Component
+        internal static T Manager<T>(string name) where T : Component
         {
             T manager = Layout.Add<T>(null, name);
             string file = Path.Combine(dataDir, "managers", typeof(T).Name + ".json");
@@ -121,14 +121,7 @@ namespace Start
             Manager<CardSpeeds>("CardSpeeds");
             Manager<Crafting>("Crafting");
             Manager<EvoDupesRequirement>("EvoDupesRequirement");
-            Shop shop = Manager<Shop>("Shop");
-            Layout.Machine(shop.gameObject, Layout.T("Inactive", "Open", "ShopOpen"), Layout.T("ShopOpen", "Close", "Inactive"));
-            shop.gameObject.AddComponent<Advertising>();
-            shop.shopUIPrefab = ShopUIPrefab();
-            Manager<SpecialOfferController>("SpecialOfferController");
-            Manager<SubscriptionsManager>("SubscriptionsManager");
-            Manager<PremiumTime>("PremiumTime");
-            Manager<GoldConversion>("GoldConversion");
+            ShopScreens.Startup();
             Manager<Challenges>("Challenges");
             Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
             Pit pit = Manager<Pit>("Pit");
@@ -187,24 +180,6 @@ namespace Start
             globals.ratingPromptPrefab = Layout.Prefab("RatingPrompt", typeof(RatingPrompt));
             globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
             globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
-        }
-
-        /// <summary>The shop screen, made while the shop is open: its tabs' item buttons and the gacha box.</summary>
-        static GameObject ShopUIPrefab()
-        {
-            GameObject prefab = Layout.Prefab("ShopUI");
-            GachaBoxUI gacha = Layout.Add<GachaBoxUI>(prefab, "GachaBoxUI",
-                Layout.T("Inactive", "Activate", "GachaBoxIntro"), Layout.T("GachaBoxIntro", "Content", "GachaBoxContent"),
-                Layout.T("GachaBoxContent", "Back", "GachaBoxIntro"), Layout.T("GachaBoxIntro", "Open", "GachaBoxOpen"),
-                Layout.T("GachaBoxOpen", "Reveal", "GachaBoxReveal"), Layout.T("GachaBoxReveal", "Back", "GachaBoxIntro"),
-                Layout.T("*", "Back", "Inactive"), Layout.T("*", "Close", "Inactive"));
-            ShopUI shop = prefab.AddComponent<ShopUI>();
-            shop.gachaBoxUI = gacha;
-            shop.packButtonPrefab = Layout.Prefab("PackButton", typeof(Button), typeof(ShopPackButton));
-            shop.gemOfferButtonPrefab = Layout.Prefab("GemOfferButton", typeof(Button), typeof(GemOfferButton));
-            shop.specialOfferButtonPrefab = Layout.Prefab("SpecialOfferButton", typeof(Button), typeof(SpecialOfferButton));
-            Layout.Fill(prefab);
-            return prefab;
         }
 
         /// <summary>The session's states: the boot chain, and the failures with their retry.</summary>
@@ -396,7 +371,7 @@ namespace Start
         }
 
         /// <summary>Points an on-demand reference at a screen prefab of the "ui" bundle (MapScene registers them).</summary>
-        static void UI(object reference, string asset)
+        internal static void UI(object reference, string asset)
         {
             SetReference(reference, "ui", asset, "ui-" + asset);
         }

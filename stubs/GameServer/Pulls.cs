@@ -24,7 +24,6 @@ namespace GameServer
             Pull("/v1/player/pit", s => Section(s, "pit"));
             Pull("/v1/player/catacombs", s => Section(s, "catacombs"));
             Pull("/v1/player/bosslair", BossLair);
-            Pull("/v1/player/shop", s => WithServerTime(Section(s, "shop")));
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
             Pull("/v1/guildwars/get", GuildWars);
             Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));

@@ -1,7 +1,9 @@
 // Stand-in for Prime31's Android plugins, which are not rebuilt: Google Play billing (GoogleIAB,
-// GooglePurchase) answers unpaid, so nothing is ever bought unless a test builds a GooglePurchase
-// itself and hands it to the game; local notifications (EtceteraAndroid) are accepted and never shown.
-// No network.
+// GooglePurchase, GoogleIABManager) answers every purchase unpaid, so nothing is ever bought unless
+// a test builds a GooglePurchase itself and reports it (GoogleIABManager.purchaseSucceeded); local
+// notifications (EtceteraAndroid) are accepted and never shown. No network.
+using System;
+
 namespace Prime31
 {
     /// <summary>A purchase as Google Play reports it; only a test makes one.</summary>
@@ -23,9 +25,37 @@ namespace Prime31
 
     public class GoogleIAB
     {
+        /// <summary>Billing is not available: the purchase fails at once, unpaid.</summary>
+        public static void purchaseProduct(string sku)
+        {
+            GoogleIABManager.purchaseFailed("billing unavailable: " + sku + " was not paid for", GoogleIABManager.BillingResponseBillingUnavailable);
+        }
+
         /// <summary>Nothing is owned, so there is nothing to consume.</summary>
         public static void consumeProduct(string sku)
         {
+        }
+    }
+
+    /// <summary>The store's answers to a purchase, as events.</summary>
+    public static class GoogleIABManager
+    {
+        public const int BillingResponseBillingUnavailable = 3;
+
+        public static event Action<GooglePurchase> purchaseSucceededEvent;
+
+        /// <summary>The error and the store's response code.</summary>
+        public static event Action<string, int> purchaseFailedEvent;
+
+        /// <summary>A completed purchase; only a test's own call reports one.</summary>
+        public static void purchaseSucceeded(GooglePurchase purchase)
+        {
+            purchaseSucceededEvent?.Invoke(purchase);
+        }
+
+        internal static void purchaseFailed(string error, int response)
+        {
+            purchaseFailedEvent?.Invoke(error, response);
         }
     }
 
