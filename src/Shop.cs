@@ -377,6 +377,9 @@ public class Shop : Singleton<Shop>
 			{
 				ui.transform.SetParent(front_end.ShopUILayer != null ? front_end.ShopUILayer : front_end.FrontEndCanvas.transform, false);
 			}
+			// The card opening screen stays loaded while the shop is open: packs open in it, and
+			// its backdrop and rarity glows serve the gacha box's prizes.
+			Singleton<CardOpeningUILoader>.Instance.Load(opening => { });
 		}
 
 		Singleton<ShopUI>.Instance.ContentFilter = filter;
@@ -558,17 +561,20 @@ public class Shop : Singleton<Shop>
 			Singleton<QuestManager>.Instance.OnRefreshCardCount();
 			Analytics.OnNavAction("store", "pack", NavActionOrigin, "complete_purchase " + pack.Id);
 
-			// The screen of a pack opened before is let go first: one is shown at a time.
-			if (Singleton<CardOpeningUI>.Instance != null)
-			{
-				Singleton<CardOpeningUILoader>.Instance.Unload();
-			}
-			Singleton<CardOpeningUILoader>.Instance.Load(ui =>
+			Action<CardOpeningUI> open = ui =>
 			{
 				ui.OpenCards(pack, cards, new List<KeyValuePair<FeederCard, int>>(), new List<Wildcard>());
 				ui.RewardsToShow = bonus;
 				ui.FragmentsReceived = fragments_received;
-			});
+			};
+			if (Singleton<CardOpeningUI>.Instance != null)
+			{
+				open(Singleton<CardOpeningUI>.Instance);
+			}
+			else
+			{
+				Singleton<CardOpeningUILoader>.Instance.Load(open);
+			}
 			return true;
 		};
 		Singleton<CommandManager>.Instance.SendImmediate(packet);

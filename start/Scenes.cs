@@ -377,7 +377,7 @@ namespace Start
         }
 
         /// <summary>Points an on-demand reference at an asset in a bundle, as the scene would hold it.</summary>
-        static void SetReference(object reference, string bundle, string asset, string guid)
+        internal static void SetReference(object reference, string bundle, string asset, string guid)
         {
             foreach (KeyValuePair<string, string> field in new Dictionary<string, string> { { "assetBundleName", bundle }, { "name", asset }, { "guid", guid } })
             {

@@ -75,19 +75,27 @@ namespace Start
         }
 
         /// <summary>
-        /// What the shop's config prefabs hold beyond their configs, set once they are loaded: an
-        /// offer's name (data/prefabs/IAPOffer.json, by offer id), a loot table's entries are the
-        /// components beside it, and a store item's row and detail view are prefabs of the "ui"
-        /// bundle (each item's detail view buys that item).
+        /// What the shop's config prefabs hold beyond their configs, set once they are loaded:
+        /// data/prefabs/ShopResources.json gives, by type and id, an offer's name and a shop card's
+        /// image (an asset of a bundle); a loot table's entries are the components beside it; a
+        /// store item's row and detail view are prefabs of the "ui" bundle (each item's detail view
+        /// buys that item).
         /// </summary>
         static void ConfigReferences()
         {
-            JObject names = JObject.Parse(File.ReadAllText(Path.Combine(Scenes.dataDir, "prefabs", "IAPOffer.json")));
+            JObject values = JObject.Parse(File.ReadAllText(Path.Combine(Scenes.dataDir, "prefabs", "ShopResources.json")));
             foreach (IAPOffer offer in ConfigResourceManager.Instance.GetResources<IAPOffer>())
             {
-                if (names[offer.Id] is JObject values)
+                if (values["IAPOffer"][offer.Id] is JObject offer_values)
                 {
-                    JsonConvert.PopulateObject(values.ToString(), offer);
+                    JsonConvert.PopulateObject(offer_values.ToString(), offer);
+                }
+            }
+            foreach (Card card in ConfigResourceManager.Instance.GetResources<Card>())
+            {
+                if (values["Card"][card.Id]?["OnDemandIconImage"] is JObject image)
+                {
+                    Scenes.SetReference(card.OnDemandIconImage, (string)image["assetBundleName"], (string)image["name"], (string)image["guid"]);
                 }
             }
             foreach (HeroCardLootTable table in ConfigResourceManager.Instance.GetResources<HeroCardLootTable>())
@@ -146,8 +154,8 @@ namespace Start
             ui.rewardCollection = Add<RewardCollection>(ui.CardsScreen, "BonusItems");
             ui.rewardCollection.gameObject.SetActive(true);
             ui.materialPrefab = Layout.Prefab("Material", typeof(Button), typeof(CraftingMaterialButton));
-            // One glow per rarity; none is shown.
-            ui.RarityGlowPrefabs = new GameObject[System.Enum.GetValues(typeof(Card.ECardRarity)).Length];
+            // A glow per rarity.
+            ui.RarityGlowPrefabs = System.Enum.GetNames(typeof(Card.ECardRarity)).Select(x => Layout.Prefab("RarityGlow" + x)).ToArray();
             ui.RewardAppearTime = 0.3f;
             ui.PerRewardDelay = 0.2f;
             Fill(prefab);

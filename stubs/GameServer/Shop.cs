@@ -91,16 +91,20 @@ namespace GameServer
         }
 
         /// <summary>
-        /// v1/player/shop: the shop's state with the server's clock; a free pack's seconds to its
-        /// next claim count down to the time it was given.
+        /// v1/player/shop: the shop's state with the server's clock; each free pack's seconds to its
+        /// next claim count down to the time it was claimed, and a pack never claimed is ready.
         /// </summary>
-        private static JObject ShopPull(JObject state)
+        private JObject ShopPull(JObject state)
         {
             JObject reply = WithServerTime(Section(state, "shop"));
             JObject free = reply["freePacksAvailableAt"] as JObject ?? new JObject();
             JObject seconds = reply["secondsToNextFreePacks"] as JObject ?? new JObject();
-            foreach (JProperty p in free.Properties())
-                seconds[p.Name] = Math.Max(0, (long)p.Value - NowSeconds);
+            foreach (string file in Directory.GetFiles(Path.Combine(DataDir, "configs", "ShopHeroCardPack"), "*.json"))
+            {
+                string id = Path.GetFileNameWithoutExtension(file);
+                if ((bool?)JObject.Parse(File.ReadAllText(file))["isFreePack"] == true)
+                    seconds[id] = Math.Max(0, ((long?)free[id] ?? 0) - NowSeconds);
+            }
             reply["secondsToNextFreePacks"] = seconds;
             reply.Remove("freePacksAvailableAt");
             return reply;
