@@ -241,6 +241,14 @@ namespace Game.Tests
                 Assert.Equal(ShopUI.ShopContentFilter.Gems, ShopUI.Instance.ContentFilter);
                 Assert.Equal(3, ShopUI.Instance.itemsList.GetComponentsInChildren<GemOfferButton>().Length);
 
+                // So does a store item's purchase.
+                Tap(game, ShopUI.Instance.cardPacksButton);
+                Tap(game, Item<StoreItemUI>(x => x.title.text == "Cleave").GetComponent<Button>());
+                Tap(game, FrontEnd.Instance.ShopUILayer.Find("StoreItemContent(Clone)/BuyButton").GetComponent<Button>());
+                Press(game, "Yes");
+                Assert.True(FrontEnd.Instance.ShopUILayer.Find("StoreItemContent(Clone)") == null);
+                Assert.Equal(ShopUI.ShopContentFilter.Gems, ShopUI.Instance.ContentFilter);
+
                 // The wishing well asks the same before a draw.
                 Tap(game, ShopUI.Instance.gachaBoxButton);
                 Tap(game, ShopUI.Instance.gachaBoxUI.dipButtons[0]);
@@ -250,6 +258,7 @@ namespace Game.Tests
                 Assert.Equal(ShopUI.ShopContentFilter.Gems, ShopUI.Instance.ContentFilter);
 
                 Assert.False(Sent(game, "buy_pack"));
+                Assert.False(Sent(game, "gem_purchase"));
                 Assert.False(Sent(game, "open_gacha_box"));
                 Assert.Equal(5, Session.Instance.Player.Gems);
                 Assert.Empty(game.Errors);
