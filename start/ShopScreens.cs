@@ -3,7 +3,8 @@
 // the card opening loader), the shop screen made while the shop is open (its tabs, pack and offer
 // buttons and the gacha box with its states), the "ui" bundle's card opening screen, store item rows
 // and detail views, and the map's subscription window and header currency buttons. A button the
-// scene wired to a public handler that nothing in src calls is wired here with onClick.AddListener.
+// scene wired to a public handler that nothing in src calls is wired here: in the scene with
+// onClick.AddListener, in a prefab with a PersistentCall, which each copy made from it keeps.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
