@@ -378,8 +378,15 @@ public class Shop : Singleton<Shop>
 				ui.transform.SetParent(front_end.ShopUILayer != null ? front_end.ShopUILayer : front_end.FrontEndCanvas.transform, false);
 			}
 			// The card opening screen stays loaded while the shop is open: packs open in it, and
-			// its backdrop and rarity glows serve the gacha box's prizes.
-			Singleton<CardOpeningUILoader>.Instance.Load(opening => { });
+			// its backdrop and rarity glows serve the gacha box's prizes. A shop closed before it
+			// is loaded lets it go again.
+			Singleton<CardOpeningUILoader>.Instance.Load(opening =>
+			{
+				if (SM.CurrentState != "ShopOpen")
+				{
+					Singleton<CardOpeningUILoader>.Instance.Unload();
+				}
+			});
 		}
 
 		Singleton<ShopUI>.Instance.ContentFilter = filter;
