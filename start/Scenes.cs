@@ -18,7 +18,7 @@ namespace Start
 {
     public static class Scenes
     {
-        static string dataDir;
+        internal static string dataDir;
         static string serverUri;
 
         /// <summary>Registers the scenes; the game will talk to the server at serverUri.</summary>
@@ -60,7 +60,7 @@ namespace Start
 
         /// <summary>A scene object with one of the game's managers; its values, if data/managers holds
         /// them, are loaded once the scene's managers are awake.</summary>
-        static T Manager<T>(string name) where T : Component
+        internal static T Manager<T>(string name) where T : Component
         {
             T manager = Layout.Add<T>(null, name);
             string file = Path.Combine(dataDir, "managers", typeof(T).Name + ".json");
@@ -123,14 +123,7 @@ namespace Start
             Manager<CardSpeeds>("CardSpeeds");
             Manager<Crafting>("Crafting");
             Manager<EvoDupesRequirement>("EvoDupesRequirement");
-            Shop shop = Manager<Shop>("Shop");
-            Layout.Machine(shop.gameObject, Layout.T("Inactive", "Open", "ShopOpen"), Layout.T("ShopOpen", "Close", "Inactive"));
-            shop.gameObject.AddComponent<Advertising>();
-            shop.shopUIPrefab = ShopUIPrefab();
-            Manager<SpecialOfferController>("SpecialOfferController");
-            Manager<SubscriptionsManager>("SubscriptionsManager");
-            Manager<PremiumTime>("PremiumTime");
-            Manager<GoldConversion>("GoldConversion");
+            ShopScreens.Startup();
             Manager<Challenges>("Challenges");
             Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
             Pit pit = Manager<Pit>("Pit");
@@ -179,24 +172,6 @@ namespace Start
             globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
             globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
             globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
-        }
-
-        /// <summary>The shop screen, made while the shop is open: its tabs' item buttons and the gacha box.</summary>
-        static GameObject ShopUIPrefab()
-        {
-            GameObject prefab = Layout.Prefab("ShopUI");
-            GachaBoxUI gacha = Layout.Add<GachaBoxUI>(prefab, "GachaBoxUI",
-                Layout.T("Inactive", "Activate", "GachaBoxIntro"), Layout.T("GachaBoxIntro", "Content", "GachaBoxContent"),
-                Layout.T("GachaBoxContent", "Back", "GachaBoxIntro"), Layout.T("GachaBoxIntro", "Open", "GachaBoxOpen"),
-                Layout.T("GachaBoxOpen", "Reveal", "GachaBoxReveal"), Layout.T("GachaBoxReveal", "Back", "GachaBoxIntro"),
-                Layout.T("*", "Back", "Inactive"), Layout.T("*", "Close", "Inactive"));
-            ShopUI shop = prefab.AddComponent<ShopUI>();
-            shop.gachaBoxUI = gacha;
-            shop.packButtonPrefab = Layout.Prefab("PackButton", typeof(Button), typeof(ShopPackButton));
-            shop.gemOfferButtonPrefab = Layout.Prefab("GemOfferButton", typeof(Button), typeof(GemOfferButton));
-            shop.specialOfferButtonPrefab = Layout.Prefab("SpecialOfferButton", typeof(Button), typeof(SpecialOfferButton));
-            Layout.Fill(prefab);
-            return prefab;
         }
 
         /// <summary>The session's states: the boot chain, and the failures with their retry.</summary>
@@ -416,13 +391,13 @@ namespace Start
         }
 
         /// <summary>Points an on-demand reference at a screen prefab of the "ui" bundle (MapScene registers them).</summary>
-        static void UI(object reference, string asset)
+        internal static void UI(object reference, string asset)
         {
             SetReference(reference, "ui", asset, "ui-" + asset);
         }
 
         /// <summary>Points an on-demand reference at an asset in a bundle, as the scene would hold it.</summary>
-        static void SetReference(object reference, string bundle, string asset, string guid)
+        internal static void SetReference(object reference, string bundle, string asset, string guid)
         {
             foreach (KeyValuePair<string, string> field in new Dictionary<string, string> { { "assetBundleName", bundle }, { "name", asset }, { "guid", guid } })
             {

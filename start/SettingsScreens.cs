@@ -5,6 +5,7 @@
 using System;
 using System.Reflection;
 using TMPro;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.UI;
 using static Start.Layout;
@@ -89,7 +90,7 @@ namespace Start
             Add<CardButton>(globals.cardRewardUIPrefab, "Card").gameObject.AddComponent<Button>();
             // A plain reward's view opens its preview when tapped.
             globals.rewardUIPrefab = Prefab("Reward", typeof(Button), typeof(PreviewableRewardUI));
-            Call(globals.rewardUIPrefab, globals.rewardUIPrefab.GetComponent<PreviewableRewardUI>(), "OnPointerClick");
+            UnityEventTools.AddPersistentListener(globals.rewardUIPrefab.GetComponent<Button>().onClick, globals.rewardUIPrefab.GetComponent<PreviewableRewardUI>().OnPointerClick);
             globals.craftingMaterialRewardUIPrefab = Prefab("CraftingMaterialReward", typeof(RewardUI));
             Add<CraftingMaterialButton>(globals.craftingMaterialRewardUIPrefab, "Material");
             globals.wildcardRewardUIPrefab = Prefab("WildcardReward", typeof(RewardUI));
@@ -109,39 +110,16 @@ namespace Start
             // One to three stars ask for feedback; four and five open the store.
             for (int stars = 1; stars <= 5; stars++)
             {
-                Call(Child(prompt.RatingBanner, "Star" + stars), prompt, stars <= 3 ? "BadRating" : "GoodRating", stars);
+                UnityEventTools.AddIntPersistentListener(Child(prompt.RatingBanner, "Star" + stars).AddComponent<Button>().onClick, stars <= 3 ? prompt.BadRating : prompt.GoodRating, stars);
             }
-            Call(prompt.ProvideFeedbackButton, prompt, "ProvideFeedback");
-            Call(Child(rating, "CloseButton"), prompt, "Close");
+            UnityEventTools.AddPersistentListener(ButtonOf(prompt.ProvideFeedbackButton).onClick, prompt.ProvideFeedback);
+            UnityEventTools.AddPersistentListener(Child(rating, "CloseButton").AddComponent<Button>().onClick, prompt.Close);
             globals.ratingPromptPrefab = rating;
         }
 
-        /// <summary>A button of a prefab that calls a handler of the prefab (a persistent listener).</summary>
-        static void Call(GameObject go, MonoBehaviour target, string method, int argument = -1)
+        static Button ButtonOf(GameObject go)
         {
-            PersistentCall call = go.AddComponent<PersistentCall>();
-            call.button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
-            call.target = target;
-            call.method = method;
-            call.argument = argument;
-        }
-    }
-
-    /// <summary>
-    /// A persistent listener as a prefab file keeps it: a copy of the prefab's button calls the
-    /// handler on the copy of its target, with its argument (-1: none).
-    /// </summary>
-    public class PersistentCall : MonoBehaviour
-    {
-        public Button button;
-        public MonoBehaviour target;
-        public string method;
-        public int argument;
-
-        void Awake()
-        {
-            MethodInfo handler = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public);
-            button.onClick.AddListener(() => handler.Invoke(target, handler.GetParameters().Length == 1 ? new object[] { argument } : null));
+            return go.GetComponent<Button>() ?? go.AddComponent<Button>();
         }
     }
 }

@@ -1,6 +1,9 @@
-// Stand-in for the Unity engine: namespace UnityEngine.Events (UnityAction, UnityEvent, UnityEvent<T0>).
-// Listeners are kept in the order they were added and called in that order; a listener may add or
-// remove listeners while the event runs (the running call goes on over the listeners it started with).
+// Stand-in for the Unity engine: namespace UnityEngine.Events (UnityAction, UnityEvent, UnityEvent<T0>),
+// and the editor's UnityEditor.Events.UnityEventTools, with which the host authors the persistent
+// listeners a scene or prefab file would keep (copied with the object, calling the copy's method).
+// Persistent listeners are called first, then those added at run time, in the order they were added;
+// a listener may add or remove listeners while the event runs (the running call goes on over the
+// listeners it started with).
 using System;
 using System.Collections.Generic;
 
@@ -10,9 +13,36 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
+    /// <summary>
+    /// A listener a scene or prefab file keeps: a method of an object by name, with its argument if
+    /// it takes one. Copies of the object call the copy's method.
+    /// </summary>
+    [Serializable]
+    public class PersistentCall
+    {
+        [SerializeField] internal Object m_Target;
+        [SerializeField] internal string m_MethodName;
+        [SerializeField] internal object m_Argument;
+        [SerializeField] internal bool m_HasArgument;
+
+        internal void Invoke()
+        {
+            if (m_Target == null)
+            {
+                return;
+            }
+            Type[] parameters = m_HasArgument ? new[] { m_Argument.GetType() } : Type.EmptyTypes;
+            System.Reflection.MethodInfo method = m_Target.GetType().GetMethod(m_MethodName, parameters);
+            method.Invoke(m_Target, m_HasArgument ? new[] { m_Argument } : null);
+        }
+    }
+
+    [Serializable]
     public abstract class UnityEventBase
     {
-        readonly List<Delegate> calls = new List<Delegate>();
+        [SerializeField] internal List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        [NonSerialized] readonly List<Delegate> calls = new List<Delegate>();
 
         internal void AddCall(Delegate call)
         {
@@ -44,12 +74,23 @@ namespace UnityEngine.Events
             }
         }
 
+        /// <summary>The persistent listeners are called first, as in Unity.</summary>
+        internal void InvokePersistent()
+        {
+            foreach (PersistentCall call in m_PersistentCalls.ToArray())
+            {
+                call.Invoke();
+            }
+        }
+
+        /// <summary>Removes the listeners added at run time; the persistent ones stay, as in Unity.</summary>
         public void RemoveAllListeners()
         {
             calls.Clear();
         }
     }
 
+    [Serializable]
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call)
@@ -64,6 +105,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
+            InvokePersistent();
             foreach (Delegate d in CallsToInvoke())
             {
                 ((UnityAction)d)();
@@ -71,6 +113,7 @@ namespace UnityEngine.Events
         }
     }
 
+    [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call)
@@ -85,10 +128,44 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
+            InvokePersistent();
             foreach (Delegate d in CallsToInvoke())
             {
                 ((UnityAction<T0>)d)(arg0);
             }
+        }
+    }
+}
+
+namespace UnityEditor.Events
+{
+    using UnityEngine;
+    using UnityEngine.Events;
+
+    public static class UnityEventTools
+    {
+        public static void AddPersistentListener(UnityEvent unityEvent, UnityAction call)
+        {
+            Add(unityEvent, call, null, false);
+        }
+
+        public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument)
+        {
+            Add(unityEvent, call, argument, true);
+        }
+
+        public static void AddStringPersistentListener(UnityEventBase unityEvent, UnityAction<string> call, string argument)
+        {
+            Add(unityEvent, call, argument, true);
+        }
+
+        static void Add(UnityEventBase unityEvent, System.Delegate call, object argument, bool hasArgument)
+        {
+            if (!(call.Target is Object target))
+            {
+                throw new System.ArgumentException("A persistent listener calls a method of an Object");
+            }
+            unityEvent.m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = call.Method.Name, m_Argument = argument, m_HasArgument = hasArgument });
         }
     }
 }

@@ -336,7 +336,8 @@ namespace UnityEngine
                 transform.parent.children.Remove(transform);
             }
             destroyed = true;
-            All.Remove(this);
+            // By reference: a destroyed object equals no other (nor itself) under the engine's equality.
+            All.RemoveAt(All.FindLastIndex(x => ReferenceEquals(x, this)));
         }
     }
 
@@ -540,12 +541,19 @@ namespace UnityEngine
             }
             if (type.IsDefined(typeof(SerializableAttribute), false))
             {
-                object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+                // Made as the serializer makes it (its initialisers run), then its serialized fields
+                // copied; a [NonSerialized] field keeps what the new object starts with.
+                object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true)
+                    : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        f.SetValue(copy, CopyValue(f.GetValue(value), map));
+                        if (!f.IsDefined(typeof(NonSerializedAttribute), false))
+                        {
+                            f.SetValue(copy, CopyValue(f.GetValue(value), map));
+                        }
                     }
                 }
                 return copy;

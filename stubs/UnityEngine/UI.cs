@@ -368,11 +368,12 @@ namespace UnityEngine.UI
 
     public class Button : Selectable, IPointerClickHandler
     {
+        [Serializable]
         public class ButtonClickedEvent : UnityEvent
         {
         }
 
-        ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
         public ButtonClickedEvent onClick
         {
@@ -392,11 +393,12 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler
     {
+        [Serializable]
         public class ToggleEvent : UnityEvent<bool>
         {
         }
 
-        public ToggleEvent onValueChanged = new ToggleEvent();
+        [SerializeField] public ToggleEvent onValueChanged = new ToggleEvent();
 
         [SerializeField] bool m_IsOn;
 
@@ -427,6 +429,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
+        [Serializable]
         public class SliderEvent : UnityEvent<float>
         {
         }
@@ -434,7 +437,7 @@ namespace UnityEngine.UI
         [SerializeField] float m_MinValue;
         [SerializeField] float m_MaxValue = 1f;
         [SerializeField] protected float m_Value;
-        SliderEvent m_OnValueChanged = new SliderEvent();
+        [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
         public SliderEvent onValueChanged
         {
@@ -717,13 +720,14 @@ namespace UnityEngine.UI
     {
         public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
 
+        [Serializable]
         public class OnChangeEvent : UnityEvent<string>
         {
         }
 
         [SerializeField] protected string m_Text = string.Empty;
         [SerializeField] LineType m_LineType = LineType.SingleLine;
-        OnChangeEvent m_OnValueChanged = new OnChangeEvent();
+        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
         public OnChangeEvent onValueChanged
         {

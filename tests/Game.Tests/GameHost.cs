@@ -35,9 +35,24 @@ namespace Game.Tests
             Start.Scenes.BuildFirstScene();
         }
 
+        /// <summary>
+        /// Steps frames of 1/60 s of game time until the condition holds, for at most that much game
+        /// time. A frame waits a millisecond of real time, so the server's replies arrive; game
+        /// time thus runs ahead of the clock on the wall, which the server and the game's
+        /// second-counters (RealtimeManager) follow.
+        /// </summary>
         public bool RunUntil(Func<bool> condition, float seconds = 30f)
         {
-            return PlayerLoop.RunUntil(condition, (int)(seconds * 60f), 1f / 60f, true);
+            for (int frame = 0; frame < (int)(seconds * 60f); frame++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                System.Threading.Thread.Sleep(1);
+                PlayerLoop.Step(1f / 60f);
+            }
+            return condition();
         }
 
         public void BootToLoggedIn()
