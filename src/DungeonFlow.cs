@@ -348,7 +348,7 @@ public class DungeonFlow : Singleton<DungeonFlow>
 					int stars = GetStars();
 					Session.Instance.Player.AddDungeonStars(Dungeon, stars);
 					Singleton<QuestManager>.Instance.OnCollectStars(Dungeon, stars);
-					Session.Instance.Player.OnDungeonComplete(DungeonSequence, Dungeon, false);
+					Session.Instance.Player.OnDungeonComplete(DungeonSequence, Dungeon, true);
 					Singleton<QuestManager>.Instance.OnDungeonComplete(Dungeon, false);
 				}
 				show_results();

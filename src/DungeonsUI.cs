@@ -287,7 +287,8 @@ public class DungeonsUI : MonoBehaviour
 		flow.SceneName = dungeon.GetSceneName(sequence);
 		flow.GameMode = sequence != null && sequence.IsChallengeDungeonSequence ? DungeonFlow.EGameMode.ChallengeFloor : DungeonFlow.EGameMode.Campaign;
 		flow.PlayerTeam.Initialise(TeamSize());
-		foreach (TeamOrderWindow.TeamMember member in teamOrderWindow.SelectedTeam)
+		// The team keeps a place per slot; an empty slot is null.
+		foreach (TeamOrderWindow.TeamMember member in teamOrderWindow.SelectedTeam.FindAll(x => x != null))
 		{
 			flow.PlayerTeam.AddTeamMember(member.Archetype, false, false);
 			BragManager.Instance.OnArchetypeChosen(member.Archetype);

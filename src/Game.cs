@@ -388,7 +388,14 @@ public class Game : Singleton<Game>
 
 		if (slot)
 		{
-			GameObject performer_prefab = combatant.performerParent != null ? combatant.performerParent.GetReference() : null;
+			// The level loader loaded the prefab's reference (a copy of the combatant holds none of
+			// its own), and keeps it by its guid.
+			GameObject performer_prefab = null;
+			object loaded;
+			if (combatant.performerParent != null && AsyncLevelLoader.Instance.OnDemandReferences.TryGetValue(combatant.performerParent.GUID, out loaded) && loaded is OnDemandGameObject)
+			{
+				performer_prefab = ((OnDemandGameObject)loaded).GetReference();
+			}
 			if (performer_prefab)
 			{
 				GameObject performer_root = Instantiate(performer_prefab);

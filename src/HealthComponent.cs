@@ -237,15 +237,12 @@ public class HealthComponent : MonoBehaviour
 		}
 	}
 
-	/// <summary>Sends a message with a value to every effect active on the combatant.</summary>
+	/// <summary>
+	/// Sends a message with a value to the combatant and everything under it: the effects active
+	/// on it and its cards (a limit break's damage charge fills from these).
+	/// </summary>
 	private static void NotifyEffects(Combatant target, string message, float value)
 	{
-		foreach (GameObject effect in new List<GameObject>(target.GetActiveEffects()))
-		{
-			if (effect)
-			{
-				effect.SendMessage(message, value, SendMessageOptions.DontRequireReceiver);
-			}
-		}
+		target.BroadcastMessage(message, value, SendMessageOptions.DontRequireReceiver);
 	}
 }

@@ -6,9 +6,7 @@ using UnityEngine;
 /// <summary>
 /// The visible body of a combatant: its animated model in a battle slot, its weapons, and the
 /// action (the card's animation and effects) it is playing. Animation events on the model's clips
-/// arrive through DoEvent and are passed on to the current action. A state without a clip has
-/// nothing to play: it counts as over at once, and an attack without a clip raises the action's
-/// events itself, so a battle plays out even without animations.
+/// arrive through DoEvent and are passed on to the current action.
 /// </summary>
 public class Performer : AnimationStateManager
 {
@@ -535,7 +533,7 @@ public class Performer : AnimationStateManager
 		return hit_state == PerformerAnims.HASH_STATE_HIT_REACT || hit_state == PerformerAnims.HASH_STATE_HIT_BREAK_SHIELD;
 	}
 
-	/// <summary>Dead and done dying: the death animation has played out (or the combatant has no health left and no animation to play).</summary>
+	/// <summary>Dead and done dying: the death animation has played out (without an animator, dead).</summary>
 	public bool IsFullyDead()
 	{
 		HealthComponent health = Combatant ? Combatant.GetComponent<HealthComponent>() : null;
@@ -544,13 +542,10 @@ public class Performer : AnimationStateManager
 		if (Animator)
 		{
 			AnimatorStateInfo info = Animator.GetCurrentAnimatorStateInfo(PerformerHitReactLayer);
-			if (info.fullPathHash == PerformerAnims.HASH_STATE_HIT_DEATH)
-			{
-				return info.normalizedTime >= 1f || !HasClip(PerformerHitReactLayer);
-			}
+			return dead && info.fullPathHash == PerformerAnims.HASH_STATE_HIT_DEATH && info.normalizedTime >= 1f;
 		}
 
-		return dead && (Animator == null || !HasClip(PerformerHitReactLayer));
+		return dead;
 	}
 
 	/// <summary>Plays the death animation.</summary>
@@ -643,11 +638,6 @@ public class Performer : AnimationStateManager
 		}
 	}
 
-	private bool HasClip(int layer)
-	{
-		return Animator && Animator.GetCurrentAnimatorClipInfo(layer).Length > 0;
-	}
-
 	private void ReturnToIdle(float blend_time)
 	{
 		if (Animator)
@@ -677,12 +667,6 @@ public class Performer : AnimationStateManager
 		if (Animator)
 		{
 			base.Update();
-
-			// A state with no clip has nothing to play, so it is over at once.
-			if (CurrentAnimationStateID != DefaultStateID && !HasClip(DefaultLayer))
-			{
-				Animator.Play(DefaultStateID, DefaultLayer, 0f);
-			}
 		}
 
 		UpdateAction();
@@ -733,28 +717,11 @@ public class Performer : AnimationStateManager
 		}
 	}
 
-	/// <summary>
-	/// Plays the attack (or the blocked attack when every target is shielded). Without an attack
-	/// clip there are no animation events, so the action's events are raised here in their place.
-	/// </summary>
+	/// <summary>Plays the attack (or the blocked attack when every target is shielded).</summary>
 	private void StartAttack()
 	{
 		bool blocked = CurrentAction.CanBeBlocked && CurrentTargets.Count > 0 && CurrentTargets.TrueForAll(x => x == null || x.HasShieldEffect);
 		SetTrigger(blocked ? PerformerAnims.NAME_PARAM_BLOCKED_ATTACK : PerformerAnims.NAME_PARAM_ATTACK);
-
-		if (!HasClip(DefaultLayer))
-		{
-			DoEvent("PerformAction");
-			foreach (string custom_event in new List<string>(CurrentAction.CustomEvents.Keys))
-			{
-				if (custom_event != "PerformAction")
-				{
-					DoEvent(custom_event);
-				}
-			}
-			DoEvent("ReleaseProjectile");
-			DoEvent("HitReact");
-		}
 	}
 
 	private static void HideUI(Performer performer)

@@ -145,10 +145,7 @@ namespace Start
 
         static void Screens(FrontEnd frontEnd, GameObject parent)
         {
-            // The location's dungeon screen runs on the front end's "dungeons" machine (DungeonsUI
-            // sets its own transitions).
-            frontEnd.dungeonsUI = Add<DungeonsUI>(parent, "DungeonsUI");
-            frontEnd.dungeons = Machine(frontEnd.dungeonsUI.gameObject);
+            BattleScene.DungeonsScreen(frontEnd, parent);
 
             // The game-mode windows: the team window, with the arena's key popup beside it.
             frontEnd.gameModeWindows = Child(parent, "GameModeWindows");
@@ -157,6 +154,8 @@ namespace Start
             frontEnd.teamOrderWindow.CollectionPanel.AddComponent<UIShowHide>();
             frontEnd.teamOrderWindow.elementWheel = Child(frontEnd.teamOrderWindow.gameObject, "ElementWheel");
             frontEnd.teamOrderWindow.elementWheel.AddComponent<UIShowHide>();
+            frontEnd.teamOrderWindow.CollectionItemPrefab = HeroItemPrefab();
+            frontEnd.teamOrderWindow.TeamItemPrefab = Prefab("TeamItem", typeof(NewHeroTeamItem));
             Add<BuyMoreKeysUI>(frontEnd.gameModeWindows, "NoMoreKeysPit").gameObject.SetActive(false);
 
             TavernUI tavern = Add<TavernUI>(parent, "TavernUI",

@@ -31,6 +31,7 @@ namespace Start
             SceneManager.RegisterScene("eventsystem", () => new GameObject("EventSystem").AddComponent<EventSystem>());
             SceneManager.RegisterScene("map", MapScene.Build);
             MapScene.RegisterPrefabs();
+            BattleScene.Register(dataDir);
         }
 
         /// <summary>The first scene: the level loader with its loading screen, which loads "startup".</summary>
@@ -107,7 +108,7 @@ namespace Start
             LoadConfigResources(resources);
 
             // The game's persistent managers, which the map and the battles use.
-            GlobalPrefabs(Manager<Globals>("Globals"));
+            GlobalPrefabs(PrefabValues(Manager<Globals>("Globals")));
             Manager<DungeonFlow>("DungeonFlow");
             PrefabValues(Manager<DungeonManager>("DungeonManager"));
             Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
@@ -329,8 +330,8 @@ namespace Start
 
         /// <summary>
         /// A config resource's prefab from its file, with the other components its "_with" lists
-        /// (each with its id and config); its loads are added to loads. The resources come first
-        /// in the returned list.
+        /// (each with its id and config, on the prefab or a child of it, with its serialized
+        /// "values"); its loads are added to loads. The resources come first in the returned list.
         /// </summary>
         static List<MonoBehaviour> ConfigPrefab(Type type, string file, List<Action> loads)
         {
@@ -339,18 +340,31 @@ namespace Start
             MonoBehaviour resource = (MonoBehaviour)go.AddComponent(type);
             SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
             List<MonoBehaviour> resources = new List<MonoBehaviour> { resource };
-            JArray with = JObject.Parse(File.ReadAllText(file))["_with"] as JArray;
-            foreach (JObject part in with ?? new JArray())
+            JObject json = JObject.Parse(File.ReadAllText(file));
+            List<Action> values = new List<Action>();
+            foreach (JObject part in (json["_with"] as JArray) ?? new JArray())
             {
-                Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
+                // A part may stand on a child object of the prefab ("child": its path).
+                GameObject holder = part["child"] == null ? go : BattleScene.ChildAt(go, (string)part["child"]);
+                Component component = holder.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
                 if (part["id"] != null)
                 {
                     SetConfigId(component, (string)part["id"]);
                     resources.Add((MonoBehaviour)component);
                     loads.Add(() => ((IConfigResource)component).LoadConfig(part["config"].ToObject(ConfigType(component, (string)part["config"]["configType"]))));
                 }
+                if (part["values"] is JObject partValues)
+                {
+                    values.Add(() => BattleScene.SetValues(component, go, partValues));
+                }
             }
             loads.Add(() => LoadConfig((IConfigResource)resource, file));
+            // The prefab's own serialized values ("_values", "values" of a part) come after the configs.
+            if (json["_values"] is JObject rootValues)
+            {
+                loads.Add(() => BattleScene.SetValues(resource, go, rootValues));
+            }
+            loads.AddRange(values);
             return resources;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the player loop that the host steps frame by frame. Each Step runs
-// Start for new components, Update, coroutines, Invoke/InvokeRepeating, LateUpdate, the end of the
-// frame, and the destruction that Destroy scheduled.
+// Start for new components, Update, coroutines, Invoke/InvokeRepeating, the animators, LateUpdate,
+// the end of the frame, and the destruction that Destroy scheduled.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -172,6 +172,7 @@ namespace UnityEngine
             CallAll("Update");
             ResumeCoroutines(false);
             RunInvocations();
+            Animator.UpdateAll(Time.deltaTime);
             CallAll("LateUpdate");
             ResumeCoroutines(true);
             RunDestroys();
