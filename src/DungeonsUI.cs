@@ -287,10 +287,12 @@ public class DungeonsUI : MonoBehaviour
 		flow.SceneName = dungeon.GetSceneName(sequence);
 		flow.GameMode = sequence != null && sequence.IsChallengeDungeonSequence ? DungeonFlow.EGameMode.ChallengeFloor : DungeonFlow.EGameMode.Campaign;
 		flow.PlayerTeam.Initialise(TeamSize());
+		// A dungeon won with all three stars at the difficulty is fought by the AI (auto-battle).
+		bool auto_battle = Singleton<Session>.Instance.Player.HasThreeStarredDungeon(dungeon, flow.Difficulty);
 		// The team keeps a place per slot; an empty slot is null.
 		foreach (TeamOrderWindow.TeamMember member in teamOrderWindow.SelectedTeam.FindAll(x => x != null))
 		{
-			flow.PlayerTeam.AddTeamMember(member.Archetype, false, false);
+			flow.PlayerTeam.AddTeamMember(member.Archetype, auto_battle, false);
 			BragManager.Instance.OnArchetypeChosen(member.Archetype);
 		}
 

@@ -1,0 +1,130 @@
+extern alias game;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using BattleGame = game::Game;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// Battles, from the map: a campaign location's dungeon is picked, the team enters, the heroes'
+    /// cards are dragged onto their targets and the battle runs on to its result and back to the map.
+    /// </summary>
+    public class BattleTests
+    {
+        [Fact]
+        public void ADungeonWonByPlayingCardsIsBookedAndTheMapOpensAgain()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Enter(game, "dungeon_meadow_1");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Combatant goblin = Enemies().Single();
+                Assert.Equal(100, Health(knight));
+                Assert.Equal(40, Health(goblin));
+
+                Play(knight, "CARD_KNIGHT_STRIKE", goblin);
+                Assert.True(Fight(() => Health(goblin) < 40));
+                Assert.Equal(10, Health(goblin));
+                Assert.True(Fight(() => Health(knight) < 100));
+                Assert.Equal(90, Health(knight));
+
+                while (BattleGame.Instance.completionUI.gameObject.activeInHierarchy == false)
+                {
+                    Assert.True(Fight(() => ReadyToPlay(knight) || BattleGame.Instance.completionUI.gameObject.activeInHierarchy));
+                    if (ReadyToPlay(knight))
+                    {
+                        Play(knight, "CARD_KNIGHT_STRIKE", Enemies().First(x => Health(x) > 0));
+                    }
+                }
+                Assert.Equal(1, DungeonFlow.Instance.CurrentRoomNumber);
+                Assert.True(DungeonFlow.Instance.Success);
+                Continue(game);
+
+                Assert.True(Session.Instance.Player.HasCompletedDungeon(DungeonManager.Instance.dungeonSequences[0].dungeons[0]));
+                Assert.True(game.RunUntil(() => Session.Instance.Player.Stamina == 15, 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Contains("dungeon_meadow_1", game.Server.PlayerState["completedDungeons"].Values<string>());
+                    Assert.Equal(15, (int)game.Server.PlayerState["stamina"]);
+                }
+                Assert.Empty(game.Errors.Where(x => !x.Contains("BossLairManager.OnDestroy")));
+            }
+        }
+
+        // ---- the player's taps ----
+
+        /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
+        static void Enter(GameHost game, string dungeon)
+        {
+            game.BootToMap();
+            WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+            Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().Any(x => x.Dungeon.Id == dungeon), 5f));
+            UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().First(x => x.Dungeon.Id == dungeon).GetComponent<Button>().onClick.Invoke();
+            game.RunUntil(() => false, 0.2f);
+            FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+            Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
+        }
+
+        /// <summary>Drags a card of the hero's hand onto the target's panel.</summary>
+        static void Play(Combatant hero, string title, Combatant target)
+        {
+            Assert.True(Fight(() => ReadyToPlay(hero) && Card(hero, title) != null && Card(hero, title).GetComponent<Button>().interactable));
+            CardButton card = Card(hero, title);
+            CardButtonMovement movement = card.GetComponent<CardButtonMovement>();
+            PointerEventData pointer = new PointerEventData(EventSystem.current) { position = card.transform.position };
+            movement.OnBeginDrag(pointer);
+            pointer.position = target.UI.transform.position;
+            movement.OnDrag(pointer);
+            movement.OnEndDrag(pointer);
+            Assert.Equal(title, hero.CardInPlay.Title);
+        }
+
+        /// <summary>The card of the hero's hand with the title, if it holds one.</summary>
+        static CardButton Card(Combatant hero, string title)
+        {
+            return hero.CardUI.GetComponentsInChildren<CardButton>(true).FirstOrDefault(x => x.Card && x.Card.Title == title);
+        }
+
+        /// <summary>Looks at the completion screen a moment, closes it and waits for the map.</summary>
+        static void Continue(GameHost game)
+        {
+            game.RunUntil(() => false, 1.5f);
+            BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
+            Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
+        }
+
+        // ---- what the battle shows ----
+
+        /// <summary>Plays the battle on (it needs no server) until the condition holds.</summary>
+        static bool Fight(Func<bool> until, float seconds = 60f)
+        {
+            return PlayerLoop.RunUntil(until, (int)(seconds * 60f), 1f / 60f, false);
+        }
+
+        static Combatant Hero(string title)
+        {
+            return BattleGame.Instance.Combatants.Single(x => x.Faction == Faction.Player && x.Title == title);
+        }
+
+        static List<Combatant> Enemies()
+        {
+            return BattleGame.Instance.GetEnemies(Faction.Player);
+        }
+
+        static int Health(Combatant combatant)
+        {
+            return combatant.GetComponent<HealthComponent>().CurrentHealth;
+        }
+
+        static bool ReadyToPlay(Combatant hero)
+        {
+            return BattleGame.Instance != null && BattleGame.Instance.IsCombatantReadyToPlayCard(hero) && hero.CardUI.IsInState(CombatantCardUI.State.Showing);
+        }
+    }
+}
