@@ -57,6 +57,38 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AHeroFallingLosesTheDungeonWhichCostsItsStaminaAndIsNotBooked()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Server(game, s => { s["completedDungeons"] = new JArray("dungeon_meadow_1"); s["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 1 }; });
+                Enter(game, "dungeon_meadow_2");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Assert.Equal(new[] { "MONSTER_OGRE", "MONSTER_SHAMAN" }, Enemies().Select(x => x.Title));
+
+                while (!BattleGame.Instance.completionUI.gameObject.activeInHierarchy)
+                {
+                    Assert.True(Fight(() => ReadyToPlay(knight) || BattleGame.Instance.completionUI.gameObject.activeInHierarchy));
+                    if (ReadyToPlay(knight))
+                    {
+                        Play(knight, "CARD_KNIGHT_STRIKE", Enemies().First(x => x.Title == "MONSTER_OGRE"));
+                    }
+                }
+                Assert.Equal(0, Health(knight));
+                Assert.True(Enemies().Exists(x => Health(x) > 0));
+                Assert.False(DungeonFlow.Instance.Success);
+                Continue(game);
+
+                Assert.False(Session.Instance.Player.HasCompletedDungeon(DungeonManager.Instance.dungeonSequences[0].dungeons[1]));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(15, (int)game.Server.PlayerState["stamina"]);
+                    Assert.DoesNotContain("dungeon_meadow_2", game.Server.PlayerState["completedDungeons"].Values<string>());
+                }
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
@@ -97,6 +129,15 @@ namespace Game.Tests
             game.RunUntil(() => false, 1.5f);
             BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
             Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
+        }
+
+        /// <summary>The server's data for the player, before the game logs in.</summary>
+        static void Server(GameHost game, Action<JObject> change)
+        {
+            lock (game.Server.SyncRoot)
+            {
+                change(game.Server.PlayerState);
+            }
         }
 
         // ---- what the battle shows ----
