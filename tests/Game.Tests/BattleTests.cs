@@ -89,6 +89,36 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AThreeStarDungeonIsFoughtByTheAIToItsEndWithItsSettingsKept()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Server(game, s => s["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 7 });
+                Enter(game, "dungeon_meadow_1");
+                Combatant knight = Hero("HERO_KNIGHT");
+                CombatantAI ai = knight.GetComponent<CombatantAI>();
+                Assert.NotNull(ai);
+                Assert.Null(knight.CardUI);
+                CardUI hands = BattleGame.Instance.CardUI;
+                Assert.True(Fight(() => hands.AIControls.activeSelf));
+
+                // The player keeps the trait for later and makes the AI bolder.
+                hands.AutoUseTrait.isOn = false;
+                hands.AgressionSlider.value = 0.5f;
+                Assert.False(ai.AutoUseTrait);
+                Assert.Equal(0.5f, ai.AggressionModifier);
+                Assert.Equal(0, PlayerPrefs.GetInt("AutoUseTraitCampaign0", 1));
+                Assert.Equal(0.5f, PlayerPrefs.GetFloat("AggressionModifierCampaign0"));
+
+                Assert.True(Fight(() => BattleGame.Instance.completionUI.gameObject.activeInHierarchy, 120f));
+                Assert.True(DungeonFlow.Instance.Success);
+                Assert.Equal(1, DungeonFlow.Instance.CurrentRoomNumber);
+                Assert.True(Enemies().TrueForAll(x => Health(x) == 0));
+                Continue(game);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
