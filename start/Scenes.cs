@@ -169,6 +169,7 @@ namespace Start
         /// <summary>The prefabs every screen shares: cards, rewards, details windows.</summary>
         static void GlobalPrefabs(Globals globals)
         {
+            globals.uiDesaturationMaterial = new Material(Shader.Find("UI/Desaturate")) { name = "UIDesaturation" };
             globals.cardPrefab = Layout.Prefab("Card", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
             globals.cardPrefab.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
             globals.wildcardPrefab = Layout.Prefab("Wildcard", typeof(Button), typeof(WildcardButton));

@@ -119,6 +119,51 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AHeroesTraitChargesFromTheFightAndItsLimitBreakPlaysAfterTheHeroesSwitch()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Server(game, TwoHeroesWithTraits);
+                Enter(game, "dungeon_meadow_1");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Combatant mage = Hero("HERO_MAGE");
+                Assert.True(Fight(() => ReadyToPlay(knight)));
+
+                // The mage plays first once the heroes switch.
+                BattleGame.Instance.CardUI.SwitchHeroButton.onClick.Invoke();
+                Assert.True(Fight(() => ReadyToPlay(mage)));
+                Assert.False(BattleGame.Instance.IsCombatantReadyToPlayCard(knight));
+                Play(mage, "CARD_MAGE_WARD", knight);
+
+                // The knight's trait fills from the damage it deals and takes.
+                Image fill = knight.CardUI.LimitBreakChargeFill;
+                while (fill.fillAmount < 1f)
+                {
+                    Assert.True(Fight(() => ReadyToPlay(knight) || ReadyToPlay(mage)));
+                    if (ReadyToPlay(mage))
+                    {
+                        Play(mage, "CARD_MAGE_WARD", knight);
+                    }
+                    else
+                    {
+                        Play(knight, "CARD_KNIGHT_STRIKE", Enemies().First(x => Health(x) > 0));
+                        Assert.True(Fight(() => !knight.CardInPlay));
+                    }
+                }
+                Assert.Equal(1, DungeonFlow.Instance.CurrentRoomNumber);
+                List<Combatant> goblins = Enemies().FindAll(x => Health(x) > 0);
+                Assert.True(Fight(() => ReadyToPlay(knight)));
+                knight.CardUI.DoLimitBreak();
+                Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
+                Assert.True(Fight(() => goblins.TrueForAll(x => Health(x) == 0)));
+                Assert.Equal("Hero trait!", BattleGame.Instance.LimitBreakAnnounce.Title.text);
+                Assert.Equal("Fury", BattleGame.Instance.LimitBreakAnnounce.ItemDesc.text);
+                Assert.True(Fight(() => BattleGame.Instance.completionUI.gameObject.activeInHierarchy));
+                Assert.True(DungeonFlow.Instance.Success);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
@@ -159,6 +204,23 @@ namespace Game.Tests
             game.RunUntil(() => false, 1.5f);
             BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
             Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
+        }
+
+        /// <summary>The mage joins the knight (with its cards and its place in the team), and both heroes' traits are open.</summary>
+        static void TwoHeroesWithTraits(JObject state)
+        {
+            JArray cards = (JArray)state["cards"];
+            foreach (string[] card in new[] { new[] { "c4", "card_mage_bolt" }, new[] { "c5", "card_mage_ward" }, new[] { "c6", "card_mage_frost" } })
+            {
+                JObject copy = (JObject)cards[0].DeepClone();
+                copy["id"] = card[0];
+                copy["configId"] = card[1];
+                cards.Add(copy);
+            }
+            JArray heroes = (JArray)state["archetypes"];
+            heroes[0]["abilityLevels"] = new JObject { ["ability_knight_trait"] = 0 };
+            heroes.Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject { ["ability_mage_trait"] = 0 }, ["deck"] = new JArray("c4", "c5", "c6") });
+            state["teamOrders"]["Campaign"] = new JArray("hero_knight", "hero_mage");
         }
 
         /// <summary>The server's data for the player, before the game logs in.</summary>
