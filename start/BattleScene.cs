@@ -158,6 +158,17 @@ namespace Start
             return prefab;
         }
 
+        /// <summary>The info box of a card or combatant in battle: its title and a row (icon and text) per value.</summary>
+        internal static GameObject InfoBoxPrefab()
+        {
+            GameObject prefab = Prefab("CharacterInfo", typeof(InfoBoxUI));
+            InfoBoxUI info = prefab.GetComponent<InfoBoxUI>();
+            info.boxContainer.AddComponent<CanvasGroup>();
+            Add<Image>(info.InfoBoxStatusItemPrefab, "Icon");
+            Add<TMPro.TextMeshProUGUI>(info.InfoBoxStatusItemPrefab, "Text");
+            return prefab;
+        }
+
         /// <summary>The panel over a combatant: a tap target the size of the combatant, with its health and what it plays.</summary>
         static GameObject CombatantUIPrefab()
         {

@@ -184,7 +184,7 @@ namespace Start
             globals.feederCardRewardUIPrefab = Layout.Prefab("FeederCardReward", typeof(RewardUI));
             Layout.Add<FeederCardButton>(globals.feederCardRewardUIPrefab, "FeederCard").gameObject.AddComponent<Button>();
             globals.specialOfferRewardsUIPrefab = Layout.Prefab("RewardsReceived", typeof(RewardsReceivedUI));
-            globals.characterInfoUIPrefab = Layout.Prefab("CharacterInfo", typeof(InfoBoxUI));
+            globals.characterInfoUIPrefab = BattleScene.InfoBoxPrefab();
             globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
             globals.ratingPromptPrefab = Layout.Prefab("RatingPrompt", typeof(RatingPrompt));
             globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));

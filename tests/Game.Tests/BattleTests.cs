@@ -164,6 +164,57 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void ATappedCardShowsItsValuesInItsInfoBox()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Enter(game, "dungeon_meadow_1");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Assert.True(Fight(() => ReadyToPlay(knight) && Card(knight, "CARD_KNIGHT_STRIKE").GetComponent<Button>().interactable));
+                CardButtonMovement strike = Card(knight, "CARD_KNIGHT_STRIKE").GetComponent<CardButtonMovement>();
+                PointerEventData tap = new PointerEventData(EventSystem.current) { position = strike.transform.position };
+                strike.OnPointerDown(tap);
+                strike.OnPointerUp(tap);
+
+                InfoBoxUI info = InfoBoxUI.Instance;
+                Assert.Equal("CARD_KNIGHT_STRIKE", info.InfoCard.Title);
+                Assert.Equal("Strike (Level 1/10)", info.title.text);
+                Assert.Contains("Deals 30 damage to one enemy", info.infoItems.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(x => x.text));
+                Assert.False(info.ShouldPauseGame());
+            }
+        }
+
+        [Fact]
+        public void QuittingFromThePausePanelPaysTheStaminaReportsTheQuitAndOpensTheMap()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Enter(game, "dungeon_meadow_1");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Play(knight, "CARD_KNIGHT_STRIKE", Enemies().Single());
+
+                Settings pause = UnityEngine.Object.FindObjectOfType<Settings>();
+                pause.transform.parent.Find("PauseButton").GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.Equal("Active", pause.SM.CurrentState);
+                Assert.Equal(0f, Time.timeScale);
+                Assert.True(pause.quitDungeon.interactable);
+                pause.quitDungeon.onClick.Invoke();
+
+                Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
+                Assert.Equal("Inactive", DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState);
+                Assert.Equal(1f, Time.timeScale);
+                Assert.Contains(KongregateAPI.GetAPI().Analytics.Events, x => x.Key == "quit_battle");
+                Assert.True(game.RunUntil(() => Session.Instance.Player.Stamina == 15, 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(15, (int)game.Server.PlayerState["stamina"]);
+                    Assert.Null(game.Server.PlayerState["completedDungeons"]);
+                }
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
