@@ -101,6 +101,7 @@ namespace Start
                 .Select(i => Prefab("TargetGroup" + (Card.ECardType)i, typeof(ParticleSystem), typeof(ParticleSystemAutoDestroy))).ToArray();
             game.FloatyTextPrefabs = new[] { FloatyTextPrefab("Generic"), FloatyTextPrefab("Weakness"), FloatyTextPrefab("FlurryMiss"), FloatyTextPrefab("Gold") };
             PausePanel(canvasObject);
+            ActionDebugger(canvasObject);
 
             Fill(eventSystem, cameraObject, canvasObject, gameObject);
             // The canvas shows once the level loader has connected the battle to its scenes.
@@ -204,6 +205,25 @@ namespace Start
             settings.quitDungeon.onClick.AddListener(settings.QuitDungeon);
             settings.resume.onClick.AddListener(() => settings.SM.SendEvent("Deactivate"));
             Child(canvas, "PauseButton").AddComponent<Button>().onClick.AddListener(() => settings.SM.SendEvent("Activate"));
+        }
+
+        /// <summary>
+        /// The developers' action debugger, switched off: switched on (with the battle's
+        /// DebugActions), it gives each combatant a panel listing its cards and the heroes or
+        /// monsters it could become, and plays the picked card's actions on demand.
+        /// </summary>
+        static void ActionDebugger(GameObject canvas)
+        {
+            ActionDebugger debugger = Add<ActionDebugger>(canvas, "ActionDebugger");
+            debugger.gameObject.SetActive(false);
+            debugger.CharacterPanelContainer = Child(debugger.gameObject, "Panels").transform;
+            debugger.CharacterPanelPrefab = Prefab("ActionDebuggerCharacter", typeof(ActionDebuggerCharacter));
+            ActionDebuggerCharacter panel = debugger.CharacterPanelPrefab.GetComponent<ActionDebuggerCharacter>();
+            panel.CardListItemPrefab = Prefab("ActionDebuggerCard", typeof(Button), typeof(ActionDebuggerCard));
+            panel.CombatantListItemPrefab = Prefab("ActionDebuggerCombatant", typeof(Button), typeof(LayoutElement), typeof(CanvasGroup), typeof(ActionDebuggerCharacterListItem));
+            // The monsters it offers: every combatant no hero is.
+            HashSet<Combatant> heroes = new HashSet<Combatant>(ArchetypeManager.Instance.archetypes.Select(x => x.combatantPrefab));
+            debugger.allEnemies = ConfigResourceManager.Instance.resources.OfType<Combatant>().Where(x => !heroes.Contains(x)).ToList();
         }
 
         /// <summary>

@@ -215,6 +215,39 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void TheActionDebuggerListsTheCombatantsAndPlaysAPickedCardsActions()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Server(game, TwoHeroesWithTraits);
+                Enter(game, "dungeon_meadow_1");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Combatant goblin = Enemies().Single();
+
+                // A developer switches the debugger on.
+                GameFlow.Instance.DebugActions = true;
+                ActionDebugger debugger = BattleGame.Instance.MainCanvas.GetComponentInChildren<ActionDebugger>(true);
+                debugger.gameObject.SetActive(true);
+                Assert.True(Fight(() => debugger.CharacterPanelContainer.childCount == 3));
+                ActionDebuggerCharacter[] panels = debugger.CharacterPanelContainer.GetComponentsInChildren<ActionDebuggerCharacter>();
+                Assert.Equal(new[] { "combatant_knight(Clone)", "combatant_mage(Clone)", "combatant_goblin(Clone)" }, panels.Select(x => x.CharacterName.text));
+                Assert.Equal(new[] { "Fury" }, panels[0].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
+                Assert.Equal(new[] { "Stab" }, panels[2].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
+                Assert.Equal(2, panels[0].CombatantList.childCount);
+                Assert.Same(knight, ActionDebugger.SelectedCombatant);
+
+                // The knight's trait card is picked in its panel and played on demand.
+                panels[0].CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
+                Assert.Equal("Fury", panels[0].CardName.text);
+                panels[0].CreateCardInstance();
+                panels[0].DoCardAction();
+                Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
+                Assert.True(Fight(() => Health(goblin) == 0));
+                Assert.True(Fight(() => knight.Performer.HasFinishedCurrentAction() && knight.CardInPlay == null));
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
