@@ -83,9 +83,13 @@ public class Performer : AnimationStateManager
 
 	private List<Performer> CurrentTargets = new List<Performer>();
 
-	private bool attackStarted;
+	/// <summary>Who the current action is aimed at now (it may have changed since it began).</summary>
+	private List<Performer> Targets
+	{
+		get { return CurrentAction && CurrentAction.TargetList != null ? CurrentAction.TargetList : CurrentTargets; }
+	}
 
-	private bool participantsHidden;
+	private bool attackStarted;
 
 	private ActionBase transformAction;
 
@@ -327,7 +331,6 @@ public class Performer : AnimationStateManager
 		CurrentAction = action;
 		CurrentTargets = targets != null ? new List<Performer>(targets) : new List<Performer>();
 		attackStarted = false;
-		participantsHidden = false;
 
 		DrawWeaponsFor(action);
 		action.Init(this, CurrentTargets);
@@ -369,7 +372,6 @@ public class Performer : AnimationStateManager
 
 		CurrentTargets.Clear();
 		attackStarted = false;
-		participantsHidden = false;
 		ReturnToIdle(blend_time);
 	}
 
@@ -418,7 +420,7 @@ public class Performer : AnimationStateManager
 		if (name == "HitReact")
 		{
 			// The attack landed: its targets react, unless they dodged.
-			foreach (Performer target in CurrentTargets)
+			foreach (Performer target in Targets)
 			{
 				if (target && target != this && !(target.Combatant && target.Combatant.Dodging))
 				{
@@ -465,8 +467,7 @@ public class Performer : AnimationStateManager
 		if (intro)
 		{
 			attackStarted = false;
-			participantsHidden = false;
-			CurrentAction = intro;
+				CurrentAction = intro;
 			CurrentTargets = new List<Performer>();
 			intro.Init(this, CurrentTargets);
 		}
@@ -682,15 +683,12 @@ public class Performer : AnimationStateManager
 		switch (CurrentAction.CurrentState)
 		{
 			case ActionBase.State.WaitForParticipants:
-				// The panels over everyone taking part get out of the way first.
-				if (!participantsHidden)
+				// The panels over everyone taking part get out of the way first; the action's
+				// targets may change while it waits (a taunt draws it to another target).
+				HideUI(this);
+				foreach (Performer target in Targets)
 				{
-					participantsHidden = true;
-					HideUI(this);
-					foreach (Performer target in CurrentTargets)
-					{
-						HideUI(target);
-					}
+					HideUI(target);
 				}
 				break;
 			case ActionBase.State.PerformingAction:
@@ -720,7 +718,7 @@ public class Performer : AnimationStateManager
 	/// <summary>Plays the attack (or the blocked attack when every target is shielded).</summary>
 	private void StartAttack()
 	{
-		bool blocked = CurrentAction.CanBeBlocked && CurrentTargets.Count > 0 && CurrentTargets.TrueForAll(x => x == null || x.HasShieldEffect);
+		bool blocked = CurrentAction.CanBeBlocked && Targets.Count > 0 && Targets.TrueForAll(x => x == null || x.HasShieldEffect);
 		SetTrigger(blocked ? PerformerAnims.NAME_PARAM_BLOCKED_ATTACK : PerformerAnims.NAME_PARAM_ATTACK);
 	}
 
@@ -741,7 +739,6 @@ public class Performer : AnimationStateManager
 	private void FinishAction()
 	{
 		attackStarted = false;
-		participantsHidden = false;
 		if (ActiveWeapon && ActiveWeapon.WeaponType != WeaponClass.ThrowLight)
 		{
 			ActiveWeapon.Sheathe();

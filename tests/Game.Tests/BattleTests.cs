@@ -53,7 +53,7 @@ namespace Game.Tests
                     Assert.Contains("dungeon_meadow_1", game.Server.PlayerState["completedDungeons"].Values<string>());
                     Assert.Equal(15, (int)game.Server.PlayerState["stamina"]);
                 }
-                Assert.Empty(game.Errors.Where(x => !x.Contains("BossLairManager.OnDestroy")));
+                Assert.Empty(game.Errors);
             }
         }
 
@@ -65,7 +65,7 @@ namespace Game.Tests
                 Server(game, s => { s["completedDungeons"] = new JArray("dungeon_meadow_1"); s["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 1 }; });
                 Enter(game, "dungeon_meadow_2");
                 Combatant knight = Hero("HERO_KNIGHT");
-                Assert.Equal(new[] { "MONSTER_OGRE", "MONSTER_SHAMAN" }, Enemies().Select(x => x.Title));
+                Assert.Equal(new[] { "MONSTER_OGRE" }, Enemies().Select(x => x.Title));
 
                 while (!BattleGame.Instance.completionUI.gameObject.activeInHierarchy)
                 {
@@ -245,6 +245,72 @@ namespace Game.Tests
                 Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
                 Assert.True(Fight(() => Health(goblin) == 0));
                 Assert.True(Fight(() => knight.Performer.HasFinishedCurrentAction() && knight.CardInPlay == null));
+            }
+        }
+
+        /// <summary>
+        /// The rules the battle rests on, in one fight of both heroes against the ogre (the
+        /// knight's guard draws its blows): a shield takes damage before health, a heal stops at
+        /// full health, a slow card acts once its notches have passed, and a fallen hero takes no
+        /// turns until a resurrection brings it back.
+        /// </summary>
+        [Fact]
+        public void ShieldsHealsChargesDeathsAndResurrectionsFollowTheCardsValues()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Server(game, s => { TwoHeroesWithTraits(s); s["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 1 }; });
+                Enter(game, "dungeon_meadow_2");
+                Combatant knight = Hero("HERO_KNIGHT");
+                Combatant mage = Hero("HERO_MAGE");
+                Combatant ogre = Enemies().Single();
+                int ogre_health = Health(ogre);
+
+                Play(knight, "CARD_KNIGHT_GUARD", knight);
+                Play(mage, "CARD_MAGE_WARD", knight);
+                Assert.True(Fight(() => knight.CurrentShield != null && mage.CardInPlay == null));
+                Assert.Equal(40, knight.CurrentShield.CurrentHealth);
+                Assert.Equal(100, Health(knight));
+
+                // The bolt is slow: it acts three notches after it is played.
+                Play(knight, "CARD_KNIGHT_GUARD", knight);
+                Play(mage, "CARD_MAGE_BOLT", ogre);
+                int played = DungeonFlow.Instance.CurrentTurn;
+                Assert.True(Fight(() => Health(knight) < 100));
+                Assert.Equal(80, Health(knight));
+                Assert.Null(knight.CurrentShield);
+                while (Health(ogre) == ogre_health)
+                {
+                    Assert.True(Fight(() => ReadyToPlay(knight) || Health(ogre) < ogre_health));
+                    if (Health(ogre) == ogre_health)
+                    {
+                        Play(knight, "CARD_KNIGHT_GUARD", knight);
+                    }
+                }
+                Assert.Equal(ogre_health - 45, Health(ogre));
+                Assert.Equal(played + 3, DungeonFlow.Instance.CurrentTurn);
+
+                // The knight guards on until it falls; the mage tends itself.
+                while (Health(knight) > 0)
+                {
+                    Assert.True(Fight(() => ReadyToPlay(knight) || ReadyToPlay(mage) || Health(knight) == 0));
+                    if (ReadyToPlay(knight))
+                    {
+                        Play(knight, "CARD_KNIGHT_GUARD", knight);
+                    }
+                    else if (ReadyToPlay(mage))
+                    {
+                        Play(mage, "CARD_MAGE_WARD", mage);
+                    }
+                }
+                Assert.False(Fight(() => BattleGame.Instance.IsCombatantReadyToPlayCard(knight) || knight.CardInPlay != null, 5f));
+
+                Assert.True(Fight(() => ReadyToPlay(mage) && mage.CardUI.LimitBreakChargeFill.fillAmount >= 1f));
+                mage.CardUI.DoLimitBreak();
+                Assert.Equal("CARD_MAGE_REVIVE", mage.CardInPlay.Title);
+                Assert.True(Fight(() => Health(knight) > 0));
+                Assert.Equal(50, Health(knight));
+                Assert.True(Fight(() => ReadyToPlay(knight)));
             }
         }
 
