@@ -467,7 +467,7 @@ public class Performer : AnimationStateManager
 		if (intro)
 		{
 			attackStarted = false;
-				CurrentAction = intro;
+			CurrentAction = intro;
 			CurrentTargets = new List<Performer>();
 			intro.Init(this, CurrentTargets);
 		}

@@ -23,8 +23,7 @@ namespace Start
 {
     public static class BattleScene
     {
-        /// <summary>The bundle of the combatants' bodies, and the one body every combatant's data names.</summary>
-        public const string CombatantsBundle = "combatants";
+        /// <summary>The body every combatant's data names (in the "combatants" bundle).</summary>
         public const string PerformerAsset = "Performer";
 
         /// <summary>The battle scene, each dungeon scene that data/ names, and the combatants' bodies.</summary>
@@ -99,7 +98,6 @@ namespace Start
             game.TargetingLinePrefab = Prefab("TargetingLine", typeof(TargetingLine));
             game.TargetGroupPrefabs = Enumerable.Range(0, (int)Card.ECardType.NumCardTypes)
                 .Select(i => Prefab("TargetGroup" + (Card.ECardType)i, typeof(ParticleSystem), typeof(ParticleSystemAutoDestroy))).ToArray();
-            game.FloatyTextPrefabs = new[] { FloatyTextPrefab("Generic"), FloatyTextPrefab("Weakness"), FloatyTextPrefab("FlurryMiss"), FloatyTextPrefab("Gold") };
             PausePanel(canvasObject);
             ActionDebugger(canvasObject);
 
@@ -185,12 +183,6 @@ namespace Start
             return prefab;
         }
 
-        static GameObject FloatyTextPrefab(string name)
-        {
-            GameObject prefab = Prefab("FloatyText" + name, typeof(Text));
-            return prefab;
-        }
-
         /// <summary>
         /// The pause panel: the settings screen of the battle, opened by the pause button, whose quit
         /// button (which the scene wires to the settings' quit) ends the dungeon.
@@ -233,7 +225,7 @@ namespace Start
         static void BuildArena(string name)
         {
             GameObject root = new GameObject(name);
-            GameObject centre = Child(root, "CentreMarker");
+            Child(root, "CentreMarker");
             for (int i = 0; i < 3; i++)
             {
                 Slot(root, "Player" + (i + 1), new Vector3(-4f - 2f * i, 0f, 2f * i - 2f));
@@ -256,8 +248,8 @@ namespace Start
 
         /// <summary>
         /// A combatant's body: the parent the Game puts in a slot, holding the model with its
-        /// animator and Performer, and the points things attach to (the root, hip, head and the
-        /// point over the head where its panel and numbers go).
+        /// animator and Performer, and the points things attach to (the hip, the head and the point
+        /// over the head where its panel and numbers go; the model itself is its root).
         /// </summary>
         static GameObject PerformerPrefab()
         {
