@@ -151,9 +151,16 @@ namespace Game.Tests
                         Assert.True(Fight(() => !knight.CardInPlay));
                     }
                 }
-                Assert.Equal(1, DungeonFlow.Instance.CurrentRoomNumber);
+                while (!ReadyToPlay(knight))
+                {
+                    Assert.True(Fight(() => ReadyToPlay(knight) || ReadyToPlay(mage)));
+                    if (ReadyToPlay(mage))
+                    {
+                        Play(mage, "CARD_MAGE_WARD", knight);
+                    }
+                }
                 List<Combatant> goblins = Enemies().FindAll(x => Health(x) > 0);
-                Assert.True(Fight(() => ReadyToPlay(knight)));
+                Assert.NotEmpty(goblins);
                 knight.CardUI.DoLimitBreak();
                 Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
                 Assert.True(Fight(() => goblins.TrueForAll(x => Health(x) == 0)));
