@@ -6,9 +6,7 @@ using UnityEngine;
 /// <summary>
 /// The visible body of a combatant: its animated model in a battle slot, its weapons, and the
 /// action (the card's animation and effects) it is playing. Animation events on the model's clips
-/// arrive through DoEvent and are passed on to the current action. A state without a clip has
-/// nothing to play: it counts as over at once, and an attack without a clip raises the action's
-/// events itself, so a battle plays out even without animations.
+/// arrive through DoEvent and are passed on to the current action.
 /// </summary>
 public class Performer : AnimationStateManager
 {
@@ -85,9 +83,13 @@ public class Performer : AnimationStateManager
 
 	private List<Performer> CurrentTargets = new List<Performer>();
 
-	private bool attackStarted;
+	/// <summary>Who the current action is aimed at now (it may have changed since it began).</summary>
+	private List<Performer> Targets
+	{
+		get { return CurrentAction && CurrentAction.TargetList != null ? CurrentAction.TargetList : CurrentTargets; }
+	}
 
-	private bool participantsHidden;
+	private bool attackStarted;
 
 	private ActionBase transformAction;
 
@@ -329,7 +331,6 @@ public class Performer : AnimationStateManager
 		CurrentAction = action;
 		CurrentTargets = targets != null ? new List<Performer>(targets) : new List<Performer>();
 		attackStarted = false;
-		participantsHidden = false;
 
 		DrawWeaponsFor(action);
 		action.Init(this, CurrentTargets);
@@ -371,7 +372,6 @@ public class Performer : AnimationStateManager
 
 		CurrentTargets.Clear();
 		attackStarted = false;
-		participantsHidden = false;
 		ReturnToIdle(blend_time);
 	}
 
@@ -420,7 +420,7 @@ public class Performer : AnimationStateManager
 		if (name == "HitReact")
 		{
 			// The attack landed: its targets react, unless they dodged.
-			foreach (Performer target in CurrentTargets)
+			foreach (Performer target in Targets)
 			{
 				if (target && target != this && !(target.Combatant && target.Combatant.Dodging))
 				{
@@ -467,7 +467,6 @@ public class Performer : AnimationStateManager
 		if (intro)
 		{
 			attackStarted = false;
-			participantsHidden = false;
 			CurrentAction = intro;
 			CurrentTargets = new List<Performer>();
 			intro.Init(this, CurrentTargets);
@@ -535,7 +534,7 @@ public class Performer : AnimationStateManager
 		return hit_state == PerformerAnims.HASH_STATE_HIT_REACT || hit_state == PerformerAnims.HASH_STATE_HIT_BREAK_SHIELD;
 	}
 
-	/// <summary>Dead and done dying: the death animation has played out (or the combatant has no health left and no animation to play).</summary>
+	/// <summary>Dead and done dying: the death animation has played out (without an animator, dead).</summary>
 	public bool IsFullyDead()
 	{
 		HealthComponent health = Combatant ? Combatant.GetComponent<HealthComponent>() : null;
@@ -544,13 +543,10 @@ public class Performer : AnimationStateManager
 		if (Animator)
 		{
 			AnimatorStateInfo info = Animator.GetCurrentAnimatorStateInfo(PerformerHitReactLayer);
-			if (info.fullPathHash == PerformerAnims.HASH_STATE_HIT_DEATH)
-			{
-				return info.normalizedTime >= 1f || !HasClip(PerformerHitReactLayer);
-			}
+			return dead && info.fullPathHash == PerformerAnims.HASH_STATE_HIT_DEATH && info.normalizedTime >= 1f;
 		}
 
-		return dead && (Animator == null || !HasClip(PerformerHitReactLayer));
+		return dead;
 	}
 
 	/// <summary>Plays the death animation.</summary>
@@ -643,11 +639,6 @@ public class Performer : AnimationStateManager
 		}
 	}
 
-	private bool HasClip(int layer)
-	{
-		return Animator && Animator.GetCurrentAnimatorClipInfo(layer).Length > 0;
-	}
-
 	private void ReturnToIdle(float blend_time)
 	{
 		if (Animator)
@@ -677,12 +668,6 @@ public class Performer : AnimationStateManager
 		if (Animator)
 		{
 			base.Update();
-
-			// A state with no clip has nothing to play, so it is over at once.
-			if (CurrentAnimationStateID != DefaultStateID && !HasClip(DefaultLayer))
-			{
-				Animator.Play(DefaultStateID, DefaultLayer, 0f);
-			}
 		}
 
 		UpdateAction();
@@ -698,15 +683,12 @@ public class Performer : AnimationStateManager
 		switch (CurrentAction.CurrentState)
 		{
 			case ActionBase.State.WaitForParticipants:
-				// The panels over everyone taking part get out of the way first.
-				if (!participantsHidden)
+				// The panels over everyone taking part get out of the way first; the action's
+				// targets may change while it waits (a taunt draws it to another target).
+				HideUI(this);
+				foreach (Performer target in Targets)
 				{
-					participantsHidden = true;
-					HideUI(this);
-					foreach (Performer target in CurrentTargets)
-					{
-						HideUI(target);
-					}
+					HideUI(target);
 				}
 				break;
 			case ActionBase.State.PerformingAction:
@@ -733,28 +715,11 @@ public class Performer : AnimationStateManager
 		}
 	}
 
-	/// <summary>
-	/// Plays the attack (or the blocked attack when every target is shielded). Without an attack
-	/// clip there are no animation events, so the action's events are raised here in their place.
-	/// </summary>
+	/// <summary>Plays the attack (or the blocked attack when every target is shielded).</summary>
 	private void StartAttack()
 	{
-		bool blocked = CurrentAction.CanBeBlocked && CurrentTargets.Count > 0 && CurrentTargets.TrueForAll(x => x == null || x.HasShieldEffect);
+		bool blocked = CurrentAction.CanBeBlocked && Targets.Count > 0 && Targets.TrueForAll(x => x == null || x.HasShieldEffect);
 		SetTrigger(blocked ? PerformerAnims.NAME_PARAM_BLOCKED_ATTACK : PerformerAnims.NAME_PARAM_ATTACK);
-
-		if (!HasClip(DefaultLayer))
-		{
-			DoEvent("PerformAction");
-			foreach (string custom_event in new List<string>(CurrentAction.CustomEvents.Keys))
-			{
-				if (custom_event != "PerformAction")
-				{
-					DoEvent(custom_event);
-				}
-			}
-			DoEvent("ReleaseProjectile");
-			DoEvent("HitReact");
-		}
 	}
 
 	private static void HideUI(Performer performer)
@@ -774,7 +739,6 @@ public class Performer : AnimationStateManager
 	private void FinishAction()
 	{
 		attackStarted = false;
-		participantsHidden = false;
 		if (ActiveWeapon && ActiveWeapon.WeaponType != WeaponClass.ThrowLight)
 		{
 			ActiveWeapon.Sheathe();

@@ -31,6 +31,7 @@ namespace Start
             SceneManager.RegisterScene("eventsystem", () => new GameObject("EventSystem").AddComponent<EventSystem>());
             SceneManager.RegisterScene("map", MapScene.Build);
             MapScene.RegisterPrefabs();
+            BattleScene.Register(dataDir);
         }
 
         /// <summary>The first scene: the level loader with its loading screen, which loads "startup".</summary>
@@ -109,7 +110,7 @@ namespace Start
             LoadConfigResources(resources);
 
             // The game's persistent managers, which the map and the battles use.
-            GlobalPrefabs(Manager<Globals>("Globals"));
+            GlobalPrefabs(PrefabValues(Manager<Globals>("Globals")));
             Manager<DungeonFlow>("DungeonFlow");
             PrefabValues(Manager<DungeonManager>("DungeonManager"));
             Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
@@ -163,12 +164,13 @@ namespace Start
         /// <summary>The prefabs every screen shares: cards, rewards, details windows.</summary>
         static void GlobalPrefabs(Globals globals)
         {
+            globals.uiDesaturationMaterial = new Material(Shader.Find("UI/Desaturate")) { name = "UIDesaturation" };
             globals.cardPrefab = Layout.Prefab("Card", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
             globals.cardPrefab.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
             globals.wildcardPrefab = Layout.Prefab("Wildcard", typeof(Button), typeof(WildcardButton));
             globals.feederCardPrefab = Layout.Prefab("FeederCard", typeof(Button), typeof(FeederCardButton));
             SettingsScreens.GlobalPrefabs(globals);
-            globals.characterInfoUIPrefab = Layout.Prefab("CharacterInfo", typeof(InfoBoxUI));
+            globals.characterInfoUIPrefab = BattleScene.InfoBoxPrefab();
             globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
             globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
             globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
@@ -318,8 +320,8 @@ namespace Start
 
         /// <summary>
         /// A config resource's prefab from its file, with the other components its "_with" lists
-        /// (each with its id and config); its loads are added to loads. The resources come first
-        /// in the returned list.
+        /// (each with its id and config, on the prefab or a child of it, with its serialized
+        /// "values"); its loads are added to loads. The resources come first in the returned list.
         /// </summary>
         static List<MonoBehaviour> ConfigPrefab(Type type, string file, List<Action> loads)
         {
@@ -334,18 +336,30 @@ namespace Start
             {
                 SetReference(type.GetField(art.Name).GetValue(resource), (string)art.Value["assetBundleName"], (string)art.Value["name"], (string)art.Value["guid"]);
             }
-            JArray with = json["_with"] as JArray;
-            foreach (JObject part in with ?? new JArray())
+            List<Action> values = new List<Action>();
+            foreach (JObject part in (json["_with"] as JArray) ?? new JArray())
             {
-                Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
+                // A part may stand on a child object of the prefab ("child": its path).
+                GameObject holder = part["child"] == null ? go : BattleScene.ChildAt(go, (string)part["child"]);
+                Component component = holder.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
                 if (part["id"] != null)
                 {
                     SetConfigId(component, (string)part["id"]);
                     resources.Add((MonoBehaviour)component);
                     loads.Add(() => ((IConfigResource)component).LoadConfig(part["config"].ToObject(ConfigType(component, (string)part["config"]["configType"]))));
                 }
+                if (part["values"] is JObject partValues)
+                {
+                    values.Add(() => BattleScene.SetValues(component, go, partValues));
+                }
             }
             loads.Add(() => LoadConfig((IConfigResource)resource, file));
+            // The prefab's own serialized values ("_values", "values" of a part) come after the configs.
+            if (json["_values"] is JObject rootValues)
+            {
+                loads.Add(() => BattleScene.SetValues(resource, go, rootValues));
+            }
+            loads.AddRange(values);
             return resources;
         }
 

@@ -110,6 +110,7 @@ namespace GameServer
             RegisterPulls();
             RegisterSettings();
             RegisterShop();
+            RegisterBattle();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
