@@ -126,7 +126,7 @@ public partial class Archetype : TimedResource, IConfigResource
 
         ap.deck = new List<string>();
 
-        foreach (ArchetypeAbility ability in abilities)
+        foreach (ArchetypeAbility ability in Abilities)
         {
             if (ability.Level >= 0)
             {

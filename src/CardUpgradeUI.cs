@@ -182,7 +182,7 @@ public class CardUpgradeUI : MonoBehaviour
 			GameObject go = Instantiate(Singleton<Globals>.Instance.feederCardPrefab);
 			go.transform.SetParent(collection, false);
 			go.GetComponent<FeederCardButton>().Card = feeder;
-			AddToggle(go, () => Toggle(usedFeederCards, feeder_copy));
+			AddToggle(go, in_use => Toggle(usedFeederCards, feeder_copy, in_use));
 		}
 
 		// Spare copies can be fed too; the card itself and cards in a deck cannot.
@@ -198,11 +198,15 @@ public class CardUpgradeUI : MonoBehaviour
 			GameObject go = Instantiate(Singleton<Globals>.Instance.cardPrefab);
 			go.transform.SetParent(collection, false);
 			go.GetComponent<CardButton>().SetCard(spare);
-			AddToggle(go, () => Toggle(usedCards, spare_copy));
+			AddToggle(go, in_use => Toggle(usedCards, spare_copy, in_use));
 		}
 	}
 
-	private void AddToggle(GameObject go, System.Func<bool> toggle)
+	/// <summary>
+	/// The button keeps whether its item is in use: copies of a feeder card are one object, so
+	/// the list alone cannot tell which button put one to use.
+	/// </summary>
+	private void AddToggle(GameObject go, System.Func<bool, bool> toggle)
 	{
 		Button button = go.GetComponent<Button>();
 		if (button == null)
@@ -210,10 +214,11 @@ public class CardUpgradeUI : MonoBehaviour
 			return;
 		}
 
+		bool used = false;
 		button.onClick.RemoveAllListeners();
 		button.onClick.AddListener(() =>
 		{
-			bool used = toggle();
+			used = toggle(used);
 			UIDesaturate desaturate = go.GetComponent<UIDesaturate>();
 			if (desaturate == null)
 			{
@@ -228,9 +233,9 @@ public class CardUpgradeUI : MonoBehaviour
 	/// Puts the item to use, or takes it back; true when it is now in use. Nothing more is taken
 	/// once the card would reach its top level.
 	/// </summary>
-	private bool Toggle<T>(List<T> used, T item)
+	private bool Toggle<T>(List<T> used, T item, bool in_use)
 	{
-		if (used.Contains(item))
+		if (in_use)
 		{
 			used.Remove(item);
 			return false;

@@ -39,13 +39,7 @@ namespace Start
         /// <summary>The screens that the "ui" bundle holds, loaded on demand.</summary>
         public static void RegisterPrefabs()
         {
-            AssetBundles.AssetBundleManager.RegisterPrefab("InventoryUI", () =>
-            {
-                GameObject prefab = Prefab("InventoryUI", typeof(InventoryUI));
-                Machine(prefab, T("Inactive", "Activate", "Active"), T("Active", "Back", "Inactive"));
-                prefab.GetComponent<InventoryUI>().itemPrefab = Prefab("InventoryItem", typeof(Button), typeof(InventoryItemUI));
-                return prefab;
-            });
+            HeroScreens.RegisterPrefabs();
             AssetBundles.AssetBundleManager.RegisterPrefab("PitUI", () =>
             {
                 GameObject prefab = Prefab("PitUI", typeof(PitUI));
@@ -152,45 +146,10 @@ namespace Start
 
             // The game-mode windows: the team window, with the arena's key popup beside it.
             frontEnd.gameModeWindows = Child(parent, "GameModeWindows");
-            frontEnd.teamOrderWindow = Add<TeamOrderWindow>(frontEnd.gameModeWindows, "TeamOrderWindow");
-            frontEnd.teamOrderWindow.CollectionPanel = Child(frontEnd.teamOrderWindow.gameObject, "CollectionPanel");
-            frontEnd.teamOrderWindow.CollectionPanel.AddComponent<UIShowHide>();
-            frontEnd.teamOrderWindow.elementWheel = Child(frontEnd.teamOrderWindow.gameObject, "ElementWheel");
-            frontEnd.teamOrderWindow.elementWheel.AddComponent<UIShowHide>();
+            HeroScreens.TeamWindow(frontEnd);
             Add<BuyMoreKeysUI>(frontEnd.gameModeWindows, "NoMoreKeysPit").gameObject.SetActive(false);
 
-            TavernUI tavern = Add<TavernUI>(parent, "TavernUI",
-                T("Inactive", "HireScreen", "HireScreen"), T("Inactive", "UpgradeScreen", "UpgradeScreen"),
-                T("HireScreen", "HireScreen", "HireScreen"), T("HireScreen", "UpgradeScreen", "UpgradeScreen"),
-                T("UpgradeScreen", "UpgradeScreen", "UpgradeScreen"), T("UpgradeScreen", "HireScreen", "HireScreen"),
-                T("*", "Back", "Inactive"));
-            tavern.backButton = BackButton(tavern.gameObject);
-            tavern.archetypeItemPrefab = HeroItemPrefab();
-            tavern.hireHeroPrefab = TrainPrefab("HireHero");
-            tavern.trainHeroPrefab = TrainPrefab("TrainHero");
-            tavern.abilityElementPrefab = Prefab("AbilityElement", typeof(AbilityUIElement), typeof(UIDesaturate));
-
-            CardManagement cards = Add<CardManagement>(parent, "CardManagement",
-                T("Inactive", "Activate", "ChooseHero"),
-                T("ChooseHero", "Deck", "Deck"), T("ChooseHero", "Collection", "Collection"),
-                T("Deck", "ChooseHero", "ChooseHero"), T("Collection", "ChooseHero", "ChooseHero"),
-                T("ChooseHero", "Details", "CardDetails"), T("Deck", "Details", "CardDetails"), T("Collection", "Details", "CardDetails"),
-                T("CardDetails", "ChooseHero", "ChooseHero"), T("CardDetails", "CloseDetails", "Deck"), T("CardDetails", "Collection", "Collection"),
-                T("CardDetails", "Upgrade", "Upgrade"), T("Upgrade", "Back", "CardDetails"),
-                T("Deck", "Back", "ChooseHero"), T("Collection", "Back", "ChooseHero"), T("ChooseHero", "Back", "Inactive"),
-                T("*", "Quit", "Inactive"));
-            cards.backButton = Add<Button>(cards.gameObject, "BackButton");
-            cards.backButton.onClick.AddListener(cards.Back);
-            cards.storeButton.gameObject.AddComponent<UIDesaturate>();
-            cards.heroPrefab = HeroItemPrefab().GetComponent<HeroCollectionItem>();
-            cards.cardProxyPrefab = Prefab("CardProxy", typeof(CardButtonProxy));
-            cards.cardProxyPrefab.GetComponent<CardButtonProxy>().prefab = Singleton<Globals>.Instance.cardPrefab;
-
-            EvolutionUI evolution = Add<EvolutionUI>(parent, "EvolutionUI",
-                T("Inactive", "Activate", "Active"), T("Active", "CardList", "CardList"), T("Active", "Dupes", "Dupes"),
-                T("CardList", "Details", "Details"), T("Details", "Result", "Results"), T("Details", "Dupes", "Dupes"),
-                T("Results", "Back", "CardList"), T("Details", "Back", "CardList"), T("Dupes", "Back", "Active"),
-                T("CardList", "Back", "Active"), T("Active", "Back", "Inactive"), T("*", "Quit", "Inactive"));
+            HeroScreens.Build(frontEnd, parent);
 
             QuestUI quests = Add<QuestUI>(parent, "QuestUI",
                 T("Inactive", "Activate", "QuestList"), T("Inactive", "ChapterIntro", "ChapterIntro"), T("ChapterIntro", "Activate", "QuestList"),
@@ -250,29 +209,6 @@ namespace Start
                 T("Inactive", "Activate", "Active"), T("Active", "Languages", "Languages"), T("Languages", "Back", "Active"),
                 T("Active", "Deactivate", "Inactive"), T("*", "Quit", "Inactive"));
             Wired(frontEnd.header, "SettingsButton", () => Singleton<Settings>.Instance.SM.SendEvent("Activate"));
-        }
-
-        /// <summary>A hero of a list: its picture, level and alert, tapped as a button.</summary>
-        internal static GameObject HeroItemPrefab()
-        {
-            return Prefab("HeroItem", typeof(Button), typeof(HeroCollectionItem), typeof(UIDesaturate));
-        }
-
-        /// <summary>A hire or train dialog of the tavern, with its hero.</summary>
-        static GameObject TrainPrefab(string name)
-        {
-            GameObject prefab = Prefab(name, typeof(TrainArchetypeDialog));
-            Add<HeroCollectionItem>(prefab, "Hero");
-            return prefab;
-        }
-
-        /// <summary>A screen's back button (the scene wires it to the screen's "Back").</summary>
-        static Button BackButton(GameObject screen)
-        {
-            Button back = Add<Button>(screen, "BackButton");
-            StateMachine machine = screen.GetComponent<StateMachine>();
-            back.onClick.AddListener(() => machine.SendEvent("Back"));
-            return back;
         }
     }
 }

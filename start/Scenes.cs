@@ -168,10 +168,6 @@ namespace Start
         /// <summary>The prefabs every screen shares: cards, rewards, details windows.</summary>
         static void GlobalPrefabs(Globals globals)
         {
-            globals.cardPrefab = Layout.Prefab("Card", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
-            globals.cardPrefab.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
-            globals.wildcardPrefab = Layout.Prefab("Wildcard", typeof(Button), typeof(WildcardButton));
-            globals.feederCardPrefab = Layout.Prefab("FeederCard", typeof(Button), typeof(FeederCardButton));
             globals.cardRewardUIPrefab = Layout.Prefab("CardReward", typeof(RewardUI));
             Layout.Add<CardButton>(globals.cardRewardUIPrefab, "Card").gameObject.AddComponent<Button>();
             globals.rewardUIPrefab = Layout.Prefab("Reward", typeof(RewardUI));
@@ -185,8 +181,7 @@ namespace Start
             globals.characterInfoUIPrefab = Layout.Prefab("CharacterInfo", typeof(InfoBoxUI));
             globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
             globals.ratingPromptPrefab = Layout.Prefab("RatingPrompt", typeof(RatingPrompt));
-            globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
-            globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
+            HeroScreens.GlobalPrefabs(globals);
         }
 
         /// <summary>The shop screen, made while the shop is open: its tabs' item buttons and the gacha box.</summary>
@@ -280,6 +275,33 @@ namespace Start
             }
         }
 
+        /// <summary>Reads an on-demand asset reference written "bundle/asset".</summary>
+        class AssetReference : JsonConverter
+        {
+            public override bool CanConvert(Type type)
+            {
+                return typeof(IOnDemandReference).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null;
+            }
+
+            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer)
+            {
+                string[] path = ((string)reader.Value).Split('/');
+                object reference = Activator.CreateInstance(type);
+                SetReference(reference, path[0], path[1], path[0] + "-" + path[1]);
+                return reference;
+            }
+
+            public override bool CanWrite
+            {
+                get { return false; }
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
         static GameObject prefabRoot;
 
         internal static GameObject PrefabRoot
@@ -329,8 +351,8 @@ namespace Start
 
         /// <summary>
         /// A config resource's prefab from its file, with the other components its "_with" lists
-        /// (each with its id and config); its loads are added to loads. The resources come first
-        /// in the returned list.
+        /// (each with its id and config) and the values its "_prefab" sets; its loads are added to
+        /// loads. The resources come first in the returned list.
         /// </summary>
         static List<MonoBehaviour> ConfigPrefab(Type type, string file, List<Action> loads)
         {
@@ -339,7 +361,8 @@ namespace Start
             MonoBehaviour resource = (MonoBehaviour)go.AddComponent(type);
             SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
             List<MonoBehaviour> resources = new List<MonoBehaviour> { resource };
-            JArray with = JObject.Parse(File.ReadAllText(file))["_with"] as JArray;
+            JObject json = JObject.Parse(File.ReadAllText(file));
+            JArray with = json["_with"] as JArray;
             foreach (JObject part in with ?? new JArray())
             {
                 Component component = go.AddComponent(typeof(Session).Assembly.GetType((string)part["type"], true));
@@ -351,6 +374,12 @@ namespace Start
                 }
             }
             loads.Add(() => LoadConfig((IConfigResource)resource, file));
+            // "_prefab": the prefab's own values that its config record leaves out (a title, an
+            // element, an icon of a bundle).
+            if (json["_prefab"] is JObject values)
+            {
+                loads.Add(() => JsonConvert.PopulateObject(values.ToString(), resource, new JsonSerializerSettings { Converters = { new ConfigReference(), new AssetReference() } }));
+            }
             return resources;
         }
 

@@ -108,6 +108,7 @@ namespace GameServer
             Route("POST", "/v1/packet/execute", ExecutePackets);
             Route("POST", "/v1/player/login", Login);
             RegisterPulls();
+            RegisterHeroes();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)

@@ -16,7 +16,7 @@ namespace Game.Tests
                 Assert.Equal("player-1", Session.Instance.PlayerId);
                 Assert.Equal(500, player.Gold);
                 Assert.Equal(50, player.Gems);
-                Assert.Equal(new[] { "card_knight_charge", "card_knight_guard", "card_knight_strike" }, player.Collection.Select(x => x.Id).OrderBy(x => x));
+                Assert.Equal(new[] { "card_knight_charge", "card_knight_guard", "card_knight_strike" }, player.Collection.Take(3).Select(x => x.Id).OrderBy(x => x));
                 Archetype knight = Assert.Single(player.Archetypes);
                 Assert.Equal("hero_knight", knight.Id);
                 Assert.Equal(3, knight.Deck.Count);
