@@ -50,12 +50,36 @@ namespace Start
         /// <summary>The team window of the game modes, which the front end holds.</summary>
         public static void TeamWindow(FrontEnd frontEnd)
         {
+            // The team's slots in a row, the heroes to choose from in a row below; letting a
+            // hero go over the collection's backdrop takes it out of the team.
             TeamOrderWindow team = Add<TeamOrderWindow>(frontEnd.gameModeWindows, "TeamOrderWindow");
+            GameObject window = team.gameObject;
             frontEnd.teamOrderWindow = team;
-            team.CollectionPanel = Child(team.gameObject, "CollectionPanel");
+            team.TeamScroll = Add<ScrollRect>(window, "TeamScroll");
+            team.TeamRect = (RectTransform)Row(team.TeamScroll.gameObject, "TeamList", 200f);
+            team.TeamList = team.TeamRect.gameObject;
+            team.CollectionPanel = Child(window, "CollectionPanel");
             team.CollectionPanel.AddComponent<UIShowHide>();
-            team.elementWheel = Child(team.gameObject, "ElementWheel");
+            Add<Image>(team.CollectionPanel, "Backdrop");
+            team.CollectionList = Row(team.CollectionPanel, "CollectionList", -200f).gameObject;
+            team.elementWheel = Child(window, "ElementWheel");
             team.elementWheel.AddComponent<UIShowHide>();
+            team.CollectionItemPrefab = HeroItemPrefab();
+            team.TeamItemPrefab = TeamItemPrefab();
+            team.toggleShowCollectionButton.onClick.AddListener(team.ToggleShowCollection);
+        }
+
+        /// <summary>A slot of the team: the hero in it with buttons to its deck and details, or the empty place a hero is dropped on.</summary>
+        static GameObject TeamItemPrefab()
+        {
+            GameObject prefab = Prefab("TeamItem", typeof(Image), typeof(NewHeroTeamItem));
+            NewHeroTeamItem item = prefab.GetComponent<NewHeroTeamItem>();
+            item.EmptyItems.AddComponent<Image>();
+            item.HeroDetails = Add<HeroCollectionItem>(item.HeroDetailContent, "Hero");
+            item.HeroDetails.Icon.transform.parent.SetAsFirstSibling();
+            item.HeroDetails.gameObject.AddComponent<Button>();
+            item.HeroDetails.gameObject.AddComponent<UIDesaturate>();
+            return prefab;
         }
 
         /// <summary>The tavern, card management, the Apothecary, crafting and the merge screen.</summary>
