@@ -2,9 +2,9 @@
 // calls (ping, config patches, logs, v1/packet/execute), signs every reply the way HTTPRequestManager
 // checks it, and keeps one player's state in memory. It is a plain stand-in, not the real server: it
 // computes no game rule of its own (the client computes them); command answers are empty unless a
-// handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands). An
-// optional second listener serves static content files (the asset-bundle host of the "Local" server
-// mode).
+// handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands,
+// Heroes.cs the heroes', cards' and evolution commands). An optional second listener serves static
+// content files (the asset-bundle host of the "Local" server mode).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -196,25 +196,43 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void DuplicatesAreSoldForGemsFragmentsAndFeederCards()
+        public void CardsAreSoldForGoldGemsFragmentsFeederCardsAndMaterials()
         {
             using (GameHost game = Boot())
             {
+                // An evolved super rare comes back as fresh copies, with gold and its materials.
                 CardManagement cards = OpenCollection(game);
+                CardIn(cards.collectionScreenCollectionList, "c7").GetComponent<Button>().onClick.Invoke();
+                CardDetails details = cards.cardDetails.GetComponentInChildren<CardDetails>(true);
+                details.sellButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.5f);
+                Assert.Equal("This card is evolved. Sell it anyway?", details.sellTitle.text);
+                details.confirmSellButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Card(game.Server, "c7") == null && (int?)game.Server.PlayerState["craftingMaterials"]["material_ember"] == 14, 5f));
+                Assert.Equal(2, Player.Collection.Count(x => x.Id == "card_knight_blaze_sr"));
+                Assert.Equal(14, Player.GetCraftingMaterial("material_ember"));
+                Assert.True(Player.Gold > 500);
+                Assert.Equal(Player.Gold, (int)game.Server.PlayerState["gold"]);
+                Assert.Equal(2, game.Server.PlayerState["cards"].Count(x => (string)x["configId"] == "card_knight_blaze_sr"));
+                PlayerLoop.PressKey(KeyCode.Escape);
+                Assert.True(game.RunUntil(() => cards.SM.CurrentState == "Collection", 5f));
+
+                // Fresh duplicates give their rarity's gems and fragments, and a feeder card each.
                 cards.duplicatesToggle.isOn = true;
                 game.RunUntil(() => false, 0.2f);
                 CardIn(cards.collectionScreenCollectionList, "c5").GetComponent<Button>().onClick.Invoke();
-                CardDetails details = cards.cardDetails.GetComponentInChildren<CardDetails>(true);
                 Assert.Equal("Sell 2 duplicates", details.sellDupesButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
                 details.sellDupesButton.onClick.Invoke();
                 game.RunUntil(() => false, 0.5f);
                 Assert.Equal("Sell for these rewards?", details.sellTitle.text);
                 details.confirmSellButton.onClick.Invoke();
 
-                Assert.True(game.RunUntil(() => Card(game.Server, "c5") == null && (int?)game.Server.PlayerState["feederCards"]["feeder_fire_common"] == 5, 5f));
+                int feeders = Player.FeederCards.Count(x => x.Id == "feeder_fire_common");
+                Assert.True(game.RunUntil(() => Card(game.Server, "c5") == null && Player.Gems == 52
+                    && (int?)game.Server.PlayerState["feederCards"]["feeder_fire_common"] == feeders + 2, 5f));
                 Assert.Equal(52, Player.Gems);
                 Assert.Equal(2, Player.Fragments);
-                Assert.Equal(5, Player.FeederCards.Count);
+                Assert.Equal(feeders + 2, Player.FeederCards.Count(x => x.Id == "feeder_fire_common"));
                 Assert.DoesNotContain(Player.Collection, x => x.PersistenceId == "c5" || x.PersistenceId == "c6");
                 Assert.Equal(52, (int)game.Server.PlayerState["gems"]);
                 Assert.Equal(2, (int)game.Server.PlayerState["fragments"]);
@@ -265,7 +283,7 @@ namespace Game.Tests
         // ---- evolution ----
 
         [Fact]
-        public void ACardIsEvolvedInTheApothecaryAfterAPreviewOfItsGains()
+        public void ACardIsEvolvedWithADuplicateAndMaterialsAfterAPreviewOfItsGains()
         {
             using (GameHost game = new GameHost())
             {
@@ -276,20 +294,28 @@ namespace Game.Tests
                 EvolutionMaterialUI ember = evolution.detailsGroup.GetComponentInChildren<EvolutionMaterialUI>();
                 Assert.Equal(4, ember.slider.value);
                 Assert.Equal("140", evolution.goldCost.text);
-                Assert.Equal("wildcard_common", evolution.dupesSection.GetComponent<EvolutionDetails>().dupesList.GetComponentInChildren<WildcardButton>().Card.Id);
+                // The wildcard fills the duplicate's place first; the player swaps a duplicate in.
+                GameObject dupes = evolution.dupesSection.GetComponent<EvolutionDetails>().dupesList;
+                Assert.Equal("wildcard_common", dupes.GetComponentInChildren<WildcardButton>().Card.Id);
+                dupes.GetComponentInChildren<WildcardButton>().GetComponent<Button>().onClick.Invoke();
+                DupesSelectionUI selection = evolution.GetComponentInChildren<DupesSelectionUI>();
+                selection.cardsList.GetComponentInChildren<CardButton>().GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                Assert.Equal("c5", dupes.GetComponentInChildren<CardButton>().Card.PersistenceId);
                 evolution.evolveButton.onClick.Invoke();
 
-                Assert.True(game.RunUntil(() => (int)Card(game.Server, "c4")["evolutionLevel"] == 1 && Player.Wildcards.Count == 0, 5f));
+                Assert.True(game.RunUntil(() => (int)Card(game.Server, "c4")["evolutionLevel"] == 1 && Card(game.Server, "c5") == null && Player.Collection.Count == 7, 5f));
                 Assert.Equal("Results", evolution.SM.CurrentState);
                 Card cleave = Player.Collection.Find(x => x.PersistenceId == "c4");
                 Assert.Equal(1, cleave.EvolutionLevel);
                 Assert.Equal(0, cleave.Level);
                 Assert.Equal(360, Player.Gold);
                 Assert.Equal(2, Player.GetCraftingMaterial("material_ember"));
-                Assert.Empty(Player.Wildcards);
+                Assert.DoesNotContain(Player.Collection, x => x.PersistenceId == "c5");
+                Assert.Single(Player.Wildcards);
                 Assert.Equal(1f, (float)Card(game.Server, "c4")["evolutionResults"]["card_knight_cleave_damage"]["0"]);
                 Assert.Equal(2, (int)game.Server.PlayerState["craftingMaterials"]["material_ember"]);
-                Assert.Null(game.Server.PlayerState["wildcards"]["wildcard_common"]);
+                Assert.Equal(1, (int)game.Server.PlayerState["wildcards"]["wildcard_common"]);
                 Assert.Equal(360, (int)game.Server.PlayerState["gold"]);
             }
         }
