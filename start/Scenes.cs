@@ -165,15 +165,10 @@ namespace Start
         static void GlobalPrefabs(Globals globals)
         {
             globals.uiDesaturationMaterial = new Material(Shader.Find("UI/Desaturate")) { name = "UIDesaturation" };
-            globals.cardPrefab = Layout.Prefab("Card", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
-            globals.cardPrefab.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
-            globals.wildcardPrefab = Layout.Prefab("Wildcard", typeof(Button), typeof(WildcardButton));
-            globals.feederCardPrefab = Layout.Prefab("FeederCard", typeof(Button), typeof(FeederCardButton));
             SettingsScreens.GlobalPrefabs(globals);
+            HeroScreens.GlobalPrefabs(globals);
             globals.characterInfoUIPrefab = BattleScene.InfoBoxPrefab();
             globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
-            globals.cardDetailsWindow = Layout.Prefab("CardDetails", typeof(Button), typeof(CardDetails));
-            globals.wildcardDetailsWindow = Layout.Prefab("WildcardDetails", typeof(Button), typeof(WildCardDetails));
         }
 
         /// <summary>The session's states: the boot chain, and the failures with their retry.</summary>
@@ -219,56 +214,9 @@ namespace Start
         /// </summary>
         internal static T PrefabValues<T>(T prefab) where T : Component
         {
-            string json = File.ReadAllText(Path.Combine(dataDir, "prefabs", typeof(T).Name + ".json"));
-            PlayerLoop.RunOnMainThread(() => JsonConvert.PopulateObject(json, prefab, new JsonSerializerSettings { Converters = { new ConfigReference() }, ContractResolver = new SerializedFields() }));
+            JObject values = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "prefabs", typeof(T).Name + ".json")));
+            PlayerLoop.RunOnMainThread(() => Values.Set(prefab, prefab.gameObject, values));
             return prefab;
-        }
-
-        /// <summary>The fields the engine serializes: public ones and those marked [SerializeField].</summary>
-        class SerializedFields : Newtonsoft.Json.Serialization.DefaultContractResolver
-        {
-            protected override List<MemberInfo> GetSerializableMembers(Type type)
-            {
-                List<MemberInfo> fields = new List<MemberInfo>();
-                for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
-                {
-                    fields.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && !f.IsDefined(typeof(NonSerializedAttribute), false)));
-                }
-                return fields;
-            }
-
-            protected override Newtonsoft.Json.Serialization.JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
-            {
-                Newtonsoft.Json.Serialization.JsonProperty property = base.CreateProperty(member, memberSerialization);
-                property.Writable = true;
-                return property;
-            }
-        }
-
-        /// <summary>Reads a config resource reference from its id.</summary>
-        class ConfigReference : JsonConverter
-        {
-            public override bool CanConvert(Type type)
-            {
-                return typeof(MonoBehaviour).IsAssignableFrom(type) && typeof(IConfigResource).IsAssignableFrom(type);
-            }
-
-            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer)
-            {
-                string id = (string)reader.Value;
-                return ConfigResourceManager.Instance.resources.Find(x => type.IsInstanceOfType(x) && ((IConfigResource)x).Id == id);
-            }
-
-            public override bool CanWrite
-            {
-                get { return false; }
-            }
-
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-            {
-                throw new NotSupportedException();
-            }
         }
 
         static GameObject prefabRoot;
@@ -321,7 +269,8 @@ namespace Start
         /// <summary>
         /// A config resource's prefab from its file, with the other components its "_with" lists
         /// (each with its id and config, on the prefab or a child of it, with its serialized
-        /// "values"); its loads are added to loads. The resources come first in the returned list.
+        /// "values"), and the prefab's own serialized "_values" (those its config record leaves out);
+        /// its loads are added to loads. The resources come first in the returned list.
         /// </summary>
         static List<MonoBehaviour> ConfigPrefab(Type type, string file, List<Action> loads)
         {
@@ -331,11 +280,6 @@ namespace Start
             SetConfigId(resource, Path.GetFileNameWithoutExtension(file));
             List<MonoBehaviour> resources = new List<MonoBehaviour> { resource };
             JObject json = JObject.Parse(File.ReadAllText(file));
-            // Its art is named by bundle, asset and guid: "_references": {field: {assetBundleName, name, guid}}.
-            foreach (JProperty art in (json["_references"] as JObject ?? new JObject()).Properties())
-            {
-                SetReference(type.GetField(art.Name).GetValue(resource), (string)art.Value["assetBundleName"], (string)art.Value["name"], (string)art.Value["guid"]);
-            }
             List<Action> values = new List<Action>();
             foreach (JObject part in (json["_with"] as JArray) ?? new JArray())
             {
@@ -350,14 +294,14 @@ namespace Start
                 }
                 if (part["values"] is JObject partValues)
                 {
-                    values.Add(() => BattleScene.SetValues(component, go, partValues));
+                    values.Add(() => Values.Set(component, go, partValues));
                 }
             }
             loads.Add(() => LoadConfig((IConfigResource)resource, file));
             // The prefab's own serialized values ("_values", "values" of a part) come after the configs.
             if (json["_values"] is JObject rootValues)
             {
-                loads.Add(() => BattleScene.SetValues(resource, go, rootValues));
+                loads.Add(() => Values.Set(resource, go, rootValues));
             }
             loads.AddRange(values);
             return resources;

@@ -1,6 +1,6 @@
 // Stand-in for the game's server: the commands of the settings area, the mail and the shared rewards
-// (set_language, set_player_name, set_kongregate_id, report_cheat, read_mail, give_reward,
-// add_crafting_materials). Each books what the command says in the player's state; a reward named
+// (set_language, set_player_name, set_kongregate_id, report_cheat, read_mail, give_reward; the
+// materials a reward adds go through the heroes' add_crafting_materials). Each books what the command says in the player's state; a reward named
 // by its id (give_reward) is looked up in data/configs (a config's "_with" parts) only to learn which
 // currency it is. No game rule is computed here.
 using System.IO;
@@ -19,7 +19,6 @@ namespace GameServer
             Commands["report_cheat"] = (args, s) => new JObject();
             Commands["read_mail"] = ReadMail;
             Commands["give_reward"] = GiveReward;
-            Commands["add_crafting_materials"] = AddCraftingMaterials;
         }
 
         /// <summary>read_mail {message}: the message is read (v1/player/mail lists it under "read").</summary>
@@ -65,13 +64,5 @@ namespace GameServer
         }
 
         /// <summary>add_crafting_materials {material, quantity}: the player holds that many more.</summary>
-        private static JObject AddCraftingMaterials(JObject args, JObject state)
-        {
-            if (!(state["craftingMaterials"] is JObject materials))
-                state["craftingMaterials"] = materials = new JObject();
-            string id = (string)args["material"];
-            materials[id] = ((int?)materials[id] ?? 0) + ((int?)args["quantity"] ?? 0);
-            return new JObject();
-        }
     }
 }

@@ -80,13 +80,13 @@ namespace Game.Tests
             using (GameHost game = new GameHost())
             {
                 JArray cards = (JArray)game.Server.PlayerState["cards"];
-                foreach (string id in new[] { "c4", "c5" })
+                foreach (string id in new[] { "copy1", "copy2" })
                 {
                     JObject copy = (JObject)cards[0].DeepClone();
                     copy["id"] = id;
                     cards.Add(copy);
                 }
-                game.Server.PlayerState["archetypes"][0]["deck"] = new JArray("c1", "c4", "c5");
+                game.Server.PlayerState["archetypes"][0]["deck"] = new JArray("c1", "copy1", "copy2");
                 game.BootToMap();
 
                 Tap(FrontEnd.MapLocation.Campaign);

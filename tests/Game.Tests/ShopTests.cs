@@ -133,6 +133,7 @@ namespace Game.Tests
         {
             using (GameHost game = Boot())
             {
+                int owned = Session.Instance.Player.Collection.Count;
                 OpenShop(game);
                 Tap(game, PackButton("pack_shop_knight"));
                 CardOpeningUI opening = CardOpeningUI.Instance;
@@ -164,7 +165,7 @@ namespace Game.Tests
                         game.Server.PlayerState["cards"].Select(x => (string)x["id"]).OrderBy(x => x),
                         Session.Instance.Player.Collection.Select(x => x.PersistenceId).OrderBy(x => x));
                 }
-                Assert.Equal(5, Session.Instance.Player.Collection.Count);
+                Assert.Equal(owned + 2, Session.Instance.Player.Collection.Count);
                 Assert.True(opening.BonusItemsTitle.gameObject.activeSelf);
                 Assert.Equal(550, Session.Instance.Player.Gold);
                 Assert.Equal(550, ServerInt(game, "gold"));
@@ -209,10 +210,11 @@ namespace Game.Tests
             using (GameHost game = Boot())
             {
                 Assert.True(FrontEnd.Instance.shopBadge.activeSelf);
+                int owned = Session.Instance.Player.Collection.Count;
                 OpenShop(game);
                 Tap(game, PackButton("pack_shop_free"));
                 Assert.Equal("OpenPack", CardOpeningUI.Instance.SM.CurrentState);
-                Assert.Equal(4, Session.Instance.Player.Collection.Count);
+                Assert.Equal(owned + 1, Session.Instance.Player.Collection.Count);
                 Assert.Equal(50, Session.Instance.Player.Gems);
                 Assert.InRange(Shop.Instance.ServerSecondsToNextFreePacks["pack_shop_free"], 86000, 86400);
                 Assert.False(Shop.Instance.FreeCardPackAvailableToClaim());
@@ -221,7 +223,7 @@ namespace Game.Tests
                 Tap(game, PackButton("pack_shop_free"));
                 // A day, less the wall-clock seconds the test has taken.
                 Assert.Matches(@"^Your free pack is ready in (1\.00:00:00|23:59:\d\d)\.$", Message());
-                Assert.Equal(4, Session.Instance.Player.Collection.Count);
+                Assert.Equal(owned + 1, Session.Instance.Player.Collection.Count);
                 lock (game.Server.SyncRoot)
                 {
                     Assert.Single(game.Server.ReceivedPackets, p => p["commands"].Any(c => (string)c["cmd"] == "buy_pack"));
