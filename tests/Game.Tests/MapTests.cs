@@ -126,6 +126,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheWalletFollowsTheGoldAHeroesTrainingSpends()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.BootToMap();
+                CurrenciesUI wallet = Object.FindObjectOfType<CurrenciesUI>();
+                Assert.Equal("500", wallet.gold.text);
+                Assert.Equal("50", wallet.gems.text);
+
+                FrontEnd.Instance.heroesSideButton.GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>() != null, 2f));
+                TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
+
+                Assert.True(game.RunUntil(() => wallet.gold.text == "400", 5f), wallet.gold.text);
+                Assert.True(game.RunUntil(() => { lock (game.Server.SyncRoot) return (int)game.Server.PlayerState["gold"] == 400; }, 5f));
+            }
+        }
+
+        [Fact]
         public void TheBackButtonClosesTheTopWindow()
         {
             using (GameHost game = new GameHost())
