@@ -61,25 +61,6 @@ namespace Start
             });
         }
 
-        /// <summary>A dungeon of the list: its stars, element, loot and weakness icons, tapped as a button.</summary>
-        static GameObject DungeonNodePrefab()
-        {
-            GameObject prefab = Prefab("DungeonNode", typeof(Button), typeof(CampaignNodeUI));
-            CampaignNodeUI node = prefab.GetComponent<CampaignNodeUI>();
-            node.EliteFlourish.AddComponent<Image>();
-            node.EpicFlourish.AddComponent<Image>();
-            node.FilledStars = Icons(prefab, "Star", 3);
-            node.ElementIcons = Icons(prefab, "Element", 2);
-            node.LootIcons = Icons(Child(prefab, "Loot"), "Loot", 3);
-            node.WeaknessIcons = Icons(prefab, "Weakness", 2);
-            return prefab;
-        }
-
-        static Image[] Icons(GameObject parent, string name, int count)
-        {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(1, count), i => Add<Image>(parent, name + i)));
-        }
-
         /// <summary>The side buttons: those whose listener the front end adds hold a Button; the others are wired as the scene wires them.</summary>
         static void SideButtons(FrontEnd frontEnd, GameObject parent)
         {
