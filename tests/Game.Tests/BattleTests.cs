@@ -241,7 +241,10 @@ namespace Game.Tests
                 Assert.Equal(new[] { "combatant_knight(Clone)", "combatant_mage(Clone)", "combatant_goblin(Clone)" }, panels.Select(x => x.CharacterName.text));
                 Assert.Equal(new[] { "Fury" }, panels[0].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
                 Assert.Equal(new[] { "Stab" }, panels[2].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
-                Assert.Equal(2, panels[0].CombatantList.childCount);
+                // A row for each hero the debugger can swap in, named by its combatant.
+                string[] rows = panels[0].CombatantList.GetComponentsInChildren<ActionDebuggerCharacterListItem>(true).Select(x => x.title.text).ToArray();
+                Assert.Equal(ArchetypeManager.Instance.archetypes.Select(x => x.combatantPrefab.name), rows);
+                Assert.Contains("combatant_mage", rows);
                 Assert.Same(knight, ActionDebugger.SelectedCombatant);
 
                 // The knight's trait card is picked in its panel and played on demand.
@@ -363,11 +366,11 @@ namespace Game.Tests
             Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
         }
 
-        /// <summary>The mage joins the knight (with its cards and its place in the team), and both heroes' traits are open.</summary>
+        /// <summary>The mage joins the knight (with its cards, under ids of their own, and its place in the team), and both heroes' traits are open.</summary>
         static void TwoHeroesWithTraits(JObject state)
         {
             JArray cards = (JArray)state["cards"];
-            foreach (string[] card in new[] { new[] { "c4", "card_mage_bolt" }, new[] { "c5", "card_mage_ward" }, new[] { "c6", "card_mage_frost" } })
+            foreach (string[] card in new[] { new[] { "mage_bolt", "card_mage_bolt" }, new[] { "mage_ward", "card_mage_ward" }, new[] { "mage_frost", "card_mage_frost" } })
             {
                 JObject copy = (JObject)cards[0].DeepClone();
                 copy["id"] = card[0];
@@ -376,7 +379,7 @@ namespace Game.Tests
             }
             JArray heroes = (JArray)state["archetypes"];
             heroes[0]["abilityLevels"] = new JObject { ["ability_knight_trait"] = 0 };
-            heroes.Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject { ["ability_mage_trait"] = 0 }, ["deck"] = new JArray("c4", "c5", "c6") });
+            heroes.Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject { ["ability_mage_trait"] = 0 }, ["deck"] = new JArray("mage_bolt", "mage_ward", "mage_frost") });
             state["teamOrders"]["Campaign"] = new JArray("hero_knight", "hero_mage");
         }
 
