@@ -29,7 +29,7 @@ namespace Game.Tests
                 hire.trainButton.onClick.Invoke();
                 Answer(game, "Hire this hero?", "Yes");
 
-                Assert.True(game.RunUntil(() => Hero(game.Server, "hero_mage") != null && (int)game.Server.PlayerState["gold"] == 300, 5f));
+                Assert.True(game.RunUntil(() => TavernUI.Instance.SM.CurrentState == "Inactive" && Hero(game.Server, "hero_mage") != null && (int)game.Server.PlayerState["gold"] == 300, 5f));
                 Assert.Equal("Inactive", TavernUI.Instance.SM.CurrentState);
                 Assert.Equal(new[] { "hero_knight", "hero_mage" }, Player.Archetypes.Select(x => x.Id));
                 Assert.Equal(300, Player.Gold);
@@ -76,7 +76,7 @@ namespace Game.Tests
                 Assert.Equal("150 / 2", abilities[0].costText.text);
                 abilities[0].action.onClick.Invoke();
 
-                Assert.True(game.RunUntil(() => (int?)Hero(game.Server, "hero_archer")["abilityLevels"]["ability_archer_aim"] == 1, 5f));
+                Assert.True(game.RunUntil(() => abilities[0].levelText.text == "Level 2" && (int?)Hero(game.Server, "hero_archer")["abilityLevels"]["ability_archer_aim"] == 1, 5f));
                 Assert.Equal("Level 2", abilities[0].levelText.text);
                 Assert.Equal(0, Player.GetCraftingMaterial("material_archer_rune"));
                 Assert.Equal(250, Player.Gold);

@@ -128,7 +128,7 @@ namespace Game.Tests
                 settings.SM.SendEvent("Back");
                 settings.SM.SendEvent("Deactivate");
                 FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
-                game.RunUntil(() => false, 0.2f);
+                Assert.True(game.RunUntil(() => MailBoxUI.Instance.messageList.GetComponentInChildren<Button>() != null, 5f));
                 Assert.Equal("Bienvenue, héros !", MailBoxUI.Instance.messageList.GetComponentInChildren<Text>().text);
                 Assert.Empty(game.Errors);
             }
@@ -189,7 +189,7 @@ namespace Game.Tests
                 game.RunUntil(() => false, 0.1f);
                 Assert.True(entry.okButton.interactable);
                 entry.okButton.OnPointerClick(null);
-                Assert.True(game.RunUntil(() => (string)State(game, "name") == "Aria", 5f));
+                Assert.True(game.RunUntil(() => Session.Instance.Player.PlayerName == "Aria" && (string)State(game, "name") == "Aria", 5f));
                 Assert.Equal("Aria", Session.Instance.Player.PlayerName);
                 Assert.False(Sent(game, "set_player_name", "name", "   "));
                 Assert.Empty(game.Errors);
@@ -342,7 +342,7 @@ namespace Game.Tests
                 }
                 game.BootToMap();
                 FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
-                game.RunUntil(() => false, 0.2f);
+                Assert.True(game.RunUntil(() => MailBoxUI.Instance.messageList.GetComponentInChildren<Button>() != null, 5f));
                 Assert.Equal(new[] { "A veteran's reward" }, MailBoxUI.Instance.messageList.GetComponentsInChildren<Button>().Select(x => x.GetComponentInChildren<Text>().text));
             }
         }
