@@ -160,6 +160,9 @@ public class Session : Singleton<Session>
 				EventStreaming.Send();
 				break;
 			case STATE_RESETTING:
+				// The ended session's requests still waiting go (a late reply of its patch pull
+				// would load the map with no player); its packets wait for the new session key.
+				HTTPRequestManager.Instance.ClearPendingRequests();
 				AsyncLevelLoader.Instance.LoadLevel("eventsystem");
 				break;
 			case "NetworkError":

@@ -131,6 +131,8 @@ namespace Game.Tests
                 Assert.Equal("LoggedIn", game.SessionState);
                 List<string> log = game.Server.RequestLog;
                 Assert.True(log.LastIndexOf("POST /v1/player/login") < log.LastIndexOf("POST /v1/packet/execute"));
+                // The ended session's late replies (its patch pull) load no map while there is no player.
+                Assert.Empty(game.Errors);
             }
         }
     }
