@@ -71,7 +71,17 @@ namespace Game.Tests
             {
                 throw new InvalidOperationException("the map did not open; the session is in " + Start.Boot.SessionState());
             }
-            RunUntil(() => false, 1f);
+            // The map's pulls are answered: the server has had no new request for half a second.
+            int requests;
+            do
+            {
+                lock (Server.SyncRoot)
+                {
+                    requests = Server.RequestLog.Count;
+                }
+                RunUntil(() => false, 0.5f);
+            }
+            while (requests != Server.RequestLog.Count);
         }
 
         public string SessionState
