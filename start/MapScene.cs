@@ -190,15 +190,7 @@ namespace Start
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
             Add<CatacombsUI>(parent, "CatacombsUI").gameObject.AddComponent<StateMachine>();
             Add<ChallengesUI>(parent, "ChallengesUI");
-            Add<BossLairUI>(parent, "BossLairUI",
-                T("Inactive", "Activate", "LandingScreen"), T("Inactive", "Appeared", "BossIsBackPopup"), T("BossIsBackPopup", "Activate", "LandingScreen"),
-                T("LandingScreen", "ChooseTeam", "HeroSelectScreen"), T("LandingScreen", "Purchase", "BuyCardOfferPopup"),
-                T("LandingScreen", "ShowRewards", "MilestoneRewardsScreen"), T("LandingScreen", "Details", "BossLairInfoPopup"),
-                T("LandingScreen", "ShowLeaderboard", "DamageLeaderboardScreen"), T("*", "NotEnoughKeys", "NotEnoughKeysPopup"),
-                T("HeroSelectScreen", "ShowGuild", "GuildMemberSelectPopup"), T("GuildMemberSelectPopup", "ChooseHero", "GuildHeroSelectPopup"),
-                T("GuildHeroSelectPopup", "ArchetypeSelected", "HeroSelectScreen"),
-                T("LandingScreen", "Back", "Inactive"), T("BossIsBackPopup", "Back", "Inactive"), T("*", "Back", "LandingScreen"),
-                T("*", "Deactivate", "Inactive"));
+            BossLairScreens.Build(frontEnd, parent);
 
             GuildUI guild = Add<GuildUI>(parent, "GuildUI",
                 T("Inactive", "Activate", "Active"), T("Active", "OpenGuild", "Active"), T("Active", "JoinGuild", "JoinGuild"),

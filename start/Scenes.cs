@@ -134,7 +134,7 @@ namespace Start
             UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");
             Manager<Matchmaking>("Matchmaking");
             Manager<BountyManager>("BountyManager");
-            PrefabValues(Manager<BossLairManager>("BossLairManager")).gameObject.AddComponent<MilestoneRewardsController>();
+            BossLairScreens.Manager();
             Manager<GuildController>("GuildController");
             GuildWarController guildWars = Manager<GuildWarController>("GuildWarController");
             guildWars.eventPopUpPrefab = Layout.Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));

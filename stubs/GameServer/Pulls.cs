@@ -23,7 +23,6 @@ namespace GameServer
             Pull("/v1/guild/get", Guild);
             Pull("/v1/player/pit", s => Section(s, "pit"));
             Pull("/v1/player/catacombs", s => Section(s, "catacombs"));
-            Pull("/v1/player/bosslair", BossLair);
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
             Pull("/v1/guildwars/get", GuildWars);
             Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
@@ -100,38 +99,6 @@ namespace GameServer
                 p.Remove();
             reply["battleKeys"] = (int?)state["battleKeys"] ?? 0;
             reply["battleKeysPurchasedCurrentWar"] = (int?)state["battleKeysPurchasedCurrentWar"] ?? 0;
-            return reply;
-        }
-
-        // ---- boss lair ----
-
-        /// <summary>
-        /// v1/player/bosslair: the lair's persistence and "currentBossEvent", which the client always
-        /// reads; with no event under way it is an event without an id or boss, which the client
-        /// takes as none. A timer with nothing to wait for (timeTillNextKey with full keys,
-        /// timeTillNextBoss with no boss to come) is -1: the client adds a second to each and pulls
-        /// again when one runs out, so 0 would have it pull every second.
-        /// </summary>
-        private static JObject BossLair(JObject state)
-        {
-            JObject reply = Section(state, "bossLair");
-            if (!(reply["currentBossEvent"] is JObject))
-            {
-                reply["currentBossEvent"] = new JObject
-                {
-                    ["eventId"] = "",
-                    ["startTime"] = 0,
-                    ["bossConfigId"] = "",
-                    ["sceneName"] = "",
-                    ["battlegroundElement"] = 0,
-                    ["battlegroundElementBuff"] = 0,
-                    ["seasonalEventString"] = "",
-                    ["bossElement"] = 0,
-                    ["passiveAbilityIds"] = new JArray(),
-                    ["specialWeaknesses"] = new JArray(),
-                };
-            }
-            reply["serverTime"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             return reply;
         }
 
