@@ -1026,7 +1026,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 			return null;
 		}
 
-		ArchetypeAbilityPerformer[] performers = preparedBossCombatant.GetComponentsInChildren<ArchetypeAbilityPerformer>();
+		// The prepared boss is kept inactive until a battle copies it, so its inactive parts are searched too.
+		ArchetypeAbilityPerformer[] performers = preparedBossCombatant.GetComponentsInChildren<ArchetypeAbilityPerformer>(true);
 		for (int i = 0; i < performers.Length; ++i)
 		{
 			if (performers[i].Id != prefabPassive.Id)

@@ -346,6 +346,9 @@ public class Game : Singleton<Game>
 	public Combatant CreateEnemyCombatant(GameObject prefab, int level, int reward_level, Archetype archetype, GenericSlot slot)
 	{
 		GameObject go = Instantiate(prefab);
+		// A prefab kept inactive (the boss lair's boss, made ready before the battle) gives an
+		// inactive copy: the copy in the battle takes part.
+		go.SetActive(true);
 		Combatant combatant = go.GetComponent<Combatant>();
 		SetUpCombatant(combatant, Faction.Enemy, level, reward_level, archetype, slot);
 

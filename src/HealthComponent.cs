@@ -226,7 +226,9 @@ public class HealthComponent : MonoBehaviour
 			Singleton<MissionManager>.Instance.OnKill(attacker, combatant);
 		}
 
-		if (DungeonFlow.Instance && DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.BossLair && BossLairManager.Instance)
+		// A monster killed in any dungeon may be one of the lair's boss's minions, hunted while
+		// the boss rests.
+		if (BossLairManager.Instance && combatant.Faction != Faction.Player)
 		{
 			BossLairManager.Instance.OnMonsterKilled(attacker, combatant);
 		}

@@ -86,6 +86,9 @@ namespace Start
             Wire(top, "MoreKeysButton", top.OnMoreKeysPressed);
 
             BossLairHeroSelectScreen heroes = Get<BossLairHeroSelectScreen>(lair, "heroSelectScreen");
+            // The battle buttons show as the team window makes them ready.
+            ButtonOf(heroes, "battleButton").gameObject.AddComponent<Image>();
+            ButtonOf(heroes, "autoBattleButton").gameObject.AddComponent<Image>();
             ButtonOf(heroes, "battleButton").onClick.AddListener(heroes.OnBattlePressed);
             ButtonOf(heroes, "autoBattleButton").onClick.AddListener(heroes.OnAutoBattlePressed);
             Get<GameObject>(heroes, "guildHeroEmptyContainer").AddComponent<Button>().onClick.AddListener(heroes.OnGuildHeroSelectPressed);
@@ -104,7 +107,7 @@ namespace Start
             offer.cardNotLoadedContainers = new List<GameObject> { Child(offer.gameObject, "Loading1") };
             offer.cardRarityTexts = new List<TextMeshProUGUI> { Add<TextMeshProUGUI>(offer.gameObject, "Rarity1") };
             BossLairPassiveInfoPopup passive = Get<BossLairPassiveInfoPopup>(lair, "passiveInfoPopup");
-            Wire(passive, "BackButton", passive.OnBackPressed);
+            Wire(passive, "CloseButton", passive.OnBackPressed);
             Set(Get<BossLairInfoPopup>(lair, "infoPopup"), "infoTextFields", Texts(Get<BossLairInfoPopup>(lair, "infoPopup").gameObject, "Info", 4));
 
             BossLairGuildMemberSelectPopup members = Get<BossLairGuildMemberSelectPopup>(lair, "guildMemberSelectPopup");

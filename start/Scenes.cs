@@ -126,7 +126,9 @@ namespace Start
             Manager<EvoDupesRequirement>("EvoDupesRequirement");
             ShopScreens.Startup();
             Manager<Challenges>("Challenges");
-            Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
+            // The milestone rewards' machine: the states MilestoneRewardsController's code implies.
+            Layout.Machine(Manager<Catacombs>("Catacombs").gameObject, Layout.T("Inactive", "Activate", "Count"), Layout.T("Count", "DisplayReceivedRewards", "ReceivedRewards"),
+                Layout.T("*", "Finished", "Finished"), Layout.T("*", "Deactivate", "Inactive")).gameObject.AddComponent<MilestoneRewardsController>();
             Pit pit = Manager<Pit>("Pit");
             pit.gameObject.AddComponent<MilestoneRewardsController>();
             UI(pit.mainUI, "PitUI");

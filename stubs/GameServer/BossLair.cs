@@ -19,8 +19,9 @@ namespace GameServer
         private void RegisterBossLair()
         {
             Pull("/v1/player/bosslair", BossLair);
-            Route("GET", "/v1/bosslair/leaderboard", r => IsSession(r) ? ApiReply.Json(BossLairLeaderboard(r, false)) : ApiReply.Error(401, "not logged in"));
-            Route("GET", "/v1/bosslair/leaderboardfinishtime", r => IsSession(r) ? ApiReply.Json(BossLairLeaderboard(r, true)) : ApiReply.Error(401, "not logged in"));
+            // The boards are public: the client names no player nor session for them.
+            Route("GET", "/v1/bosslair/leaderboard", r => ApiReply.Json(BossLairLeaderboard(r, false)));
+            Route("GET", "/v1/bosslair/leaderboardfinishtime", r => ApiReply.Json(BossLairLeaderboard(r, true)));
             Route("GET", "/v1/player/getplayerinfo", r => IsSession(r) ? ApiReply.Json(PlayerInfo(r.Query["id_requested_player"])) : ApiReply.Error(401, "not logged in"));
             Route("GET", "/v1/guild/getmembers", r => IsSession(r) ? ApiReply.Json(PlayerState["guild"]?["playerGuild"]?["members"] as JArray ?? new JArray()) : ApiReply.Error(401, "not logged in"));
             Commands["bosslair_started"] = BossLairStarted;

@@ -26,6 +26,11 @@ namespace Game.Tests
         {
             Application.logMessageReceivedThreaded += OnLog;
             EngineLoop.Reset();
+            // A new start holds none of the last one's handlers on the game's static events, as a
+            // new process would.
+            BossLairManager.OnBossEventLoaded = null;
+            BossLairManager.OnPersistanceLoaded = null;
+            BossLairManager.OnGuildHeroChanged = null;
             PrefsFolder = prefs ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PrefsFolder);
             string data = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data");
