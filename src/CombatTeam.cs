@@ -32,10 +32,13 @@ public class CombatTeam
 		return AddTeamMember(archetype, auto_play, false);
 	}
 
-	/// <summary>Adds a hero; a full team refuses more (and logs it).</summary>
+	/// <summary>
+	/// Adds a hero; a full team refuses more of the player's own (and logs it). A guild mate's hero
+	/// joins a full party (the boss lair's ally).
+	/// </summary>
 	public CombatTeamMember AddTeamMember(Archetype archetype, bool auto_play, bool is_guild_hero)
 	{
-		if (PartySize > 0 && Members.Count >= PartySize)
+		if (!is_guild_hero && PartySize > 0 && Members.FindAll(x => !x.IsGuildHero).Count >= PartySize)
 		{
 			Debug.LogError("Team is full, can't add " + archetype);
 			return null;

@@ -209,7 +209,7 @@ public class Game : Singleton<Game>
 			List<Combatant> heroes = new List<Combatant>();
 			foreach (CombatTeamMember member in DungeonFlow.Instance.PlayerTeam.Members)
 			{
-				if (member.Combatant)
+				if (member.Combatant && !member.IsGuildHero)
 				{
 					heroes.Add(member.Combatant);
 				}
@@ -324,7 +324,9 @@ public class Game : Singleton<Game>
 		health.MaxHealth = archetype.Health;
 		health.SetHealth(health.MaxHealth, true);
 
-		if (member.AutoPlay || faction != Faction.Player)
+		// A guild mate's hero (the boss lair's ally) is played by its AI: the player's hands hold
+		// only the player's own heroes.
+		if (member.AutoPlay || member.IsGuildHero || faction != Faction.Player)
 		{
 			if (combatant.GetComponent<CombatantAI>() == null)
 			{

@@ -114,6 +114,9 @@ namespace Start
             members.guildMemberButtonPrefab = Prefab("GuildMemberButton", typeof(LayoutElement), typeof(Button), typeof(GuildMemberButton));
             GuildMemberButton member = members.guildMemberButtonPrefab.GetComponent<GuildMemberButton>();
             member.button = members.guildMemberButtonPrefab.GetComponent<Button>();
+            // The lair's row of a member shows no rank stars.
+            Object.Destroy(Get<Image>(member, "memberStars").gameObject);
+            Set(member, "memberStars", null);
             UnityEditor.Events.UnityEventTools.AddPersistentListener(member.button.onClick, member.OnTapMember);
             Get<BossLairGuildHeroSelectPopup>(lair, "guildHeroSelectPopup").heroUIPrefab = HeroScreens.HeroItemPrefab();
 

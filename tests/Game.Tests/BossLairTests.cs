@@ -124,7 +124,7 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { TwoHeroesWithTraits(s); Guildmate(s); });
+                Server(game, s => { Mage(s); Guildmate(s); });
                 game.BootToMap();
                 OpenLair(game);
                 ChooseTeam(game, "hero_knight", "hero_mage");
@@ -132,6 +132,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Length == 1, 5f));
                 Assert.Equal("GuildMemberSelectPopup", BossLairUI.SM.CurrentState);
                 UnityEngine.Object.FindObjectOfType<GuildMemberButton>().button.onClick.Invoke();
+                Assert.Equal("GuildHeroSelectPopup", BossLairUI.SM.CurrentState);
                 BossLairGuildHeroSelectPopup guildHeroes = UnityEngine.Object.FindObjectOfType<BossLairGuildHeroSelectPopup>();
                 Assert.True(game.RunUntil(() => guildHeroes.playerHeroesUI.activeSelf, 5f));
                 Assert.Equal("Brienne's hero", guildHeroes.titleText.text);
@@ -500,6 +501,21 @@ namespace Game.Tests
             {
                 return game.Server.ReceivedPackets.SelectMany(p => p.Descendants().OfType<JObject>()).Last(x => (string)x["cmd"] == name);
             }
+        }
+
+        /// <summary>The mage joins the player's heroes, with its wards.</summary>
+        static void Mage(JObject state)
+        {
+            JArray deck = new JArray();
+            foreach (string card in new[] { "card_mage_ward", "card_mage_ward", "card_mage_ward" })
+            {
+                JObject copy = (JObject)state["cards"][0].DeepClone();
+                copy["id"] = "m" + (deck.Count + 1);
+                copy["configId"] = card;
+                ((JArray)state["cards"]).Add(copy);
+                deck.Add(copy["id"]);
+            }
+            ((JArray)state["archetypes"]).Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = deck });
         }
 
         /// <summary>
