@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Screens;
 
 namespace Game.Tests
 {
@@ -602,19 +603,6 @@ namespace Game.Tests
             {
                 feeder.GetComponent<Button>().onClick.Invoke();
             }
-        }
-
-        /// <summary>The Apothecary's details of a card that is ready to evolve.</summary>
-        static EvolutionUI OpenEvolution(GameHost game, string card)
-        {
-            Tap(game, FrontEnd.MapLocation.Apothecary);
-            EvolutionUI evolution = EvolutionUI.Instance;
-            Assert.True(game.RunUntil(() => evolution.SM.CurrentState == "Active", 5f));
-            evolution.introPanel.GetComponentInChildren<Button>().onClick.Invoke();
-            game.RunUntil(() => false, 0.2f);
-            evolution.cardContainer.GetComponentsInChildren<CardButton>().First(x => x.Card.PersistenceId == card).GetComponent<Button>().onClick.Invoke();
-            Assert.True(game.RunUntil(() => evolution.SM.CurrentState == "Details", 5f));
-            return evolution;
         }
 
         /// <summary>The persistence ids of the cards a list shows, in order.</summary>

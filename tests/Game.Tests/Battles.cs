@@ -1,0 +1,101 @@
+extern alias game;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using BattleGame = game::Game;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// The player's taps in a battle and what the battle shows, for the tests of every area that
+    /// fights one: a campaign dungeon entered from the map, a card dragged onto its target, the
+    /// completion screen closed.
+    /// </summary>
+    public static class Battles
+    {
+        // ---- the player's taps ----
+
+        /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
+        public static void Enter(GameHost game, string dungeon)
+        {
+            game.BootToMap();
+            WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+            Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().Any(x => x.Dungeon.Id == dungeon), 5f));
+            UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().First(x => x.Dungeon.Id == dungeon).GetComponent<Button>().onClick.Invoke();
+            game.RunUntil(() => false, 0.2f);
+            FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+            Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
+        }
+
+        /// <summary>Drags a card of the hero's hand onto the target's panel.</summary>
+        public static void Play(Combatant hero, string title, Combatant target)
+        {
+            Assert.True(Fight(() => ReadyToPlay(hero) && Card(hero, title) != null && Card(hero, title).GetComponent<Button>().interactable));
+            CardButton card = Card(hero, title);
+            CardButtonMovement movement = card.GetComponent<CardButtonMovement>();
+            PointerEventData pointer = new PointerEventData(EventSystem.current) { position = card.transform.position };
+            movement.OnBeginDrag(pointer);
+            pointer.position = target.UI.transform.position;
+            movement.OnDrag(pointer);
+            movement.OnEndDrag(pointer);
+            Assert.Equal(title, hero.CardInPlay.Title);
+        }
+
+        /// <summary>The card of the hero's hand with the title, if it holds one.</summary>
+        public static CardButton Card(Combatant hero, string title)
+        {
+            return hero.CardUI.GetComponentsInChildren<CardButton>(true).FirstOrDefault(x => x.Card && x.Card.Title == title);
+        }
+
+        /// <summary>Looks at the completion screen a moment, closes it and waits for the map.</summary>
+        public static void Continue(GameHost game)
+        {
+            game.RunUntil(() => false, 1.5f);
+            BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
+            Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
+        }
+
+
+        /// <summary>The server's data for the player, before the game logs in.</summary>
+        public static void Server(GameHost game, Action<JObject> change)
+        {
+            lock (game.Server.SyncRoot)
+            {
+                change(game.Server.PlayerState);
+            }
+        }
+
+        // ---- what the battle shows ----
+
+        /// <summary>Plays the battle on (it needs no server) until the condition holds.</summary>
+        public static bool Fight(Func<bool> until, float seconds = 60f)
+        {
+            return PlayerLoop.RunUntil(until, (int)(seconds * 60f), 1f / 60f, false);
+        }
+
+        public static Combatant Hero(string title)
+        {
+            return BattleGame.Instance.Combatants.Single(x => x.Faction == Faction.Player && x.Title == title);
+        }
+
+        public static List<Combatant> Enemies()
+        {
+            return BattleGame.Instance.GetEnemies(Faction.Player);
+        }
+
+        public static int Health(Combatant combatant)
+        {
+            return combatant.GetComponent<HealthComponent>().CurrentHealth;
+        }
+
+        public static bool ReadyToPlay(Combatant hero)
+        {
+            return BattleGame.Instance != null && BattleGame.Instance.IsCombatantReadyToPlayCard(hero) && hero.CardUI.IsInState(CombatantCardUI.State.Showing);
+        }
+    }
+}
