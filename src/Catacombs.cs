@@ -22,6 +22,8 @@ public class Catacombs : Singleton<Catacombs>
 		public List<Dungeon> dungeons = new List<Dungeon>();
 		public List<MilestoneReward> milestones = new List<MilestoneReward>();
 		public string sceneName;
+		// The consolation of a lost dungeon: the rewards on it.
+		public CatacombsFailureReward failureReward;
 	}
 
 	/// <summary>
@@ -53,6 +55,8 @@ public class Catacombs : Singleton<Catacombs>
 	private MilestoneRewardsController milestoneRewardsController;
 	// Dungeons cleared when the current battle began.
 	private int dungeonIndexAtBattleStart;
+	// What each hero of the last battle kept, by archetype id.
+	private Dictionary<string, int> healthAtBattleEnd = new Dictionary<string, int>();
 
 	/// <summary>
 	/// The level chosen on the Gauntlet screen, or -1 for none.
@@ -197,7 +201,15 @@ public class Catacombs : Singleton<Catacombs>
 
 		if (ShouldDisplayRewardsFirst && DungeonFlow.Instance != null)
 		{
-			ReportDungeonResult(() => Pull(open));
+			bool failed = !DungeonFlow.Instance.Success;
+			ReportDungeonResult(() => Pull(() =>
+			{
+				open();
+				if (failed)
+				{
+					GiveFailureReward();
+				}
+			}));
 		}
 		else
 		{
@@ -248,6 +260,28 @@ public class Catacombs : Singleton<Catacombs>
 	}
 
 	/// <summary>
+	/// Gives the level's consolation for a lost dungeon and shows it.
+	/// </summary>
+	private void GiveFailureReward()
+	{
+		if (CurrentLevel == null || CurrentLevel.failureReward == null)
+		{
+			return;
+		}
+		const string category = "catacombs_failure";
+		Singleton<ReceivedRewardsManager>.Instance.Clear(category);
+		foreach (Reward reward in Reward.GetSortedRewards(CurrentLevel.failureReward.gameObject))
+		{
+			reward.GiveReward(category, false);
+		}
+		GameObject go = Instantiate(milestoneRewardsController.rewardsReceivedPrefab);
+		go.transform.SetParent(Singleton<FrontEnd>.Instance.FrontEndCanvas.transform, false);
+		RewardsReceivedUI received = go.GetComponent<RewardsReceivedUI>();
+		received.GenerateUI(category);
+		received.SetupDismissButtons(() => Destroy(go));
+	}
+
+	/// <summary>
 	/// A hero's health in the attempt: what it kept from the last dungeon, or full.
 	/// </summary>
 	public int GetHealth(Archetype archetype)
@@ -279,10 +313,12 @@ public class Catacombs : Singleton<Catacombs>
 		}
 		else
 		{
-			foreach (TeamOrderWindow.TeamMember member in FrontEnd.Instance.teamOrderWindow.SelectedTeam)
+			// The team keeps a place per slot; an empty slot is null.
+			foreach (TeamOrderWindow.TeamMember member in FrontEnd.Instance.teamOrderWindow.SelectedTeam.FindAll(x => x != null))
 			{
 				team.Add(member.Archetype);
 			}
+			FrontEnd.Instance.teamOrderWindow.SaveTeamOrder();
 		}
 		// Heroes with no health left stay behind.
 		team.RemoveAll(x => GetHealth(x) <= 0);
@@ -330,11 +366,12 @@ public class Catacombs : Singleton<Catacombs>
 	}
 
 	/// <summary>
-	/// Tells the server how the last Gauntlet battle went and what health the heroes kept.
+	/// Called by the battle when a Gauntlet dungeon is won or lost: the health the heroes kept,
+	/// read while their combatants are still in the battle.
 	/// </summary>
-	private void ReportDungeonResult(Action on_done)
+	public void OnBattleOver()
 	{
-		Dictionary<string, int> health = new Dictionary<string, int>();
+		healthAtBattleEnd = new Dictionary<string, int>();
 		if (DungeonFlow.Instance.PlayerTeam != null)
 		{
 			foreach (CombatTeamMember member in DungeonFlow.Instance.PlayerTeam.Members)
@@ -349,16 +386,22 @@ public class Catacombs : Singleton<Catacombs>
 				{
 					hp = Mathf.Max(0, (int)hc.CurrentHealth);
 				}
-				health[member.Archetype.Id] = hp;
+				healthAtBattleEnd[member.Archetype.Id] = hp;
 			}
 		}
+	}
 
+	/// <summary>
+	/// Tells the server how the last Gauntlet battle went and what health the heroes kept.
+	/// </summary>
+	private void ReportDungeonResult(Action on_done)
+	{
 		CommandManager.Command command = new CommandManager.Command();
 		command.cmd = "catacombs_dungeon_complete";
 		command.args.Add("level", Level);
 		command.args.Add("dungeonIndex", dungeonIndexAtBattleStart);
 		command.args.Add("success", DungeonFlow.Instance.Success);
-		command.args.Add("health", health);
+		command.args.Add("health", healthAtBattleEnd);
 
 		CommandManager.Packet packet = new CommandManager.Packet();
 		packet.commands.Add(command);

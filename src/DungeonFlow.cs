@@ -285,7 +285,8 @@ public class DungeonFlow : Singleton<DungeonFlow>
 
 	/// <summary>
 	/// Called by the battle when it is won or lost: the result goes to the mode's owner, and the
-	/// completion screen follows once that is done.
+	/// completion screen follows once that is done. The Gauntlet keeps its heroes' health here; it
+	/// reports the result once the map is back.
 	/// </summary>
 	public void OnBattleOver(bool success)
 	{
@@ -339,13 +340,19 @@ public class DungeonFlow : Singleton<DungeonFlow>
 					BossLairManager.Instance.OnDungeonFailed(show_results, GetBossHealth());
 				}
 				break;
+			case EGameMode.Catacombs:
+				Catacombs.Instance.OnBattleOver();
+				show_results();
+				break;
 			case EGameMode.Campaign:
 			case EGameMode.NormalDungeon:
 			case EGameMode.ChallengeFloor:
 				PayKeysForDungeon(false);
 				if (success && Dungeon)
 				{
-					int stars = GetStars();
+					GiveDungeonRewards("dungeon");
+					// The stars go to the difficulty's three bits of the dungeon's mask.
+					int stars = GetStars() << (3 * (int)Difficulty);
 					Session.Instance.Player.AddDungeonStars(Dungeon, stars);
 					Singleton<QuestManager>.Instance.OnCollectStars(Dungeon, stars);
 					Session.Instance.Player.OnDungeonComplete(DungeonSequence, Dungeon, true);
@@ -356,6 +363,32 @@ public class DungeonFlow : Singleton<DungeonFlow>
 			default:
 				show_results();
 				break;
+		}
+	}
+
+	/// <summary>
+	/// Gives the dungeon's rewards at the difficulty, filed under the giver for the rewards screen:
+	/// its plain rewards at the difficulty's reward level (scaled by the player's loot multiplier),
+	/// and a draw of each of its drops.
+	/// </summary>
+	public void GiveDungeonRewards(string giver)
+	{
+		int level = Dungeon.GetRewardLevel(Difficulty);
+		foreach (Reward reward in Dungeon.GetSortedRewards(Difficulty))
+		{
+			reward.GiveReward(giver, true, true, level);
+		}
+		foreach (FeederCardReward reward in Dungeon.GetRewards<FeederCardReward>(Difficulty))
+		{
+			reward.GiveReward(giver);
+		}
+		foreach (CraftingMaterialReward reward in Dungeon.GetRewards<CraftingMaterialReward>(Difficulty))
+		{
+			reward.GiveReward(giver);
+		}
+		foreach (PreviewableCraftingMaterialReward reward in Dungeon.GetRewards<PreviewableCraftingMaterialReward>(Difficulty))
+		{
+			reward.GiveReward(giver);
 		}
 	}
 

@@ -27,6 +27,15 @@ public class DungeonsUI : MonoBehaviour
 	public RectTransform teamOrderLayout;
 	// The difficulty tabs, in difficulty order.
 	public Button[] difficultyTabs;
+	// Replays the selected dungeon, once won at the difficulty, as a raid: its rewards at once for a raid key.
+	public Button raidButton;
+	// The received rewards of a raid (a RaidRewardsReceivedUI).
+	public GameObject raidRewardsPrefab;
+	// Opens the selected dungeon's objectives and loot (a CampaignObjectivesPopUp).
+	public Button infoButton;
+	public GameObject objectivesPopUpPrefab;
+	// Plays the campaign's rewarded video for its bonus, double loot; shown while a video can be played.
+	public Button videoButton;
 
 	/// <summary>
 	/// The difficulty the screen opens on the next time it opens, if set.
@@ -67,6 +76,18 @@ public class DungeonsUI : MonoBehaviour
 		{
 			backButton.onClick.AddListener(Back);
 		}
+		if (raidButton != null)
+		{
+			raidButton.onClick.AddListener(Raid);
+		}
+		if (infoButton != null)
+		{
+			infoButton.onClick.AddListener(ShowObjectives);
+		}
+		if (videoButton != null)
+		{
+			videoButton.onClick.AddListener(WatchVideo);
+		}
 		if (difficultyTabs != null)
 		{
 			for (int i = 0; i < difficultyTabs.Length; ++i)
@@ -83,6 +104,14 @@ public class DungeonsUI : MonoBehaviour
 	private void Start()
 	{
 		activation.Add(ui, () => SM != null && SM.CurrentState != STATE_INACTIVE, false);
+		if (raidButton != null)
+		{
+			activation.Add(raidButton.gameObject, () => SM != null && SM.CurrentState == STATE_CHOOSE_TEAM && CanRaid(), false);
+		}
+		if (videoButton != null)
+		{
+			activation.Add(videoButton.gameObject, () => SM != null && SM.CurrentState != STATE_INACTIVE && CanWatchVideo(), false);
+		}
 	}
 
 	private void Update()
@@ -272,11 +301,10 @@ public class DungeonsUI : MonoBehaviour
 		}
 
 		DungeonSequence sequence = DungeonSequence;
-		// The nodes show copies of the dungeons, so the dungeon itself is found again by id.
-		DungeonBase dungeon = sequence != null ? (DungeonBase)sequence.dungeons.Find(x => x != null && x.Id == Dungeon.Id) : null;
-		if (dungeon == null)
+		DungeonBase dungeon = SelectedDungeon();
+		if (!HasStaminaFor(dungeon))
 		{
-			dungeon = Dungeon;
+			return;
 		}
 
 		teamOrderWindow.SaveTeamOrder();
@@ -298,6 +326,122 @@ public class DungeonsUI : MonoBehaviour
 
 		Singleton<FrontEnd>.Instance.StartDungeonCrawl();
 		flow.StartDungeon();
+	}
+
+	/// <summary>
+	/// The selected dungeon itself: the nodes show copies of the dungeons, so it is found again by id.
+	/// </summary>
+	private DungeonBase SelectedDungeon()
+	{
+		DungeonSequence sequence = DungeonSequence;
+		DungeonBase dungeon = sequence != null ? (DungeonBase)sequence.dungeons.Find(x => x != null && x.Id == Dungeon.Id) : null;
+		return dungeon != null ? dungeon : Dungeon;
+	}
+
+	/// <summary>
+	/// Whether the player has the stamina the dungeon costs; if not, they are told so.
+	/// </summary>
+	private bool HasStaminaFor(DungeonBase dungeon)
+	{
+		if (Singleton<Session>.Instance.Player.Stamina >= dungeon.staminaCost)
+		{
+			return true;
+		}
+		Singleton<MessageBoxManager>.Instance.Enqueue(string.Format("Not enough stamina: this dungeon needs {0}".Localise("DC_NOT_ENOUGH_STAMINA"), dungeon.staminaCost), true, new List<MessageBox.ButtonData>
+		{
+			new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
+		});
+		return false;
+	}
+
+	/// <summary>
+	/// A dungeon won at the difficulty can be raided.
+	/// </summary>
+	private bool CanRaid()
+	{
+		return Dungeon != null && Singleton<Session>.Instance.Player.HasOneStarredDungeon(Dungeon, Singleton<DungeonFlow>.Instance.Difficulty);
+	}
+
+	/// <summary>
+	/// Raids the selected dungeon: for a raid key and its stamina, its rewards at the difficulty are
+	/// given at once, without a battle, and shown.
+	/// </summary>
+	public void Raid()
+	{
+		if (!CanRaid())
+		{
+			return;
+		}
+		Player player = Singleton<Session>.Instance.Player;
+		if (player.RaidKeys <= 0)
+		{
+			Singleton<MessageBoxManager>.Instance.Enqueue("You have no raid tickets".Localise("DC_NO_RAID_TICKETS"), true, new List<MessageBox.ButtonData>
+			{
+				new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
+			});
+			return;
+		}
+		DungeonBase dungeon = SelectedDungeon();
+		if (!HasStaminaFor(dungeon))
+		{
+			return;
+		}
+
+		DungeonFlow flow = Singleton<DungeonFlow>.Instance;
+		flow.Dungeon = dungeon;
+		flow.DungeonSequence = DungeonSequence;
+		player.AddRaidKeys(-1);
+		player.AddStamina(-dungeon.staminaCost);
+
+		CommandManager.Command command = new CommandManager.Command();
+		command.cmd = "raid_dungeon";
+		command.args.Add("dungeon", dungeon.Id);
+		command.args.Add("difficulty", (int)flow.Difficulty);
+		CommandManager.Packet packet = new CommandManager.Packet();
+		packet.commands.Add(command);
+		packet.validate = response => true;
+		CommandManager.Instance.AddPacket(packet);
+
+		Singleton<ReceivedRewardsManager>.Instance.Clear("raid");
+		flow.GiveDungeonRewards("raid");
+		Singleton<QuestManager>.Instance.OnDungeonComplete(dungeon, true);
+
+		GameObject go = Instantiate(raidRewardsPrefab);
+		go.transform.SetParent(Singleton<FrontEnd>.Instance.FrontEndCanvas.transform, false);
+		RaidRewardsReceivedUI received = go.GetComponent<RaidRewardsReceivedUI>();
+		received.GenerateUI("raid");
+		received.SetupDismissButtons(() => Destroy(go));
+	}
+
+	/// <summary>
+	/// Opens the selected dungeon's objectives (its stars at the difficulty) and its loot.
+	/// </summary>
+	public void ShowObjectives()
+	{
+		if (Dungeon == null)
+		{
+			return;
+		}
+		GameObject go = Instantiate(objectivesPopUpPrefab);
+		go.transform.SetParent(Singleton<FrontEnd>.Instance.FrontEndCanvas.transform, false);
+		go.GetComponent<CampaignObjectivesPopUp>().Dungeon = SelectedDungeon();
+	}
+
+	/// <summary>
+	/// The video is offered while one can be played and no loot bonus holds already.
+	/// </summary>
+	private bool CanWatchVideo()
+	{
+		return Shop.Instance != null && Shop.Instance.GetComponent<Advertising>().IsAvailable()
+			&& Singleton<Session>.Instance.Player.LootMultiplier <= 1f && !PremiumTime.Instance.IsPremiumTimeEnabled();
+	}
+
+	public void WatchVideo()
+	{
+		if (CanWatchVideo())
+		{
+			Shop.Instance.GetComponent<Advertising>().ShowRewardedVideo("campaign");
+		}
 	}
 
 	/// <summary>
@@ -327,7 +471,8 @@ public class DungeonsUI : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The player watched the campaign's rewarded video: the server tops up their stamina.
+	/// The player watched the campaign's rewarded video: double loot. The server answers with the
+	/// loot multiplier that now holds, and the missions that ask for double loot count it.
 	/// </summary>
 	public void OnIncentivisedVideoWatched()
 	{
@@ -338,7 +483,16 @@ public class DungeonsUI : MonoBehaviour
 		packet.commands.Add(command);
 		packet.validate = response =>
 		{
-			Singleton<Session>.Instance.Player.PullStamina();
+			Newtonsoft.Json.Linq.JArray replies = response as Newtonsoft.Json.Linq.JArray;
+			if (replies == null || replies.Count == 0 || replies[0]["resp"]["lootMultiplier"] == null)
+			{
+				return false;
+			}
+			Singleton<Session>.Instance.Player.LootMultiplier = (float)replies[0]["resp"]["lootMultiplier"];
+			foreach (Quest quest in Singleton<QuestManager>.Instance.ActiveQuests)
+			{
+				quest.OnDoubleLootActivated();
+			}
 			return true;
 		};
 		CommandManager.Instance.AddPacket(packet);

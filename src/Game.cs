@@ -322,7 +322,9 @@ public class Game : Singleton<Game>
 
 		HealthComponent health = combatant.GetComponent<HealthComponent>();
 		health.MaxHealth = archetype.Health;
-		health.SetHealth(health.MaxHealth, true);
+		// In the Gauntlet a hero keeps the wounds of its last floor.
+		bool wounded = DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Catacombs && faction == Faction.Player;
+		health.SetHealth(wounded ? Catacombs.Instance.GetHealth(archetype) : health.MaxHealth, true);
 
 		if (member.AutoPlay || faction != Faction.Player)
 		{

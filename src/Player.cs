@@ -179,7 +179,7 @@ public class Player : MonoBehaviour
 	/// <summary>
 	/// Rewards and drop chances are scaled by this factor (1 leaves them as configured).
 	/// </summary>
-	public float LootMultiplier { get; private set; }
+	public float LootMultiplier { get; set; }
 	public bool Cheater { get; private set; }
 	public bool BlockInvites { get; set; }
 	public bool ShowRatingPrompt { get; private set; }
@@ -1280,11 +1280,18 @@ public class Player : MonoBehaviour
 			return;
 		}
 		completedDungeons.Add(dungeon.Id);
+		// The server answers with the loot multiplier that holds from now on (a bonus may end with the dungeon).
 		SendCommand("complete_dungeon", new Dictionary<string, object>
 		{
 			{ "sequence", sequence != null ? sequence.Id : null },
 			{ "dungeon", dungeon.Id },
 			{ "stars", GetDungeonStars(dungeon) }
+		}, false, reply =>
+		{
+			if (reply["lootMultiplier"] != null)
+			{
+				LootMultiplier = (float)reply["lootMultiplier"];
+			}
 		});
 	}
 

@@ -133,12 +133,12 @@ public class Reward : MonoBehaviour, IConfigResource
 	}
 
 	/// <summary>
-	/// Credits the reward to the player, files it under the giver's category for the rewards
-	/// screen, and tells the server with a give_reward command.
+	/// Credits the reward (its amount at the level) to the player, files it under the giver's
+	/// category for the rewards screen, and tells the server with a give_reward command.
 	/// </summary>
-	public void GiveReward(string giver, bool applyLootMultiplier, bool countTowardsQuests = true)
+	public void GiveReward(string giver, bool applyLootMultiplier, bool countTowardsQuests = true, int level = 0)
 	{
-		int amount = GetAmount(applyLootMultiplier);
+		int amount = GetAmount(applyLootMultiplier, level);
 		Give(giver, amount, countTowardsQuests);
 
 		// Runtime-made rewards (no id) cannot be named to the server.
@@ -230,9 +230,9 @@ public class Reward : MonoBehaviour, IConfigResource
 		Singleton<ReceivedRewardsManager>.Instance.AddReward(giver, rewardType, amount);
 	}
 
-	private int GetAmount(bool applyLootMultiplier)
+	private int GetAmount(bool applyLootMultiplier, int level = 0)
 	{
-		int amount = GetReward();
+		int amount = GetReward(level);
 		if (applyLootMultiplier)
 		{
 			amount = Mathf.RoundToInt(amount * Singleton<Session>.Instance.Player.LootMultiplier);

@@ -92,6 +92,7 @@ namespace Start
             game.LimitBreakAnnounce.gameObject.SetActive(true);
             game.completionUI = Add<DungeonCompletionUI>(canvasObject, "DungeonCompletionUI");
             game.completionUI.tapToContinue.AddComponent<Button>();
+            CampaignScreens.CompletionRewards(game.completionUI);
             game.completionUI.gameObject.SetActive(false);
             game.BattleProgressUI = Child(canvasObject, "BattleProgress");
             game.CurrentTurnText = Add<Text>(game.BattleProgressUI, "Turn");

@@ -160,6 +160,7 @@ namespace Start
         static void Screens(FrontEnd frontEnd, GameObject parent)
         {
             BattleScene.DungeonsScreen(frontEnd, parent);
+            CampaignScreens.MapScreens(frontEnd, parent);
 
             // The game-mode windows: the team window, with the arena's key popup beside it.
             frontEnd.gameModeWindows = Child(parent, "GameModeWindows");
@@ -188,8 +189,6 @@ namespace Start
             Add<BountiesUI>(parent, "BountiesUI",
                 T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
-            Add<CatacombsUI>(parent, "CatacombsUI").gameObject.AddComponent<StateMachine>();
-            Add<ChallengesUI>(parent, "ChallengesUI");
             Add<BossLairUI>(parent, "BossLairUI",
                 T("Inactive", "Activate", "LandingScreen"), T("Inactive", "Appeared", "BossIsBackPopup"), T("BossIsBackPopup", "Activate", "LandingScreen"),
                 T("LandingScreen", "ChooseTeam", "HeroSelectScreen"), T("LandingScreen", "Purchase", "BuyCardOfferPopup"),

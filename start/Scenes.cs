@@ -126,7 +126,7 @@ namespace Start
             Manager<EvoDupesRequirement>("EvoDupesRequirement");
             ShopScreens.Startup();
             Manager<Challenges>("Challenges");
-            Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
+            CampaignScreens.Startup();
             Pit pit = Manager<Pit>("Pit");
             pit.gameObject.AddComponent<MilestoneRewardsController>();
             UI(pit.mainUI, "PitUI");
@@ -168,7 +168,7 @@ namespace Start
             SettingsScreens.GlobalPrefabs(globals);
             HeroScreens.GlobalPrefabs(globals);
             globals.characterInfoUIPrefab = BattleScene.InfoBoxPrefab();
-            globals.goToRelevantDungeonUIPrefab = Layout.Prefab("GoToRelevantDungeon", typeof(GoToRelevantDungeonUI));
+            globals.goToRelevantDungeonUIPrefab = CampaignScreens.GoToRelevantDungeonPrefab();
         }
 
         /// <summary>The session's states: the boot chain, and the failures with their retry.</summary>

@@ -26,7 +26,7 @@ namespace GameServer
             return new JObject { ["stamina"] = state["stamina"] };
         }
 
-        /// <summary>{sequence, dungeon, stars}: the dungeon is completed, with the stars the client counted.</summary>
+        /// <summary>{sequence, dungeon, stars}: the dungeon is completed, with the stars the client counted; the loot multiplier that now holds is answered.</summary>
         private JObject CompleteDungeon(JObject args, JObject state)
         {
             string dungeon = (string)args["dungeon"];
@@ -37,7 +37,9 @@ namespace GameServer
             }
             JObject stars = state["dungeonStars"] as JObject ?? (JObject)(state["dungeonStars"] = new JObject());
             stars[dungeon] = ((int?)stars[dungeon] ?? 0) | ((int?)args["stars"] ?? 0);
-            return new JObject();
+            // A campaign video's loot bonus (Campaign.cs) ends with the dungeon it was won for.
+            state["lootMultiplier"] = 1;
+            return new JObject { ["lootMultiplier"] = 1 };
         }
     }
 }

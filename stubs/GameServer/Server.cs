@@ -113,6 +113,7 @@ namespace GameServer
             RegisterShop();
             RegisterBattle();
             RegisterHeroes();
+            RegisterCampaign();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)

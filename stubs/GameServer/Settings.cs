@@ -34,12 +34,16 @@ namespace GameServer
             return new JObject();
         }
 
-        /// <summary>give_reward {reward, giver, amount}: the amount is added to the reward's currency.</summary>
+        /// <summary>give_reward {reward, giver, amount}: the amount is added to the reward's currency or material.</summary>
         private JObject GiveReward(JObject args, JObject state)
         {
             string key = null;
-            switch ((string)RewardConfig((string)args["reward"])?["rewardType"])
+            JObject reward = RewardConfig((string)args["reward"]);
+            switch ((string)reward?["rewardType"])
             {
+                case "CraftingMaterial":
+                    Count(state, "craftingMaterials", (string)reward["craftingMaterial"], (int?)args["amount"] ?? 0);
+                    return new JObject();
                 case "Gold": key = "gold"; break;
                 case "Gems":
                 case "Gem": key = "gems"; break;
