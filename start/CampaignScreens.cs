@@ -1,7 +1,8 @@
 // The host's part: the campaign's screens beside the dungeon screen the battle's builder lays out
 // (BattleScene.DungeonsScreen), as the map scene and their prefab files would hold them: the dungeon
 // screen's raid, video and objectives buttons with the raid's rewards window and the objectives
-// popup, the timed challenge's screen, the Gauntlet's screen (Catacombs, "Doom Tower" on the map)
+// popup, the campaign locations' labels on the map, the completion screen's rewards, the timed
+// challenge's screen, the Gauntlet's screen (Catacombs, "Doom Tower" on the map)
 // with its levels, and the "where do I get this?" list the shared Globals prefab holds. The startup
 // scene's Gauntlet manager holds its levels (data/prefabs/Catacombs.json) and its milestone rewards.
 using System.Linq;
@@ -29,6 +30,9 @@ namespace Start
             dungeons.raidRewardsPrefab = Prefab("RaidRewardsReceived", typeof(RaidRewardsReceivedUI));
             RewardsWindow(dungeons.raidRewardsPrefab);
             dungeons.objectivesPopUpPrefab = ObjectivesPopUpPrefab();
+
+            // A campaign location's label on the map: its name, its lock, and the stars won in it.
+            Object.FindObjectOfType<WorldMap>().campaignLocationLabelPrefab = Prefab("CampaignLocationLabel", typeof(CampaignMapLocationLabel));
 
             Add<ChallengesUI>(parent, "ChallengesUI");
 

@@ -134,6 +134,9 @@ namespace Game.Tests
                 Assert.Equal(550, Session.Instance.Player.Gold);
                 Assert.True(game.RunUntil(() => (int)State(game, "gold") == 550, 3f));
                 Assert.Equal(stars, (int)State(game, "dungeonStars.dungeon_meadow_1"));
+                CampaignMapLocationLabel label = WorldMap.Instance.dungeonSequenceLocations[0].UI.GetComponent<CampaignMapLocationLabel>();
+                Assert.Equal("The Meadow", label.locationTitle.text);
+                Assert.False(label.leftLock.activeSelf);
                 OpenLocation(game, false);
                 Assert.Equal(Bits(stars), StarsShown(Node("dungeon_meadow_1")));
                 Assert.True(Node("dungeon_meadow_2").GetComponent<Button>().interactable);
