@@ -1,8 +1,8 @@
 // Stand-in for the game's server: the commands of the settings area, the mail and the shared rewards
 // (set_language, set_player_name, set_kongregate_id, report_cheat, read_mail, give_reward; the
-// materials a reward adds go through the heroes' add_crafting_materials). Each books what the command says in the player's state; a reward named
+// materials a drop adds go through the heroes' add_crafting_materials). Each books what the command says in the player's state; a reward named
 // by its id (give_reward) is looked up in data/configs (a config's "_with" parts) only to learn which
-// currency it is. No game rule is computed here.
+// currency or material it is. No game rule is computed here.
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
