@@ -248,6 +248,10 @@ public class Catacombs : Singleton<Catacombs>
 		}
 	}
 
+	/// <summary>
+	/// The milestones count up from the dungeons cleared before the battle to those cleared after
+	/// it: the server ends the attempt once its last dungeon is cleared, so the count is not pulled.
+	/// </summary>
 	private void ShowMilestones(int previous_score)
 	{
 		if (milestoneRewardsController == null || CurrentLevel == null)
@@ -255,7 +259,7 @@ public class Catacombs : Singleton<Catacombs>
 			return;
 		}
 		milestoneRewardsController.Initialise(CurrentLevel.milestones, previous_score, CurrentLevel.dungeons.Count, false);
-		milestoneRewardsController.Score = DungeonIndex;
+		milestoneRewardsController.Score = previous_score + (DungeonFlow.Instance.Success ? 1 : 0);
 		milestoneRewardsController.ActivateUI(CurrentAttempt != null);
 	}
 

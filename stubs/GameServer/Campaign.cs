@@ -56,8 +56,9 @@ namespace GameServer
 
         /// <summary>
         /// catacombs_dungeon_complete {level, dungeonIndex, success, health}: the heroes keep the
-        /// health they ended with; a won dungeon is cleared, and the level's last one completes it
-        /// (its floors are counted from the Gauntlet's data, data/prefabs/Catacombs.json).
+        /// health they ended with; a won dungeon is cleared, and the level's last one completes the
+        /// level and ends the attempt (its floors are counted from the Gauntlet's data,
+        /// data/prefabs/Catacombs.json).
         /// </summary>
         private JObject CatacombsDungeonComplete(JObject args, JObject state)
         {
@@ -70,9 +71,13 @@ namespace GameServer
                 catacombs["dungeonIndex"] = cleared;
                 JArray levels = (ReadJson(Path.Combine("prefabs", "Catacombs.json")) as JObject)?["levels"] as JArray;
                 JArray completed = catacombs["completedLevels"] as JArray ?? (JArray)(catacombs["completedLevels"] = new JArray());
-                if (levels != null && level < levels.Count && cleared >= ((JArray)levels[level]["dungeons"]).Count && !completed.Any(x => (int)x == level))
+                if (levels != null && level < levels.Count && cleared >= ((JArray)levels[level]["dungeons"]).Count)
                 {
-                    completed.Add(level);
+                    if (!completed.Any(x => (int)x == level))
+                    {
+                        completed.Add(level);
+                    }
+                    ResetCatacombs(catacombs);
                 }
             }
             return new JObject();

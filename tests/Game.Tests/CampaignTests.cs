@@ -245,7 +245,7 @@ namespace Game.Tests
                 CatacombsUI.Instance.partyButton.onClick.Invoke();
                 CatacombsUI.Instance.battleButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
-                Assert.Equal("MONSTER_OGRE", Enemies().Single().Title);
+                Assert.Equal("MONSTER_GOBLIN", Enemies().Single().Title);
                 Assert.Equal(health, Health(Hero("HERO_KNIGHT")));
             }
         }
@@ -258,13 +258,13 @@ namespace Game.Tests
                 Server(game, s => s["catacombs"] = new JObject
                 {
                     ["level"] = 0, ["dungeonIndex"] = 1, ["archetypes"] = new JArray("hero_knight"),
-                    ["health"] = new JObject { ["hero_knight"] = 60 }, ["completedLevels"] = new JArray(),
+                    ["health"] = new JObject { ["hero_knight"] = 10 }, ["completedLevels"] = new JArray(),
                 });
                 game.BootToMap();
                 OpenGauntlet(game);
                 EnterGauntlet(game);
                 Combatant knight = Hero("HERO_KNIGHT");
-                Assert.Equal(60, Health(knight));
+                Assert.Equal(10, Health(knight));
                 while (Health(knight) > 0)
                 {
                     Assert.True(Battles.Fight(() => ReadyToPlay(knight) || Health(knight) == 0));
@@ -298,6 +298,34 @@ namespace Game.Tests
                 Assert.Equal(-1, (int)State(game, "catacombs.level"));
                 Assert.Equal(0, (int)State(game, "catacombs.dungeonIndex"));
                 Assert.Equal(0, Catacombs.Instance.DungeonIndex);
+            }
+        }
+
+        [Fact]
+        public void TheGauntletsLastFloorWonGivesEveryMilestoneAndEndsTheClimb()
+        {
+            using (GameHost game = new GameHost())
+            {
+                Server(game, s => s["catacombs"] = new JObject
+                {
+                    ["level"] = 0, ["dungeonIndex"] = 1, ["archetypes"] = new JArray("hero_knight"),
+                    ["health"] = new JObject { ["hero_knight"] = 100 }, ["completedLevels"] = new JArray(),
+                });
+                game.BootToMap();
+                OpenGauntlet(game);
+                EnterGauntlet(game);
+                Win();
+
+                Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && Milestones() == "ReceivedRewards", 30f));
+                RewardsReceivedUI received = Object.FindObjectsOfType<RewardsReceivedUI>().First(x => Shown(x.gameObject).Length > 0);
+                Assert.Equal(new[] { "x100", "x5" }, Shown(received.gameObject).OrderBy(x => x));
+                Assert.True(game.RunUntil(() => (int)State(game, "gold") == 600 && (int)State(game, "gems") == 55, 3f));
+                Assert.Equal(new[] { 0 }, State(game, "catacombs.completedLevels").Values<int>());
+                Assert.Equal(-1, (int)State(game, "catacombs.level"));
+                received.dimmer.onClick.Invoke();
+                Assert.Equal("Inactive", CatacombsUI.Instance.SM.CurrentState);
+                Assert.Null(Catacombs.Instance.CurrentAttempt);
+                Assert.Equal(0, Catacombs.Instance.Level);
             }
         }
 
