@@ -141,6 +141,7 @@ namespace Start
         static void Screens(FrontEnd frontEnd, GameObject parent)
         {
             BattleScene.DungeonsScreen(frontEnd, parent);
+            CampaignScreens.MapScreens(frontEnd, parent);
 
             // The game-mode windows: the team window, with the arena's key popup beside it.
             frontEnd.gameModeWindows = Child(parent, "GameModeWindows");
@@ -169,8 +170,6 @@ namespace Start
             Add<BountiesUI>(parent, "BountiesUI",
                 T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
-            Add<CatacombsUI>(parent, "CatacombsUI").gameObject.AddComponent<StateMachine>();
-            Add<ChallengesUI>(parent, "ChallengesUI");
             BossLairScreens.Build(frontEnd, parent);
 
             GuildUI guild = Add<GuildUI>(parent, "GuildUI",

@@ -114,6 +114,7 @@ namespace GameServer
             RegisterBattle();
             RegisterHeroes();
             RegisterBossLair();
+            RegisterCampaign();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)

@@ -1,8 +1,8 @@
 // Stand-in for the game's server: the commands of the settings area, the mail and the shared rewards
 // (set_language, set_player_name, set_kongregate_id, report_cheat, read_mail, give_reward; the
-// materials a reward adds go through the heroes' add_crafting_materials). Each books what the command says in the player's state; a reward named
+// materials a drop adds go through the heroes' add_crafting_materials). Each books what the command says in the player's state; a reward named
 // by its id (give_reward) is looked up in data/configs (a config's "_with" parts) only to learn which
-// currency it is. No game rule is computed here.
+// currency or material it is. No game rule is computed here.
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -34,12 +34,16 @@ namespace GameServer
             return new JObject();
         }
 
-        /// <summary>give_reward {reward, giver, amount}: the amount is added to the reward's currency.</summary>
+        /// <summary>give_reward {reward, giver, amount}: the amount is added to the reward's currency or material.</summary>
         private JObject GiveReward(JObject args, JObject state)
         {
             string key = null;
-            switch ((string)RewardConfig((string)args["reward"])?["rewardType"])
+            JObject reward = RewardConfig((string)args["reward"]);
+            switch ((string)reward?["rewardType"])
             {
+                case "CraftingMaterial":
+                    Count(state, "craftingMaterials", (string)reward["craftingMaterial"], (int?)args["amount"] ?? 0);
+                    return new JObject();
                 case "Gold": key = "gold"; break;
                 case "Gems":
                 case "Gem": key = "gems"; break;

@@ -7,8 +7,8 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Battles;
 using BattleGame = game::Game;
-using static Game.Tests.Fights;
 
 namespace Game.Tests
 {
@@ -323,20 +323,6 @@ namespace Game.Tests
                 Assert.Equal(50, Health(knight));
                 Assert.True(Fight(() => ReadyToPlay(knight)));
             }
-        }
-
-        // ---- the player's taps ----
-
-        /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
-        static void Enter(GameHost game, string dungeon)
-        {
-            game.BootToMap();
-            WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
-            Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().Any(x => x.Dungeon.Id == dungeon), 5f));
-            UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().First(x => x.Dungeon.Id == dungeon).GetComponent<Button>().onClick.Invoke();
-            game.RunUntil(() => false, 0.2f);
-            FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
-            Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
         }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using BattleGame = game::Game;
-using static Game.Tests.Fights;
+using static Game.Tests.Battles;
 
 namespace Game.Tests
 {

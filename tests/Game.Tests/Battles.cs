@@ -12,14 +12,28 @@ using BattleGame = game::Game;
 namespace Game.Tests
 {
     /// <summary>
-    /// What the battle tests and the game modes that fight battles share: a card dragged onto its
-    /// target, the completion screen closed, the server's data for the player set before the game
-    /// logs in, and what the battle shows (its heroes, enemies and their health).
+    /// The player's taps in a battle and what the battle shows, for the tests of every area that
+    /// fights one: a campaign dungeon entered from the map, a card dragged onto its target, the
+    /// completion screen closed, the server's data for the player set before the game logs in.
     /// </summary>
-    internal static class Fights
+    public static class Battles
     {
+        // ---- the player's taps ----
+
+        /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
+        public static void Enter(GameHost game, string dungeon)
+        {
+            game.BootToMap();
+            WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+            Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().Any(x => x.Dungeon.Id == dungeon), 5f));
+            UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().First(x => x.Dungeon.Id == dungeon).GetComponent<Button>().onClick.Invoke();
+            game.RunUntil(() => false, 0.2f);
+            FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+            Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
+        }
+
         /// <summary>Drags a card of the hero's hand onto the target's panel.</summary>
-        internal static void Play(Combatant hero, string title, Combatant target)
+        public static void Play(Combatant hero, string title, Combatant target)
         {
             Assert.True(Fight(() => ReadyToPlay(hero) && Card(hero, title) != null && Card(hero, title).GetComponent<Button>().interactable));
             CardButton card = Card(hero, title);
@@ -33,21 +47,22 @@ namespace Game.Tests
         }
 
         /// <summary>The card of the hero's hand with the title, if it holds one.</summary>
-        internal static CardButton Card(Combatant hero, string title)
+        public static CardButton Card(Combatant hero, string title)
         {
             return hero.CardUI.GetComponentsInChildren<CardButton>(true).FirstOrDefault(x => x.Card && x.Card.Title == title);
         }
 
         /// <summary>Looks at the completion screen a moment, closes it and waits for the map.</summary>
-        internal static void Continue(GameHost game)
+        public static void Continue(GameHost game)
         {
             game.RunUntil(() => false, 1.5f);
             BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
             Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
         }
 
+
         /// <summary>The mage joins the knight (with its cards, under ids of their own, and its place in the team), and both heroes' traits are open.</summary>
-        internal static void TwoHeroesWithTraits(JObject state)
+        public static void TwoHeroesWithTraits(JObject state)
         {
             JArray cards = (JArray)state["cards"];
             foreach (string[] card in new[] { new[] { "mage_bolt", "card_mage_bolt" }, new[] { "mage_ward", "card_mage_ward" }, new[] { "mage_frost", "card_mage_frost" } })
@@ -64,7 +79,7 @@ namespace Game.Tests
         }
 
         /// <summary>The server's data for the player, before the game logs in.</summary>
-        internal static void Server(GameHost game, Action<JObject> change)
+        public static void Server(GameHost game, Action<JObject> change)
         {
             lock (game.Server.SyncRoot)
             {
@@ -75,27 +90,27 @@ namespace Game.Tests
         // ---- what the battle shows ----
 
         /// <summary>Plays the battle on (it needs no server) until the condition holds.</summary>
-        internal static bool Fight(Func<bool> until, float seconds = 60f)
+        public static bool Fight(Func<bool> until, float seconds = 60f)
         {
             return PlayerLoop.RunUntil(until, (int)(seconds * 60f), 1f / 60f, false);
         }
 
-        internal static Combatant Hero(string title)
+        public static Combatant Hero(string title)
         {
             return BattleGame.Instance.Combatants.Single(x => x.Faction == Faction.Player && x.Title == title);
         }
 
-        internal static List<Combatant> Enemies()
+        public static List<Combatant> Enemies()
         {
             return BattleGame.Instance.GetEnemies(Faction.Player);
         }
 
-        internal static int Health(Combatant combatant)
+        public static int Health(Combatant combatant)
         {
             return combatant.GetComponent<HealthComponent>().CurrentHealth;
         }
 
-        internal static bool ReadyToPlay(Combatant hero)
+        public static bool ReadyToPlay(Combatant hero)
         {
             return BattleGame.Instance != null && BattleGame.Instance.IsCombatantReadyToPlayCard(hero) && hero.CardUI.IsInState(CombatantCardUI.State.Showing);
         }
