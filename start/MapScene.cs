@@ -200,19 +200,7 @@ namespace Start
                 T("LandingScreen", "Back", "Inactive"), T("BossIsBackPopup", "Back", "Inactive"), T("*", "Back", "LandingScreen"),
                 T("*", "Deactivate", "Inactive"));
 
-            GuildUI guild = Add<GuildUI>(parent, "GuildUI",
-                T("Inactive", "Activate", "Active"), T("Active", "OpenGuild", "Active"), T("Active", "JoinGuild", "JoinGuild"),
-                T("JoinGuild", "SearchGuild", "SearchGuild"), T("SearchGuild", "Back", "JoinGuild"), T("JoinGuild", "CreateGuild", "CreateGuild"),
-                T("CreateGuild", "Back", "JoinGuild"), T("CreateGuild", "GuildCreated", "Active"), T("*", "InvitePlayers", "InvitePlayers"),
-                T("InvitePlayers", "Back", "Active"), T("JoinGuild", "Back", "Inactive"), T("Active", "Back", "Inactive"), T("*", "Quit", "Inactive"));
-            GameObject boosterButton = Layout.Prefab("RequestBoosterButton", typeof(Button), typeof(GuildBoosterButton));
-            guild.guildInfo = Add<GuildInfoUI>(guild.gameObject, "GuildInfoUI",
-                T("Inactive", "OpenGuild", "GuildHub"), T("*", "SearchGuild", "SearchGuild"), T("GuildHub", "Manage", "Manage"),
-                T("GuildHub", "Chat", "Chat"), T("Chat", "GuildHub", "GuildHub"), T("Manage", "GuildHub", "GuildHub"),
-                T("*", "Back", "GuildHub"), T("*", "Quit", "Inactive"));
-            guild.guildInfo.guildUI = guild;
-            guild.guildInfo.requestBoosterButtonPrefab = boosterButton;
-            Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
+            GuildScreens.Build(parent);
             ShopScreens.MapScreens(frontEnd, parent);
             DailyLoginUI login = Add<DailyLoginUI>(parent, "DailyLoginUI",
                 T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Onboarding", "OK", "Active"),

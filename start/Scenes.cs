@@ -67,7 +67,10 @@ namespace Start
             string file = Path.Combine(dataDir, "managers", typeof(T).Name + ".json");
             if (File.Exists(file))
             {
-                PlayerLoop.RunOnMainThread(() => LoadConfig((IConfigResource)manager, file));
+                // Its "_with" parts stand on the manager's object, as on a config resource's prefab.
+                List<Action> parts = new List<Action>();
+                With(manager.gameObject, JObject.Parse(File.ReadAllText(file)), new List<MonoBehaviour>(), parts, parts);
+                PlayerLoop.RunOnMainThread(() => { LoadConfig((IConfigResource)manager, file); parts.ForEach(x => x()); });
             }
             return manager;
         }
@@ -135,15 +138,8 @@ namespace Start
             Manager<Matchmaking>("Matchmaking");
             Manager<BountyManager>("BountyManager");
             PrefabValues(Manager<BossLairManager>("BossLairManager")).gameObject.AddComponent<MilestoneRewardsController>();
-            Manager<GuildController>("GuildController");
-            GuildWarController guildWars = Manager<GuildWarController>("GuildWarController");
-            guildWars.eventPopUpPrefab = Layout.Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));
-            Layout.Machine(guildWars.eventPopUpPrefab,
-                Layout.T("Inactive", "ShowMainScreen", "MainScreen"), Layout.T("Inactive", "ShowEndOfEvent", "EndOfEvent"),
-                Layout.T("Inactive", "ShowWinnersAnnounced", "WinnersAnnounced"), Layout.T("MainScreen", "ShowInfoPopUp", "InfoPopUp"),
-                Layout.T("MainScreen", "ShowDeclaredPopUp", "DeclaredPopUp"), Layout.T("MainScreen", "ShowWarningPopUp", "WarningPopUp"),
-                Layout.T("InfoPopUp", "Back", "MainScreen"), Layout.T("DeclaredPopUp", "Back", "MainScreen"), Layout.T("WarningPopUp", "Back", "MainScreen"),
-                Layout.T("*", "Back", "Inactive"), Layout.T("*", "Inactivate", "Inactive"));
+            PrefabValues(Manager<GuildController>("GuildController"));
+            GuildScreens.Startup(Manager<GuildWarController>("GuildWarController"));
             Manager<MailMan>("MailMan");
             Manager<TipOfTheDay>("TipOfTheDay");
             Manager<ReceivedRewardsManager>("ReceivedRewardsManager");
@@ -281,6 +277,24 @@ namespace Start
             List<MonoBehaviour> resources = new List<MonoBehaviour> { resource };
             JObject json = JObject.Parse(File.ReadAllText(file));
             List<Action> values = new List<Action>();
+            With(go, json, resources, loads, values);
+            loads.Add(() => LoadConfig((IConfigResource)resource, file));
+            // The prefab's own serialized values ("_values", "values" of a part) come after the configs.
+            if (json["_values"] is JObject rootValues)
+            {
+                loads.Add(() => Values.Set(resource, go, rootValues));
+            }
+            loads.AddRange(values);
+            return resources;
+        }
+
+        /// <summary>
+        /// The parts a file's "_with" lists, added to the prefab (each with its id and config, on the
+        /// prefab or a child of it); their config loads are added to loads, their serialized
+        /// "values" to values.
+        /// </summary>
+        static void With(GameObject go, JObject json, List<MonoBehaviour> resources, List<Action> loads, List<Action> values)
+        {
             foreach (JObject part in (json["_with"] as JArray) ?? new JArray())
             {
                 // A part may stand on a child object of the prefab ("child": its path).
@@ -297,14 +311,6 @@ namespace Start
                     values.Add(() => Values.Set(component, go, partValues));
                 }
             }
-            loads.Add(() => LoadConfig((IConfigResource)resource, file));
-            // The prefab's own serialized values ("_values", "values" of a part) come after the configs.
-            if (json["_values"] is JObject rootValues)
-            {
-                loads.Add(() => Values.Set(resource, go, rootValues));
-            }
-            loads.AddRange(values);
-            return resources;
         }
 
         /// <summary>Gives a config resource the id the scene would have saved with it.</summary>

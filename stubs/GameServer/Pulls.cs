@@ -20,7 +20,6 @@ namespace GameServer
             Pull("/v1/player/missions", s => Section(s, "missions"));
             Pull("/v1/player/rategame", s => new JObject { ["showRatingPrompt"] = (bool?)s["showRatingPrompt"] ?? false });
             Pull("/v1/player/mail", s => Section(s, "mail"));
-            Pull("/v1/guild/get", Guild);
             Pull("/v1/player/pit", s => Section(s, "pit"));
             Pull("/v1/player/catacombs", s => Section(s, "catacombs"));
             Pull("/v1/player/bosslair", BossLair);
@@ -29,9 +28,6 @@ namespace GameServer
             Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
             Pull("/v1/player/dailyquests", DailyQuests);
             Route("GET", "/v1/player/socialprogress", SocialProgress);
-            // Presence: the player alone is counted active (the stand-in plays no other member).
-            Route("POST", "/v1/player/heartbeat", r => r.Form["sessionKey"] == SessionKey && r.Form["player"] == PlayerId
-                ? ApiReply.Json(new JObject { ["active_guild_members"] = 1 }) : ApiReply.Error(401, "not logged in"));
 
             Commands["start_daily_login"] = StartDailyLogin;
             Commands["claim_daily_reward"] = ClaimDailyReward;
@@ -69,25 +65,7 @@ namespace GameServer
             return reply;
         }
 
-        // ---- guild ----
-
-        /// <summary>
-        /// v1/guild/get. Without a guild: the invitations, joinable guilds and join requests. In a
-        /// guild: "playerGuild" with the booster requests and the timers the client reads with it.
-        /// </summary>
-        private static JObject Guild(JObject state)
-        {
-            JObject reply = Section(state, "guild");
-            if (reply["playerGuild"] == null || reply["playerGuild"].Type == JTokenType.Null)
-            {
-                reply.Remove("playerGuild");
-                return reply;
-            }
-            foreach (string key in new[] { "seconds_to_next_booster_card_request", "seconds_to_next_donations_interval", "remaining_donations", "seconds_to_next_message_all", "seconds_to_next_gift_points_interval" })
-                reply[key] = reply[key] ?? 0;
-            reply["booster_requests"] = reply["booster_requests"] ?? new JArray();
-            return reply;
-        }
+        // ---- guild wars ----
 
         /// <summary>
         /// v1/guildwars/get: the war event state, with the player's battle keys. The client reads

@@ -4,7 +4,7 @@
 // computes no game rule of its own (the client computes them); command answers are empty unless a
 // handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands,
 // Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands,
-// Settings.cs the mail's and settings'). An optional second listener serves static content files (the
+// Settings.cs the mail's and settings', Guild.cs the guilds' and their chat). An optional second listener serves static content files (the
 // asset-bundle host of the "Local" server mode).
 using System;
 using System.Collections.Generic;
@@ -113,6 +113,7 @@ namespace GameServer
             RegisterShop();
             RegisterBattle();
             RegisterHeroes();
+            RegisterGuild();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)

@@ -50,11 +50,11 @@ namespace GameServer
             return new JObject();
         }
 
-        /// <summary>A reward's config, from the "_with" part of a config file that has its id.</summary>
+        /// <summary>A reward's config, from the "_with" part of a config or manager file that has its id.</summary>
         private JObject RewardConfig(string id)
         {
-            string root = Path.Combine(DataDir, "configs");
-            foreach (string file in Directory.GetFiles(root, "*.json", SearchOption.AllDirectories))
+            // A manager's rewards (the guild's gift box) stand in its data/managers file.
+            foreach (string file in new[] { "configs", "managers" }.SelectMany(dir => Directory.GetFiles(Path.Combine(DataDir, dir), "*.json", SearchOption.AllDirectories)))
             {
                 JObject part = (JObject.Parse(File.ReadAllText(file))["_with"] as JArray)?.OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
                 if (part != null)

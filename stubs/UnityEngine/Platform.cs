@@ -1,9 +1,12 @@
 // Stand-in for the Unity engine: the on-screen keyboard of phones. There is no on-screen keyboard:
-// one that is opened is closed at once, cancelled, with the text it was opened with.
+// one that is opened is closed at once, cancelled, with the text it was opened with, unless the host
+// typed for the player (Type): then the next keyboard opened closes done, with that text.
 namespace UnityEngine
 {
     public class TouchScreenKeyboard
     {
+        static string typed;
+
         TouchScreenKeyboard(string text)
         {
             this.text = text ?? "";
@@ -11,7 +14,16 @@ namespace UnityEngine
 
         public static TouchScreenKeyboard Open(string text)
         {
-            return new TouchScreenKeyboard(text);
+            TouchScreenKeyboard keyboard = new TouchScreenKeyboard(typed ?? text);
+            keyboard.done = typed != null;
+            typed = null;
+            return keyboard;
+        }
+
+        /// <summary>The host types this for the player into the next keyboard opened.</summary>
+        public static void Type(string text)
+        {
+            typed = text;
         }
 
         public string text { get; set; }
@@ -22,9 +34,6 @@ namespace UnityEngine
             set { }
         }
 
-        public bool done
-        {
-            get { return false; }
-        }
+        public bool done { get; private set; }
     }
 }

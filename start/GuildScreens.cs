@@ -1,0 +1,178 @@
+// The host's part: the guild screens of the map, as the map scene and their prefab files would hold
+// them: the guild window (GuildUI: the guilds to join, the invitations, the search, the creation, the
+// language and crest pickers) with the guild's page (GuildInfoUI: the hub with its members, the
+// chat with its booster and join requests, the management, the invitations), the duel window it
+// instantiates, and the guild war screen with the war event's popup. Each screen has the states and
+// transitions its own code implies; the buttons the scene wires to a handler nothing in src calls
+// are wired here (AddListener on the scene's objects, persistent listeners on prefabs).
+using TMPro;
+using UnityEditor.Events;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using static Start.Layout;
+
+namespace Start
+{
+    public static class GuildScreens
+    {
+        /// <summary>The guild window with the guild's page, and the guild war screen.</summary>
+        public static void Build(GameObject parent)
+        {
+            GuildUI guild = Add<GuildUI>(parent, "GuildUI",
+                T("Inactive", "Activate", "Active"), T("Active", "OpenGuild", "Guild"), T("Active", "JoinGuild", "JoinGuild"),
+                T("JoinGuild", "JoinGuild", "JoinGuild"), T("JoinGuild", "SearchGuild", "SearchGuild"), T("SearchGuild", "SearchGuild", "SearchGuild"),
+                T("SearchGuild", "Back", "JoinGuild"), T("JoinGuild", "CreateGuild", "CreateGuild"), T("CreateGuild", "Back", "JoinGuild"),
+                T("CreateGuild", "GuildCreated", "Guild"), T("JoinGuild", "OpenGuild", "Guild"), T("SearchGuild", "OpenGuild", "Guild"),
+                T("Guild", "SearchGuild", "SearchGuild"), T("JoinGuild", "Back", "Inactive"), T("Guild", "Back", "Inactive"), T("*", "Quit", "Inactive"));
+            Scenes.PrefabValues(guild);
+            guild.guildButtonPrefab = Prefab("GuildButton", typeof(GuildButton));
+            guild.guildCrestPrefab = Prefab("GuildCrest", typeof(GuildCrest));
+            guild.rewardsReceivedPrefab = Singleton<Globals>.Instance.specialOfferRewardsUIPrefab;
+            guild.messageAllPrefab = Prefab("MessageAllKeyboard");
+            Languages(guild);
+            Tap(guild.gameObject, "BackButton", guild.Back);
+            Tap(guild.joinGuildTabs, "GuildsTab", guild.ShowGuildsToJoin);
+            Tap(guild.joinGuildTabs, "InvitationsTab", guild.ShowInvites);
+            Tap(guild.joinGuildTabs, "SearchTab", () => guild.SM.SendEvent("SearchGuild"));
+            Tap(guild.joinGuildElements, "CreateTab", () => guild.SM.SendEvent("CreateGuild"));
+            guild.searchButton.onClick.AddListener(() => guild.SM.SendEvent("SearchGuild"));
+            Tap(guild.searchGuild, "ChooseLanguageButton", guild.ChooseLanguage);
+            Tap(guild.searchGuild, "NextMinFameButton", guild.NextMinFameLevel);
+            guild.createGuild.onClick.AddListener(guild.CreateGuild);
+
+            GuildInfoUI info = guild.guildInfo = Add<GuildInfoUI>(guild.gameObject, "GuildInfoUI",
+                T("Inactive", "OpenGuild", "GuildHub"), T("Inactive", "JoinGuild", "JoinGuild"), T("Inactive", "CreateGuild", "CreateGuild"),
+                T("Inactive", "InvitePlayers", "InvitePlayers"), T("JoinGuild", "OpenGuild", "GuildHub"), T("JoinGuild", "Deny", "Inactive"),
+                T("JoinGuild", "Back", "Inactive"), T("CreateGuild", "InvitePlayers", "InvitePlayers"), T("CreateGuild", "Back", "Inactive"),
+                T("GuildHub", "Back", "Inactive"), T("Manage", "Save", "GuildHub"), T("SearchGuild", "Back", "GuildHub"),
+                T("*", "GuildHub", "GuildHub"), T("*", "Chat", "Chat"), T("*", "Manage", "Manage"), T("*", "InvitePlayers", "InvitePlayers"),
+                T("*", "SearchGuild", "SearchGuild"), T("*", "Back", "GuildHub"), T("*", "Quit", "Inactive"));
+            info.guildUI = guild;
+            GuildInfo(info, guild);
+
+            GuildWarUI(parent);
+        }
+
+        /// <summary>The language picker: a toggle for each language of the game, and any language last.</summary>
+        static void Languages(GuildUI guild)
+        {
+            foreach (string language in new[] { "English", "French" })
+            {
+                Add<Text>(Add<Toggle>(guild.languages, language).gameObject, "Label").text = language;
+            }
+            guild.anyLanguageToggle = Add<Toggle>(guild.languages, "AnyLanguage");
+            Tap(guild.languages, "ConfirmButton", guild.ConfirmLanguageChoice);
+        }
+
+        /// <summary>The guild's page: its header, hub, chat, management and invitations, and the prefabs of their rows.</summary>
+        static void GuildInfo(GuildInfoUI info, GuildUI guild)
+        {
+            GameObject requestButton = Prefab("RequestBoosterButton", typeof(Button), typeof(GuildBoosterButton));
+            info.requestBoosterButtonPrefab = requestButton;
+            info.guildMemberButtonPrefab = Prefab("GuildMember", typeof(GuildMemberButton));
+            GuildMemberButton member = info.guildMemberButtonPrefab.GetComponent<GuildMemberButton>();
+            UnityEventTools.AddPersistentListener(member.button.onClick, member.OnTapMember);
+            info.guildInviteButtonPrefab = Prefab("GuildInvite", typeof(GuildInviteButton));
+            info.infoChatPrefab = Prefab("InfoMessage", typeof(GuildInfoMessageUI));
+            info.playerChatPrefab = Prefab("PlayerMessage", typeof(GuildChatElement));
+            info.neutralChatPrefab = Prefab("NeutralMessage", typeof(GuildChatElement));
+            info.requestBoosterPrefab = Prefab("BoosterRequest", typeof(GuildBoosterRequestMessageUI));
+            info.requestJoinPrefab = Prefab("JoinRequest", typeof(GuildJoinRequestMessageUI));
+            info.boosterDonorPrefab = Prefab("BoosterDonor");
+            Add<Text>(info.boosterDonorPrefab, "Name");
+            info.guildDuelPrefab = DuelPrefab();
+
+            // The header's edits, in the creation and the management.
+            Tap(info.guildInfoElements, "EditNameButton", guild.EditGuildName);
+            Tap(info.guildInfoElements, "EditMottoButton", guild.EditGuildMotto);
+            Tap(info.guildInfoElements, "EditCrestButton", guild.EditCrest);
+            Tap(info.guildInfoElements, "LanguageButton", guild.ChooseLanguage);
+            Tap(info.guildInfoElements, "NextMinFameButton", guild.NextMinFameLevel);
+            Tap(info.guildInfoElements, "PrevMinFameButton", guild.PrevMinFameLevel);
+            Tap(info.guildInfoElements, "NextAccessButton", guild.NextMembershipType);
+            Tap(info.guildInfoElements, "PrevAccessButton", guild.PrevMembershipType);
+            info.saveButton.onClick.AddListener(() => info.SM.SendEvent("Save"));
+
+            // The tabs of the player's guild.
+            Tap(info.guildTabs, "ChatTab", () => info.SM.SendEvent("Chat"));
+            Tap(info.guildTabs, "MyGuildTab", () => info.SM.SendEvent("GuildHub"));
+            Tap(info.guildTabs, "SearchTab", () => info.SM.SendEvent("SearchGuild"));
+            Tap(info.guildHubElements, "ManageButton", () => info.SM.SendEvent("Manage"));
+            Tap(info.guildHubElements, "LeaveButton", guild.LeaveGuild);
+            info.inviteButton.AddComponent<Button>().onClick.AddListener(() => info.SM.SendEvent("InvitePlayers"));
+            info.messageAllButton.AddComponent<Button>().onClick.AddListener(guild.MessageAll);
+            info.duelButton.AddComponent<Button>();
+
+            // Joining a guild shown.
+            info.joinButton.onClick.AddListener(info.JoinGuild);
+            info.denyButton.AddComponent<Button>().onClick.AddListener(() => info.SM.SendEvent("Deny"));
+
+            // A member's rank and place, in the management.
+            GuildMemberInfo memberInfo = info.memberInfo;
+            memberInfo.transform.Find("kickButtonRow/kickButton").GetComponent<Button>().onClick.AddListener(memberInfo.KickMember);
+            memberInfo.transform.Find("demoteButtonRow/demoteButton").GetComponent<Button>().onClick.AddListener(memberInfo.DemoteMember);
+            memberInfo.transform.Find("PromoteButtonRow/PromoteButton").GetComponent<Button>().onClick.AddListener(memberInfo.PromoteMember);
+            Tap(info.memberInfoElements, "CloseButton", info.FinishEditingMember);
+
+            // The players found to invite.
+            info.searchButton.onClick.AddListener(info.DoSearch);
+
+            // The chat: say something, the booster requests and donations, the gift box.
+            Tap(info.chatElements, "SayButton", info.SaySomething);
+            Tap(info.numRequestsAboveContainer, "Button", info.NextRequestAbove);
+            Tap(info.numRequestsBelowContainer, "Button", info.NextRequestBelow);
+            Tap(info.donateBoostersWindow, "CloseButton", info.CloseDonateBoosterWindow);
+            info.giftCollectButton.onClick.AddListener(info.CollectBonusGift);
+        }
+
+        /// <summary>The duel window: the guildmates to duel, then the team against the chosen one's heroes.</summary>
+        static GameObject DuelPrefab()
+        {
+            GameObject prefab = Prefab("GuildDuel", typeof(StateMachine), typeof(GuildDuelUI));
+            prefab.GetComponent<StateMachine>().transitions = new System.Collections.Generic.List<StateMachine.Transition>
+            {
+                T("Inactive", "Activate", "ChooseOpponent"), T("ChooseOpponent", "ChooseTeam", "ChooseTeam"),
+                T("ChooseTeam", "Back", "ChooseOpponent"), T("ChooseOpponent", "Back", "Inactive"), T("*", "Deactivate", "Inactive"),
+            };
+            GuildDuelUI duel = prefab.GetComponent<GuildDuelUI>();
+            duel.battleButton.gameObject.AddComponent<UIDesaturate>();
+            duel.donatedArchetypeUI.button.AddComponent<Button>();
+            Add<UIDesaturate>(duel.donatedArchetypeUI.gameObject, "Desaturate");
+            duel.guildDuelMemberButtonPrefab = Prefab("GuildDuelMember", typeof(Button), typeof(GuildDuelMemberButton));
+            GuildDuelMemberButton member = duel.guildDuelMemberButtonPrefab.GetComponent<GuildDuelMemberButton>();
+            UnityEventTools.AddPersistentListener(member.GetComponent<Button>().onClick, member.OnTapMember);
+            duel.guildWarBattleMemberButtonPrefab = Prefab("GuildWarBattleMember", typeof(Button), typeof(GuildWarBattleMemberButton));
+            GuildWarBattleMemberButton warMember = duel.guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
+            UnityEventTools.AddPersistentListener(warMember.GetComponent<Button>().onClick, warMember.OnTapMember);
+            Tap(duel.ui, "BackButton", () => duel.SM.SendEvent("Back"));
+            return prefab;
+        }
+
+        /// <summary>The guild war screen of the map.</summary>
+        static void GuildWarUI(GameObject parent)
+        {
+            Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
+        }
+
+        /// <summary>The guild war controller's event popup, a prefab it instantiates on the front end's canvas.</summary>
+        public static void Startup(GuildWarController guildWars)
+        {
+            guildWars.eventPopUpPrefab = Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));
+            Machine(guildWars.eventPopUpPrefab,
+                T("Inactive", "ShowMainScreen", "MainScreen"), T("Inactive", "ShowEndOfEvent", "EndOfEvent"),
+                T("Inactive", "ShowWinnersAnnounced", "WinnersAnnounced"), T("MainScreen", "ShowInfoPopUp", "InfoPopUp"),
+                T("MainScreen", "ShowDeclaredPopUp", "DeclaredPopUp"), T("MainScreen", "ShowWarningPopUp", "WarningPopUp"),
+                T("InfoPopUp", "Back", "MainScreen"), T("DeclaredPopUp", "Back", "MainScreen"), T("WarningPopUp", "Back", "MainScreen"),
+                T("*", "Back", "Inactive"), T("*", "Inactivate", "Inactive"));
+        }
+
+        /// <summary>A button of the scene under the parent, wired to its handler.</summary>
+        static Button Tap(GameObject parent, string name, UnityAction onClick)
+        {
+            Button button = Add<Button>(parent, name);
+            button.onClick.AddListener(onClick);
+            return button;
+        }
+    }
+}

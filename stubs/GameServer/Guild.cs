@@ -1,0 +1,513 @@
+// Stand-in for the game's server: guilds and their chat (GuildController, ChatWebGL). The guilds, the
+// other players (each with the data v1/player/getplayerinfo hands out) and the guild war live in
+// data/server/guilds.json, read into Guilds when the server is made; the player's own side sits in
+// the player's state under "guild" ({"guildId", "invitations", "joinRequests", "kicked", timers}).
+// A command changes the guilds as it says; the other members are not played: they never chat,
+// request or donate of themselves. Where the server decides (which guilds to offer, whom a search
+// finds, who is online) it answers from the data in the plainest way.
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+    public partial class Server
+    {
+        /// <summary>The guilds, the other players and the war event (data/server/guilds.json).</summary>
+        public JObject Guilds = new JObject();
+
+        /// <summary>Bodies received on v1/player/pushnotifications.</summary>
+        public readonly System.Collections.Generic.List<JToken> PushNotifications = new System.Collections.Generic.List<JToken>();
+
+        private void RegisterGuild()
+        {
+            string file = Path.Combine(DataDir, "server", "guilds.json");
+            if (File.Exists(file))
+                Guilds = JObject.Parse(File.ReadAllText(file));
+            Pull("/v1/guild/get", PlayerGuildState);
+            Query("/v1/guild/getguilds", FindGuilds);
+            Query("/v1/guild/getmembers", (q, s) => (JToken)WorldGuild(q["guild"])?["members"]?.DeepClone() ?? new JArray());
+            Query("/v1/guild/getinvitableplayers", InvitablePlayers);
+            Query("/v1/guild/getmessagesguild", (q, s) => LastMessages(WorldGuild(q["guildId"]) ?? PlayerWorldGuild(s), int.TryParse(q["limit"], out int n) ? n : 100));
+            Query("/v1/guild/sendmessageguild", SendMessage);
+            Query("/v1/player/getplayerinfo", (q, s) => PlayerInfo(q["id_requested_player"], s));
+            // Presence: the player alone is counted active (the stand-in plays no other member).
+            Route("POST", "/v1/player/heartbeat", r => r.Form["sessionKey"] == SessionKey && r.Form["player"] == PlayerId
+                ? ApiReply.Json(new JObject { ["active_guild_members"] = 1 }) : ApiReply.Error(401, "not logged in"));
+            Route("POST", "/v1/player/pushnotifications", PushNotification);
+
+            Commands["guild_join"] = JoinGuild;
+            Commands["guild_request_join"] = RequestToJoin;
+            Commands["guild_create"] = CreateGuild;
+            Commands["guild_edit"] = EditGuild;
+            Commands["guild_leave"] = LeaveGuild;
+            Commands["guild_reset"] = (args, s) => { GuildState(s).Remove("kicked"); return new JObject(); };
+            Commands["guild_accept_join_request"] = (args, s) => AnswerJoinRequest(args, s, true);
+            Commands["guild_deny_join_request"] = (args, s) => AnswerJoinRequest(args, s, false);
+            Commands["guild_change_member_position"] = ChangeMemberPosition;
+            Commands["guild_kick"] = Kick;
+            Commands["guild_invite"] = Invite;
+            Commands["guild_invite_decline"] = (args, s) => { Remove(List(GuildState(s), "invitations"), (string)args["guildId"]); return new JObject(); };
+            Commands["set_block_invites"] = (args, s) => { s["blockInvites"] = (bool?)args["block"] ?? false; return new JObject(); };
+            Commands["guild_message_all"] = MessageAll;
+            Commands["guild_request_booster_card"] = RequestBoosterCard;
+            Commands["guild_donate_booster_card"] = DonateBoosterCard;
+            Commands["guild_collect_booster_card_donation"] = CollectDonations;
+            Commands["guild_collect_bonus_gift"] = CollectBonusGift;
+        }
+
+        /// <summary>A GET of the session's player, answered from its query and state; any other caller gets 401.</summary>
+        private void Query(string path, Func<System.Collections.Specialized.NameValueCollection, JObject, JToken> answer)
+        {
+            Route("GET", path, r => IsSession(r) ? ApiReply.Json(answer(r.Query, PlayerState)) : ApiReply.Error(401, "not logged in"));
+        }
+
+        // ---- the guilds' data ----
+
+        private JArray WorldGuilds
+        {
+            get { return List(Guilds, "guilds"); }
+        }
+
+        private JObject WorldGuild(string id)
+        {
+            return id == null ? null : WorldGuilds.OfType<JObject>().FirstOrDefault(g => (string)g["id"] == id);
+        }
+
+        private JObject PlayerWorldGuild(JObject state)
+        {
+            return WorldGuild((string)GuildState(state)["guildId"]);
+        }
+
+        private JObject WorldPlayer(string id)
+        {
+            return List(Guilds, "players").OfType<JObject>().FirstOrDefault(p => (string)p["id"] == id);
+        }
+
+        private static JObject GuildState(JObject state)
+        {
+            return Dictionary(state, "guild");
+        }
+
+        private static JObject Member(JObject guild, string player_id)
+        {
+            return List(guild, "members").OfType<JObject>().FirstOrDefault(m => (string)m["playerId"] == player_id);
+        }
+
+        private static void Remove(JArray list, string value)
+        {
+            foreach (JToken t in list.Where(x => (string)x == value).ToList())
+                t.Remove();
+        }
+
+        /// <summary>The guild as the client reads it: without the server's own keys (its chat, its invitations).</summary>
+        private static JObject ClientGuild(JObject guild)
+        {
+            JObject copy = (JObject)guild.DeepClone();
+            copy.Remove("chat");
+            copy.Remove("invited");
+            return copy;
+        }
+
+        /// <summary>The player's row in a guild's roster, from the player's state.</summary>
+        private JObject OwnMember(JObject state, string position)
+        {
+            return new JObject
+            {
+                ["playerId"] = PlayerId,
+                ["name"] = (string)state["name"] ?? "",
+                ["position"] = position,
+                ["fameLevel"] = (int?)state["fameLevel"] ?? 0,
+                ["arenaScore"] = 0,
+                ["giftPoints"] = 0,
+                ["language"] = (string)state["language"] ?? "English",
+            };
+        }
+
+        /// <summary>A config value of the guilds (data/managers/GuildController.json), or the fallback.</summary>
+        private int GuildConfig(string key, int fallback)
+        {
+            return (int?)(ReadJson("managers/GuildController.json") as JObject)?[key] ?? fallback;
+        }
+
+        private static long Remaining(JObject guild_state, string key)
+        {
+            return Math.Max(0L, ((long?)guild_state[key] ?? 0L) - NowSeconds);
+        }
+
+        // ---- v1/guild/get ----
+
+        /// <summary>
+        /// v1/guild/get. In a guild: "playerGuild" with its members, "booster_requests" and the
+        /// player's timers. Without one: "kicked" (who kicked the player out) until guild_reset, else
+        /// the invitations (none while invitations are blocked), the guilds offered to join (those
+        /// not closed whose minimum fame the player has, the data's order) and the guilds asked to join.
+        /// </summary>
+        private JObject PlayerGuildState(JObject state)
+        {
+            JObject mine = GuildState(state);
+            JObject guild = PlayerWorldGuild(state);
+            if (guild != null && Member(guild, PlayerId) != null)
+            {
+                JObject client = ClientGuild(guild);
+                int interval = GuildConfig("boosterDonationIntervalInSeconds", 86400);
+                if (Remaining(mine, "donationsIntervalEndsAt") == 0)
+                {
+                    mine["donationsIntervalEndsAt"] = NowSeconds + interval;
+                    mine["remainingDonations"] = GuildConfig("maxBoosterDonationsPerInterval", 0);
+                }
+                return new JObject
+                {
+                    ["playerGuild"] = client,
+                    ["members"] = client["members"] ?? new JArray(),
+                    ["booster_requests"] = client["boosterCardRequests"] ?? new JArray(),
+                    ["arenaScore"] = (int?)guild["arenaScore"] ?? 0,
+                    ["active_guild_members"] = 1,
+                    ["seconds_to_next_booster_card_request"] = Remaining(mine, "nextBoosterRequestAt"),
+                    ["seconds_to_next_donations_interval"] = Remaining(mine, "donationsIntervalEndsAt"),
+                    ["remaining_donations"] = (int?)mine["remainingDonations"] ?? 0,
+                    ["seconds_to_next_message_all"] = Remaining(mine, "nextMessageAllAt"),
+                    ["seconds_to_next_gift_points_interval"] = GuildConfig("giftPointsIntervalInSeconds", 604800),
+                };
+            }
+            mine["guildId"] = null;
+            if (mine["kicked"] != null && mine["kicked"].Type != JTokenType.Null)
+                return new JObject { ["kicked"] = mine["kicked"] };
+            bool blocked = (bool?)state["blockInvites"] ?? false;
+            int fame = (int?)state["fameLevel"] ?? 0;
+            return new JObject
+            {
+                ["guildInvitations"] = new JArray(blocked ? new JObject[0] : List(mine, "invitations").Select(id => WorldGuild((string)id)).Where(g => g != null).Select(ClientGuild)),
+                ["guildsToJoin"] = new JArray(WorldGuilds.OfType<JObject>().Where(g => (int?)g["minFameLevel"] <= fame && (string)g["accessType"] != "Closed").Select(ClientGuild)),
+                ["joinRequests"] = List(mine, "joinRequests").DeepClone(),
+            };
+        }
+
+        /// <summary>
+        /// v1/guild/getguilds?name=&amp;joinableonly=&amp;language=&amp;minfamelevel=&amp;maxfamelevel=: the
+        /// guilds whose name holds the text, of the language (any when empty), whose minimum fame
+        /// lies in the range; joinable only: not closed and not full.
+        /// </summary>
+        private JToken FindGuilds(System.Collections.Specialized.NameValueCollection q, JObject state)
+        {
+            string name = q["name"] ?? "";
+            string language = q["language"] ?? "";
+            int min = int.TryParse(q["minfamelevel"], out int a) ? a : 0;
+            int max = int.TryParse(q["maxfamelevel"], out int b) ? b : int.MaxValue;
+            bool joinable = string.Equals(q["joinableonly"], "true", StringComparison.OrdinalIgnoreCase);
+            int size = GuildConfig("maximumSize", 30);
+            return new JArray(WorldGuilds.OfType<JObject>()
+                .Where(g => ((string)g["name"]).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(g => language == "" || (string)g["language"] == language)
+                .Where(g => (int)g["minFameLevel"] >= min && (int)g["minFameLevel"] <= max)
+                .Where(g => !joinable || ((string)g["accessType"] != "Closed" && List(g, "members").Count < size))
+                .Select(ClientGuild));
+        }
+
+        /// <summary>
+        /// v1/guild/getinvitableplayers?name=&amp;famelevel=&amp;language=: the other players in no
+        /// guild, not blocking invitations, whose name holds the text, at the fame level or above,
+        /// of the language (any when empty).
+        /// </summary>
+        private JToken InvitablePlayers(System.Collections.Specialized.NameValueCollection q, JObject state)
+        {
+            string name = q["name"] ?? "";
+            string language = q["language"] ?? "";
+            int fame = int.TryParse(q["famelevel"], out int f) ? f : 0;
+            return new JArray(List(Guilds, "players").OfType<JObject>()
+                .Where(p => !WorldGuilds.OfType<JObject>().Any(g => Member(g, (string)p["id"]) != null))
+                .Where(p => !((bool?)p["blockInvites"] ?? false))
+                .Where(p => ((string)p["name"]).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(p => (int)p["fameLevel"] >= fame && (language == "" || (string)p["language"] == language))
+                .Select(p => new JObject { ["playerId"] = p["id"], ["name"] = p["name"], ["fameLevel"] = p["fameLevel"], ["arenaScore"] = p["arenaScore"] ?? 0 }));
+        }
+
+        /// <summary>v1/player/getplayerinfo?id_requested_player=: that player's data, as a login hands out the player's own.</summary>
+        private JToken PlayerInfo(string id, JObject state)
+        {
+            if (id == PlayerId)
+                return state.DeepClone();
+            JObject player = WorldPlayer(id);
+            JObject data = (JObject)player?["data"]?.DeepClone() ?? new JObject();
+            data["id"] = id;
+            data["name"] = player?["name"];
+            data["fameLevel"] = player?["fameLevel"] ?? 0;
+            return data;
+        }
+
+        // ---- joining, creating, leaving ----
+
+        /// <summary>guild_join {guildId}: the player joins an open guild, or one that invited it, when its fame level is the guild's minimum or above and the guild has room.</summary>
+        private JObject JoinGuild(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            JObject mine = GuildState(state);
+            bool invited = List(mine, "invitations").Any(x => (string)x == (string)args["guildId"]);
+            bool ok = guild != null && PlayerWorldGuild(state) == null
+                && ((string)guild["accessType"] == "Open" || invited)
+                && (int)guild["minFameLevel"] <= ((int?)state["fameLevel"] ?? 0)
+                && List(guild, "members").Count < GuildConfig("maximumSize", 30);
+            if (ok)
+            {
+                List(guild, "members").Add(OwnMember(state, "Member"));
+                mine["guildId"] = guild["id"];
+                Remove(List(mine, "invitations"), (string)guild["id"]);
+            }
+            return new JObject { ["success"] = ok };
+        }
+
+        /// <summary>guild_request_join {guildId, chat_timestamp}: the guild holds the player's request; the player remembers asking.</summary>
+        private JObject RequestToJoin(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            if (guild == null)
+                return new JObject { ["success"] = false };
+            JArray requests = List(guild, "joinRequests");
+            if (!requests.OfType<JObject>().Any(r => (string)r["playerId"] == PlayerId))
+                requests.Add(new JObject { ["playerId"] = PlayerId, ["playerName"] = (string)state["name"] ?? "", ["chatTimeStamp"] = args["chat_timestamp"] ?? 0 });
+            JArray asked = List(GuildState(state), "joinRequests");
+            if (!asked.Any(x => (string)x == (string)guild["id"]))
+                asked.Add(guild["id"]);
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>guild_create {name, motto, crestBG, crestIcon, crestBGColor, language, minFameLevel, accessType}: a new guild led by the player (its gold went with spend_gold); answers it as "playerGuild".</summary>
+        private JObject CreateGuild(JObject args, JObject state)
+        {
+            int n = WorldGuilds.Count + 1;
+            while (WorldGuild("guild_" + n) != null)
+                n++;
+            JObject guild = new JObject
+            {
+                ["id"] = "guild_" + n,
+                ["name"] = args["name"],
+                ["motto"] = args["motto"] ?? "",
+                ["crestBG"] = int.Parse((string)args["crestBG"] ?? "0"),
+                ["crestIcon"] = int.Parse((string)args["crestIcon"] ?? "0"),
+                ["crestBGColor"] = int.Parse((string)args["crestBGColor"] ?? "0"),
+                ["language"] = args["language"] ?? "",
+                ["minFameLevel"] = int.Parse((string)args["minFameLevel"] ?? "0"),
+                ["accessType"] = args["accessType"] ?? "Open",
+                ["arenaScore"] = 0,
+                ["members"] = new JArray(OwnMember(state, "Leader")),
+                ["joinRequests"] = new JArray(),
+                ["boosterCardRequests"] = new JArray(),
+                ["messages"] = new JArray(),
+                ["chat"] = new JArray(),
+            };
+            WorldGuilds.Add(guild);
+            GuildState(state)["guildId"] = guild["id"];
+            return new JObject { ["playerGuild"] = ClientGuild(guild) };
+        }
+
+        /// <summary>guild_edit {guildId, crest_bg, crest_bg_color, crest_icon, min_fame_level, access_type, motto, language}.</summary>
+        private JObject EditGuild(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            if (guild != null)
+            {
+                guild["crestBG"] = args["crest_bg"];
+                guild["crestBGColor"] = args["crest_bg_color"];
+                guild["crestIcon"] = args["crest_icon"];
+                guild["minFameLevel"] = args["min_fame_level"];
+                guild["accessType"] = args["access_type"];
+                guild["motto"] = args["motto"];
+                guild["language"] = args["language"];
+            }
+            return new JObject();
+        }
+
+        /// <summary>guild_leave {guildId}: the player leaves; a guild left empty is gone.</summary>
+        private JObject LeaveGuild(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            Member(guild ?? new JObject(), PlayerId)?.Remove();
+            if (guild != null && List(guild, "members").Count == 0)
+                guild.Remove();
+            GuildState(state)["guildId"] = null;
+            return new JObject { ["success"] = guild != null };
+        }
+
+        // ---- members ----
+
+        /// <summary>guild_accept_join_request / guild_deny_join_request {guildId, requesting_player_id}: the request goes; accepted, the player joins as a member.</summary>
+        private JObject AnswerJoinRequest(JObject args, JObject state, bool accept)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            string id = (string)args["requesting_player_id"];
+            JObject request = guild == null ? null : List(guild, "joinRequests").OfType<JObject>().FirstOrDefault(r => (string)r["playerId"] == id);
+            if (request == null)
+                return new JObject { ["success"] = false };
+            request.Remove();
+            JObject player = WorldPlayer(id);
+            if (accept && Member(guild, id) == null)
+            {
+                List(guild, "members").Add(new JObject
+                {
+                    ["playerId"] = id,
+                    ["name"] = request["playerName"],
+                    ["position"] = "Member",
+                    ["fameLevel"] = player?["fameLevel"] ?? 0,
+                    ["arenaScore"] = player?["arenaScore"] ?? 0,
+                    ["giftPoints"] = 0,
+                    ["language"] = player?["language"] ?? "",
+                });
+            }
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>guild_change_member_position {guildId, position, target_player_id}: the member's rank; a new leader makes the player a co-leader, as the client shows.</summary>
+        private JObject ChangeMemberPosition(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            JObject member = guild == null ? null : Member(guild, (string)args["target_player_id"]);
+            if (member == null)
+                return new JObject { ["success"] = false };
+            member["position"] = args["position"];
+            if ((string)args["position"] == "Leader" && Member(guild, PlayerId) is JObject own)
+                own["position"] = "CoLeader";
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>guild_kick {guildId, kicked_id}: the member is out of the guild.</summary>
+        private JObject Kick(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            JObject member = guild == null ? null : Member(guild, (string)args["kicked_id"]);
+            member?.Remove();
+            return new JObject { ["success"] = member != null };
+        }
+
+        /// <summary>guild_invite {invitedPlayer, guildId}: the guild has invited that player.</summary>
+        private JObject Invite(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            if (guild != null && !List(guild, "invited").Any(x => (string)x == (string)args["invitedPlayer"]))
+                List(guild, "invited").Add(args["invitedPlayer"]);
+            return new JObject();
+        }
+
+        /// <summary>guild_message_all {message, guildId}: the guild's message to its members (the mailbox reads them); the next may wait secondsBetweenMessageAll.</summary>
+        private JObject MessageAll(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            if (guild == null)
+                return new JObject { ["success"] = false };
+            List(guild, "messages").Add(args["message"]);
+            GuildState(state)["nextMessageAllAt"] = NowSeconds + GuildConfig("secondsBetweenMessageAll", 0);
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>v1/player/pushnotifications {player_ids, messages}: kept; answers how many were sent.</summary>
+        private ApiReply PushNotification(ApiRequest r)
+        {
+            if (!(r.Json is JObject body) || (string)body["sessionKey"] != SessionKey)
+                return ApiReply.Error(401, "not logged in");
+            PushNotifications.Add(body);
+            return ApiReply.Json(new JObject { ["success"] = true, ["num_recipients"] = (body["player_ids"] as JArray)?.Count ?? 0 });
+        }
+
+        // ---- booster cards and the gift box ----
+
+        /// <summary>guild_request_booster_card {guildId, element, chat_time_stamp}: a request of the player's; answers its id.</summary>
+        private JObject RequestBoosterCard(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            if (guild == null)
+                return new JObject();
+            JArray requests = List(guild, "boosterCardRequests");
+            string id = "request_" + (requests.Count + 1) + "_" + NowSeconds;
+            requests.Add(new JObject
+            {
+                ["id"] = id,
+                ["playerId"] = PlayerId,
+                ["element"] = args["element"],
+                ["chatTimeStamp"] = args["chat_time_stamp"] ?? 0,
+                ["donations"] = new JArray(),
+            });
+            GuildState(state)["nextBoosterRequestAt"] = NowSeconds + GuildConfig("secondsBetweenBoosterCardRequests", 0);
+            return new JObject { ["id"] = id };
+        }
+
+        /// <summary>
+        /// guild_donate_booster_card {guildId, request_id, booster_id}: the card goes from the
+        /// player's feeder cards to the request; the player earns the gift points of its rarity
+        /// (giftPointsPerRarity of the guilds' config) and has a donation less in this interval.
+        /// </summary>
+        private JObject DonateBoosterCard(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            JObject request = guild == null ? null : List(guild, "boosterCardRequests").OfType<JObject>().FirstOrDefault(r => (string)r["id"] == (string)args["request_id"]);
+            string booster = (string)args["booster_id"];
+            if (request == null || ((int?)Dictionary(state, "feederCards")[booster] ?? 0) <= 0)
+                return new JObject { ["success"] = false };
+            Count(state, "feederCards", booster, -1);
+            List(request, "donations").Add(new JObject { ["playerId"] = PlayerId, ["boosterId"] = booster, ["collected"] = false });
+            string rarity = (string)(ReadJson("configs/FeederCard/" + booster + ".json") as JObject)?["rarity"];
+            int points = (int?)(ReadJson("managers/GuildController.json") as JObject)?["giftPointsPerRarity"]?[rarity ?? ""] ?? 0;
+            JObject own = Member(guild, PlayerId);
+            if (own != null)
+                own["giftPoints"] = ((int?)own["giftPoints"] ?? 0) + points;
+            JObject mine = GuildState(state);
+            mine["remainingDonations"] = Math.Max(0, ((int?)mine["remainingDonations"] ?? 0) - 1);
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>guild_collect_booster_card_donation {guildId}: the player's request hands over its uncollected cards; a request given all it asked for is done.</summary>
+        private JObject CollectDonations(JObject args, JObject state)
+        {
+            JObject guild = WorldGuild((string)args["guildId"]);
+            JObject request = guild == null ? null : List(guild, "boosterCardRequests").OfType<JObject>().FirstOrDefault(r => (string)r["playerId"] == PlayerId);
+            if (request == null)
+                return new JObject { ["success"] = false };
+            foreach (JObject donation in List(request, "donations").OfType<JObject>().Where(d => !((bool?)d["collected"] ?? false)))
+            {
+                donation["collected"] = true;
+                Count(state, "feederCards", (string)donation["boosterId"], 1);
+            }
+            if (List(request, "donations").Count >= GuildConfig("numberOfBoostersToRequest", 0))
+                request.Remove();
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>guild_collect_bonus_gift {rewards, guildId}: the gift's points are spent (the rewards come with give_reward).</summary>
+        private JObject CollectBonusGift(JObject args, JObject state)
+        {
+            JObject own = Member(WorldGuild((string)args["guildId"]) ?? new JObject(), PlayerId);
+            if (own == null)
+                return new JObject { ["success"] = false };
+            own["giftPoints"] = Math.Max(0, ((int?)own["giftPoints"] ?? 0) - GuildConfig("giftPointsRequiredForReward", 0));
+            return new JObject { ["success"] = true };
+        }
+
+        // ---- chat ----
+
+        /// <summary>The guild's last messages, oldest first (ChatWebGL.Message: message, data, nickname, timestamp, id, message_id).</summary>
+        private static JToken LastMessages(JObject guild, int limit)
+        {
+            JArray chat = guild == null ? new JArray() : List(guild, "chat");
+            return new JArray(chat.Skip(Math.Max(0, chat.Count - limit)).Select(m => m.DeepClone()));
+        }
+
+        /// <summary>v1/guild/sendmessageguild?guildId=&amp;message=&amp;data=: the player's message joins the guild's chat; answers it.</summary>
+        private JToken SendMessage(System.Collections.Specialized.NameValueCollection q, JObject state)
+        {
+            JObject guild = WorldGuild(q["guildId"]) ?? PlayerWorldGuild(state);
+            if (guild == null)
+                return new JObject();
+            JArray chat = List(guild, "chat");
+            JObject message = new JObject
+            {
+                ["message"] = q["message"] ?? "",
+                ["data"] = q["data"] ?? "",
+                ["nickname"] = (string)state["name"] ?? "",
+                ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                ["id"] = PlayerId,
+                ["message_id"] = chat.Count == 0 ? 1 : (long)chat.Last["message_id"] + 1,
+            };
+            chat.Add(message);
+            return message.DeepClone();
+        }
+    }
+}
