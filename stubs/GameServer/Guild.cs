@@ -36,6 +36,8 @@ namespace GameServer
             Route("POST", "/v1/player/heartbeat", r => r.Form["sessionKey"] == SessionKey && r.Form["player"] == PlayerId
                 ? ApiReply.Json(new JObject { ["active_guild_members"] = 1 }) : ApiReply.Error(401, "not logged in"));
             Route("POST", "/v1/player/pushnotifications", PushNotification);
+            Pull("/v1/guildwars/get", GuildWars);
+            Pull("/v1/guildwars/geteventdata", GuildWars);
 
             Commands["guild_join"] = JoinGuild;
             Commands["guild_request_join"] = RequestToJoin;
@@ -186,7 +188,7 @@ namespace GameServer
 
         /// <summary>
         /// v1/guild/getguilds?name=&amp;joinableonly=&amp;language=&amp;minfamelevel=&amp;maxfamelevel=: the
-        /// guilds whose name holds the text, of the language (any when empty), whose minimum fame
+        /// guilds whose name holds the text, of the language (any when it is none of the game's), whose minimum fame
         /// lies in the range; joinable only: not closed and not full.
         /// </summary>
         private JToken FindGuilds(System.Collections.Specialized.NameValueCollection q, JObject state)
@@ -199,7 +201,7 @@ namespace GameServer
             int size = GuildConfig("maximumSize", 30);
             return new JArray(WorldGuilds.OfType<JObject>()
                 .Where(g => ((string)g["name"]).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
-                .Where(g => language == "" || (string)g["language"] == language)
+                .Where(g => AnyLanguage(language) || (string)g["language"] == language)
                 .Where(g => (int)g["minFameLevel"] >= min && (int)g["minFameLevel"] <= max)
                 .Where(g => !joinable || ((string)g["accessType"] != "Closed" && List(g, "members").Count < size))
                 .Select(ClientGuild));
@@ -208,7 +210,7 @@ namespace GameServer
         /// <summary>
         /// v1/guild/getinvitableplayers?name=&amp;famelevel=&amp;language=: the other players in no
         /// guild, not blocking invitations, whose name holds the text, at the fame level or above,
-        /// of the language (any when empty).
+        /// of the language (any when it is none of the game's).
         /// </summary>
         private JToken InvitablePlayers(System.Collections.Specialized.NameValueCollection q, JObject state)
         {
@@ -219,7 +221,7 @@ namespace GameServer
                 .Where(p => !WorldGuilds.OfType<JObject>().Any(g => Member(g, (string)p["id"]) != null))
                 .Where(p => !((bool?)p["blockInvites"] ?? false))
                 .Where(p => ((string)p["name"]).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
-                .Where(p => (int)p["fameLevel"] >= fame && (language == "" || (string)p["language"] == language))
+                .Where(p => (int)p["fameLevel"] >= fame && (AnyLanguage(language) || (string)p["language"] == language))
                 .Select(p => new JObject { ["playerId"] = p["id"], ["name"] = p["name"], ["fameLevel"] = p["fameLevel"], ["arenaScore"] = p["arenaScore"] ?? 0 }));
         }
 
@@ -234,6 +236,12 @@ namespace GameServer
             data["name"] = player?["name"];
             data["fameLevel"] = player?["fameLevel"] ?? 0;
             return data;
+        }
+
+        /// <summary>Whether a search's language asks for any: none, or no language of the game (the "any language" label).</summary>
+        private bool AnyLanguage(string language)
+        {
+            return !Directory.GetFiles(Path.Combine(DataDir, "localisation"), "*.json").Any(f => (string)JObject.Parse(File.ReadAllText(f))["language"] == language);
         }
 
         // ---- joining, creating, leaving ----
@@ -508,6 +516,22 @@ namespace GameServer
             };
             chat.Add(message);
             return message.DeepClone();
+        }
+
+        // ---- guild wars ----
+
+        /// <summary>
+        /// v1/guildwars/get: the war event state, with the player's battle keys. The client reads
+        /// every key it finds, so a key without a value is left out.
+        /// </summary>
+        private static JObject GuildWars(JObject state)
+        {
+            JObject reply = Section(state, "guildWars");
+            foreach (JProperty p in reply.Properties().Where(p => p.Value.Type == JTokenType.Null).ToList())
+                p.Remove();
+            reply["battleKeys"] = (int?)state["battleKeys"] ?? 0;
+            reply["battleKeysPurchasedCurrentWar"] = (int?)state["battleKeysPurchasedCurrentWar"] ?? 0;
+            return reply;
         }
     }
 }

@@ -24,7 +24,6 @@ namespace GameServer
             Pull("/v1/player/catacombs", s => Section(s, "catacombs"));
             Pull("/v1/player/bosslair", BossLair);
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
-            Pull("/v1/guildwars/get", GuildWars);
             Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
             Pull("/v1/player/dailyquests", DailyQuests);
             Route("GET", "/v1/player/socialprogress", SocialProgress);
@@ -62,22 +61,6 @@ namespace GameServer
         private static JObject WithServerTime(JObject reply)
         {
             reply["serverTimeSeconds"] = NowSeconds;
-            return reply;
-        }
-
-        // ---- guild wars ----
-
-        /// <summary>
-        /// v1/guildwars/get: the war event state, with the player's battle keys. The client reads
-        /// every key it finds, so a key without a value is left out.
-        /// </summary>
-        private static JObject GuildWars(JObject state)
-        {
-            JObject reply = Section(state, "guildWars");
-            foreach (JProperty p in reply.Properties().Where(p => p.Value.Type == JTokenType.Null).ToList())
-                p.Remove();
-            reply["battleKeys"] = (int?)state["battleKeys"] ?? 0;
-            reply["battleKeysPurchasedCurrentWar"] = (int?)state["battleKeysPurchasedCurrentWar"] ?? 0;
             return reply;
         }
 

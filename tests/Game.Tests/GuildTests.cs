@@ -69,6 +69,343 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AGuildIsCreatedWithItsNameMottoCrestLanguageAccessAndMinimumFame()
+        {
+            using (GameHost game = Boot())
+            {
+                OpenGuilds(game);
+                Press(game, GuildUI.Instance.joinGuildElements, "CreateTab");
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Assert.Equal("CreateGuild", State(info));
+                Assert.Equal("Your guild's name", info.title.text);
+                Assert.Equal("100", GuildUI.Instance.createGuildCost.text);
+
+                Type(game, info.guildInfoElements, "EditNameButton", "Night Owls");
+                Type(game, info.guildInfoElements, "EditMottoButton", "Wise and watchful");
+                Press(game, info.guildInfoElements, "EditCrestButton");
+                GuildCrest[] crests = GuildUI.Instance.crestList.GetComponentsInChildren<GuildCrest>();
+                Assert.Equal(8, crests.Length);
+                Tap(game, crests.Last().GetComponent<Button>());
+                Press(game, info.guildInfoElements, "LanguageButton");
+                GuildUI.Instance.languages.transform.Find("English").GetComponent<Toggle>().isOn = false;
+                GuildUI.Instance.languages.transform.Find("French").GetComponent<Toggle>().isOn = true;
+                Press(game, GuildUI.Instance.languages, "ConfirmButton");
+                Press(game, info.guildInfoElements, "NextMinFameButton");
+                Press(game, info.guildInfoElements, "NextAccessButton");
+                Assert.Equal("Night Owls", info.title.text);
+                Assert.Equal("2+", info.minFameLevel.text);
+                Assert.Equal("Closed", info.accessType.text);
+
+                Tap(game, GuildUI.Instance.createGuild, 2f);
+                Assert.Equal("Guild", State(GuildUI.Instance));
+                Assert.Equal("InvitePlayers", State(info));
+                Assert.Equal(400, Session.Instance.Player.Gold);
+                lock (game.Server.SyncRoot)
+                {
+                    JObject created = game.Server.Guilds["guilds"].OfType<JObject>().Single(g => (string)g["name"] == "Night Owls");
+                    Assert.Equal(new object[] { "Wise and watchful", 1, 1, 1, "French", 1, "Closed" },
+                        new object[] { (string)created["motto"], (int)created["crestBG"], (int)created["crestBGColor"], (int)created["crestIcon"], (string)created["language"], (int)created["minFameLevel"], (string)created["accessType"] });
+                    Assert.Equal("Leader", (string)created["members"].Single()["position"]);
+                    Assert.Equal((string)created["id"], (string)game.Server.PlayerState["guild"]["guildId"]);
+                    Assert.Equal(400, (int)game.Server.PlayerState["gold"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheLeaderEditsTheGuildsMottoAndAccess()
+        {
+            using (GameHost game = Boot(s => InGuild(s, "Leader")))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Assert.Equal("GuildHub", State(info));
+                Press(game, info.guildHubElements, "ManageButton");
+                Type(game, info.guildInfoElements, "EditMottoButton", "Roots run deep");
+                Press(game, info.guildInfoElements, "NextAccessButton");
+                Assert.True(info.saveButton.gameObject.activeInHierarchy);
+                Tap(game, info.saveButton);
+                Assert.Equal("GuildHub", State(info));
+                Assert.Equal("Roots run deep", info.motto.text);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal("Roots run deep", (string)WorldGuild(game, "guild_oak")["motto"]);
+                    Assert.Equal("Closed", (string)WorldGuild(game, "guild_oak")["accessType"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheLeaderAnswersJoinRequestsPromotesDemotesAndKicksMembers()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Leader");
+                JArray requests = (JArray)s.Guilds["guilds"][0]["joinRequests"];
+                requests.Add(new JObject { ["playerId"] = "p_finn", ["playerName"] = "Finn", ["chatTimeStamp"] = 1700000100000 });
+                requests.Add(new JObject { ["playerId"] = "p_gwen", ["playerName"] = "Gwen", ["chatTimeStamp"] = 1700000200000 });
+            }))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildTabs, "ChatTab");
+                GuildJoinRequestMessageUI[] requests = info.chatHistoryItems.GetComponentsInChildren<GuildJoinRequestMessageUI>();
+                Assert.Equal(new[] { "Finn asks to join the guild.", "Gwen asks to join the guild." }, requests.Select(x => Text(x.gameObject)).ToArray());
+                Tap(game, Buttons(requests[0].gameObject).First(x => x.name == "acceptButton"), 2f);
+                Tap(game, Buttons(requests[1].gameObject).First(x => x.name == "denyButton"), 2f);
+                Assert.Empty(info.chatHistoryItems.GetComponentsInChildren<GuildJoinRequestMessageUI>());
+                Assert.True(game.RunUntil(() => ChatLines(info).Contains("Finn was accepted into the guild by Lead."), 15f));
+
+                // The management: Bram is promoted to co-leader and back, Finn is removed.
+                Press(game, info.guildTabs, "MyGuildTab");
+                Press(game, info.guildHubElements, "ManageButton");
+                Assert.Equal(new[] { "Lead", "Ada", "Bram", "Finn" }, Members(info));
+                Tap(game, MemberButton(info, "Bram"));
+                Press(game, info.memberInfo.gameObject, "PromoteButtonRow/PromoteButton");
+                Assert.Equal("CoLeader", Position(game, "p_bram"));
+                Press(game, info.memberInfo.gameObject, "demoteButtonRow/demoteButton");
+                Assert.Equal("Elder", Position(game, "p_bram"));
+                Tap(game, MemberButton(info, "Finn"));
+                Press(game, info.memberInfo.gameObject, "kickButtonRow/kickButton");
+                Assert.Equal(new[] { "Lead", "Ada", "Bram" }, Members(info));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Null(Position(game, "p_finn"));
+                    Assert.Empty(WorldGuild(game, "guild_oak")["joinRequests"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void OnlyALeaderOrOfficerMayKickOrPromote()
+        {
+            using (GameHost game = Boot(s => InGuild(s, "Member")))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildHubElements, "ManageButton");
+                Button bram = MemberButton(info, "Bram");
+                Assert.False(bram.interactable);
+                Tap(game, bram);
+                foreach (string button in new[] { "kickButtonRow/kickButton", "PromoteButtonRow/PromoteButton", "demoteButtonRow/demoteButton" })
+                {
+                    Assert.False(info.memberInfo.transform.Find(button).gameObject.activeInHierarchy);
+                }
+                Assert.False(info.saveButton.gameObject.activeInHierarchy);
+                Assert.DoesNotContain(game.Server.ReceivedPackets.SelectMany(p => p["commands"]), c => ((string)c["cmd"]).StartsWith("guild_kick") || (string)c["cmd"] == "guild_change_member_position");
+            }
+        }
+
+        [Fact]
+        public void AnInvitationIsDeclinedAndInvitationsAreBlocked()
+        {
+            using (GameHost game = Boot(s => ((JArray)s.PlayerState["guild"]["invitations"]).Add("guild_ember")))
+            {
+                OpenGuilds(game);
+                Assert.True(GuildUI.Instance.invitationsPip.activeInHierarchy);
+                Assert.Equal(new[] { "Ember Court" }, ListedGuilds());
+                Tap(game, Listed("Ember Court").denyButton);
+                Assert.Equal(new[] { "Oak Wardens", "Ember Court", "Frost Lions" }, ListedGuilds());
+                GuildUI.Instance.blockInvitesToggle.isOn = true;
+                game.RunUntil(() => false, 1f);
+                Assert.True(Session.Instance.Player.BlockInvites);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Empty(game.Server.PlayerState["guild"]["invitations"]);
+                    Assert.True((bool)game.Server.PlayerState["blockInvites"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheLeaderFindsAPlayerByNameAndInvitesHim()
+        {
+            using (GameHost game = Boot(s => InGuild(s, "Leader")))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Tap(game, info.inviteButton.GetComponent<Button>(), 2f);
+                Assert.Equal("InvitePlayers", State(info));
+                Assert.Equal(new[] { "Finn", "Gwen" }, Found(info));
+                info.searchInput.text = "fi";
+                Tap(game, info.searchButton, 2f);
+                Assert.Equal(new[] { "Finn" }, Found(info));
+                Tap(game, info.searchResultsList.GetComponentInChildren<GuildInviteButton>().inviteButton);
+                Assert.Equal("Your invitation has been sent.", MapTests.WaitForMessage(game).BoxData.message());
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(new[] { "p_finn" }, WorldGuild(game, "guild_oak")["invited"].Values<string>());
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void AKickedPlayerIsToldAndItsGuildStateResetThenAGuildJoinedIsLeft()
+        {
+            using (GameHost game = Boot(s => s.PlayerState["guild"]["kicked"] = "Ada"))
+            {
+                MapTests.Tap(FrontEnd.MapLocation.Guild);
+                Assert.Equal("Ada has removed you from the guild.", MapTests.WaitForMessage(game, 5f).BoxData.message());
+                MapTests.PressMessageButton("OK");
+                game.RunUntil(() => false, 1f);
+                Assert.False(GuildUI.Instance.IsActive());
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Null(game.Server.PlayerState["guild"]["kicked"]);
+                }
+
+                OpenGuilds(game);
+                Tap(game, Listed("Oak Wardens").joinButton, 2f);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildHubElements, "LeaveButton");
+                Assert.Equal("Leave the guild?", MapTests.WaitForMessage(game).BoxData.message());
+                MapTests.PressMessageButton("Yes");
+                Assert.True(game.RunUntil(() => !GuildUI.Instance.IsActive(), 5f));
+                Assert.Null(GuildController.Instance.PlayerGuild);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(JTokenType.Null, game.Server.PlayerState["guild"]["guildId"].Type);
+                    Assert.DoesNotContain(WorldGuild(game, "guild_oak")["members"], m => (string)m["playerId"] == "player-1");
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void GuildmatesChatAndThePlayerIsCountedOnline()
+        {
+            using (GameHost game = Boot(s => InGuild(s, "Member")))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildTabs, "ChatTab");
+                Assert.True(game.RunUntil(() => ChatLines(info).Contains("Welcome, wardens!"), 5f));
+                Assert.Equal("Ada", info.chatHistoryItems.GetComponentInChildren<GuildChatElement>().playerName.text);
+                Assert.Equal("1/3 online", info.onlineText.text);
+                // The heartbeat tells the server the player is here, once a minute.
+                Assert.True(game.RunUntil(() => game.Server.RequestLog.Any(x => x.StartsWith("POST /v1/player/heartbeat")), 65f));
+
+                Type(game, info.chatElements, "SayButton", "Hello, wardens");
+                Assert.True(game.RunUntil(() => ChatLines(info).Contains("Hello, wardens"), 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    JToken said = WorldGuild(game, "guild_oak")["chat"].Last;
+                    Assert.Equal(new[] { "Hello, wardens", "player-1", "Lead" }, new[] { (string)said["message"], (string)said["id"], (string)said["nickname"] });
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheLeaderMessagesAllMembersOnceInAWhile()
+        {
+            using (GameHost game = Boot(s => InGuild(s, "Leader")))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                TouchScreenKeyboard.Type("Raid at dusk");
+                Tap(game, info.messageAllButton.GetComponent<Button>(), 2f);
+                Assert.Equal("Your message has been sent to all members.", MapTests.WaitForMessage(game).BoxData.message());
+                MapTests.PressMessageButton("OK");
+                Assert.True(game.RunUntil(() => game.Server.PushNotifications.Count == 1, 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(new[] { "Raid at dusk" }, WorldGuild(game, "guild_oak")["messages"].Values<string>());
+                    Assert.Equal(new[] { "p_ada", "p_bram" }, game.Server.PushNotifications[0]["player_ids"].Values<string>());
+                    Assert.Equal("A message from your guild", (string)game.Server.PushNotifications[0]["messages"][0]);
+                }
+
+                // The next has to wait.
+                Tap(game, info.messageAllButton.GetComponent<Button>());
+                Assert.StartsWith("You can message all members again in ", MapTests.WaitForMessage(game).BoxData.message());
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void DonationsAreCollectedABoosterIsGivenToAGuildmateAndBoostersAreRequested()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                JArray requests = (JArray)s.Guilds["guilds"][0]["boosterCardRequests"];
+                requests.Add(new JObject { ["id"] = "r_bram", ["playerId"] = "p_bram", ["element"] = "Fire", ["chatTimeStamp"] = 1700000100000, ["donations"] = new JArray() });
+                JObject donation = new JObject { ["playerId"] = "p_ada", ["boosterId"] = "feeder_fire_rare", ["collected"] = false };
+                requests.Add(new JObject { ["id"] = "r_own", ["playerId"] = "player-1", ["element"] = "Fire", ["chatTimeStamp"] = 1700000200000, ["donations"] = new JArray(donation, donation.DeepClone(), donation.DeepClone()) });
+            }))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildTabs, "ChatTab");
+
+                // The player's own request has been given three rare fire boosters: they are collected.
+                Assert.True(info.donateBoostersWindow.activeInHierarchy);
+                Assert.Equal(new[] { "feeder_fire_rare", "feeder_fire_rare", "feeder_fire_rare" }, info.donateBoosterList.GetComponentsInChildren<FeederCardButton>().Select(x => x.Card.Id).ToArray());
+                Assert.True(game.RunUntil(() => Feeders(game, "feeder_fire_rare") == 3, 5f));
+                Assert.Equal(3, Session.Instance.Player.FeederCards.Count(x => x.Id == "feeder_fire_rare"));
+                Press(game, info.donateBoostersWindow, "CloseButton");
+
+                // Bram asked for fire boosters: the player gives a common one.
+                GuildBoosterRequestMessageUI bram = info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Single();
+                Assert.Equal("Bram", bram.playerName.text);
+                Assert.Equal("0/3", bram.donationsText.text);
+                Tap(game, bram.donateButton);
+                FeederCardButton common = info.donateBoosterList.GetComponentsInChildren<FeederCardButton>().Single(x => x.Card.Id == "feeder_fire_common");
+                Tap(game, common.GetComponent<Button>(), 2f);
+                Assert.True(game.RunUntil(() => Feeders(game, "feeder_fire_common") == 2, 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    JObject request = WorldGuild(game, "guild_oak")["boosterCardRequests"].OfType<JObject>().Single(r => (string)r["id"] == "r_bram");
+                    Assert.Equal("player-1", (string)request["donations"][0]["playerId"]);
+                    Assert.Equal(2, (int)WorldGuild(game, "guild_oak")["members"].Single(m => (string)m["playerId"] == "player-1")["giftPoints"]);
+                    Assert.DoesNotContain(WorldGuild(game, "guild_oak")["boosterCardRequests"], r => (string)r["id"] == "r_own");
+                }
+
+                // The player asks for water boosters.
+                Button water = info.requestBoosterList.GetComponentsInChildren<GuildBoosterButton>(true).Single(x => x.Element == Card.ECardElement.Water).GetComponent<Button>();
+                Tap(game, water, 2f);
+                Assert.True(game.RunUntil(() => info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Length == 2, 5f));
+                Assert.StartsWith("Next request in 07:59:", info.requestButtonText.text);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Contains(WorldGuild(game, "guild_oak")["boosterCardRequests"], r => (string)r["playerId"] == "player-1" && (string)r["element"] == "Water");
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheGiftBoxIsCollectedWhenTheGuildsGiftPointsAreEarned()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                s.Guilds["guilds"][0]["members"].Last["giftPoints"] = 10;
+            }))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildTabs, "ChatTab");
+                Assert.True(info.giftCollectButton.interactable);
+                Tap(game, info.giftCollectButton, 2f);
+                Assert.NotNull(GuildUI.Instance.ui.GetComponentInChildren<RewardsReceivedUI>());
+                Assert.False(info.giftCollectButton.interactable);
+                Assert.Equal(750, Session.Instance.Player.Gold);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(750, (int)game.Server.PlayerState["gold"]);
+                    Assert.Equal(0, (int)WorldGuild(game, "guild_oak")["members"].Single(m => (string)m["playerId"] == "player-1")["giftPoints"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>The game booted to the map, the server's data prepared first.</summary>
@@ -103,6 +440,36 @@ namespace Game.Tests
             Tap(game, parent.transform.Find(name).GetComponent<Button>());
         }
 
+        /// <summary>The player belongs to Oak Wardens (Ada leads, Bram is an elder) at that rank, named "Lead".</summary>
+        static void InGuild(GameServer.Server server, string position)
+        {
+            server.PlayerState["name"] = "Lead";
+            JArray members = (JArray)server.Guilds["guilds"][0]["members"];
+            if (position == "Leader")
+            {
+                members[0]["position"] = "CoLeader";
+            }
+            members.Add(new JObject { ["playerId"] = "player-1", ["name"] = "Lead", ["position"] = position, ["fameLevel"] = 0, ["arenaScore"] = 300, ["giftPoints"] = 0, ["language"] = "English" });
+            server.PlayerState["guild"]["guildId"] = "guild_oak";
+        }
+
+        /// <summary>Types the text on the keyboard that the button opens.</summary>
+        static void Type(GameHost game, GameObject parent, string button, string text)
+        {
+            TouchScreenKeyboard.Type(text);
+            Press(game, parent, button);
+        }
+
+        static Button[] Buttons(GameObject row)
+        {
+            return row.GetComponentsInChildren<Button>(true);
+        }
+
+        static Button MemberButton(GuildInfoUI info, string name)
+        {
+            return info.guildMemberList.GetComponentsInChildren<GuildMemberButton>().Single(x => x.GuildMember.name == name).button;
+        }
+
         // ---- what the player sees ----
 
         static string State(Component screen)
@@ -125,7 +492,40 @@ namespace Game.Tests
             return info.guildMemberList.GetComponentsInChildren<GuildMemberButton>().Select(x => x.GuildMember.name).ToArray();
         }
 
+        /// <summary>The text a row shows.</summary>
+        static string Text(GameObject row)
+        {
+            return string.Join(" ", row.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(x => x.text).Concat(row.GetComponentsInChildren<Text>().Select(x => x.text)).Where(x => !string.IsNullOrEmpty(x)));
+        }
+
+        /// <summary>The lines of the chat, oldest first.</summary>
+        static string[] ChatLines(GuildInfoUI info)
+        {
+            return info.chatHistoryItems.GetComponentsInChildren<GuildChatBase>().Select(x => x.message.text).ToArray();
+        }
+
+        static string[] Found(GuildInfoUI info)
+        {
+            return info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().Select(x => x.Player.name).ToArray();
+        }
+
         // ---- what the server holds ----
+
+        static int Feeders(GameHost game, string id)
+        {
+            lock (game.Server.SyncRoot)
+            {
+                return (int?)game.Server.PlayerState["feederCards"][id] ?? 0;
+            }
+        }
+
+        static string Position(GameHost game, string player)
+        {
+            lock (game.Server.SyncRoot)
+            {
+                return (string)WorldGuild(game, "guild_oak")["members"].FirstOrDefault(m => (string)m["playerId"] == player)?["position"];
+            }
+        }
 
         static JObject WorldGuild(GameHost game, string id)
         {
