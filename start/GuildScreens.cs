@@ -82,6 +82,13 @@ namespace Start
             info.boosterDonorPrefab = Prefab("BoosterDonor");
             Add<Text>(info.boosterDonorPrefab, "Name");
             info.guildDuelPrefab = DuelPrefab();
+            // The page makes its duel window from the prefab when the chat first opens: the scene
+            // holds none, so the blank the scene's filling gives it goes once the scene is built.
+            PlayerLoop.RunOnMainThread(() =>
+            {
+                Object.Destroy(info.guildDuel.gameObject);
+                info.guildDuel = null;
+            });
 
             // The header's edits, in the creation and the management.
             Tap(info.guildInfoElements, "EditNameButton", guild.EditGuildName);
@@ -136,6 +143,7 @@ namespace Start
                 T("ChooseTeam", "Back", "ChooseOpponent"), T("ChooseOpponent", "Back", "Inactive"), T("*", "Deactivate", "Inactive"),
             };
             GuildDuelUI duel = prefab.GetComponent<GuildDuelUI>();
+            duel.battleButton.gameObject.AddComponent<Image>();
             duel.battleButton.gameObject.AddComponent<UIDesaturate>();
             duel.donatedArchetypeUI.button.AddComponent<Button>();
             Add<UIDesaturate>(duel.donatedArchetypeUI.gameObject, "Desaturate");
@@ -155,9 +163,18 @@ namespace Start
             Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
         }
 
-        /// <summary>The guild war controller's event popup, a prefab it instantiates on the front end's canvas.</summary>
+        /// <summary>
+        /// The guild war controller's event popup, a prefab it instantiates on the front end's
+        /// canvas; and the arena's card of an opponent (its name, fame and two heroes to cycle
+        /// through), which the duel window shows for the guildmate chosen.
+        /// </summary>
         public static void Startup(GuildWarController guildWars)
         {
+            PitOpponentUI opponent = Prefab<PitOpponentUI>("PitOpponent");
+            opponent.refreshButton.AddComponent<Button>();
+            opponent.selectButton.AddComponent<Button>();
+            Object.FindObjectOfType<Pit>().opponentPrefab = opponent;
+
             guildWars.eventPopUpPrefab = Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));
             Machine(guildWars.eventPopUpPrefab,
                 T("Inactive", "ShowMainScreen", "MainScreen"), T("Inactive", "ShowEndOfEvent", "EndOfEvent"),

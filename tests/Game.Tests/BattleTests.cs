@@ -11,6 +11,8 @@ using BattleGame = game::Game;
 
 namespace Game.Tests
 {
+    using static Battles;
+
     /// <summary>
     /// Battles, from the map: a campaign location's dungeon is picked, the team enters, the heroes'
     /// cards are dragged onto their targets and the battle runs on to its result and back to the map.
@@ -335,34 +337,6 @@ namespace Game.Tests
             Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
         }
 
-        /// <summary>Drags a card of the hero's hand onto the target's panel.</summary>
-        static void Play(Combatant hero, string title, Combatant target)
-        {
-            Assert.True(Fight(() => ReadyToPlay(hero) && Card(hero, title) != null && Card(hero, title).GetComponent<Button>().interactable));
-            CardButton card = Card(hero, title);
-            CardButtonMovement movement = card.GetComponent<CardButtonMovement>();
-            PointerEventData pointer = new PointerEventData(EventSystem.current) { position = card.transform.position };
-            movement.OnBeginDrag(pointer);
-            pointer.position = target.UI.transform.position;
-            movement.OnDrag(pointer);
-            movement.OnEndDrag(pointer);
-            Assert.Equal(title, hero.CardInPlay.Title);
-        }
-
-        /// <summary>The card of the hero's hand with the title, if it holds one.</summary>
-        static CardButton Card(Combatant hero, string title)
-        {
-            return hero.CardUI.GetComponentsInChildren<CardButton>(true).FirstOrDefault(x => x.Card && x.Card.Title == title);
-        }
-
-        /// <summary>Looks at the completion screen a moment, closes it and waits for the map.</summary>
-        static void Continue(GameHost game)
-        {
-            game.RunUntil(() => false, 1.5f);
-            BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
-            Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
-        }
-
         /// <summary>The mage joins the knight (with its cards and its place in the team), and both heroes' traits are open.</summary>
         static void TwoHeroesWithTraits(JObject state)
         {
@@ -389,32 +363,5 @@ namespace Game.Tests
             }
         }
 
-        // ---- what the battle shows ----
-
-        /// <summary>Plays the battle on (it needs no server) until the condition holds.</summary>
-        static bool Fight(Func<bool> until, float seconds = 60f)
-        {
-            return PlayerLoop.RunUntil(until, (int)(seconds * 60f), 1f / 60f, false);
-        }
-
-        static Combatant Hero(string title)
-        {
-            return BattleGame.Instance.Combatants.Single(x => x.Faction == Faction.Player && x.Title == title);
-        }
-
-        static List<Combatant> Enemies()
-        {
-            return BattleGame.Instance.GetEnemies(Faction.Player);
-        }
-
-        static int Health(Combatant combatant)
-        {
-            return combatant.GetComponent<HealthComponent>().CurrentHealth;
-        }
-
-        static bool ReadyToPlay(Combatant hero)
-        {
-            return BattleGame.Instance != null && BattleGame.Instance.IsCombatantReadyToPlayCard(hero) && hero.CardUI.IsInState(CombatantCardUI.State.Showing);
-        }
     }
 }

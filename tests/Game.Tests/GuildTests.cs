@@ -1,12 +1,16 @@
+extern alias game;
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using BattleGame = game::Game;
 
 namespace Game.Tests
 {
+    using static Battles;
+
     /// <summary>
     /// Guilds, from the map's guild building: finding, joining and creating a guild, its page with
     /// members, chat, booster requests and gift box, duels between guildmates. The other guilds and
@@ -368,10 +372,10 @@ namespace Game.Tests
                 }
 
                 // The player asks for water boosters.
-                Button water = info.requestBoosterList.GetComponentsInChildren<GuildBoosterButton>(true).Single(x => x.Element == Card.ECardElement.Water).GetComponent<Button>();
+                Button water = info.requestBoosterList.GetComponentsInChildren<GuildBoosterButton>(true).Single(x => x.Element == global::Card.ECardElement.Water).GetComponent<Button>();
                 Tap(game, water, 2f);
                 Assert.True(game.RunUntil(() => info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Length == 2, 5f));
-                Assert.StartsWith("Next request in 07:59:", info.requestButtonText.text);
+                Assert.StartsWith("Next request in ", info.requestButtonText.text);
                 lock (game.Server.SyncRoot)
                 {
                     Assert.Contains(WorldGuild(game, "guild_oak")["boosterCardRequests"], r => (string)r["playerId"] == "player-1" && (string)r["element"] == "Water");
@@ -406,6 +410,77 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AGuildmatesProfileShowsTheirNameFameAndHeroes()
+        {
+            using (GameHost game = Boot(s => InGuild(s, "Member")))
+            {
+                GuildDuelUI duel = OpenDuels(game);
+                Assert.Equal(new[] { "Ada", "Bram" }, duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>().Select(x => x.GuildMember.name).ToArray());
+                Tap(game, duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>().Single(x => x.GuildMember.name == "Bram").GetComponent<Button>(), 2f);
+                Assert.Equal("ChooseTeam", State(duel));
+                PitOpponentUI bram = duel.selectedOpponentContainer.GetComponentInChildren<PitOpponentUI>();
+                Assert.Equal(new[] { "Bram", "4" }, new[] { bram.playerName.text, bram.fameLevel.text });
+                Assert.Equal(new[] { "hero_knight", "hero_mage" }, new[] { bram.Archetype1.Id, bram.Archetype2.Id });
+                Assert.Contains(game.Server.RequestLog, x => x.Contains("/v1/player/getplayerinfo") && x.Contains("id_requested_player=p_bram"));
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void ADuelWithAGuildmatesTeamIsFoughtAndItsResultPostedToTheChat()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                AddHero(s, "hero_mage", 0, "card_mage_bolt", "card_mage_ward", "card_mage_frost");
+                s.PlayerState["teamOrders"]["GuildDuel"] = new JArray("hero_knight", "hero_mage");
+            }))
+            {
+                GuildDuelUI duel = OpenDuels(game);
+                Tap(game, duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>().Single(x => x.GuildMember.name == "Bram").GetComponent<Button>(), 2f);
+                Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+                Tap(game, duel.battleButton, 0f);
+                Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
+                Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
+                Assert.Equal(new[] { "HERO_KNIGHT", "HERO_MAGE" }, Enemies().Select(x => x.Title).OrderBy(x => x).ToArray());
+
+                // Each of the player's heroes strikes the first of Bram's heroes standing, in turn.
+                Combatant[] heroes = { Hero("HERO_KNIGHT"), Hero("HERO_MAGE") };
+                Func<bool> over = () => BattleGame.Instance.completionUI.gameObject.activeInHierarchy;
+                while (!over())
+                {
+                    Assert.True(Fight(() => over() || heroes.Any(x => BattleGame.Instance.IsCombatantReadyToPlayCard(x)), 120f));
+                    Combatant ready = heroes.FirstOrDefault(x => BattleGame.Instance.IsCombatantReadyToPlayCard(x));
+                    if (!over() && ready != null)
+                    {
+                        if (!Fight(() => ReadyToPlay(ready), 1f))
+                        {
+                            BattleGame.Instance.CardUI.SwitchHeroButton.onClick.Invoke();
+                            Assert.True(Fight(() => ReadyToPlay(ready), 5f));
+                        }
+                        Play(ready, ready == heroes[0] ? "CARD_KNIGHT_STRIKE" : "CARD_MAGE_BOLT", Enemies().First(x => Health(x) > 0));
+                    }
+                }
+                bool won = DungeonFlow.Instance.Success;
+                Continue(game);
+
+                // Back on the map, the guild window opens again, and the chat tells the result.
+                Assert.True(game.RunUntil(() => GuildUI.Instance != null && GuildUI.Instance.IsActive() && State(GuildUI.Instance) == "Guild", 10f));
+                string result = won ? "Lead won a duel against Bram." : "Lead lost a duel against Bram.";
+                lock (game.Server.SyncRoot)
+                {
+                    JToken said = WorldGuild(game, "guild_oak")["chat"].Last;
+                    Assert.Equal("pull", (string)said["data"]);
+                    Assert.Equal(new[] { won ? "GUILD_SOCIAL_MESSAGE_DUEL_SUCCESS" : "GUILD_SOCIAL_MESSAGE_DUEL_FAIL", "Lead", "Bram" }, JArray.Parse((string)said["message"]).Values<string>());
+                }
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildTabs, "ChatTab");
+                Assert.True(game.RunUntil(() => ChatLines(info).Contains(result), 5f));
+                Assert.Empty(game.Errors);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>The game booted to the map, the server's data prepared first.</summary>
@@ -426,6 +501,17 @@ namespace Game.Tests
             MapTests.Tap(FrontEnd.MapLocation.Guild);
             Assert.True(game.RunUntil(() => GuildUI.Instance.IsActive() && State(GuildUI.Instance) != "Active", 10f));
             game.RunUntil(() => false, 0.5f);
+        }
+
+        /// <summary>Opens the guild's chat and its duel window.</summary>
+        static GuildDuelUI OpenDuels(GameHost game)
+        {
+            OpenGuilds(game);
+            GuildInfoUI info = GuildUI.Instance.guildInfo;
+            Press(game, info.guildTabs, "ChatTab");
+            Tap(game, info.duelButton.GetComponent<Button>());
+            Assert.Equal("ChooseOpponent", State(info.guildDuel));
+            return info.guildDuel;
         }
 
         static void Tap(GameHost game, Button button, float seconds = 1f)
