@@ -157,10 +157,23 @@ namespace Start
             return prefab;
         }
 
-        /// <summary>The guild war screen of the map.</summary>
+        /// <summary>
+        /// The guild war screen of the map: the battle log with its rows, the battle keys and the
+        /// attack on the enemy guild (a duel window in the war's mode), the window to buy keys, and
+        /// the heroes to lend a guildmate.
+        /// </summary>
         static void GuildWarUI(GameObject parent)
         {
-            Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
+            GuildWarUI war = Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
+            GameObject battle = Object.Instantiate(DuelPrefab());
+            battle.transform.SetParent(war.transform, false);
+            Object.Destroy(war.battleUI.gameObject);
+            war.battleUI = battle.GetComponent<GuildDuelUI>();
+            war.battleInfoPrefab = Prefab("GuildWarBattleInfo", typeof(GuildWarBattleInfoUI));
+            war.battleInfoPrefab.GetComponent<GuildWarBattleInfoUI>().button.gameObject.SetActive(true);
+            war.donationHeroPrefab = Prefab<HeroCollectionItem>("DonationHero");
+            war.donationHeroPrefab.gameObject.AddComponent<Button>();
+            war.battleKeysPopupPrefab = Prefab("BattleKeysPopup", typeof(MessageBoxBattleKeys));
         }
 
         /// <summary>
@@ -175,13 +188,39 @@ namespace Start
             opponent.selectButton.AddComponent<Button>();
             Object.FindObjectOfType<Pit>().opponentPrefab = opponent;
 
-            guildWars.eventPopUpPrefab = Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));
-            Machine(guildWars.eventPopUpPrefab,
+            guildWars.eventPopUpPrefab = Prefab("GuildWarEventPopUp", typeof(StateMachine), typeof(GuildWarEventPopUp));
+            GuildWarEventPopUp popUp = guildWars.eventPopUpPrefab.GetComponent<GuildWarEventPopUp>();
+            foreach (Button button in new[] { popUp.helpButton, popUp.warBoxButton, popUp.winnersRewardsButton })
+            {
+                button.gameObject.AddComponent<UIDesaturate>();
+            }
+            popUp.topWinnersPrefab = Prefab("TopWinner", typeof(GuildWarTopGuild));
+            RegisterEventsOnDemand();
+            guildWars.eventPopUpPrefab.GetComponent<StateMachine>().transitions = new System.Collections.Generic.List<StateMachine.Transition>
+            {
                 T("Inactive", "ShowMainScreen", "MainScreen"), T("Inactive", "ShowEndOfEvent", "EndOfEvent"),
                 T("Inactive", "ShowWinnersAnnounced", "WinnersAnnounced"), T("MainScreen", "ShowInfoPopUp", "InfoPopUp"),
                 T("MainScreen", "ShowDeclaredPopUp", "DeclaredPopUp"), T("MainScreen", "ShowWarningPopUp", "WarningPopUp"),
                 T("InfoPopUp", "Back", "MainScreen"), T("DeclaredPopUp", "Back", "MainScreen"), T("WarningPopUp", "Back", "MainScreen"),
-                T("*", "Back", "Inactive"), T("*", "Inactivate", "Inactive"));
+                T("*", "Back", "Inactive"), T("*", "Inactivate", "Inactive"),
+            };
+        }
+
+        /// <summary>
+        /// The war events (data/configs/GuildWarEvent) are loaded on demand: the config resource
+        /// manager lists each as a reference to its prefab in the "configs" bundle.
+        /// </summary>
+        static void RegisterEventsOnDemand()
+        {
+            ConfigResourceManager resources = Object.FindObjectOfType<ConfigResourceManager>();
+            string dir = System.IO.Path.Combine(Scenes.dataDir, "configs", nameof(GuildWarEvent));
+            foreach (string file in System.IO.Directory.Exists(dir) ? System.IO.Directory.GetFiles(dir, "*.json") : new string[0])
+            {
+                string id = System.IO.Path.GetFileNameWithoutExtension(file);
+                OnDemandConfigResource reference = new OnDemandConfigResource();
+                reference.Initialise(id, "configs", "configs-" + id, id, typeof(GuildWarEvent));
+                resources.onDemandResources.Add(reference);
+            }
         }
 
         /// <summary>A button of the scene under the parent, wired to its handler.</summary>

@@ -1,6 +1,7 @@
-// Stand-in for the game's server: guilds and their chat (GuildController, ChatWebGL). The guilds, the
-// other players (each with the data v1/player/getplayerinfo hands out) and the guild war live in
-// data/server/guilds.json, read into Guilds when the server is made; the player's own side sits in
+// Stand-in for the game's server: guilds and their chat (GuildController, ChatWebGL), and the guild
+// war (GuildWarController). The guilds, the other players (each with the data v1/player/getplayerinfo
+// hands out) and the war event with its enemy guild and leaderboard live in data/server/guilds.json,
+// read into Guilds when the server is made; the player's own side sits in
 // the player's state under "guild" ({"guildId", "invitations", "joinRequests", "kicked", timers}).
 // A command changes the guilds as it says; the other members are not played: they never chat,
 // request or donate of themselves. Where the server decides (which guilds to offer, whom a search
@@ -38,6 +39,13 @@ namespace GameServer
             Route("POST", "/v1/player/pushnotifications", PushNotification);
             Pull("/v1/guildwars/get", GuildWars);
             Pull("/v1/guildwars/geteventdata", GuildWars);
+            Query("/v1/guildwars/getrange", WarLeaderboard);
+            Commands["guild_war_event_sign_up"] = WarSignUp;
+            Commands["guild_war_battle_end"] = WarBattleEnd;
+            Commands["guid_war_battle_quit"] = WarBattleQuit;
+            Commands["purchase_battle_keys"] = PurchaseBattleKeys;
+            Commands["guild_war_request_archetype"] = RequestArchetype;
+            Commands["guild_war_donate_archetype"] = DonateArchetype;
 
             Commands["guild_join"] = JoinGuild;
             Commands["guild_request_join"] = RequestToJoin;
@@ -520,17 +528,193 @@ namespace GameServer
 
         // ---- guild wars ----
 
+        /// <summary>The war event (Guilds["war"]) while it runs, else null.</summary>
+        private JObject RunningWar
+        {
+            get { return Guilds["war"] is JObject war && ((bool?)war["running"] ?? false) ? war : null; }
+        }
+
+        /// <summary>The guild war controller's config (data/managers/GuildWarController.json), or the fallback.</summary>
+        private int WarConfig(string key, int fallback)
+        {
+            return (int?)(ReadJson("managers/GuildWarController.json") as JObject)?[key] ?? fallback;
+        }
+
         /// <summary>
-        /// v1/guildwars/get: the war event state, with the player's battle keys. The client reads
-        /// every key it finds, so a key without a value is left out.
+        /// v1/guildwars/get and geteventdata: the war event running ("activeGuildWarEvent", its
+        /// countdowns), whether the player's guild signed up, and, for a guild signed up, the
+        /// current war against the enemy guild (its guilds, members and scores), the archetype
+        /// requests of the player's guild, and the player's battle keys. The client reads every key
+        /// it finds, so a key without a value is left out.
         /// </summary>
-        private static JObject GuildWars(JObject state)
+        private JObject GuildWars(JObject state)
         {
             JObject reply = Section(state, "guildWars");
             foreach (JProperty p in reply.Properties().Where(p => p.Value.Type == JTokenType.Null).ToList())
                 p.Remove();
             reply["battleKeys"] = (int?)state["battleKeys"] ?? 0;
             reply["battleKeysPurchasedCurrentWar"] = (int?)state["battleKeysPurchasedCurrentWar"] ?? 0;
+            JObject war = RunningWar;
+            if (war == null)
+                return reply;
+            reply["activeGuildWarEvent"] = war["event"];
+            reply["secondsToEventEnd"] = war["secondsToEventEnd"];
+            reply["secondsToEndOfWar"] = war["secondsToEndOfWar"];
+            reply["numSignedUpGuilds"] = List(war, "signedUp").Count;
+            JObject own = PlayerWorldGuild(state);
+            bool signed_up = own != null && List(war, "signedUp").Any(x => (string)x == (string)own["id"]);
+            reply["signedUp"] = signed_up;
+            if (!signed_up)
+                return reply;
+            JObject enemy = WorldGuild((string)war["enemyGuild"]);
+            reply["guildForWarEvent"] = own["id"];
+            reply["currentWar"] = new JObject
+            {
+                ["id"] = war["warId"],
+                ["participants"] = new JArray(
+                    new JObject { ["guildId"] = own["id"], ["rank"] = 0 },
+                    new JObject { ["guildId"] = enemy["id"], ["rank"] = 1 }),
+            };
+            reply["guilds"] = new JArray(ClientGuild(own), ClientGuild(enemy));
+            reply["members"] = new JObject { [(string)own["id"]] = own["members"].DeepClone(), [(string)enemy["id"]] = enemy["members"].DeepClone() };
+            reply["scores"] = Dictionary(war, "scores").DeepClone();
+            if (Dictionary(war, "scores")[(string)own["id"]]?[PlayerId] is JObject score)
+                reply["playerScore"] = score.DeepClone();
+            reply["archetype_requests"] = List(own, "archetypeRequests").DeepClone();
+            return reply;
+        }
+
+        /// <summary>guild_war_event_sign_up {guildId}: the guild takes part in the running event.</summary>
+        private JObject WarSignUp(JObject args, JObject state)
+        {
+            JObject war = RunningWar;
+            if (war == null || WorldGuild((string)args["guildId"]) == null)
+                return new JObject { ["success"] = false };
+            if (!List(war, "signedUp").Any(x => (string)x == (string)args["guildId"]))
+                List(war, "signedUp").Add(args["guildId"]);
+            Dictionary(state, "guildWars")["signedUp"] = true;
+            return new JObject { ["success"] = true };
+        }
+
+        /// <summary>The player's score in the war, made on first use.</summary>
+        private JObject WarScore(JObject war, string guild_id)
+        {
+            JObject scores = Dictionary(Dictionary(war, "scores"), guild_id);
+            if (!(scores[PlayerId] is JObject score))
+                scores[PlayerId] = score = new JObject { ["score"] = 0, ["wins"] = 0, ["losses"] = 0, ["defensiveWins"] = 0, ["strikes"] = 0, ["totalSpins"] = 0, ["numSpinsRemaining"] = 0 };
+            return score;
+        }
+
+        /// <summary>
+        /// guild_war_battle_end {guildId, opponentId, win, health, turns, war, own_archetypes}: the
+        /// battle's key is spent and its result booked; the points are the controller config's
+        /// pointsForWinning or pointsForLosing (and the event's brag points, bragId). Answers the
+        /// score, the keys left.
+        /// </summary>
+        private JObject WarBattleEnd(JObject args, JObject state)
+        {
+            JObject war = RunningWar;
+            int keys = (int?)state["battleKeys"] ?? 0;
+            if (war == null || keys < WarConfig("battleKeyCost", 1))
+                return new JObject { ["success"] = false };
+            state["battleKeys"] = keys - WarConfig("battleKeyCost", 1);
+            bool win = (bool?)args["win"] ?? false;
+            int points = win ? WarConfig("pointsForWinning", 0) : WarConfig("pointsForLosing", 0);
+            JObject score = WarScore(war, (string)args["guildId"]);
+            score[win ? "wins" : "losses"] = (int)score[win ? "wins" : "losses"] + 1;
+            JObject reply = new JObject { ["success"] = true };
+            // A won battle that met the event's brag (the client names it) earns the event's brag
+            // points, and a battle key while the event's maximum awardable has not been reached.
+            if (win && args["bragId"] != null)
+            {
+                JObject config = ReadJson("configs/GuildWarEvent/" + (string)war["event"] + ".json") as JObject ?? new JObject();
+                points += (int?)config["pointsForBragCompletion"] ?? 0;
+                reply["brag_bonus"] = (int?)config["pointsForBragCompletion"] ?? 0;
+                JObject wars = Dictionary(state, "guildWars");
+                int awarded = (int?)wars["battleKeysAwardedCurrentBrag"] ?? 0;
+                if (awarded < ((int?)config["maximumBragBattleKeysAwardable"] ?? 0))
+                {
+                    wars["battleKeysAwardedCurrentBrag"] = ++awarded;
+                    state["battleKeys"] = (int)state["battleKeys"] + 1;
+                }
+                reply["totalAwarded"] = awarded;
+            }
+            score["score"] = (int)score["score"] + points;
+            List(war, "battles").Add(args.DeepClone());
+            reply["score"] = points;
+            reply["battleKeys"] = state["battleKeys"];
+            return reply;
+        }
+
+        /// <summary>guid_war_battle_quit {donated_archetype}: the battle was left; it is booked as quit.</summary>
+        private JObject WarBattleQuit(JObject args, JObject state)
+        {
+            if (RunningWar is JObject war)
+                List(war, "quits").Add(args.DeepClone());
+            return new JObject();
+        }
+
+        /// <summary>purchase_battle_keys {count}: the keys for their gems (battleKeyGemsCost each); answers the cost.</summary>
+        private JObject PurchaseBattleKeys(JObject args, JObject state)
+        {
+            int count = (int?)args["count"] ?? 1;
+            int cost = WarConfig("battleKeyGemsCost", 0) * count;
+            if (((int?)state["gems"] ?? 0) < cost)
+                return new JObject { ["cost"] = 0 };
+            state["gems"] = (int)state["gems"] - cost;
+            state["battleKeys"] = ((int?)state["battleKeys"] ?? 0) + count;
+            state["battleKeysPurchasedCurrentWar"] = ((int?)state["battleKeysPurchasedCurrentWar"] ?? 0) + count;
+            return new JObject { ["cost"] = cost };
+        }
+
+        /// <summary>guild_war_request_archetype: the player asks the guild for a hero; answers the request.</summary>
+        private JObject RequestArchetype(JObject args, JObject state)
+        {
+            JObject own = PlayerWorldGuild(state);
+            if (own == null)
+                return new JObject { ["success"] = false };
+            JObject request = new JObject { ["requesterId"] = PlayerId, ["donorId"] = null, ["archetypeId"] = null, ["used"] = false, ["timeStamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+            List(own, "archetypeRequests").Add(request);
+            return new JObject { ["success"] = true, ["request"] = request.DeepClone() };
+        }
+
+        /// <summary>guild_war_donate_archetype {requester, archetype}: the player lends the hero to the guildmate's open request; answers its time stamp.</summary>
+        private JObject DonateArchetype(JObject args, JObject state)
+        {
+            JObject request = List(PlayerWorldGuild(state) ?? new JObject(), "archetypeRequests").OfType<JObject>()
+                .FirstOrDefault(r => (string)r["requesterId"] == (string)args["requester"] && r["donorId"].Type == JTokenType.Null);
+            if (request == null)
+                return new JObject { ["success"] = false };
+            request["donorId"] = PlayerId;
+            request["archetypeId"] = args["archetype"];
+            return new JObject { ["success"] = true, ["request_timestamp"] = request["timeStamp"] };
+        }
+
+        /// <summary>v1/guildwars/getrange?start=&amp;count=: the event's guild leaderboard (the data's, with the player's guild by its score) and the guild's rank.</summary>
+        private JToken WarLeaderboard(System.Collections.Specialized.NameValueCollection q, JObject state)
+        {
+            JObject war = RunningWar ?? (Guilds["war"] as JObject) ?? new JObject();
+            JObject own = PlayerWorldGuild(state);
+            System.Collections.Generic.List<JObject> entries = List(war, "leaderboard").OfType<JObject>().Select(e => (JObject)e.DeepClone()).ToList();
+            if (own != null && List(war, "signedUp").Any(x => (string)x == (string)own["id"]))
+            {
+                JObject scores = Dictionary(war, "scores")[(string)own["id"]] as JObject ?? new JObject();
+                entries.Add(new JObject
+                {
+                    ["id"] = own["id"], ["name"] = own["name"],
+                    ["score"] = scores.Properties().Sum(p => (int?)p.Value["score"] ?? 0),
+                    ["wins"] = scores.Properties().Sum(p => (int?)p.Value["wins"] ?? 0),
+                    ["losses"] = scores.Properties().Sum(p => (int?)p.Value["losses"] ?? 0),
+                    ["crest_bg"] = own["crestBG"], ["crest_bgBorder"] = own["crestBGColor"], ["crest_icon"] = own["crestIcon"],
+                });
+            }
+            entries = entries.OrderByDescending(e => (long)e["score"]).ToList();
+            for (int i = 0; i < entries.Count; i++)
+                entries[i]["rank"] = i;
+            int rank = own == null ? -1 : entries.FindIndex(e => (string)e["id"] == (string)own["id"]);
+            JObject reply = new JObject { ["leaderboardEntries"] = new JArray(entries) };
+            if (rank >= 0)
+                reply["rank"] = rank;
             return reply;
         }
     }

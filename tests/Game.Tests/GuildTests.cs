@@ -445,24 +445,7 @@ namespace Game.Tests
                 Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
                 Assert.Equal(new[] { "HERO_KNIGHT", "HERO_MAGE" }, Enemies().Select(x => x.Title).OrderBy(x => x).ToArray());
 
-                // Each of the player's heroes strikes the first of Bram's heroes standing, in turn.
-                Combatant[] heroes = { Hero("HERO_KNIGHT"), Hero("HERO_MAGE") };
-                Func<bool> over = () => BattleGame.Instance.completionUI.gameObject.activeInHierarchy;
-                while (!over())
-                {
-                    Assert.True(Fight(() => over() || heroes.Any(x => BattleGame.Instance.IsCombatantReadyToPlayCard(x)), 120f));
-                    Combatant ready = heroes.FirstOrDefault(x => BattleGame.Instance.IsCombatantReadyToPlayCard(x));
-                    if (!over() && ready != null)
-                    {
-                        if (!Fight(() => ReadyToPlay(ready), 1f))
-                        {
-                            BattleGame.Instance.CardUI.SwitchHeroButton.onClick.Invoke();
-                            Assert.True(Fight(() => ReadyToPlay(ready), 5f));
-                        }
-                        Play(ready, ready == heroes[0] ? "CARD_KNIGHT_STRIKE" : "CARD_MAGE_BOLT", Enemies().First(x => Health(x) > 0));
-                    }
-                }
-                bool won = DungeonFlow.Instance.Success;
+                bool won = FightToTheEnd();
                 Continue(game);
 
                 // Back on the map, the guild window opens again, and the chat tells the result.
@@ -477,6 +460,62 @@ namespace Game.Tests
                 GuildInfoUI info = GuildUI.Instance.guildInfo;
                 Press(game, info.guildTabs, "ChatTab");
                 Assert.True(game.RunUntil(() => ChatLines(info).Contains(result), 5f));
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void TheLeaderSignsTheGuildUpForTheWarAndAWarBattleIsFoughtAgainstTheEnemyGuild()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Leader");
+                AtWar(s, false);
+                s.PlayerState["battleKeys"] = 2;
+                AddHero(s, "hero_mage", 0, "card_mage_bolt", "card_mage_ward", "card_mage_frost");
+                s.PlayerState["teamOrders"]["GuildWarBattle"] = new JArray("hero_knight", "hero_mage");
+            }))
+            {
+                // The event's popup tells of the war; the leader signs the guild up.
+                GuildWarEventPopUp popUp = EventPopUp(game);
+                Assert.True(popUp.signUpButton.gameObject.activeInHierarchy);
+                Tap(game, popUp.signUpButton, 2f);
+                Assert.True(game.RunUntil(() => GuildWarUI.Instance.IsActive(), 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Contains("guild_oak", game.Server.Guilds["war"]["signedUp"].Values<string>());
+                }
+                Assert.True(game.RunUntil(() => LogLines().Contains("Iron Hounds: 180"), 5f));
+                Assert.Contains("Oak Wardens: 0", LogLines());
+                Assert.Equal("2 keys", GuildWarUI.Instance.battleKeysText.text);
+
+                // The attack: the enemy guild's members, then Jory's heroes.
+                Tap(game, GuildWarUI.Instance.attackButton);
+                GuildDuelUI battle = GuildWarUI.Instance.battleUI;
+                Assert.Equal("ChooseOpponent", State(battle));
+                Assert.Equal(new[] { "Ivo", "Jory" }, battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>().Select(x => x.GuildMember.name).ToArray());
+                Tap(game, battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>().Single(x => x.GuildMember.name == "Jory").GetComponent<Button>(), 2f);
+                Assert.Equal("ChooseTeam", State(battle));
+                Tap(game, battle.battleButton, 0f);
+                Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
+                Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
+                bool won = FightToTheEnd();
+                Continue(game);
+
+                // Back on the map, the battle log opens again; the key is spent and the battle booked.
+                Assert.True(game.RunUntil(() => GuildWarUI.Instance != null && GuildWarUI.Instance.IsActive(), 10f));
+                // A won battle that kept the team above half health also met the event's brag: its points and a key.
+                bool brag;
+                lock (game.Server.SyncRoot)
+                {
+                    brag = game.Server.Guilds["war"]["battles"][0]["bragId"] != null;
+                    Assert.Equal(brag ? 2 : 1, (int)game.Server.PlayerState["battleKeys"]);
+                    JObject score = (JObject)game.Server.Guilds["war"]["scores"]["guild_oak"]["player-1"];
+                    Assert.Equal(won ? new[] { 1, 0, brag ? 50 : 30 } : new[] { 0, 1, 5 }, new[] { (int)score["wins"], (int)score["losses"], (int)score["score"] });
+                    Assert.Equal("p_jory", (string)game.Server.Guilds["war"]["battles"][0]["opponentId"]);
+                }
+                Assert.True(game.RunUntil(() => Session.Instance.Player.BattleKeys == (brag ? 2 : 1), 5f));
+                Assert.True(game.RunUntil(() => LogLines().Contains("Oak Wardens: " + (won ? (brag ? 50 : 30) : 5)), 5f));
                 Assert.Empty(game.Errors);
             }
         }
@@ -501,6 +540,46 @@ namespace Game.Tests
             MapTests.Tap(FrontEnd.MapLocation.Guild);
             Assert.True(game.RunUntil(() => GuildUI.Instance.IsActive() && State(GuildUI.Instance) != "Active", 10f));
             game.RunUntil(() => false, 0.5f);
+        }
+
+        /// <summary>The war event runs, the enemy guild signed up; the player's guild too, if so.</summary>
+        static void AtWar(GameServer.Server server, bool signed_up)
+        {
+            server.Guilds["war"]["running"] = true;
+            if (signed_up)
+            {
+                ((JArray)server.Guilds["war"]["signedUp"]).Add("guild_oak");
+            }
+        }
+
+        /// <summary>The war event's popup, which the map shows once the event is pulled.</summary>
+        static GuildWarEventPopUp EventPopUp(GameHost game)
+        {
+            Assert.True(game.RunUntil(() => GuildWarController.Instance.IsEventPopUpActive(), 10f));
+            game.RunUntil(() => false, 0.5f);
+            return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>();
+        }
+
+        /// <summary>Each of the player's heroes strikes the first enemy standing, in turn, to the battle's end; whether it was won.</summary>
+        static bool FightToTheEnd()
+        {
+            Combatant[] heroes = { Hero("HERO_KNIGHT"), Hero("HERO_MAGE") };
+            Func<bool> over = () => BattleGame.Instance.completionUI.gameObject.activeInHierarchy;
+            while (!over())
+            {
+                Assert.True(Fight(() => over() || heroes.Any(x => BattleGame.Instance.IsCombatantReadyToPlayCard(x)), 120f));
+                Combatant ready = heroes.FirstOrDefault(x => BattleGame.Instance.IsCombatantReadyToPlayCard(x));
+                if (!over() && ready != null)
+                {
+                    if (!Fight(() => ReadyToPlay(ready), 1f))
+                    {
+                        BattleGame.Instance.CardUI.SwitchHeroButton.onClick.Invoke();
+                        Assert.True(Fight(() => ReadyToPlay(ready), 5f));
+                    }
+                    Play(ready, ready == heroes[0] ? "CARD_KNIGHT_STRIKE" : "CARD_MAGE_BOLT", Enemies().First(x => Health(x) > 0));
+                }
+            }
+            return DungeonFlow.Instance.Success;
         }
 
         /// <summary>Opens the guild's chat and its duel window.</summary>
@@ -588,6 +667,12 @@ namespace Game.Tests
         static string[] ChatLines(GuildInfoUI info)
         {
             return info.chatHistoryItems.GetComponentsInChildren<GuildChatBase>().Select(x => x.message.text).ToArray();
+        }
+
+        /// <summary>The lines of the war's battle log.</summary>
+        static string[] LogLines()
+        {
+            return GuildWarUI.Instance.battlelogList.GetComponentsInChildren<GuildWarBattleInfoUI>().Select(x => x.message.text).ToArray();
         }
 
         static string[] Found(GuildInfoUI info)
