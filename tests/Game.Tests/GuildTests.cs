@@ -520,6 +520,72 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AWarBattleWithoutKeysIsRefusedAndAKeyIsBoughtWithGems()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                AtWar(s, true);
+            }))
+            {
+                OpenBattlelog(game);
+                Assert.Equal("0 keys", GuildWarUI.Instance.battleKeysText.text);
+                Tap(game, GuildWarUI.Instance.attackButton);
+                Assert.Equal("Inactive", State(GuildWarUI.Instance.battleUI));
+                MessageBoxBattleKeys keys = UnityEngine.Object.FindObjectOfType<MessageBoxBattleKeys>();
+                Assert.NotNull(keys);
+                Assert.Equal("5 keys left to buy in this war.", keys.KeysRemaining.text);
+                Tap(game, keys.SingleKeyBuyButton, 2f);
+                Assert.True(game.RunUntil(() => Session.Instance.Player.BattleKeys == 1 && GuildWarUI.Instance.battleKeysText.text == "1 keys", 5f));
+                Assert.Equal(40, Session.Instance.Player.Gems);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(new[] { 1, 40, 1 }, new[] { (int)game.Server.PlayerState["battleKeys"], (int)game.Server.PlayerState["gems"], (int)game.Server.PlayerState["battleKeysPurchasedCurrentWar"] });
+                }
+                Tap(game, GuildWarUI.Instance.attackButton);
+                Assert.Equal("ChooseOpponent", State(GuildWarUI.Instance.battleUI));
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void AHeroIsLentToAGuildmateForTheWarAndOneIsAskedFor()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                AtWar(s, true);
+                s.Guilds["guilds"][0]["archetypeRequests"] = new JArray(new JObject { ["requesterId"] = "p_bram", ["donorId"] = null, ["archetypeId"] = null, ["used"] = false, ["timeStamp"] = 1700000000000 });
+            }))
+            {
+                OpenBattlelog(game);
+                GuildWarBattleInfoUI bram = GuildWarUI.Instance.battlelogList.GetComponentsInChildren<GuildWarBattleInfoUI>().Single(x => x.message.text == "Bram asks for a hero.");
+                Tap(game, bram.button);
+                Assert.True(GuildWarUI.Instance.archetypeDonationUI.activeInHierarchy);
+                HeroCollectionItem knight = GuildWarUI.Instance.donationHeroList.GetComponentsInChildren<HeroCollectionItem>().Single();
+                Assert.Equal("hero_knight", knight.Archetype.Id);
+                Tap(game, knight.GetComponent<Button>(), 2f);
+                Assert.False(GuildWarUI.Instance.archetypeDonationUI.activeInHierarchy);
+                lock (game.Server.SyncRoot)
+                {
+                    JToken request = game.Server.Guilds["guilds"][0]["archetypeRequests"][0];
+                    Assert.Equal(new[] { "player-1", "hero_knight" }, new[] { (string)request["donorId"], (string)request["archetypeId"] });
+                }
+
+                // The player asks the guild for a hero; a second request waits for the first.
+                Tap(game, GuildWarUI.Instance.requestHeroButton, 2f);
+                Assert.True(game.RunUntil(() => GuildWarUI.Instance.battlelogList.GetComponentsInChildren<GuildWarBattleInfoUI>().Any(x => x.message.text == "Lead asks for a hero."), 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal("player-1", (string)game.Server.Guilds["guilds"][0]["archetypeRequests"][1]["requesterId"]);
+                }
+                Tap(game, GuildWarUI.Instance.requestHeroButton);
+                Assert.Equal("Your request for a hero is still open.", MapTests.WaitForMessage(game).BoxData.message());
+                Assert.Empty(game.Errors);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>The game booted to the map, the server's data prepared first.</summary>
@@ -558,6 +624,15 @@ namespace Game.Tests
             Assert.True(game.RunUntil(() => GuildWarController.Instance.IsEventPopUpActive(), 10f));
             game.RunUntil(() => false, 0.5f);
             return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>();
+        }
+
+        /// <summary>Opens the war's battle log from the event's popup.</summary>
+        static void OpenBattlelog(GameHost game)
+        {
+            GuildWarEventPopUp popUp = EventPopUp(game);
+            Assert.True(popUp.warButton.gameObject.activeInHierarchy);
+            Tap(game, popUp.warButton, 2f);
+            Assert.True(game.RunUntil(() => GuildWarUI.Instance.IsActive() && LogLines().Length > 0, 5f));
         }
 
         /// <summary>Each of the player's heroes strikes the first enemy standing, in turn, to the battle's end; whether it was won.</summary>
