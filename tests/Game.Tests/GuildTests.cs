@@ -185,6 +185,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGuildsMinimumFameRefusesAPlayerBelowIt()
+        {
+            using (GameHost game = Boot())
+            {
+                OpenGuilds(game);
+                Assert.DoesNotContain("High Peak", ListedGuilds());
+                Press(game, GuildUI.Instance.joinGuildTabs, "SearchTab");
+                GuildUI.Instance.searchInput.text = "peak";
+                Tap(game, GuildUI.Instance.searchButton);
+                Assert.Equal(new[] { "High Peak" }, ListedGuilds());
+                Assert.Equal("6+", Listed("High Peak").minFameLevel.text);
+
+                // Its page offers no joining; asked from the list, the server refuses.
+                Tap(game, Listed("High Peak").button);
+                Assert.Equal("JoinGuild", State(GuildUI.Instance.guildInfo));
+                Assert.False(GuildUI.Instance.guildInfo.joinButton.gameObject.activeInHierarchy);
+                Press(game, GuildUI.Instance.gameObject, "BackButton");
+                Tap(game, Listed("High Peak").joinButton, 2f);
+                Assert.Null(GuildController.Instance.PlayerGuild);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(JTokenType.Null, game.Server.PlayerState["guild"]["guildId"].Type);
+                    Assert.Single(WorldGuild(game, "guild_peak")["members"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
         public void OnlyALeaderOrOfficerMayKickOrPromote()
         {
             using (GameHost game = Boot(s => InGuild(s, "Member")))
