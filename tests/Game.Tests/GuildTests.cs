@@ -615,6 +615,23 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void TheWarsGachaBoxOpensInTheShopFromTheEventsPopup()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                AtWar(s, true);
+            }))
+            {
+                GuildWarEventPopUp popUp = EventPopUp(game);
+                Assert.Equal("CARD_KNIGHT_FURY", popUp.helpCardPosition.GetComponentInChildren<CardButton>().Card.Title);
+                Tap(game, popUp.helpButton, 2f);
+                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.ContentFilter == ShopUI.ShopContentFilter.WarBox, 5f));
+                Assert.Empty(game.Errors);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>The game booted to the map, the server's data prepared first.</summary>
