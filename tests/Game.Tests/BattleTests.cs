@@ -12,6 +12,8 @@ using BattleGame = game::Game;
 
 namespace Game.Tests
 {
+    using static Battles;
+
     /// <summary>
     /// Battles, from the map: a campaign location's dungeon is picked, the team enters, the heroes'
     /// cards are dragged onto their targets and the battle runs on to its result and back to the map.

@@ -114,5 +114,32 @@ namespace Game.Tests
         {
             return BattleGame.Instance != null && BattleGame.Instance.IsCombatantReadyToPlayCard(hero) && hero.CardUI.IsInState(CombatantCardUI.State.Showing);
         }
+
+        // ---- the server's state ----
+
+        public static void AddCard(GameServer.Server server, string config_id, string id, int level)
+        {
+            ((JArray)server.PlayerState["cards"]).Add(new JObject
+            {
+                ["configId"] = config_id, ["id"] = id, ["level"] = level, ["experience"] = 0, ["evolutionLevel"] = 0,
+                ["addedTime"] = 0, ["isNew"] = false, ["evolutionResults"] = new JObject(),
+            });
+        }
+
+        /// <summary>A hero the player already has, with a deck of new copies of its cards.</summary>
+        public static void AddHero(GameServer.Server server, string id, int level, params string[] cards)
+        {
+            JArray deck = new JArray();
+            foreach (string card in cards)
+            {
+                string card_id = id + "_" + card;
+                AddCard(server, card, card_id, 0);
+                deck.Add(card_id);
+            }
+            ((JArray)server.PlayerState["archetypes"]).Add(new JObject
+            {
+                ["id"] = id, ["level"] = level, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = deck,
+            });
+        }
     }
 }
