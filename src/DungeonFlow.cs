@@ -292,7 +292,6 @@ public class DungeonFlow : Singleton<DungeonFlow>
 		Success = success;
 
 		BragManager.Instance.OnBattleResolved();
-		BragManager.Instance.OnBattleEnd(GameMode, success);
 
 		System.Action show_results = ShowResults;
 		int team_health = Mathf.RoundToInt(PlayerTeam.GetTeamHealthPercent());
@@ -357,6 +356,9 @@ public class DungeonFlow : Singleton<DungeonFlow>
 				show_results();
 				break;
 		}
+
+		// The brags are cleared for the next battle once the result has counted them.
+		BragManager.Instance.OnBattleEnd(GameMode, success);
 	}
 
 	private void ShowResults()

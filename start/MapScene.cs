@@ -168,22 +168,7 @@ namespace Start
 
             HeroScreens.Build(frontEnd, parent);
 
-            QuestUI quests = Add<QuestUI>(parent, "QuestUI",
-                T("Inactive", "Activate", "QuestList"), T("Inactive", "ChapterIntro", "ChapterIntro"), T("ChapterIntro", "Activate", "QuestList"),
-                T("QuestList", "Details", "QuestDetails"), T("QuestDetails", "Back", "QuestList"),
-                T("QuestList", "ToggleAchievements", "AchievementList"), T("AchievementList", "ToggleAchievements", "QuestList"),
-                T("AchievementList", "Details", "AchievementDetails"), T("AchievementDetails", "Back", "AchievementList"),
-                T("QuestList", "ShowRewards", "ShowRewards"), T("QuestDetails", "QuestRewards", "ShowRewards"), T("ShowRewards", "CloseQuestRewards", "QuestList"),
-                T("AchievementDetails", "ShowRewards", "ShowAchievementRewards"), T("ShowAchievementRewards", "CloseQuestRewards", "AchievementList"),
-                T("QuestList", "Refresh", "QuestList"), T("AchievementList", "Back", "QuestList"),
-                T("QuestList", "Back", "Inactive"), T("*", "Quit", "Inactive"), T("*", "CloseQuestScreen", "Inactive"));
-            frontEnd.missions = quests.GetComponent<StateMachine>();
-            quests.backButton.onClick.AddListener(() => quests.SM.SendEvent("Back"));
-
-            Add<DailyQuestsUI>(parent, "DailyQuestsUI",
-                T("Inactive", "Activate", "Active"), T("Active", "ShowRewards", "ShowRewards"), T("ShowRewards", "Back", "Active"),
-                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"))
-                .questButtonPrefab = Prefab("DailyQuestButton", typeof(DailyQuestButton));
+            QuestScreens.Build(frontEnd, parent);
             SettingsScreens.Build(frontEnd, parent);
             Add<BountiesUI>(parent, "BountiesUI",
                 T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
@@ -214,13 +199,6 @@ namespace Start
             guild.guildInfo.requestBoosterButtonPrefab = boosterButton;
             Add<GuildWarUI>(parent, "GuildWarUI", T("Inactive", "Activate", "Battlelog"), T("*", "Deactivate", "Inactive"));
             ShopScreens.MapScreens(frontEnd, parent);
-            DailyLoginUI login = Add<DailyLoginUI>(parent, "DailyLoginUI",
-                T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Onboarding", "OK", "Active"),
-                T("Active", "ShowRewardPopUp", "RewardPopUp"), T("RewardPopUp", "Back", "Active"),
-                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
-            login.claimButton.gameObject.AddComponent<UIDesaturate>();
-            login.rewardPrefab = Prefab("DailyLoginItem", typeof(DailyLoginItem));
-            Add<Button>(login.rewardPrefab, "Button");
         }
     }
 }

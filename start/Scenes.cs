@@ -116,9 +116,9 @@ namespace Start
             Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
                 Layout.T("Inactive", "Start", "DungeonCrawling"), Layout.T("DungeonCrawling", "ShowUI", "ShowUI"), Layout.T("*", "Deactivate", "Inactive"));
             Manager<OnboardingManager>("OnboardingManager");
-            Manager<QuestManager>("QuestManager");
+            PrefabValues(Manager<QuestManager>("QuestManager"));
             Manager<MissionManager>("MissionManager");
-            Manager<DailyQuests>("DailyQuests");
+            PrefabValues(Manager<DailyQuests>("DailyQuests"));
             Manager<ProgressEvents>("ProgressEvents");
             Manager<ArchetypeManager>("ArchetypeManager");
             Manager<CardSpeeds>("CardSpeeds");
@@ -126,15 +126,15 @@ namespace Start
             Manager<EvoDupesRequirement>("EvoDupesRequirement");
             ShopScreens.Startup();
             Manager<Challenges>("Challenges");
-            Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
+            QuestScreens.MilestoneRewards(Manager<Catacombs>("Catacombs"));
             Pit pit = Manager<Pit>("Pit");
-            pit.gameObject.AddComponent<MilestoneRewardsController>();
+            pit.milestoneRewardsController = QuestScreens.MilestoneRewards(pit);
             UI(pit.mainUI, "PitUI");
             UI(pit.eventDetailUI, "PitEventUI");
             UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");
             Manager<Matchmaking>("Matchmaking");
             Manager<BountyManager>("BountyManager");
-            PrefabValues(Manager<BossLairManager>("BossLairManager")).gameObject.AddComponent<MilestoneRewardsController>();
+            QuestScreens.MilestoneRewards(PrefabValues(Manager<BossLairManager>("BossLairManager")));
             Manager<GuildController>("GuildController");
             GuildWarController guildWars = Manager<GuildWarController>("GuildWarController");
             guildWars.eventPopUpPrefab = Layout.Prefab("GuildWarEventPopUp", typeof(GuildWarEventPopUp));

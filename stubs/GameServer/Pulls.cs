@@ -3,8 +3,8 @@
 // and opening the map send through v1/packet/execute. Each feature keeps its state in the player's
 // state under a key of its own (data/new_player.json): a pull answers that state in the shape its
 // client handler reads, and a command books what the client tells it. Where the server decides
-// something (a clock, a daily reward), it is drawn from data/ in the plainest way; no game rule is
-// computed here.
+// something (a clock), it is drawn from data/ in the plainest way; no game rule is computed here.
+// The daily login's commands and the daily quests' pull are in Quests.cs.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -27,15 +27,11 @@ namespace GameServer
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
             Pull("/v1/guildwars/get", GuildWars);
             Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
-            Pull("/v1/player/dailyquests", DailyQuests);
             Route("GET", "/v1/player/socialprogress", SocialProgress);
             // Presence: the player alone is counted active (the stand-in plays no other member).
             Route("POST", "/v1/player/heartbeat", r => r.Form["sessionKey"] == SessionKey && r.Form["player"] == PlayerId
                 ? ApiReply.Json(new JObject { ["active_guild_members"] = 1 }) : ApiReply.Error(401, "not logged in"));
 
-            Commands["start_daily_login"] = StartDailyLogin;
-            Commands["claim_daily_reward"] = ClaimDailyReward;
-            Commands["claim_srcard"] = ClaimSRCard;
             Commands["rate_game"] = (args, s) => { s["showRatingPrompt"] = false; return new JObject { ["showRatingPrompt"] = false }; };
             Commands["bind_social_account"] = BindSocialAccount;
         }
@@ -135,20 +131,6 @@ namespace GameServer
             return reply;
         }
 
-        // ---- daily quests ----
-
-        /// <summary>
-        /// v1/player/dailyquests: today's set, and the seconds until the next one (the next UTC
-        /// midnight; the client pulls again when they run out).
-        /// </summary>
-        private static JObject DailyQuests(JObject state)
-        {
-            JObject reply = Section(state, "dailyQuests");
-            DateTime now = DateTime.UtcNow;
-            reply["secondsToNextDailyQuests"] = (long)Math.Ceiling((now.Date.AddDays(1) - now).TotalSeconds);
-            return reply;
-        }
-
         // ---- social account ----
 
         /// <summary>
@@ -176,84 +158,7 @@ namespace GameServer
             return new JObject();
         }
 
-        // ---- daily login ----
-
-        /// <summary>The calendar's config (data/managers/DailyLogin.json), or {}.</summary>
-        private JObject DailyLoginConfig()
-        {
-            return ReadJson("managers/DailyLogin.json") as JObject ?? new JObject();
-        }
-
-        private static JObject DailyLoginState(JObject state)
-        {
-            if (!(state["dailyLogin"] is JObject login))
-                state["dailyLogin"] = login = new JObject();
-            foreach (string key in new[] { "dailyRewards", "claimedDailyRewards", "claimedSRCards" })
-            {
-                if (!(login[key] is JArray))
-                    login[key] = new JArray();
-            }
-            return login;
-        }
-
-        /// <summary>
-        /// start_daily_login: the calendar starts (a month of unclaimed days, if it had none);
-        /// answers {"can_collect"}.
-        /// </summary>
-        private JObject StartDailyLogin(JObject args, JObject state)
-        {
-            JObject login = DailyLoginState(state);
-            JArray days = (JArray)login["dailyRewards"];
-            if (days.Count == 0)
-            {
-                int count = (int?)DailyLoginConfig()["numDaysPerMonth"] ?? 30;
-                for (int i = 0; i < count; i++)
-                    days.Add(false);
-                login["currentDay"] = 0;
-                login["canCollectReward"] = true;
-            }
-            return new JObject { ["can_collect"] = (bool?)login["canCollectReward"] ?? false };
-        }
-
-        /// <summary>
-        /// claim_daily_reward: today's reward is claimed. The reward container is the config's for
-        /// the day: a gem day's, a wildcard day's, else the login rewards' in turn (none if the config
-        /// lists none). Answers the container and the seconds to the next bonus.
-        /// </summary>
-        private JObject ClaimDailyReward(JObject args, JObject state)
-        {
-            JObject config = DailyLoginConfig();
-            JObject login = DailyLoginState(state);
-            int day = (int?)login["currentDay"] ?? 0;
-            int month = (int?)login["currentMonth"] ?? 0;
-            int numDays = (int?)config["numDaysPerMonth"] ?? 30;
-            long interval = (long?)config["dailyIntervalInSeconds"] ?? 86400;
-
-            string reward = DayReward(config, "gemRewardDays", "gemRewardIds", day);
-            bool gems = reward != null;
-            string wildcard = gems ? null : DayReward(config, "wildcardRewardDays", "wildcardRewardIds", day);
-            reward = reward ?? wildcard;
-            if (reward == null && config["loginRewardIds"] is JArray login_rewards && login_rewards.Count > 0)
-                reward = (string)login_rewards[day % login_rewards.Count];
-
-            JArray days = (JArray)login["dailyRewards"];
-            while (days.Count <= day)
-                days.Add(false);
-            days[day] = true;
-            ((JArray)login["claimedDailyRewards"]).Add(reward);
-            bool sr_claimed = ((JArray)login["claimedSRCards"]).Any(m => (int)m == month);
-            login["canCollectReward"] = day == numDays - 1 && !sr_claimed;
-            login["secondsToNextDailyBonus"] = interval;
-
-            return new JObject
-            {
-                ["added_cards"] = new JArray(),
-                ["is_gems_reward"] = gems,
-                ["is_wildcard_reward"] = wildcard != null,
-                ["reward_container_id"] = reward,
-                ["seconds_to_next_daily_bonus"] = interval,
-            };
-        }
+        // ---- cards ----
 
         /// <summary>The first "c&lt;n&gt;" that no owned card has (the new player's cards are c1, c2, ...).</summary>
         private static string NewCardId(JArray owned)
@@ -264,59 +169,6 @@ namespace GameServer
                 if (!owned.Any(c => (string)c["id"] == id))
                     return id;
             }
-        }
-
-        /// <summary>The reward id paired (by index) with the 1-based day in the config's day list, or null.</summary>
-        private static string DayReward(JObject config, string days_key, string ids_key, int day)
-        {
-            JArray days = config[days_key] as JArray ?? new JArray();
-            JArray ids = config[ids_key] as JArray ?? new JArray();
-            int index = days.Select(d => (int)d).ToList().IndexOf(day + 1);
-            return index >= 0 && index < ids.Count ? (string)ids[index] : null;
-        }
-
-        /// <summary>
-        /// claim_srcard: the month's last-day card is claimed. The card is the config's card for
-        /// the month (in turn), added to the player's cards; none if the config lists none.
-        /// </summary>
-        private JObject ClaimSRCard(JObject args, JObject state)
-        {
-            JObject config = DailyLoginConfig();
-            JObject login = DailyLoginState(state);
-            int month = (int?)login["currentMonth"] ?? 0;
-            long interval = (long?)config["dailyIntervalInSeconds"] ?? 86400;
-
-            JArray added = new JArray();
-            string card_id = null;
-            if (config["cards"] is JArray cards && cards.Count > 0)
-            {
-                card_id = (string)cards[month % cards.Count]["id"];
-                if (!(state["cards"] is JArray owned))
-                    state["cards"] = owned = new JArray();
-                var card = new JObject
-                {
-                    ["configId"] = card_id,
-                    ["id"] = NewCardId(owned),
-                    ["level"] = 0,
-                    ["experience"] = 0,
-                    ["evolutionLevel"] = 0,
-                    ["addedTime"] = NowSeconds,
-                    ["isNew"] = true,
-                    ["evolutionResults"] = new JObject(),
-                };
-                owned.Add(card);
-                added.Add(card.DeepClone());
-            }
-
-            ((JArray)login["claimedSRCards"]).Add(month);
-            login["canCollectReward"] = false;
-            login["secondsToNextDailyBonus"] = interval;
-            return new JObject
-            {
-                ["added_cards"] = added,
-                ["card_id"] = card_id,
-                ["seconds_to_next_daily_bonus"] = interval,
-            };
         }
     }
 }

@@ -4,8 +4,9 @@
 // computes no game rule of its own (the client computes them); command answers are empty unless a
 // handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands,
 // Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands,
-// Settings.cs the mail's and settings'). An optional second listener serves static content files (the
-// asset-bundle host of the "Local" server mode).
+// Settings.cs the mail's and settings', Quests.cs the daily login's, quests' and milestones'). An
+// optional second listener serves static content files (the asset-bundle host of the "Local" server
+// mode).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -113,6 +114,7 @@ namespace GameServer
             RegisterShop();
             RegisterBattle();
             RegisterHeroes();
+            RegisterQuests();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
@@ -183,6 +185,7 @@ namespace GameServer
                 return ApiReply.Error(400, "expected device_id");
             SessionKey = Guid.NewGuid().ToString("N");
             SessionNumber++;
+            AdvanceDailyLogin(PlayerState);
             return ApiReply.Json(new JObject
             {
                 ["player"] = PlayerId,
