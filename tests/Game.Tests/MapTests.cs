@@ -184,6 +184,8 @@ namespace Game.Tests
             }
             using (GameHost game = new GameHost(prefs))
             {
+                // Today's calendar reward is claimed, so no calendar loads its card at the opening.
+                game.Server.PlayerState["dailyLogin"]["canCollectReward"] = false;
                 game.RunUntil(() => Session.Instance != null, 10f);
                 Assert.False(Directory.Exists(cache) && Directory.GetFiles(cache).Length > 0);
                 game.BootToMap();

@@ -189,8 +189,7 @@ namespace Game.Tests
                 game.RunUntil(() => false, 0.1f);
                 Assert.True(entry.okButton.interactable);
                 entry.okButton.OnPointerClick(null);
-                Assert.True(game.RunUntil(() => (string)State(game, "name") == "Aria", 5f));
-                Assert.Equal("Aria", Session.Instance.Player.PlayerName);
+                Assert.True(game.RunUntil(() => (string)State(game, "name") == "Aria" && Session.Instance.Player.PlayerName == "Aria", 5f));
                 Assert.False(Sent(game, "set_player_name", "name", "   "));
                 Assert.Empty(game.Errors);
             }
