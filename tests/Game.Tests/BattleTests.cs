@@ -11,6 +11,8 @@ using BattleGame = game::Game;
 
 namespace Game.Tests
 {
+    using static Battles;
+
     /// <summary>
     /// Battles, from the map: a campaign location's dungeon is picked, the team enters, the heroes'
     /// cards are dragged onto their targets and the battle runs on to its result and back to the map.
@@ -319,102 +321,6 @@ namespace Game.Tests
                 Assert.Equal(50, Health(knight));
                 Assert.True(Fight(() => ReadyToPlay(knight)));
             }
-        }
-
-        // ---- the player's taps ----
-
-        /// <summary>Boots to the map, opens the campaign location, picks the dungeon and enters it with the team.</summary>
-        static void Enter(GameHost game, string dungeon)
-        {
-            game.BootToMap();
-            WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
-            Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().Any(x => x.Dungeon.Id == dungeon), 5f));
-            UnityEngine.Object.FindObjectsOfType<CampaignNodeUI>().First(x => x.Dungeon.Id == dungeon).GetComponent<Button>().onClick.Invoke();
-            game.RunUntil(() => false, 0.2f);
-            FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
-            Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
-        }
-
-        /// <summary>Drags a card of the hero's hand onto the target's panel.</summary>
-        static void Play(Combatant hero, string title, Combatant target)
-        {
-            Assert.True(Fight(() => ReadyToPlay(hero) && Card(hero, title) != null && Card(hero, title).GetComponent<Button>().interactable));
-            CardButton card = Card(hero, title);
-            CardButtonMovement movement = card.GetComponent<CardButtonMovement>();
-            PointerEventData pointer = new PointerEventData(EventSystem.current) { position = card.transform.position };
-            movement.OnBeginDrag(pointer);
-            pointer.position = target.UI.transform.position;
-            movement.OnDrag(pointer);
-            movement.OnEndDrag(pointer);
-            Assert.Equal(title, hero.CardInPlay.Title);
-        }
-
-        /// <summary>The card of the hero's hand with the title, if it holds one.</summary>
-        static CardButton Card(Combatant hero, string title)
-        {
-            return hero.CardUI.GetComponentsInChildren<CardButton>(true).FirstOrDefault(x => x.Card && x.Card.Title == title);
-        }
-
-        /// <summary>Looks at the completion screen a moment, closes it and waits for the map.</summary>
-        static void Continue(GameHost game)
-        {
-            game.RunUntil(() => false, 1.5f);
-            BattleGame.Instance.completionUI.tapToContinue.GetComponent<Button>().onClick.Invoke();
-            Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && BattleGame.Instance == null, 20f));
-        }
-
-        /// <summary>The mage joins the knight (with its cards and its place in the team), and both heroes' traits are open.</summary>
-        static void TwoHeroesWithTraits(JObject state)
-        {
-            JArray cards = (JArray)state["cards"];
-            foreach (string[] card in new[] { new[] { "c4", "card_mage_bolt" }, new[] { "c5", "card_mage_ward" }, new[] { "c6", "card_mage_frost" } })
-            {
-                JObject copy = (JObject)cards[0].DeepClone();
-                copy["id"] = card[0];
-                copy["configId"] = card[1];
-                cards.Add(copy);
-            }
-            JArray heroes = (JArray)state["archetypes"];
-            heroes[0]["abilityLevels"] = new JObject { ["ability_knight_trait"] = 0 };
-            heroes.Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject { ["ability_mage_trait"] = 0 }, ["deck"] = new JArray("c4", "c5", "c6") });
-            state["teamOrders"]["Campaign"] = new JArray("hero_knight", "hero_mage");
-        }
-
-        /// <summary>The server's data for the player, before the game logs in.</summary>
-        static void Server(GameHost game, Action<JObject> change)
-        {
-            lock (game.Server.SyncRoot)
-            {
-                change(game.Server.PlayerState);
-            }
-        }
-
-        // ---- what the battle shows ----
-
-        /// <summary>Plays the battle on (it needs no server) until the condition holds.</summary>
-        static bool Fight(Func<bool> until, float seconds = 60f)
-        {
-            return PlayerLoop.RunUntil(until, (int)(seconds * 60f), 1f / 60f, false);
-        }
-
-        static Combatant Hero(string title)
-        {
-            return BattleGame.Instance.Combatants.Single(x => x.Faction == Faction.Player && x.Title == title);
-        }
-
-        static List<Combatant> Enemies()
-        {
-            return BattleGame.Instance.GetEnemies(Faction.Player);
-        }
-
-        static int Health(Combatant combatant)
-        {
-            return combatant.GetComponent<HealthComponent>().CurrentHealth;
-        }
-
-        static bool ReadyToPlay(Combatant hero)
-        {
-            return BattleGame.Instance != null && BattleGame.Instance.IsCombatantReadyToPlayCard(hero) && hero.CardUI.IsInState(CombatantCardUI.State.Showing);
         }
     }
 }

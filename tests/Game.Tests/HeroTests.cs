@@ -554,7 +554,7 @@ namespace Game.Tests
         }
 
         /// <summary>Waits for the message box with this text and taps its button.</summary>
-        static void Answer(GameHost game, string message, string button)
+        internal static void Answer(GameHost game, string message, string button)
         {
             Button tap = null;
             Assert.True(game.RunUntil(() => (tap = UnityEngine.Object.FindObjectsOfType<MessageBox>().Where(x => x.BoxData != null && x.BoxData.message() == message)
@@ -565,7 +565,7 @@ namespace Game.Tests
         }
 
         /// <summary>The tavern's hire or train dialog, once it is up.</summary>
-        static TrainArchetypeDialog Dialog(GameHost game)
+        internal static TrainArchetypeDialog Dialog(GameHost game)
         {
             TrainArchetypeDialog dialog = null;
             game.RunUntil(() => false, 0.2f);
@@ -596,7 +596,7 @@ namespace Game.Tests
             return cards.upgradeUI;
         }
 
-        static void Feed(CardUpgradeUI upgrade, int count)
+        internal static void Feed(CardUpgradeUI upgrade, int count)
         {
             foreach (FeederCardButton feeder in upgrade.collection.GetComponentsInChildren<FeederCardButton>().Take(count))
             {
@@ -623,7 +623,7 @@ namespace Game.Tests
             return list.GetComponentsInChildren<CardButtonProxy>().Where(x => x.Content != null).Select(x => x.Content.PersistenceId).ToArray();
         }
 
-        static GameObject CardIn(Transform list, string id)
+        internal static GameObject CardIn(Transform list, string id)
         {
             return list.GetComponentsInChildren<CardButtonProxy>().First(x => x.Content != null && x.Content.PersistenceId == id).GetComponentInChildren<CardButton>().gameObject;
         }
