@@ -554,7 +554,7 @@ namespace Game.Tests
         }
 
         /// <summary>Waits for the message box with this text and taps its button.</summary>
-        internal static void Answer(GameHost game, string message, string button)
+        static void Answer(GameHost game, string message, string button)
         {
             Button tap = null;
             Assert.True(game.RunUntil(() => (tap = UnityEngine.Object.FindObjectsOfType<MessageBox>().Where(x => x.BoxData != null && x.BoxData.message() == message)
@@ -565,7 +565,7 @@ namespace Game.Tests
         }
 
         /// <summary>The tavern's hire or train dialog, once it is up.</summary>
-        internal static TrainArchetypeDialog Dialog(GameHost game)
+        static TrainArchetypeDialog Dialog(GameHost game)
         {
             TrainArchetypeDialog dialog = null;
             game.RunUntil(() => false, 0.2f);
