@@ -293,7 +293,6 @@ public class DungeonFlow : Singleton<DungeonFlow>
 		Success = success;
 
 		BragManager.Instance.OnBattleResolved();
-		BragManager.Instance.OnBattleEnd(GameMode, success);
 
 		System.Action show_results = ShowResults;
 		int team_health = Mathf.RoundToInt(PlayerTeam.GetTeamHealthPercent());
@@ -364,6 +363,9 @@ public class DungeonFlow : Singleton<DungeonFlow>
 				show_results();
 				break;
 		}
+
+		// The brags are cleared for the next battle once the result has counted them.
+		BragManager.Instance.OnBattleEnd(GameMode, success);
 	}
 
 	/// <summary>

@@ -119,9 +119,9 @@ namespace Start
             Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
                 Layout.T("Inactive", "Start", "DungeonCrawling"), Layout.T("DungeonCrawling", "ShowUI", "ShowUI"), Layout.T("*", "Deactivate", "Inactive"));
             Manager<OnboardingManager>("OnboardingManager");
-            Manager<QuestManager>("QuestManager");
+            PrefabValues(Manager<QuestManager>("QuestManager"));
             Manager<MissionManager>("MissionManager");
-            Manager<DailyQuests>("DailyQuests");
+            PrefabValues(Manager<DailyQuests>("DailyQuests"));
             Manager<ProgressEvents>("ProgressEvents");
             Manager<ArchetypeManager>("ArchetypeManager");
             Manager<CardSpeeds>("CardSpeeds");
@@ -131,7 +131,7 @@ namespace Start
             Manager<Challenges>("Challenges");
             CampaignScreens.Startup();
             Pit pit = Manager<Pit>("Pit");
-            pit.gameObject.AddComponent<MilestoneRewardsController>();
+            pit.milestoneRewardsController = QuestScreens.MilestoneRewards(pit);
             UI(pit.mainUI, "PitUI");
             UI(pit.eventDetailUI, "PitEventUI");
             UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");

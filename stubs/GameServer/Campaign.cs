@@ -21,7 +21,6 @@ namespace GameServer
             Commands["catacombs_enter"] = CatacombsEnter;
             Commands["catacombs_dungeon_complete"] = CatacombsDungeonComplete;
             Commands["catacombs_reset"] = (args, s) => { ResetCatacombs(Catacombs(s)); return new JObject(); };
-            Commands["give_milestone_rewards"] = GiveMilestoneRewards;
         }
 
         /// <summary>raid_dungeon {dungeon, difficulty}: a raid key and the dungeon's stamina cost are spent.</summary>
@@ -79,18 +78,6 @@ namespace GameServer
                     }
                     ResetCatacombs(catacombs);
                 }
-            }
-            return new JObject();
-        }
-
-        /// <summary>give_milestone_rewards {rewards, wildcards}: each reward named is booked as give_reward books it.</summary>
-        private JObject GiveMilestoneRewards(JObject args, JObject state)
-        {
-            foreach (string id in (args["rewards"] as JArray ?? new JArray()).Values<string>())
-            {
-                JObject reward = RewardConfig(id);
-                int amount = reward != null ? (int?)reward["baseAmountOffset"] ?? 0 : 0;
-                GiveReward(new JObject { ["reward"] = id, ["amount"] = amount }, state);
             }
             return new JObject();
         }

@@ -5,8 +5,9 @@
 // handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands,
 // Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands,
 // Settings.cs the mail's and settings', BossLair.cs the Boss Lair's, Campaign.cs the campaign's and the
-// Gauntlet's, Guild.cs the guilds' and their chat). An optional second listener serves static content files (the
-// asset-bundle host of the "Local" server mode).
+// Gauntlet's, Guild.cs the guilds' and their chat, Quests.cs the daily login's, quests' and
+// milestones'). An optional second listener serves static content files (the asset-bundle host of the
+// "Local" server mode).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -117,6 +118,7 @@ namespace GameServer
             RegisterBossLair();
             RegisterCampaign();
             RegisterGuild();
+            RegisterQuests();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
@@ -187,6 +189,7 @@ namespace GameServer
                 return ApiReply.Error(400, "expected device_id");
             SessionKey = Guid.NewGuid().ToString("N");
             SessionNumber++;
+            AdvanceDailyLogin(PlayerState);
             return ApiReply.Json(new JObject
             {
                 ["player"] = PlayerId,

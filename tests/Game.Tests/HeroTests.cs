@@ -599,7 +599,7 @@ namespace Game.Tests
             return cards.upgradeUI;
         }
 
-        static void Feed(CardUpgradeUI upgrade, int count)
+        internal static void Feed(CardUpgradeUI upgrade, int count)
         {
             foreach (FeederCardButton feeder in upgrade.collection.GetComponentsInChildren<FeederCardButton>().Take(count))
             {
@@ -613,7 +613,7 @@ namespace Game.Tests
             return list.GetComponentsInChildren<CardButtonProxy>().Where(x => x.Content != null).Select(x => x.Content.PersistenceId).ToArray();
         }
 
-        static GameObject CardIn(Transform list, string id)
+        internal static GameObject CardIn(Transform list, string id)
         {
             return list.GetComponentsInChildren<CardButtonProxy>().First(x => x.Content != null && x.Content.PersistenceId == id).GetComponentInChildren<CardButton>().gameObject;
         }
