@@ -8,7 +8,7 @@ using RectUnity = UnityEngine.Rect;
 using RectTransformUnity = UnityEngine.RectTransform;
 
 
-partial class RankedRewardsUI : MonoBehaviour
+public partial class RankedRewardsUI : MonoBehaviour
 {
     public Button backButton;
     public Text currentRank;

@@ -31,7 +31,7 @@ namespace Start
         {
             SceneManager.RegisterScene(DungeonFlow.BattleSceneName, Build);
             HashSet<string> arenas = new HashSet<string>();
-            foreach (string kind in new[] { "Dungeon", "DungeonSequence" })
+            foreach (string kind in new[] { "Dungeon", "DungeonSequence", "PVPDungeon" })
             {
                 string dir = Path.Combine(data_dir, "configs", kind);
                 foreach (string file in Directory.Exists(dir) ? Directory.GetFiles(dir, "*.json") : new string[0])

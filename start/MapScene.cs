@@ -41,24 +41,7 @@ namespace Start
         {
             ShopScreens.RegisterPrefabs();
             HeroScreens.RegisterPrefabs();
-            AssetBundles.AssetBundleManager.RegisterPrefab("PitUI", () =>
-            {
-                GameObject prefab = Prefab("PitUI", typeof(PitUI));
-                Machine(prefab,
-                    T("Inactive", "Activate", "Entry"), T("Entry", "Matchmaking", "MatchMaking"), T("MatchMaking", "ChooseOpponent", "ChooseOpponent"),
-                    T("ChooseOpponent", "VS", "VS"), T("ChooseOpponent", "Back", "Entry"), T("MatchMaking", "Back", "Entry"),
-                    T("Entry", "GetExtraKey", "GetExtraKey"), T("GetExtraKey", "Back", "Entry"),
-                    T("Inactive", "Victory", "Victory"), T("Inactive", "Defeat", "Defeat"), T("Victory", "Again", "MatchMaking"), T("Defeat", "Again", "MatchMaking"),
-                    T("Entry", "Back", "Inactive"), T("Victory", "Back", "Inactive"), T("Defeat", "Back", "Inactive"), T("*", "Close", "Inactive"));
-                return prefab;
-            });
-            AssetBundles.AssetBundleManager.RegisterPrefab("PitEventUI", () =>
-            {
-                GameObject prefab = Prefab("PitEventUI", typeof(PitEventUI));
-                Machine(prefab, T("Inactive", "Activate", "Active"), T("*", "ShowResults", "ShowResults"), T("*", "Deactivate", "Inactive"));
-                prefab.GetComponent<PitEventUI>().cardIconPrefab = Prefab("CardIcon", typeof(Image));
-                return prefab;
-            });
+            ArenaScreens.RegisterPrefabs();
         }
 
         /// <summary>A dungeon of the list: its stars, element, loot and weakness icons, tapped as a button.</summary>
@@ -161,10 +144,10 @@ namespace Start
         {
             BattleScene.DungeonsScreen(frontEnd, parent);
 
-            // The game-mode windows: the team window, with the arena's key popup beside it.
+            // The game-mode windows: the team window, with the arena's key popup beside it (and the bounty board).
             frontEnd.gameModeWindows = Child(parent, "GameModeWindows");
             HeroScreens.TeamWindow(frontEnd);
-            Add<BuyMoreKeysUI>(frontEnd.gameModeWindows, "NoMoreKeysPit").gameObject.SetActive(false);
+            ArenaScreens.Build(frontEnd, parent);
 
             HeroScreens.Build(frontEnd, parent);
 
@@ -185,9 +168,6 @@ namespace Start
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"))
                 .questButtonPrefab = Prefab("DailyQuestButton", typeof(DailyQuestButton));
             SettingsScreens.Build(frontEnd, parent);
-            Add<BountiesUI>(parent, "BountiesUI",
-                T("Inactive", "Activate", "Active"), T("Active", "Dispatch", "Dispatch"), T("Dispatch", "Back", "Active"),
-                T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
             Add<CatacombsUI>(parent, "CatacombsUI").gameObject.AddComponent<StateMachine>();
             Add<ChallengesUI>(parent, "ChallengesUI");
             Add<BossLairUI>(parent, "BossLairUI",

@@ -127,13 +127,8 @@ namespace Start
             ShopScreens.Startup();
             Manager<Challenges>("Challenges");
             Manager<Catacombs>("Catacombs").gameObject.AddComponent<MilestoneRewardsController>();
-            Pit pit = Manager<Pit>("Pit");
-            pit.gameObject.AddComponent<MilestoneRewardsController>();
-            UI(pit.mainUI, "PitUI");
-            UI(pit.eventDetailUI, "PitEventUI");
+            ArenaScreens.Startup();
             UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");
-            Manager<Matchmaking>("Matchmaking");
-            Manager<BountyManager>("BountyManager");
             PrefabValues(Manager<BossLairManager>("BossLairManager")).gameObject.AddComponent<MilestoneRewardsController>();
             Manager<GuildController>("GuildController");
             GuildWarController guildWars = Manager<GuildWarController>("GuildWarController");

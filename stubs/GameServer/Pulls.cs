@@ -21,12 +21,10 @@ namespace GameServer
             Pull("/v1/player/rategame", s => new JObject { ["showRatingPrompt"] = (bool?)s["showRatingPrompt"] ?? false });
             Pull("/v1/player/mail", s => Section(s, "mail"));
             Pull("/v1/guild/get", Guild);
-            Pull("/v1/player/pit", s => Section(s, "pit"));
             Pull("/v1/player/catacombs", s => Section(s, "catacombs"));
             Pull("/v1/player/bosslair", BossLair);
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
             Pull("/v1/guildwars/get", GuildWars);
-            Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
             Pull("/v1/player/dailyquests", DailyQuests);
             Route("GET", "/v1/player/socialprogress", SocialProgress);
             // Presence: the player alone is counted active (the stand-in plays no other member).

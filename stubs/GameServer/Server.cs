@@ -3,7 +3,7 @@
 // checks it, and keeps one player's state in memory. It is a plain stand-in, not the real server: it
 // computes no game rule of its own (the client computes them); command answers are empty unless a
 // handler is added to Commands (Pulls.cs adds the map's feature pulls and the login's commands,
-// Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands,
+// Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands, Arena.cs the bounties' and the arena's,
 // Settings.cs the mail's and settings'). An optional second listener serves static content files (the
 // asset-bundle host of the "Local" server mode).
 using System;
@@ -113,6 +113,7 @@ namespace GameServer
             RegisterShop();
             RegisterBattle();
             RegisterHeroes();
+            RegisterArena();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)

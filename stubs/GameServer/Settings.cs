@@ -1,5 +1,5 @@
 // Stand-in for the game's server: the commands of the settings area, the mail and the shared rewards
-// (set_language, set_player_name, set_kongregate_id, report_cheat, read_mail, give_reward; the
+// (set_language, set_player_name, set_kongregate_id, read_mail, give_reward; the
 // materials a reward adds go through the heroes' add_crafting_materials). Each books what the command says in the player's state; a reward named
 // by its id (give_reward) is looked up in data/configs (a config's "_with" parts) only to learn which
 // currency it is. No game rule is computed here.
@@ -16,7 +16,6 @@ namespace GameServer
             Commands["set_language"] = (args, s) => { s["language"] = args["language"]; return new JObject(); };
             Commands["set_player_name"] = (args, s) => { s["name"] = args["name"]; return new JObject(); };
             Commands["set_kongregate_id"] = (args, s) => { s["kongregateId"] = args["kongregate_id"]; return new JObject(); };
-            Commands["report_cheat"] = (args, s) => new JObject();
             Commands["read_mail"] = ReadMail;
             Commands["give_reward"] = GiveReward;
         }
