@@ -629,12 +629,12 @@ public partial class TeamOrderWindow : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The cooldown is in seconds, so 3725 formats as 01:02:05. The mode is read from DungeonFlow,
-	/// not from this window.
+	/// The cooldown is in seconds, so 3725 formats as 01:02:05. The mode is the window's: the arena's
+	/// heroes are picked before DungeonFlow enters the arena.
 	/// </summary>
 	public static string GetArchetypeCooldownString(Archetype a)
 	{
-		TimeSpan timeSpan = new TimeSpan(0, 0, (Singleton<DungeonFlow>.Instance.GameMode != DungeonFlow.EGameMode.Pit) ? Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(a) : Singleton<Pit>.Instance.GetArchetypeCooldown(a));
+		TimeSpan timeSpan = new TimeSpan(0, 0, (Singleton<FrontEnd>.Instance.teamOrderWindow.GameMode != DungeonFlow.EGameMode.Pit) ? Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(a) : Singleton<Pit>.Instance.GetArchetypeCooldown(a));
 		return string.Format("HC_COOLDOWN".Localise(), a.archetypeName.Localise(), timeSpan);
 	}
 

@@ -74,6 +74,7 @@ namespace Start
             bounties.BountyPrefab.AddComponent<Bounty>();
             bounties.ChosenBounty = BountyCard(Add<BountyButton>(bounties.ChooseTeamPanel.gameObject, "ChosenBounty")).gameObject;
             bounties.BonusLootLevel.AddComponent<Image>();
+            bounties.DispatchButton.gameObject.AddComponent<Image>();
             bounties.GuaranteedRewardsReceivedUIPrefab = RewardsPrefab("BountyRewards");
             bounties.BonusRewardsReceivedUIPrefab = RewardsPrefab("BountyBonusRewards");
             bounties.EmptyBonusRewardsReceivedUIPrefab = RewardsPrefab("BountyNoBonusRewards");
@@ -163,6 +164,7 @@ namespace Start
                 T("Victory", "Back", "Inactive"), T("Defeat", "Back", "Inactive"), T("*", "Close", "Inactive"));
             PitUI pit = prefab.GetComponent<PitUI>();
             pit.autoBattleGO.AddComponent<UIDesaturate>();
+            pit.battleButton.gameObject.AddComponent<Image>();
             pit.leaderboardEntryPrefab = Prefab("LeaderboardEntry", typeof(ArenaLeaderboardEntryUI));
             pit.leaderboardUpButtonPrefab = ButtonPrefab("LeaderboardUp");
             pit.leaderboardDownButtonPrefab = ButtonPrefab("LeaderboardDown");

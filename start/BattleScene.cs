@@ -185,7 +185,8 @@ namespace Start
 
         /// <summary>
         /// The pause panel: the settings screen of the battle, opened by the pause button, whose quit
-        /// button (which the scene wires to the settings' quit) ends the dungeon.
+        /// button (which the scene wires to the settings' quit) ends the dungeon; in the arena its report
+        /// button reports the opponent.
         /// </summary>
         static void PausePanel(GameObject canvas)
         {
@@ -196,6 +197,7 @@ namespace Start
             settings.quitDungeon.gameObject.AddComponent<QuitButton>();
             settings.quitDungeon.onClick.AddListener(settings.QuitDungeon);
             settings.resume.onClick.AddListener(() => settings.SM.SendEvent("Deactivate"));
+            settings.reportCheat.onClick.AddListener(settings.ReportCheat);
             Child(canvas, "PauseButton").AddComponent<Button>().onClick.AddListener(() => settings.SM.SendEvent("Activate"));
         }
 

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Shared;
 using BattleGame = game::Game;
 
 namespace Game.Tests
@@ -390,12 +391,6 @@ namespace Game.Tests
         }
 
         // ---- what the battle shows ----
-
-        /// <summary>Plays the battle on (it needs no server) until the condition holds.</summary>
-        static bool Fight(Func<bool> until, float seconds = 60f)
-        {
-            return PlayerLoop.RunUntil(until, (int)(seconds * 60f), 1f / 60f, false);
-        }
 
         static Combatant Hero(string title)
         {

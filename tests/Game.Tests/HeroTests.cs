@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Shared;
 
 namespace Game.Tests
 {
@@ -672,31 +673,6 @@ namespace Game.Tests
         static JObject Card(GameServer.Server server, string id)
         {
             return server.PlayerState["cards"].OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
-        }
-
-        static void AddCard(GameServer.Server server, string config_id, string id, int level)
-        {
-            ((JArray)server.PlayerState["cards"]).Add(new JObject
-            {
-                ["configId"] = config_id, ["id"] = id, ["level"] = level, ["experience"] = 0, ["evolutionLevel"] = 0,
-                ["addedTime"] = 0, ["isNew"] = false, ["evolutionResults"] = new JObject(),
-            });
-        }
-
-        /// <summary>A hero the player already has, with a deck of new copies of its cards.</summary>
-        static void AddHero(GameServer.Server server, string id, int level, params string[] cards)
-        {
-            JArray deck = new JArray();
-            foreach (string card in cards)
-            {
-                string card_id = id + "_" + card;
-                AddCard(server, card, card_id, 0);
-                deck.Add(card_id);
-            }
-            ((JArray)server.PlayerState["archetypes"]).Add(new JObject
-            {
-                ["id"] = id, ["level"] = level, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = deck,
-            });
         }
     }
 }
