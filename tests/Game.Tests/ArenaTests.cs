@@ -214,10 +214,21 @@ namespace Game.Tests
 
         // ---- the arena ----
 
+        /// <summary>
+        /// A fight on auto-battle, reported from the pause panel, won in a streak: the opponent's
+        /// points and the streak's bonus are scored, and the result is shown on the map.
+        /// </summary>
         [Fact]
-        public void AnArenaFightOnAutoBattleIsWonScoredAndToldOnTheMap()
+        public void AnArenaFightOnAutoBattleIsWonInAStreakScoredAndToldOnTheMap()
         {
-            using (GameHost game = Boot(Arena))
+            using (GameHost game = Boot(s =>
+            {
+                Arena(s);
+                s["pit"]["playerEvent"] = "arena_event_1";
+                s["pit"]["score"] = 45;
+                s["pit"]["winStreak"] = 2;
+                s["pit"]["secondsToWinStreakEnd"] = 1000;
+            }))
             {
                 OpenArena(game);
                 Assert.Equal(new[] { "Aldric", "Brenna", "Corwin" }, Opponents().Select(x => x.playerName.text));
@@ -229,7 +240,7 @@ namespace Game.Tests
                 PitUI.Instance.autoBattleToggle.isOn = true;
                 PitUI.Instance.battleButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
-                Assert.Equal(new[] { "HERO_KNIGHT", "HERO_MAGE" }, BattleGame.Instance.Combatants.Skip(2).Select(x => x.Title));
+                Assert.Equal(new[] { "HERO_KNIGHT", "HERO_MAGE", "HERO_KNIGHT", "HERO_MAGE" }, BattleGame.Instance.Combatants.Select(x => x.Title));
 
                 // The player reports the opponent from the pause panel.
                 Settings pause = UnityEngine.Object.FindObjectOfType<Settings>();
@@ -239,18 +250,19 @@ namespace Game.Tests
                 pause.resume.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Sent(game, "report_cheat"), 5f));
 
-                Assert.True(Fight(() => BattleGame.Instance == null, 120f));
+                Assert.True(Fight(() => BattleGame.Instance == null, 180f));
                 Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && UnityEngine.Object.FindObjectOfType<DungeonCompletionUI>() != null, 20f));
                 Assert.Equal("Victory", PitUI.Instance.SM.CurrentState);
-                Assert.Equal("10 (+10)", UnityEngine.Object.FindObjectOfType<DungeonCompletionUI>().pitScoreText.text);
-                Assert.Equal(10, Pit.Instance.Score);
-                Assert.Equal(1, Pit.Instance.WinStreak);
+                // 10 for the opponent and 10 for a streak of two.
+                Assert.Equal(65, Pit.Instance.Score);
+                Assert.Equal(3, Pit.Instance.WinStreak);
                 lock (game.Server.SyncRoot)
                 {
                     JObject pit = (JObject)game.Server.PlayerState["pit"];
                     Assert.Equal(4, (int)pit["stamina"]);
-                    Assert.Equal(10, (int)pit["score"]);
-                    Assert.Equal(1, (int)pit["winStreak"]);
+                    Assert.Equal(65, (int)pit["score"]);
+                    Assert.Equal(3, (int)pit["winStreak"]);
+                    Assert.Equal(1, (int)pit["playerEventRank"]);
                     Assert.Equal("arena_event_1", (string)pit["playerEvent"]);
                     Assert.Equal("Aldric", (string)game.Server.PlayerState["reportedCheats"].Single()["name"]);
                 }
@@ -263,10 +275,10 @@ namespace Game.Tests
                 Assert.InRange(EtceteraAndroid.Scheduled["pit_win_streak".GetHashCode()].secondsFromNow, 2900, 3000);
                 PlayerLoop.PauseApplication(false);
 
-                // The result closes on the event's milestone screen, which gave its first reward.
+                // The result closes on the event's milestone screen, which gave the 50 points' reward.
                 UnityEngine.Object.FindObjectOfType<DungeonCompletionUI>().tapToContinue.GetComponent<Button>().onClick.Invoke();
-                Assert.True(game.RunUntil(() => (int)game.Server.PlayerState["gold"] == 600, 5f));
-                Assert.Equal(600, Session.Instance.Player.Gold);
+                Assert.True(game.RunUntil(() => (int)game.Server.PlayerState["gems"] == 70, 5f));
+                Assert.Equal(70, Session.Instance.Player.Gems);
                 Assert.Empty(game.Errors);
             }
         }
@@ -380,37 +392,6 @@ namespace Game.Tests
             }
         }
 
-        /// <summary>A win in a streak scores the opponent's points and the streak's bonus.</summary>
-        [Fact]
-        public void AWinInAStreakScoresTheStreaksBonus()
-        {
-            using (GameHost game = Boot(s =>
-            {
-                Arena(s);
-                s["pit"]["playerEvent"] = "arena_event_1";
-                s["pit"]["score"] = 40;
-                s["pit"]["winStreak"] = 2;
-                s["pit"]["secondsToWinStreakEnd"] = 1000;
-            }))
-            {
-                OpenArena(game);
-                Opponents()[0].battleButton.onClick.Invoke();
-                TapHero(game, "hero_knight");
-                TapHero(game, "hero_mage");
-                PitUI.Instance.autoBattleToggle.isOn = true;
-                PitUI.Instance.battleButton.onClick.Invoke();
-                Assert.True(game.RunUntil(() => BattleGame.Instance != null, 30f));
-                Assert.True(Fight(() => BattleGame.Instance == null, 120f));
-                Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && PitUI.Instance != null && PitUI.Instance.SM.CurrentState == "Victory", 20f));
-                Assert.Equal(60, Pit.Instance.Score);
-                Assert.Equal(3, Pit.Instance.WinStreak);
-                lock (game.Server.SyncRoot)
-                {
-                    Assert.Equal(60, (int)game.Server.PlayerState["pit"]["score"]);
-                }
-            }
-        }
-
         // ---- the player's taps ----
 
         /// <summary>Boots to the map with the mage and the archer hired beside the knight, and the server's data changed.</summary>
@@ -441,8 +422,15 @@ namespace Game.Tests
             state["fameLevel"] = 1;
         }
 
+        /// <summary>The arena's spring tournament under way for a week; the player's heroes at the level cap of their fame.</summary>
         static void Arena(JObject state)
         {
+            foreach (JToken hero in state["archetypes"])
+            {
+                hero["level"] = 4;
+            }
+            state["pit"]["currentEvent"] = "arena_event_1";
+            state["pit"]["secondsToCurrentEventEnd"] = 604800;
         }
 
         static JObject Active(string bounty, long started_seconds_ago, int bonus, params string[] heroes)

@@ -249,7 +249,8 @@ namespace Game.Tests
                 // The arena's keys are full, so no key notification; the boss lair adds its own.
                 Assert.Equal("Your daily reward is waiting for you!", EtceteraAndroid.Scheduled[DailyLogin.Instance.notificationOwner.GetHashCode()].subtitle);
                 Assert.Equal("Your heroes are again ready to fight in the King's Arena!", EtceteraAndroid.Scheduled["pit_cooldown".GetHashCode()].subtitle);
-                Assert.InRange(EtceteraAndroid.Scheduled["pit_win_streak".GetHashCode()].secondsFromNow, 7190, 7200);
+                // The streak's warning comes the arena's secondsBeforeWarningWinStreak (600) before its end.
+                Assert.InRange(EtceteraAndroid.Scheduled["pit_win_streak".GetHashCode()].secondsFromNow, 6590, 6600);
                 Assert.False(EtceteraAndroid.Scheduled.ContainsKey("pit_stamina".GetHashCode()));
                 PlayerLoop.PauseApplication(false);
                 Assert.Empty(EtceteraAndroid.Scheduled);
