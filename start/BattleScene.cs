@@ -31,7 +31,7 @@ namespace Start
         {
             SceneManager.RegisterScene(DungeonFlow.BattleSceneName, Build);
             HashSet<string> arenas = new HashSet<string>();
-            foreach (string kind in new[] { "Dungeon", "DungeonSequence" })
+            foreach (string kind in new[] { "Dungeon", "DungeonSequence", "PVPDungeon" })
             {
                 string dir = Path.Combine(data_dir, "configs", kind);
                 foreach (string file in Directory.Exists(dir) ? Directory.GetFiles(dir, "*.json") : new string[0])
@@ -186,7 +186,8 @@ namespace Start
 
         /// <summary>
         /// The pause panel: the settings screen of the battle, opened by the pause button, whose quit
-        /// button (which the scene wires to the settings' quit) ends the dungeon.
+        /// button (which the scene wires to the settings' quit) ends the dungeon; in the arena its report
+        /// button reports the opponent.
         /// </summary>
         static void PausePanel(GameObject canvas)
         {
@@ -197,6 +198,7 @@ namespace Start
             settings.quitDungeon.gameObject.AddComponent<QuitButton>();
             settings.quitDungeon.onClick.AddListener(settings.QuitDungeon);
             settings.resume.onClick.AddListener(() => settings.SM.SendEvent("Deactivate"));
+            settings.reportCheat.onClick.AddListener(settings.ReportCheat);
             Child(canvas, "PauseButton").AddComponent<Button>().onClick.AddListener(() => settings.SM.SendEvent("Activate"));
         }
 

@@ -130,13 +130,8 @@ namespace Start
             ShopScreens.Startup();
             Manager<Challenges>("Challenges");
             CampaignScreens.Startup();
-            Pit pit = Manager<Pit>("Pit");
-            pit.milestoneRewardsController = QuestScreens.MilestoneRewards(pit);
-            UI(pit.mainUI, "PitUI");
-            UI(pit.eventDetailUI, "PitEventUI");
+            ArenaScreens.Startup();
             UI(Manager<InventoryUILoader>("InventoryUILoader").ui, "InventoryUI");
-            Manager<Matchmaking>("Matchmaking");
-            Manager<BountyManager>("BountyManager");
             BossLairScreens.Manager();
             PrefabValues(Manager<GuildController>("GuildController"));
             GuildScreens.Startup(Manager<GuildWarController>("GuildWarController"));

@@ -20,10 +20,8 @@ namespace GameServer
             Pull("/v1/player/missions", s => Section(s, "missions"));
             Pull("/v1/player/rategame", s => new JObject { ["showRatingPrompt"] = (bool?)s["showRatingPrompt"] ?? false });
             Pull("/v1/player/mail", s => Section(s, "mail"));
-            Pull("/v1/player/pit", s => Section(s, "pit"));
             Pull("/v1/player/catacombs", s => Section(s, "catacombs"));
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
-            Pull("/v1/player/bounties", s => WithServerTime(Section(s, "bounties")));
             Route("GET", "/v1/player/socialprogress", SocialProgress);
 
             Commands["rate_game"] = (args, s) => { s["showRatingPrompt"] = false; return new JObject { ["showRatingPrompt"] = false }; };

@@ -6,8 +6,8 @@
 // Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands,
 // Settings.cs the mail's and settings', BossLair.cs the Boss Lair's, Campaign.cs the campaign's and the
 // Gauntlet's, Guild.cs the guilds' and their chat, Quests.cs the daily login's, quests' and
-// milestones'). An optional second listener serves static content files (the asset-bundle host of the
-// "Local" server mode).
+// milestones', Arena.cs the bounties' and the arena's). An optional second listener serves static
+// content files (the asset-bundle host of the "Local" server mode).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -119,6 +119,7 @@ namespace GameServer
             RegisterCampaign();
             RegisterGuild();
             RegisterQuests();
+            RegisterArena();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
