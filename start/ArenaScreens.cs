@@ -1,14 +1,11 @@
 // The host's part: the bounty board and the King's Arena as their scene and prefab files would hold
 // them. The startup managers (the bounty manager and its loot tables, the arena with its milestone
-// counter, matchmaking), the arena's events as on-demand config resources of the "configs" bundle,
-// the map's bounty board with its bounty cards and the arena's "no more keys" window, and the "ui"
-// bundle's arena screens (PitUI, PitEventUI) with their opponent cards, leaderboard rows, ranked
+// counter, matchmaking), the map's bounty board with its bounty cards and the arena's "no more keys"
+// window, and the "ui" bundle's arena screens (PitUI, PitEventUI) with their opponent cards, leaderboard rows, ranked
 // reward list, milestone screen and result screen. Each screen has the states and transitions its
 // own code implies; a button the scene wired to a public handler that nothing in src calls is wired
 // here: in the scene with onClick.AddListener, in a prefab as a persistent listener.
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.UI;
@@ -43,14 +40,6 @@ namespace Start
             Matchmaking matchmaking = Scenes.Manager<Matchmaking>("Matchmaking");
             matchmaking.playerPrefab = Object.FindObjectOfType<Session>().playerPrefab;
 
-            // The arena's events are loaded on demand, each from the "configs" bundle under its id.
-            foreach (string file in Directory.GetFiles(Path.Combine(Scenes.dataDir, "configs", "PitEvent"), "*.json").OrderBy(x => x))
-            {
-                string id = Path.GetFileNameWithoutExtension(file);
-                OnDemandConfigResource resource = new OnDemandConfigResource();
-                resource.Initialise(id, "configs", "configs-" + id, id, typeof(PitEvent));
-                Object.FindObjectOfType<ConfigResourceManager>().onDemandResources.Add(resource);
-            }
             // A bounty card shows its rarity's icon (blank art).
             List<Sprite> rarities = Object.FindObjectOfType<Globals>().rewardRarityIcons;
             while (rarities.Count < 5)

@@ -195,7 +195,6 @@ namespace Start
                 button.gameObject.AddComponent<UIDesaturate>();
             }
             popUp.topWinnersPrefab = Prefab("TopWinner", typeof(GuildWarTopGuild));
-            RegisterEventsOnDemand();
             guildWars.eventPopUpPrefab.GetComponent<StateMachine>().transitions = new System.Collections.Generic.List<StateMachine.Transition>
             {
                 T("Inactive", "ShowMainScreen", "MainScreen"), T("Inactive", "ShowEndOfEvent", "EndOfEvent"),
@@ -204,23 +203,6 @@ namespace Start
                 T("InfoPopUp", "Back", "MainScreen"), T("DeclaredPopUp", "Back", "MainScreen"), T("WarningPopUp", "Back", "MainScreen"),
                 T("*", "Back", "Inactive"), T("*", "Inactivate", "Inactive"),
             };
-        }
-
-        /// <summary>
-        /// The war events (data/configs/GuildWarEvent) are loaded on demand: the config resource
-        /// manager lists each as a reference to its prefab in the "configs" bundle.
-        /// </summary>
-        static void RegisterEventsOnDemand()
-        {
-            ConfigResourceManager resources = Object.FindObjectOfType<ConfigResourceManager>();
-            string dir = System.IO.Path.Combine(Scenes.dataDir, "configs", nameof(GuildWarEvent));
-            foreach (string file in System.IO.Directory.Exists(dir) ? System.IO.Directory.GetFiles(dir, "*.json") : new string[0])
-            {
-                string id = System.IO.Path.GetFileNameWithoutExtension(file);
-                OnDemandConfigResource reference = new OnDemandConfigResource();
-                reference.Initialise(id, "configs", "configs-" + id, id, typeof(GuildWarEvent));
-                resources.onDemandResources.Add(reference);
-            }
         }
 
         /// <summary>A button of the scene under the parent, wired to its handler.</summary>
