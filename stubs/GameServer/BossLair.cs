@@ -5,8 +5,8 @@
 // second wind, the chat messages' times, the damage done and the current boss event. Prices and
 // times are read from the manager's prefab values in data/prefabs/BossLairManager.json (the same
 // values the client reads), a card's rarity from its config. Where the server decides (the rivals
-// on the leaderboards) it reads data/bosslair_rivals.json. A guildmate (guild.playerGuild.members,
-// their profiles under guild.profiles) is guild data, read here only to list members and lend a hero.
+// on the leaderboards) it reads data/bosslair_rivals.json; the player's guild, its members and their
+// heroes are the guilds' (Guild.cs).
 using System;
 using System.IO;
 using System.Linq;
@@ -22,8 +22,6 @@ namespace GameServer
             // The boards are public: the client names no player nor session for them.
             Route("GET", "/v1/bosslair/leaderboard", r => ApiReply.Json(BossLairLeaderboard(r, false)));
             Route("GET", "/v1/bosslair/leaderboardfinishtime", r => ApiReply.Json(BossLairLeaderboard(r, true)));
-            Route("GET", "/v1/player/getplayerinfo", r => IsSession(r) ? ApiReply.Json(PlayerInfo(r.Query["id_requested_player"])) : ApiReply.Error(401, "not logged in"));
-            Route("GET", "/v1/guild/getmembers", r => IsSession(r) ? ApiReply.Json(PlayerState["guild"]?["playerGuild"]?["members"] as JArray ?? new JArray()) : ApiReply.Error(401, "not logged in"));
             Commands["bosslair_started"] = BossLairStarted;
             Commands["bosslair_bossdefeated"] = BossLairBossDefeated;
             Commands["bosslair_heroesdefeated"] = BossLairHeroesDefeated;
@@ -320,7 +318,7 @@ namespace GameServer
             JArray all = new JArray(((File.Exists(file) ? JObject.Parse(File.ReadAllText(file))["players"] : null) as JArray ?? new JArray()).Select(x => x.DeepClone()).ToArray());
             all.Add(new JObject
             {
-                ["id"] = PlayerId, ["name"] = (string)PlayerState["name"] ?? "", ["guildId"] = (string)PlayerState["guild"]?["playerGuild"]?["id"] ?? "",
+                ["id"] = PlayerId, ["name"] = (string)PlayerState["name"] ?? "", ["guildId"] = (string)PlayerWorldGuild(PlayerState)?["id"] ?? "",
                 ["damage"] = (long?)lair["damage"] ?? 0, ["finishTime"] = lair["finishTime"],
             });
             string guild = r.Query["guildId"];
@@ -341,12 +339,6 @@ namespace GameServer
                 ["score"] = finishTime ? x["finishTime"] : x["damage"], ["premiumTime"] = false,
             }).ToArray());
             return new JObject { ["players"] = page, ["totalPlayers"] = ranked.Length };
-        }
-
-        /// <summary>v1/player/getplayerinfo?id_requested_player: a guildmate's profile (guild.profiles), as a login's player data.</summary>
-        private JObject PlayerInfo(string id)
-        {
-            return PlayerState["guild"]?["profiles"]?[id ?? ""] as JObject ?? new JObject { ["id"] = id };
         }
     }
 }

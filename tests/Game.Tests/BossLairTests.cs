@@ -124,7 +124,7 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { Mage(s); Guildmate(s); });
+                Server(game, s => { Mage(s); Guildmate(game.Server); });
                 game.BootToMap();
                 OpenLair(game);
                 ChooseTeam(game, "hero_knight", "hero_mage");
@@ -383,7 +383,7 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { Guildmate(s); s["bossLair"]["damage"] = 1000; s["name"] = "Hero"; });
+                Server(game, s => { Guildmate(game.Server); s["bossLair"]["damage"] = 1000; s["name"] = "Hero"; });
                 game.BootToMap();
                 OpenLair(game);
                 Press(Bar(), "LeaderboardButton");
@@ -519,27 +519,29 @@ namespace Game.Tests
         }
 
         /// <summary>
-        /// The guild's data the lair reads: the player's guild with a member, Brienne, whose
-        /// profile holds the archer.
+        /// The guilds' data the lair reads: the player's guild with a member, Brienne, whose
+        /// player data holds the archer.
         /// </summary>
-        static void Guildmate(JObject state)
+        static void Guildmate(GameServer.Server server)
         {
-            state["guild"]["playerGuild"] = new JObject
+            ((JArray)server.Guilds["guilds"]).Add(new JObject
             {
-                ["id"] = "guild-1", ["name"] = "Lair Hunters",
+                ["id"] = "guild-1", ["name"] = "Lair Hunters", ["motto"] = "", ["crestBG"] = 0, ["crestBGColor"] = 0, ["crestIcon"] = 0,
+                ["language"] = "English", ["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0,
                 ["members"] = new JArray(
-                    new JObject { ["playerId"] = "player-1", ["name"] = "Hero", ["position"] = 0, ["fameLevel"] = 0 },
-                    new JObject { ["playerId"] = "player-2", ["name"] = "Brienne", ["position"] = 1, ["fameLevel"] = 3 }),
-            };
-            state["guild"]["profiles"] = new JObject
+                    new JObject { ["playerId"] = "player-1", ["name"] = "Hero", ["position"] = "Leader", ["fameLevel"] = 0, ["arenaScore"] = 0, ["giftPoints"] = 0, ["language"] = "English" },
+                    new JObject { ["playerId"] = "player-2", ["name"] = "Brienne", ["position"] = "Member", ["fameLevel"] = 3, ["arenaScore"] = 0, ["giftPoints"] = 0, ["language"] = "English" }),
+            });
+            ((JArray)server.Guilds["players"]).Add(new JObject
             {
-                ["player-2"] = new JObject
+                ["id"] = "player-2", ["name"] = "Brienne", ["fameLevel"] = 3, ["arenaScore"] = 0, ["language"] = "English",
+                ["data"] = new JObject
                 {
-                    ["id"] = "player-2", ["name"] = "Brienne",
                     ["cards"] = new JArray(new JObject { ["configId"] = "card_archer_shot", ["id"] = "b1", ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["addedTime"] = 0, ["isNew"] = false, ["evolutionResults"] = new JObject() }),
                     ["archetypes"] = new JArray(new JObject { ["id"] = "hero_archer", ["level"] = 2, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = new JArray("b1") }),
                 },
-            };
+            });
+            server.PlayerState["guild"]["guildId"] = "guild-1";
         }
     }
 }
