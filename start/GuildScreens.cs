@@ -178,16 +178,11 @@ namespace Start
 
         /// <summary>
         /// The guild war controller's event popup, a prefab it instantiates on the front end's
-        /// canvas; and the arena's card of an opponent (its name, fame and two heroes to cycle
-        /// through), which the duel window shows for the guildmate chosen.
+        /// canvas. (The duel window shows the guildmate chosen on the arena's opponent card,
+        /// Pit.opponentPrefab, start/ArenaScreens.cs.)
         /// </summary>
         public static void Startup(GuildWarController guildWars)
         {
-            PitOpponentUI opponent = Prefab<PitOpponentUI>("PitOpponent");
-            opponent.refreshButton.AddComponent<Button>();
-            opponent.selectButton.AddComponent<Button>();
-            Object.FindObjectOfType<Pit>().opponentPrefab = opponent;
-
             guildWars.eventPopUpPrefab = Prefab("GuildWarEventPopUp", typeof(StateMachine), typeof(GuildWarEventPopUp));
             GuildWarEventPopUp popUp = guildWars.eventPopUpPrefab.GetComponent<GuildWarEventPopUp>();
             foreach (Button button in new[] { popUp.helpButton, popUp.warBoxButton, popUp.winnersRewardsButton })

@@ -625,20 +625,22 @@ namespace GameServer
             JObject reply = new JObject { ["success"] = true };
             // A won battle that met the event's brag (the client names it) earns the event's brag
             // points, and a battle key while the event's maximum awardable has not been reached.
+            // The keys awarded for the brag so far are always answered: the client reads them
+            // whenever it finds the brag completed when the reply comes.
+            JObject wars = Dictionary(state, "guildWars");
+            int awarded = (int?)wars["battleKeysAwardedCurrentBrag"] ?? 0;
             if (win && args["bragId"] != null)
             {
                 JObject config = ReadJson("configs/GuildWarEvent/" + (string)war["event"] + ".json") as JObject ?? new JObject();
                 points += (int?)config["pointsForBragCompletion"] ?? 0;
                 reply["brag_bonus"] = (int?)config["pointsForBragCompletion"] ?? 0;
-                JObject wars = Dictionary(state, "guildWars");
-                int awarded = (int?)wars["battleKeysAwardedCurrentBrag"] ?? 0;
                 if (awarded < ((int?)config["maximumBragBattleKeysAwardable"] ?? 0))
                 {
                     wars["battleKeysAwardedCurrentBrag"] = ++awarded;
                     state["battleKeys"] = (int)state["battleKeys"] + 1;
                 }
-                reply["totalAwarded"] = awarded;
             }
+            reply["totalAwarded"] = awarded;
             score["score"] = (int)score["score"] + points;
             List(war, "battles").Add(args.DeepClone());
             reply["score"] = points;
