@@ -427,7 +427,7 @@ namespace Game.Tests
         {
             foreach (JToken hero in state["archetypes"])
             {
-                hero["level"] = 4;
+                hero["level"] = 10;
             }
             state["pit"]["currentEvent"] = "arena_event_1";
             state["pit"]["secondsToCurrentEventEnd"] = 604800;

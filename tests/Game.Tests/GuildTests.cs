@@ -52,8 +52,7 @@ namespace Game.Tests
                 {
                     Assert.Equal("player-1", (string)WorldGuild(game, "guild_ember")["joinRequests"][0]["playerId"]);
                 }
-                game.RunUntil(() => false, 0.2f);
-                Assert.False(info.joinButton.gameObject.activeInHierarchy);
+                Assert.True(game.RunUntil(() => !info.joinButton.gameObject.activeInHierarchy, 5f));
 
                 // Back to the search, and to the guilds to join: Oak Wardens is open.
                 Press(game, GuildUI.Instance.gameObject, "BackButton");
