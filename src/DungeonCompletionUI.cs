@@ -128,8 +128,17 @@ public class DungeonCompletionUI : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// A tutorial battle's step takes the tap itself ("TapToContinue": its outro, which hides the
+	/// prompt and ends the dungeon when it is done).
+	/// </summary>
 	public void OnClickedOk()
 	{
+		if (Onboarding.OnboardingManager.Instance != null && Onboarding.OnboardingManager.Instance.SendEvent("TapToContinue"))
+		{
+			return;
+		}
+
 		if (onDismiss != null)
 		{
 			onDismiss();

@@ -222,22 +222,19 @@ public class QuestManager : Singleton<QuestManager>
 	}
 
 	/// <summary>
-	/// A step tied to quests (their activatesOnboardingStep) starts only once one of them is active
-	/// or collected; any other step may start.
+	/// An unlocked step (one the onboarding keeps waiting for its unlock) starts at once only when a
+	/// quest that activates it (its activatesOnboardingStep) is active or collected; any other step
+	/// waits for the step before it to unlock it.
 	/// </summary>
 	public bool ShouldOnboardingStepActivate(Onboarding.OnboardingStep step)
 	{
 		if (step == null || Singleton<ConfigResourceManager>.Instance == null)
 		{
-			return true;
+			return false;
 		}
 
 		List<Quest> tied = Singleton<ConfigResourceManager>.Instance.GetResources<Quest>()
 			.FindAll(q => q.activatesOnboardingStep != null && q.activatesOnboardingStep.Id == step.Id);
-		if (tied.Count == 0)
-		{
-			return true;
-		}
 
 		return tied.Any(q => CompletedQuests.Contains(q.Id) || ActiveQuests.Any(a => a.Id == q.Id));
 	}

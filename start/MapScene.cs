@@ -30,6 +30,7 @@ namespace Start
             CurrenciesUI wallet = Add<CurrenciesUI>(frontEnd.header = Child(canvasObject, "Header"), "Currencies");
 
             WorldMap world = Map();
+            OnboardingScreens.MapViews(world);
             GameObject screens = Child(canvasObject, "Screens");
             Screens(frontEnd, screens);
 

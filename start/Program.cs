@@ -1,7 +1,8 @@
 // The host's part, as short as it can be: it starts the game-server stand-in on a free port of
 // 127.0.0.1 (with its content on the port the game's local content address names), registers the
 // scenes, builds the first one and steps the engine's player loop; the game logs to standard output.
-// Usage: Start [--data DIR] [--forever]
+// Usage: Start [--data DIR] [--player FILE] [--forever] (--player: the player's state the server
+// stand-in starts from, e.g. data/fresh_player.json for a new player; data/new_player.json by default)
 // Once logged in and the config patches are in, the game opens the map; the start prints that the
 // map opened and the pulls its opening made, and (without --forever) stops a few seconds later. It
 // fails if the map does not open within a minute.
@@ -22,6 +23,7 @@ namespace Start
         public static int Main(string[] args)
         {
             string data = FindData();
+            string player = "new_player.json";
             bool forever = false;
             for (int i = 0; i < args.Length; i++)
             {
@@ -29,12 +31,17 @@ namespace Start
                 {
                     data = args[++i];
                 }
+                else if (args[i] == "--player" && i + 1 < args.Length)
+                {
+                    // A path, or a file's name under the data folder.
+                    player = File.Exists(args[++i]) ? Path.GetFullPath(args[i]) : args[i];
+                }
                 else if (args[i] == "--forever")
                 {
                     forever = true;
                 }
             }
-            GameServer.Server server = new GameServer.Server(data);
+            GameServer.Server server = new GameServer.Server(data) { PlayerFile = player };
             server.Start(0, ContentPort);
             Console.WriteLine("Game server stand-in on http://127.0.0.1:" + server.Port + "/");
             Scenes.Register(data, "http://127.0.0.1:" + server.Port + "/");

@@ -118,7 +118,7 @@ namespace Start
             PrefabValues(Manager<DungeonManager>("DungeonManager"));
             Layout.Machine(Manager<DungeonCompletion>("DungeonCompletion").gameObject,
                 Layout.T("Inactive", "Start", "DungeonCrawling"), Layout.T("DungeonCrawling", "ShowUI", "ShowUI"), Layout.T("*", "Deactivate", "Inactive"));
-            Manager<OnboardingManager>("OnboardingManager");
+            OnboardingScreens.Startup(Manager<OnboardingManager>("OnboardingManager"));
             PrefabValues(Manager<QuestManager>("QuestManager"));
             Manager<MissionManager>("MissionManager");
             PrefabValues(Manager<DailyQuests>("DailyQuests"));

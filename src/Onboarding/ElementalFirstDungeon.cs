@@ -5,9 +5,13 @@ namespace Onboarding
 {
     public partial class ElementalFirstDungeon : OnboardingStep, IOverrideDeck, IModifyPlayerCapabilities, ICardController
         {
+            // Serialized with the prefab, so the copy the manager makes of the step keeps them.
+            [SerializeField]
             private DungeonSequence dungeonSequence;
+            [SerializeField]
             private Dungeon dungeon;
             // The fixed deck the player fights this first battle with.
+            [SerializeField]
             private List<GameObject> deck = new List<GameObject>();
 
             // The card given as this dungeon's reward.

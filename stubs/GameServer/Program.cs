@@ -1,7 +1,7 @@
 // Stand-in for the game's server: the console entry point. It starts GameServer.Server on 127.0.0.1
 // and runs until Ctrl+C or until standard input closes. It is a plain stand-in, not the real server,
 // and computes no game rule of its own (the client computes them).
-// Usage: GameServer [--port N (0 = a free port)] [--content-port N (-1 = none, 0 = a free port)] [--data DIR]
+// Usage: GameServer [--port N (0 = a free port)] [--content-port N (-1 = none, 0 = a free port)] [--data DIR] [--player FILE (under DIR)]
 using System;
 using System.Threading;
 
@@ -12,7 +12,7 @@ namespace GameServer
         public static int Main(string[] args)
         {
             int port = 0, contentPort = -1;
-            string data = "data";
+            string data = "data", player = "new_player.json";
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -21,13 +21,14 @@ namespace GameServer
                     case "--port": port = int.Parse(value); i++; break;
                     case "--content-port": contentPort = int.Parse(value); i++; break;
                     case "--data": data = value; i++; break;
+                    case "--player": player = value; i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port N] [--content-port N] [--data DIR]");
+                        Console.Error.WriteLine("usage: GameServer [--port N] [--content-port N] [--data DIR] [--player FILE]");
                         return 2;
                 }
             }
 
-            var server = new Server(data);
+            var server = new Server(data) { PlayerFile = player };
             server.Start(port, contentPort);
             string line = "GameServer listening on http://127.0.0.1:" + server.Port + "/";
             if (server.ContentPort >= 0)

@@ -6,7 +6,7 @@
 // Shop.cs the shop's, Battle.cs the dungeons', Heroes.cs the heroes', cards' and evolution commands,
 // Settings.cs the mail's and settings', BossLair.cs the Boss Lair's, Campaign.cs the campaign's and the
 // Gauntlet's, Guild.cs the guilds' and their chat, Quests.cs the daily login's, quests' and
-// milestones', Arena.cs the bounties' and the arena's). An optional second listener serves static
+// milestones', Arena.cs the bounties' and the arena's, Onboarding.cs the tutorial's). An optional second listener serves static
 // content files (the asset-bundle host of the "Local" server mode).
 using System;
 using System.Collections.Generic;
@@ -80,6 +80,8 @@ namespace GameServer
 
         /// <summary>The one player's state (from data/new_player.json at Start, else empty).</summary>
         public JObject PlayerState = new JObject();
+        /// <summary>The file under data/ that Start reads the player's state from (a new player's: "fresh_player.json").</summary>
+        public string PlayerFile = "new_player.json";
         /// <summary>Every packet received on v1/packet/execute, in arrival order.</summary>
         public readonly List<JObject> ReceivedPackets = new List<JObject>();
         /// <summary>Payloads received on v1/player/configpatch.</summary>
@@ -120,6 +122,7 @@ namespace GameServer
             RegisterGuild();
             RegisterQuests();
             RegisterArena();
+            RegisterOnboarding();
         }
 
         public void Route(string method, string path, Func<ApiRequest, ApiReply> handler)
@@ -131,7 +134,7 @@ namespace GameServer
         {
             lock (SyncRoot)
             {
-                PlayerState = ReadJson("new_player.json") as JObject ?? new JObject();
+                PlayerState = ReadJson(PlayerFile) as JObject ?? new JObject();
             }
             api = Listen(port, out int p);
             Port = p;

@@ -21,8 +21,12 @@ namespace Game.Tests
         /// <summary>Errors and exceptions the game logged, in order.</summary>
         public readonly System.Collections.Generic.List<string> Errors = new System.Collections.Generic.List<string>();
 
-        /// <summary>A start of the game; given the folder of an earlier start, it keeps that one's PlayerPrefs and cache.</summary>
-        public GameHost(string prefs = null)
+        /// <summary>
+        /// A start of the game; given the folder of an earlier start, it keeps that one's PlayerPrefs
+        /// and cache; given a player file of data/ (a new player's "fresh_player.json"), the server
+        /// starts from that player's state.
+        /// </summary>
+        public GameHost(string prefs = null, string player = "new_player.json")
         {
             Application.logMessageReceivedThreaded += OnLog;
             EngineLoop.Reset();
@@ -34,7 +38,7 @@ namespace Game.Tests
             PrefsFolder = prefs ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PrefsFolder);
             string data = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data");
-            Server = new GameServer.Server(data);
+            Server = new GameServer.Server(data) { PlayerFile = player };
             Server.Start(0, Start.Program.ContentPort);
             Start.Scenes.Register(data, "http://127.0.0.1:" + Server.Port + "/");
             Start.Scenes.BuildFirstScene();

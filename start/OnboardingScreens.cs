@@ -1,0 +1,166 @@
+// The host's part: the tutorial's prefabs as the scene and prefab files would hold them: the
+// onboarding manager's conversation window (two speakers, a tap that shows the next line), its
+// message box and highlight, the map camera's views the map's introduction flies through, and each
+// step's prefab (data/configs/Onboarding.*): a StateMachine with the states its code reads and the
+// events the game sends it, the message box its messages use and the effects it instantiates.
+using System;
+using System.Collections.Generic;
+using Onboarding;
+using UnityEngine;
+using UnityEngine.UI;
+using static Start.Layout;
+
+namespace Start
+{
+    public static class OnboardingScreens
+    {
+        /// <summary>The steps' machines: the states each step's code reads, on the events the game and the step send.</summary>
+        static readonly Dictionary<Type, StateMachine.Transition[]> machines = new Dictionary<Type, StateMachine.Transition[]>
+        {
+            // The map opens for the session, the battle loads (the Amethyst's apology), the fight
+            // begins (the intro), a card played at each prompt, the rewards, and the completion
+            // screen's tap to the outro, which takes the player back to the map.
+            [typeof(ElementalFirstDungeon)] = new[]
+            {
+                T("Inactive", "SessionStart", "GoToBattle"),
+                T("GoToBattle", "AmethystIntro", "AmethystIntro"),
+                T("AmethystIntro", "BeginFight", "Intro"),
+                T("Intro", "OK", "DragFirstCard"),
+                T("DragFirstCard", "CardPlayed", "WaitForFirstCard"),
+                T("WaitForFirstCard", "ReadyToPlayCard", "DragSecondCard"),
+                T("DragSecondCard", "CardPlayed", "WaitForSecondCard"),
+                T("WaitForSecondCard", "ReadyToPlayCard", "FinishHim"),
+                T("FinishHim", "CardPlayed", "WaitForBattleOver"),
+                T("WaitForSecondCard", "GiveDungeonRewards", "GiveDungeonRewards"),
+                T("FinishHim", "GiveDungeonRewards", "GiveDungeonRewards"),
+                T("WaitForBattleOver", "GiveDungeonRewards", "GiveDungeonRewards"),
+                T("GiveDungeonRewards", "TapToContinue", "Outro"),
+            },
+            // The map (once the first battle is done), the camera's flight (OK), the conversation
+            // (OK), the quest screen opened at the prompt, and a quest's details.
+            [typeof(MapIntro)] = new[]
+            {
+                T("Inactive", "Map", "PreIntro"),
+                T("PreIntro", "OK", "Intro"),
+                T("Intro", "OK", "PromptQuest"),
+                T("PromptQuest", "QuestScreen", "QuestScreen"),
+                T("QuestScreen", "QuestDetails", "Finished"),
+            },
+            // The quest screen closed leads to the campaign's building (the campaign opens), its
+            // view to the first location, whose dungeon screen ends the step.
+            [typeof(CampaignIntro)] = new[]
+            {
+                T("Inactive", "CloseQuestScreen", "WorldMap"),
+                T("WorldMap", "CampaignMap", "CampaignMap"),
+                T("CampaignMap", "WorldMap", "WorldMap"),
+                T("CampaignMap", "OpenDungeonScreen", "Finished"),
+            },
+            // A quest's rewards collected put it in rating mode; the map then ends it, with the
+            // rating prompt once the prologue is over.
+            [typeof(BreeToKnollsWood)] = new[]
+            {
+                T("Inactive", "CloseQuestRewards", "Active"),
+                T("Active", "Map", "Finished"),
+            },
+        };
+
+        /// <summary>The manager's narrators, windows and highlight; the steps' prefabs once the config resources are loaded.</summary>
+        public static void Startup(OnboardingManager manager)
+        {
+            Scenes.PrefabValues(manager);
+            // No art: each narrator's portrait, small icon and banner are blank.
+            manager.NarratorIcon = new Sprite[4];
+            manager.NarratorIconSmall = new Sprite[4];
+            manager.NarratorBanner = new Sprite[4];
+            manager.ConversationUIPrefab = Conversation();
+            manager.HighlightPrefab = Prefab("OnboardingHighlight", typeof(Image));
+            OnboardingMessageUI message = Message();
+            GameObject effect = Prefab("OnboardingEffect", typeof(Transform));
+            PlayerLoop.RunOnMainThread(() =>
+            {
+                foreach (MonoBehaviour resource in ConfigResourceManager.Instance.resources)
+                {
+                    if (resource is OnboardingStep step)
+                    {
+                        Step(step, message, effect);
+                    }
+                }
+            });
+        }
+
+        /// <summary>A step's prefab: its machine, the message box of its messages, its effects.</summary>
+        static void Step(OnboardingStep step, OnboardingMessageUI message, GameObject effect)
+        {
+            StateMachine machine = step.gameObject.AddComponent<StateMachine>();
+            if (machines.TryGetValue(step.GetType(), out StateMachine.Transition[] transitions))
+            {
+                machine.transitions = new List<StateMachine.Transition>(transitions);
+            }
+            foreach (OnboardingStep.OnboardingMessage m in step.Messages)
+            {
+                m.UIPrefab = message;
+            }
+            switch (step)
+            {
+                case ElementalFirstDungeon first:
+                    first.amethystIntroBackground = effect;
+                    break;
+                case CampaignIntro campaign:
+                    campaign.GodRayPrefab = effect;
+                    break;
+            }
+        }
+
+        /// <summary>The map camera's views of the map's introduction: from the clouds down to the campaign.</summary>
+        public static void MapViews(WorldMap world)
+        {
+            foreach (string view in new[] { "InTheClouds", "MapIntro" })
+            {
+                BoxCollider bounds = Child(world.gameObject, view + "Bounds").AddComponent<BoxCollider>();
+                bounds.size = new Vector3(200f, 50f, 200f);
+                world.TouchCamera.CameraOverrides[view] = new TouchCamera.OverrideData { CameraBounds = bounds, Rotation = Quaternion.identity };
+            }
+            world.TouchCamera.CameraOverrides["InTheClouds"].CameraOffset = new Vector3(0f, 60f, -20f);
+            world.TouchCamera.CameraOverrides["MapIntro"].CameraOffset = new Vector3(0f, 20f, -10f);
+            world.TouchCamera.CameraOverrides["MapIntro"].Time = 1f;
+        }
+
+        /// <summary>The conversation window: a speaker on each side, the "next" button, and a tap anywhere that shows the next line.</summary>
+        static GameObject Conversation()
+        {
+            ConversationUI conversation = Layout.Prefab<ConversationUI>("ConversationUI");
+            conversation.ActorUI = new[] { Actor(conversation.gameObject, "Left"), Actor(conversation.gameObject, "Right") };
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(Add<Button>(conversation.gameObject, "TapAnywhere").onClick, conversation.ShowNextItem);
+            conversation.NextButton = Child(conversation.gameObject, "NextButton");
+            conversation.NextButton.AddComponent<UIShowHide>();
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(conversation.NextButton.AddComponent<Button>().onClick, conversation.Close);
+            return conversation.gameObject;
+        }
+
+        static ConversationUI.Actor Actor(GameObject parent, string side)
+        {
+            GameObject container = Child(parent, side);
+            GameObject character = Child(container, "Character");
+            character.AddComponent<UIShowHide>();
+            Image icon = Add<Image>(character, "Icon");
+            icon.gameObject.AddComponent<UIDesaturate>();
+            UIShowHide bubble = Add<UIShowHide>(container, "Bubble");
+            Add<Image>(bubble.gameObject, "Image");
+            return new ConversationUI.Actor
+            {
+                Container = (RectTransform)container.transform,
+                NarratorIcon = icon,
+                NarratorBanner = Add<Image>(container, "Banner"),
+                NarratorName = Add<Text>(bubble.gameObject, "Name"),
+                MessageBody = Add<Text>(bubble.gameObject, "Body"),
+                Bubble = bubble,
+            };
+        }
+
+        /// <summary>A step's message box: the narrator, the text, the dimmer and the OK button.</summary>
+        static OnboardingMessageUI Message()
+        {
+            return Layout.Prefab<OnboardingMessageUI>("OnboardingMessage");
+        }
+    }
+}
