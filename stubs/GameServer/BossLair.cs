@@ -281,23 +281,12 @@ namespace GameServer
             return new JObject { ["chatMessageTimestamps"] = times.DeepClone() };
         }
 
-        /// <summary>bosslair_give_milestone_rewards {bossEventId, rewards, score, wildcards}: the milestone's rewards go to the player's currencies; the milestone is booked.</summary>
+        /// <summary>bosslair_give_milestone_rewards {bossEventId, rewards, score, wildcards}: the milestone's rewards go to the player (Credit); the milestone is booked.</summary>
         private JObject BossLairGiveMilestoneRewards(JObject args, JObject state)
         {
             JObject lair = LairState(state);
             foreach (string id in (args["rewards"] as JArray ?? new JArray()).Select(x => (string)x))
-            {
-                JObject reward = RewardConfig(id);
-                string key = null;
-                switch ((string)reward?["rewardType"])
-                {
-                    case "Gold": key = "gold"; break;
-                    case "Gems": case "Gem": key = "gems"; break;
-                    case "Fragments": key = "fragments"; break;
-                }
-                if (key != null)
-                    state[key] = ((int?)state[key] ?? 0) + ((int?)reward["baseAmountOffset"] ?? 0);
-            }
+                Credit(state, id);
             if (!(lair["milestonesGiven"] is JArray given))
                 lair["milestonesGiven"] = given = new JArray();
             given.Add(args["score"]);

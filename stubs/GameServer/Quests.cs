@@ -178,20 +178,7 @@ namespace GameServer
             if (config["cards"] is JArray cards && cards.Count > 0)
             {
                 card_id = (string)cards[month % cards.Count]["id"];
-                JArray owned = List(state, "cards");
-                var card = new JObject
-                {
-                    ["configId"] = card_id,
-                    ["id"] = NewCardId(owned),
-                    ["level"] = 0,
-                    ["experience"] = 0,
-                    ["evolutionLevel"] = 0,
-                    ["addedTime"] = NowSeconds,
-                    ["isNew"] = true,
-                    ["evolutionResults"] = new JObject(),
-                };
-                owned.Add(card);
-                added.Add(card.DeepClone());
+                added.Add(NewCard(state, card_id).DeepClone());
             }
 
             ((JArray)login["claimedSRCards"]).Add(month);

@@ -65,21 +65,7 @@ namespace GameServer
         /// <summary>A new card of the config in the player's cards; its record.</summary>
         private static JObject AddCard(JObject state, string config_id)
         {
-            if (!(state["cards"] is JArray owned))
-                state["cards"] = owned = new JArray();
-            var card = new JObject
-            {
-                ["configId"] = config_id,
-                ["id"] = NewCardId(owned),
-                ["level"] = 0,
-                ["experience"] = 0,
-                ["evolutionLevel"] = 0,
-                ["addedTime"] = NowSeconds,
-                ["isNew"] = true,
-                ["evolutionResults"] = new JObject(),
-            };
-            owned.Add(card);
-            return (JObject)card.DeepClone();
+            return (JObject)NewCard(state, config_id).DeepClone();
         }
 
         private static void AddPurchasedOffer(JObject state, string offer)
