@@ -23,14 +23,9 @@ namespace Start
 
             Pit pit = Scenes.Manager<Pit>("Pit");
             // The arena's milestone screen counts the points up: Count, then the rewards it gave.
-            Machine(pit.gameObject,
-                T("Inactive", "Activate", "Count"), T("Count", "DisplayReceivedRewards", "ReceivedRewards"), T("Count", "Finished", "Finished"),
-                T("ReceivedRewards", "Finished", "Finished"), T("*", "Deactivate", "Inactive"));
-            MilestoneRewardsController milestones = pit.gameObject.AddComponent<MilestoneRewardsController>();
+            MilestoneRewardsController milestones = MilestoneScreens.Controller(pit.gameObject);
             milestones.giveRewardsAutomatically = true;
             milestones.rewardCategory = "arena_milestone";
-            milestones.uiPrefab = MilestoneRewardsPrefab();
-            milestones.rewardsReceivedPrefab = RewardsPrefab("ArenaRewardsReceived");
             pit.milestoneRewardsController = milestones;
             pit.opponentPrefab = OpponentPrefab();
             pit.dungeonCompletionUI = CompletionPrefab();
@@ -64,9 +59,9 @@ namespace Start
             bounties.ChosenBounty = BountyCard(Add<BountyButton>(bounties.ChooseTeamPanel.gameObject, "ChosenBounty")).gameObject;
             bounties.BonusLootLevel.AddComponent<Image>();
             bounties.DispatchButton.gameObject.AddComponent<Image>();
-            bounties.GuaranteedRewardsReceivedUIPrefab = RewardsPrefab("BountyRewards");
-            bounties.BonusRewardsReceivedUIPrefab = RewardsPrefab("BountyBonusRewards");
-            bounties.EmptyBonusRewardsReceivedUIPrefab = RewardsPrefab("BountyNoBonusRewards");
+            bounties.GuaranteedRewardsReceivedUIPrefab = QuestScreens.RewardsPrefab("BountyRewards");
+            bounties.BonusRewardsReceivedUIPrefab = QuestScreens.RewardsPrefab("BountyBonusRewards");
+            bounties.EmptyBonusRewardsReceivedUIPrefab = QuestScreens.RewardsPrefab("BountyNoBonusRewards");
             bounties.BackButton.onClick.AddListener(bounties.Back);
             bounties.DimmerButton.onClick.AddListener(bounties.Back);
             bounties.MoreLootButton.onClick.AddListener(bounties.MoreLoot);
@@ -88,15 +83,6 @@ namespace Start
             return card;
         }
 
-        /// <summary>A window of received rewards, with its lists of rewards.</summary>
-        static GameObject RewardsPrefab(string name)
-        {
-            RewardsReceivedUI rewards = Prefab<RewardsReceivedUI>(name);
-            rewards.ownRewardCollection.gameObject.SetActive(true);
-            rewards.rewardCollection.gameObject.SetActive(true);
-            return rewards.gameObject;
-        }
-
         /// <summary>An opponent's card: name, fame, points, the two heroes, and the button that picks them.</summary>
         static PitOpponentUI OpponentPrefab()
         {
@@ -114,14 +100,6 @@ namespace Start
             DungeonCompletionUI completion = Prefab<DungeonCompletionUI>("PitCompletion");
             completion.tapToContinue.AddComponent<Button>();
             return completion.gameObject;
-        }
-
-        /// <summary>The milestone screen: the score counting up past the event's milestones.</summary>
-        static GameObject MilestoneRewardsPrefab()
-        {
-            MilestoneRewardsUI ui = Prefab<MilestoneRewardsUI>("MilestoneRewards");
-            ui.milestonePrefab = Prefab("MilestoneReward", typeof(MilestoneRewardUI), typeof(UIDesaturate));
-            return ui.gameObject;
         }
 
         /// <summary>The "ui" bundle's arena screens.</summary>

@@ -26,36 +26,9 @@ namespace Start
             BossLairManager manager = Scenes.PrefabValues(Scenes.Manager<BossLairManager>("BossLairManager"));
             GameObject go = manager.gameObject;
             Add<CardStatsModifier>(go, "WeaknessBuff").gameObject.SetActive(true);
-            MilestoneRewardsController milestones = go.AddComponent<MilestoneRewardsController>();
-            Machine(go, T("Inactive", "Activate", "Count"), T("Count", "DisplayReceivedRewards", "ReceivedRewards"),
-                T("*", "Finished", "Finished"), T("*", "Deactivate", "Inactive"));
+            MilestoneRewardsController milestones = MilestoneScreens.Controller(go);
             milestones.rewardCategory = BossLairManager.BOSS_LAIR_REWARDS_CATEGORY;
             milestones.giveRewardsAutomatically = true;
-            milestones.uiPrefab = MilestonesPrefab();
-            GameObject received = Prefab("BossLairRewardsReceived", typeof(RewardsReceivedUI));
-            received.GetComponent<RewardsReceivedUI>().ownRewardCollection.gameObject.SetActive(true);
-            received.GetComponent<RewardsReceivedUI>().rewardCollection.gameObject.SetActive(true);
-            milestones.rewardsReceivedPrefab = received;
-        }
-
-        /// <summary>The milestones' screen: a row of milestones over a progress bar.</summary>
-        static GameObject MilestonesPrefab()
-        {
-            GameObject prefab = Prefab("BossLairMilestones", typeof(MilestoneRewardsUI));
-            MilestoneRewardsUI ui = prefab.GetComponent<MilestoneRewardsUI>();
-            ui.milestonePrefab = MilestonePrefab();
-            ui.milestoneContainer.gameObject.AddComponent<HorizontalLayoutGroup>();
-            return prefab;
-        }
-
-        /// <summary>A milestone: its score, its rewards and the tick it gets once reached.</summary>
-        static GameObject MilestonePrefab()
-        {
-            GameObject prefab = Prefab("BossLairMilestone", typeof(UIDesaturate), typeof(MilestoneRewardUI));
-            MilestoneRewardUI milestone = prefab.GetComponent<MilestoneRewardUI>();
-            milestone.rewardCollection.gameObject.SetActive(true);
-            milestone.cardRewardCollection.gameObject.SetActive(true);
-            return prefab;
         }
 
         /// <summary>The lair's screens in the map scene, and the boss's preview.</summary>

@@ -158,7 +158,7 @@ namespace Start
             crafting.cardProxyPrefab = cards.cardProxyPrefab;
             crafting.ReadyButton.gameObject.AddComponent<UIDesaturate>();
             crafting.CraftingButton.gameObject.AddComponent<UIDesaturate>();
-            crafting.rewardsPopUpPrefab = RewardsPrefab("CraftingRewards");
+            crafting.rewardsPopUpPrefab = QuestScreens.RewardsPrefab("CraftingRewards");
             crafting.CardsScrollRect = Add<ScrollRect>(crafting.gameObject, "CardsScroll");
             crafting.CardsList = Child(crafting.CardsScrollRect.gameObject, "List").transform;
             foreach (GameObject layout in new[] { crafting.UncommonOverviewLayout = Child(crafting.gameObject, "UncommonOverview"), crafting.RareOverviewLayout = Child(crafting.gameObject, "RareOverview"), crafting.SuperRareOverviewLayout = Child(crafting.gameObject, "SuperRareOverview") })
@@ -187,20 +187,12 @@ namespace Start
         {
             details.mergeButton.gameObject.AddComponent<UIDesaturate>();
             details.sellButton.gameObject.AddComponent<UIDesaturate>();
-            details.rewardsPrefab = RewardsPrefab("SaleRewards");
+            details.rewardsPrefab = QuestScreens.RewardsPrefab("SaleRewards");
             details.sellButton.onClick.AddListener(details.Sell);
             details.sellDupesButton.onClick.AddListener(details.SellDupes);
             details.dupesSlider.onValueChanged.AddListener(x => details.OnSliderValueChanged());
             Add<Button>(details.sellPreview, "CancelButton").onClick.AddListener(details.CancelSell);
             details.tapToContinue.onClick.AddListener(() => Singleton<CardManagement>.Instance.OnCloseDetails());
-        }
-
-        /// <summary>A window of received rewards, with its lists of rewards.</summary>
-        static GameObject RewardsPrefab(string name)
-        {
-            GameObject prefab = Prefab(name, typeof(RewardsReceivedUI));
-            Show(prefab.GetComponent<RewardsReceivedUI>());
-            return prefab;
         }
 
         static void Show(RewardsReceivedUI rewards)

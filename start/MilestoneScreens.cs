@@ -17,13 +17,12 @@ namespace Start
         public static MilestoneRewardsController Controller(GameObject holder)
         {
             Machine(holder,
-                T("Inactive", "Activate", "Count"), T("Count", "Finished", "Finished"),
+                T("Inactive", "Activate", "Count"), T("*", "Finished", "Finished"),
                 T("Count", "DisplayReceivedRewards", "ReceivedRewards"), T("Finished", "DisplayReceivedRewards", "ReceivedRewards"),
-                T("ReceivedRewards", "Finished", "Finished"), T("*", "Deactivate", "Inactive"));
+                T("*", "Deactivate", "Inactive"));
             MilestoneRewardsController controller = holder.AddComponent<MilestoneRewardsController>();
             controller.uiPrefab = ScreenPrefab();
-            controller.rewardsReceivedPrefab = Prefab("MilestoneRewardsReceived", typeof(RewardsReceivedUI));
-            controller.rewardsReceivedPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection.gameObject.SetActive(true);
+            controller.rewardsReceivedPrefab = QuestScreens.RewardsPrefab("MilestoneRewardsReceived");
             return controller;
         }
 

@@ -1,6 +1,6 @@
 // The host's part: the screens of the daily login, the quests and the daily quests on the map, the
-// progress toasts, and the milestone and ranked reward screens that the catacombs, the arena and the
-// boss lair share, as their scene and prefab files would hold them. The screens' buttons whose
+// progress toasts, the arena's ranked reward screen and the window of received rewards that every
+// screen shares, as their scene and prefab files would hold them. The screens' buttons whose
 // listeners the code adds are left to it; each state machine has the transitions its code implies.
 using UnityEngine;
 using UnityEngine.UI;
@@ -73,24 +73,6 @@ namespace Start
             rewards.ownRewardCollection.gameObject.SetActive(true);
             rewards.rewardCollection.gameObject.SetActive(true);
             return prefab;
-        }
-
-        /// <summary>
-        /// The milestone rewards of a game mode (the catacombs, the arena, the boss lair): the
-        /// controller on the mode's manager, with its states (counting the score, the rewards
-        /// received, finished), the milestone screen it builds on each count and the rewards window.
-        /// </summary>
-        public static MilestoneRewardsController MilestoneRewards(Component owner)
-        {
-            Machine(owner.gameObject,
-                T("Inactive", "Activate", "Count"), T("Count", "DisplayReceivedRewards", "ReceivedRewards"),
-                T("Count", "Finished", "Finished"), T("ReceivedRewards", "Finished", "Finished"), T("*", "Deactivate", "Inactive"));
-            MilestoneRewardsController controller = owner.gameObject.AddComponent<MilestoneRewardsController>();
-            GameObject ui = Prefab("MilestoneRewardsUI", typeof(MilestoneRewardsUI));
-            ui.GetComponent<MilestoneRewardsUI>().milestonePrefab = Prefab("MilestoneReward", typeof(MilestoneRewardUI));
-            controller.uiPrefab = ui;
-            controller.rewardsReceivedPrefab = RewardsPrefab("MilestoneRewardsReceived");
-            return controller;
         }
 
         /// <summary>

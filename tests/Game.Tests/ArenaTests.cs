@@ -378,7 +378,7 @@ namespace Game.Tests
                 PitEventUI.Instance.collectButton.onClick.Invoke();
 
                 RewardsReceivedUI rewards = null;
-                Assert.True(game.RunUntil(() => (rewards = Shown("ArenaRewardsReceived(Clone)")) != null, 2f));
+                Assert.True(game.RunUntil(() => (rewards = Shown("MilestoneRewardsReceived(Clone)")) != null, 2f));
                 Assert.Equal(150, Session.Instance.Player.Gems);
                 rewards.dimmer.onClick.Invoke();
                 Assert.True(game.RunUntil(() => PitUI.Instance != null && PitUI.Instance.SM.CurrentState == "ChooseOpponent", 5f));
