@@ -36,6 +36,21 @@ namespace Start
                 T("WaitForBattleOver", "GiveDungeonRewards", "GiveDungeonRewards"),
                 T("GiveDungeonRewards", "TapToContinue", "Outro"),
             },
+            // The second battle (its own dungeon only): the hero ready to play, a faster card asked
+            // for, the fight finished, its rewards, and the completion screen's tap to the outro,
+            // whose OK takes the player back to the map.
+            [typeof(SecondDungeonA)] = new[]
+            {
+                T("Inactive", "ReadyToPlayCard", "DragFirstCard"),
+                T("DragFirstCard", "CardPlayed", "WaitForFirstCard"),
+                T("WaitForFirstCard", "ReadyToPlayCard", "AfterFirstCard"),
+                T("AfterFirstCard", "CardPlayed", "WaitForBattleOver"),
+                T("WaitForFirstCard", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("AfterFirstCard", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "TapToContinue", "Outro"),
+                T("Outro", "FrontEnd", "Finished"),
+            },
             // The map (once the first battle is done), the camera's flight (OK), the conversation
             // (OK), the quest screen opened at the prompt, and a quest's details.
             [typeof(MapIntro)] = new[]
