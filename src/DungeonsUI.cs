@@ -317,8 +317,8 @@ public class DungeonsUI : MonoBehaviour
 		flow.PlayerTeam.Initialise(TeamSize());
 		// A dungeon won with all three stars at the difficulty is fought by the AI (auto-battle).
 		bool auto_battle = Singleton<Session>.Instance.Player.HasThreeStarredDungeon(dungeon, flow.Difficulty);
-		// The team keeps a place per slot; an empty slot is null.
-		foreach (TeamOrderWindow.TeamMember member in teamOrderWindow.SelectedTeam.FindAll(x => x != null))
+		// The team keeps a place per slot; an empty slot is null, or holds no hero when restored from a saved order.
+		foreach (TeamOrderWindow.TeamMember member in teamOrderWindow.SelectedTeam.FindAll(x => x != null && x.Archetype != null))
 		{
 			flow.PlayerTeam.AddTeamMember(member.Archetype, auto_battle, false);
 			BragManager.Instance.OnArchetypeChosen(member.Archetype);

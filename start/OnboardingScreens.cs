@@ -51,6 +51,23 @@ namespace Start
                 T("WaitForBattleOver", "TapToContinue", "Outro"),
                 T("Outro", "FrontEnd", "Finished"),
             },
+            // The forest's battle (its own dungeon only): the round begins with the conversation,
+            // the guard card tapped as asked, then dragged; the taunting goblin misses, the other one
+            // taunts, the fight is finished, and the outro's conversation takes the player back.
+            [typeof(SecondDungeonB)] = new[]
+            {
+                T("Inactive", "BeginFight", "PreIntro"),
+                T("PreIntro", "OK", "Intro"),
+                T("Intro", "TapCard", "DragFirstCard"),
+                T("DragFirstCard", "CardPlayed", "WaitForFirstCard"),
+                T("WaitForFirstCard", "ReadyToPlayCard", "EnemyMissed"),
+                T("EnemyMissed", "CardPlayed", "WaitForBattleOver"),
+                T("WaitForFirstCard", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("EnemyMissed", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "TapToContinue", "Outro"),
+                T("Outro", "FrontEnd", "Finished"),
+            },
             // The map (once the first battle is done), the camera's flight (OK), the conversation
             // (OK), the quest screen opened at the prompt, and a quest's details.
             [typeof(MapIntro)] = new[]
@@ -122,6 +139,14 @@ namespace Start
                     break;
                 case CampaignIntro campaign:
                     campaign.GodRayPrefab = effect;
+                    break;
+                case SecondDungeonB forest:
+                    forest.tauntPrefab = Prefab("OnboardingTaunt", typeof(Taunt));
+                    // The taunting goblin's blows always miss: accuracy down by 100%.
+                    AccuracyModifier miss = Prefab("OnboardingForceMiss", typeof(AccuracyModifier)).GetComponent<AccuracyModifier>();
+                    miss.Mode = AccuracyModifier.EMode.Descrease;
+                    miss.LevelUpData.baseValue = 100;
+                    forest.forceMissEffect = miss.gameObject;
                     break;
             }
         }
