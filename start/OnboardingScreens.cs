@@ -68,6 +68,34 @@ namespace Start
                 T("WaitForBattleOver", "TapToContinue", "Outro"),
                 T("Outro", "FrontEnd", "Finished"),
             },
+            // The first battle after Bree is hired (whichever dungeon): the first round waited for,
+            // Bree's and the elements' conversations, the card strong against the enemy dragged, and
+            // the next card played ends the step.
+            [typeof(ElementsIntro)] = new[]
+            {
+                T("Inactive", "OnDungeonLoaded", "WaitForFirstRound"),
+                T("WaitForFirstRound", "BeginFight", "BreeIntro"),
+                T("BreeIntro", "OK", "Intro"),
+                T("Intro", "OK", "DragCard"),
+                T("DragCard", "CardPlayed", "WaitForCard"),
+                T("WaitForCard", "ReadyToPlayCard", "Outro"),
+                T("Outro", "CardPlayed", "Finished"),
+            },
+            // A location's dungeon screen opened where elite is open: the elite tab with its
+            // message, whose OK ends the step (without a message, at once).
+            [typeof(OnboardingElite)] = new[]
+            {
+                T("Inactive", "Activate", "Active"),
+                T("Active", "OK", "Finished"),
+                T("Active", "Deactivate", "Finished"),
+            },
+            // The lock holds from the step's unlock (active on the map) until its quest is done.
+            [typeof(LockDungeonUntilQuestComplete)] = new[]
+            {
+                T("Inactive", "Map", "Active"),
+                T("Inactive", "Deactivate", "Finished"),
+                T("Active", "Deactivate", "Finished"),
+            },
             // The map (once the first battle is done), the camera's flight (OK), the conversation
             // (OK), the quest screen opened at the prompt, and a quest's details.
             [typeof(MapIntro)] = new[]
@@ -139,6 +167,9 @@ namespace Start
                     break;
                 case CampaignIntro campaign:
                     campaign.GodRayPrefab = effect;
+                    break;
+                case ElementsIntro elements:
+                    elements.ElementsIntroUIPrefab = Prefab("ElementsIntroUI", typeof(Image));
                     break;
                 case SecondDungeonB forest:
                     forest.tauntPrefab = Prefab("OnboardingTaunt", typeof(Taunt));
