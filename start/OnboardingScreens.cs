@@ -52,7 +52,7 @@ namespace Start
                 T("Outro", "FrontEnd", "Finished"),
             },
             // The forest's battle (its own dungeon only): the round begins with the conversation,
-            // the guard card tapped as asked, then dragged; the taunting goblin misses, the other one
+            // the guided card tapped as asked, then dragged; the taunting goblin misses, the other one
             // taunts, the fight is finished, and the outro's conversation takes the player back.
             [typeof(SecondDungeonB)] = new[]
             {
