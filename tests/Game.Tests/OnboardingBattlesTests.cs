@@ -47,7 +47,7 @@ namespace Game.Tests
                 Assert.Equal("dungeon_meadow_2", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
                 FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(A) == "DragFirstCard" && OnboardingManager.Instance.ActiveMessage != null, 30f));
-                Assert.Equal("The goblin's speed is shown above him. Play a faster card.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                Assert.Equal("The ogre's speed is shown above him. Play a faster card.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
                 Combatant hero = BattleGame.Instance.Combatants.Single(x => x.Faction == Faction.Player);
                 Assert.True(game.RunUntil(() => Battles.ReadyToPlay(hero), 10f));
                 Assert.Equal(new[] { "CARD_KNIGHT_CHARGE" }, Shown(hero).Select(x => x.Card.Title));
@@ -136,7 +136,7 @@ namespace Game.Tests
                 Assert.Equal("Intro", State(Elements));
                 Talk(game);
                 Assert.True(game.RunUntil(() => State(Elements) == "DragCard" && OnboardingManager.Instance.ActiveMessage != null, 5f));
-                Assert.Equal("The goblin's weaknesses are shown above him. Drag this card onto him.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                Assert.Equal("Your enemy's weaknesses are shown above it. Drag this card onto it.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
                 // The step's deck, of which only the second card is shown.
                 Assert.Equal(new[] { "CARD_MAGE_BOLT", "CARD_MAGE_FROST", "CARD_MAGE_WARD" }, knight.CardUI.CardSlots.Select(x => x.CardUI.Card.Title));
                 Assert.Equal(new[] { "CARD_MAGE_FROST" }, Shown(knight).Select(x => x.Card.Title));
