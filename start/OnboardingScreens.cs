@@ -36,6 +36,66 @@ namespace Start
                 T("WaitForBattleOver", "GiveDungeonRewards", "GiveDungeonRewards"),
                 T("GiveDungeonRewards", "TapToContinue", "Outro"),
             },
+            // The second battle (its own dungeon only): the hero ready to play, a faster card asked
+            // for, the fight finished, its rewards, and the completion screen's tap to the outro,
+            // whose OK takes the player back to the map.
+            [typeof(SecondDungeonA)] = new[]
+            {
+                T("Inactive", "ReadyToPlayCard", "DragFirstCard"),
+                T("DragFirstCard", "CardPlayed", "WaitForFirstCard"),
+                T("WaitForFirstCard", "ReadyToPlayCard", "AfterFirstCard"),
+                T("AfterFirstCard", "CardPlayed", "WaitForBattleOver"),
+                T("WaitForFirstCard", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("AfterFirstCard", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "TapToContinue", "Outro"),
+                T("Outro", "FrontEnd", "Finished"),
+            },
+            // The forest's battle (its own dungeon only): the round begins with the conversation,
+            // the guided card tapped as asked, then dragged; the taunting goblin misses, the other one
+            // taunts, the fight is finished, and the outro's conversation takes the player back.
+            [typeof(SecondDungeonB)] = new[]
+            {
+                T("Inactive", "BeginFight", "PreIntro"),
+                T("PreIntro", "OK", "Intro"),
+                T("Intro", "TapCard", "DragFirstCard"),
+                T("DragFirstCard", "CardPlayed", "WaitForFirstCard"),
+                T("WaitForFirstCard", "ReadyToPlayCard", "EnemyMissed"),
+                T("EnemyMissed", "CardPlayed", "WaitForBattleOver"),
+                T("WaitForFirstCard", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("EnemyMissed", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "GiveDungeonRewards", "WaitForBattleOver"),
+                T("WaitForBattleOver", "TapToContinue", "Outro"),
+                T("Outro", "FrontEnd", "Finished"),
+            },
+            // The first battle after Bree is hired (whichever dungeon): the first round waited for,
+            // Bree's and the elements' conversations, the card strong against the enemy dragged, and
+            // the next card played ends the step.
+            [typeof(ElementsIntro)] = new[]
+            {
+                T("Inactive", "OnDungeonLoaded", "WaitForFirstRound"),
+                T("WaitForFirstRound", "BeginFight", "BreeIntro"),
+                T("BreeIntro", "OK", "Intro"),
+                T("Intro", "OK", "DragCard"),
+                T("DragCard", "CardPlayed", "WaitForCard"),
+                T("WaitForCard", "ReadyToPlayCard", "Outro"),
+                T("Outro", "CardPlayed", "Finished"),
+            },
+            // A location's dungeon screen opened where elite is open: the elite tab with its
+            // message, whose OK ends the step (without a message, at once).
+            [typeof(OnboardingElite)] = new[]
+            {
+                T("Inactive", "Activate", "Active"),
+                T("Active", "OK", "Finished"),
+                T("Active", "Deactivate", "Finished"),
+            },
+            // The lock holds from the step's unlock (active on the map) until its quest is done.
+            [typeof(LockDungeonUntilQuestComplete)] = new[]
+            {
+                T("Inactive", "Map", "Active"),
+                T("Inactive", "Deactivate", "Finished"),
+                T("Active", "Deactivate", "Finished"),
+            },
             // The map (once the first battle is done), the camera's flight (OK), the conversation
             // (OK), the quest screen opened at the prompt, and a quest's details.
             [typeof(MapIntro)] = new[]
@@ -107,6 +167,17 @@ namespace Start
                     break;
                 case CampaignIntro campaign:
                     campaign.GodRayPrefab = effect;
+                    break;
+                case ElementsIntro elements:
+                    elements.ElementsIntroUIPrefab = Prefab("ElementsIntroUI", typeof(Image));
+                    break;
+                case SecondDungeonB forest:
+                    forest.tauntPrefab = Prefab("OnboardingTaunt", typeof(Taunt));
+                    // The taunting goblin's blows always miss: accuracy down by 100%.
+                    AccuracyModifier miss = Prefab("OnboardingForceMiss", typeof(AccuracyModifier)).GetComponent<AccuracyModifier>();
+                    miss.Mode = AccuracyModifier.EMode.Descrease;
+                    miss.LevelUpData.baseValue = 100;
+                    forest.forceMissEffect = miss.gameObject;
                     break;
             }
         }
