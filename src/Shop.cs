@@ -395,6 +395,7 @@ public class Shop : Singleton<Shop>
 			SM.SendEvent("Open");
 		}
 		Singleton<ShopUI>.Instance.Refresh();
+		Singleton<Onboarding.OnboardingManager>.Instance.SendEvent("CardShop");
 
 		Analytics.OnNavAction("store", filter.ToString().ToLower(), origin, "enter");
 	}

@@ -25,6 +25,7 @@ namespace Start
             frontEnd.FrontEndCanvas = canvas;
             frontEnd.ShopUILayer = Child(canvasObject, "ShopUILayer").transform;
             frontEnd.OnboardingUILayer = Child(canvasObject, "OnboardingUILayer").transform;
+            Add<LetterBox>(canvasObject, "LetterBox");
 
             SideButtons(frontEnd, Child(canvasObject, "SideButtons"));
             CurrenciesUI wallet = Add<CurrenciesUI>(frontEnd.header = Child(canvasObject, "Header"), "Currencies");

@@ -46,6 +46,81 @@ namespace Start
                 T("PromptQuest", "QuestScreen", "QuestScreen"),
                 T("QuestScreen", "QuestDetails", "Finished"),
             },
+            // The tavern pointed at once the player has fame (the god ray, the conversation, the
+            // tavern opened, its hire screen opened), the hire ends it.
+            [typeof(HireBree)] = new[]
+            {
+                T("Inactive", "ObjectiveOpenTavernScreen", "PulseTavern"),
+                T("Inactive", "BreeInParty", "Finished"),
+                T("PulseTavern", "OK", "Intro"),
+                T("Intro", "OK", "ShowTavern"),
+                T("ShowTavern", "OK", "PulseHeroHire"),
+                T("PulseHeroHire", "OK", "IntroHeroHire"),
+                T("IntroHeroHire", "OK", "ShowHeroHire"),
+                T("ShowHeroHire", "HireHero", "Finished"),
+            },
+            // The hire screen asked for while its quest is active, then the hire.
+            [typeof(HireBrom)] = new[]
+            {
+                T("Inactive", "ObjectiveOpenTavernScreen", "HireHero"),
+                T("HireHero", "HireHero", "Finished"),
+            },
+            // The card shop opened, the pack bought and laid out, a card turned, the opening closed.
+            [typeof(BuyCardsBree)] = BuyCardsMachine(),
+            [typeof(BuyCardsBrom)] = BuyCardsMachine(),
+            // The quest's prompt points at the shop first.
+            [typeof(BuyCardsMonty)] = BuyCardsMachine(T("Inactive", "ObjectiveOpenCardShop", "Intro"), T("Intro", "CardShop", "CardShop")),
+            // Card management opened, the deck editor, a card swapped in, back to the heroes.
+            [typeof(EquipCardsBree)] = new[]
+            {
+                T("Inactive", "OpenCardManagement", "CardManagement"),
+                T("CardManagement", "Deck", "Deck"),
+                T("Deck", "EditedDeck", "EditedDeck"),
+                T("EditedDeck", "ChooseHero", "Finished"),
+            },
+            // The quest's prompt points at card management; the swap, the outro's message.
+            [typeof(EquipCards)] = new[]
+            {
+                T("Inactive", "ObjectiveOpenCardManagement", "Intro"),
+                T("Intro", "OpenCardManagement", "CardManagement"),
+                T("CardManagement", "Deck", "Deck"),
+                T("Deck", "EditedDeck", "EditedDeck"),
+                T("EditedDeck", "Outro", "Outro"),
+                T("Outro", "Finished", "Finished"),
+            },
+            // The dungeon's rewards (the feeders) or the map once it is won, card management
+            // opened, its conversation, the upgrade's quest done, back to the heroes.
+            [typeof(UpgradeCard)] = new[]
+            {
+                T("Inactive", "GiveDungeonRewards", "GetFeeders"),
+                T("GetFeeders", "Map", "Intro"),
+                T("Inactive", "Map", "Intro"),
+                T("Intro", "OpenCardManagement", "CardManagementIntro"),
+                T("CardManagementIntro", "OK", "CardManagement"),
+                T("CardManagement", "QuestComplete", "Outro"),
+                T("Outro", "Finished", "Finished"),
+            },
+            // The map (its progress shown first), the message's card management, a pack bought.
+            [typeof(CardManagementIntro)] = new[]
+            {
+                T("Inactive", "Map", "DeckSizeIncrease"),
+                T("DeckSizeIncrease", "CardManagementMessage", "CardManagementMessage"),
+                T("CardManagementMessage", "OpenCardManagement", "CardManagement"),
+                T("CardManagement", "PackOpened", "BoughtPack"),
+            },
+            // The quest's prompt opens the heroes, the party screen, the ability unlocked.
+            [typeof(UnlockTrait)] = new[]
+            {
+                T("Inactive", "ObjectiveOpenPartyScreen", "Intro"),
+                T("Intro", "OpenPartyScreen", "Unlock"),
+                T("Unlock", "UnlockAbility", "Finished"),
+            },
+            // The map shows the heroes now for hire; a hire ends it.
+            [typeof(UnlockArchetypes)] = new[]
+            {
+                T("Inactive", "Map", "Map"),
+                T("Map", "HireHero", "NewHeroPicked"),
+            },
             // The quest screen closed leads to the campaign's building (the campaign opens), its
             // view to the first location, whose dungeon screen ends the step.
             [typeof(CampaignIntro)] = new[]
@@ -63,6 +138,19 @@ namespace Start
                 T("Active", "Map", "Finished"),
             },
         };
+
+        /// <summary>A pack step's machine: the card shop opened, the pack bought and laid out, a card turned, the opening closed.</summary>
+        static StateMachine.Transition[] BuyCardsMachine(params StateMachine.Transition[] prompt)
+        {
+            return new List<StateMachine.Transition>(prompt)
+            {
+                T("Inactive", "CardShop", "CardShop"),
+                T("CardShop", "PackOpened", "BoughtPack"),
+                T("BoughtPack", "ActionCardOpened", "PackOpened"),
+                T("BoughtPack", "CardOpeningUIClosed", "Finished"),
+                T("PackOpened", "CardOpeningUIClosed", "Finished"),
+            }.ToArray();
+        }
 
         /// <summary>The manager's narrators, windows and highlight; the steps' prefabs once the config resources are loaded.</summary>
         public static void Startup(OnboardingManager manager)
@@ -107,6 +195,9 @@ namespace Start
                     break;
                 case CampaignIntro campaign:
                     campaign.GodRayPrefab = effect;
+                    break;
+                case HireBree hire:
+                    hire.GodRayPrefab = effect;
                     break;
             }
         }
