@@ -121,8 +121,13 @@ namespace Start
             cards.collectionScreenCollectionScrollRect = Add<ScrollRect>(cards.collectionUI, "CollectionScreenCollection");
             cards.collectionScreenCollectionList = Row(cards.collectionScreenCollectionScrollRect.gameObject, "List", 0f);
             Place(cards.collectionScreenCollectionScrollRect.transform, 0f);
-            cards.cardDetails = Child(cards.gameObject, "CardDetailsPanel");
-            DetailsWindow(Add<CardDetails>(cards.cardDetails, "CardDetails"));
+            // The details panel is the CardDetails itself (the tutorial's upgrade step reads it there).
+            CardDetails cardDetails = Add<CardDetails>(cards.gameObject, "CardDetails");
+            cards.cardDetails = cardDetails.gameObject;
+            DetailsWindow(cardDetails);
+            // The deck and upgrade panels are buttons the tutorial makes inert while it guides.
+            cards.deckManagementUI.AddComponent<Button>();
+            cards.upgradeUI.gameObject.AddComponent<Button>();
 
             EvolutionUI evolution = Add<EvolutionUI>(parent, "EvolutionUI",
                 T("Inactive", "Activate", "Active"), T("Active", "CardList", "CardList"), T("Active", "Dupes", "Dupes"),

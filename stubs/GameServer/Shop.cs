@@ -172,7 +172,10 @@ namespace GameServer
             var added = new JArray();
             JObject table = Config("HeroCardLootTable", (string)pack["lootTable"]);
             JObject[] entries = With(table, "HeroCardLootTableItem");
-            for (int i = 0; i < ((int?)pack["cardsPerPack"] ?? 0) && entries.Length > 0; i++)
+            string[] tutorial = TutorialPack(id, state);
+            foreach (string card in tutorial ?? new string[0])
+                added.Add(AddCard(state, card));
+            for (int i = 0; i < ((int?)pack["cardsPerPack"] ?? 0) && entries.Length > 0 && tutorial == null; i++)
             {
                 JObject entry = Weighted(entries, x => (int?)x["weight"] ?? 0);
                 string card = ShopCard(entry);

@@ -333,7 +333,8 @@ namespace UnityEngine
             }
             if (transform.parent != null)
             {
-                transform.parent.children.Remove(transform);
+                // By reference: the transform is already destroyed, and equals nothing now.
+                transform.parent.children.RemoveAll(x => ReferenceEquals(x, transform));
             }
             destroyed = true;
             // By reference: a destroyed object equals no other (nor itself) under the engine's equality.
