@@ -149,6 +149,7 @@ namespace GameServer
             if (pack == null)
                 return new JObject { ["gems"] = 0, ["fragments"] = 0, ["added_cards"] = new JArray(), ["extra_rewards"] = new JArray() };
             var reply = new JObject { ["gems"] = 0, ["fragments"] = 0 };
+            string[] tutorial = TutorialPack(id, state);
             if ((bool?)pack["isFreePack"] == true)
             {
                 long frequency = (long?)pack["packFrequencyInSeconds"] ?? 0;
@@ -164,7 +165,8 @@ namespace GameServer
             }
             else
             {
-                reply["gems"] = (int?)pack["price"] ?? 0;
+                // The tutorial's pack is on the house (the shop shows its price as 0).
+                reply["gems"] = tutorial != null ? 0 : (int?)pack["price"] ?? 0;
             }
             AddTo(state, "gems", -(int)reply["gems"]);
             AddTo(state, "fragments", -(int)reply["fragments"]);
@@ -172,7 +174,6 @@ namespace GameServer
             var added = new JArray();
             JObject table = Config("HeroCardLootTable", (string)pack["lootTable"]);
             JObject[] entries = With(table, "HeroCardLootTableItem");
-            string[] tutorial = TutorialPack(id, state);
             foreach (string card in tutorial ?? new string[0])
                 added.Add(AddCard(state, card));
             for (int i = 0; i < ((int?)pack["cardsPerPack"] ?? 0) && entries.Length > 0 && tutorial == null; i++)
