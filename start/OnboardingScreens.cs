@@ -176,6 +176,28 @@ namespace Start
             });
         }
 
+        /// <summary>
+        /// The progress popups the guide waits on (fame, a hero hired or levelled, heroes unlocked, a
+        /// new place): each shows itself on "Activate" and its OK button closes it.
+        /// </summary>
+        public static void ProgressPopups(ProgressEvents events)
+        {
+            events.fameLevelPrefab = Popup("FameLevelPopup", typeof(ProgressEventUI));
+            events.hireHeroPrefab = Popup("HireHeroPopup", typeof(ProgressEventHireHero));
+            events.archetypeLevelPrefab = Popup("ArchetypeLevelPopup", typeof(ProgressEventUI));
+            events.newArchetypesUnlockedPrefab = Popup("NewArchetypesPopup", typeof(ProgressEventUI));
+            events.locationPrefab = Popup("LocationPopup", typeof(ProgressEventUI));
+        }
+
+        static GameObject Popup(string name, Type type)
+        {
+            GameObject popup = Prefab(name, typeof(StateMachine), type);
+            StateMachine machine = popup.GetComponent<StateMachine>();
+            machine.transitions = new List<StateMachine.Transition> { T("Inactive", "Activate", "Active"), T("Active", "Deactivate", "Inactive") };
+            UnityEditor.Events.UnityEventTools.AddStringPersistentListener(Add<Button>(popup, "OkButton").onClick, machine.SendEvent, "Deactivate");
+            return popup;
+        }
+
         /// <summary>A step's prefab: its machine, the message box of its messages, its effects.</summary>
         static void Step(OnboardingStep step, OnboardingMessageUI message, GameObject effect)
         {

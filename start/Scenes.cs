@@ -122,7 +122,7 @@ namespace Start
             PrefabValues(Manager<QuestManager>("QuestManager"));
             Manager<MissionManager>("MissionManager");
             PrefabValues(Manager<DailyQuests>("DailyQuests"));
-            Manager<ProgressEvents>("ProgressEvents");
+            OnboardingScreens.ProgressPopups(Manager<ProgressEvents>("ProgressEvents"));
             Manager<ArchetypeManager>("ArchetypeManager");
             Manager<CardSpeeds>("CardSpeeds");
             Manager<Crafting>("Crafting");
