@@ -65,9 +65,11 @@ namespace Onboarding
 				ShopUI.Instance.materialsButton.gameObject.SetActive (false);
 				DestroyUIElement ();
 				CreateNextMessageUI ();
-				// Runs once on entering CardShop rather than every frame. Every child of itemsList
-				// must carry a ShopPackButton, since it is read without a check.
+				// Runs once on entering CardShop rather than every frame. Children without a
+				// ShopPackButton (the store's items) are skipped, as the other pack steps do.
 				foreach (Transform t in ShopUI.Instance.itemsList.transform) {
+					if (!t.GetComponent<ShopPackButton> ())
+						continue;
 					if (t.GetComponent<ShopPackButton> ().Pack.Id != pack.Id) {
 						DisableButton(t.gameObject);
 					} else {
