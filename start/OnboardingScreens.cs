@@ -62,6 +62,103 @@ namespace Start
                 T("Inactive", "CloseQuestRewards", "Active"),
                 T("Active", "Map", "Finished"),
             },
+            // The feature intros. A quest's rewards collected: the map points at the quests, the quest
+            // screen, its rewards shown, and closed.
+            [typeof(CollectQuestRewards)] = new[]
+            {
+                T("Inactive", "Map", "Intro"),
+                T("Intro", "QuestScreen", "QuestScreen"),
+                T("QuestScreen", "QuestRewards", "QuestRewards"),
+                T("QuestRewards", "CloseQuestRewards", "Finished"),
+            },
+            // The map shows the calendar's tease; its claim button (OnClickedOk) ends the step.
+            [typeof(OnboardingCalendarIntro)] = new[]
+            {
+                T("Inactive", "Map", "Active"),
+                T("Active", "Deactivate", "Finished"),
+            },
+            // The map's conversation (its second line), the board pointed at and tapped, opened once
+            // pulled, its first bounty tapped, the team sent, and the bounty's collection.
+            [typeof(BountyIntro)] = new[]
+            {
+                T("Inactive", "Map", "BountyBoardIntro"),
+                T("BountyBoardIntro", "OK", "PulseBountyBoard"),
+                T("PulseBountyBoard", "BountyOnboarding", "OpenBountyBoard"),
+                T("OpenBountyBoard", "OK", "PulseBountyCard"),
+                T("PulseBountyCard", "BountyCardClicked", "Team"),
+                T("Team", "Dispatch", "TheJoke"),
+                T("TheJoke", "CollectBounty", "Finished"),
+            },
+            // The evolution's introduction on the map (or a closed quest screen), its rewards collected.
+            [typeof(NewEvoOnboarding1)] = new[]
+            {
+                T("Inactive", "Map", "Intro"),
+                T("Inactive", "CloseQuestScreen", "Intro"),
+                T("Intro", "Deactivate", "Finished"),
+            },
+            // The first step's rewards dismissed (or the map): the Apothecary pointed at, opened,
+            // the card chosen and the conversation's OK.
+            [typeof(NewEvoOnboarding2)] = new[]
+            {
+                T("Inactive", "EvoSecondStep", "EvoSecondStep"),
+                T("Inactive", "Map", "EvoSecondStep"),
+                T("EvoSecondStep", "OpenApothecary", "GoToApothecary"),
+                T("GoToApothecary", "OK", "Finished"),
+            },
+            // The second step's rewards dismissed (or the map): the conversation, the evolve button,
+            // the conversation after the evolution.
+            [typeof(NewEvoOnboarding3)] = new[]
+            {
+                T("Inactive", "EvoThirdStep", "EvoThirdStep"),
+                T("Inactive", "Map", "EvoThirdStep"),
+                T("EvoThirdStep", "OK", "Evolve"),
+                T("Evolve", "OK", "CardEvolved"),
+                T("CardEvolved", "OK", "Finished"),
+            },
+            // The map: the conversation, then the merge explanation that fits the newest legendary.
+            [typeof(LegendaryIntro)] = new[]
+            {
+                T("Inactive", "Map", "Intro"),
+                T("Intro", "SRLowLevel", "SRLowLevel"),
+                T("Intro", "SREquipped", "SREquipped"),
+                T("Intro", "CanMerge", "CanMerge"),
+                T("*", "Finish", "Finished"),
+            },
+            // Cards revealed: the fragments' message over them, its OK.
+            [typeof(FragmentsIntro1)] = new[]
+            {
+                T("Inactive", "AllCardsRevealed", "Intro"),
+                T("Intro", "Finish", "Finished"),
+            },
+            // The first fragments step's OK: the shop, its fragment prices, the message's OK.
+            [typeof(FragmentsIntro2)] = new[]
+            {
+                T("Inactive", "FragmentsIntro2", "ShopOpen"),
+                T("ShopOpen", "SwitchPrice", "PriceSwitch"),
+                T("PriceSwitch", "Finish", "Finished"),
+            },
+            // The second step's rewards dismissed: the pack bought with fragments, its cards
+            // revealed, the message's OK.
+            [typeof(FragmentsIntro3)] = new[]
+            {
+                T("Inactive", "FragmentsIntro3", "SilverPackActive"),
+                T("SilverPackActive", "PackOpened", "BoughtPack"),
+                T("BoughtPack", "AllCardsRevealed", "AllCardsRevealed"),
+                T("AllCardsRevealed", "Finish", "Finished"),
+            },
+            // A pack's bonus rewards shown; the card opening closed.
+            [typeof(ShopRewards)] = new[]
+            {
+                T("Inactive", "ShopRewards", "Active"),
+                T("Active", "CardOpeningUIClosed", "Finished"),
+            },
+            // The arena opened (its ActivateEvent): the message and its OK.
+            [typeof(OnboardingModal)] = new[]
+            {
+                T("Inactive", "Activate", "Active"),
+                T("Active", "OK", "Finished"),
+                T("Active", "Deactivate", "Finished"),
+            },
         };
 
         /// <summary>The manager's narrators, windows and highlight; the steps' prefabs once the config resources are loaded.</summary>

@@ -42,7 +42,7 @@ namespace Start
             daily.rewardsReceived.tapToContinue.onClick.AddListener(() => daily.SM.SendEvent("Back"));
 
             DailyLoginUI login = Add<DailyLoginUI>(parent, "DailyLoginUI",
-                T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Onboarding", "OK", "Active"),
+                T("Inactive", "Activate", "Active"), T("Inactive", "Onboarding", "Onboarding"), T("Active", "ShowCalendarLoginTease", "Onboarding"), T("Onboarding", "OK", "Active"),
                 T("Active", "ShowRewardPopUp", "RewardPopUp"), T("RewardPopUp", "Back", "Active"),
                 T("Active", "Back", "Inactive"), T("*", "Deactivate", "Inactive"));
             login.claimButton.gameObject.AddComponent<UIDesaturate>();

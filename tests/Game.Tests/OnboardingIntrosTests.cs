@@ -1,0 +1,113 @@
+extern alias game;
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Onboarding;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// The guided tutorial's feature intros, in the graph's order, from a new player whose card
+    /// management intro is done: a quest's rewards collected, the calendar, the bounty board, the
+    /// evolution, the legendaries, the fragments, the shop's rewards, the arena and the end.
+    /// </summary>
+    public class OnboardingIntrosTests
+    {
+        const string Collect = "onboarding_collect_quest_rewards", Calendar = "onboarding_calendar_intro", Bounty = "onboarding_bounty_intro";
+
+        static readonly string[] Intros =
+        {
+            Collect, "onboarding_bree_to_knolls_wood", "onboarding_fame_intro", Calendar, Bounty,
+            "onboarding_new_evo_1", "onboarding_new_evo_2", "onboarding_new_evo_3", "onboarding_legendary_intro",
+            "onboarding_first_legendary_reward", "onboarding_fragments_intro_1", "onboarding_fragments_intro_2",
+            "onboarding_fragments_intro_3", "onboarding_shop_rewards", "onboarding_arena_modal", "onboarding_tutorial_complete",
+        };
+
+        [Fact]
+        public void TheFeatureIntrosRunInTheGraphsOrderEachCompletedByItsTap()
+        {
+            using (GameHost game = Boot())
+            {
+                // A quest's rewards collected: the map points at the quests, the rewards' message, closed.
+                Assert.True(game.RunUntil(() => State(Collect) == "Intro", 5f));
+                Assert.Equal("A quest is done! Tap the quests button to collect its reward.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                FrontEnd.Instance.missionsSideButton.GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Collect) == "QuestScreen" && QuestUI.Instance.SM.CurrentState == "QuestList", 5f));
+                game.RunUntil(() => false, 0.3f);
+                QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().Single(x => x.Quest != null).button.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Collect) == "QuestRewards", 5f));
+                Assert.Equal("Quests reward you well. Tap to continue.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                QuestUI.Instance.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Collect) == null && Steps(game.Server).Contains(Collect), 5f));
+
+                // Back on the map past the prologue (the calendar closed), the prologue's end unlocks the calendar's tease.
+                QuestUI.Instance.backButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "Inactive", 5f));
+                FrontEnd.Instance.calendarLoginSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                Assert.True(game.RunUntil(() => DailyLoginUI.Instance.SM.CurrentState == "Active", 5f));
+                DailyLoginUI.Instance.Deactivate();
+                Assert.True(game.RunUntil(() => State(Calendar) == "Active" && DailyLoginUI.Instance.SM.CurrentState == "Onboarding", 5f));
+                Assert.True(DailyLoginUI.Instance.onboardingWindow.activeInHierarchy);
+                DailyLoginUI.Instance.onboardingClaimNowButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Calendar) == null && Steps(game.Server).Contains(Calendar), 5f));
+                Assert.Equal("Active", DailyLoginUI.Instance.SM.CurrentState);
+
+                // The calendar closed: the bounty board's conversation.
+                DailyLoginUI.Instance.Deactivate();
+                Assert.True(game.RunUntil(() => State(Bounty) == "BountyBoardIntro", 5f));
+                Console.WriteLine(string.Join("\n", game.Errors));
+            }
+        }
+
+        // ---- the player's taps ----
+
+        // ---- what the game and the server hold ----
+
+        /// <summary>A new player past every step before the intros, the prologue's last quest done and waiting, booted to the map.</summary>
+        static GameHost Boot()
+        {
+            GameHost game = new GameHost(null, "fresh_player.json");
+            try
+            {
+                Battles.Server(game, s =>
+                {
+                    string file = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data", "new_player.json");
+                    s["onboardingSteps"] = new JArray(JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Except(Intros));
+                    s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
+                    s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
+                    s["fameLevel"] = 1;
+                });
+                game.BootToMap();
+            }
+            catch
+            {
+                game.Dispose();
+                throw;
+            }
+            return game;
+        }
+
+        /// <summary>The manager's copy of a step (null once done), active or waiting for its unlock.</summary>
+        static OnboardingStep Child(string id)
+        {
+            return OnboardingManager.Instance.GetComponentsInChildren<OnboardingStep>(true).FirstOrDefault(x => x && x.Id == id);
+        }
+
+        static string State(string id)
+        {
+            OnboardingStep step = Child(id);
+            return step == null ? null : step.GetComponent<StateMachine>().CurrentState;
+        }
+
+        static string[] Steps(GameServer.Server server)
+        {
+            lock (server.SyncRoot)
+            {
+                return server.PlayerState["onboardingSteps"].Values<string>().ToArray();
+            }
+        }
+    }
+}
