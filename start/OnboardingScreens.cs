@@ -205,6 +205,9 @@ namespace Start
                 case CampaignIntro campaign:
                     campaign.GodRayPrefab = effect;
                     break;
+                case BountyIntro bounty:
+                    bounty.GodRayPrefab = effect;
+                    break;
             }
         }
 

@@ -331,12 +331,12 @@ namespace UnityEngine
                 c.destroyed = true;
                 PlayerLoop.Forget(c);
             }
+            // By reference: a destroyed object equals no other (nor itself) under the engine's equality.
             if (transform.parent != null)
             {
-                transform.parent.children.Remove(transform);
+                transform.parent.children.RemoveAll(x => ReferenceEquals(x, transform));
             }
             destroyed = true;
-            // By reference: a destroyed object equals no other (nor itself) under the engine's equality.
             All.RemoveAt(All.FindLastIndex(x => ReferenceEquals(x, this)));
         }
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Onboarding;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -57,12 +58,60 @@ namespace Game.Tests
 
                 // The calendar closed: the bounty board's conversation.
                 DailyLoginUI.Instance.Deactivate();
-                Assert.True(game.RunUntil(() => State(Bounty) == "BountyBoardIntro", 5f));
+                Assert.True(game.RunUntil(() => State(Bounty) == "BountyBoardIntro" && OnboardingManager.Instance.ActiveConversation != null, 5f));
+                Assert.Equal("Folk pin bounties on the tavern's board: beasts to hunt, roads to clear.", Line(game));
+                Talk(game);
+                Assert.Equal("PulseBountyBoard", State(Bounty));
+                PathedMapLocation board = WorldMap.Instance.tavernSubLocations.Find(x => x.location == FrontEnd.MapLocation.Bounty);
+                Assert.NotNull(board.GetComponent<UIPulse>());
+                MapTests.Tap(FrontEnd.MapLocation.Tavern);
+                game.RunUntil(() => false, 0.3f);
+                MapTests.Tap(FrontEnd.MapLocation.Bounty);
+                Assert.True(game.RunUntil(() => State(Bounty) == "PulseBountyCard" && BountiesUI.Instance.IsOpen, 5f));
+                Assert.False(BountiesUI.Instance.BackButton.gameObject.activeSelf);
+                Assert.Equal("Tap a bounty to choose who goes.", Line(game));
+                Talk(game);
+                BountiesUI.Instance.GetFirstBountyCard().GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Bounty) == "Team" && FrontEnd.Instance.teamOrderWindow.IsOpen(), 5f));
+                Talk(game);
+                TapHero(game, "hero_archer");
+                BountiesUI.Instance.DispatchButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Bounty) == "TheJoke" && Steps(game.Server).Contains(Bounty), 5f));
+                Talk(game);
                 Console.WriteLine(string.Join("\n", game.Errors));
             }
         }
 
         // ---- the player's taps ----
+
+        /// <summary>Taps through the conversation on screen until it has closed.</summary>
+        static void Talk(GameHost game)
+        {
+            ConversationUI conversation = OnboardingManager.Instance.ActiveConversation;
+            Assert.NotNull(conversation);
+            Button tap = conversation.transform.Find("TapAnywhere").GetComponent<Button>();
+            for (int line = 0; line < 10 && ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation); line++)
+            {
+                game.RunUntil(() => false, 0.5f);
+                tap.onClick.Invoke();
+            }
+            Assert.True(game.RunUntil(() => !ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation), 5f));
+        }
+
+        /// <summary>A tap on a hero of the team window's collection.</summary>
+        static void TapHero(GameHost game, string id)
+        {
+            HeroCollectionItem hero = null;
+            Assert.True(game.RunUntil(() => (hero = FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentsInChildren<HeroCollectionItem>().FirstOrDefault(x => x.Archetype && x.Archetype.Id == id)) != null, 2f), "no hero " + id);
+            ExecuteEvents.Execute<IPointerClickHandler>(hero.gameObject, new PointerEventData(EventSystem.current), (h, d) => h.OnPointerClick((PointerEventData)d));
+            game.RunUntil(() => false, 0.1f);
+        }
+
+        static string Line(GameHost game)
+        {
+            game.RunUntil(() => OnboardingManager.Instance.ActiveConversation != null && OnboardingManager.Instance.ActiveConversation.ActorUI[0].MessageBody.text != "", 5f);
+            return OnboardingManager.Instance.ActiveConversation.ActorUI[0].MessageBody.text;
+        }
 
         // ---- what the game and the server hold ----
 
@@ -79,6 +128,10 @@ namespace Game.Tests
                     s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
                     s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
                     s["fameLevel"] = 1;
+                    // The board offers the wolves (the onboarding's bounty) for the day.
+                    s["bounties"]["availableBounties"] = new JArray("bounty_wolves");
+                    s["bounties"]["newBountiesAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 14400;
+                    Battles.AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");
                 });
                 game.BootToMap();
             }
