@@ -140,6 +140,7 @@ namespace Start
 
             GuildScreens.Build(parent);
             ShopScreens.MapScreens(frontEnd, parent);
+            OnboardingScreens.MapScreens(parent);
         }
     }
 }

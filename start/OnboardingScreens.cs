@@ -208,7 +208,33 @@ namespace Start
                 case BountyIntro bounty:
                     bounty.GodRayPrefab = effect;
                     break;
+                case NewEvoOnboarding2 evo2:
+                    evo2.GodRayPrefab = effect;
+                    evo2.evoStep1Prefab = ConfigResourceManager.Instance.GetResource<OnboardingStep>("onboarding_new_evo_1").gameObject;
+                    break;
+                case NewEvoOnboarding3 evo3:
+                    evo3.evoStep1Prefab = ConfigResourceManager.Instance.GetResource<OnboardingStep>("onboarding_new_evo_1").gameObject;
+                    break;
+                case FragmentsIntro2 fragments2:
+                    fragments2.rewardsPopUpPrefab = QuestScreens.RewardsPrefab("FragmentsRewards");
+                    break;
             }
+        }
+
+        /// <summary>
+        /// The map's tutorial screens: the evolution's introduction (its panel, the rewards its first
+        /// step gives, previewed, the collect button) and the rewards window each evolution step shows.
+        /// </summary>
+        public static void MapScreens(GameObject parent)
+        {
+            EvoOnboardingUI evo = Add<EvoOnboardingUI>(parent, "EvoOnboardingUI",
+                T("Inactive", "Activate", "Onboarding"), T("*", "ShowRewardPopUp", "RewardPopUp"), T("*", "Deactivate", "Inactive"));
+            evo.rewardsPreview = Child(evo.gameObject, "RewardsPreview");
+            evo.rewardsPreview.AddComponent<RewardCollection>();
+            evo.rewardsPopUpPrefab = QuestScreens.RewardsPrefab("EvoRewards");
+            string[] steps = { "onboarding_new_evo_1", "onboarding_new_evo_2", "onboarding_new_evo_3" };
+            evo.evoSteps = new List<OnboardingStep>(Array.ConvertAll(steps, id => ConfigResourceManager.Instance.GetResource<OnboardingStep>(id)));
+            evo.evoStep1Prefab = evo.evoSteps[0].gameObject;
         }
 
         /// <summary>The map camera's views of the map's introduction: from the clouds down to the campaign.</summary>

@@ -17,7 +17,8 @@ namespace Game.Tests
     /// </summary>
     public class OnboardingIntrosTests
     {
-        const string Collect = "onboarding_collect_quest_rewards", Calendar = "onboarding_calendar_intro", Bounty = "onboarding_bounty_intro";
+        const string Collect = "onboarding_collect_quest_rewards", Calendar = "onboarding_calendar_intro", Bounty = "onboarding_bounty_intro",
+            Evo1 = "onboarding_new_evo_1", Evo2 = "onboarding_new_evo_2", Evo3 = "onboarding_new_evo_3";
 
         static readonly string[] Intros =
         {
@@ -30,7 +31,7 @@ namespace Game.Tests
         [Fact]
         public void TheFeatureIntrosRunInTheGraphsOrderEachCompletedByItsTap()
         {
-            using (GameHost game = Boot())
+            using (GameHost game = Boot(new string[0], null))
             {
                 // A quest's rewards collected: the map points at the quests, the rewards' message, closed.
                 Assert.True(game.RunUntil(() => State(Collect) == "Intro", 5f));
@@ -78,6 +79,23 @@ namespace Game.Tests
                 BountiesUI.Instance.DispatchButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(Bounty) == "TheJoke" && Steps(game.Server).Contains(Bounty), 5f));
                 Talk(game);
+                Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
+            }
+
+            // Back from the bounty, the evolution: its rewards collected, the Apothecary tapped, the card evolved.
+            using (GameHost game = Boot(Intros.Take(5).ToArray(), s =>
+            {
+                s["dailyLogin"]["canCollectReward"] = false;
+                s["craftingMaterials"] = new JObject { ["material_ember"] = 4 };
+            }))
+            {
+                Assert.True(game.RunUntil(() => State(Evo1) == "Intro" && EvoOnboardingUI.Instance.onboardingPanel.activeInHierarchy, 5f));
+                Assert.Equal("You can evolve cards now! Here are a few to start with.", EvoOnboardingUI.Instance.text2.text);
+                EvoOnboardingUI.Instance.collectRewardsButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Evo1) == null && EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp", 5f));
+                Assert.Equal(2, Session.Instance.Player.Collection.Count(x => x.Id == "card_knight_cleave"));
+                EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Evo2) == "EvoSecondStep", 5f));
                 Console.WriteLine(string.Join("\n", game.Errors));
             }
         }
@@ -116,7 +134,7 @@ namespace Game.Tests
         // ---- what the game and the server hold ----
 
         /// <summary>A new player past every step before the intros, the prologue's last quest done and waiting, booted to the map.</summary>
-        static GameHost Boot()
+        static GameHost Boot(string[] steps, Action<JObject> change)
         {
             GameHost game = new GameHost(null, "fresh_player.json");
             try
@@ -124,14 +142,15 @@ namespace Game.Tests
                 Battles.Server(game, s =>
                 {
                     string file = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data", "new_player.json");
-                    s["onboardingSteps"] = new JArray(JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Except(Intros));
+                    s["onboardingSteps"] = new JArray(JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Except(Intros.Except(steps)));
                     s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
                     s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
-                    s["fameLevel"] = 1;
+                    s["fameLevel"] = 2;
                     // The board offers the wolves (the onboarding's bounty) for the day.
                     s["bounties"]["availableBounties"] = new JArray("bounty_wolves");
                     s["bounties"]["newBountiesAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 14400;
                     Battles.AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");
+                    change?.Invoke(s);
                 });
                 game.BootToMap();
             }
