@@ -96,13 +96,13 @@ namespace Start
                 T("Inactive", "CloseQuestScreen", "Intro"),
                 T("Intro", "Deactivate", "Finished"),
             },
-            // The first step's rewards dismissed (or the map): the Apothecary pointed at, opened,
-            // the card chosen and the conversation's OK.
+            // The first step's rewards dismissed (or the map): the Apothecary pointed at; the
+            // conversation's OK opens it on the card, and the next conversation's OK ends the step.
             [typeof(NewEvoOnboarding2)] = new[]
             {
                 T("Inactive", "EvoSecondStep", "EvoSecondStep"),
                 T("Inactive", "Map", "EvoSecondStep"),
-                T("EvoSecondStep", "OpenApothecary", "GoToApothecary"),
+                T("EvoSecondStep", "OK", "GoToApothecary"),
                 T("GoToApothecary", "OK", "Finished"),
             },
             // The second step's rewards dismissed (or the map): the conversation, the evolve button,

@@ -18,7 +18,7 @@ namespace Game.Tests
     public class OnboardingIntrosTests
     {
         const string Collect = "onboarding_collect_quest_rewards", Calendar = "onboarding_calendar_intro", Bounty = "onboarding_bounty_intro",
-            Evo1 = "onboarding_new_evo_1", Evo2 = "onboarding_new_evo_2", Evo3 = "onboarding_new_evo_3";
+            Legendary = "onboarding_legendary_intro", Evo1 = "onboarding_new_evo_1", Evo2 = "onboarding_new_evo_2", Evo3 = "onboarding_new_evo_3";
 
         static readonly string[] Intros =
         {
@@ -83,9 +83,11 @@ namespace Game.Tests
             }
 
             // Back from the bounty, the evolution: its rewards collected, the Apothecary tapped, the card evolved.
-            using (GameHost game = Boot(Intros.Take(5).ToArray(), s =>
+            using (GameHost game = Boot(Intros.Take(5).ToArray(), (server, s) =>
             {
                 s["dailyLogin"]["canCollectReward"] = false;
+                // A Cleave levelled to its top, and the embers its evolution takes.
+                Battles.AddCard(server, "card_knight_cleave", "c9", 9);
                 s["craftingMaterials"] = new JObject { ["material_ember"] = 4 };
             }))
             {
@@ -94,8 +96,34 @@ namespace Game.Tests
                 EvoOnboardingUI.Instance.collectRewardsButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Child(Evo1) == null && EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp", 5f));
                 Assert.Equal(2, Session.Instance.Player.Collection.Count(x => x.Id == "card_knight_cleave"));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(2, game.Server.PlayerState["cards"].Count(x => (string)x["configId"] == "card_knight_cleave"));
+                }
                 EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(Evo2) == "EvoSecondStep", 5f));
+                Assert.Equal("The Apothecary can make a card stronger for good. Tap the Apothecary.", Line(game));
+                MapLocation apothecary = WorldMap.Instance.mapLocations.Find(x => x.location == FrontEnd.MapLocation.Apothecary);
+                Assert.NotNull(apothecary.GetComponent<UIPulse>());
+                Talk(game);
+                Assert.True(game.RunUntil(() => State(Evo2) == "GoToApothecary" && EvolutionUI.Instance.SM.CurrentState == "Details", 5f), State(Evo2) + EvolutionUI.Instance.SM.CurrentState + string.Join(",", EvolutionUI.Instance.cardContainer.GetComponentsInChildren<CardButton>().Select(c => c.Card ? c.Card.Id : "-")) + string.Join(",", Session.Instance.Player.Collection.Select(c => c.Id + c.IsReadyToEvolve)));
+                Assert.Equal("Here is your new Cleave, with its twin to feed it.", Line(game));
+                Talk(game);
+                Assert.True(game.RunUntil(() => Child(Evo2) == null && EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp", 5f));
+                EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Evo3) == "EvoThirdStep", 5f));
+                Assert.Equal("Tap Evolve: the twin and a few embers go into the brew.", Line(game));
+                Talk(game);
+                Assert.True(game.RunUntil(() => State(Evo3) == "Evolve", 5f));
+                Assert.NotNull(EvolutionUI.Instance.evolveButton.GetComponent<UIPulse>());
+                EvolutionUI.Instance.evolveButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Evo3) == "CardEvolved" && Session.Instance.Player.Collection.Single(x => x.PersistenceId == "c9").EvolutionLevel == 1, 5f), State(Evo3) + EvolutionUI.Instance.SM.CurrentState + string.Join("\n", game.Errors));
+                Assert.Equal("Your Cleave has evolved! Evolve your cards as you find their twins.", Line(game));
+                Talk(game);
+                Assert.True(game.RunUntil(() => Child(Evo3) == null && EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp" && Steps(game.Server).Contains(Evo3), 5f));
+                EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
+                Assert.True(game.RunUntil(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive", 5f));
+                Assert.Equal("Inactive", State(Legendary));
                 Console.WriteLine(string.Join("\n", game.Errors));
             }
         }
@@ -134,7 +162,7 @@ namespace Game.Tests
         // ---- what the game and the server hold ----
 
         /// <summary>A new player past every step before the intros, the prologue's last quest done and waiting, booted to the map.</summary>
-        static GameHost Boot(string[] steps, Action<JObject> change)
+        static GameHost Boot(string[] steps, Action<GameServer.Server, JObject> change)
         {
             GameHost game = new GameHost(null, "fresh_player.json");
             try
@@ -150,7 +178,7 @@ namespace Game.Tests
                     s["bounties"]["availableBounties"] = new JArray("bounty_wolves");
                     s["bounties"]["newBountiesAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 14400;
                     Battles.AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");
-                    change?.Invoke(s);
+                    change?.Invoke(game.Server, s);
                 });
                 game.BootToMap();
             }
