@@ -18,7 +18,8 @@ namespace Game.Tests
     public class OnboardingIntrosTests
     {
         const string Collect = "onboarding_collect_quest_rewards", Calendar = "onboarding_calendar_intro", Bounty = "onboarding_bounty_intro",
-            Legendary = "onboarding_legendary_intro", Evo1 = "onboarding_new_evo_1", Evo2 = "onboarding_new_evo_2", Evo3 = "onboarding_new_evo_3";
+            Legendary = "onboarding_legendary_intro", Fragments1 = "onboarding_fragments_intro_1", Fragments2 = "onboarding_fragments_intro_2",
+            Fragments3 = "onboarding_fragments_intro_3", ShopRewards = "onboarding_shop_rewards", Arena = "onboarding_arena_modal", Evo1 = "onboarding_new_evo_1", Evo2 = "onboarding_new_evo_2", Evo3 = "onboarding_new_evo_3";
 
         static readonly string[] Intros =
         {
@@ -124,6 +125,53 @@ namespace Game.Tests
                 EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
                 Assert.True(game.RunUntil(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive", 5f));
                 Assert.Equal("Inactive", State(Legendary));
+                Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
+            }
+
+            // The next start: the legendaries, the fragments in the shop, the shop's rewards, the arena and the end.
+            using (GameHost game = Boot(Intros.Take(8).ToArray(), (server, s) => s["dailyLogin"]["canCollectReward"] = false))
+            {
+                Assert.True(game.RunUntil(() => State(Legendary) == "Intro", 5f));
+                Assert.Equal("Some cards are legendary: the rarest and mightiest of all.", Line(game));
+                Talk(game);
+                // No legendary yet: the step ends, and the fragments' and the first legendary's steps wait.
+                Assert.True(game.RunUntil(() => Child(Legendary) == null && Steps(game.Server).Contains(Legendary), 5f));
+                Assert.Equal("Inactive", State(Fragments1));
+                Assert.True(Child("onboarding_first_legendary_reward").gameObject.activeSelf);
+
+                // A pack bought with gems: its cards revealed, the fragments' message over them.
+                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.transform.childCount > 0, 5f));
+                game.RunUntil(() => false, 0.5f);
+                Pack().onClick.Invoke();
+                OpenPack(game);
+                Assert.True(game.RunUntil(() => State(Fragments1) == "Intro" && Steps(game.Server).Contains(Fragments1), 5f), State(Fragments1) + CardOpeningUI.Instance.SM.CurrentState + string.Join("\n", game.Errors));
+                Assert.Equal("Cards you can't use turn into fragments. Fragments buy packs too!", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke();
+
+                // The shop shows its fragment prices at the pulsing toggle, then gives fragments to try.
+                Assert.True(game.RunUntil(() => State(Fragments2) == "ShopOpen" && OnboardingManager.Instance.ActiveMessage != null, 5f), State(Fragments2) + string.Join("\n", game.Errors));
+                Assert.Equal("Inactive", CardOpeningUI.Instance.SM.CurrentState);
+                Assert.False(ShopUI.Instance.backButton.GetComponentInChildren<Button>(true).interactable);
+                Assert.NotNull(ShopUI.Instance.fragmentsPricesButton.GetComponent<UIPulse>());
+                ShopUI.Instance.fragmentsPricesButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => State(Fragments2) == "PriceSwitch", 5f));
+                Assert.Equal("Here are some fragments to try them out.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                int fragments = Session.Instance.Player.Fragments;
+                OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Fragments2) == null && Session.Instance.Player.Fragments == fragments + 20, 5f));
+                ShopUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
+
+                // The knight's pack bought with them; its bonus items shown; the shop closed.
+                Assert.True(game.RunUntil(() => State(Fragments3) == "SilverPackActive" && OnboardingManager.Instance.ActiveMessage != null, 5f), State(Fragments3) + string.Join("\n", game.Errors));
+                Pack().onClick.Invoke();
+                Assert.True(game.RunUntil(() => Session.Instance.Player.Fragments == fragments && CardOpeningUI.Instance != null, 5f));
+                OpenPack(game);
+                Assert.True(game.RunUntil(() => State(Fragments3) == "AllCardsRevealed" && State(ShopRewards) == "Active" && Steps(game.Server).Contains(Fragments3), 5f), State(Fragments3) + State(ShopRewards) + string.Join("\n", game.Errors));
+                Assert.Equal("Packs bring bonus items too: look below your cards.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                Message("Well spent! Keep your fragments for the packs you want.").OkButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Fragments3) == null && Child(ShopRewards) == null && ShopUI.Instance == null, 5f), State(ShopRewards) + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => Steps(game.Server).Contains(ShopRewards), 5f));
                 Console.WriteLine(string.Join("\n", game.Errors));
             }
         }
@@ -151,6 +199,32 @@ namespace Game.Tests
             Assert.True(game.RunUntil(() => (hero = FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentsInChildren<HeroCollectionItem>().FirstOrDefault(x => x.Archetype && x.Archetype.Id == id)) != null, 2f), "no hero " + id);
             ExecuteEvents.Execute<IPointerClickHandler>(hero.gameObject, new PointerEventData(EventSystem.current), (h, d) => h.OnPointerClick((PointerEventData)d));
             game.RunUntil(() => false, 0.1f);
+        }
+
+        /// <summary>The tutorial's message on screen with this text.</summary>
+        static OnboardingMessageUI Message(string text)
+        {
+            return UnityEngine.Object.FindObjectsOfType<OnboardingMessageUI>().Single(x => x.MessageBody.text == text);
+        }
+
+        /// <summary>The knight's pack in the shop.</summary>
+        static Button Pack()
+        {
+            return ShopUI.Instance.itemsList.GetComponentsInChildren<ShopPackButton>().First(x => x.Pack.Id == "pack_shop_knight").GetComponent<Button>();
+        }
+
+        /// <summary>Taps the bought pack open and each of its cards over.</summary>
+        static void OpenPack(GameHost game)
+        {
+            CardOpeningUI opening = null;
+            Assert.True(game.RunUntil(() => (opening = CardOpeningUI.Instance) != null && opening.SM.CurrentState == "OpenPack", 5f));
+            opening.PackScreen.GetComponent<Button>().onClick.Invoke();
+            game.RunUntil(() => false, 0.5f);
+            foreach (CardButton card in opening.CardLayout.GetComponentsInChildren<CardButton>())
+            {
+                opening.RevealHelper.OnPointerClick(new PointerEventData(EventSystem.current) { position = card.transform.position });
+                game.RunUntil(() => false, 0.5f);
+            }
         }
 
         static string Line(GameHost game)
