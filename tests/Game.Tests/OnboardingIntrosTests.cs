@@ -129,7 +129,13 @@ namespace Game.Tests
             }
 
             // The next start: the legendaries, the fragments in the shop, the shop's rewards, the arena and the end.
-            using (GameHost game = Boot(Intros.Take(8).ToArray(), (server, s) => s["dailyLogin"]["canCollectReward"] = false))
+            using (GameHost game = Boot(Intros.Take(8).ToArray(), (server, s) =>
+            {
+                s["dailyLogin"]["canCollectReward"] = false;
+                // The arena's tournament under way.
+                s["pit"]["currentEvent"] = "arena_event_1";
+                s["pit"]["secondsToCurrentEventEnd"] = 604800;
+            }))
             {
                 Assert.True(game.RunUntil(() => State(Legendary) == "Intro", 5f));
                 Assert.Equal("Some cards are legendary: the rarest and mightiest of all.", Line(game));
@@ -172,7 +178,19 @@ namespace Game.Tests
                 Message("Well spent! Keep your fragments for the packs you want.").OkButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Child(Fragments3) == null && Child(ShopRewards) == null && ShopUI.Instance == null, 5f), State(ShopRewards) + string.Join("\n", game.Errors));
                 Assert.True(game.RunUntil(() => Steps(game.Server).Contains(ShopRewards), 5f));
-                Console.WriteLine(string.Join("\n", game.Errors));
+
+                // The arena opened: its message's OK, and the tutorial is over.
+                Assert.Equal("Inactive", State(Arena));
+                MapTests.Tap(FrontEnd.MapLocation.KingsArena);
+                Assert.True(game.RunUntil(() => State(Arena) == "Active" && OnboardingManager.Instance.ActiveMessage != null, 10f), State(Arena) + " pit " + (PitUI.Instance != null ? PitUI.Instance.SM.CurrentState : "-") + " msg " + MapTests.ShownMessage()?.BoxData.message() + string.Join("\n", game.Errors));
+                Assert.Equal("The King's Arena! Beat other players' teams to climb the ranks and win prizes.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
+                OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Steps(game.Server).Contains(Arena) && Steps(game.Server).Contains("onboarding_tutorial_complete"), 5f));
+                // Only the first legendary's reward still waits, for a legendary card.
+                Assert.True(game.RunUntil(() => Child(Arena) == null && Child("onboarding_tutorial_complete") == null, 5f));
+                game.RunUntil(() => false, 0.1f);
+                Assert.Equal(new[] { "onboarding_first_legendary_reward" }, OnboardingManager.Instance.GetSteps<OnboardingStep>().Select(x => x.Id));
+                Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
             }
         }
 
