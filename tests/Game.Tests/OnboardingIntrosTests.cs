@@ -23,10 +23,8 @@ namespace Game.Tests
 
         static readonly string[] Intros =
         {
-            Collect, "onboarding_bree_to_knolls_wood", "onboarding_fame_intro", Calendar, Bounty,
-            "onboarding_new_evo_1", "onboarding_new_evo_2", "onboarding_new_evo_3", "onboarding_legendary_intro",
-            "onboarding_first_legendary_reward", "onboarding_fragments_intro_1", "onboarding_fragments_intro_2",
-            "onboarding_fragments_intro_3", "onboarding_shop_rewards", "onboarding_arena_modal", "onboarding_tutorial_complete",
+            Collect, "onboarding_bree_to_knolls_wood", "onboarding_fame_intro", Calendar, Bounty, Evo1, Evo2, Evo3, Legendary,
+            "onboarding_first_legendary_reward", Fragments1, Fragments2, Fragments3, ShopRewards, Arena, "onboarding_tutorial_complete",
         };
 
         [Fact]
@@ -53,6 +51,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => DailyLoginUI.Instance.SM.CurrentState == "Active", 5f));
                 DailyLoginUI.Instance.Deactivate();
                 Assert.True(game.RunUntil(() => State(Calendar) == "Active" && DailyLoginUI.Instance.SM.CurrentState == "Onboarding", 5f));
+                Assert.True(game.RunUntil(() => Steps(game.Server).Contains("onboarding_bree_to_knolls_wood"), 5f));
                 Assert.True(DailyLoginUI.Instance.onboardingWindow.activeInHierarchy);
                 DailyLoginUI.Instance.onboardingClaimNowButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Child(Calendar) == null && Steps(game.Server).Contains(Calendar), 5f));
@@ -80,10 +79,10 @@ namespace Game.Tests
                 BountiesUI.Instance.DispatchButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(Bounty) == "TheJoke" && Steps(game.Server).Contains(Bounty), 5f));
                 Talk(game);
-                Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
+                Assert.Empty(game.Errors);
             }
 
-            // Back from the bounty, the evolution: its rewards collected, the Apothecary tapped, the card evolved.
+            // The next start, back from the bounty: the evolution's rewards collected, the Apothecary opened on the card, the card evolved.
             using (GameHost game = Boot(Intros.Take(5).ToArray(), (server, s) =>
             {
                 s["dailyLogin"]["canCollectReward"] = false;
@@ -103,11 +102,11 @@ namespace Game.Tests
                 }
                 EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(Evo2) == "EvoSecondStep", 5f));
-                Assert.Equal("The Apothecary can make a card stronger for good. Tap the Apothecary.", Line(game));
+                Assert.Equal("The Apothecary can make a card stronger for good. Let us pay her a visit.", Line(game));
                 MapLocation apothecary = WorldMap.Instance.mapLocations.Find(x => x.location == FrontEnd.MapLocation.Apothecary);
                 Assert.NotNull(apothecary.GetComponent<UIPulse>());
                 Talk(game);
-                Assert.True(game.RunUntil(() => State(Evo2) == "GoToApothecary" && EvolutionUI.Instance.SM.CurrentState == "Details", 5f), State(Evo2) + EvolutionUI.Instance.SM.CurrentState + string.Join(",", EvolutionUI.Instance.cardContainer.GetComponentsInChildren<CardButton>().Select(c => c.Card ? c.Card.Id : "-")) + string.Join(",", Session.Instance.Player.Collection.Select(c => c.Id + c.IsReadyToEvolve)));
+                Assert.True(game.RunUntil(() => State(Evo2) == "GoToApothecary" && EvolutionUI.Instance.SM.CurrentState == "Details", 5f));
                 Assert.Equal("Here is your new Cleave, with its twin to feed it.", Line(game));
                 Talk(game);
                 Assert.True(game.RunUntil(() => Child(Evo2) == null && EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp", 5f));
@@ -118,14 +117,14 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => State(Evo3) == "Evolve", 5f));
                 Assert.NotNull(EvolutionUI.Instance.evolveButton.GetComponent<UIPulse>());
                 EvolutionUI.Instance.evolveButton.onClick.Invoke();
-                Assert.True(game.RunUntil(() => State(Evo3) == "CardEvolved" && Session.Instance.Player.Collection.Single(x => x.PersistenceId == "c9").EvolutionLevel == 1, 5f), State(Evo3) + EvolutionUI.Instance.SM.CurrentState + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => State(Evo3) == "CardEvolved" && Session.Instance.Player.Collection.Single(x => x.PersistenceId == "c9").EvolutionLevel == 1, 5f));
                 Assert.Equal("Your Cleave has evolved! Evolve your cards as you find their twins.", Line(game));
                 Talk(game);
                 Assert.True(game.RunUntil(() => Child(Evo3) == null && EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp" && Steps(game.Server).Contains(Evo3), 5f));
                 EvoOnboardingUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
                 Assert.True(game.RunUntil(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive", 5f));
                 Assert.Equal("Inactive", State(Legendary));
-                Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
+                Assert.Empty(game.Errors);
             }
 
             // The next start: the legendaries, the fragments in the shop, the shop's rewards, the arena and the end.
@@ -151,12 +150,12 @@ namespace Game.Tests
                 game.RunUntil(() => false, 0.5f);
                 Pack().onClick.Invoke();
                 OpenPack(game);
-                Assert.True(game.RunUntil(() => State(Fragments1) == "Intro" && Steps(game.Server).Contains(Fragments1), 5f), State(Fragments1) + CardOpeningUI.Instance.SM.CurrentState + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => State(Fragments1) == "Intro" && Steps(game.Server).Contains(Fragments1), 5f));
                 Assert.Equal("Cards you can't use turn into fragments. Fragments buy packs too!", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
                 OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke();
 
                 // The shop shows its fragment prices at the pulsing toggle, then gives fragments to try.
-                Assert.True(game.RunUntil(() => State(Fragments2) == "ShopOpen" && OnboardingManager.Instance.ActiveMessage != null, 5f), State(Fragments2) + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => State(Fragments2) == "ShopOpen" && OnboardingManager.Instance.ActiveMessage != null, 5f));
                 Assert.Equal("Inactive", CardOpeningUI.Instance.SM.CurrentState);
                 Assert.False(ShopUI.Instance.backButton.GetComponentInChildren<Button>(true).interactable);
                 Assert.NotNull(ShopUI.Instance.fragmentsPricesButton.GetComponent<UIPulse>());
@@ -169,20 +168,20 @@ namespace Game.Tests
                 ShopUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
 
                 // The knight's pack bought with them; its bonus items shown; the shop closed.
-                Assert.True(game.RunUntil(() => State(Fragments3) == "SilverPackActive" && OnboardingManager.Instance.ActiveMessage != null, 5f), State(Fragments3) + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => State(Fragments3) == "SilverPackActive" && OnboardingManager.Instance.ActiveMessage != null, 5f));
                 Pack().onClick.Invoke();
                 Assert.True(game.RunUntil(() => Session.Instance.Player.Fragments == fragments && CardOpeningUI.Instance != null, 5f));
                 OpenPack(game);
-                Assert.True(game.RunUntil(() => State(Fragments3) == "AllCardsRevealed" && State(ShopRewards) == "Active" && Steps(game.Server).Contains(Fragments3), 5f), State(Fragments3) + State(ShopRewards) + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => State(Fragments3) == "AllCardsRevealed" && State(ShopRewards) == "Active" && Steps(game.Server).Contains(Fragments3), 5f));
                 Assert.Equal("Packs bring bonus items too: look below your cards.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
                 Message("Well spent! Keep your fragments for the packs you want.").OkButton.onClick.Invoke();
-                Assert.True(game.RunUntil(() => Child(Fragments3) == null && Child(ShopRewards) == null && ShopUI.Instance == null, 5f), State(ShopRewards) + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => Child(Fragments3) == null && Child(ShopRewards) == null && ShopUI.Instance == null, 5f));
                 Assert.True(game.RunUntil(() => Steps(game.Server).Contains(ShopRewards), 5f));
 
                 // The arena opened: its message's OK, and the tutorial is over.
                 Assert.Equal("Inactive", State(Arena));
                 MapTests.Tap(FrontEnd.MapLocation.KingsArena);
-                Assert.True(game.RunUntil(() => State(Arena) == "Active" && OnboardingManager.Instance.ActiveMessage != null, 10f), State(Arena) + " pit " + (PitUI.Instance != null ? PitUI.Instance.SM.CurrentState : "-") + " msg " + MapTests.ShownMessage()?.BoxData.message() + string.Join("\n", game.Errors));
+                Assert.True(game.RunUntil(() => State(Arena) == "Active" && OnboardingManager.Instance.ActiveMessage != null, 10f));
                 Assert.Equal("The King's Arena! Beat other players' teams to climb the ranks and win prizes.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
                 OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Steps(game.Server).Contains(Arena) && Steps(game.Server).Contains("onboarding_tutorial_complete"), 5f));
@@ -190,7 +189,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Child(Arena) == null && Child("onboarding_tutorial_complete") == null, 5f));
                 game.RunUntil(() => false, 0.1f);
                 Assert.Equal(new[] { "onboarding_first_legendary_reward" }, OnboardingManager.Instance.GetSteps<OnboardingStep>().Select(x => x.Id));
-                Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
+                Assert.Empty(game.Errors);
             }
         }
 
