@@ -141,6 +141,7 @@ namespace Start
 
             GuildScreens.Build(parent);
             ShopScreens.MapScreens(frontEnd, parent);
+            OnboardingScreens.MapScreens(parent);
         }
     }
 }
