@@ -190,6 +190,9 @@ namespace Start
                 button.gameObject.AddComponent<UIDesaturate>();
             }
             popUp.topWinnersPrefab = Prefab("TopWinner", typeof(GuildWarTopGuild));
+            guildWars.rewardWheelUIPrefab = RewardWheelPrefab();
+            guildWars.rewardsUIPrefab = Prefab("GuildWarRewardsUI", typeof(GuildWarRewardsUI));
+            guildWars.rewardsUIPrefab.GetComponent<GuildWarRewardsUI>().rewardPrefab = Prefab("GuildWarReward", typeof(GuildWarRewardUI));
             guildWars.eventPopUpPrefab.GetComponent<StateMachine>().transitions = new System.Collections.Generic.List<StateMachine.Transition>
             {
                 T("Inactive", "ShowMainScreen", "MainScreen"), T("Inactive", "ShowEndOfEvent", "EndOfEvent"),
@@ -198,6 +201,54 @@ namespace Start
                 T("InfoPopUp", "Back", "MainScreen"), T("DeclaredPopUp", "Back", "MainScreen"), T("WarningPopUp", "Back", "MainScreen"),
                 T("*", "Back", "Inactive"), T("*", "Inactivate", "Inactive"),
             };
+        }
+
+        /// <summary>
+        /// The reward wheel of an ended war event (GuildWarController.rewardWheelUIPrefab): the
+        /// wheel with a slice for each prize, its spin button, the prizes described, the received
+        /// prize's popup, and the buttons to the event's leaderboard and the guild's standing.
+        /// </summary>
+        static GameObject RewardWheelPrefab()
+        {
+            GameObject prefab = Prefab("GuildWarRewardWheel", typeof(StateMachine), typeof(GuildWarRewardWheelUI));
+            StateMachine machine = prefab.GetComponent<StateMachine>();
+            machine.initialState = "Wheel";
+            machine.transitions = new System.Collections.Generic.List<StateMachine.Transition> { T("Wheel", "ShowRewardPopUp", "RewardPopUp"), T("RewardPopUp", "Back", "Wheel") };
+            GuildWarRewardWheelUI wheel = prefab.GetComponent<GuildWarRewardWheelUI>();
+            wheel.ui.AddComponent<Button>();
+            wheel.spinButton.gameObject.AddComponent<UIDesaturate>();
+            wheel.wheel.gameObject.SetActive(true);
+            for (int i = 0; i < 6; i++)
+            {
+                wheel.wheel.slices.Add(Child(wheel.wheel.gameObject, "Slice" + i));
+            }
+            Scenes.PrefabValues(wheel.wheel);
+            wheel.rewardDescriptionPrefab = Prefab("RewardDescription", typeof(GuildWarRewardDescription));
+            wheel.rewardPopUp.ownRewardCollection.gameObject.SetActive(true);
+            wheel.rewardPopUp.rewardCollection.gameObject.SetActive(true);
+            wheel.guildStandingPrefab = GuildStandingPrefab();
+            wheel.leaderboardPrefab = Prefab("GuildWarLeaderboard", typeof(GuildWarLeaderboard));
+            GuildWarLeaderboard leaderboard = wheel.leaderboardPrefab.GetComponent<GuildWarLeaderboard>();
+            leaderboard.leaderboardEntryPrefab = Prefab("LeaderboardEntry", typeof(Button), typeof(GuildWarLeaderboardEntryUI));
+            GuildWarLeaderboardEntryUI entry = leaderboard.leaderboardEntryPrefab.GetComponent<GuildWarLeaderboardEntryUI>();
+            entry.guildStandingPrefab = wheel.guildStandingPrefab;
+            UnityEventTools.AddPersistentListener(entry.GetComponent<Button>().onClick, entry.OnTapMember);
+            leaderboard.leaderboardUpButtonPrefab = ButtonPrefab("LeaderboardUp");
+            leaderboard.leaderboardDownButtonPrefab = ButtonPrefab("LeaderboardDown");
+            UnityEventTools.AddPersistentListener(leaderboard.tierUpButton.onClick, leaderboard.NextLeaderboardTier);
+            UnityEventTools.AddPersistentListener(leaderboard.tierDownButton.onClick, leaderboard.PreviousLeaderboardTier);
+            UnityEventTools.AddPersistentListener(leaderboard.topGuildsButton.onClick, leaderboard.ZoomToTop);
+            UnityEventTools.AddPersistentListener(leaderboard.myGuildButton.onClick, leaderboard.ZoomToMyGuild);
+            leaderboard.topPrize.gameObject.SetActive(true);
+            return prefab;
+        }
+
+        /// <summary>A guild's standing in the war: its tier and its members' scores and spins.</summary>
+        static GameObject GuildStandingPrefab()
+        {
+            GameObject prefab = Prefab("GuildWarGuildStanding", typeof(GuildWarGuildStanding));
+            prefab.GetComponent<GuildWarGuildStanding>().playersListEntryPrefab = Prefab("GuildWarMember", typeof(GuildWarMemberButton));
+            return prefab;
         }
 
         /// <summary>A button of the scene under the parent, wired to its handler.</summary>

@@ -40,6 +40,10 @@ namespace GameServer
             Pull("/v1/guildwars/get", GuildWars);
             Pull("/v1/guildwars/geteventdata", GuildWars);
             Query("/v1/guildwars/getrange", WarLeaderboard);
+            Query("/v1/guildwars/getwinners", (q, s) => EventWinners(s));
+            Query("/v1/guildwars/getmyguildmembersrange", (q, s) => OwnWarRanks(LeaderboardWar, s));
+            Query("/v1/guildwars/getguildmembersrange", (q, s) => new JObject { ["ranks"] = WarRanks(LeaderboardWar, q["guildId"], s) });
+            Commands["guild_war_event_spin_wheel"] = SpinWheel;
             Commands["guild_war_event_sign_up"] = WarSignUp;
             Commands["guild_war_battle_end"] = WarBattleEnd;
             Commands["guid_war_battle_quit"] = WarBattleQuit;
@@ -556,7 +560,7 @@ namespace GameServer
             reply["battleKeysPurchasedCurrentWar"] = (int?)state["battleKeysPurchasedCurrentWar"] ?? 0;
             JObject war = RunningWar;
             if (war == null)
-                return reply;
+                return EndedWar(reply, state);
             reply["activeGuildWarEvent"] = war["event"];
             reply["secondsToEventEnd"] = war["secondsToEventEnd"];
             reply["secondsToEndOfWar"] = war["secondsToEndOfWar"];
@@ -692,10 +696,30 @@ namespace GameServer
             return new JObject { ["success"] = true, ["request_timestamp"] = request["timeStamp"] };
         }
 
-        /// <summary>v1/guildwars/getrange?start=&amp;count=: the event's guild leaderboard (the data's, with the player's guild by its score) and the guild's rank.</summary>
-        private JToken WarLeaderboard(System.Collections.Specialized.NameValueCollection q, JObject state)
+        /// <summary>The war event that ended, once its winners are announced (Guilds["previousWar"]), else null.</summary>
+        private JObject AnnouncedWar
         {
-            JObject war = RunningWar ?? (Guilds["war"] as JObject) ?? new JObject();
+            get { return Guilds["previousWar"] is JObject war && ((bool?)war["winnersAnnounced"] ?? false) ? war : null; }
+        }
+
+        /// <summary>The war whose leaderboard and ranks are asked for: the running one, else the one that ended.</summary>
+        private JObject LeaderboardWar
+        {
+            get { return RunningWar ?? AnnouncedWar ?? (Guilds["war"] as JObject) ?? new JObject(); }
+        }
+
+        /// <summary>The guild the player fought for in the war: the one whose scores hold the player, else the player's guild.</summary>
+        private string WarGuildId(JObject war, JObject state)
+        {
+            return Dictionary(war, "scores").Properties().FirstOrDefault(p => p.Value[PlayerId] != null)?.Name ?? (string)PlayerWorldGuild(state)?["id"];
+        }
+
+        /// <summary>
+        /// The war's guild leaderboard, best first, each with its zero-based rank: the data's, with
+        /// the player's guild by its members' scores when it signed up for the running war.
+        /// </summary>
+        private System.Collections.Generic.List<JObject> Standings(JObject war, JObject state)
+        {
             JObject own = PlayerWorldGuild(state);
             System.Collections.Generic.List<JObject> entries = List(war, "leaderboard").OfType<JObject>().Select(e => (JObject)e.DeepClone()).ToList();
             if (own != null && List(war, "signedUp").Any(x => (string)x == (string)own["id"]))
@@ -713,11 +737,164 @@ namespace GameServer
             entries = entries.OrderByDescending(e => (long)e["score"]).ToList();
             for (int i = 0; i < entries.Count; i++)
                 entries[i]["rank"] = i;
-            int rank = own == null ? -1 : entries.FindIndex(e => (string)e["id"] == (string)own["id"]);
-            JObject reply = new JObject { ["leaderboardEntries"] = new JArray(entries) };
+            return entries;
+        }
+
+        /// <summary>
+        /// v1/guildwars/getrange?start=&amp;count=[&amp;rootGuild=]: count entries of the war's guild
+        /// leaderboard from the rank start, or around the player's guild (start -1 or -2), and the
+        /// guild's rank.
+        /// </summary>
+        private JToken WarLeaderboard(System.Collections.Specialized.NameValueCollection q, JObject state)
+        {
+            JObject war = LeaderboardWar;
+            System.Collections.Generic.List<JObject> entries = Standings(war, state);
+            string own = WarGuildId(war, state);
+            int rank = own == null ? -1 : entries.FindIndex(e => (string)e["id"] == own);
+            int count = int.TryParse(q["count"], out int c) && c > 0 ? c : entries.Count;
+            int start = int.TryParse(q["start"], out int st) ? st : 0;
+            if (start < 0)
+                start = Math.Max(0, Math.Min(rank - count / 2, entries.Count - count));
+            JObject reply = new JObject { ["leaderboardEntries"] = new JArray(entries.Skip(start).Take(count)) };
             if (rank >= 0)
                 reply["rank"] = rank;
             return reply;
+        }
+
+        /// <summary>
+        /// The ranking of a guild's members in the war (GuildWarController.GuildRankingEntry): its
+        /// members and whoever scored for it, by their scores (none: all zero), best first.
+        /// </summary>
+        private JArray WarRanks(JObject war, string guild_id, JObject state)
+        {
+            JObject scores = guild_id == null ? new JObject() : Dictionary(war, "scores")[guild_id] as JObject ?? new JObject();
+            JObject guild = WorldGuild(guild_id) ?? new JObject();
+            System.Collections.Generic.List<JObject> ranks = List(guild, "members").OfType<JObject>().Select(m => (string)m["playerId"])
+                .Union(scores.Properties().Select(p => p.Name))
+                .Select(id =>
+                {
+                    JObject member = Member(guild, id);
+                    JObject player = WorldPlayer(id);
+                    JObject score = scores[id] as JObject ?? new JObject();
+                    return new JObject
+                    {
+                        ["id"] = id,
+                        ["name"] = member?["name"] ?? player?["name"] ?? (id == PlayerId ? state["name"] : null),
+                        ["fameLevel"] = member?["fameLevel"] ?? player?["fameLevel"] ?? 0,
+                        ["position"] = member?["position"] ?? "Member",
+                        ["score"] = (int?)score["score"] ?? 0, ["wins"] = (int?)score["wins"] ?? 0, ["losses"] = (int?)score["losses"] ?? 0,
+                        ["defensiveWins"] = (int?)score["defensiveWins"] ?? 0, ["strikes"] = (int?)score["strikes"] ?? 0,
+                        ["totalSpins"] = (int?)score["totalSpins"] ?? 0, ["remainingSpins"] = (int?)score["numSpinsRemaining"] ?? 0,
+                    };
+                })
+                .OrderByDescending(r => (int)r["score"]).ToList();
+            for (int i = 0; i < ranks.Count; i++)
+                ranks[i]["rank"] = i;
+            return new JArray(ranks);
+        }
+
+        /// <summary>v1/guildwars/getmyguildmembersrange: the ranking in the war of the guild the player fought for, and the player's place in it.</summary>
+        private JObject OwnWarRanks(JObject war, JObject state)
+        {
+            JArray ranks = WarRanks(war, WarGuildId(war, state), state);
+            JObject reply = new JObject { ["ranks"] = ranks };
+            int index = ranks.ToList().FindIndex(r => (string)r["id"] == PlayerId);
+            if (index >= 0)
+                reply["rankWithinGuild"] = index;
+            return reply;
+        }
+
+        /// <summary>
+        /// v1/guildwars/get and geteventdata once a war event has ended and its winners are
+        /// announced: the event ("previousGuildWarEvent"), the guilds that took part, and the
+        /// rank, score and guild of the player's guild with the player's own score (its spins).
+        /// </summary>
+        private JObject EndedWar(JObject reply, JObject state)
+        {
+            JObject war = AnnouncedWar;
+            if (war == null)
+                return reply;
+            reply["previousGuildWarEvent"] = war["event"];
+            System.Collections.Generic.List<JObject> entries = Standings(war, state);
+            reply["numSignedUpGuilds"] = entries.Count;
+            string guild = WarGuildId(war, state);
+            JObject entry = entries.FirstOrDefault(e => (string)e["id"] == guild);
+            if (entry != null)
+            {
+                reply["rank"] = entry["rank"];
+                reply["eventScore"] = entry["score"];
+            }
+            if (guild != null && Dictionary(war, "scores")[guild]?[PlayerId] is JObject score)
+            {
+                reply["playerScore"] = score.DeepClone();
+                reply["guildForWarEvent"] = guild;
+            }
+            return reply;
+        }
+
+        /// <summary>
+        /// v1/guildwars/getwinners: the event's top guilds ("eventWinners"), the rank of the
+        /// player's guild, the ranking of its members ("ranks") and the player's place in it.
+        /// </summary>
+        private JObject EventWinners(JObject state)
+        {
+            JObject war = AnnouncedWar ?? new JObject();
+            System.Collections.Generic.List<JObject> entries = Standings(war, state);
+            JObject reply = OwnWarRanks(war, state);
+            reply["eventWinners"] = new JArray(entries.Take(3));
+            string guild = WarGuildId(war, state);
+            int rank = entries.FindIndex(e => (string)e["id"] == guild);
+            if (rank >= 0)
+                reply["rank"] = rank;
+            return reply;
+        }
+
+        private static readonly Random WheelRandom = new Random();
+
+        /// <summary>
+        /// guild_war_event_spin_wheel: one of the player's spins of the ended event is used; the
+        /// prize is drawn from the reward containers of the tier the guild's rank falls in (the
+        /// event's config, data/configs/GuildWarEvent) and credited to the player. Answers the
+        /// container and the cards it added; without a spin left, success false.
+        /// </summary>
+        private JObject SpinWheel(JObject args, JObject state)
+        {
+            JObject war = AnnouncedWar;
+            string guild = war == null ? null : WarGuildId(war, state);
+            JObject score = guild == null ? null : Dictionary(war, "scores")[guild]?[PlayerId] as JObject;
+            if (score == null || ((int?)score["numSpinsRemaining"] ?? 0) <= 0)
+                return new JObject { ["success"] = false };
+            JObject config = ReadJson("configs/GuildWarEvent/" + (string)war["event"] + ".json") as JObject ?? new JObject();
+            System.Collections.Generic.List<JObject> entries = Standings(war, state);
+            int rank = entries.FindIndex(e => (string)e["id"] == guild) + 1;
+            JArray parts = config["_with"] as JArray ?? new JArray();
+            System.Collections.Generic.List<JObject> tiers = (config["_values"]?["rewardTiers"] as JArray ?? new JArray())
+                .Select(child => parts.OfType<JObject>().FirstOrDefault(p => (string)p["type"] == "GuildWarEventRewardsTier" && (string)p["child"] == (string)child))
+                .Where(t => t != null).ToList();
+            // The first tier whose ranks hold the guild's (a percentage tier: the share of the guilds), else the last.
+            JObject tier = tiers.FirstOrDefault(t => (bool?)t["config"]["isPercentage"] == true
+                ? rank <= Math.Round((double)t["config"]["maxPercentage"] * entries.Count / 100.0, MidpointRounding.AwayFromZero)
+                : (int)t["config"]["minRank"] <= rank && rank <= (int)t["config"]["maxRank"]) ?? tiers.LastOrDefault();
+            JArray rewards = tier?["values"]?["rewards"] as JArray ?? new JArray();
+            if (rewards.Count == 0)
+                return new JObject { ["success"] = false };
+            string id = (string)rewards[WheelRandom.Next(rewards.Count)];
+            JObject container = parts.OfType<JObject>().FirstOrDefault(p => (string)p["id"] == id)?["config"] as JObject
+                ?? ReadJson(Path.Combine("configs", "RewardContainer", id + ".json")) as JObject ?? new JObject();
+            int quantity = (int?)container["quantity"] ?? 1;
+            JArray added = new JArray();
+            switch ((string)container["type"])
+            {
+                case "Reward": Credit(state, (string)container["basicReward"], quantity); break;
+                case "Card":
+                    for (int i = 0; i < quantity; i++)
+                        added.Add(NewCard(state, (string)container["card"]).DeepClone());
+                    break;
+                case "FeederCard": Count(state, "feederCards", (string)container["feederCard"], quantity); break;
+            }
+            score["numSpinsRemaining"] = (int)score["numSpinsRemaining"] - 1;
+            List(score, "prizes").Add(id);
+            return new JObject { ["success"] = true, ["reward_container_id"] = id, ["added_cards"] = added };
         }
     }
 }

@@ -605,10 +605,11 @@ namespace UnityEngine
         }
     }
 
+    [Serializable]
     public struct Keyframe
     {
-        float m_Time;
-        float m_Value;
+        [SerializeField] float m_Time;
+        [SerializeField] float m_Value;
 
         public float time { get { return m_Time; } set { m_Time = value; } }
         public float value { get { return m_Value; } set { m_Value = value; } }

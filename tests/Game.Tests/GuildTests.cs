@@ -631,6 +631,62 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void TheEndedWarsWinnersShowTheGuildsTierItsWheelIsSpunAndTheLeaderboardShowsItsRank()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                s.Guilds["previousWar"]["winnersAnnounced"] = true;
+                // Today's login reward is collected: no calendar stands over the winners.
+                s.PlayerState["dailyLogin"]["canCollectReward"] = false;
+            }))
+            {
+                // The popup tells of the winners and the guild's tier (Oak Wardens came second).
+                GuildWarEventPopUp popUp = EventPopUp(game);
+                Assert.True(game.RunUntil(() => popUp.winnersAnnouncedPopUp.activeInHierarchy, 5f));
+                Assert.Equal("The winners of The Frost March!\nYour guild finished #2, in the Contenders tier.", popUp.winnersCongratsText.text);
+                Assert.Equal(new[] { "#1 Iron Hounds", "#2 Oak Wardens", "#3 High Peak" }, popUp.topWinnersEntries.GetComponentsInChildren<GuildWarTopGuild>().Select(x => x.guildRank.text + " " + x.guildName.text));
+
+                // The tier's wheel: its prizes, the player's spin left and rank in the guild.
+                Tap(game, popUp.winnersRewardsButton);
+                GuildWarRewardWheelUI wheel = UnityEngine.Object.FindObjectOfType<GuildWarRewardWheelUI>();
+                Assert.Equal("Contenders", wheel.title.text);
+                Assert.Equal(new[] { "50 gems", "500 gold", "200 gold" }, wheel.rewardDescriptions.GetComponentsInChildren<GuildWarRewardDescription>().Select(x => x.descriptionText.text));
+                Assert.Equal(new[] { "Spins left: 1 of 2", "Your rank in the guild: 3 of 3" }, new[] { wheel.numSpinsText.text, wheel.rankText.text });
+                int gems = Session.Instance.Player.Gems, gold = Session.Instance.Player.Gold;
+
+                // The spin lands on the server's prize, shown received; it reaches the player and the server.
+                Tap(game, wheel.spinButton, 0f);
+                Assert.True(game.RunUntil(() => wheel.SM.CurrentState == "RewardPopUp", 10f));
+                Assert.True(wheel.rewardPopUp.gameObject.activeInHierarchy);
+                lock (game.Server.SyncRoot)
+                {
+                    JToken score = game.Server.Guilds["previousWar"]["scores"]["guild_oak"]["player-1"];
+                    Assert.Equal(0, (int)score["numSpinsRemaining"]);
+                    int[] won = (string)score["prizes"].Single() == "gw_frost_gems_50" ? new[] { 50, 0 } : new[] { 0, (string)score["prizes"][0] == "gw_frost_gold_500" ? 500 : 200 };
+                    Assert.Equal(new[] { gems + won[0], gold + won[1] }, new[] { (int)game.Server.PlayerState["gems"], (int)game.Server.PlayerState["gold"] });
+                    Assert.Equal(new[] { gems + won[0], gold + won[1] }, new[] { Session.Instance.Player.Gems, Session.Instance.Player.Gold });
+                }
+
+                // No spin left: a tap sends none.
+                Tap(game, wheel.rewardPopUp.tapToContinue);
+                Assert.Equal("Spins left: 0 of 2", wheel.numSpinsText.text);
+                Tap(game, wheel.spinButton);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Single(game.Server.ReceivedPackets, p => p["commands"].Any(c => (string)c["cmd"] == "guild_war_event_spin_wheel"));
+                }
+
+                // The leaderboard opens at the guild's rank, with its tier's top prize.
+                Tap(game, wheel.leaderboardButton);
+                GuildWarLeaderboard board = UnityEngine.Object.FindObjectOfType<GuildWarLeaderboard>();
+                Assert.Equal(new[] { "#1 Iron Hounds 320", "#2 Oak Wardens 210", "#3 High Peak 150", "#4 Frost Lions 90" }, board.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>().Select(x => x.guildRank.text + " " + x.guildName.text + " " + x.scoreText.text));
+                Assert.Equal("Contenders", board.topPrize.tierName.text);
+                Assert.Empty(game.Errors);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>The game booted to the map, the server's data prepared first.</summary>
