@@ -2,7 +2,8 @@
 // them: the guild window (GuildUI: the guilds to join, the invitations, the search, the creation, the
 // language and crest pickers) with the guild's page (GuildInfoUI: the hub with its members, the
 // chat with its booster and join requests, the management, the invitations), the duel window it
-// instantiates, and the guild war screen with the war event's popup. Each screen has the states and
+// instantiates, the guild war screen with the war event's popup, and the ended event's reward wheel
+// with the war's leaderboard, a guild's standing and the reward tiers. Each screen has the states and
 // transitions its own code implies; the buttons the scene wires to a handler nothing in src calls
 // are wired here (AddListener on the scene's objects, persistent listeners on prefabs).
 using TMPro;
@@ -177,8 +178,8 @@ namespace Start
         }
 
         /// <summary>
-        /// The guild war controller's event popup, a prefab it instantiates on the front end's
-        /// canvas. (The duel window shows the guildmate chosen on the arena's opponent card,
+        /// The guild war controller's event popup, reward wheel and reward tiers, prefabs it
+        /// instantiates on the front end's canvas. (The duel window shows the guildmate chosen on the arena's opponent card,
         /// Pit.opponentPrefab, start/ArenaScreens.cs.)
         /// </summary>
         public static void Startup(GuildWarController guildWars)

@@ -1,7 +1,9 @@
 // Stand-in for the game's server: guilds and their chat (GuildController, ChatWebGL), and the guild
 // war (GuildWarController). The guilds, the other players (each with the data v1/player/getplayerinfo
-// hands out) and the war event with its enemy guild and leaderboard live in data/server/guilds.json,
-// read into Guilds when the server is made; the player's own side sits in
+// hands out), the war event with its enemy guild and leaderboard, and the ended event with its final
+// standings and scores (whose prizes the reward wheel draws from the event's reward tiers in
+// data/configs/GuildWarEvent) live in data/server/guilds.json, read into Guilds when the server is
+// made; the player's own side sits in
 // the player's state under "guild" ({"guildId", "invitations", "joinRequests", "kicked", timers}).
 // A command changes the guilds as it says; the other members are not played: they never chat,
 // request or donate of themselves. Where the server decides (which guilds to offer, whom a search

@@ -678,6 +678,13 @@ namespace Game.Tests
                     Assert.Single(game.Server.ReceivedPackets, p => p["commands"].Any(c => (string)c["cmd"] == "guild_war_event_spin_wheel"));
                 }
 
+                // The guild's standing: its final tier, its members by their scores.
+                Tap(game, wheel.guildRanksButton);
+                GuildWarGuildStanding standing = UnityEngine.Object.FindObjectOfType<GuildWarGuildStanding>();
+                Assert.Equal("Final reward tier: Contenders", standing.guildCurrentRewardText.text);
+                Assert.Equal(new[] { "Ada 90", "Bram 70", "Lead 50" }, standing.playersList.GetComponentsInChildren<GuildWarMemberButton>().Select(x => x.GuildMember.name + " " + x.scoreText.text));
+                Tap(game, standing.closeButton);
+
                 // The leaderboard opens at the guild's rank, with its tier's top prize.
                 Tap(game, wheel.leaderboardButton);
                 GuildWarLeaderboard board = UnityEngine.Object.FindObjectOfType<GuildWarLeaderboard>();
