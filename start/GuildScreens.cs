@@ -179,8 +179,8 @@ namespace Start
 
         /// <summary>
         /// The guild war controller's event popup, reward wheel and reward tiers, prefabs it
-        /// instantiates on the front end's canvas. (The duel window shows the guildmate chosen on the arena's opponent card,
-        /// Pit.opponentPrefab, start/ArenaScreens.cs.)
+        /// instantiates on the front end's canvas. (The duel window shows the guildmate chosen on
+        /// the arena's opponent card, Pit.opponentPrefab, start/ArenaScreens.cs.)
         /// </summary>
         public static void Startup(GuildWarController guildWars)
         {
@@ -206,7 +206,7 @@ namespace Start
 
         /// <summary>
         /// The reward wheel of an ended war event (GuildWarController.rewardWheelUIPrefab): the
-        /// wheel with a slice for each prize, its spin button, the prizes described, the received
+        /// wheel of six slices (a tier's prizes take the first), its spin button, the prizes described, the received
         /// prize's popup, and the buttons to the event's leaderboard and the guild's standing.
         /// </summary>
         static GameObject RewardWheelPrefab()

@@ -41,6 +41,9 @@ namespace Game.Tests
 
                 // Ember Court takes players on request: its page asks to join.
                 Tap(game, Listed("Ember Court").joinButton);
+                // The page's pulls are answered first: one answered after the request would bring
+                // back the guild's join requests without it (the game records it locally at once).
+                Settle(game);
                 GuildInfoUI info = GuildUI.Instance.guildInfo;
                 Assert.Equal("JoinGuild", State(info));
                 Assert.Equal("Ember Court", info.title.text);
@@ -774,6 +777,21 @@ namespace Game.Tests
             Tap(game, info.duelButton.GetComponent<Button>());
             Assert.Equal("ChooseOpponent", State(info.guildDuel));
             return info.guildDuel;
+        }
+
+        /// <summary>Steps until the requests sent are answered: the server has had no new one for half a second.</summary>
+        static void Settle(GameHost game)
+        {
+            int requests;
+            do
+            {
+                lock (game.Server.SyncRoot)
+                {
+                    requests = game.Server.RequestLog.Count;
+                }
+                game.RunUntil(() => false, 0.5f);
+            }
+            while (requests != game.Server.RequestLog.Count);
         }
 
         static void Tap(GameHost game, Button button, float seconds = 1f)
