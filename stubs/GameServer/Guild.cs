@@ -3,8 +3,8 @@
 // hands out), the war event with its enemy guild and leaderboard, and the ended event with its final
 // standings and scores (whose prizes the reward wheel draws from the event's reward tiers in
 // data/configs/GuildWarEvent) live in data/server/guilds.json, read into Guilds when the server is
-// made; the player's own side sits in
-// the player's state under "guild" ({"guildId", "invitations", "joinRequests", "kicked", timers}).
+// made; the player's own side sits in the player's state under "guild" ({"guildId", "invitations",
+// "joinRequests", "kicked", timers}).
 // A command changes the guilds as it says; the other members are not played: they never chat,
 // request or donate of themselves. Where the server decides (which guilds to offer, whom a search
 // finds, who is online) it answers from the data in the plainest way.
