@@ -216,6 +216,7 @@ public class Game : Singleton<Game>
 			}
 			if (heroes.Count > 0)
 			{
+				CardUI.gameObject.SetActive(true);
 				CardUI.Initialise(heroes);
 			}
 		}

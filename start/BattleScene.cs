@@ -110,14 +110,15 @@ namespace Start
         /// <summary>The heroes' panel: one hero's or two heroes' entries, the switch button and the AI controls.</summary>
         static CardUI Hands(GameObject canvas)
         {
+            // Shown once the game starts and gives it its heroes (Game.StartGame).
             CardUI hands = Add<CardUI>(canvas, "CardUI");
-            hands.gameObject.SetActive(true);
             hands.SwitchHeroButton.gameObject.AddComponent<UIDesaturate>();
             hands.SingleHeroUI = HeroEntry(hands.SingleHeroElemets, "Hero");
             hands.TwoHeroUI = new[] { HeroEntry(hands.TwoHeroElemets, "Hero1"), HeroEntry(hands.TwoHeroElemets, "Hero2") };
             // The scene wires the AI controls to the panel's handlers.
             hands.AutoUseTrait.onValueChanged.AddListener(on => hands.OnTogggleAutoUseTrait());
             hands.AgressionSlider.onValueChanged.AddListener(value => hands.OnChangeAgression());
+            hands.gameObject.SetActive(false);
             return hands;
         }
 

@@ -4,8 +4,8 @@
 // Usage: Start [--data DIR] [--player FILE] [--forever] (--player: the player's state the server
 // stand-in starts from, e.g. data/fresh_player.json for a new player; data/new_player.json by default)
 // Once logged in and the config patches are in, the game opens the map; the start prints that the
-// map opened and the pulls its opening made, and (without --forever) stops a few seconds later. It
-// fails if the map does not open within a minute.
+// map opened (for a new player, that the tutorial's first battle began) and the pulls its opening
+// made, and (without --forever) stops a few seconds later. It fails if neither happens within a minute.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,7 +54,7 @@ namespace Start
                 Thread.Sleep(16);
                 PlayerLoop.Step(1f / 60f);
                 frame++;
-                if (!onMap && Boot.MapOpened())
+                if (!onMap && (Boot.MapOpened() || Boot.BattleBegan()))
                 {
                     onMap = true;
                     frame = 0;
@@ -63,7 +63,8 @@ namespace Start
                 {
                     // The map's pulls have had a few seconds to be answered; a failed one would
                     // have put the session in a failure state.
-                    Console.WriteLine("The map opened for " + Session.Instance.PlayerId + "; the session is " + Boot.SessionState() + ".");
+                    // A new player's map hands on at once to the tutorial's first battle.
+                    Console.WriteLine((FrontEnd.Instance != null ? "The map opened" : "The first battle began") + " for " + Session.Instance.PlayerId + "; the session is " + Boot.SessionState() + ".");
                     Console.WriteLine("Pulls answered: " + string.Join(", ", Boot.Pulls(server)));
                     Console.WriteLine(server.ReceivedPackets.Count + " command packets reached the server.");
                     if (!forever)
@@ -123,6 +124,11 @@ namespace Start
         public static bool MapOpened()
         {
             return FrontEnd.Instance != null && !AsyncLevelLoader.Instance.LoadingUI.activeSelf;
+        }
+
+        public static bool BattleBegan()
+        {
+            return Game.Instance != null && !AsyncLevelLoader.Instance.LoadingUI.activeSelf;
         }
     }
 }
