@@ -2,7 +2,8 @@
 // under "bounties" and the arena's under "pit" in the player's state; the pulls answer them in the
 // shape BountyManager and Pit read, with the clocks counted from the times kept (new bounties, a new
 // key, the end of a win streak, a hero's rest). Where the server decides, it draws from data/ in the
-// plainest way: a new set of bounties is the bounties of data/configs/Bounty not under way; a bounty's
+// plainest way: a new set of bounties is the bounties of data/configs/Bounty not under way (the
+// tutorial's own, first, only while its step waits); a bounty's
 // bonus loot is a container of its pool, given with the chance of its bonus; the arena's opponents
 // and leaderboard are data/arena_players.json. The bonus a team earns and the points of a fight are
 // worked out from the same data the client shows them from (data/managers/BountyLoot.json, Pit.json).
@@ -60,20 +61,25 @@ namespace GameServer
         {
             JObject bounties = Dictionary(state, "bounties");
             if (Left(bounties["newBountiesAt"]) == 0)
-                NewBounties(bounties);
+                NewBounties(state);
             JObject reply = WithServerTime((JObject)bounties.DeepClone());
             reply["timeUntilNewBounties"] = Left(bounties["newBountiesAt"]);
             reply.Remove("newBountiesAt");
             return reply;
         }
 
-        private void NewBounties(JObject bounties)
+        /// <summary>The tutorial's bounty (BountyLoot's onboardingBountyId) comes first until its step is done, and never after.</summary>
+        private void NewBounties(JObject state)
         {
+            JObject bounties = Dictionary(state, "bounties");
             JObject loot = Manager("BountyLoot");
             JArray active = bounties["activeBounties"] as JArray ?? new JArray();
             int room = (int?)loot["maximumNumberOfBounties"] ?? 3;
-            bounties["availableBounties"] = new JArray(Directory.GetFiles(Path.Combine(DataDir, "configs", "Bounty"), "*.json").OrderBy(x => x)
-                .Select(Path.GetFileNameWithoutExtension).Where(id => !active.Any(a => (string)a["bountyId"] == id)).Take(Math.Max(0, room - active.Count)));
+            string tutorial = (string)loot["onboardingBountyId"];
+            bool done = (state["onboardingSteps"] as JArray ?? new JArray()).Any(x => (string)x == (string)loot["bountyOnboardingStepId"]);
+            IEnumerable<string> ids = Directory.GetFiles(Path.Combine(DataDir, "configs", "Bounty"), "*.json").OrderBy(x => x)
+                .Select(Path.GetFileNameWithoutExtension).Where(id => id != tutorial);
+            bounties["availableBounties"] = new JArray((done ? ids : ids.Prepend(tutorial)).Where(id => !active.Any(a => (string)a["bountyId"] == id)).Take(Math.Max(0, room - active.Count)));
             bounties["newBountiesAt"] = NowSeconds + ((long?)loot["bountyRefresh"] ?? 0);
         }
 
@@ -222,7 +228,7 @@ namespace GameServer
             if (((int?)state["gems"] ?? 0) < cost)
                 return new JObject { ["success"] = false, ["gemsDeducted"] = 0 };
             AddTo(state, "gems", -cost);
-            NewBounties(Dictionary(state, "bounties"));
+            NewBounties(state);
             return new JObject { ["success"] = true, ["gemsDeducted"] = cost };
         }
 

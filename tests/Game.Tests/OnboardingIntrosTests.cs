@@ -79,6 +79,13 @@ namespace Game.Tests
                 BountiesUI.Instance.DispatchButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(Bounty) == "TheJoke" && Steps(game.Server).Contains(Bounty), 5f));
                 Talk(game);
+                // The tutorial's bounty is back at once: its collection ends the step and opens the board's way out.
+                BountyButton sent = null;
+                Assert.True(game.RunUntil(() => (sent = BountiesUI.Instance.BountyList.GetComponentsInChildren<BountyButton>().FirstOrDefault(x => x.CollectButton.gameObject.activeSelf)) != null, 5f));
+                Assert.Equal("Wolves at the Mill", sent.Title.text);
+                int gold = Session.Instance.Player.Gold;
+                sent.CollectButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Bounty) == null && BountiesUI.Instance.BackButton.gameObject.activeSelf && Session.Instance.Player.Gold == gold + 150, 5f));
                 Assert.Empty(game.Errors);
             }
 
@@ -265,9 +272,6 @@ namespace Game.Tests
                     s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
                     s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
                     s["fameLevel"] = 2;
-                    // The board offers the wolves (the onboarding's bounty) for the day.
-                    s["bounties"]["availableBounties"] = new JArray("bounty_wolves");
-                    s["bounties"]["newBountiesAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 14400;
                     Battles.AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");
                     change?.Invoke(game.Server, s);
                 });
