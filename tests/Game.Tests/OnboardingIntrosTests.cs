@@ -141,6 +141,8 @@ namespace Game.Tests
                 // The arena's tournament under way.
                 s["pit"]["currentEvent"] = "arena_event_1";
                 s["pit"]["secondsToCurrentEventEnd"] = 604800;
+                // Gems for a pack and the shop's legendary.
+                s["gems"] = 90;
             }))
             {
                 Assert.True(game.RunUntil(() => State(Legendary) == "Intro", 5f));
@@ -196,6 +198,20 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Child(Arena) == null && Child("onboarding_tutorial_complete") == null, 5f));
                 game.RunUntil(() => false, 0.1f);
                 Assert.Equal(new[] { "onboarding_first_legendary_reward" }, OnboardingManager.Instance.GetSteps<OnboardingStep>().Select(x => x.Id));
+
+                // A legendary bought in the shop: its reward once the card's rewards are dismissed.
+                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.GetComponentsInChildren<StoreItemUI>().Any(x => x.title.text == "Inferno Edge"), 5f));
+                ShopUI.Instance.itemsList.GetComponentsInChildren<StoreItemUI>().First(x => x.title.text == "Inferno Edge").GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.5f);
+                FrontEnd.Instance.ShopUILayer.Find("StoreItemContent(Clone)/BuyButton").GetComponent<Button>().onClick.Invoke();
+                RewardsReceivedUI received = null;
+                Assert.True(game.RunUntil(() => (received = UnityEngine.Object.FindObjectOfType<RewardsReceivedUI>()) != null, 5f));
+                int gems = Session.Instance.Player.Gems;
+                Assert.Contains(Session.Instance.Player.Collection, x => x.Id == "card_knight_blaze_ssr" && x.IsLegendary());
+                received.dimmer.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Steps(game.Server).Contains("onboarding_first_legendary_reward") && Session.Instance.Player.Gems == gems + 20, 5f));
+                Assert.Empty(OnboardingManager.Instance.GetSteps<OnboardingStep>());
                 Assert.Empty(game.Errors);
             }
         }
