@@ -132,7 +132,9 @@ namespace Game.Tests
                 "onboarding_elite", "onboarding_lock_dungeon_until_quest" };
             using (GameHost game = Boot(AllSteps().Where(x => !later.Contains(x)).ToArray(), s =>
             {
-                s["gold"] = 1000;
+                s["gold"] = 1600;
+                // Past the prologue the player has fame level 2 (shown 3): a fourth hero may be hired.
+                s["fameLevel"] = 2;
                 s["craftingMaterials"] = new JObject { ["material_hero_crystal"] = 1 };
                 s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_upgrade_card", "quest_buy_pack", "quest_collect_bounty");
                 // Bree hired, with her pack's card in her deck.
@@ -209,10 +211,19 @@ namespace Game.Tests
                 CloseOpening(game);
                 Assert.True(game.RunUntil(() => ShopUI.Instance == null && Child("onboarding_buy_cards_monty") == null, 5f));
 
-                // UnlockArchetypes: back on the map the new heroes are announced (with every hero of
-                // the data hired, none is left to pick).
+                // UnlockArchetypes: back on the map the new hero's announcement is queued; the druid hired in the tavern ends it.
                 CloseCalendar(game);
                 Assert.True(game.RunUntil(() => State("onboarding_unlock_archetypes") == "Map", 5f));
+                MapTests.Tap(FrontEnd.MapLocation.HeroHire);
+                TrainArchetypeDialog druid = null;
+                Assert.True(game.RunUntil(() => TavernUI.Instance.SM.CurrentState == "HireScreen" && (druid = TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>()) != null && druid.TitleText.text == "Druid", 5f),
+                    TavernUI.Instance.SM.CurrentState + " " + druid?.TitleText.text);
+                gems = Player.Gems;
+                druid.trainButton.onClick.Invoke();
+                Assert.Equal("Hire this hero?", MapTests.WaitForMessage(game).body.text);
+                MapTests.PressMessageButton("Yes");
+                Completed(game, gems, "onboarding_dungeon_intro", "onboarding_unlock_archetypes");
+                Assert.Contains(Player.Archetypes, x => x.Id == "hero_druid");
                 Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
             }
         }
