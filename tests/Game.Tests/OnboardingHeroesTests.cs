@@ -14,7 +14,7 @@ namespace Game.Tests
     /// The tutorial's heroes and cards, in the graph's order, as the player's taps run them: Bree
     /// hired, her pack bought, its card put in her deck, a card upgraded and card management shown;
     /// then (past the prologue's steps of the other guides) Brom hired, his pack, his deck, a trait
-    /// unlocked, Monty's pack and the new heroes' announcement. Each step completes by its action,
+    /// unlocked, Monty's pack and the new hero announced and hired. Each step completes by its action,
     /// its reward (10 gems) reaches the player and the next step begins.
     /// </summary>
     public class OnboardingHeroesTests
