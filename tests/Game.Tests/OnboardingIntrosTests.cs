@@ -79,6 +79,13 @@ namespace Game.Tests
                 BountiesUI.Instance.DispatchButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State(Bounty) == "TheJoke" && Steps(game.Server).Contains(Bounty), 5f));
                 Talk(game);
+                // The tutorial's bounty is back at once: its collection ends the step and opens the board's way out.
+                BountyButton sent = null;
+                Assert.True(game.RunUntil(() => (sent = BountiesUI.Instance.BountyList.GetComponentsInChildren<BountyButton>().FirstOrDefault(x => x.CollectButton.gameObject.activeSelf)) != null, 5f));
+                Assert.Equal("Wolves at the Mill", sent.Title.text);
+                int gold = Session.Instance.Player.Gold;
+                sent.CollectButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Child(Bounty) == null && BountiesUI.Instance.BackButton.gameObject.activeSelf && Session.Instance.Player.Gold == gold + 150, 5f));
                 Assert.Empty(game.Errors);
             }
 
@@ -134,6 +141,8 @@ namespace Game.Tests
                 // The arena's tournament under way.
                 s["pit"]["currentEvent"] = "arena_event_1";
                 s["pit"]["secondsToCurrentEventEnd"] = 604800;
+                // Gems for a pack and the shop's legendary.
+                s["gems"] = 90;
             }))
             {
                 Assert.True(game.RunUntil(() => State(Legendary) == "Intro", 5f));
@@ -189,6 +198,20 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Child(Arena) == null && Child("onboarding_tutorial_complete") == null, 5f));
                 game.RunUntil(() => false, 0.1f);
                 Assert.Equal(new[] { "onboarding_first_legendary_reward" }, OnboardingManager.Instance.GetSteps<OnboardingStep>().Select(x => x.Id));
+
+                // A legendary bought in the shop: its reward once the card's rewards are dismissed.
+                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.GetComponentsInChildren<StoreItemUI>().Any(x => x.title.text == "Inferno Edge"), 5f));
+                ShopUI.Instance.itemsList.GetComponentsInChildren<StoreItemUI>().First(x => x.title.text == "Inferno Edge").GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.5f);
+                FrontEnd.Instance.ShopUILayer.Find("StoreItemContent(Clone)/BuyButton").GetComponent<Button>().onClick.Invoke();
+                RewardsReceivedUI received = null;
+                Assert.True(game.RunUntil(() => (received = UnityEngine.Object.FindObjectOfType<RewardsReceivedUI>()) != null, 5f));
+                int gems = Session.Instance.Player.Gems;
+                Assert.Contains(Session.Instance.Player.Collection, x => x.Id == "card_knight_blaze_ssr" && x.IsLegendary());
+                received.dimmer.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Steps(game.Server).Contains("onboarding_first_legendary_reward") && Session.Instance.Player.Gems == gems + 20, 5f));
+                Assert.Empty(OnboardingManager.Instance.GetSteps<OnboardingStep>());
                 Assert.Empty(game.Errors);
             }
         }
@@ -265,9 +288,6 @@ namespace Game.Tests
                     s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
                     s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
                     s["fameLevel"] = 2;
-                    // The board offers the wolves (the onboarding's bounty) for the day.
-                    s["bounties"]["availableBounties"] = new JArray("bounty_wolves");
-                    s["bounties"]["newBountiesAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 14400;
                     Battles.AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");
                     change?.Invoke(game.Server, s);
                 });
