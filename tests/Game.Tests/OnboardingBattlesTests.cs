@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.OnboardingTests;
 using BattleGame = game::Game;
 
 namespace Game.Tests
@@ -243,19 +244,6 @@ namespace Game.Tests
 
         // ---- the player's taps ----
 
-        /// <summary>Taps through the conversation on screen until it has closed.</summary>
-        static void Talk(GameHost game)
-        {
-            ConversationUI conversation = OnboardingManager.Instance.ActiveConversation;
-            Button tap = conversation.transform.Find("TapAnywhere").GetComponent<Button>();
-            for (int line = 0; line < 10 && ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation); line++)
-            {
-                game.RunUntil(() => false, 0.5f);
-                tap.onClick.Invoke();
-            }
-            Assert.True(game.RunUntil(() => !ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation), 5f));
-        }
-
         /// <summary>The cards of the hero's hand the player sees (the step hides the others).</summary>
         static CardButton[] Shown(Combatant hero)
         {
@@ -298,18 +286,6 @@ namespace Game.Tests
         }
 
         // ---- what the game and the server hold ----
-
-        /// <summary>The manager's copy of a step (null once done), active or waiting for its unlock.</summary>
-        static OnboardingStep Child(string id)
-        {
-            return OnboardingManager.Instance.GetComponentsInChildren<OnboardingStep>(true).FirstOrDefault(x => x && x.Id == id);
-        }
-
-        static string State(string id)
-        {
-            OnboardingStep step = Child(id);
-            return step == null ? null : step.GetComponent<StateMachine>().CurrentState;
-        }
 
         static string[] Steps(GameHost game)
         {

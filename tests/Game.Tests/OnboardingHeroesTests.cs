@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.OnboardingTests;
 
 namespace Game.Tests
 {
@@ -240,19 +241,6 @@ namespace Game.Tests
             sideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
         }
 
-        /// <summary>Taps through the conversation on screen until it has closed.</summary>
-        static void Talk(GameHost game)
-        {
-            ConversationUI conversation = OnboardingManager.Instance.ActiveConversation;
-            Button tap = conversation.transform.Find("TapAnywhere").GetComponent<Button>();
-            for (int line = 0; line < 10 && ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation); line++)
-            {
-                game.RunUntil(() => false, 0.5f);
-                tap.onClick.Invoke();
-            }
-            Assert.True(game.RunUntil(() => !ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation), 5f));
-        }
-
         /// <summary>Taps the OK of the progress popups on screen (a hero hired).</summary>
         static void Popups(GameHost game)
         {
@@ -379,18 +367,6 @@ namespace Game.Tests
         {
             string file = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data", "new_player.json");
             return JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().ToArray();
-        }
-
-        /// <summary>The manager's copy of a step (null once done), active or waiting for its unlock.</summary>
-        static OnboardingStep Child(string id)
-        {
-            return OnboardingManager.Instance.GetComponentsInChildren<OnboardingStep>(true).FirstOrDefault(x => x && x.Id == id);
-        }
-
-        static string State(string id)
-        {
-            OnboardingStep step = Child(id);
-            return step == null ? null : step.GetComponent<StateMachine>().CurrentState;
         }
 
         /// <summary>The tutorial's message box showing this text, or null.</summary>

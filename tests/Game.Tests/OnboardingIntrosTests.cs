@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.OnboardingTests;
 
 namespace Game.Tests
 {
@@ -218,20 +219,6 @@ namespace Game.Tests
 
         // ---- the player's taps ----
 
-        /// <summary>Taps through the conversation on screen until it has closed.</summary>
-        static void Talk(GameHost game)
-        {
-            ConversationUI conversation = OnboardingManager.Instance.ActiveConversation;
-            Assert.NotNull(conversation);
-            Button tap = conversation.transform.Find("TapAnywhere").GetComponent<Button>();
-            for (int line = 0; line < 10 && ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation); line++)
-            {
-                game.RunUntil(() => false, 0.5f);
-                tap.onClick.Invoke();
-            }
-            Assert.True(game.RunUntil(() => !ReferenceEquals(OnboardingManager.Instance.ActiveConversation, conversation), 5f));
-        }
-
         /// <summary>A tap on a hero of the team window's collection.</summary>
         static void TapHero(GameHost game, string id)
         {
@@ -299,18 +286,6 @@ namespace Game.Tests
                 throw;
             }
             return game;
-        }
-
-        /// <summary>The manager's copy of a step (null once done), active or waiting for its unlock.</summary>
-        static OnboardingStep Child(string id)
-        {
-            return OnboardingManager.Instance.GetComponentsInChildren<OnboardingStep>(true).FirstOrDefault(x => x && x.Id == id);
-        }
-
-        static string State(string id)
-        {
-            OnboardingStep step = Child(id);
-            return step == null ? null : step.GetComponent<StateMachine>().CurrentState;
         }
 
         static string[] Steps(GameServer.Server server)

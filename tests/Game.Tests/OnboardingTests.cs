@@ -173,7 +173,7 @@ namespace Game.Tests
         // ---- the player's taps ----
 
         /// <summary>Taps through the conversation on screen until it has closed.</summary>
-        static void Talk(GameHost game)
+        internal static void Talk(GameHost game)
         {
             ConversationUI conversation = OnboardingManager.Instance.ActiveConversation;
             Button tap = conversation.transform.Find("TapAnywhere").GetComponent<Button>();
@@ -244,12 +244,12 @@ namespace Game.Tests
         }
 
         /// <summary>The manager's copy of a step (null once done), active or waiting for its unlock.</summary>
-        static OnboardingStep Child(string id)
+        internal static OnboardingStep Child(string id)
         {
             return OnboardingManager.Instance.GetComponentsInChildren<OnboardingStep>(true).FirstOrDefault(x => x && x.Id == id);
         }
 
-        static string State(string id)
+        internal static string State(string id)
         {
             OnboardingStep step = Child(id);
             return step == null ? null : step.GetComponent<StateMachine>().CurrentState;
