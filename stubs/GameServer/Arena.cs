@@ -401,8 +401,7 @@ namespace GameServer
 
         private static void Rest(JObject pit, JObject config, JArray heroes)
         {
-            if (!(pit["restsUntil"] is JObject rests))
-                pit["restsUntil"] = rests = new JObject();
+            JObject rests = Dictionary(pit, "restsUntil");
             foreach (JToken hero in heroes ?? new JArray())
                 rests[(string)hero] = NowSeconds + ((long?)config["archetypeCooldownTime"] ?? 0);
         }

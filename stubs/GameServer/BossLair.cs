@@ -47,9 +47,7 @@ namespace GameServer
 
         private static JObject LairState(JObject state)
         {
-            if (!(state["bossLair"] is JObject lair))
-                state["bossLair"] = lair = new JObject();
-            return lair;
+            return Dictionary(state, "bossLair");
         }
 
         /// <summary>A list of the lair's state (15 hero slots, 3 chat message types), made when missing.</summary>
@@ -126,8 +124,7 @@ namespace GameServer
             lair["lastArchetypesUsed"] = new JArray(heroes);
             if (ally != null)
             {
-                if (!(lair["guildMembersUsed"] is JArray used))
-                    lair["guildMembersUsed"] = used = new JArray();
+                JArray used = List(lair, "guildMembersUsed");
                 used.Add(ally);
             }
             JArray cooldowns = Slots(lair, "archetypeCooldownTimestamps", 15);
@@ -287,8 +284,7 @@ namespace GameServer
             JObject lair = LairState(state);
             foreach (string id in (args["rewards"] as JArray ?? new JArray()).Select(x => (string)x))
                 Credit(state, id);
-            if (!(lair["milestonesGiven"] is JArray given))
-                lair["milestonesGiven"] = given = new JArray();
+            JArray given = List(lair, "milestonesGiven");
             given.Add(args["score"]);
             return new JObject();
         }

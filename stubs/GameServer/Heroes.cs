@@ -274,12 +274,10 @@ namespace GameServer
             if (card == null)
                 return new JObject();
             int evolution = (int?)card["evolutionLevel"] ?? 0;
-            if (!(card["evolutionResults"] is JObject results))
-                card["evolutionResults"] = results = new JObject();
+            JObject results = Dictionary(card, "evolutionResults");
             foreach (JProperty result in (args["results"] as JObject ?? new JObject()).Properties())
             {
-                if (!(results[result.Name] is JObject levels))
-                    results[result.Name] = levels = new JObject();
+                JObject levels = Dictionary(results, result.Name);
                 levels[evolution.ToString()] = result.Value;
             }
             card["evolutionLevel"] = evolution + 1;
@@ -347,15 +345,13 @@ namespace GameServer
                 return new JObject { ["success"] = false };
             JArray steps = CardConfig((string)legendary["configId"])["evolutionLevels"] as JArray ?? new JArray();
             int target = ((int?)sr["evolutionLevel"] ?? 0) - 1;
-            if (!(legendary["evolutionResults"] is JObject results))
-                legendary["evolutionResults"] = results = new JObject();
+            JObject results = Dictionary(legendary, "evolutionResults");
             for (int step = (int?)legendary["evolutionLevel"] ?? 0; step < target && step < steps.Count; step++)
             {
                 foreach (JObject data in (steps[step]["targets"] as JArray ?? new JArray()).OfType<JObject>())
                 {
                     string id = (string)data["targetId"];
-                    if (!(results[id] is JObject levels))
-                        results[id] = levels = new JObject();
+                    JObject levels = Dictionary(results, id);
                     levels[step.ToString()] = 1;
                 }
                 legendary["evolutionLevel"] = step + 1;

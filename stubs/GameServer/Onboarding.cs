@@ -25,8 +25,7 @@ namespace GameServer
         private JObject CompleteOnboardingStep(JObject args, JObject state)
         {
             string id = (string)args["onboarding_step"];
-            if (!(state["onboardingSteps"] is JArray done))
-                state["onboardingSteps"] = done = new JArray();
+            JArray done = List(state, "onboardingSteps");
             var added = new JArray();
             var containers = new JArray();
             if (done.Any(x => (string)x == id))

@@ -24,13 +24,6 @@ namespace GameServer
             Commands["give_milestone_rewards"] = GiveMilestoneRewards;
         }
 
-        private static JObject Part(JObject state, string key)
-        {
-            if (!(state[key] is JObject part))
-                state[key] = part = new JObject();
-            return part;
-        }
-
         /// <summary>Adds a plain reward (by its id in data/configs) to the player's gold, gems or fragments.</summary>
         private void Credit(JObject state, string reward_id, int times = 1)
         {
@@ -57,7 +50,7 @@ namespace GameServer
 
         private static JObject DailyLoginState(JObject state)
         {
-            JObject login = Part(state, "dailyLogin");
+            JObject login = Dictionary(state, "dailyLogin");
             foreach (string key in new[] { "dailyRewards", "claimedDailyRewards", "claimedSRCards" })
                 List(login, key);
             return login;
@@ -207,7 +200,7 @@ namespace GameServer
         /// </summary>
         private static JObject QuestProgress(JObject args, JObject state)
         {
-            JArray quests = List(Part(state, "missions"), "quests");
+            JArray quests = List(Dictionary(state, "missions"), "quests");
             string id = (string)args["quest"];
             quests.Where(q => (string)q["id"] == id).ToList().ForEach(q => q.Remove());
             quests.Add(new JObject { ["id"] = id, ["objectives"] = args["objectives"]?.DeepClone() ?? new JArray() });
@@ -223,11 +216,11 @@ namespace GameServer
         private JObject CollectQuest(JObject args, JObject state)
         {
             string id = (string)args["quest"];
-            JObject missions = Part(state, "missions");
+            JObject missions = Dictionary(state, "missions");
             List(missions, "quests").Where(q => (string)q["id"] == id).ToList().ForEach(q => q.Remove());
             JObject config = QuestConfig(id);
             bool daily = (string)config?["category"] == "DailyQuest";
-            JArray collected = daily ? List(Part(state, "dailyQuests"), "collectedQuests") : List(missions, "completedQuests");
+            JArray collected = daily ? List(Dictionary(state, "dailyQuests"), "collectedQuests") : List(missions, "completedQuests");
             if (!collected.Any(q => (string)q == id))
                 collected.Add(id);
 
@@ -256,14 +249,14 @@ namespace GameServer
         /// </summary>
         private JObject DailyQuests(JObject state)
         {
-            JObject daily = Part(state, "dailyQuests");
+            JObject daily = Dictionary(state, "dailyQuests");
             DateTimeOffset now = DateTimeOffset.UtcNow;
             long midnight = new DateTimeOffset(now.UtcDateTime.Date.AddDays(1), TimeSpan.Zero).ToUnixTimeSeconds();
             if (daily["resetsAt"] == null)
                 daily["resetsAt"] = midnight;
             if (now.ToUnixTimeSeconds() >= (long)daily["resetsAt"])
             {
-                JArray progress = List(Part(state, "missions"), "quests");
+                JArray progress = List(Dictionary(state, "missions"), "quests");
                 foreach (string[] kind in new[] { new[] { "easyQuests", "Easy" }, new[] { "hardQuests", "Hard" } })
                 {
                     JArray last = List(daily, kind[0]);
@@ -299,7 +292,7 @@ namespace GameServer
                 string wildcard = (string)container?["wildcard"];
                 if (!string.IsNullOrEmpty(wildcard))
                 {
-                    JObject wildcards = Part(state, "wildcards");
+                    JObject wildcards = Dictionary(state, "wildcards");
                     wildcards[wildcard] = ((int?)wildcards[wildcard] ?? 0) + ((int?)container["quantity"] ?? 1);
                 }
             }

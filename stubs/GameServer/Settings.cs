@@ -24,10 +24,8 @@ namespace GameServer
         /// <summary>read_mail {message}: the message is read (v1/player/mail lists it under "read").</summary>
         private static JObject ReadMail(JObject args, JObject state)
         {
-            if (!(state["mail"] is JObject mail))
-                state["mail"] = mail = new JObject();
-            if (!(mail["read"] is JArray read))
-                mail["read"] = read = new JArray();
+            JObject mail = Dictionary(state, "mail");
+            JArray read = List(mail, "read");
             string id = (string)args["message"];
             if (!read.Any(x => (string)x == id))
                 read.Add(id);

@@ -52,9 +52,7 @@ namespace GameServer
 
         private static JObject ShopState(JObject state)
         {
-            if (!(state["shop"] is JObject shop))
-                state["shop"] = shop = new JObject();
-            return shop;
+            return Dictionary(state, "shop");
         }
 
         private static void AddTo(JObject state, string key, long amount)
@@ -70,8 +68,7 @@ namespace GameServer
 
         private static void AddPurchasedOffer(JObject state, string offer)
         {
-            if (!(state["purchasedOffers"] is JArray offers))
-                state["purchasedOffers"] = offers = new JArray();
+            JArray offers = List(state, "purchasedOffers");
             if (!offers.Any(x => (string)x == offer))
                 offers.Add(offer);
         }
@@ -154,8 +151,7 @@ namespace GameServer
             {
                 long frequency = (long?)pack["packFrequencyInSeconds"] ?? 0;
                 JObject shop = ShopState(state);
-                if (!(shop["freePacksAvailableAt"] is JObject free))
-                    shop["freePacksAvailableAt"] = free = new JObject();
+                JObject free = Dictionary(shop, "freePacksAvailableAt");
                 free[id] = NowSeconds + frequency;
                 reply["seconds_to_next_free_pack"] = frequency;
             }
@@ -196,11 +192,7 @@ namespace GameServer
                 if (type == "PremiumTimeItem")
                     AddPremiumTime(state, item, amount);
                 else if (type == "CraftingMaterial")
-                {
-                    if (!(state["craftingMaterials"] is JObject materials))
-                        state["craftingMaterials"] = materials = new JObject();
-                    AddTo(materials, item, amount);
-                }
+                    Count(state, "craftingMaterials", item, amount);
                 else
                     GiveCurrency(state, new JObject { ["rewardType"] = type, ["baseAmountOffset"] = amount }, 1);
                 extras.Add(new JObject { ["type"] = type, ["item"] = item, ["amount"] = amount });
@@ -265,8 +257,7 @@ namespace GameServer
             string id = (string)args["box"];
             JObject config = Config("GachaBox", id) ?? new JObject();
             JObject shop = ShopState(state);
-            if (!(shop["gachaBoxes"] is JObject boxes))
-                shop["gachaBoxes"] = boxes = new JObject();
+            JObject boxes = Dictionary(shop, "gachaBoxes");
             if (!(boxes[id] is JObject box) || (bool?)box["inProgress"] != true)
             {
                 box = new JObject { ["inProgress"] = true, ["items"] = new JObject() };

@@ -627,7 +627,7 @@ namespace Game.Tests
         /// A finger drags one card onto another, as the engine's input sends it: the drag on the
         /// card, and the drop on what is under the finger where it is let go.
         /// </summary>
-        static void DragCard(GameObject from, GameObject to)
+        internal static void DragCard(GameObject from, GameObject to)
         {
             PointerEventData data = new PointerEventData(EventSystem.current) { position = from.transform.position, pointerDrag = from };
             ExecuteEvents.Execute<IBeginDragHandler>(from, data, (h, d) => h.OnBeginDrag((PointerEventData)d));

@@ -72,7 +72,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => State("onboarding_equip_cards_bree") == "Deck", 5f));
                 Assert.Equal("Drag the new card onto the card it replaces.", OnboardingManager.Instance.ActiveMessage.MessageBody.text);
                 gems = Player.Gems;
-                DragCard(CardIn(cards.deckScreenCollectionList, "card_mage_revive"), CardIn(cards.deckList, "card_mage_ward"));
+                HeroTests.DragCard(CardIn(cards.deckScreenCollectionList, "card_mage_revive"), CardIn(cards.deckList, "card_mage_ward"));
                 Completed(game, gems, "onboarding_upgrade_card", "onboarding_equip_cards_bree");
                 Assert.Contains(Player.Archetypes.Single(x => x.Id == "hero_mage").Deck, x => x.Id == "card_mage_revive");
                 Assert.Equal(3, Player.FeederCards.Count);
@@ -177,7 +177,7 @@ namespace Game.Tests
                 cards.editDeckButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => State("onboarding_equip_cards_brom") == "Deck", 5f));
                 gems = Player.Gems;
-                DragCard(CardIn(cards.deckScreenCollectionList, "card_archer_longshot"), CardIn(cards.deckList, "card_archer_dodge"));
+                HeroTests.DragCard(CardIn(cards.deckScreenCollectionList, "card_archer_longshot"), CardIn(cards.deckList, "card_archer_dodge"));
                 // Its follow-on steps: the trait's, and the sale lock, which its quest already lifts.
                 Completed(game, gems, "onboarding_unlock_trait", "onboarding_equip_cards_brom", "onboarding_sell_cards_locked");
                 Assert.Contains(Player.Archetypes.Single(x => x.Id == "hero_archer").Deck, x => x.Id == "card_archer_longshot");
@@ -301,20 +301,6 @@ namespace Game.Tests
         static GameObject CardIn(Transform list, string id)
         {
             return list.GetComponentsInChildren<CardButton>().First(x => x.Card && x.Card.Id == id).gameObject;
-        }
-
-        /// <summary>A finger drags one card onto another: the drag on the card, the drop on what is under the finger.</summary>
-        static void DragCard(GameObject from, GameObject to)
-        {
-            PointerEventData data = new PointerEventData(EventSystem.current) { position = from.transform.position, pointerDrag = from };
-            ExecuteEvents.Execute<IBeginDragHandler>(from, data, (h, d) => h.OnBeginDrag((PointerEventData)d));
-            data.position = to.GetComponent<CardButton>().Front.transform.position;
-            data.delta = new Vector2(0f, 50f);
-            ExecuteEvents.Execute<IDragHandler>(from, data, (h, d) => h.OnDrag((PointerEventData)d));
-            List<RaycastResult> hits = new List<RaycastResult>();
-            EventSystem.current.RaycastAll(data, hits);
-            hits.Select(x => x.gameObject.GetComponentInParent<IDropHandler>()).First(x => x != null).OnDrop(data);
-            ExecuteEvents.Execute<IEndDragHandler>(from, data, (h, d) => h.OnEndDrag((PointerEventData)d));
         }
 
         // ---- what the game and the server hold ----
