@@ -255,7 +255,8 @@ namespace Game.Tests
                 Assert.Equal("40", upgrade.goldCostText.text);
                 upgrade.confirmButton.onClick.Invoke();
 
-                Assert.True(game.RunUntil(() => (int)Card(game.Server, "c1")["level"] == 1 && (int?)game.Server.PlayerState["gold"] == 460, 5f));
+                Assert.True(game.RunUntil(() => (int)Card(game.Server, "c1")["level"] == 1 && (int?)game.Server.PlayerState["gold"] == 460
+                    && (int?)game.Server.PlayerState["feederCards"]["feeder_fire_common"] == 1, 5f));
                 Card strike = Player.Collection.Find(x => x.PersistenceId == "c1");
                 Assert.Equal(1, strike.Level);
                 Assert.Equal(460, Player.Gold);
