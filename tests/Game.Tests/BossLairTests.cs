@@ -25,13 +25,14 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
+                Server(game, s => s["bossLair"]["bossLevel"] = 4);
                 game.BootToMap();
                 OpenLair(game);
                 Assert.Equal("LandingScreen", BossLairUI.SM.CurrentState);
                 BossLairBossDetailsPanel details = UnityEngine.Object.FindObjectOfType<BossLairBossDetailsPanel>();
                 Assert.Equal("Ogre King", details.bossNameValueText.text);
-                Assert.Equal("1", details.bossLevelValueText.text);
-                Assert.Equal("80", details.bossHPValueText.text);
+                Assert.Equal("5", details.bossLevelValueText.text);
+                Assert.Equal("160", details.bossHPValueText.text);
                 Assert.Contains("Earth", details.bossElementText.text);
                 Assert.Contains("Thick Hide", details.bossPassiveTexts[0].text);
                 Assert.Contains("Stone Skin", details.bossBattlegroundEffectText.text);
@@ -163,15 +164,15 @@ namespace Game.Tests
         }
 
         /// <summary>
-        /// A boss far up its levels wins; the damage the heroes did is the health it lost, and it
-        /// keeps the rest.
+        /// A boss up its levels (combat level 5 at lair level 4) wins; the damage the heroes did is
+        /// the health it lost, and it keeps the rest.
         /// </summary>
         [Fact]
         public void ABossThatWinsKeepsItsHealthAndTheDamageDoneIsWhatItLost()
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => s["bossLair"]["bossLevel"] = 19);
+                Server(game, s => s["bossLair"]["bossLevel"] = 4);
                 game.BootToMap();
                 OpenLair(game);
                 ChooseTeam(game, "hero_knight");
@@ -179,7 +180,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
                 Combatant boss = Enemies().Single();
                 int full = Health(boss);
-                Assert.Equal(BossLairManager.Instance.BossMaxHealth, full);
+                Assert.Equal(160, full);
                 Assert.True(Fight(() => BattleGame.Instance.completionUI.gameObject.activeInHierarchy, 120f));
                 Assert.False(DungeonFlow.Instance.Success);
                 int left = Health(boss);
@@ -192,7 +193,7 @@ namespace Game.Tests
                 lock (game.Server.SyncRoot)
                 {
                     Assert.Equal(left, (int)game.Server.PlayerState["bossLair"]["bossHealth"]);
-                    Assert.Equal(19, (int)game.Server.PlayerState["bossLair"]["bossLevel"]);
+                    Assert.Equal(4, (int)game.Server.PlayerState["bossLair"]["bossLevel"]);
                 }
             }
         }
