@@ -76,9 +76,9 @@ namespace Start
             Wire(secondWind, "BuyButton", secondWind.OnBuyPressed);
             BossLairCardOfferPopup offer = Get<BossLairCardOfferPopup>(lair, "cardOfferPopup");
             Wire(offer, "GetNowButton", offer.OnGetNowPressed);
-            offer.cardContainers = new List<GameObject> { Child(offer.gameObject, "Card1") };
-            offer.cardNotLoadedContainers = new List<GameObject> { Child(offer.gameObject, "Loading1") };
-            offer.cardRarityTexts = new List<TextMeshProUGUI> { Add<TextMeshProUGUI>(offer.gameObject, "Rarity1") };
+            offer.cardContainers = new List<GameObject> { Child(offer.gameObject, "Card1"), Child(offer.gameObject, "Card2"), Child(offer.gameObject, "Card3") };
+            offer.cardNotLoadedContainers = new List<GameObject> { Child(offer.gameObject, "Loading1"), Child(offer.gameObject, "Loading2"), Child(offer.gameObject, "Loading3") };
+            offer.cardRarityTexts = new List<TextMeshProUGUI>(Texts(offer.gameObject, "Rarity", 3));
             BossLairPassiveInfoPopup passive = Get<BossLairPassiveInfoPopup>(lair, "passiveInfoPopup");
             Wire(passive, "CloseButton", passive.OnBackPressed);
             Set(Get<BossLairInfoPopup>(lair, "infoPopup"), "infoTextFields", Texts(Get<BossLairInfoPopup>(lair, "infoPopup").gameObject, "Info", 4));
@@ -98,7 +98,7 @@ namespace Start
             Add<BossLairBossVisualManager>(parent, "BossLairBossVisual");
         }
 
-        /// <summary>The landing screen: the boss's details, its weakness card, the fight, hunt and offer buttons, the next milestone.</summary>
+        /// <summary>The landing screen: the boss's details, its weakness cards, the fight, hunt and offer buttons, the next milestone.</summary>
         static void Landing(BossLairLandingScreen landing)
         {
             GameObject go = landing.gameObject;
@@ -107,9 +107,9 @@ namespace Start
             ButtonOf(landing, "huntMinionsButton").onClick.AddListener(landing.OnHuntMinionsPressed);
             Get<GameObject>(landing, "offerAvalibleObject").AddComponent<Button>().onClick.AddListener(landing.OnCardOfferPressed);
             Get<GameObject>(landing, "bossRewardPanel").AddComponent<Button>().onClick.AddListener(landing.OnMilestoneRewardsPressed);
-            Set(landing, "bossWeaknessCardPositions", new[] { Child(go, "WeaknessCard1") });
-            Set(landing, "bossWeaknessCardNotLoadedImages", new[] { Child(go, "WeaknessCardLoading1") });
-            Set(landing, "bossWeaknessTexts", new[] { Add<TextMeshProUGUI>(go, "WeaknessText1") });
+            Set(landing, "bossWeaknessCardPositions", new[] { Child(go, "WeaknessCard1"), Child(go, "WeaknessCard2"), Child(go, "WeaknessCard3") });
+            Set(landing, "bossWeaknessCardNotLoadedImages", new[] { Child(go, "WeaknessCardLoading1"), Child(go, "WeaknessCardLoading2"), Child(go, "WeaknessCardLoading3") });
+            Set(landing, "bossWeaknessTexts", Texts(go, "WeaknessText", 3));
             Get<MilestoneRewardUI>(landing, "reward_ui").gameObject.AddComponent<UIDesaturate>();
 
             // The details panel is part of the landing screen: it shows with it.

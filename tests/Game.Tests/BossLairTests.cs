@@ -346,30 +346,37 @@ namespace Game.Tests
             }
         }
 
-        /// <summary>The boss's weakness card is offered for gems by its rarity; bought, it joins the player's cards and the offer is gone.</summary>
+        /// <summary>
+        /// The boss's weakness cards (here two: a common and an uncommon) show on the landing and
+        /// are offered for gems by their rarity; bought, they join the player's cards and the offer
+        /// is gone.
+        /// </summary>
         [Fact]
         public void TheBossesCardOfferIsBoughtAndItsCardsShown()
         {
             using (GameHost game = new GameHost())
             {
+                Server(game, s => ((JArray)s["bossLair"]["currentBossEvent"]["specialWeaknesses"]).Add(new JObject { ["cardId"] = "card_knight_charge", ["percentBoost"] = 120, ["startEvoLevel"] = 0 }));
                 game.BootToMap();
                 OpenLair(game);
+                string[] both = { "CARD_KNIGHT_CHARGE", "CARD_KNIGHT_STRIKE" };
+                Assert.True(game.RunUntil(() => Cards(Get<GameObject[]>(Landing(), "bossWeaknessCardPositions")).SequenceEqual(both), 5f));
                 Get<GameObject>(Landing(), "offerAvalibleObject").GetComponent<Button>().onClick.Invoke();
                 Assert.Equal("BuyCardOfferPopup", BossLairUI.SM.CurrentState);
                 BossLairCardOfferPopup offer = UnityEngine.Object.FindObjectOfType<BossLairCardOfferPopup>();
                 Assert.Equal("Ogre King weakness pack", offer.subTitle.text);
-                Assert.Equal("20", offer.gemValueLabel.text);
-                Assert.True(game.RunUntil(() => offer.cardContainers[0].GetComponentInChildren<CardButton>() != null, 5f));
-                Assert.Equal("CARD_KNIGHT_STRIKE", offer.cardContainers[0].GetComponentInChildren<CardButton>().Card.Title);
+                Assert.Equal("50", offer.gemValueLabel.text);
+                Assert.True(game.RunUntil(() => Cards(offer.cardContainers).SequenceEqual(both), 5f));
                 Press(offer, "GetNowButton");
                 Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<RewardsReceivedUI>().Any(x => x.gameObject.activeInHierarchy), 5f));
-                Assert.Equal(30, Session.Instance.Player.Gems);
+                Assert.Equal(0, Session.Instance.Player.Gems);
                 Assert.Equal(2, Session.Instance.Player.Collection.Count(x => x.Id == "card_knight_strike"));
+                Assert.Equal(2, Session.Instance.Player.Collection.Count(x => x.Id == "card_knight_charge"));
                 Assert.False(BossLairManager.Instance.CanBuyCardOffer);
                 lock (game.Server.SyncRoot)
                 {
-                    Assert.Equal(2, game.Server.PlayerState["cards"].Count(x => (string)x["configId"] == "card_knight_strike"));
-                    Assert.Equal(30, (int)game.Server.PlayerState["gems"]);
+                    Assert.Equal(2, game.Server.PlayerState["cards"].Count(x => (string)x["configId"] == "card_knight_charge"));
+                    Assert.Equal(0, (int)game.Server.PlayerState["gems"]);
                 }
                 Assert.Empty(game.Errors);
             }
@@ -492,6 +499,12 @@ namespace Game.Tests
         static string[] Rows(BossLairDamageLeaderboardScreen board)
         {
             return board.leaderboardEntries.Where(x => x.gameObject.activeSelf).Select(x => x.playerRank.text + " " + x.playerName.text + " " + x.score.text).ToArray();
+        }
+
+        /// <summary>The titles of the cards the slots show, in order of title.</summary>
+        static string[] Cards(System.Collections.Generic.IEnumerable<GameObject> slots)
+        {
+            return slots.Select(x => x.GetComponentInChildren<CardButton>()).Where(x => x != null).Select(x => x.Card.Title).OrderBy(x => x).ToArray();
         }
 
         /// <summary>The command the server received last with that name.</summary>
