@@ -125,21 +125,21 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { Mage(s); Guildmate(game.Server); });
+                Server(game, s => { Mage(s); GuildTests.InGuild(game.Server, "Member"); });
                 game.BootToMap();
                 OpenLair(game);
                 ChooseTeam(game, "hero_knight", "hero_mage");
                 Get<GameObject>(Heroes(), "guildHeroEmptyContainer").GetComponent<Button>().onClick.Invoke();
-                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Length == 1, 5f));
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Length == 2, 5f));
                 Assert.Equal("GuildMemberSelectPopup", BossLairUI.SM.CurrentState);
-                UnityEngine.Object.FindObjectOfType<GuildMemberButton>().button.onClick.Invoke();
+                UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Single(x => x.GuildMember.name == "Ada").button.onClick.Invoke();
                 Assert.Equal("GuildHeroSelectPopup", BossLairUI.SM.CurrentState);
                 BossLairGuildHeroSelectPopup guildHeroes = UnityEngine.Object.FindObjectOfType<BossLairGuildHeroSelectPopup>();
                 Assert.True(game.RunUntil(() => guildHeroes.playerHeroesUI.activeSelf, 5f));
-                Assert.Equal("Brienne's hero", guildHeroes.titleText.text);
-                HeroCollectionItem archer = guildHeroes.playerHeroesUIListContent.GetComponentsInChildren<HeroCollectionItem>().Single(x => x.GetComponent<Button>() != null);
-                Assert.Equal("hero_archer", archer.Archetype.Id);
-                archer.GetComponent<Button>().onClick.Invoke();
+                Assert.Equal("Ada's hero", guildHeroes.titleText.text);
+                HeroCollectionItem[] lent = guildHeroes.playerHeroesUIListContent.GetComponentsInChildren<HeroCollectionItem>().Where(x => x.GetComponent<Button>() != null).ToArray();
+                Assert.Equal(new[] { "hero_knight", "hero_mage" }, lent.Select(x => x.Archetype.Id).OrderBy(x => x));
+                lent.Single(x => x.Archetype.Id == "hero_mage").GetComponent<Button>().onClick.Invoke();
                 Assert.Equal("HeroSelectScreen", BossLairUI.SM.CurrentState);
                 Assert.True(BossLairManager.Instance.HasAssignedGuildHero);
                 Assert.Equal(3, BossLairManager.Instance.NumAssignedHeroes);
@@ -156,10 +156,10 @@ namespace Game.Tests
                 {
                     JObject lair = (JObject)game.Server.PlayerState["bossLair"];
                     Assert.Equal(0, (int)lair["numKeys"]);
-                    Assert.Equal(new[] { "player-2" }, lair["guildMembersUsed"].Select(x => (string)x));
+                    Assert.Equal(new[] { "p_ada" }, lair["guildMembersUsed"].Select(x => (string)x));
                     Assert.NotEqual(0L, (long)lair["chatMessageTimestamps"][1]);
                 }
-                Assert.Contains(game.Server.RequestLog, x => x.Contains("/v1/guild/sendmessageguild") && x.Contains("BL_BOSS_DEFEATED_WITH_ALLY_CHAT_MESSAGE") && x.Contains("Brienne"));
+                Assert.Contains(game.Server.RequestLog, x => x.Contains("/v1/guild/sendmessageguild") && x.Contains("BL_BOSS_DEFEATED_WITH_ALLY_CHAT_MESSAGE") && x.Contains("Ada"));
             }
         }
 
@@ -391,13 +391,13 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { Guildmate(game.Server); s["bossLair"]["damage"] = 1000; s["name"] = "Hero"; });
+                Server(game, s => { GuildTests.InGuild(game.Server, "Member"); s["bossLair"]["damage"] = 1000; });
                 game.BootToMap();
                 OpenLair(game);
                 Press(Bar(), "LeaderboardButton");
                 BossLairDamageLeaderboardScreen board = UnityEngine.Object.FindObjectOfType<BossLairDamageLeaderboardScreen>();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 1250", "#2 : Torvald 1100", "#3 : Hero 1000", "#4 : Mira 980" }, Rows(board).Take(4));
+                Assert.Equal(new[] { "#1 : Ada 1250", "#2 : Cato 1100", "#3 : Lead 1000", "#4 : Bram 980" }, Rows(board).Take(4));
                 Assert.Equal("/13", board.totalText.text);
                 Assert.True(board.pageDownButton.interactable);
 
@@ -406,17 +406,17 @@ namespace Game.Tests
                 Assert.Equal(new[] { "#11 : Ingrid 190", "#12 : Gunnar 120", "#13 : Astrid 60" }, Rows(board));
                 board.topPlayersButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal("#1 : Brienne 1250", Rows(board)[0]);
+                Assert.Equal("#1 : Ada 1250", Rows(board)[0]);
 
                 board.guildButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 1250", "#2 : Hero 1000", "#3 : Mira 980" }, Rows(board));
+                Assert.Equal(new[] { "#1 : Ada 1250", "#2 : Lead 1000", "#3 : Bram 980" }, Rows(board));
                 board.finishTimeButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 3.12:00:00" }, Rows(board));
+                Assert.Equal(new[] { "#1 : Ada 3.12:00:00" }, Rows(board));
                 board.globalsButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 3.12:00:00", "#2 : Torvald 4.00:00:00", "#3 : Osric 4.17:53:20" }, Rows(board));
+                Assert.Equal(new[] { "#1 : Ada 3.12:00:00", "#2 : Cato 4.00:00:00", "#3 : Osric 4.17:53:20" }, Rows(board));
                 Assert.Empty(game.Errors);
             }
         }
@@ -530,32 +530,6 @@ namespace Game.Tests
                 deck.Add(copy["id"]);
             }
             ((JArray)state["archetypes"]).Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = deck });
-        }
-
-        /// <summary>
-        /// The guilds' data the lair reads: the player's guild with a member, Brienne, whose
-        /// player data holds the archer.
-        /// </summary>
-        static void Guildmate(GameServer.Server server)
-        {
-            ((JArray)server.Guilds["guilds"]).Add(new JObject
-            {
-                ["id"] = "guild-1", ["name"] = "Lair Hunters", ["motto"] = "", ["crestBG"] = 0, ["crestBGColor"] = 0, ["crestIcon"] = 0,
-                ["language"] = "English", ["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0,
-                ["members"] = new JArray(
-                    new JObject { ["playerId"] = "player-1", ["name"] = "Hero", ["position"] = "Leader", ["fameLevel"] = 0, ["arenaScore"] = 0, ["giftPoints"] = 0, ["language"] = "English" },
-                    new JObject { ["playerId"] = "player-2", ["name"] = "Brienne", ["position"] = "Member", ["fameLevel"] = 3, ["arenaScore"] = 0, ["giftPoints"] = 0, ["language"] = "English" }),
-            });
-            ((JArray)server.Guilds["players"]).Add(new JObject
-            {
-                ["id"] = "player-2", ["name"] = "Brienne", ["fameLevel"] = 3, ["arenaScore"] = 0, ["language"] = "English",
-                ["data"] = new JObject
-                {
-                    ["cards"] = new JArray(new JObject { ["configId"] = "card_archer_shot", ["id"] = "b1", ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["addedTime"] = 0, ["isNew"] = false, ["evolutionResults"] = new JObject() }),
-                    ["archetypes"] = new JArray(new JObject { ["id"] = "hero_archer", ["level"] = 2, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = new JArray("b1") }),
-                },
-            });
-            server.PlayerState["guild"]["guildId"] = "guild-1";
         }
     }
 }

@@ -807,7 +807,7 @@ namespace Game.Tests
         }
 
         /// <summary>The player belongs to Oak Wardens (Ada leads, Bram is an elder) at that rank, named "Lead".</summary>
-        static void InGuild(GameServer.Server server, string position)
+        public static void InGuild(GameServer.Server server, string position)
         {
             server.PlayerState["name"] = "Lead";
             JArray members = (JArray)server.Guilds["guilds"][0]["members"];
