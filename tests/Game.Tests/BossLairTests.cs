@@ -25,13 +25,14 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
+                Server(game, s => s["bossLair"]["bossLevel"] = 4);
                 game.BootToMap();
                 OpenLair(game);
                 Assert.Equal("LandingScreen", BossLairUI.SM.CurrentState);
                 BossLairBossDetailsPanel details = UnityEngine.Object.FindObjectOfType<BossLairBossDetailsPanel>();
                 Assert.Equal("Ogre King", details.bossNameValueText.text);
-                Assert.Equal("1", details.bossLevelValueText.text);
-                Assert.Equal("80", details.bossHPValueText.text);
+                Assert.Equal("5", details.bossLevelValueText.text);
+                Assert.Equal("160", details.bossHPValueText.text);
                 Assert.Contains("Earth", details.bossElementText.text);
                 Assert.Contains("Thick Hide", details.bossPassiveTexts[0].text);
                 Assert.Contains("Stone Skin", details.bossBattlegroundEffectText.text);
@@ -124,21 +125,21 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { Mage(s); Guildmate(game.Server); });
+                Server(game, s => { Mage(s); GuildTests.InGuild(game.Server, "Member"); });
                 game.BootToMap();
                 OpenLair(game);
                 ChooseTeam(game, "hero_knight", "hero_mage");
                 Get<GameObject>(Heroes(), "guildHeroEmptyContainer").GetComponent<Button>().onClick.Invoke();
-                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Length == 1, 5f));
+                Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Length == 2, 5f));
                 Assert.Equal("GuildMemberSelectPopup", BossLairUI.SM.CurrentState);
-                UnityEngine.Object.FindObjectOfType<GuildMemberButton>().button.onClick.Invoke();
+                UnityEngine.Object.FindObjectsOfType<GuildMemberButton>().Single(x => x.GuildMember.name == "Ada").button.onClick.Invoke();
                 Assert.Equal("GuildHeroSelectPopup", BossLairUI.SM.CurrentState);
                 BossLairGuildHeroSelectPopup guildHeroes = UnityEngine.Object.FindObjectOfType<BossLairGuildHeroSelectPopup>();
                 Assert.True(game.RunUntil(() => guildHeroes.playerHeroesUI.activeSelf, 5f));
-                Assert.Equal("Brienne's hero", guildHeroes.titleText.text);
-                HeroCollectionItem archer = guildHeroes.playerHeroesUIListContent.GetComponentsInChildren<HeroCollectionItem>().Single(x => x.GetComponent<Button>() != null);
-                Assert.Equal("hero_archer", archer.Archetype.Id);
-                archer.GetComponent<Button>().onClick.Invoke();
+                Assert.Equal("Ada's hero", guildHeroes.titleText.text);
+                HeroCollectionItem[] lent = guildHeroes.playerHeroesUIListContent.GetComponentsInChildren<HeroCollectionItem>().Where(x => x.GetComponent<Button>() != null).ToArray();
+                Assert.Equal(new[] { "hero_knight", "hero_mage" }, lent.Select(x => x.Archetype.Id).OrderBy(x => x));
+                lent.Single(x => x.Archetype.Id == "hero_mage").GetComponent<Button>().onClick.Invoke();
                 Assert.Equal("HeroSelectScreen", BossLairUI.SM.CurrentState);
                 Assert.True(BossLairManager.Instance.HasAssignedGuildHero);
                 Assert.Equal(3, BossLairManager.Instance.NumAssignedHeroes);
@@ -155,23 +156,23 @@ namespace Game.Tests
                 {
                     JObject lair = (JObject)game.Server.PlayerState["bossLair"];
                     Assert.Equal(0, (int)lair["numKeys"]);
-                    Assert.Equal(new[] { "player-2" }, lair["guildMembersUsed"].Select(x => (string)x));
+                    Assert.Equal(new[] { "p_ada" }, lair["guildMembersUsed"].Select(x => (string)x));
                     Assert.NotEqual(0L, (long)lair["chatMessageTimestamps"][1]);
                 }
-                Assert.Contains(game.Server.RequestLog, x => x.Contains("/v1/guild/sendmessageguild") && x.Contains("BL_BOSS_DEFEATED_WITH_ALLY_CHAT_MESSAGE") && x.Contains("Brienne"));
+                Assert.Contains(game.Server.RequestLog, x => x.Contains("/v1/guild/sendmessageguild") && x.Contains("BL_BOSS_DEFEATED_WITH_ALLY_CHAT_MESSAGE") && x.Contains("Ada"));
             }
         }
 
         /// <summary>
-        /// A boss far up its levels wins; the damage the heroes did is the health it lost, and it
-        /// keeps the rest.
+        /// A boss up its levels (combat level 5 at lair level 4) wins; the damage the heroes did is
+        /// the health it lost, and it keeps the rest.
         /// </summary>
         [Fact]
         public void ABossThatWinsKeepsItsHealthAndTheDamageDoneIsWhatItLost()
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => s["bossLair"]["bossLevel"] = 19);
+                Server(game, s => s["bossLair"]["bossLevel"] = 4);
                 game.BootToMap();
                 OpenLair(game);
                 ChooseTeam(game, "hero_knight");
@@ -179,7 +180,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
                 Combatant boss = Enemies().Single();
                 int full = Health(boss);
-                Assert.Equal(BossLairManager.Instance.BossMaxHealth, full);
+                Assert.Equal(160, full);
                 Assert.True(Fight(() => BattleGame.Instance.completionUI.gameObject.activeInHierarchy, 120f));
                 Assert.False(DungeonFlow.Instance.Success);
                 int left = Health(boss);
@@ -192,7 +193,7 @@ namespace Game.Tests
                 lock (game.Server.SyncRoot)
                 {
                     Assert.Equal(left, (int)game.Server.PlayerState["bossLair"]["bossHealth"]);
-                    Assert.Equal(19, (int)game.Server.PlayerState["bossLair"]["bossLevel"]);
+                    Assert.Equal(4, (int)game.Server.PlayerState["bossLair"]["bossLevel"]);
                 }
             }
         }
@@ -345,30 +346,37 @@ namespace Game.Tests
             }
         }
 
-        /// <summary>The boss's weakness card is offered for gems by its rarity; bought, it joins the player's cards and the offer is gone.</summary>
+        /// <summary>
+        /// The boss's weakness cards (here two: a common and an uncommon) show on the landing and
+        /// are offered for gems by their rarity; bought, they join the player's cards and the offer
+        /// is gone.
+        /// </summary>
         [Fact]
         public void TheBossesCardOfferIsBoughtAndItsCardsShown()
         {
             using (GameHost game = new GameHost())
             {
+                Server(game, s => ((JArray)s["bossLair"]["currentBossEvent"]["specialWeaknesses"]).Add(new JObject { ["cardId"] = "card_knight_charge", ["percentBoost"] = 120, ["startEvoLevel"] = 0 }));
                 game.BootToMap();
                 OpenLair(game);
+                string[] both = { "CARD_KNIGHT_CHARGE", "CARD_KNIGHT_STRIKE" };
+                Assert.True(game.RunUntil(() => Cards(Get<GameObject[]>(Landing(), "bossWeaknessCardPositions")).SequenceEqual(both), 5f));
                 Get<GameObject>(Landing(), "offerAvalibleObject").GetComponent<Button>().onClick.Invoke();
                 Assert.Equal("BuyCardOfferPopup", BossLairUI.SM.CurrentState);
                 BossLairCardOfferPopup offer = UnityEngine.Object.FindObjectOfType<BossLairCardOfferPopup>();
                 Assert.Equal("Ogre King weakness pack", offer.subTitle.text);
-                Assert.Equal("20", offer.gemValueLabel.text);
-                Assert.True(game.RunUntil(() => offer.cardContainers[0].GetComponentInChildren<CardButton>() != null, 5f));
-                Assert.Equal("CARD_KNIGHT_STRIKE", offer.cardContainers[0].GetComponentInChildren<CardButton>().Card.Title);
+                Assert.Equal("50", offer.gemValueLabel.text);
+                Assert.True(game.RunUntil(() => Cards(offer.cardContainers).SequenceEqual(both), 5f));
                 Press(offer, "GetNowButton");
                 Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<RewardsReceivedUI>().Any(x => x.gameObject.activeInHierarchy), 5f));
-                Assert.Equal(30, Session.Instance.Player.Gems);
+                Assert.Equal(0, Session.Instance.Player.Gems);
                 Assert.Equal(2, Session.Instance.Player.Collection.Count(x => x.Id == "card_knight_strike"));
+                Assert.Equal(2, Session.Instance.Player.Collection.Count(x => x.Id == "card_knight_charge"));
                 Assert.False(BossLairManager.Instance.CanBuyCardOffer);
                 lock (game.Server.SyncRoot)
                 {
-                    Assert.Equal(2, game.Server.PlayerState["cards"].Count(x => (string)x["configId"] == "card_knight_strike"));
-                    Assert.Equal(30, (int)game.Server.PlayerState["gems"]);
+                    Assert.Equal(2, game.Server.PlayerState["cards"].Count(x => (string)x["configId"] == "card_knight_charge"));
+                    Assert.Equal(0, (int)game.Server.PlayerState["gems"]);
                 }
                 Assert.Empty(game.Errors);
             }
@@ -383,13 +391,13 @@ namespace Game.Tests
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => { Guildmate(game.Server); s["bossLair"]["damage"] = 1000; s["name"] = "Hero"; });
+                Server(game, s => { GuildTests.InGuild(game.Server, "Member"); s["bossLair"]["damage"] = 1000; });
                 game.BootToMap();
                 OpenLair(game);
                 Press(Bar(), "LeaderboardButton");
                 BossLairDamageLeaderboardScreen board = UnityEngine.Object.FindObjectOfType<BossLairDamageLeaderboardScreen>();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 1250", "#2 : Torvald 1100", "#3 : Hero 1000", "#4 : Mira 980" }, Rows(board).Take(4));
+                Assert.Equal(new[] { "#1 : Ada 1250", "#2 : Cato 1100", "#3 : Lead 1000", "#4 : Bram 980" }, Rows(board).Take(4));
                 Assert.Equal("/13", board.totalText.text);
                 Assert.True(board.pageDownButton.interactable);
 
@@ -398,17 +406,17 @@ namespace Game.Tests
                 Assert.Equal(new[] { "#11 : Ingrid 190", "#12 : Gunnar 120", "#13 : Astrid 60" }, Rows(board));
                 board.topPlayersButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal("#1 : Brienne 1250", Rows(board)[0]);
+                Assert.Equal("#1 : Ada 1250", Rows(board)[0]);
 
                 board.guildButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 1250", "#2 : Hero 1000", "#3 : Mira 980" }, Rows(board));
+                Assert.Equal(new[] { "#1 : Ada 1250", "#2 : Lead 1000", "#3 : Bram 980" }, Rows(board));
                 board.finishTimeButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 3.12:00:00" }, Rows(board));
+                Assert.Equal(new[] { "#1 : Ada 3.12:00:00" }, Rows(board));
                 board.globalsButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => !board.leaderboardLoadingUI.activeSelf, 5f));
-                Assert.Equal(new[] { "#1 : Brienne 3.12:00:00", "#2 : Torvald 4.00:00:00", "#3 : Osric 4.17:53:20" }, Rows(board));
+                Assert.Equal(new[] { "#1 : Ada 3.12:00:00", "#2 : Cato 4.00:00:00", "#3 : Osric 4.17:53:20" }, Rows(board));
                 Assert.Empty(game.Errors);
             }
         }
@@ -493,6 +501,12 @@ namespace Game.Tests
             return board.leaderboardEntries.Where(x => x.gameObject.activeSelf).Select(x => x.playerRank.text + " " + x.playerName.text + " " + x.score.text).ToArray();
         }
 
+        /// <summary>The titles of the cards the slots show, in order of title.</summary>
+        static string[] Cards(System.Collections.Generic.IEnumerable<GameObject> slots)
+        {
+            return slots.Select(x => x.GetComponentInChildren<CardButton>()).Where(x => x != null).Select(x => x.Card.Title).OrderBy(x => x).ToArray();
+        }
+
         /// <summary>The command the server received last with that name.</summary>
         static JObject Command(GameHost game, string name)
         {
@@ -516,32 +530,6 @@ namespace Game.Tests
                 deck.Add(copy["id"]);
             }
             ((JArray)state["archetypes"]).Add(new JObject { ["id"] = "hero_mage", ["level"] = 0, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = deck });
-        }
-
-        /// <summary>
-        /// The guilds' data the lair reads: the player's guild with a member, Brienne, whose
-        /// player data holds the archer.
-        /// </summary>
-        static void Guildmate(GameServer.Server server)
-        {
-            ((JArray)server.Guilds["guilds"]).Add(new JObject
-            {
-                ["id"] = "guild-1", ["name"] = "Lair Hunters", ["motto"] = "", ["crestBG"] = 0, ["crestBGColor"] = 0, ["crestIcon"] = 0,
-                ["language"] = "English", ["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0,
-                ["members"] = new JArray(
-                    new JObject { ["playerId"] = "player-1", ["name"] = "Hero", ["position"] = "Leader", ["fameLevel"] = 0, ["arenaScore"] = 0, ["giftPoints"] = 0, ["language"] = "English" },
-                    new JObject { ["playerId"] = "player-2", ["name"] = "Brienne", ["position"] = "Member", ["fameLevel"] = 3, ["arenaScore"] = 0, ["giftPoints"] = 0, ["language"] = "English" }),
-            });
-            ((JArray)server.Guilds["players"]).Add(new JObject
-            {
-                ["id"] = "player-2", ["name"] = "Brienne", ["fameLevel"] = 3, ["arenaScore"] = 0, ["language"] = "English",
-                ["data"] = new JObject
-                {
-                    ["cards"] = new JArray(new JObject { ["configId"] = "card_archer_shot", ["id"] = "b1", ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["addedTime"] = 0, ["isNew"] = false, ["evolutionResults"] = new JObject() }),
-                    ["archetypes"] = new JArray(new JObject { ["id"] = "hero_archer", ["level"] = 2, ["experience"] = 0, ["abilityLevels"] = new JObject(), ["deck"] = new JArray("b1") }),
-                },
-            });
-            server.PlayerState["guild"]["guildId"] = "guild-1";
         }
     }
 }
