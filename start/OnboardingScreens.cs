@@ -190,11 +190,11 @@ namespace Start
                 T("CampaignMap", "WorldMap", "WorldMap"),
                 T("CampaignMap", "OpenDungeonScreen", "Finished"),
             },
-            // A quest's rewards collected put it in rating mode; the map then ends it, with the
-            // rating prompt once the prologue is over.
+            // The quest screen closed (its rewards collected unlocked the step) puts it in rating
+            // mode; the map then ends it, with the rating prompt once the prologue is over.
             [typeof(BreeToKnollsWood)] = new[]
             {
-                T("Inactive", "CloseQuestRewards", "Active"),
+                T("Inactive", "CloseQuestScreen", "Active"),
                 T("Active", "Map", "Finished"),
             },
             // The feature intros. A quest's rewards collected: the map points at the quests, the quest

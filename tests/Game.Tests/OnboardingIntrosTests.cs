@@ -45,14 +45,17 @@ namespace Game.Tests
                 QuestUI.Instance.rewardsReceivedUI.tapToContinue.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Child(Collect) == null && Steps(game.Server).Contains(Collect), 5f));
 
-                // Back on the map past the prologue (the calendar closed), the prologue's end unlocks the calendar's tease.
+                // Back on the map past the prologue (the calendar closed), the prologue's end unlocks the calendar's tease, which the next map (closed again) starts.
                 QuestUI.Instance.backButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "Inactive", 5f));
-                FrontEnd.Instance.calendarLoginSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
-                Assert.True(game.RunUntil(() => DailyLoginUI.Instance.SM.CurrentState == "Active", 5f));
-                DailyLoginUI.Instance.Deactivate();
+                for (int map = 0; map < 2; map++)
+                {
+                    FrontEnd.Instance.calendarLoginSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                    Assert.True(game.RunUntil(() => DailyLoginUI.Instance.IsActive(), 5f));
+                    DailyLoginUI.Instance.Deactivate();
+                    Assert.True(game.RunUntil(() => Steps(game.Server).Contains("onboarding_bree_to_knolls_wood"), 5f));
+                }
                 Assert.True(game.RunUntil(() => State(Calendar) == "Active" && DailyLoginUI.Instance.SM.CurrentState == "Onboarding", 5f));
-                Assert.True(game.RunUntil(() => Steps(game.Server).Contains("onboarding_bree_to_knolls_wood"), 5f));
                 Assert.True(DailyLoginUI.Instance.onboardingWindow.activeInHierarchy);
                 DailyLoginUI.Instance.onboardingClaimNowButton.onClick.Invoke();
                 Assert.True(game.RunUntil(() => Child(Calendar) == null && Steps(game.Server).Contains(Calendar), 5f));

@@ -18,7 +18,8 @@ namespace Game.Tests
     /// </summary>
     public class OnboardingTests
     {
-        const string First = "onboarding_elemental_first_dungeon", MapIntroStep = "onboarding_map_intro", Campaign = "onboarding_campaign_intro", Rating = "onboarding_bree_to_knolls_wood";
+        const string First = "onboarding_elemental_first_dungeon", MapIntroStep = "onboarding_map_intro", Campaign = "onboarding_campaign_intro", Rating = "onboarding_bree_to_knolls_wood",
+            Collect = "onboarding_collect_quest_rewards";
 
         [Fact]
         public void ANewPlayersFirstStartPlaysTheScriptedFirstBattleAndReturnsToTheMap()
@@ -138,15 +139,16 @@ namespace Game.Tests
         [Fact]
         public void TheRatingPromptIsOfferedWhenThePrologueEnds()
         {
-            // Past every step but the prologue's end; the prologue's last quest is done and waits for its collection.
-            using (GameHost game = Boot(AllStepsBut(Rating), s =>
+            // Past every step before a quest's rewards collected; the prologue's last quest is done and waits for its collection.
+            using (GameHost game = Boot(AllStepsBut(Collect, Rating), s =>
             {
                 s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
                 s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
                 s["showRatingPrompt"] = true;
             }))
             {
-                Assert.Equal("Inactive", State(Rating));
+                // The step before it: the quest collected and its rewards closed unlock it.
+                Assert.True(game.RunUntil(() => State(Collect) == "Intro", 5f));
                 FrontEnd.Instance.missionsSideButton.GetComponent<Button>().onClick.Invoke();
                 Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "QuestList", 5f));
                 game.RunUntil(() => false, 0.3f);
@@ -154,13 +156,15 @@ namespace Game.Tests
                 quest.button.onClick.Invoke();
                 Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "ShowRewards", 5f));
                 QuestUI.Instance.rewardsReceivedUI.tapToContinue.onClick.Invoke();
-                Assert.True(game.RunUntil(() => State(Rating) == "Active", 5f));
+                Assert.True(game.RunUntil(() => Child(Collect) == null && State(Rating) == "Inactive", 5f));
                 Assert.Equal(2, QuestManager.Instance.CurrentChapterNumber);
+
+                // The quest screen closed puts it in rating mode.
+                QuestUI.Instance.backButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "Inactive" && State(Rating) == "Active", 5f));
                 Assert.True(RatingPrompt.Instance == null);
 
                 // Back on the map (the calendar closed), the prologue is over: the prompt is offered and the step done.
-                QuestUI.Instance.backButton.onClick.Invoke();
-                Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "Inactive", 5f));
                 FrontEnd.Instance.calendarLoginSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
                 Assert.True(game.RunUntil(() => DailyLoginUI.Instance != null && DailyLoginUI.Instance.ui.activeInHierarchy, 5f));
                 DailyLoginUI.Instance.Deactivate();
@@ -231,11 +235,11 @@ namespace Game.Tests
             return game;
         }
 
-        /// <summary>Every step of the graph (the returning player holds them all) but that one.</summary>
-        static string[] AllStepsBut(string step)
+        /// <summary>Every step of the graph (the returning player holds them all) but these.</summary>
+        static string[] AllStepsBut(params string[] steps)
         {
             string file = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data", "new_player.json");
-            return JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Where(x => x != step).ToArray();
+            return JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Except(steps).ToArray();
         }
 
         static OnboardingStep Resource(string id)
