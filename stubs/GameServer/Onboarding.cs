@@ -3,8 +3,8 @@
 // reward containers it asks for are booked in the player's state: a card container adds the card
 // (answered in "addedcards", the records the client takes), a plain reward its currency, feeder cards
 // and wildcards their counts. The step's rewards are read from its config file
-// (data/configs/Onboarding.<step>/<id>.json, its "_with" parts). A pack the tutorial guides the player
-// to buy holds the cards its step names. No game rule is computed here.
+// (data/configs/Onboarding.<step>/<id>.json, its "_with" parts). A pack an active tutorial step guides
+// the player to buy holds the cards its step names. No game rule is computed here.
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -63,15 +63,19 @@ namespace GameServer
         }
 
         /// <summary>
-        /// The cards of the tutorial's pack: a pack step not yet done that guides the player to this
+        /// The cards of the tutorial's pack: an active pack step that guides the player to this
         /// pack (data/configs/Onboarding.BuyCards*/, "pack" and "cardsInPack"), the first in the
-        /// steps' order; null when no such step waits.
+        /// steps' order; null when no such step is active. A step is active when it is not done and
+        /// is a start step (data/managers/OnboardingManager.json, "steps") or a follow-on of a done
+        /// step.
         /// </summary>
         private string[] TutorialPack(string pack, JObject state)
         {
             var done = (state["onboardingSteps"] as JArray ?? new JArray()).Select(x => (string)x).ToList();
+            var active = JObject.Parse(File.ReadAllText(Path.Combine(DataDir, "managers", "OnboardingManager.json")))["steps"]
+                .Concat(done.SelectMany(x => StepConfig(x)?["followOnSteps"] as JArray ?? new JArray())).Select(x => (string)x).ToList();
             return Directory.GetDirectories(Path.Combine(DataDir, "configs"), "Onboarding.BuyCards*").OrderBy(x => x)
-                .SelectMany(x => Directory.GetFiles(x, "*.json")).Where(x => !done.Contains(Path.GetFileNameWithoutExtension(x)))
+                .SelectMany(x => Directory.GetFiles(x, "*.json")).Where(x => !done.Contains(Path.GetFileNameWithoutExtension(x)) && active.Contains(Path.GetFileNameWithoutExtension(x)))
                 .Select(x => JObject.Parse(File.ReadAllText(x))).Where(x => (string)x["pack"] == pack)
                 .Select(x => (x["cardsInPack"] as JArray ?? new JArray()).Select(c => (string)c).ToArray()).FirstOrDefault();
         }

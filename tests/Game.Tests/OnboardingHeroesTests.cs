@@ -109,7 +109,7 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Child("onboarding_upgrade_card") == null && cards.SM.CurrentState == "Inactive", 5f));
 
                 // CardManagementIntro: the map (the hire's popup closed first) tells of the deck and
-                // the shop; a pack bought ends it.
+                // the shop; a pack bought (at its price: no pack step guides to it) ends it.
                 Popups(game);
                 CloseCalendar(game);
                 Assert.StartsWith("Now that your deck size has increased", MapTests.WaitForMessage(game).BoxData.message());
@@ -123,7 +123,7 @@ namespace Game.Tests
                 OpenPack(game, "pack_shop_knight");
                 Assert.StartsWith("Great! Card packs give out random cards.", MapTests.WaitForMessage(game).BoxData.message());
                 MapTests.PressMessageButton("OK");
-                Completed(game, gems, "onboarding_collect_quest_rewards", "onboarding_card_management_intro");
+                Completed(game, gems - 30, "onboarding_collect_quest_rewards", "onboarding_card_management_intro");
             }
 
             // Past the prologue (the quest rewards and the prologue's end are other guides' steps):

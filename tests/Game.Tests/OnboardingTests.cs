@@ -14,7 +14,8 @@ namespace Game.Tests
     /// <summary>
     /// The guided tutorial of a new player (data/fresh_player.json): the first scripted battle from
     /// the first start, the map's introduction with its reward and the step it unlocks, the
-    /// campaign kept locked until its step opens it, and the rating prompt at the prologue's end.
+    /// campaign kept locked until its step opens it, the rating prompt at the prologue's end, and the
+    /// knight's pack at its price while no pack step guides to it.
     /// </summary>
     public class OnboardingTests
     {
@@ -171,6 +172,29 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => RatingPrompt.Instance != null && Child(Rating) == null, 5f));
                 Assert.True(game.RunUntil(() => Steps(game.Server).Contains(Rating), 5f));
                 Assert.DoesNotContain(game.Errors, e => e.Contains("Onboarding"));
+            }
+        }
+
+        [Fact]
+        public void TheKnightsPackIsChargedAndDrawnFromItsLootTableWhileNoPackStepGuidesToIt()
+        {
+            // Just past the map's introduction: no pack step is active, and the pack shows its price.
+            using (GameHost game = Boot(First, MapIntroStep))
+            {
+                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.transform.childCount > 0, 5f));
+                game.RunUntil(() => false, 0.5f);
+                ShopPackButton pack = ShopUI.Instance.itemsList.GetComponentsInChildren<ShopPackButton>().First(x => x.Pack.Id == "pack_shop_knight");
+                Assert.Equal("30", pack.inset.text);
+                pack.GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => CardOpeningUI.Instance != null && Session.Instance.Player.Gems == 20, 5f));
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(20, (int)game.Server.PlayerState["gems"]);
+                    Assert.All(game.Server.PlayerState["cards"].Skip(3), x => Assert.StartsWith("card_shop_knight_", (string)x["configId"]));
+                    Assert.Equal(5, game.Server.PlayerState["cards"].Count());
+                }
+                Assert.DoesNotContain(Session.Instance.Player.Collection, x => x.Id == "card_knight_fury");
             }
         }
 
