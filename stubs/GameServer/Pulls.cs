@@ -15,7 +15,7 @@ namespace GameServer
     {
         private void RegisterPulls()
         {
-            Pull("/v1/player/challenges", s => Section(s, "challenges"));
+            Pull("/v1/player/challenges", Challenges);
             Pull("/v1/player/stamina", s => new JObject { ["stamina"] = (int?)s["stamina"] ?? 0, ["maxStamina"] = (int?)s["maxStamina"] ?? 0 });
             Pull("/v1/player/missions", s => Section(s, "missions"));
             Pull("/v1/player/rategame", s => new JObject { ["showRatingPrompt"] = (bool?)s["showRatingPrompt"] ?? false });
@@ -24,7 +24,7 @@ namespace GameServer
             Pull("/v1/player/goldconversion", s => Section(s, "goldConversion"));
             Route("GET", "/v1/player/socialprogress", SocialProgress);
 
-            Commands["rate_game"] = (args, s) => { s["showRatingPrompt"] = false; return new JObject { ["showRatingPrompt"] = false }; };
+            Commands["rate_game"] = RateGame;
             Commands["bind_social_account"] = BindSocialAccount;
         }
 
@@ -50,6 +50,32 @@ namespace GameServer
             get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); }
         }
 
+        /// <summary>
+        /// The seconds left to a section's end time (end_key, unix seconds), which the first answer
+        /// sets from the section's stored seconds (seconds_key).
+        /// </summary>
+        private static long Countdown(JObject section, string seconds_key, string end_key)
+        {
+            if (section[end_key] == null)
+                section[end_key] = NowSeconds + ((long?)section[seconds_key] ?? 0);
+            return Math.Max(0, (long)section[end_key] - NowSeconds);
+        }
+
+        /// <summary>
+        /// v1/player/challenges: the active challenge with its "seconds_left" counted down to its
+        /// end ("endsAt"); once the end has passed, no challenge.
+        /// </summary>
+        private static JObject Challenges(JObject state)
+        {
+            JObject challenges = Dictionary(state, "challenges");
+            JObject reply = Section(state, "challenges");
+            reply.Remove("endsAt");
+            if (challenges["seconds_left"] == null && challenges["endsAt"] == null)
+                return reply;
+            reply["seconds_left"] = Countdown(challenges, "seconds_left", "endsAt");
+            return (long)reply["seconds_left"] > 0 ? reply : new JObject();
+        }
+
         /// <summary>The server's clock, which the shop and the bounty board count on from.</summary>
         private static JObject WithServerTime(JObject reply)
         {
@@ -57,6 +83,18 @@ namespace GameServer
             return reply;
         }
 
+
+        /// <summary>
+        /// rate_game {status, message}: "done" (rated, or feedback sent) turns the rating prompt off;
+        /// "later" leaves it on, for the next rategame pull to offer it again.
+        /// </summary>
+        private static JObject RateGame(JObject args, JObject state)
+        {
+            if ((string)args["status"] == "later")
+                return new JObject();
+            state["showRatingPrompt"] = false;
+            return new JObject { ["showRatingPrompt"] = false };
+        }
 
         // ---- social account ----
 
