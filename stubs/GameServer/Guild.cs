@@ -173,6 +173,8 @@ namespace GameServer
                     mine["donationsIntervalEndsAt"] = NowSeconds + interval;
                     mine["remainingDonations"] = GuildConfig("maxBoosterDonationsPerInterval", 0);
                 }
+                if (Remaining(mine, "giftPointsIntervalEndsAt") == 0)
+                    mine["giftPointsIntervalEndsAt"] = NowSeconds + GuildConfig("giftPointsIntervalInSeconds", 604800);
                 return new JObject
                 {
                     ["playerGuild"] = client,
@@ -184,7 +186,7 @@ namespace GameServer
                     ["seconds_to_next_donations_interval"] = Remaining(mine, "donationsIntervalEndsAt"),
                     ["remaining_donations"] = (int?)mine["remainingDonations"] ?? 0,
                     ["seconds_to_next_message_all"] = Remaining(mine, "nextMessageAllAt"),
-                    ["seconds_to_next_gift_points_interval"] = GuildConfig("giftPointsIntervalInSeconds", 604800),
+                    ["seconds_to_next_gift_points_interval"] = Remaining(mine, "giftPointsIntervalEndsAt"),
                 };
             }
             mine["guildId"] = null;
@@ -548,10 +550,11 @@ namespace GameServer
 
         /// <summary>
         /// v1/guildwars/get and geteventdata: the war event running ("activeGuildWarEvent", its
-        /// countdowns), whether the player's guild signed up, and, for a guild signed up, the
-        /// current war against the enemy guild (its guilds, members and scores), the archetype
-        /// requests of the player's guild, and the player's battle keys. The client reads every key
-        /// it finds, so a key without a value is left out.
+        /// countdowns to the end times that the first answer sets), whether the player's guild
+        /// signed up, and, for a guild signed up, the current war against the enemy guild (its
+        /// guilds, members and scores), the archetype requests of the player's guild, and the
+        /// player's battle keys. The client reads every key it finds, so a key without a value is
+        /// left out.
         /// </summary>
         private JObject GuildWars(JObject state)
         {
@@ -564,8 +567,8 @@ namespace GameServer
             if (war == null)
                 return EndedWar(reply, state);
             reply["activeGuildWarEvent"] = war["event"];
-            reply["secondsToEventEnd"] = war["secondsToEventEnd"];
-            reply["secondsToEndOfWar"] = war["secondsToEndOfWar"];
+            reply["secondsToEventEnd"] = Countdown(war, "secondsToEventEnd", "eventEndsAt");
+            reply["secondsToEndOfWar"] = Countdown(war, "secondsToEndOfWar", "warEndsAt");
             reply["numSignedUpGuilds"] = List(war, "signedUp").Count;
             JObject own = PlayerWorldGuild(state);
             bool signed_up = own != null && List(war, "signedUp").Any(x => (string)x == (string)own["id"]);
