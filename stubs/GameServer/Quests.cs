@@ -59,7 +59,9 @@ namespace GameServer
         /// <summary>
         /// At login: a day after the last claim ("lastClaimTime", unix seconds) the calendar moves on
         /// to its next day (after its last day, to the first day of the next month) and today's
-        /// reward can be collected; until then "secondsToNextDailyBonus" counts down to it.
+        /// reward can be collected; until then "secondsToNextDailyBonus" counts down to it. The
+        /// months turn through the config's cards, as claim_srcard does (the client reads the
+        /// month's card by its index), each with its card unclaimed.
         /// </summary>
         private void AdvanceDailyLogin(JObject state)
         {
@@ -77,9 +79,10 @@ namespace GameServer
             if (day >= numDays)
             {
                 day = 0;
-                login["currentMonth"] = ((int?)login["currentMonth"] ?? 0) + 1;
+                login["currentMonth"] = (((int?)login["currentMonth"] ?? 0) + 1) % Math.Max(1, (config["cards"] as JArray)?.Count ?? 0);
                 login["dailyRewards"] = new JArray(Enumerable.Repeat(false, numDays));
                 login["claimedDailyRewards"] = new JArray();
+                login["claimedSRCards"] = new JArray();
             }
             login["currentDay"] = day;
             login["canCollectReward"] = true;
