@@ -196,12 +196,16 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void WithoutAnActiveChallengeTheGauntletIsComingSoonAndBelowItsFameLevelItIsLocked()
+        public void AChallengeThatEndsLeavesTheGauntletComingSoonAndBelowItsFameLevelItIsLocked()
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, s => s["fameLevel"] = 1);
+                Server(game, s => { s["fameLevel"] = 1; s["challenges"] = new JObject { ["active_challenge"] = "challenge_goblin_raid", ["seconds_left"] = 4 }; });
                 game.BootToMap();
+                MapTests.Tap(FrontEnd.MapLocation.Gauntlet);
+                Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeons.CurrentState == "DungeonList", 5f));
+                // At its end the list closes and the challenge is gone from the map.
+                Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeons.CurrentState == "Inactive" && Challenges.Instance.ActiveChallenge == null, 300f));
                 MapTests.Tap(FrontEnd.MapLocation.Gauntlet);
                 Assert.Equal("Coming soon!", MapTests.WaitForMessage(game).body.text);
                 Assert.Equal("Inactive", FrontEnd.Instance.dungeons.CurrentState);

@@ -89,8 +89,9 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheSuperRareCardIsClaimedOnTheCalendarsLastDay()
+        public void TheSuperRareCardIsClaimedOnTheCalendarsLastDayAndTheNextMonthOpensWithItsCard()
         {
+            JObject state;
             using (GameHost game = Boot(s =>
             {
                 JObject login = (JObject)s["dailyLogin"];
@@ -114,7 +115,19 @@ namespace Game.Tests
                 {
                     Assert.Equal("card_mage_bolt", (string)game.Server.PlayerState["cards"].Last()["configId"]);
                     Assert.Equal(new[] { 0 }, game.Server.PlayerState["dailyLogin"]["claimedSRCards"].Values<int>());
+                    state = (JObject)game.Server.PlayerState.DeepClone();
                 }
+                Assert.Empty(game.Errors);
+            }
+            // A day later the next month opens by itself, on its first day and its card (the data's one card again).
+            state["dailyLogin"]["lastClaimTime"] = (long)state["dailyLogin"]["lastClaimTime"] - 86400;
+            using (GameHost game = Boot(s => { s.RemoveAll(); s.Merge(state); }))
+            {
+                DailyLoginUI calendar = DailyLoginUI.Instance;
+                Assert.Equal("Active", calendar.SM.CurrentState);
+                Assert.Equal("Collected 0/7", calendar.progressText.text);
+                Assert.Equal("CARD_MAGE_BOLT", calendar.cardContainer.GetComponentInChildren<CardButton>().Card.Title);
+                Assert.False(DailyLogin.Instance.CurrentSRCardAlreadyClaimed());
                 Assert.Empty(game.Errors);
             }
         }
