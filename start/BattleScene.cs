@@ -13,6 +13,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -145,6 +146,7 @@ namespace Start
             hand.BoardBG.AddComponent<CanvasGroup>();
             hand.BoardBG.AddComponent<Image>();
             hand.LimitBreakButton.gameObject.AddComponent<Image>();
+            UnityEventTools.AddPersistentListener(hand.LimitBreakButton.onClick, hand.DoLimitBreak);
             hand.LimitBreakChargingPrefab = Prefab("LimitBreakCharging", typeof(ParticleSystemAutoDestroy));
             hand.LimitBreakChargedPrefab = Prefab("LimitBreakCharged", typeof(ParticleSystemAutoDestroy));
             hand.CardSlotPrefab = Prefab("CardSlot");

@@ -132,6 +132,10 @@ namespace Game.Tests
                 Combatant knight = Hero("HERO_KNIGHT");
                 Combatant mage = Hero("HERO_MAGE");
                 Assert.True(Fight(() => ReadyToPlay(knight)));
+                // Uncharged, the limit-break button shows the trait card's info.
+                knight.CardUI.LimitBreakButton.onClick.Invoke();
+                Assert.Equal("CARD_KNIGHT_FURY", InfoBoxUI.Instance.InfoCard.Title);
+                Assert.Null(knight.CardInPlay);
 
                 // The mage plays first once the heroes switch.
                 BattleGame.Instance.CardUI.SwitchHeroButton.onClick.Invoke();
@@ -164,7 +168,7 @@ namespace Game.Tests
                 }
                 List<Combatant> goblins = Enemies().FindAll(x => Health(x) > 0);
                 Assert.NotEmpty(goblins);
-                knight.CardUI.DoLimitBreak();
+                knight.CardUI.LimitBreakButton.onClick.Invoke();
                 Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
                 Assert.True(Fight(() => goblins.TrueForAll(x => Health(x) == 0)));
                 Assert.Equal("Hero trait!", BattleGame.Instance.LimitBreakAnnounce.Title.text);
@@ -319,7 +323,7 @@ namespace Game.Tests
                 Assert.False(Fight(() => BattleGame.Instance.IsCombatantReadyToPlayCard(knight) || knight.CardInPlay != null, 5f));
 
                 Assert.True(Fight(() => ReadyToPlay(mage) && mage.CardUI.LimitBreakChargeFill.fillAmount >= 1f));
-                mage.CardUI.DoLimitBreak();
+                mage.CardUI.LimitBreakButton.onClick.Invoke();
                 Assert.Equal("CARD_MAGE_REVIVE", mage.CardInPlay.Title);
                 Assert.True(Fight(() => Health(knight) > 0));
                 Assert.Equal(50, Health(knight));
