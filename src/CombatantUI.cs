@@ -83,6 +83,12 @@ public class CombatantUI : MonoBehaviour
 		return hidden;
 	}
 
+	/// <summary>A tap on the panel shows the combatant's info box.</summary>
+	public void ShowInfo()
+	{
+		InfoBoxUI.Show(Combatant);
+	}
+
 	/// <summary>Shows the card the combatant plays; null shows nothing until the next card.</summary>
 	public void SetCardInPlay(Card card)
 	{

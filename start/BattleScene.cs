@@ -172,12 +172,13 @@ namespace Start
             return prefab;
         }
 
-        /// <summary>The panel over a combatant: a tap target the size of the combatant, with its health and what it plays.</summary>
+        /// <summary>The panel over a combatant: a tap target the size of the combatant (a tap shows its info box), with its health and what it plays.</summary>
         static GameObject CombatantUIPrefab()
         {
-            GameObject prefab = Prefab("CombatantUI", typeof(Image), typeof(CombatantUI));
+            GameObject prefab = Prefab("CombatantUI", typeof(Image), typeof(Button), typeof(CombatantUI));
             prefab.GetComponent<RectTransform>().sizeDelta = new Vector2(120f, 160f);
             CombatantUI ui = prefab.GetComponent<CombatantUI>();
+            UnityEventTools.AddPersistentListener(prefab.GetComponent<Button>().onClick, ui.ShowInfo);
             ui.StatusEffectIconPrefab = Prefab<Image>("StatusEffectIcon");
             ui.ElementIconPrefab = Prefab<Image>("ElementIcon");
             foreach (Graphic part in prefab.GetComponentsInChildren<Graphic>(true))

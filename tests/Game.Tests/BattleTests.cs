@@ -196,6 +196,18 @@ namespace Game.Tests
                 Assert.Equal("Strike (Level 1/10)", info.title.text);
                 Assert.Contains("Deals 30 damage to one enemy", info.infoItems.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(x => x.text));
                 Assert.False(info.ShouldPauseGame());
+
+                // A tap on the goblin's panel shows its box, holding the cards back until Back closes it.
+                Combatant goblin = Enemies().Single();
+                goblin.UI.GetComponent<Button>().onClick.Invoke();
+                info = InfoBoxUI.Instance;
+                Assert.Same(goblin, info.InfoCombatant);
+                Assert.Equal("Goblin (Level 1)", info.title.text);
+                Assert.Contains("Health 40/40", info.healthItems.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(x => x.text));
+                Assert.True(info.ShouldPauseGame());
+                Assert.False(BattleGame.Instance.GameManager.ShouldShowCards());
+                PlayerLoop.PressKey(KeyCode.Escape);
+                Assert.True(Fight(() => InfoBoxUI.Instance == null && BattleGame.Instance.GameManager.ShouldShowCards(), 2f));
             }
         }
 
