@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>One card in an action debugger panel's card list; clicking it picks the card to play.</summary>
+/// <summary>One card in an action debugger panel's card list; clicking it picks the card to play and selects the panel's combatant.</summary>
 public class ActionDebuggerCard : MonoBehaviour
 {
 	public Text Title;
@@ -22,7 +22,8 @@ public class ActionDebuggerCard : MonoBehaviour
 		if (button)
 		{
 			button.onClick.RemoveAllListeners();
-			button.onClick.AddListener(() => owner.SetSelectedCard(card));
+			// Picking a card selects its panel's combatant, whose picked card the debugger's buttons play.
+			button.onClick.AddListener(() => { ActionDebugger.SelectedCombatant = owner.MyCombatant; owner.SetSelectedCard(card); });
 		}
 	}
 }

@@ -626,7 +626,7 @@ public partial class ActionDebuggerCharacter : MonoBehaviour
 
 	private ActionDebugger ActionDebugger;
 
-	private Combatant MyCombatant;
+	public Combatant MyCombatant { get; private set; }
 
 	/// <summary>The cards this combatant can play here, the limit break card last.</summary>
 	private List<Card> CardPrefabs = new List<Card>();

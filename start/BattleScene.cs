@@ -15,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using UnityEditor.Events;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -209,7 +210,7 @@ namespace Start
         /// <summary>
         /// The developers' action debugger, switched off: switched on (with the battle's
         /// DebugActions), it gives each combatant a panel listing its cards and the heroes or
-        /// monsters it could become, and plays the picked card's actions on demand.
+        /// monsters it could become, and plays the picked card's actions on demand, a button each.
         /// </summary>
         static void ActionDebugger(GameObject canvas)
         {
@@ -220,6 +221,15 @@ namespace Start
             ActionDebuggerCharacter panel = debugger.CharacterPanelPrefab.GetComponent<ActionDebuggerCharacter>();
             panel.CardListItemPrefab = Prefab("ActionDebuggerCard", typeof(Button), typeof(ActionDebuggerCard));
             panel.CombatantListItemPrefab = Prefab("ActionDebuggerCombatant", typeof(Button), typeof(LayoutElement), typeof(CanvasGroup), typeof(ActionDebuggerCharacterListItem));
+            // A button per handler: the panel's for its combatant, the debugger's for the selected one.
+            foreach (UnityAction handler in new UnityAction[] { panel.DoCardAction, panel.CancelCardAction, panel.AdvanceTurn, panel.DoIntro, panel.JumpToCard, panel.SetAlmostDead, panel.ToggleSpeed })
+            {
+                UnityEventTools.AddPersistentListener(Add<Button>(panel.gameObject, handler.Method.Name).onClick, handler);
+            }
+            foreach (UnityAction handler in new UnityAction[] { debugger.CreateCardInstance, debugger.CastCard, debugger.CancelCast })
+            {
+                Add<Button>(debugger.gameObject, handler.Method.Name).onClick.AddListener(handler);
+            }
             // The monsters it offers: every combatant no hero is.
             HashSet<Combatant> heroes = new HashSet<Combatant>(ArchetypeManager.Instance.archetypes.Select(x => x.combatantPrefab));
             debugger.allEnemies = ConfigResourceManager.Instance.resources.OfType<Combatant>().Where(x => !heroes.Contains(x)).ToList();

@@ -242,14 +242,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheActionDebuggerListsTheCombatantsAndPlaysAPickedCardsActions()
+        public void TheActionDebuggerListsTheCombatantsAndItsButtonsPlayAHerosAndAMonstersPickedCards()
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, TwoHeroesWithTraits);
-                Enter(game, "dungeon_meadow_1");
+                Server(game, s => { TwoHeroesWithTraits(s); s["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 1 }; });
+                Enter(game, "dungeon_meadow_2");
                 Combatant knight = Hero("HERO_KNIGHT");
-                Combatant goblin = Enemies().Single();
+                Combatant ogre = Enemies().Single();
+                int ogre_health = Health(ogre);
 
                 // A developer switches the debugger on.
                 GameFlow.Instance.DebugActions = true;
@@ -257,23 +258,32 @@ namespace Game.Tests
                 debugger.gameObject.SetActive(true);
                 Assert.True(Fight(() => debugger.CharacterPanelContainer.childCount == 3));
                 ActionDebuggerCharacter[] panels = debugger.CharacterPanelContainer.GetComponentsInChildren<ActionDebuggerCharacter>();
-                Assert.Equal(new[] { "combatant_knight(Clone)", "combatant_mage(Clone)", "combatant_goblin(Clone)" }, panels.Select(x => x.CharacterName.text));
+                Assert.Equal(new[] { "combatant_knight(Clone)", "combatant_mage(Clone)", "combatant_ogre(Clone)" }, panels.Select(x => x.CharacterName.text));
                 Assert.Equal(new[] { "Fury" }, panels[0].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
-                Assert.Equal(new[] { "Stab" }, panels[2].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
+                Assert.Equal(new[] { "Smash" }, panels[2].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
                 // A row for each hero the debugger can swap in, named by its combatant.
                 string[] rows = panels[0].CombatantList.GetComponentsInChildren<ActionDebuggerCharacterListItem>(true).Select(x => x.title.text).ToArray();
                 Assert.Equal(ArchetypeManager.Instance.archetypes.Select(x => x.combatantPrefab.name), rows);
                 Assert.Contains("combatant_mage", rows);
                 Assert.Same(knight, ActionDebugger.SelectedCombatant);
 
-                // The knight's trait card is picked in its panel and played on demand.
+                // The knight's trait card is picked in its panel, made and cast by the debugger's buttons.
                 panels[0].CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
                 Assert.Equal("Fury", panels[0].CardName.text);
-                panels[0].CreateCardInstance();
-                panels[0].DoCardAction();
+                Tap(debugger, "CreateCardInstance");
+                Tap(debugger, "CastCard");
                 Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
-                Assert.True(Fight(() => Health(goblin) == 0));
-                Assert.True(Fight(() => knight.Performer.HasFinishedCurrentAction() && knight.CardInPlay == null));
+                Assert.True(Fight(() => Health(ogre) < ogre_health));
+                Assert.True(Fight(() => knight.CardInPlay == null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards));
+
+                // The ogre's card, picked in its panel, is made by the debugger's button and played by the panel's.
+                panels[2].CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
+                Assert.Same(ogre, ActionDebugger.SelectedCombatant);
+                Tap(debugger, "CreateCardInstance");
+                Tap(panels[2], "DoCardAction");
+                Assert.Equal("CARD_OGRE_SMASH", ogre.CardInPlay.Title);
+                Assert.True(Fight(() => Health(knight) < 100 || Health(Hero("HERO_MAGE")) < 100));
+                Assert.True(Fight(() => ogre.Performer.HasFinishedCurrentAction() && ogre.CardInPlay == null));
             }
         }
 

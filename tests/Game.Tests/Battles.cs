@@ -52,6 +52,12 @@ namespace Game.Tests
             return hero.CardUI.GetComponentsInChildren<CardButton>(true).FirstOrDefault(x => x.Card && x.Card.Title == title);
         }
 
+        /// <summary>Taps the button of that name under the object.</summary>
+        public static void Tap(Component parent, string name)
+        {
+            parent.transform.Find(name).GetComponent<Button>().onClick.Invoke();
+        }
+
         /// <summary>Looks at the completion screen a moment, closes it and waits for the map.</summary>
         public static void Continue(GameHost game)
         {
