@@ -132,6 +132,10 @@ namespace Game.Tests
                 Combatant knight = Hero("HERO_KNIGHT");
                 Combatant mage = Hero("HERO_MAGE");
                 Assert.True(Fight(() => ReadyToPlay(knight)));
+                // Uncharged, the limit-break button shows the trait card's info.
+                knight.CardUI.LimitBreakButton.onClick.Invoke();
+                Assert.Equal("CARD_KNIGHT_FURY", InfoBoxUI.Instance.InfoCard.Title);
+                Assert.Null(knight.CardInPlay);
 
                 // The mage plays first once the heroes switch.
                 BattleGame.Instance.CardUI.SwitchHeroButton.onClick.Invoke();
@@ -164,7 +168,7 @@ namespace Game.Tests
                 }
                 List<Combatant> goblins = Enemies().FindAll(x => Health(x) > 0);
                 Assert.NotEmpty(goblins);
-                knight.CardUI.DoLimitBreak();
+                knight.CardUI.LimitBreakButton.onClick.Invoke();
                 Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
                 Assert.True(Fight(() => goblins.TrueForAll(x => Health(x) == 0)));
                 Assert.Equal("Hero trait!", BattleGame.Instance.LimitBreakAnnounce.Title.text);
@@ -192,6 +196,18 @@ namespace Game.Tests
                 Assert.Equal("Strike (Level 1/10)", info.title.text);
                 Assert.Contains("Deals 30 damage to one enemy", info.infoItems.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(x => x.text));
                 Assert.False(info.ShouldPauseGame());
+
+                // A tap on the goblin's panel shows its box, holding the cards back until Back closes it.
+                Combatant goblin = Enemies().Single();
+                goblin.UI.GetComponent<Button>().onClick.Invoke();
+                info = InfoBoxUI.Instance;
+                Assert.Same(goblin, info.InfoCombatant);
+                Assert.Equal("Goblin (Level 1)", info.title.text);
+                Assert.Contains("Health 40/40", info.healthItems.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(x => x.text));
+                Assert.True(info.ShouldPauseGame());
+                Assert.False(BattleGame.Instance.GameManager.ShouldShowCards());
+                PlayerLoop.PressKey(KeyCode.Escape);
+                Assert.True(Fight(() => InfoBoxUI.Instance == null && BattleGame.Instance.GameManager.ShouldShowCards(), 2f));
             }
         }
 
@@ -226,14 +242,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheActionDebuggerListsTheCombatantsAndPlaysAPickedCardsActions()
+        public void TheActionDebuggerListsTheCombatantsAndItsButtonsPlayAHerosAndAMonstersPickedCards()
         {
             using (GameHost game = new GameHost())
             {
-                Server(game, TwoHeroesWithTraits);
-                Enter(game, "dungeon_meadow_1");
+                Server(game, s => { TwoHeroesWithTraits(s); s["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 1 }; });
+                Enter(game, "dungeon_meadow_2");
                 Combatant knight = Hero("HERO_KNIGHT");
-                Combatant goblin = Enemies().Single();
+                Combatant ogre = Enemies().Single();
+                int ogre_health = Health(ogre);
 
                 // A developer switches the debugger on.
                 GameFlow.Instance.DebugActions = true;
@@ -241,23 +258,32 @@ namespace Game.Tests
                 debugger.gameObject.SetActive(true);
                 Assert.True(Fight(() => debugger.CharacterPanelContainer.childCount == 3));
                 ActionDebuggerCharacter[] panels = debugger.CharacterPanelContainer.GetComponentsInChildren<ActionDebuggerCharacter>();
-                Assert.Equal(new[] { "combatant_knight(Clone)", "combatant_mage(Clone)", "combatant_goblin(Clone)" }, panels.Select(x => x.CharacterName.text));
+                Assert.Equal(new[] { "combatant_knight(Clone)", "combatant_mage(Clone)", "combatant_ogre(Clone)" }, panels.Select(x => x.CharacterName.text));
                 Assert.Equal(new[] { "Fury" }, panels[0].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
-                Assert.Equal(new[] { "Stab" }, panels[2].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
+                Assert.Equal(new[] { "Smash" }, panels[2].CardList.GetComponentsInChildren<ActionDebuggerCard>().Select(x => x.Title.text));
                 // A row for each hero the debugger can swap in, named by its combatant.
                 string[] rows = panels[0].CombatantList.GetComponentsInChildren<ActionDebuggerCharacterListItem>(true).Select(x => x.title.text).ToArray();
                 Assert.Equal(ArchetypeManager.Instance.archetypes.Select(x => x.combatantPrefab.name), rows);
                 Assert.Contains("combatant_mage", rows);
                 Assert.Same(knight, ActionDebugger.SelectedCombatant);
 
-                // The knight's trait card is picked in its panel and played on demand.
+                // The knight's trait card is picked in its panel, made and cast by the debugger's buttons.
                 panels[0].CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
                 Assert.Equal("Fury", panels[0].CardName.text);
-                panels[0].CreateCardInstance();
-                panels[0].DoCardAction();
+                Tap(debugger, "CreateCardInstance");
+                Tap(debugger, "CastCard");
                 Assert.Equal("CARD_KNIGHT_FURY", knight.CardInPlay.Title);
-                Assert.True(Fight(() => Health(goblin) == 0));
-                Assert.True(Fight(() => knight.Performer.HasFinishedCurrentAction() && knight.CardInPlay == null));
+                Assert.True(Fight(() => Health(ogre) < ogre_health));
+                Assert.True(Fight(() => knight.CardInPlay == null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards));
+
+                // The ogre's card, picked in its panel, is made by the debugger's button and played by the panel's.
+                panels[2].CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
+                Assert.Same(ogre, ActionDebugger.SelectedCombatant);
+                Tap(debugger, "CreateCardInstance");
+                Tap(panels[2], "DoCardAction");
+                Assert.Equal("CARD_OGRE_SMASH", ogre.CardInPlay.Title);
+                Assert.True(Fight(() => Health(knight) < 100 || Health(Hero("HERO_MAGE")) < 100));
+                Assert.True(Fight(() => ogre.Performer.HasFinishedCurrentAction() && ogre.CardInPlay == null));
             }
         }
 
@@ -319,7 +345,7 @@ namespace Game.Tests
                 Assert.False(Fight(() => BattleGame.Instance.IsCombatantReadyToPlayCard(knight) || knight.CardInPlay != null, 5f));
 
                 Assert.True(Fight(() => ReadyToPlay(mage) && mage.CardUI.LimitBreakChargeFill.fillAmount >= 1f));
-                mage.CardUI.DoLimitBreak();
+                mage.CardUI.LimitBreakButton.onClick.Invoke();
                 Assert.Equal("CARD_MAGE_REVIVE", mage.CardInPlay.Title);
                 Assert.True(Fight(() => Health(knight) > 0));
                 Assert.Equal(50, Health(knight));
