@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Holds a LocalisationPackage per language and looks strings up in the active one. The language
-/// is the one saved in PlayerPrefs ("language"), else English.
+/// Holds a LocalisationPackage per language and looks strings up in the active one, and a string
+/// it lacks (or every string, until Initialise has run) in English's. The language is the one saved
+/// in PlayerPrefs ("language"), else English.
 /// </summary>
 public class LocalisationManager : Singleton<LocalisationManager>
 {
@@ -29,7 +30,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
 	/// <summary>
 	/// The strings switch at once, so a caller can localise text in another language right away;
 	/// the returned routine loads the package's font and materials and then tells the text
-	/// components. An unknown language falls back to English.
+	/// components. A language with no package stays the active language, with English's package.
 	/// </summary>
 	public IEnumerator SetLanguage(string language)
 	{
@@ -39,7 +40,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
 			Debug.LogError("No localisation package for " + language);
 			return LoadNothing();
 		}
-		ActiveLanguage = package.language;
+		ActiveLanguage = language;
 		ActivePackage = package;
 		return LoadResources(package);
 	}
@@ -62,7 +63,8 @@ public class LocalisationManager : Singleton<LocalisationManager>
 
 	public string GetLocalisedText(string tag)
 	{
-		return ActivePackage == null ? tag : ActivePackage.GetLocalisedText(tag);
+		LocalisationPackage package = ActivePackage != null && tag != null && ActivePackage.lookUp.ContainsKey(tag) ? ActivePackage : packages.Find(x => x.language == DefaultLanguage);
+		return package == null ? tag : package.GetLocalisedText(tag);
 	}
 
 	/// <summary>

@@ -181,6 +181,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AServerUnreachableAtTheStartIsToldInWordsAndRetryReachesTheMap()
+        {
+            using (GameHost game = new GameHost())
+            {
+                int port = game.Server.Port;
+                game.Server.Stop();
+
+                // Ten pings a second apart fail first. The localisation loads only after the content:
+                // the default language answers before.
+                Assert.Equal("Couldn't reach the server. Check your connection and try again.", WaitForMessage(game, 200f).body.text);
+                Assert.Equal("NetworkError", game.SessionState);
+                game.Server.Start(port, Start.Program.ContentPort);
+                PressMessageButton("Retry");
+                Assert.True(game.RunUntil(Start.Boot.MapOpened, 30f), game.SessionState);
+            }
+        }
+
+        [Fact]
         public void ClearCacheEmptiesTheBundleCacheAtTheNextStart()
         {
             string cache;
@@ -195,7 +213,7 @@ namespace Game.Tests
                 game.RunUntil(() => false, 0.2f);
                 Assert.True(Settings.Instance.clearCacheButton.gameObject.activeInHierarchy);
                 Settings.Instance.clearCacheButton.onClick.Invoke();
-                WaitForMessage(game);
+                Assert.Equal("Clear the downloaded content? It is removed the next time the game starts.", WaitForMessage(game).body.text);
                 PressMessageButton("Yes");
                 game.RunUntil(() => false, 0.2f);
                 Assert.NotEmpty(Directory.GetFiles(cache));
@@ -212,7 +230,7 @@ namespace Game.Tests
 
                 FrontEnd.Instance.header.transform.Find("SettingsButton").GetComponent<Button>().onClick.Invoke();
                 Settings.Instance.downloadAllButton.onClick.Invoke();
-                WaitForMessage(game);
+                Assert.Equal("Download all the game's content now?", WaitForMessage(game).body.text);
                 PressMessageButton("Yes");
                 Assert.True(game.RunUntil(() => File.Exists(Path.Combine(cache, "ui")) && File.Exists(Path.Combine(cache, "configs")), 5f));
             }

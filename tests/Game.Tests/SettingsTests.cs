@@ -109,7 +109,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ChangingTheLanguageReachesTheServerAndTheMailShown()
+        public void ChangingTheLanguageReachesTheServerAndTheTextsShownAndALanguageWithNoPackageIsLeftAgain()
         {
             using (GameHost game = new GameHost())
             {
@@ -130,6 +130,24 @@ namespace Game.Tests
                 FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
                 Assert.True(game.RunUntil(() => MailBoxUI.Instance.messageList.GetComponentInChildren<Button>() != null, 5f));
                 Assert.Equal("Bienvenue, héros !", MailBoxUI.Instance.messageList.GetComponentInChildren<Text>().text);
+
+                // What French lacks is read in English.
+                MailBoxUI.Instance.backButton.onClick.Invoke();
+                OpenSettings(game).clearCacheButton.onClick.Invoke();
+                Assert.Equal("Clear the downloaded content? It is removed the next time the game starts.", MapTests.WaitForMessage(game).body.text);
+                MapTests.PressMessageButton("No");
+
+                // German has no package: it stays chosen, in English, and English can be chosen back.
+                settings.languagesButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                settings.german.OnPointerClick(null);
+                Assert.True(game.RunUntil(() => (string)State(game, "language") == "German", 5f));
+                Assert.Equal("German", LocalisationManager.Instance.ActiveLanguage);
+                Assert.True(settings.german.isOn && !settings.english.isOn);
+                settings.english.OnPointerClick(null);
+                Assert.True(game.RunUntil(() => (string)State(game, "language") == "English", 5f));
+                Assert.Equal("English", LocalisationManager.Instance.ActiveLanguage);
+                Assert.Equal("English", PlayerPrefs.GetString("language", null));
                 Assert.Empty(game.Errors);
             }
         }
