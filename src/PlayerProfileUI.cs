@@ -99,6 +99,7 @@ public class PlayerProfileUI : Singleton<PlayerProfileUI>
 		{
 			ConnectingUI.Instance.Pop();
 			Singleton<Session>.Instance.Player.PlayerName = name;
+			Singleton<QuestManager>.Instance.OnSetPlayerName();
 			return true;
 		};
 		CommandManager.Instance.SendImmediate(packet);

@@ -508,6 +508,11 @@ public class QuestManager : Singleton<QuestManager>
 		Count<ObjectiveGuildWarBattles>(o => o.OnGuildWarBattleLose());
 	}
 
+	public void OnSetPlayerName()
+	{
+		Count<ObjectiveSetPlayerName>(o => o.OnSetPlayerName());
+	}
+
 	public void OnJoinGuild()
 	{
 		Count<ObjectiveJoinAGuild>(o => o.OnJoinGuild());

@@ -316,6 +316,19 @@ namespace Game.Tests
             return QuestUI.Instance;
         }
 
+        /// <summary>Opens the achievement's details from the quest screen's achievements tab and taps its Go.</summary>
+        public static void GoForAchievement(GameHost game, string id)
+        {
+            QuestUI quests = OpenQuests(game);
+            quests.AchievementTab.GetComponent<Button>().onClick.Invoke();
+            Assert.True(game.RunUntil(() => quests.SM.CurrentState == "AchievementList", 2f));
+            game.RunUntil(() => false, 0.2f);
+            quests.achievementsList.GetComponentsInChildren<AchievementButton>().Single(x => x.Quest.Id == id).GetComponent<Button>().onClick.Invoke();
+            Assert.True(game.RunUntil(() => quests.SM.CurrentState == "AchievementDetails", 2f));
+            quests.AchievementGoButton.onClick.Invoke();
+            game.RunUntil(() => false, 0.2f);
+        }
+
         static QuestButton[] QuestButtons(QuestUI quests)
         {
             return quests.questList.GetComponentsInChildren<QuestButton>().Where(x => x.Quest != null).ToArray();

@@ -190,14 +190,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheProfileSavesANameOnlyWhenItIsNotBlank()
+        public void TheNameAchievementsGoOpensTheProfileWhichSavesANameOnlyWhenItIsNotBlank()
         {
             using (GameHost game = new GameHost())
             {
                 game.BootToMap();
-                PlayerProfileUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
-                game.RunUntil(() => false, 0.2f);
+                QuestTests.GoForAchievement(game, "achievement_player_name");
+                Assert.False(QuestUI.Instance.ui.activeInHierarchy);
                 EnterYourName entry = PlayerProfileUI.Instance.GetComponentInChildren<EnterYourName>();
+                Assert.True(entry.gameObject.activeInHierarchy);
                 entry.inputField.text = "   ";
                 game.RunUntil(() => false, 0.1f);
                 Assert.False(entry.okButton.interactable);
@@ -210,6 +211,8 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Session.Instance.Player.PlayerName == "Aria" && (string)State(game, "name") == "Aria", 5f));
                 Assert.Equal("Aria", Session.Instance.Player.PlayerName);
                 Assert.False(Sent(game, "set_player_name", "name", "   "));
+                Assert.True(game.RunUntil(() => (int?)State(game, "missions.quests[?(@.id == 'achievement_player_name')].objectives[0].progress") == 1, 5f));
+                Assert.True(QuestManager.Instance.ActiveQuests.Single(x => x.Id == "achievement_player_name").Complete);
                 Assert.Empty(game.Errors);
             }
         }
@@ -287,16 +290,19 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheKongregateObjectiveWaitsForTheSignInAndCompletesWithIt()
+        public void TheKongregateAchievementsGoOpensTheWindowAndItCompletesWithTheSignIn()
         {
             NewRun();
             using (GameHost game = new GameHost())
             {
                 game.BootToMap();
-                Settings settings = OpenSettings(game);
                 int opened = KongregateAPI.GetAPI().Mobile.WindowOpenings;
-                settings.ui.transform.Find("KongregateButton").GetComponent<Button>().onClick.Invoke();
+                QuestTests.GoForAchievement(game, "achievement_kongregate_login");
+                Assert.Equal("Inactive", QuestUI.Instance.SM.CurrentState);
                 Assert.Equal(opened + 1, KongregateAPI.GetAPI().Mobile.WindowOpenings);
+                Settings settings = OpenSettings(game);
+                settings.ui.transform.Find("KongregateButton").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(opened + 2, KongregateAPI.GetAPI().Mobile.WindowOpenings);
                 Assert.False(Session.ShouldCompleteKongregateLoginObjective);
                 Assert.False(Sent(game, "set_kongregate_id", null, null));
             }
@@ -311,6 +317,8 @@ namespace Game.Tests
                     game.BootToMap();
                     Assert.True(game.RunUntil(() => (long?)State(game, "kongregateId") == 77, 5f));
                     Assert.True(Session.ShouldCompleteKongregateLoginObjective);
+                    Assert.True(game.RunUntil(() => (int?)State(game, "missions.quests[?(@.id == 'achievement_kongregate_login')].objectives[0].progress") == 1, 5f));
+                    Assert.True(QuestManager.Instance.ActiveQuests.Single(x => x.Id == "achievement_kongregate_login").Complete);
                 }
             }
             finally
