@@ -109,7 +109,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ChangingTheLanguageReachesTheServerAndTheMailShown()
+        public void ChangingTheLanguageReachesTheServerAndTheTextsShownAndALanguageWithNoPackageIsLeftAgain()
         {
             using (GameHost game = new GameHost())
             {
@@ -130,6 +130,24 @@ namespace Game.Tests
                 FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
                 Assert.True(game.RunUntil(() => MailBoxUI.Instance.messageList.GetComponentInChildren<Button>() != null, 5f));
                 Assert.Equal("Bienvenue, héros !", MailBoxUI.Instance.messageList.GetComponentInChildren<Text>().text);
+
+                // What French lacks is read in English.
+                MailBoxUI.Instance.backButton.onClick.Invoke();
+                OpenSettings(game).clearCacheButton.onClick.Invoke();
+                Assert.Equal("Clear the downloaded content? It is removed the next time the game starts.", MapTests.WaitForMessage(game).body.text);
+                MapTests.PressMessageButton("No");
+
+                // German has no package: it stays chosen, in English, and English can be chosen back.
+                settings.languagesButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                settings.german.OnPointerClick(null);
+                Assert.True(game.RunUntil(() => (string)State(game, "language") == "German", 5f));
+                Assert.Equal("German", LocalisationManager.Instance.ActiveLanguage);
+                Assert.True(settings.german.isOn && !settings.english.isOn);
+                settings.english.OnPointerClick(null);
+                Assert.True(game.RunUntil(() => (string)State(game, "language") == "English", 5f));
+                Assert.Equal("English", LocalisationManager.Instance.ActiveLanguage);
+                Assert.Equal("English", PlayerPrefs.GetString("language", null));
                 Assert.Empty(game.Errors);
             }
         }
@@ -172,14 +190,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheProfileSavesANameOnlyWhenItIsNotBlank()
+        public void TheNameAchievementsGoOpensTheProfileWhichSavesANameOnlyWhenItIsNotBlank()
         {
             using (GameHost game = new GameHost())
             {
                 game.BootToMap();
-                PlayerProfileUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
-                game.RunUntil(() => false, 0.2f);
+                QuestTests.GoForAchievement(game, "achievement_player_name");
+                Assert.False(QuestUI.Instance.ui.activeInHierarchy);
                 EnterYourName entry = PlayerProfileUI.Instance.GetComponentInChildren<EnterYourName>();
+                Assert.True(entry.gameObject.activeInHierarchy);
                 entry.inputField.text = "   ";
                 game.RunUntil(() => false, 0.1f);
                 Assert.False(entry.okButton.interactable);
@@ -192,6 +211,8 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => Session.Instance.Player.PlayerName == "Aria" && (string)State(game, "name") == "Aria", 5f));
                 Assert.Equal("Aria", Session.Instance.Player.PlayerName);
                 Assert.False(Sent(game, "set_player_name", "name", "   "));
+                Assert.True(game.RunUntil(() => (int?)State(game, "missions.quests[?(@.id == 'achievement_player_name')].objectives[0].progress") == 1, 5f));
+                Assert.True(QuestManager.Instance.ActiveQuests.Single(x => x.Id == "achievement_player_name").Complete);
                 Assert.Empty(game.Errors);
             }
         }
@@ -269,16 +290,19 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheKongregateObjectiveWaitsForTheSignInAndCompletesWithIt()
+        public void TheKongregateAchievementsGoOpensTheWindowAndItCompletesWithTheSignIn()
         {
             NewRun();
             using (GameHost game = new GameHost())
             {
                 game.BootToMap();
-                Settings settings = OpenSettings(game);
                 int opened = KongregateAPI.GetAPI().Mobile.WindowOpenings;
-                settings.ui.transform.Find("KongregateButton").GetComponent<Button>().onClick.Invoke();
+                QuestTests.GoForAchievement(game, "achievement_kongregate_login");
+                Assert.Equal("Inactive", QuestUI.Instance.SM.CurrentState);
                 Assert.Equal(opened + 1, KongregateAPI.GetAPI().Mobile.WindowOpenings);
+                Settings settings = OpenSettings(game);
+                settings.ui.transform.Find("KongregateButton").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(opened + 2, KongregateAPI.GetAPI().Mobile.WindowOpenings);
                 Assert.False(Session.ShouldCompleteKongregateLoginObjective);
                 Assert.False(Sent(game, "set_kongregate_id", null, null));
             }
@@ -293,6 +317,8 @@ namespace Game.Tests
                     game.BootToMap();
                     Assert.True(game.RunUntil(() => (long?)State(game, "kongregateId") == 77, 5f));
                     Assert.True(Session.ShouldCompleteKongregateLoginObjective);
+                    Assert.True(game.RunUntil(() => (int?)State(game, "missions.quests[?(@.id == 'achievement_kongregate_login')].objectives[0].progress") == 1, 5f));
+                    Assert.True(QuestManager.Instance.ActiveQuests.Single(x => x.Id == "achievement_kongregate_login").Complete);
                 }
             }
             finally
