@@ -137,7 +137,7 @@ namespace Game.Tests
                 // Past the prologue the player has fame level 2 (shown 3): a fourth hero may be hired.
                 s["fameLevel"] = 2;
                 s["craftingMaterials"] = new JObject { ["material_hero_crystal"] = 1 };
-                s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_upgrade_card", "quest_buy_pack", "quest_collect_bounty");
+                s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_upgrade_card", "quest_buy_pack");
                 // Bree hired, with her pack's card in her deck.
                 foreach (string card in new[] { "card_mage_bolt", "card_mage_revive", "card_mage_frost", "card_mage_ward" })
                 {

@@ -275,7 +275,7 @@ namespace Game.Tests
                 {
                     string file = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data", "new_player.json");
                     s["onboardingSteps"] = new JArray(JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Except(Intros.Except(steps)));
-                    s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
+                    s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack");
                     s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
                     s["fameLevel"] = 2;
                     Battles.AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");

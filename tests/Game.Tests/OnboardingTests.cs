@@ -140,24 +140,28 @@ namespace Game.Tests
         [Fact]
         public void TheRatingPromptIsOfferedWhenThePrologueEnds()
         {
-            // Past every step before a quest's rewards collected; the prologue's last quest is done and waits for its collection.
-            using (GameHost game = Boot(AllStepsBut(Collect, Rating), s =>
+            // At the step before it in the graph's order: the steps before a quest's rewards collected done (the elements' battle
+            // and the upgrade warnings still wait for theirs), the prologue's quests done by them and waiting for their collection.
+            string[] prologue = { "quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_upgrade_card" };
+            using (GameHost game = Boot(new[] { First, MapIntroStep, Campaign, "onboarding_second_dungeon_a", "onboarding_skip_dungeon_list", "onboarding_replay_dungeon_locked",
+                "onboarding_second_dungeon_b", "onboarding_hire_bree", "onboarding_buy_cards_bree", "onboarding_equip_cards_bree", "onboarding_upgrade_card", "onboarding_card_management_intro" }, s =>
             {
-                s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty");
-                s["missions"]["quests"] = new JArray(new JObject { ["id"] = "quest_upgrade_card", ["objectives"] = new JArray(new JObject { ["configId"] = "objective_quest_upgrade_card", ["progress"] = 1 }) });
+                s["missions"]["quests"] = new JArray(prologue.Select(q => new JObject { ["id"] = q, ["objectives"] = new JArray(new JObject { ["configId"] = "objective_" + q, ["progress"] = 1 }) }));
                 s["showRatingPrompt"] = true;
             }))
             {
-                // The step before it: the quest collected and its rewards closed unlock it.
+                // The quests collected: the first ends the step before it (which unlocks this one), the last the prologue.
                 Assert.True(game.RunUntil(() => State(Collect) == "Intro", 5f));
                 FrontEnd.Instance.missionsSideButton.GetComponent<Button>().onClick.Invoke();
-                Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "QuestList", 5f));
-                game.RunUntil(() => false, 0.3f);
-                QuestButton quest = QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().Single(x => x.Quest != null);
-                quest.button.onClick.Invoke();
-                Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "ShowRewards", 5f));
-                QuestUI.Instance.rewardsReceivedUI.tapToContinue.onClick.Invoke();
-                Assert.True(game.RunUntil(() => Child(Collect) == null && State(Rating) == "Inactive", 5f));
+                foreach (string id in prologue)
+                {
+                    Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "QuestList", 5f));
+                    game.RunUntil(() => false, 0.3f);
+                    QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().First(x => x.Quest != null && x.Quest.Id == id).button.onClick.Invoke();
+                    Assert.True(game.RunUntil(() => QuestUI.Instance.SM.CurrentState == "ShowRewards", 5f));
+                    QuestUI.Instance.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+                    Assert.True(game.RunUntil(() => Child(Collect) == null && State(Rating) == "Inactive", 5f));
+                }
                 Assert.Equal(2, QuestManager.Instance.CurrentChapterNumber);
 
                 // The quest screen closed puts it in rating mode.
@@ -257,13 +261,6 @@ namespace Game.Tests
                 throw;
             }
             return game;
-        }
-
-        /// <summary>Every step of the graph (the returning player holds them all) but these.</summary>
-        static string[] AllStepsBut(params string[] steps)
-        {
-            string file = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "data", "new_player.json");
-            return JObject.Parse(System.IO.File.ReadAllText(file))["onboardingSteps"].Values<string>().Except(steps).ToArray();
         }
 
         static OnboardingStep Resource(string id)

@@ -124,12 +124,12 @@ namespace Game.Tests
         [Fact]
         public void AQuestsGoLeadsToItsPlaceItsProgressToastsAndItsCollectionFinishesTheChapter()
         {
-            string[] others = { "quest_win_dungeon", "quest_hire_hero", "quest_buy_pack", "quest_collect_bounty" };
+            string[] others = { "quest_win_dungeon", "quest_hire_hero", "quest_buy_pack" };
             using (GameHost game = Boot(s => s["missions"]["completedQuests"] = new JArray(others)))
             {
                 QuestUI quests = OpenQuests(game);
                 Assert.Equal("Chapter 1: The Meadow", quests.chapterTitle.text);
-                Assert.Equal("80% complete", quests.chapterProgressText.text);
+                Assert.Equal("75% complete", quests.chapterProgressText.text);
                 QuestButton upgrade = QuestButtons(quests).Single();
                 Assert.Equal("Sharpen Your Skills", upgrade.title.text);
 
