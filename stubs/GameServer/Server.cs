@@ -27,7 +27,7 @@ namespace GameServer
     public class ApiRequest
     {
         public string Method;
-        /// <summary>The path, unescaped, with its leading slash (e.g. "/v1/packet/execute").</summary>
+        /// <summary>The path, unescaped, with its leading slash (e.g. "/v1/packet/execute"); repeated slashes read as one, as a web server in front of the game's does.</summary>
         public string Path;
         /// <summary>Path and query exactly as sent (what a GET is signed over).</summary>
         public string RawUrl;
@@ -290,7 +290,7 @@ namespace GameServer
             var r = new ApiRequest
             {
                 Method = req.HttpMethod.ToUpperInvariant(),
-                Path = req.Url.AbsolutePath,
+                Path = System.Text.RegularExpressions.Regex.Replace(req.Url.AbsolutePath, "//+", "/"),
                 RawUrl = req.RawUrl,
                 Query = req.QueryString,
                 Body = body,
