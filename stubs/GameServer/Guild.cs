@@ -166,7 +166,6 @@ namespace GameServer
             JObject guild = PlayerWorldGuild(state);
             if (guild != null && Member(guild, PlayerId) != null)
             {
-                JObject client = ClientGuild(guild);
                 int interval = GuildConfig("boosterDonationIntervalInSeconds", 86400);
                 if (Remaining(mine, "donationsIntervalEndsAt") == 0)
                 {
@@ -174,7 +173,14 @@ namespace GameServer
                     mine["remainingDonations"] = GuildConfig("maxBoosterDonationsPerInterval", 0);
                 }
                 if (Remaining(mine, "giftPointsIntervalEndsAt") == 0)
+                {
+                    // An interval that ended takes the members' gift points with it.
+                    if (mine["giftPointsIntervalEndsAt"] != null)
+                        foreach (JObject member in List(guild, "members").OfType<JObject>())
+                            member["giftPoints"] = 0;
                     mine["giftPointsIntervalEndsAt"] = NowSeconds + GuildConfig("giftPointsIntervalInSeconds", 604800);
+                }
+                JObject client = ClientGuild(guild);
                 return new JObject
                 {
                     ["playerGuild"] = client,
