@@ -542,10 +542,42 @@ namespace GameServer
 
         // ---- guild wars ----
 
-        /// <summary>The war event (Guilds["war"]) while it runs, else null.</summary>
+        /// <summary>The war event (Guilds["war"]) while it runs, else null; once past its end time (secondsToEventEnd counted down), it ends (EndWar).</summary>
         private JObject RunningWar
         {
-            get { return Guilds["war"] is JObject war && ((bool?)war["running"] ?? false) ? war : null; }
+            get
+            {
+                if (!(Guilds["war"] is JObject war) || !((bool?)war["running"] ?? false))
+                    return null;
+                if (Countdown(war, "secondsToEventEnd", "eventEndsAt") > 0)
+                    return war;
+                EndWar(war);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The war event ends: it becomes the ended war (Guilds["previousWar"]), its winners
+        /// announced. Each player who scored minScoreForSpins or more gets the wheel's spins:
+        /// numSpinsContributedPerMember for each such guildmate, between minSpinsPerGuildMember and
+        /// maxSpinsPerGuildMember.
+        /// </summary>
+        private void EndWar(JObject war)
+        {
+            foreach (JObject scores in Dictionary(war, "scores").Properties().Select(p => p.Value).OfType<JObject>())
+            {
+                System.Collections.Generic.List<JObject> scorers = scores.Properties().Select(p => p.Value).OfType<JObject>().Where(x => (int)x["score"] >= WarConfig("minScoreForSpins", 1)).ToList();
+                int spins = Math.Min(Math.Max(scorers.Count * WarConfig("numSpinsContributedPerMember", 1), WarConfig("minSpinsPerGuildMember", 1)), WarConfig("maxSpinsPerGuildMember", 5));
+                foreach (JObject score in scorers)
+                {
+                    score["totalSpins"] = spins;
+                    score["numSpinsRemaining"] = spins;
+                }
+            }
+            war["running"] = false;
+            war["winnersAnnounced"] = true;
+            Guilds.Remove("war");
+            Guilds["previousWar"] = war;
         }
 
         /// <summary>The guild war controller's config (data/managers/GuildWarController.json), or the fallback.</summary>

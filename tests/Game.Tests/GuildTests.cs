@@ -697,6 +697,41 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AWarEventPastItsEndShowsItsResultOnTheMapsGuildWarsButton()
+        {
+            using (GameHost game = Boot(s =>
+            {
+                InGuild(s, "Member");
+                AtWar(s, true);
+                // The event ends a second after the map's first pull; the player scored 200 for the guild.
+                s.Guilds["war"]["secondsToEventEnd"] = 1;
+                s.Guilds["war"]["scores"]["guild_oak"] = new JObject { ["player-1"] = new JObject { ["score"] = 200, ["wins"] = 6, ["losses"] = 1, ["defensiveWins"] = 0, ["strikes"] = 0, ["totalSpins"] = 0, ["numSpinsRemaining"] = 0 } };
+                s.PlayerState["dailyLogin"]["canCollectReward"] = false;
+            }))
+            {
+                // Past its end (the server's clock is real time), the map's guild wars button announces the winners and the guild's tier.
+                Assert.True(game.RunUntil(() => GuildWarController.Instance.ThereIsAPreviousGuildWarEvent(), 120f));
+                Assert.True(FrontEnd.Instance.guildWarsSideButton.activeInHierarchy);
+                Tap(game, FrontEnd.Instance.guildWarsSideButton.GetComponentInChildren<Button>(true), 2f);
+                GuildWarEventPopUp popUp = EventPopUp(game);
+                Assert.True(game.RunUntil(() => popUp.winnersAnnouncedPopUp.activeInHierarchy, 5f));
+                Assert.Equal("The winners of The Ember Tide!\nYour guild finished #2, in the Champions tier.", popUp.winnersCongratsText.text);
+                Assert.Equal(new[] { "#1 Iron Hounds", "#2 Oak Wardens", "#3 High Peak" }, popUp.topWinnersEntries.GetComponentsInChildren<GuildWarTopGuild>().Select(x => x.guildRank.text + " " + x.guildName.text));
+
+                // The player's score earned a spin of the tier's wheel.
+                Tap(game, popUp.winnersRewardsButton);
+                GuildWarRewardWheelUI wheel = UnityEngine.Object.FindObjectOfType<GuildWarRewardWheelUI>();
+                Assert.Equal("Spins left: 1 of 1", wheel.numSpinsText.text);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Null(game.Server.Guilds["war"]);
+                    Assert.Equal("gw_event_ember", (string)game.Server.Guilds["previousWar"]["event"]);
+                }
+                Assert.Empty(game.Errors);
+            }
+        }
+
         // ---- the player's taps ----
 
         /// <summary>The game booted to the map, the server's data prepared first.</summary>
