@@ -230,9 +230,22 @@ namespace Start
             {
                 Add<Button>(debugger.gameObject, handler.Method.Name).onClick.AddListener(handler);
             }
+            // The cheats: each toggle and slider sets its property, as the prefab's inspector binds them.
+            Bind(panel.KeepAliveToggle.onValueChanged, panel, nameof(panel.KeepAlive));
+            Bind(panel.PreventChargingToggle.onValueChanged, panel, nameof(panel.PreventCharging));
+            Bind(panel.AlwaysPerkToggle.onValueChanged, panel, nameof(panel.AlwaysPerk));
+            Bind(panel.MaxCardToggle.onValueChanged, panel, nameof(panel.MaxCard));
+            Bind(panel.AccuracyModifierSlider.onValueChanged, panel, nameof(panel.AccuracyModifier));
+            Bind(panel.AgilityModifierSlider.onValueChanged, panel, nameof(panel.AgilityModifier));
             // The monsters it offers: every combatant no hero is.
             HashSet<Combatant> heroes = new HashSet<Combatant>(ArchetypeManager.Instance.archetypes.Select(x => x.combatantPrefab));
             debugger.allEnemies = ConfigResourceManager.Instance.resources.OfType<Combatant>().Where(x => !heroes.Contains(x)).ToList();
+        }
+
+        /// <summary>A control's value sets the property: its setter is the control's persistent listener.</summary>
+        static void Bind<T>(UnityEvent<T> changed, UnityEngine.Object target, string property)
+        {
+            UnityEventTools.AddPersistentListener(changed, (UnityAction<T>)target.GetType().GetProperty(property).SetMethod.CreateDelegate(typeof(UnityAction<T>), target));
         }
 
         /// <summary>

@@ -24,16 +24,19 @@ namespace UnityEngine.Events
         [SerializeField] internal string m_MethodName;
         [SerializeField] internal object m_Argument;
         [SerializeField] internal bool m_HasArgument;
+        [SerializeField] internal bool m_Dynamic;
 
-        internal void Invoke()
+        /// <summary>A dynamic call takes the event's own argument.</summary>
+        internal void Invoke(object dynamicArgument)
         {
             if (m_Target == null)
             {
                 return;
             }
-            Type[] parameters = m_HasArgument ? new[] { m_Argument.GetType() } : Type.EmptyTypes;
+            object argument = m_Dynamic ? dynamicArgument : m_Argument;
+            Type[] parameters = m_HasArgument ? new[] { argument.GetType() } : Type.EmptyTypes;
             System.Reflection.MethodInfo method = m_Target.GetType().GetMethod(m_MethodName, parameters);
-            method.Invoke(m_Target, m_HasArgument ? new[] { m_Argument } : null);
+            method.Invoke(m_Target, m_HasArgument ? new[] { argument } : null);
         }
     }
 
@@ -75,11 +78,11 @@ namespace UnityEngine.Events
         }
 
         /// <summary>The persistent listeners are called first, as in Unity.</summary>
-        internal void InvokePersistent()
+        internal void InvokePersistent(object dynamicArgument = null)
         {
             foreach (PersistentCall call in m_PersistentCalls.ToArray())
             {
-                call.Invoke();
+                call.Invoke(dynamicArgument);
             }
         }
 
@@ -128,7 +131,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
-            InvokePersistent();
+            InvokePersistent(arg0);
             foreach (Delegate d in CallsToInvoke())
             {
                 ((UnityAction<T0>)d)(arg0);
@@ -149,6 +152,12 @@ namespace UnityEditor.Events
             Add(unityEvent, call, null, false);
         }
 
+        /// <summary>A dynamic listener: the call takes the event's argument.</summary>
+        public static void AddPersistentListener<T0>(UnityEvent<T0> unityEvent, UnityAction<T0> call)
+        {
+            Add(unityEvent, call, null, true, true);
+        }
+
         public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument)
         {
             Add(unityEvent, call, argument, true);
@@ -159,13 +168,13 @@ namespace UnityEditor.Events
             Add(unityEvent, call, argument, true);
         }
 
-        static void Add(UnityEventBase unityEvent, System.Delegate call, object argument, bool hasArgument)
+        static void Add(UnityEventBase unityEvent, System.Delegate call, object argument, bool hasArgument, bool dynamic = false)
         {
             if (!(call.Target is Object target))
             {
                 throw new System.ArgumentException("A persistent listener calls a method of an Object");
             }
-            unityEvent.m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = call.Method.Name, m_Argument = argument, m_HasArgument = hasArgument });
+            unityEvent.m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = call.Method.Name, m_Argument = argument, m_HasArgument = hasArgument, m_Dynamic = dynamic });
         }
     }
 }
