@@ -171,6 +171,13 @@ public class ActionDebugger : MonoBehaviour
 			return;
 		}
 
+		// The room being fought: a monster swapped in its entry stands there once the enemies are rebuilt.
+		DungeonFlow flow = DungeonFlow.Instance;
+		if (flow.Dungeon && flow.CurrentRoomNumber < flow.Dungeon.GetRoomCount())
+		{
+			enemies = flow.Dungeon.GetRoom(flow.CurrentRoomNumber).combatants;
+		}
+
 		// Every combatant in the battle gets a panel.
 		foreach (Combatant combatant in Game.Instance.Combatants)
 		{
