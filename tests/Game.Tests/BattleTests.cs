@@ -135,6 +135,7 @@ namespace Game.Tests
                 // Uncharged, the limit-break button shows the trait card's info.
                 knight.CardUI.LimitBreakButton.onClick.Invoke();
                 Assert.Equal("CARD_KNIGHT_FURY", InfoBoxUI.Instance.InfoCard.Title);
+                Assert.DoesNotContain(InfoBoxUI.Instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), x => x.text.Contains("*** TEMP"));
                 Assert.Null(knight.CardInPlay);
 
                 // The mage plays first once the heroes switch.
@@ -276,14 +277,32 @@ namespace Game.Tests
                 Assert.True(Fight(() => Health(ogre) < ogre_health));
                 Assert.True(Fight(() => knight.CardInPlay == null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards));
 
-                // The ogre's card, picked in its panel, is made by the debugger's button and played by the panel's.
+                // The ogre's card, picked in its panel, is made by the debugger's button and played by the panel's;
+                // with KeepAlive switched off in the heroes' panels, the hero it hits stays hurt.
+                Combatant mage = Hero("HERO_MAGE");
+                panels[0].KeepAliveToggle.isOn = false;
+                panels[1].KeepAliveToggle.isOn = false;
                 panels[2].CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
                 Assert.Same(ogre, ActionDebugger.SelectedCombatant);
                 Tap(debugger, "CreateCardInstance");
                 Tap(panels[2], "DoCardAction");
                 Assert.Equal("CARD_OGRE_SMASH", ogre.CardInPlay.Title);
-                Assert.True(Fight(() => Health(knight) < 100 || Health(Hero("HERO_MAGE")) < 100));
+                Assert.True(Fight(() => Health(knight) < 100 || Health(mage) < 100));
                 Assert.True(Fight(() => ogre.Performer.HasFinishedCurrentAction() && ogre.CardInPlay == null));
+                Assert.Contains(40, new[] { Health(knight), Health(mage) });
+
+                // The ogre is swapped for the goblin from its panel's list: the goblin stands in its slot and takes the knight's blow.
+                CombatantSlot slot = BattleGame.Instance.EnemyPositions.Single(x => x.Occupant == ogre);
+                panels[2].CombatantList.GetComponentsInChildren<ActionDebuggerCharacterListItem>(true).Single(x => x.title.text == "combatant_goblin").button.onClick.Invoke();
+                Assert.True(Fight(() => debugger.CharacterPanelContainer.GetComponentsInChildren<ActionDebuggerCharacter>().Any(x => x.MyCombatant.Title == "MONSTER_GOBLIN")));
+                Combatant goblin = Enemies().Single();
+                Assert.Equal("MONSTER_GOBLIN", goblin.Title);
+                Assert.Same(goblin, slot.Occupant);
+                knight = Hero("HERO_KNIGHT");
+                debugger.CharacterPanelContainer.GetComponentsInChildren<ActionDebuggerCharacter>().First(x => x.MyCombatant == knight).CardList.GetComponentInChildren<ActionDebuggerCard>().Button.onClick.Invoke();
+                Tap(debugger, "CreateCardInstance");
+                Tap(debugger, "CastCard");
+                Assert.True(Fight(() => Health(goblin) < 40));
             }
         }
 
