@@ -505,7 +505,7 @@ public class Shop : Singleton<Shop>
 				return;
 			}
 		}
-		else if (player.Gems < pack.Price)
+		else if (player.Gems < pack.Price && !ShopPackButton.IsOnboardingPack(pack))
 		{
 			OfferGems();
 			return;

@@ -50,16 +50,11 @@ public partial class ShopPackButton : MonoBehaviour
             else
                 packImage.sprite = value.sprite.GetReference();
 
-            if (!Singleton<Onboarding.OnboardingManager>.Instance.HasCompleted("PayForPacks"))
+            // During the paid-pack onboarding, the pack used by the tutorial step shows a
+            // price of 0.
+            if (IsOnboardingPack(pack))
             {
-                Onboarding.BuyCards onboarding_step = Singleton<Onboarding.OnboardingManager>.Instance.GetStep<Onboarding.BuyCards>();
-
-                // During the paid-pack onboarding, the pack used by the tutorial step shows a
-                // price of 0.
-                if (onboarding_step != null && onboarding_step.pack.Id == pack.Id)
-                {
-                    inset.text = "0";
-                }
+                inset.text = "0";
             }
 
             // Packs with no server countdown hide the timer; the timer is never shown again here.
@@ -69,6 +64,18 @@ public partial class ShopPackButton : MonoBehaviour
             price.SetActive(!value.isFreePack);
             freePackInfo.SetActive(value.isFreePack);
         }
+    }
+
+    /// <summary>
+    /// The pack the active pack step guides to while it waits for the purchase: the server gives
+    /// it free with the step's cards.
+    /// </summary>
+    public static bool IsOnboardingPack(BaseShopPack pack)
+    {
+        if (Singleton<Onboarding.OnboardingManager>.Instance.HasCompleted("PayForPacks"))
+            return false;
+        Onboarding.BuyCards onboarding_step = Singleton<Onboarding.OnboardingManager>.Instance.GetStep<Onboarding.BuyCards>();
+        return onboarding_step != null && onboarding_step.pack.Id == pack.Id;
     }
 
     public void ShowDetails()
@@ -138,7 +145,7 @@ public partial class ShopPackButton : MonoBehaviour
         {
             gemsImage.SetActive(true);
             fragmentsImage.SetActive(false);
-            inset.text = Pack.Price.ToString();
+            inset.text = IsOnboardingPack(Pack) ? "0" : Pack.Price.ToString();
             if (!noMoney) inset.color = gemsTextColor;
         }
     }

@@ -200,6 +200,31 @@ namespace Game.Tests
                 }
                 Assert.DoesNotContain(Session.Instance.Player.Collection, x => x.Id == "card_knight_fury");
             }
+
+            // While its step guides to it (a returning player short of that step, the next chapter's quests on), with 10 gems: it reads 0 and comes with the step's card.
+            using (GameHost game = new GameHost())
+            {
+                Battles.Server(game, s =>
+                {
+                    ((JArray)s["onboardingSteps"]).First(x => (string)x == "onboarding_buy_cards_monty").Remove();
+                    s["missions"]["completedQuests"] = new JArray("quest_win_dungeon", "quest_hire_hero", "quest_upgrade_card", "quest_buy_pack");
+                    s["gems"] = 10;
+                });
+                game.BootToMap();
+                Assert.True(game.RunUntil(() => State("onboarding_buy_cards_monty") == "Intro", 5f));
+                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
+                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.transform.childCount > 0, 5f));
+                game.RunUntil(() => false, 0.5f);
+                ShopPackButton pack = ShopUI.Instance.itemsList.GetComponentsInChildren<ShopPackButton>().First(x => x.Pack.Id == "pack_shop_knight");
+                Assert.Equal("0", pack.inset.text);
+                pack.GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => CardOpeningUI.Instance != null && Session.Instance.Player.Collection.Any(x => x.Id == "card_knight_fury"), 5f));
+                Assert.Equal(10, Session.Instance.Player.Gems);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(10, (int)game.Server.PlayerState["gems"]);
+                }
+            }
         }
 
         // ---- the player's taps ----
