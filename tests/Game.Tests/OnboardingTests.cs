@@ -15,7 +15,7 @@ namespace Game.Tests
     /// The guided tutorial of a new player (data/fresh_player.json): the first scripted battle from
     /// the first start, the map's introduction with its reward and the step it unlocks, the
     /// campaign kept locked until its step opens it, the rating prompt at the prologue's end, and the
-    /// knight's pack at its price while no pack step guides to it.
+    /// knight's pack at its price while no pack step guides to it (free while its step does).
     /// </summary>
     public class OnboardingTests
     {
