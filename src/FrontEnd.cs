@@ -368,6 +368,8 @@ public class FrontEnd : Singleton<FrontEnd>
         Session.Instance.Player.PullStamina();
         Session.Instance.Player.PullMissions();
 		Session.Instance.Player.PullRateGame();
+		// Once the pull has answered, a player past the rating gate who answered "later" is asked again.
+		OnboardingManager.Instance.PromptForRatingIfAppropriate(1f);
 
         // The stat is sent as FameLevel + 1, the same shift the unlock messages below apply. A
         // stored FameLevel of 0 is submitted as 1.

@@ -1,3 +1,4 @@
+extern alias game;
 using System.Linq;
 using Facebook.Unity;
 using Newtonsoft.Json.Linq;
@@ -5,6 +6,7 @@ using Prime31;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using BattleGame = game::Game;
 
 namespace Game.Tests
 {
@@ -225,12 +227,12 @@ namespace Game.Tests
                 lock (game.Server.SyncRoot)
                 {
                     game.Server.PlayerState["showRatingPrompt"] = true;
-                    game.Server.PlayerState["completedDungeons"] = new JArray("dungeon_meadow_1");
+                    game.Server.PlayerState["completedDungeons"] = new JArray("dungeon_challenge_1");
+                    Battles.TwoHeroesWithTraits(game.Server.PlayerState);
                 }
                 game.BootToMap();
                 Assert.True(Session.Instance.Player.ShowRatingPrompt);
-                Onboarding.OnboardingManager.Instance.ImmediatePromptForRatingIfAppropriate();
-                game.RunUntil(() => false, 0.2f);
+                Assert.True(game.RunUntil(() => RatingPrompt.Instance != null, 5f));
                 RatingPrompt prompt = RatingPrompt.Instance;
                 Assert.Equal("Enjoying the game? Tell us how many stars you'd give it!", prompt.MentorText.text);
 
@@ -247,6 +249,40 @@ namespace Game.Tests
                 Assert.False((bool)State(game, "showRatingPrompt"));
                 Assert.False(Session.Instance.Player.ShowRatingPrompt);
                 Assert.Empty(Application.OpenedURLs);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void AfterLaterTheRatingPromptComesBackWhenTheMapNextOpens()
+        {
+            using (GameHost game = new GameHost())
+            {
+                // Past the prologue and its gate: the Gauntlet's challenge won, and two heroes.
+                Battles.Server(game, s =>
+                {
+                    s["showRatingPrompt"] = true;
+                    s["completedDungeons"] = new JArray("dungeon_challenge_1");
+                    Battles.TwoHeroesWithTraits(s);
+                });
+                game.BootToMap();
+                Assert.True(game.RunUntil(() => RatingPrompt.Instance != null, 5f));
+                RatingPrompt.Instance.transform.Find("CloseButton").GetComponent<Button>().onClick.Invoke();
+                Assert.True(game.RunUntil(() => Sent(game, "rate_game", "status", "later"), 5f));
+                Assert.True(RatingPrompt.Instance == null);
+                Assert.True((bool)State(game, "showRatingPrompt"));
+
+                // A dungeon entered and quit: the map opens again, and so does the prompt.
+                WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+                Assert.True(game.RunUntil(() => Object.FindObjectsOfType<CampaignNodeUI>().Any(), 5f));
+                Object.FindObjectsOfType<CampaignNodeUI>().First(x => x.Dungeon.Id == "dungeon_meadow_1").GetComponent<Button>().onClick.Invoke();
+                game.RunUntil(() => false, 0.2f);
+                FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+                Assert.True(game.RunUntil(() => BattleGame.Instance != null && BattleGame.Instance.GameManager.CurrentState == SynchronizedGame.State.SelectingCards, 30f));
+                Settings pause = Object.FindObjectOfType<Settings>();
+                pause.transform.parent.Find("PauseButton").GetComponent<Button>().onClick.Invoke();
+                pause.quitDungeon.onClick.Invoke();
+                Assert.True(game.RunUntil(() => Start.Boot.MapOpened() && RatingPrompt.Instance != null, 20f));
                 Assert.Empty(game.Errors);
             }
         }
