@@ -564,10 +564,12 @@ namespace GameServer
         /// </summary>
         private void EndWar(JObject war)
         {
+            int min_score = WarConfig("minScoreForSpins", 1), per_member = WarConfig("numSpinsContributedPerMember", 1);
+            int min_spins = WarConfig("minSpinsPerGuildMember", 1), max_spins = WarConfig("maxSpinsPerGuildMember", 5);
             foreach (JObject scores in Dictionary(war, "scores").Properties().Select(p => p.Value).OfType<JObject>())
             {
-                System.Collections.Generic.List<JObject> scorers = scores.Properties().Select(p => p.Value).OfType<JObject>().Where(x => (int)x["score"] >= WarConfig("minScoreForSpins", 1)).ToList();
-                int spins = Math.Min(Math.Max(scorers.Count * WarConfig("numSpinsContributedPerMember", 1), WarConfig("minSpinsPerGuildMember", 1)), WarConfig("maxSpinsPerGuildMember", 5));
+                System.Collections.Generic.List<JObject> scorers = scores.Properties().Select(p => p.Value).OfType<JObject>().Where(x => (int)x["score"] >= min_score).ToList();
+                int spins = Math.Min(Math.Max(scorers.Count * per_member, min_spins), max_spins);
                 foreach (JObject score in scorers)
                 {
                     score["totalSpins"] = spins;
