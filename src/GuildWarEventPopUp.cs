@@ -146,15 +146,6 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		{
 			this.SetupEndOfEvent();
 		}
-		// While the crest loader is still running the winners fetch is put off; Update starts it
-		// once the loader is cleared and AlreadySet is still false.
-		if (change.To == "WinnersAnnounced" && this.onDemandReferenceLoader == null)
-		{
-			Singleton<GuildWarController>.Instance.GetEventWinners(delegate()
-			{
-				this.SetupWinnersAnnounced();
-			});
-		}
 		if (change.From == "Inactive" && change.To != "Inactive")
 		{
 			this.onDemandReferenceLoader = new OnDemandReferenceLoader();
@@ -166,6 +157,15 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 			// Cleared on every opening so the winners panel rebuilds with fresh results instead of
 			// showing the last ones.
 			this.AlreadySet = false;
+		}
+		// While the crest loader is still running the winners fetch is put off; Update starts it
+		// once the loader is cleared and AlreadySet is still false.
+		if (change.To == "WinnersAnnounced" && this.onDemandReferenceLoader == null)
+		{
+			Singleton<GuildWarController>.Instance.GetEventWinners(delegate()
+			{
+				this.SetupWinnersAnnounced();
+			});
 		}
 		// The string.Empty check skips the first change into "Inactive", when no crests were
 		// loaded yet.

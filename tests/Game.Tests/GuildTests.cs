@@ -650,6 +650,8 @@ namespace Game.Tests
                 Assert.True(game.RunUntil(() => popUp.winnersAnnouncedPopUp.activeInHierarchy, 5f));
                 Assert.Equal("The winners of The Frost March!\nYour guild finished #2, in the Contenders tier.", popUp.winnersCongratsText.text);
                 Assert.Equal(new[] { "#1 Iron Hounds", "#2 Oak Wardens", "#3 High Peak" }, popUp.topWinnersEntries.GetComponentsInChildren<GuildWarTopGuild>().Select(x => x.guildRank.text + " " + x.guildName.text));
+                // Filled once the crests have loaded: each of the top three shows its crest.
+                Assert.All(popUp.topWinnersEntries.GetComponentsInChildren<GuildWarTopGuild>(), x => Assert.NotNull(x.crest.icon.sprite));
 
                 // The tier's wheel: its prizes, the player's spin left and rank in the guild.
                 Tap(game, popUp.winnersRewardsButton);
