@@ -71,6 +71,9 @@ public class Session : Singleton<Session>
 
 	private StateMachine stateMachine;
 
+	// The content download that DownloadContent started; stopped when the session resets.
+	private Coroutine contentDownload;
+
 	/// <summary>A device id made once and kept in PlayerPrefs; the server knows the player by it.</summary>
 	public string DeviceId
 	{
@@ -142,7 +145,7 @@ public class Session : Singleton<Session>
 				}));
 				break;
 			case STATE_DOWNLOAD_CONTENT:
-				StartCoroutine(ContentDownloader.Instance.Initialise(serverType));
+				contentDownload = StartCoroutine(ContentDownloader.Instance.Initialise(serverType));
 				break;
 			case STATE_LOGIN:
 				Login();
@@ -163,6 +166,12 @@ public class Session : Singleton<Session>
 				// The ended session's requests still waiting go (a late reply of its patch pull
 				// would load the map with no player); its packets wait for the new session key.
 				HTTPRequestManager.Instance.ClearPendingRequests();
+				// An ended attempt's download, still waiting for the sizes after its failure, would
+				// send a second "Success" once the retry's download fills them.
+				if (contentDownload != null)
+				{
+					StopCoroutine(contentDownload);
+				}
 				AsyncLevelLoader.Instance.LoadLevel("eventsystem");
 				break;
 			case "NetworkError":

@@ -295,6 +295,11 @@ namespace UnityEngine
             return PlayerLoop.StartCoroutine(this, routine);
         }
 
+        public void StopCoroutine(Coroutine routine)
+        {
+            PlayerLoop.Finish(routine);
+        }
+
         public void Invoke(string methodName, float time)
         {
             PlayerLoop.AddInvoke(this, methodName, time, -1f);

@@ -295,7 +295,7 @@ namespace UnityEngine
             }
         }
 
-        static void Finish(Coroutine co)
+        internal static void Finish(Coroutine co)
         {
             co.done = true;
             coroutines.Remove(co);

@@ -199,6 +199,33 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AContentHostGoneDuringTheDownloadIsToldAndOneRetryLogsInAsThePlayer()
+        {
+            using (GameHost game = new GameHost())
+            {
+                // The server answers the ping, the content host does not: the sizes' download fails.
+                int port = game.Server.Port;
+                game.Server.Stop();
+                game.Server.Start(port);
+                Assert.Equal("Couldn't reach the server. Check your connection and try again.", WaitForMessage(game, 60f).body.text);
+                Assert.Equal("NetworkError", game.SessionState);
+
+                // The content host is back: one Retry logs in as the player, and the map's pulls are answered.
+                game.Server.Stop();
+                game.Server.Start(port, Start.Program.ContentPort);
+                PressMessageButton("Retry");
+                game.BootToMap();
+                Assert.Null(ShownMessage());
+                Assert.Equal("LoggedIn", game.SessionState);
+                lock (game.Server.SyncRoot)
+                {
+                    Assert.Equal(game.Server.PlayerId, Session.Instance.PlayerId);
+                    Assert.Equal((int)game.Server.PlayerState["gold"], Session.Instance.Player.Gold);
+                }
+            }
+        }
+
+        [Fact]
         public void ClearCacheEmptiesTheBundleCacheAtTheNextStart()
         {
             string cache;
