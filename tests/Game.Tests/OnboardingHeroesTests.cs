@@ -259,14 +259,14 @@ namespace Game.Tests
             DailyLoginUI.Instance.Deactivate();
         }
 
-        static void OpenShop(GameHost game)
+        internal static void OpenShop(GameHost game)
         {
             Press(FrontEnd.Instance.cardShopSideButton);
             Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.transform.childCount > 0, 5f));
             game.RunUntil(() => false, 0.5f);
         }
 
-        static ShopPackButton Pack(string id)
+        internal static ShopPackButton Pack(string id)
         {
             return ShopUI.Instance.itemsList.GetComponentsInChildren<ShopPackButton>().First(x => x.Pack.Id == id);
         }

@@ -185,10 +185,8 @@ namespace Game.Tests
             // Just past the map's introduction: no pack step is active, and the pack shows its price.
             using (GameHost game = Boot(First, MapIntroStep))
             {
-                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
-                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.transform.childCount > 0, 5f));
-                game.RunUntil(() => false, 0.5f);
-                ShopPackButton pack = ShopUI.Instance.itemsList.GetComponentsInChildren<ShopPackButton>().First(x => x.Pack.Id == "pack_shop_knight");
+                OnboardingHeroesTests.OpenShop(game);
+                ShopPackButton pack = OnboardingHeroesTests.Pack("pack_shop_knight");
                 Assert.Equal("30", pack.inset.text);
                 pack.GetComponent<Button>().onClick.Invoke();
                 Assert.True(game.RunUntil(() => CardOpeningUI.Instance != null && Session.Instance.Player.Gems == 20, 5f));
@@ -212,10 +210,8 @@ namespace Game.Tests
                 });
                 game.BootToMap();
                 Assert.True(game.RunUntil(() => State("onboarding_buy_cards_monty") == "Intro", 5f));
-                FrontEnd.Instance.cardShopSideButton.GetComponentInChildren<Button>(true).onClick.Invoke();
-                Assert.True(game.RunUntil(() => ShopUI.Instance != null && ShopUI.Instance.itemsList.transform.childCount > 0, 5f));
-                game.RunUntil(() => false, 0.5f);
-                ShopPackButton pack = ShopUI.Instance.itemsList.GetComponentsInChildren<ShopPackButton>().First(x => x.Pack.Id == "pack_shop_knight");
+                OnboardingHeroesTests.OpenShop(game);
+                ShopPackButton pack = OnboardingHeroesTests.Pack("pack_shop_knight");
                 Assert.Equal("0", pack.inset.text);
                 pack.GetComponent<Button>().onClick.Invoke();
                 Assert.True(game.RunUntil(() => CardOpeningUI.Instance != null && Session.Instance.Player.Collection.Any(x => x.Id == "card_knight_fury"), 5f));
