@@ -129,6 +129,31 @@ namespace UnityEngine
             }
         }
 
+        static int awaited;
+
+        /// <summary>
+        /// Whether the game still awaits work off the engine's thread (a request on its way) or an
+        /// action that such work left for the next Step.
+        /// </summary>
+        public static bool Awaiting
+        {
+            get
+            {
+                lock (mainThreadQueue)
+                {
+                    return System.Threading.Volatile.Read(ref awaited) > 0 || mainThreadQueue.Count > 0;
+                }
+            }
+        }
+
+        /// <summary>Counts work started off the engine's thread as awaited until its task ends.</summary>
+        public static T Await<T>(T work) where T : System.Threading.Tasks.Task
+        {
+            System.Threading.Interlocked.Increment(ref awaited);
+            work.ContinueWith(_ => System.Threading.Interlocked.Decrement(ref awaited), System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously);
+            return work;
+        }
+
         /// <summary>Runs an action on the engine's thread during the next Step (for work done on other threads).</summary>
         public static void RunOnMainThread(Action action)
         {

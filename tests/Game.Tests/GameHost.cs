@@ -48,15 +48,22 @@ namespace Game.Tests
         /// Steps frames of 1/60 s of game time until the condition holds, for at most that much game
         /// time. A frame waits a millisecond of real time, so the server's replies arrive; game
         /// time thus runs ahead of the clock on the wall, which the server and the game's
-        /// second-counters (RealtimeManager) follow.
+        /// second-counters (RealtimeManager) follow. A frame that begins with an answer on its way
+        /// (PlayerLoop.Awaiting) is not counted, for up to a minute of real time in all, so a busy
+        /// machine's late answers arrive and are handled before the wait gives up.
         /// </summary>
         public bool RunUntil(Func<bool> condition, float seconds = 30f)
         {
-            for (int frame = 0; frame < (int)(seconds * 60f); frame++)
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int frame = 0; frame < (int)(seconds * 60f);)
             {
                 if (condition())
                 {
                     return true;
+                }
+                if (!PlayerLoop.Awaiting || clock.Elapsed.TotalMinutes >= 1)
+                {
+                    frame++;
                 }
                 System.Threading.Thread.Sleep(1);
                 PlayerLoop.Step(1f / 60f);
@@ -80,7 +87,15 @@ namespace Game.Tests
             {
                 throw new InvalidOperationException("the map did not open; the session is in " + Start.Boot.SessionState());
             }
-            // The map's pulls are answered: the server has had no new request for half a second.
+            Settle();
+        }
+
+        /// <summary>
+        /// Steps until the requests sent are answered: none is on its way and the server has had no
+        /// new one for half a second.
+        /// </summary>
+        public void Settle()
+        {
             int requests;
             do
             {
@@ -90,7 +105,7 @@ namespace Game.Tests
                 }
                 RunUntil(() => false, 0.5f);
             }
-            while (requests != Server.RequestLog.Count);
+            while (requests != Server.RequestLog.Count || PlayerLoop.Awaiting);
         }
 
         public string SessionState

@@ -43,7 +43,7 @@ namespace Game.Tests
                 Tap(game, Listed("Ember Court").joinButton);
                 // The page's pulls are answered first: one answered after the request would bring
                 // back the guild's join requests without it (the game records it locally at once).
-                Settle(game);
+                game.Settle();
                 GuildInfoUI info = GuildUI.Instance.guildInfo;
                 Assert.Equal("JoinGuild", State(info));
                 Assert.Equal("Ember Court", info.title.text);
@@ -814,21 +814,6 @@ namespace Game.Tests
             Tap(game, info.duelButton.GetComponent<Button>());
             Assert.Equal("ChooseOpponent", State(info.guildDuel));
             return info.guildDuel;
-        }
-
-        /// <summary>Steps until the requests sent are answered: the server has had no new one for half a second.</summary>
-        static void Settle(GameHost game)
-        {
-            int requests;
-            do
-            {
-                lock (game.Server.SyncRoot)
-                {
-                    requests = game.Server.RequestLog.Count;
-                }
-                game.RunUntil(() => false, 0.5f);
-            }
-            while (requests != game.Server.RequestLog.Count);
         }
 
         static void Tap(GameHost game, Button button, float seconds = 1f)

@@ -75,6 +75,7 @@ namespace Game.Tests
                 Assert.Equal("Inactive", State(B));
 
                 // The forest's battle: its conversation, then only the shield wall is shown, locked until it is tapped.
+                game.Settle();
                 PlayerLoop.PressKey(KeyCode.Escape);
                 Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeons.CurrentState == "Inactive", 5f));
                 OpenForest(game);

@@ -51,7 +51,7 @@ namespace AssetBundles
         internal AssetBundleLoadManifestOperation(string url)
         {
             this.url = url;
-            fetch = AssetBundleManager.Fetch(url);
+            fetch = PlayerLoop.Await(AssetBundleManager.Fetch(url));
         }
 
         public override bool Update()

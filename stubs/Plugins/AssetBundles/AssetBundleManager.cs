@@ -263,7 +263,7 @@ namespace AssetBundles
             string url = GetBundleUrl(name);
             string path = CachePath(name);
             Download download = new Download { references = 1 };
-            download.fetch = Task.Run(async () =>
+            download.fetch = PlayerLoop.Await(Task.Run(async () =>
             {
                 byte[] data = await Fetch(url).ConfigureAwait(false);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -271,7 +271,7 @@ namespace AssetBundles
                 await File.WriteAllBytesAsync(part, data).ConfigureAwait(false);
                 File.Move(part, path, true);
                 return data;
-            });
+            }));
             downloads[name] = download;
             if (!ManualDownloadSizeMode)
             {

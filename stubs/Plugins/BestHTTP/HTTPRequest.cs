@@ -132,7 +132,7 @@ namespace BestHTTP
             Response = null;
             state = HTTPRequestStates.Queued;
             HttpRequestMessage message = BuildMessage();
-            Task.Run(() => Run(attempt, message, abort));
+            PlayerLoop.Await(Task.Run(() => Run(attempt, message, abort)));
             return this;
         }
 
