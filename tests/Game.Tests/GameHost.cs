@@ -49,8 +49,8 @@ namespace Game.Tests
         /// time. A frame waits a millisecond of real time, so the server's replies arrive; game
         /// time thus runs ahead of the clock on the wall, which the server and the game's
         /// second-counters (RealtimeManager) follow. A frame that begins with an answer on its way
-        /// (PlayerLoop.Awaiting) is not counted, for up to a minute of real time in all, so a busy
-        /// machine's late answers arrive and are handled before the wait gives up.
+        /// (Awaiting) is not counted, for up to a minute of real time in all, so a busy machine's
+        /// late answers arrive and are handled before the wait gives up.
         /// </summary>
         public bool RunUntil(Func<bool> condition, float seconds = 30f)
         {
@@ -61,7 +61,7 @@ namespace Game.Tests
                 {
                     return true;
                 }
-                if (!PlayerLoop.Awaiting || clock.Elapsed.TotalMinutes >= 1)
+                if (!Awaiting() || clock.Elapsed.TotalMinutes >= 1)
                 {
                     frame++;
                 }
@@ -105,7 +105,18 @@ namespace Game.Tests
                 }
                 RunUntil(() => false, 0.5f);
             }
-            while (requests != Server.RequestLog.Count || PlayerLoop.Awaiting);
+            while (requests != Server.RequestLog.Count || Awaiting());
+        }
+
+        static readonly System.Reflection.FieldInfo QueuedPackets = typeof(CommandManager).GetField("packets", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+
+        /// <summary>
+        /// Whether an answer is on its way: a request or a content download (PlayerLoop.Awaiting),
+        /// or a command packet that the game holds for its once-a-second send.
+        /// </summary>
+        static bool Awaiting()
+        {
+            return PlayerLoop.Awaiting || (CommandManager.Instance != null && ((System.Collections.ICollection)QueuedPackets.GetValue(CommandManager.Instance)).Count > 0);
         }
 
         public string SessionState
