@@ -60,16 +60,19 @@ namespace Start
         }
 
         /// <summary>A scene object with one of the game's managers; its values, if data/managers holds
-        /// them, are loaded once the scene's managers are awake.</summary>
+        /// them, are loaded once the scene's managers are awake, and its plain ones (numbers, flags)
+        /// are on it before its Awake, as a scene's serialized values are.</summary>
         internal static T Manager<T>(string name) where T : Component
         {
             T manager = Layout.Add<T>(null, name);
             string file = Path.Combine(dataDir, "managers", typeof(T).Name + ".json");
             if (File.Exists(file))
             {
+                JObject json = JObject.Parse(File.ReadAllText(file));
+                Values.Set(manager, manager.gameObject, new JObject(json.Properties().Where(x => x.Value.Type == JTokenType.Integer || x.Value.Type == JTokenType.Float || x.Value.Type == JTokenType.Boolean)));
                 // Its "_with" parts stand on the manager's object, as on a config resource's prefab.
                 List<Action> parts = new List<Action>();
-                With(manager.gameObject, JObject.Parse(File.ReadAllText(file)), new List<MonoBehaviour>(), parts, parts);
+                With(manager.gameObject, json, new List<MonoBehaviour>(), parts, parts);
                 PlayerLoop.RunOnMainThread(() => { LoadConfig((IConfigResource)manager, file); parts.ForEach(x => x()); });
             }
             return manager;
