@@ -1432,9 +1432,16 @@ public partial class ActionBase : MonoBehaviour
 
                     var targeting = Card.GetComponent<Targeting>();
 
+                    // Teammates get no projectile instance on attack cards, so their entries are
+                    // passed over to keep each instance paired with the target it was made for.
+                    bool skip_teammates = !IsSplash && Card.CardType == Card.ECardType.Attack && prop.PropInstances.Count < TargetList.Count;
                     int prop_index = 0;
                     foreach (var prop_instance in prop.PropInstances)
                     {
+                        while (skip_teammates && prop_index < TargetList.Count && TargetList[prop_index].Combatant.Faction == Performer.Combatant.Faction)
+                        {
+                            prop_index++;
+                        }
                         if (prop_instance)
                         {
                             Transform projectile_target_transform = TargetList[0].GetAttachment(AttachmentPoint.ProjectileTarget);
@@ -1457,8 +1464,8 @@ public partial class ActionBase : MonoBehaviour
                                 LaunchProjectile(proj, launch_target_combatant, include_all_targets);
                             }
                         }
-                        // The index also advances past destroyed instances, so instance i keeps
-                        // pairing with TargetList[i].
+                        // The index also advances past destroyed instances, so each instance keeps
+                        // pairing with the target it was made for.
                         prop_index++;
                     }
                 }
