@@ -50,6 +50,10 @@ public abstract partial class AnimationStateManager : MonoBehaviour
 
     public virtual void Update()
     {
+        if (!Animator)
+        {
+            return;
+        }
         // get current state
         int current_hash = Animator.GetCurrentAnimatorStateInfo(DefaultLayer).fullPathHash;
         // The callback gets the old state first and the new one second, and
