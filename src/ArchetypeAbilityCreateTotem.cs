@@ -140,6 +140,7 @@ public partial class ArchetypeAbilityCreateTotem : ArchetypeAbilityPerformer
                 else
                 {
                     Debug.LogError("No free totem slots");
+                    Destroy(go);
                 }
             }
         }
