@@ -58,6 +58,7 @@ public partial class ArchetypeManager : Singleton<ArchetypeManager>, IConfigReso
 
         numberOfCardsInHand = config.numberOfCardsInHand;
         numberOfCardsInDeck = config.numberOfCardsInDeck;
+        classUnlockCost = config.classUnlockCost;
         classNames = config.classNames;
         archetypeTrainCost = config.archetypeTrainCost;
         archetypeHireCost = config.archetypeHireCost;
