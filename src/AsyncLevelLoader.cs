@@ -522,6 +522,10 @@ public class AsyncLevelLoader : Singleton<AsyncLevelLoader>
             if (failed)
             {
                 Debug.Log("Failed to load");
+                if (downloading)
+                {
+                    ConnectingUI.Instance.Pop();
+                }
                 LoadingState = ELoadingState.Failed;
                 yield break;
             }
