@@ -287,6 +287,11 @@ public partial class Boss : MonoBehaviour, IConfigResource
             {
                 // Shouldn't be relevant, unless a previous GLE misconfigured this minion as a boss
                 // typing it still as a minion, remove now to prevent future misconfig issues.
+                if (validMinions[i] == null)
+                {
+                    validMinions.RemoveAt(i);
+                    continue;
+                }
                 MonsterInfo eInfo = validMinions[i].GetComponent<MonsterInfo>();
                 // && binds tighter than ||, so a title containing "HALLOWEEN" removes the entry
                 // whether or not it has a MonsterInfo.
