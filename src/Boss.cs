@@ -367,6 +367,11 @@ public class Boss : MonoBehaviour, IConfigResource
             // Walks backwards so RemoveAt does not shift entries that are still to be checked.
             for (int i = validMinions.Count - 1; i >= 0; i--)
             {
+                if (validMinions[i] == null)
+                {
+                    validMinions.RemoveAt(i);
+                    continue;
+                }
                 MonsterInfo monsterInfo = validMinions[i].GetComponent<MonsterInfo>();
                 // ignore boss monsters and halloween monsters from being chosen as Minions
                 if ((monsterInfo != null && monsterInfo.Data.Boss == MonsterInfo.MonsterBoss.Yes) || validMinions[i].Title.Contains("HALLOWEEN"))
