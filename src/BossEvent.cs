@@ -254,7 +254,7 @@ public class BossEvent : ScriptableObject
 		// "<color=#..></color>{0}%<color=#..> bonus</color>". Both markers must be present,
 		// because IndexOf returns -1 otherwise.
 		elementDamageText = elementDamageText.Insert(Mathf.Min(elementDamageText.IndexOf("%"), elementDamageText.IndexOf("{0}")), endColorStr);
-		elementDamageText = elementDamageText.Insert(Mathf.Max(elementDamageText.IndexOf("%"), elementDamageText.IndexOf("{0}")) + 1, colorStr);
+		elementDamageText = elementDamageText.Insert(Mathf.Max(elementDamageText.IndexOf("%") + 1, elementDamageText.IndexOf("{0}") + 3), colorStr);
 		elementDamageText += endColorStr;
 
 		// Both halves share the single {0} argument, and positive values get a plus sign: a buff
