@@ -199,7 +199,7 @@ public partial class BossLairBossDetailsPanel : BossLairUIElement
         }
 
         // aura text
-        rawAuraString = Singleton<BossLairManager>.Instance.CurrBossEvent.auraAbility.bossLairLocDescKey.Localise();
+        rawAuraString = eventData.auraAbility != null ? eventData.auraAbility.bossLairLocDescKey.Localise() : string.Empty;
         UpdateAuraText();
         
         // passives text
@@ -359,6 +359,8 @@ public partial class BossLairBossDetailsPanel : BossLairUIElement
 
     public void OnAuraPressed()
     {
+        if (Singleton<BossLairManager>.Instance.CurrBossEvent.auraAbility == null)
+            return;
         Singleton<BossLairUI>.Instance.OpenPassiveInfoUI(Singleton<BossLairManager>.Instance.CurrBossEvent.auraAbility);
     }
 
