@@ -118,10 +118,9 @@ public partial class BossLairCardOfferPopup : BossLairUIElement {
     {
         cardContainer.SetActive(true);
         cardRarityText.gameObject.SetActive(false);
-        if (weakness.IsLoading)
+        while (weakness.IsLoading)
         {
-            // Waits a single frame only; loading is not rechecked, so the card is built even if
-            // still loading.
+            // Waits frame by frame until the weakness has finished loading before the card is built.
             yield return new WaitForEndOfFrame();
         }
         cardNotLoadedContainer.SetActive(false);
@@ -144,6 +143,7 @@ public partial class BossLairCardOfferPopup : BossLairUIElement {
         displayedCards[index] = weakness.card;
         cardInstance.SetEvolutionLevel(weakness.startEvoLevel);
         cardUIInstanceGO.transform.SetParent(cardContainer.transform, false);
+        cardInstanceGO.transform.SetParent(cardUIInstanceGO.transform, false);
         cardUIInstanceGO.GetComponent<CardButton>().SetCard(cardInstance);
         cardUIInstanceGO.GetComponent<Button>().onClick.RemoveAllListeners();
         cardUIInstanceGO.GetComponent<Button>().onClick.AddListener(()=>{ShowCardDetails(cardInstance);});
