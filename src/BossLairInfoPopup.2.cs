@@ -9,10 +9,10 @@ public partial class BossLairInfoPopup : BossLairUIElement
 		string[] infoLines = rawInfo.Split('\n');
 		Debug.Log("Found [" + infoLines.Length + "] info entries");
 		// Each non-empty line fills the field of the same index and loses its "* " bullet markers;
-		// a field index past the last line throws.
+		// a field index past the last line is skipped.
 		for (int i = 0; i < infoTextFields.Length; i++)
 		{
-			if (infoTextFields[i] == null || String.IsNullOrEmpty(infoLines[i]))
+			if (i >= infoLines.Length || infoTextFields[i] == null || String.IsNullOrEmpty(infoLines[i]))
 				continue;
 
 			infoTextFields[i].text = infoLines[i].Replace("* ", String.Empty);
