@@ -2122,9 +2122,9 @@ public partial class BossLairManager : Singleton<BossLairManager>, IConfigResour
 
             if (respJson.TryGetValue("guildHeroesUsed", out jtoken))
             {
-                // The presence check uses the key "guildHeroesUsed" but the value is read from
-                // "guildMember". The comma-separated string becomes the list of used members.
-                guildMembersUsed = new List<string>(respJson["guildMember"].ToString().Split(','));
+                // The value is read from "guildHeroesUsed". The comma-separated string becomes
+                // the list of used members.
+                guildMembersUsed = new List<string>(jtoken.ToString().Split(','));
             }
 
             if (respJson.TryGetValue("archetypeCooldownTimestamps", out jtoken))
