@@ -1743,7 +1743,7 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 			}
 			if (respObject.TryGetValue("guildHeroesUsed", out jsonToken))
 			{
-				guildMembersUsed = new List<string>((respObject["guildMember"]).ToString().Split(','));
+				guildMembersUsed = new List<string>((respObject["guildHeroesUsed"]).ToString().Split(','));
 			}
 			if (respObject.TryGetValue("archetypeCooldownTimestamps", out jsonToken))
 			{
@@ -1989,6 +1989,7 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 			}
 			
 			Analytics.OnBuySecondWindHelper();
+			ConnectingUI.Instance.Pop();
 			return true;
 		};
 
@@ -2151,7 +2152,10 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{
 			for (int i = 0; i < preparedBossDeck.Length; ++i)
 			{
-				Destroy(preparedBossDeck[i].gameObject); // also destroys auras and equipment
+				if (preparedBossDeck[i] != null)
+				{
+					Destroy(preparedBossDeck[i].gameObject); // also destroys auras and equipment
+				}
 			}
 			preparedBossDeck = null;
 		}
