@@ -124,6 +124,7 @@ public partial class BountyManager : Singleton<BountyManager>, IConfigResource
 
         foreach (Bounty bounty in allBounties)
         {
+            bounty.gameObject.transform.SetParent(null);
             UnityEngine.Object.Destroy(bounty.gameObject);
         }
     }
@@ -733,6 +734,11 @@ public partial class BountyManager : Singleton<BountyManager>, IConfigResource
 
             BountiesUI.Instance.ClearUI();
             BountiesUI.Instance.ShowUI();
+
+            if (onRefreshed != null)
+            {
+                onRefreshed();
+            }
 
             return true;
         };
