@@ -140,6 +140,7 @@ public class BountyManager : Singleton<BountyManager>, IConfigResource
         var bountyComponents = GetComponentsInChildren<Bounty>();
         foreach (var bountyComponent in bountyComponents)
         {
+            bountyComponent.gameObject.transform.SetParent(null);
             GameObject.Destroy(bountyComponent.gameObject);
         }
     }
@@ -696,6 +697,12 @@ public class BountyManager : Singleton<BountyManager>, IConfigResource
 
             BountiesUI.Instance.ClearUI();
             BountiesUI.Instance.ShowUI();
+
+            if (onRefreshed != null)
+            {
+                onRefreshed();
+            }
+
             return true;
         };
 
