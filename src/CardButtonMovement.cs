@@ -34,7 +34,7 @@ public partial class CardButtonMovement : MonoBehaviour, IPointerClickHandler, I
             {
                 // Dragged stops OnPointerUp from opening the info box for this press.
                 Dragged = true;
-                if (Combatant.CardUI)
+                if (Combatant.CardUI && (Game.Instance.IsCombatantReadyToPlayCard(Combatant) || ActionDebugger.IsActive()))
                 {
                     Combatant.CardUI.DraggedCard = Card;
                 }
