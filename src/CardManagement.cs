@@ -737,7 +737,7 @@ public partial class CardManagement : Singleton<CardManagement>
     {
         // This builds the list only once per open. DoOpen and the Inactive handler destroy the
         // proxies, which lets it build again.
-        if (collection_list.GetComponentInChildren<CardButtonProxy>() != null)
+        if (collection_list.GetComponentInChildren<CardButtonProxy>(true) != null)
         {
             return;
         }
