@@ -187,7 +187,7 @@ public partial class CardOpeningUI : Singleton<CardOpeningUI> {
 
             // When the pack has no sprite reference, the shop's sprite for its SpriteType is used.
             CardPackImage.sprite = Pack.sprite.IsNull == true ? Singleton<ShopUI>.Instance.PackSprites[(int)Pack.SpriteType] : Pack.sprite.GetReference();
-            if (Pack.gameObject.GetComponent<ShopHeroCardPack>() != null) {
+            if (Pack.gameObject.GetComponent<BaseShopPack>() != null) {
                 openPackText.text = "CARD_OPENING_OPEN_CARDS".Localise();
             } else {
                 openPackText.text = "CARD_OPENING_OPEN_MATERIALS".Localise();
@@ -313,7 +313,7 @@ public partial class CardOpeningUI : Singleton<CardOpeningUI> {
 				iTween.MoveTo(card_parent, iTween.Hash("position", new Vector3(x, y * ArcHeight * sprawl, 0f), "islocal", true, "easetype", iTween.EaseType.easeInOutQuad, "time", PackSpreadTime));
 
 				float rot = card_objects.Count != 1 ? MaxArcAngle * frac : 0f;
-				card_parent.transform.localRotation = Quaternion.EulerAngles(0f, 0f, rot);
+				card_parent.transform.localRotation = Quaternion.Euler(0f, 0f, rot);
 			}
 			if (PackOpenForegroundEffectPrefab)
 			{
