@@ -23,15 +23,16 @@ public class ChatWebGL {
                 // handed on, even if empty. Every later "pull" is relabelled "info", and only
                 // non-empty messages after it are passed on.
                 bool include_messages_from_first_pull_to_last = true;
-                // A poll only hands messages on when the newest one differs from lastMsgId. If
-                // lastMsgId is no longer in the returned window, for example after more than limit
-                // messages arrived, nothing is delivered and lastMsgId stays put, so later polls
-                // also deliver nothing until it shows up again.
-                if (messages != null && messages.Count > 0 && messages[messages.Count - 1].message_id != lastMsgId)                    // New messages since my last message
+                // A poll only hands messages on when the newest one is newer than lastMsgId. If no
+                // message of the returned window is at or before lastMsgId, for example after more
+                // than limit messages arrived, the whole window is delivered and lastMsgId advances.
+                if (messages != null && messages.Count > 0 && messages[messages.Count - 1].message_id > lastMsgId)                    // New messages since my last message
                 {
                     APPDebug.Log(APPDebug.Category.Chat, "[Chat] New messages");
-                    int i_last_read = messages.FindIndex(x => x.message_id == lastMsgId);
-                    if(i_last_read >= 0)
+                    int i_last_read = messages.FindLastIndex(x => x.message_id <= lastMsgId);
+                    // -1 when no message of this window is at or before lastMsgId; the loop then
+                    // starts at index 0.
+                    if(i_last_read >= -1)
                     {
                         for (int i = i_last_read + 1; i < messages.Count; i++)
                         {
@@ -58,7 +59,7 @@ public class ChatWebGL {
                                 }
                             }
                         }
-                        // This only advances when lastMsgId was found, so the next poll starts
+                        // This advances after each delivered batch, so the next poll starts
                         // after the last message seen here. With 10 messages and lastMsgId at
                         // index 6, indices 7 to 9 are delivered and lastMsgId becomes the id at
                         // index 9.
