@@ -121,7 +121,8 @@ public partial class Combatant : EffectTarget, IConfigResource
         CardPrefabs.Clear();
         foreach(string id in co.cardPrefabs)
         {
-            GameObject prefab = global::Singleton<ConfigResourceManager>.Instance.GetResource<Card>(id).gameObject;
+            Card found = global::Singleton<ConfigResourceManager>.Instance.GetResource<Card>(id);
+            GameObject prefab = found != null ? found.gameObject : null;
             if (prefab != null)
             {
                 CardPrefabs.Add(prefab);
@@ -987,13 +988,14 @@ public partial class Combatant : EffectTarget, IConfigResource
 
                 int i;
                 // UseCard already discarded this card, which appended its prefab to the deck.
-                // Every deck entry equal to that prefab is removed here, not only the last one, so
-                // the card is not both in hand and in the deck.
+                // Only the last deck entry equal to that prefab is removed here, so the card is not
+                // both in hand and in the deck.
                 for (i = _Deck.Count-1; i >= 0; --i)
                 {
                     if (_Deck[i] == CardInPlay.Prefab)
                     {
                         _Deck.RemoveAt (i);
+                        break;
                     }
                 }
 
@@ -1614,7 +1616,7 @@ public partial class Combatant : EffectTarget, IConfigResource
             for (int i = 0; i < curcards.Length; i++)
             {
                 List<DisableCard> disabledCard = curcards[i].GetActiveEffectsOfType<DisableCard>(false);
-                if (disabledCard.Count > 0)
+                if (disabledCard.Count > 0 && !curcards[i].LimitBreak)
                 {
                     discardCardsCount++;
                 }
@@ -2000,16 +2002,21 @@ public partial class Combatant : EffectTarget, IConfigResource
         {
             List<ModifyMaxHealth> mods = GetActiveEffectsOfType<ModifyMaxHealth>();
             int amt = 0;
+            int percent = 0;
             foreach (var m in mods)
             {
-                // Only the flat amounts are summed on removal. Percent modifiers are not included
-                // in the offset here.
+                // Flat amounts and percents of the remaining modifiers are summed, as on add.
                 amt += m.GetDirectedAmount();
+                percent += m.GetDirectedPercent();
             }
 
             HealthComponent hp = GetComponent<HealthComponent>();
             if(hp)
             {
+                if (percent != 0)
+                {
+                    amt += (int)Mathf.Round( hp.MaxHealth*percent*0.01f ) ;
+                }
                 hp.MaxHealthOffset = amt;
                 // We don't need to do anything with health percentage - that'll clamp later to
                 // new max
