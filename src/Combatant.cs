@@ -133,7 +133,8 @@ public class Combatant : EffectTarget, IConfigResource
 		this.CardPrefabs.Clear();
 		foreach(var cardPrefabId in config.cardPrefabs)
 		{
-			var cardPrefab = ConfigResourceManager.Instance.GetResource<Card>(cardPrefabId).gameObject;
+			var cardPrefabCard = ConfigResourceManager.Instance.GetResource<Card>(cardPrefabId);
+			var cardPrefab = cardPrefabCard != null ? cardPrefabCard.gameObject : null;
 			if(cardPrefab != null)
 			{
 				this.CardPrefabs.Add(cardPrefab);
@@ -1015,13 +1016,14 @@ public class Combatant : EffectTarget, IConfigResource
 				}
 
 				// Playing the card put its prefab back in the deck, so that entry is pulled out
-				// before the card returns to the hand. Every deck entry equal to the prefab is
-				// removed.
+				// before the card returns to the hand. Only the last deck entry equal to the prefab
+				// is removed.
 				for (int i = _Deck.Count - 1; i >= 0; --i)
 				{
 					if (_Deck[i] == this.CardInPlay.Prefab)
 					{
 						_Deck.RemoveAt(i);
+						break;
 					}
 				}
 
@@ -1109,6 +1111,7 @@ public class Combatant : EffectTarget, IConfigResource
 		if (prefab == null)
 		{
 			Debug.LogError(this.name + " has a null card in their card list.");
+			return null;
 		}
 
 		GameObject card_go = (GameObject)GameObject.Instantiate(prefab);
@@ -1600,7 +1603,7 @@ public class Combatant : EffectTarget, IConfigResource
 			for (int c = 0; c < cards.Length; c++)
 			{
 				var disableableCards = cards[c].GetActiveEffectsOfType<DisableCard>();
-				if (disableableCards.Count > 0)
+				if (disableableCards.Count > 0 && !cards[c].LimitBreak)
 				{
 					num_cards_disabled++;
 				}
@@ -1612,8 +1615,7 @@ public class Combatant : EffectTarget, IConfigResource
 			}
 
 			// When every non-limit-break card is disabled, the whole hand goes back to the deck
-			// and is destroyed so it can be redrawn. The count of disabled cards also includes
-			// limit breaks.
+			// and is destroyed so it can be redrawn. Limit breaks are left out of both counts.
 			if (num_cards_disabled >= num_cards_can_be_disabled)
 			{
 				for (int c = 0; c < cards.Length; c++)
@@ -1990,15 +1992,22 @@ public class Combatant : EffectTarget, IConfigResource
 			var max_healths = GetActiveEffectsOfType<ModifyMaxHealth>(false);
 
 			int healthOffset = 0;
+			int percentageOffset = 0;
 
 			foreach (var maxHealth in max_healths)
 			{
 				healthOffset += maxHealth.GetDirectedAmount();
+				percentageOffset += maxHealth.GetDirectedPercent();
 			}
 
 			HealthComponent health = GetComponent<HealthComponent>();
 			if (health)
 			{
+				if (percentageOffset != 0)
+				{
+					healthOffset += (int)Mathf.Round(health.MaxHealth * percentageOffset * 0.01f);
+				}
+
 				health.MaxHealthOffset = healthOffset;
 			}
 		}
