@@ -879,6 +879,10 @@ public partial class CombatantCardUI : AnimationStateManager
 			{
 				UnityEngine.Object.Destroy(Slot);
 			}
+			if (SlotContainer != null)
+			{
+				UnityEngine.Object.Destroy(SlotContainer);
+			}
 			if (CardUI != null)
 			{
 				UnityEngine.Object.Destroy(CardUI);
