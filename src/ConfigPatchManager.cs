@@ -48,10 +48,12 @@ public class ConfigPatchManager : Singleton<ConfigPatchManager>
         var patches = Patches;
         if (patches.ContainsKey(id))
         {
-            patch = "[";
+            patch = patches[id].Count == 0 ? "[]" : "[";
+            int count = 0;
             foreach (string p in patches[id])
             {
-                if (p == patches[id].Last())
+                count++;
+                if (count == patches[id].Count)
                 {
                     patch += p + "]";
                 }
