@@ -409,8 +409,11 @@ public partial class ConversationUI : MonoBehaviour
 	[Inspect]
 	public void Close()
 	{
-		// Requires CurrentItem to be a valid index.
-		ActorUI[(int)Items[CurrentItem].Side].Bubble.Hide();
+		// The bubble is hidden only when an item has been shown.
+		if (CurrentItem >= 0 && CurrentItem < Items.Count)
+		{
+			ActorUI[(int)Items[CurrentItem].Side].Bubble.Hide();
+		}
 		for (int i=0; i<2; ++i)
 		{
 			if (ActorUI[i].Container.gameObject.activeSelf)
