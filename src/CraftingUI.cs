@@ -744,11 +744,11 @@ if (reward) reward.SetQuantityActive(false);
 
             if (selectedCards[cardButtonProxy.Content.Id] > 0)
             {
-                cb.quantity.GetComponentInChildren<TextMeshProUGUI>().text = string.Format("{0}/{1}", selectedCards[cardButtonProxy.Content.Id], allCards[cardButtonProxy.Content.Id]);
+                cb.quantity.GetComponentInChildren<TextMeshProUGUI>(true).text = string.Format("{0}/{1}", selectedCards[cardButtonProxy.Content.Id], allCards[cardButtonProxy.Content.Id]);
             }
             else
             {
-                cb.quantity.GetComponentInChildren<TextMeshProUGUI>().text = string.Format("{0}", allCards[cardButtonProxy.Content.Id]);
+                cb.quantity.GetComponentInChildren<TextMeshProUGUI>(true).text = string.Format("{0}", allCards[cardButtonProxy.Content.Id]);
             }
 
             cb.removeButton.gameObject.SetActive(selectedCards.ContainsKey(cardButtonProxy.Content.Id) && selectedCards[cardButtonProxy.Content.Id] > 0);
@@ -805,11 +805,12 @@ if (reward) reward.SetQuantityActive(false);
             var wildcardIndex = Singleton<Session>.Instance.Player.Wildcards.FindIndex( x => { return x.Id == selectedCard.Key; });
             if (wildcardIndex > -1)
             {
-                for (int i = 0; i < selectedCard.Value; i++)
+                var sameTier = Singleton<Session>.Instance.Player.Wildcards.FindAll( x => { return x.rarity == Singleton<Session>.Instance.Player.Wildcards[wildcardIndex].rarity; });
+                for (int i = 0; i < selectedCard.Value && i < sameTier.Count; i++)
                 {
-                    // The same Wildcard object is added once per selection. Picking 3 through the
-                    // single wildcard button adds the wildcard at wildcardIndex three times.
-                    wildcards.Add(Singleton<Session>.Instance.Player.Wildcards[wildcardIndex]);
+                    // A distinct owned Wildcard of the same tier is added per selection. Picking 3
+                    // through the single wildcard button adds three different wildcards.
+                    wildcards.Add(sameTier[i]);
                 }
             }
             else
