@@ -186,8 +186,12 @@ public partial class DailyLogin : Singleton<DailyLogin>, IConfigResource
 
 		// RealtimeManager calls back with elapsed seconds, which keeps secondsToNextCollection
 		// counting down.
-		RealtimeManager rt = gameObject.AddComponent<RealtimeManager>();
-		rt.Add(new System.Action<int>(DecrementSecondsToNextCollection));
+		RealtimeManager rt = gameObject.GetComponent<RealtimeManager>();
+		if (rt == null)
+		{
+			rt = gameObject.AddComponent<RealtimeManager>();
+			rt.Add(new System.Action<int>(DecrementSecondsToNextCollection));
+		}
 	}
 
     public bool CanShowDailyLoginCalendar()
