@@ -170,7 +170,7 @@ public partial class DailyLoginUI : Singleton<DailyLoginUI> {
       // Closing the pop-up also closes the whole calendar.
       rewardPopUp.GetComponent<RewardsReceivedUI>().SetupDismissButtons(() => {
           Deactivate();
-          Destroy(rewardPopUp);
+          rewardPopUp.gameObject.SetActive(false);
       });
       // Received rewards for this category are cleared after the pop-up has been built from them.
       Singleton<ReceivedRewardsManager>.Instance.Clear(rewardCategory);
@@ -328,7 +328,9 @@ public partial class DailyLoginUI : Singleton<DailyLoginUI> {
 
   void CleanUpDailyRewards() {
     if (rewardsList) {
-      foreach (Transform child in rewardsList.transform) {
+      for (int i = rewardsList.transform.childCount - 1; i >= 0; i--) {
+        Transform child = rewardsList.transform.GetChild(i);
+        child.SetParent(null, false);
         Destroy(child.gameObject);
       }
     }
@@ -343,6 +345,7 @@ public partial class DailyLoginUI : Singleton<DailyLoginUI> {
       isEnabled = true;
       // The claim handler goes on only when the bonus card slot holds exactly one card.
       if (cardContainer && cardContainer.transform.childCount == 1) {
+        claimButton.onClick.RemoveAllListeners();
         claimButton.onClick.AddListener(() => {
             GiveSRCard();
         });
