@@ -174,7 +174,7 @@ public partial class DealDamage : DealDamageBase, ICardLevelUp
 	/// <param name="level">Card level</param>
 	public string GetLevelValueDescription( int level )
 	{
-        string description = levelUpData.ComputeLevelValue(level, Damage).ToString();
+        string description = levelUpData.ComputeLevelValue(level, EvolutionDamage).ToString();
 		return description;
 	}
 
