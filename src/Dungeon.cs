@@ -78,6 +78,11 @@ public override bool ContainsMonster(MonsterInfo.MonsterInfoData data)
 	{
 		foreach (var combatantData in room.combatants)
 		{
+			if (combatantData.combatant == null)
+			{
+				continue;
+			}
+
 			var monster = combatantData.combatant.GetComponent<MonsterInfo>();
 			if (monster != null && data.Match(monster.Data))
 			{
@@ -96,7 +101,7 @@ public override bool ContainsMonsters(string[] configIds)
 		foreach (var combatantData in room.combatants)
 		{
 			// Empty slots and unassigned combatants are skipped rather than compared.
-			if (combatantData == null || combatantData.combatant == null)
+			if (combatantData.combatant == null)
 			{
 				continue;
 			}
@@ -122,6 +127,11 @@ public override int NumberOfMonster(MonsterInfo.MonsterInfoData data)
 	{
 		foreach (var combatantData in room.combatants)
 		{
+			if (combatantData.combatant == null)
+			{
+				continue;
+			}
+
 			var monster = combatantData.combatant.GetComponent<MonsterInfo>();
 			if (monster != null && data.Match(monster.Data))
 			{
@@ -141,7 +151,7 @@ public override int NumberOfMonsters(String[] configIds)
 	{
 		foreach (var combatantData in room.combatants)
 		{
-			if (combatantData == null || combatantData.combatant == null)
+			if (combatantData.combatant == null)
 			{
 				continue;
 			}
@@ -179,7 +189,7 @@ public override int NumberOfMonsters(String[] configIds)
                     Debug.LogError("Invalid Dungeon setup - null combatant: " + name);
                 }
                 CombatantDataConfig cc = new CombatantDataConfig();
-                cc.combatant = cb.combatant.Id;
+                cc.combatant = cb.combatant != null ? cb.combatant.Id : null;
                 cc.levelOffset = cb.levelOffset;
                 rc.combatants.Add(cc);
             }
