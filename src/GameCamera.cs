@@ -710,7 +710,7 @@ public partial class GameCamera : MonoBehaviour
                             float new_y = new_quat.eulerAngles.y;
                             // diff_y is in degrees. A 10 degree turn moves the camera sideways by
                             // 10 times AngleToTranslation.
-                            float diff_y = new_y - old_y;
+                            float diff_y = Mathf.DeltaAngle(old_y, new_y);
 
                             // now adjust the pos by the amount we rotated... this will be perpendicular to where we are heading...
                             p.position += (p.right * diff_y) * AngleToTranslation;
@@ -814,13 +814,13 @@ public partial class GameCamera : MonoBehaviour
                         ce1.CameraObject.transform.position += new Vector3(0f, CameraShake * PosShakeMaxY * angle, 0f);
                     }
                 }
+
+                CameraShake = 0f;
             }
             // Entries whose camera was returned to the pool are dropped here, even if their alpha
             // is above zero.
             CameraStack.RemoveAll(x => (x.IsReadyToDelete() || !x.CameraObject.gameObject.activeSelf));
             PendingCameraStack.RemoveAll(x => (!x.CameraObject.gameObject.activeSelf));
-
-            CameraShake = 0f;
 
             if (Game.Instance)
             {

@@ -611,6 +611,12 @@ namespace UnityEngine
             return Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
         }
 
+        public static float DeltaAngle(float current, float target)
+        {
+            float delta = Repeat(target - current, 360f);
+            return delta > 180f ? delta - 360f : delta;
+        }
+
         private static readonly int[] perm = BuildPermutation();
 
         private static int[] BuildPermutation()
