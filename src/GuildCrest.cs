@@ -23,6 +23,7 @@ public partial class GuildCrest : MonoBehaviour
 	public void Set(int bg_i, int bg_color_i, int icon_i)
 	{
 		bgBorder.sprite = Singleton<GuildUI>.Instance.crestBackgroundBorders[bg_i];
+		bg.sprite = Singleton<GuildUI>.Instance.crestBackgrounds[bg_i];
 		bg.color = Singleton<GuildUI>.Instance.crestBackgroundColours[bg_color_i];
 
 		// Icons are loaded on demand. If one is not loaded yet, the previous icon sprite stays and
