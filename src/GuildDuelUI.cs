@@ -175,6 +175,7 @@ public partial class GuildDuelUI : MonoBehaviour
 			// The donated hero offer is reset on each entry into ChooseTeam. Old click listeners
 			// are removed and ExtraArchetype is cleared, so a hero bought earlier is not carried
 			// over.
+			ExtraArchetype = null;
 			if(donatedArchetypeUI != null && Singleton<GuildWarController>.Instance.Donor != null && Singleton<GuildWarController>.Instance.Donor.Archetypes.Count > 0)
 			{
 				donatedArchetypeUI.teamItem.SetArchetype(Singleton<GuildWarController>.Instance.Donor.Archetypes[0]);
