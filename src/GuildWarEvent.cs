@@ -172,9 +172,13 @@ public partial class GuildWarEvent : TimedResource, IConfigResource
 		if (guildWarEventRewardsTier.IsPercentage())
 		{
 			int numSignedUpGuilds = Singleton<GuildWarController>.Instance.NumSignedUpGuilds;
-			float minCount = guildWarEventRewardsTier.minPercentage / 100f * (float)numSignedUpGuilds;
-			float maxCount = guildWarEventRewardsTier.maxPercentage / 100f * (float)numSignedUpGuilds;
-			return (int)(maxCount - minCount) + 1;
+			int rankBefore = GetRankForTier(tier);
+			if (rankBefore < 0)
+			{
+				return 0;
+			}
+			int tierEnd = (int)Math.Round(guildWarEventRewardsTier.maxPercentage * (float)numSignedUpGuilds / 100f, MidpointRounding.AwayFromZero);
+			return tierEnd - rankBefore;
 		}
 		return guildWarEventRewardsTier.maxRank - guildWarEventRewardsTier.minRank + 1;
 	}
