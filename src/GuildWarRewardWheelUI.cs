@@ -258,7 +258,7 @@ public partial class GuildWarRewardWheelUI : MonoBehaviour
 		spin_packet.commands.Add(spin_command);
 
 		// The callback always returns true, even when success is false or the reward id is not in
-		// this tier; in those cases the wheel is left spinning.
+		// this tier; in those cases the screen is closed.
 		spin_packet.validate = response =>
         {
 			Debug.Log("Server  response: " + response);
@@ -307,10 +307,15 @@ public partial class GuildWarRewardWheelUI : MonoBehaviour
 						}
 					}));
 				}
+				else
+				{
+					Destroy(this.gameObject);
+				}
 			}
 			else
 			{
 				Debug.LogError("Couldn't spin the wheel!!");
+				Destroy(this.gameObject);
 			}
 
 			return true;
