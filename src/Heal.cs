@@ -104,8 +104,8 @@ public class Heal : HealBase, ICardLevelUp
 
     public string GetLevelValueDescription(int level)
     {
-        // Scales the current Amount, not EvolutionValue.
-        return ((int)(levelUpData.ComputeLevelValue(level, Amount))).ToString();
+        // Scales EvolutionValue, not the current Amount.
+        return ((int)(levelUpData.ComputeLevelValue(level, EvolutionValue))).ToString();
     }
 
     /// <summary>
