@@ -192,7 +192,7 @@ public abstract partial class HealthModifier : CardEffectBase, IChargeNotify
             else if( CardManager.Instance )
             {
                 int ramp_percent = CardManager.Instance.GetDamageOverTimeRampStartPercent( StatusEffectType );
-                if( ramp_percent != 0 )
+                if( ramp_percent != 0 && ChargeComponent.ChargeCounter.EndValue != 1f )
                 {
                     // delta runs from 0 on the first counter to 1 on the last, so the factor falls
                     // from 1 + p/100 to 1 - p/100. Example: ramp 20, EndValue 5, CurrentValue 3
