@@ -84,7 +84,8 @@ public partial class MapLocation : LocationBase
         if(mapAdditions != null && mapAdditions.name == data.mapAddOn.name)
             return;
 
-        // An existing decoration with a different name is replaced without being destroyed first.
+        // An existing decoration with a different name is destroyed before being replaced.
+        ClearMapAdditions();
         mapAdditions = Instantiate(data.mapAddOn);
         mapAdditions.transform.parent = transform;
         mapAdditions.transform.localPosition = data.mapAddOnPosition;
