@@ -147,8 +147,8 @@ public partial class MilestoneRewardsController : MonoBehaviour
   {
     get
     {
-      // Counts every milestone up to and including CurrentMilestone.
-      return this.Milestones.FindAll((Predicate<MilestoneReward>) (x => x.score <= this.CurrentMilestone.score)).Count;
+      // Counts every milestone at or below the current score.
+      return this.Milestones.FindAll((Predicate<MilestoneReward>) (x => x.score <= this.score)).Count;
     }
   }
 
