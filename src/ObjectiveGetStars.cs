@@ -30,7 +30,7 @@ public class ObjectiveGetStars : ObjectiveStars
 				{
 					// This sums the stars over every difficulty. For example, stars = 31 gives 3 +
 					// 2 + 0 = 5.
-					return Enum.GetValues(typeof(DungeonBase.EDungeonDifficulty)).Cast<DungeonBase.EDungeonDifficulty>().Sum(x => CountStars(stars, x));
+					return this.AddProgress(Enum.GetValues(typeof(DungeonBase.EDungeonDifficulty)).Cast<DungeonBase.EDungeonDifficulty>().Sum(x => CountStars(stars, x)));
 				}
 			}
 		}
