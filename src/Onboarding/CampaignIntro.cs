@@ -80,12 +80,25 @@ namespace Onboarding
 			SM.SendEvent("OK");
 		}
 
+		private void ClearMapHighlights()
+		{
+			if (GodRay) Destroy(GodRay);
+			DestroyUIElement();
+			MapLocation mapLocation = Singleton<WorldMap>.Instance.mapLocations.Find(x => x.location == FrontEnd.MapLocation.Campaign);
+			UIPulse pulse = mapLocation ? mapLocation.gameObject.GetComponent<UIPulse>() : null;
+			if (pulse != null) pulse.Remove();
+			DungeonSequenceLocation dungeonSequenceLocation = Singleton<WorldMap>.Instance.dungeonSequenceLocations.Find(x => (x.dungeonSequence != null && Singleton<DungeonManager>.Instance.OpenDungeonSequences[0].Id == x.dungeonSequence.Id));
+			pulse = dungeonSequenceLocation ? dungeonSequenceLocation.gameObject.GetComponent<UIPulse>() : null;
+			if (pulse != null) pulse.Remove();
+		}
+
 		protected override void Update () {
 			base.Update();
 			// This check runs every frame in any state, so finishing the quest always ends the
 			// step.
 			if (Singleton<QuestManager>.Instance.CompletedQuests.Contains(QuestCompletesStep.Id))
 			{
+				if (SM.CurrentState == "WorldMap" || SM.CurrentState == "CampaignMap") ClearMapHighlights();
 				Singleton<OnboardingManager>.Instance.CompleteStep(this);
 				Destroy(gameObject);
 			}
@@ -129,7 +142,7 @@ namespace Onboarding
 					if (pulse == null) pulse = mapLocation.gameObject.AddComponent<UIPulse>();
 
 					// remove pulse from the other
-					pulse = dungeonSequenceLocation.gameObject.GetComponent<UIPulse>();
+					pulse = dungeonSequenceLocation ? dungeonSequenceLocation.gameObject.GetComponent<UIPulse>() : null;
 					if (pulse != null) pulse.Remove();
 				}
 			}
@@ -152,8 +165,8 @@ namespace Onboarding
 				}
 
 				// pulse on our location
-				UIPulse pulse = dungeonSequenceLocation.gameObject.GetComponent<UIPulse>();
-				if (pulse == null) pulse = dungeonSequenceLocation.gameObject.AddComponent<UIPulse>();
+				UIPulse pulse = dungeonSequenceLocation ? dungeonSequenceLocation.gameObject.GetComponent<UIPulse>() : null;
+				if (pulse == null && dungeonSequenceLocation) pulse = dungeonSequenceLocation.gameObject.AddComponent<UIPulse>();
 				// remove from current location
 				pulse = mapLocation.gameObject.GetComponent<UIPulse>();
 				if (pulse != null) pulse.Remove();
@@ -163,7 +176,7 @@ namespace Onboarding
 			{	
 				// remove pulse
 				var dungeonSequenceLocation = Singleton<WorldMap>.Instance.dungeonSequenceLocations.Find(x => (x.dungeonSequence != null && Singleton<DungeonManager>.Instance.OpenDungeonSequences[0].Id == x.dungeonSequence.Id));
-				var pulse = dungeonSequenceLocation.gameObject.GetComponent<UIPulse>();
+				var pulse = dungeonSequenceLocation ? dungeonSequenceLocation.gameObject.GetComponent<UIPulse>() : null;
 				if (pulse != null) pulse.Remove();
 
 				DestroyUIElement();
