@@ -47,8 +47,8 @@ namespace Onboarding
                 var cfg = o as ElementalFirstDungeonConfig;
                 // Dungeon, sequence and cards are saved as resource IDs, not object references.
                 // LoadConfig resolves them back.
-                cfg.dungeonSequence = dungeonSequence.Id;
-                cfg.dungeon = dungeon.Id;
+                if (dungeonSequence != null) cfg.dungeonSequence = dungeonSequence.Id;
+                if (dungeon != null) cfg.dungeon = dungeon.Id;
                 cfg.deck = new List<string>();
                 // Each deck entry is saved as the Id of its Card component, in deck order.
                 foreach (GameObject g in deck)
