@@ -352,12 +352,9 @@ namespace Onboarding
 					cardManagementDeckEditPulse.Remove();
 				foreach (Transform heroButton in CardManagement.Instance.heroes)
 				{
-					// A pulse is added and then removed at once, so every hero button ends with no
-					// pulse, including ones that had none before.
-					heroButton.gameObject.AddComponent<UIPulse>();
-					cardManagementDeckEditPulse = heroButton.GetComponent<UIPulse>();
-					if (cardManagementDeckEditPulse != null)
-						cardManagementDeckEditPulse.Remove();
+					// Every pulse on the hero button is removed, so it ends with no pulse.
+					foreach (var heroPulse in heroButton.GetComponents<UIPulse>())
+						heroPulse.Remove();
 				}
 				
 				// Back is sent twice to step out of the deck screen and then out of card
