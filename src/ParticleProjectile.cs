@@ -176,7 +176,10 @@ public partial class ParticleProjectile : MonoBehaviour
         if (prefab)
         {
             GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(prefab);
-            Game.Instance.RegisterLights(gameObject);
+            if (Game.Instance)
+            {
+                Game.Instance.RegisterLights(gameObject);
+            }
             gameObject.transform.parent = base.transform;
             gameObject.transform.localPosition = Vector3.zero;
             gameObject.transform.localRotation = Quaternion.identity;
@@ -445,7 +448,10 @@ public partial class ParticleProjectile : MonoBehaviour
     {
         if (this.Active)
         {
-            Game.Instance.GameManager.LookAtTarget = null;
+            if (Game.Instance)
+            {
+                Game.Instance.GameManager.LookAtTarget = null;
+            }
             this.HasHit = true;
             WeaponAttacher component = base.GetComponent<WeaponAttacher>();
             if (this.AttachedParticleEffect)
