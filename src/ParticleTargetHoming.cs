@@ -31,7 +31,7 @@ public partial class ParticleTargetHoming : MonoBehaviour
             // Clamped so the particle never overshoots EndPos on a long frame.
             float factor = Mathf.Clamp01(CurrentTime / TotalTime);
 
-            transform.localPosition = Vector3.Lerp(StartPos, EndPos, factor);
+            transform.position = Vector3.Lerp(StartPos, EndPos, factor);
 
             // Shutdown runs on the first frame the factor reaches 1.
             if (factor >= 1f)
