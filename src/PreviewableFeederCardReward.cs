@@ -139,6 +139,12 @@ public partial class PreviewableFeederCardReward : MonoBehaviour, IConfigResourc
 			card_to_give = available_cards.Find(delegate (FeederCard x) { return x.rarity == rarity; });
 		}
 
+		if (card_to_give == null)
+		{
+			Debug.LogError("No feeder card available to give for rarity " + rarity.ToString());
+			return;
+		}
+
 			// The random path drops the Shop's excluded feeder cards, shuffles the rest and takes
 			// the first of the rarity. Each copy is recorded and added one at a time with a count
 			// of 1.
