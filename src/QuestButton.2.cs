@@ -48,7 +48,7 @@ public partial class QuestButton : MonoBehaviour
 	void Update ()
 	{
 		// Re-reads progress only when the quest marks it dirty.
-		if (quest.DirtyProgress) {
+		if (quest != null && quest.DirtyProgress) {
 			progress.fillAmount = quest.Progress;
 		}
 		

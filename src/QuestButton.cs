@@ -60,7 +60,7 @@ public partial class QuestButton : MonoBehaviour
 	private void Update()
 	{
 		// Progress is re-read only while DirtyProgress is set.
-		if (quest.DirtyProgress)
+		if (quest != null && quest.DirtyProgress)
 		{
 			progress.fillAmount = quest.Progress;
 		}
