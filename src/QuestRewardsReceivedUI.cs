@@ -19,8 +19,8 @@ public class QuestRewardsReceivedUI : RewardsReceivedUI {
 		CraftingMaterialRewards = Singleton<ReceivedRewardsManager>.Instance.GetCraftingMaterialRewards(new List<string> { client });
 
 		//Fame level animation
-		PreviousLevelI = (int)Mathf.Floor(previousFame);
-		// PreviousLevelI was just set to the floor of the start value, so the first UpdateLevel
+		PreviousLevelI = Mathf.Min((int)Mathf.Floor(previousFame), Singleton<Session>.Instance.Player.fameLevelCap + 1);
+		// PreviousLevelI was just set to the floor of the start value, capped as in UpdateLevel, so the first UpdateLevel
 		// does not fire a level-up event. The tween lasts 1 second after a 0.3 second delay.
 		AnimateLevelUp(previousFame, newFame, 1, 0.3f);
 	}
