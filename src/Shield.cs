@@ -333,7 +333,7 @@ public partial class Shield : CardEffectBase, ICardLevelUp
 	
 	public string GetLevelValueDescription(int level)
 	{
-		int score = levelUpData.ComputeLevelValue(level, Health);
+		int score = levelUpData.ComputeLevelValue(level, EvolutionHealth);
 
 		return score.ToString();
 	}
