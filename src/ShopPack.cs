@@ -180,7 +180,7 @@ public abstract partial class ShopPack : MonoBehaviour, IConfigResource
 	{
 		string description = string.Empty;
 		bool has_minimum = false;
-		bool need_to_add_new_line = true;
+		bool need_to_add_new_line = false;
 		// Common is excluded, and both lists need at least Mythic + 1 entries.
 		for (int i = (int)Card.ECardRarity.Mythic; i > (int)Card.ECardRarity.Common; --i)
 		{
