@@ -132,7 +132,7 @@ public partial class SkeletonModifier : MonoBehaviour
 		{
 			// A bone is searched again only when it is unset or its name no longer matches, so the
 			// starting pose is recorded once per found bone.
-			if (this.Modifiers[i].BoneName != null && this.Modifiers[i].BoneName != string.Empty && (this.Modifiers[i].Bone == null || this.Modifiers[i].Bone.name != this.Modifiers[i].BoneName))
+			if (this.Modifiers[i].BoneName != null && this.Modifiers[i].BoneName != string.Empty && (this.Modifiers[i].Bone == null || this.Modifiers[i].Bone.name.ToLower() != this.Modifiers[i].BoneName.ToLower()))
 			{
 				this.Modifiers[i].Bone = this.FindBone(this.Modifiers[i].BoneName, base.transform);
 				if (this.Modifiers[i].Bone != null)
