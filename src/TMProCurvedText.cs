@@ -19,6 +19,11 @@ public partial class TMProCurvedText : MonoBehaviour {
         m_TextComponent.ForceMeshUpdate();
     }
 
+    void OnDisable()
+    {
+        TMPro_EventManager.TEXT_CHANGED_EVENT.Remove(OnTextChanged);
+    }
+
     void OnDestroy()
     {
         TMPro_EventManager.TEXT_CHANGED_EVENT.Remove(OnTextChanged);
