@@ -347,6 +347,15 @@ public partial class TavernUI : Singleton<TavernUI>
 				Destroy(child.gameObject);
 			}
 
+			// A hire screen with no archetype shows the empty-tavern text instead of the dialog.
+			if (change.To == "HireScreen" && Archetype == null) {
+				statusText.gameObject.SetActive(true);
+				statusText.text = "TAVERN_EMPTY".Localise();
+				heroBoard.SetActive(false);
+				content.gameObject.SetActive(false);
+				return;
+			}
+
 			// Create the train / hire archetype UI element
 			GameObject opt_go = null;
 			if (change.To == "HireScreen") {
