@@ -438,7 +438,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 			{
 				if (num < max_team_size)
 				{
-					SelectedTeam[num] = new TeamMember(item3);
+					SelectedTeam[num] = item3 != null ? new TeamMember(item3) : null;
 					num++;
 				}
 			}
