@@ -3,6 +3,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using System;
 using System.Text.RegularExpressions;
+using System.Collections.Generic;
 using System.Text;
 
 public class TextWithHyperlinks : Text
@@ -11,6 +12,8 @@ public class TextWithHyperlinks : Text
     static private Regex hrefRegex = new Regex (@"<a href=""([^>\n\s]+)"">(.*?)(</a>)");
 
     static private string ClosingLinkTag = "</a>";
+
+    private List<GameObject> hyperlinkObjects = new List<GameObject> ();
 
     public TextWithHyperlinks () : base ()
     {
@@ -28,9 +31,11 @@ public class TextWithHyperlinks : Text
             if (string.IsNullOrEmpty (value)) {
                 if (string.IsNullOrEmpty (base.text))
                     return;
+                DestroyHyperlinks ();
                 base.text = string.Empty;
                 SetVerticesDirty ();
             } else if (base.text != value) {
+                DestroyHyperlinks ();
                 base.text = OnBeforeValueChange (value);
                 SetAllDirty ();
             }
@@ -56,6 +61,7 @@ public class TextWithHyperlinks : Text
             // follows it is appended on the next pass.
             if ((i + 2 < stringSplit.Length) && !split.EndsWith ("</a") && stringSplit [i + 2] == ClosingLinkTag) {
                 GameObject hyperlinkGameObject = new GameObject (split);
+                hyperlinkObjects.Add (hyperlinkGameObject);
                 Button hyperlinkButton = hyperlinkGameObject.AddComponent<Button> ();
                 hyperlinkButton.onClick.AddListener (delegate {
                     Debug.Log ("Button pressed: " + split);
@@ -75,6 +81,19 @@ public class TextWithHyperlinks : Text
             }
         }
         return textWithoutHrefTag.ToString ();
+    }
+
+    private void DestroyHyperlinks ()
+    {
+        foreach (GameObject hyperlinkObject in hyperlinkObjects) {
+            if (hyperlinkObject == null)
+                continue;
+            if (Application.isPlaying)
+                Destroy (hyperlinkObject);
+            else
+                DestroyImmediate (hyperlinkObject);
+        }
+        hyperlinkObjects.Clear ();
     }
 
     protected override void OnPopulateMesh (VertexHelper toFill)
