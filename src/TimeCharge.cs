@@ -74,7 +74,7 @@ public partial class TimeCharge : Charge
             // still notified.
             if (CombatantParent != null && Targeting != null)
             {
-                if (!Game.Instance.GameManager.IsFactionReadyToPlayCard(CombatantParent.Faction) && Singleton<DungeonFlow>.Instance.PlayerTeam.IsPlayerControlled(CombatantParent))
+                if (Game.Instance.GameManager && !Game.Instance.GameManager.IsFactionReadyToPlayCard(CombatantParent.Faction) && Singleton<DungeonFlow>.Instance.PlayerTeam.IsPlayerControlled(CombatantParent))
                 {
                     factor = 0.0f;
                 }
