@@ -101,8 +101,8 @@ public partial class TouchCamera : MonoBehaviour
             RectTransform canvasRectTransform = c.transform as RectTransform;
 
             // Worked example for a 1080x1920 canvas: invAspect is 1.78, halfway to 1 gives a scale
-            // of 1.39, and each preset's box width is multiplied by that. Every preset's
-            // CameraBounds must be a BoxCollider or this throws.
+            // of 1.39, and each preset's box width is multiplied by that. Presets whose
+            // CameraBounds is unset or not a BoxCollider are left unscaled.
             float invAspect = canvasRectTransform.rect.height / canvasRectTransform.rect.width;
             float shrink = 0.5f;
             float scaleFactor = Mathf.Lerp(invAspect, 1.0f, shrink);
@@ -110,6 +110,10 @@ public partial class TouchCamera : MonoBehaviour
             foreach (KeyValuePair<string, OverrideData> kvp in CameraOverrides)
             {
                 BoxCollider cameraBounds = kvp.Value.CameraBounds as BoxCollider;
+                if (cameraBounds == null)
+                {
+                    continue;
+                }
                 cameraBounds.size = new Vector3(cameraBounds.size.x * scaleFactor, cameraBounds.size.y, cameraBounds.size.z);
                 kvp.Value.CameraBounds = cameraBounds;
             }
