@@ -30,7 +30,7 @@ public partial class TouchScreenKeyboardWrapper : Singleton<TouchScreenKeyboardW
                 // The callback runs only on a confirmed finish; a cancelled keyboard just clears
                 // the state. Either way, keyboard and callback are cleared so this runs once per
                 // activation.
-                if (keyboard.done)
+                if (keyboard.done && !keyboard.wasCanceled)
                 {
                     onDone(keyboard.text);
                 }

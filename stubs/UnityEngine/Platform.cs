@@ -35,5 +35,11 @@ namespace UnityEngine
         }
 
         public bool done { get; private set; }
+
+        /// <summary>The host types and confirms; it never cancels a keyboard.</summary>
+        public bool wasCanceled
+        {
+            get { return false; }
+        }
     }
 }
