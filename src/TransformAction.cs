@@ -31,7 +31,7 @@ public partial class TransformAction : ActionBase
         // While the performer's mesh is hidden, this waits for the tween animation on layer 0 to
         // reach 97%. It then swaps the meshes: it shows the performer mesh, forces its Performer
         // into "Appear" and hides the tween's own mesh.
-        if (CurrentState == State.PerformingAction && SMR.enabled == false && TweenAnimator)
+        if (CurrentState == State.PerformingAction && SMR && SMR.enabled == false && TweenAnimator)
         {
             if (TweenAnimator.GetCurrentAnimatorStateInfo(0).normalizedTime >= 0.97f && SMR)
             {
@@ -79,7 +79,7 @@ public partial class TransformAction : ActionBase
     public override bool IsReadyToFinishPerformingAction()
     {
         // The action cannot finish until Update has shown the performer mesh again.
-        if (CanFinish() && SMR.enabled == true)
+        if (CanFinish() && (!SMR || SMR.enabled))
         {
             return true;
         }
