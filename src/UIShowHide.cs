@@ -84,10 +84,10 @@ public partial class UIShowHide : MonoBehaviour
 			AnchorPos = rt.anchoredPosition;
 		}
 		
-		// Uses layout preferred size, while Show, Hide and the position helpers use rect size; the
-		// two can differ, so snapped and tweened offsets may not match.
-		var width = LayoutUtility.GetPreferredWidth(rt);
-		var height = LayoutUtility.GetPreferredHeight(rt);
+		// Uses rect size, as Show, Hide and the position helpers do, so snapped and tweened
+		// offsets match.
+		var width = rt.rect.width;
+		var height = rt.rect.height;
 		// Offsets are fractions of the panel size from the anchored position captured first.
 		// Example: width 200 and x 1.5 put the panel 300 units to the right.
 		var show_pos = AnchorPos + new Vector2(width*ShowingPosNormalized.x, height*ShowingPosNormalized.y);
