@@ -35,7 +35,8 @@ public partial class BossLairBattlegroundHeader : MonoBehaviour {
         }
 
         List<ArchetypeAbilityPerformer> allAbilitiesList = new List<ArchetypeAbilityPerformer>();
-        allAbilitiesList.Add(Singleton<BossLairManager>.Instance.CurrBossEvent.auraAbility);
+        if (Singleton<BossLairManager>.Instance.CurrBossEvent.auraAbility != null)
+            allAbilitiesList.Add(Singleton<BossLairManager>.Instance.CurrBossEvent.auraAbility);
 
         auraStrings = new string[allAbilitiesList.Count];
         auraStringColours = new Color[allAbilitiesList.Count];
