@@ -75,9 +75,7 @@ public partial class DailyQuestButton : MonoBehaviour
 
 	private void Update()
 	{
-		// Update reads quest without a null check, so Quest must be assigned before the first
-		// frame.
-		if (quest.DirtyProgress)
+		if (quest != null && quest.DirtyProgress)
 		{
 			progress.fillAmount = quest.Progress;
 		}
