@@ -330,6 +330,7 @@ namespace Game.Tests
                 Assert.Equal("40", popup.gemValueText.text);
                 Press(popup, "BuyButton");
                 Assert.True(game.RunUntil(() => Session.Instance.Player.Gems == 10, 5f));
+                Assert.False(ConnectingUI.Instance.IsShowing());
                 lock (game.Server.SyncRoot)
                 {
                     Assert.True((bool)game.Server.PlayerState["bossLair"]["hasBoughtSecondWind"]);
