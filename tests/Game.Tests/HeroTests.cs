@@ -123,6 +123,28 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>A saved party's empty slot is filled, here by the roster's other hero as two heroes fill a party of two.</summary>
+        [Fact]
+        public void ASavedPartysEmptySlotIsFilled()
+        {
+            using (GameHost game = new GameHost())
+            {
+                AddHero(game.Server, "hero_mage", 0, "card_mage_bolt", "card_mage_ward", "card_mage_frost");
+                game.Server.PlayerState["teamOrders"]["Campaign"] = new JArray("hero_knight", JValue.CreateNull());
+                game.Server.PlayerState["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 7, ["dungeon_meadow_2"] = 7 };
+                game.BootToMap();
+                Tap(game, FrontEnd.MapLocation.Campaign);
+                game.RunUntil(() => false, 0.5f);
+                WorldMap.Instance.dungeonSequenceLocations.Find(x => x.dungeonSequence.Id == "sequence_forest").SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+                Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>() != null, 5f));
+                FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>().GetComponent<Button>().onClick.Invoke();
+                TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+                Assert.True(game.RunUntil(team.IsOpen, 5f));
+                game.RunUntil(() => false, 0.5f);
+                Assert.Equal(new[] { "hero_knight", "hero_mage" }, Team(team));
+            }
+        }
+
         [Fact]
         public void APartysHeroOpensItsDetailsOrItsDeckFromTheTeamWindow()
         {
@@ -377,6 +399,31 @@ namespace Game.Tests
                 Assert.Null(game.Server.PlayerState["wildcards"]["wildcard_common"]);
                 Assert.Null(Card(game.Server, "c5"));
                 Assert.Equal(400, (int)game.Server.PlayerState["gold"]);
+            }
+        }
+
+        /// <summary>A card of which one usable copy is owned (its count badge hidden) is selected too.</summary>
+        [Fact]
+        public void ACardOwnedOnceIsSelectedForAWildcard()
+        {
+            using (GameHost game = new GameHost())
+            {
+                game.Server.PlayerState["fameLevel"] = 2;
+                ((JArray)game.Server.PlayerState["cards"]).First(x => (string)x["id"] == "c6").Remove();
+                game.BootToMap();
+                Tap(game, FrontEnd.MapLocation.Apothecary);
+                Assert.True(game.RunUntil(() => EvolutionUI.Instance.SM.CurrentState == "Active", 5f));
+                EvolutionUI.Instance.craftWCButton.onClick.Invoke();
+                CraftingUI crafting = CraftingUI.Instance;
+                Assert.True(game.RunUntil(() => crafting.SM.CurrentState == "WCSelection", 5f));
+                crafting.OwnedWCList.GetComponentsInChildren<OwnedWC>()[1].GetComponentInChildren<Button>().onClick.Invoke();
+                crafting.SelectCardsButton.onClick.Invoke();
+                game.RunUntil(() => false, 0.5f);
+                CardButton cleave = crafting.CardsList.GetComponentInChildren<CardButton>();
+                Assert.False(cleave.quantity.activeSelf);
+                cleave.GetComponent<Button>().onClick.Invoke();
+                Assert.True(cleave.selected.activeSelf);
+                Assert.True(cleave.Desaturate);
             }
         }
 
