@@ -312,6 +312,24 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>In a guild whose chat is still empty, a guildmate's first message reaches the player.</summary>
+        [Fact]
+        public void AGuildmatesFirstMessageInAnEmptyChatIsShown()
+        {
+            using (GameHost game = Boot(s => { InGuild(s, "Member"); s.Guilds["guilds"][0]["chat"] = new JArray(); }))
+            {
+                OpenGuilds(game);
+                GuildInfoUI info = GuildUI.Instance.guildInfo;
+                Press(game, info.guildTabs, "ChatTab");
+                game.RunUntil(() => false, 1f);
+                lock (game.Server.SyncRoot)
+                {
+                    ((JArray)WorldGuild(game, "guild_oak")["chat"]).Add(new JObject { ["message"] = "Hello, Lead", ["data"] = "", ["nickname"] = "Ada", ["timestamp"] = 1700000000000, ["id"] = "p_ada", ["message_id"] = 1 });
+                }
+                Assert.True(game.RunUntil(() => ChatLines(info).Contains("Hello, Lead"), 15f));
+            }
+        }
+
         [Fact]
         public void GuildmatesChatAndThePlayerIsCountedOnline()
         {
