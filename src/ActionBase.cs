@@ -142,12 +142,12 @@ public partial class ActionBase : MonoBehaviour
     public string NewName = "";
     List<string> RestrictProps()
     {
-        var list = new List<string>();
+        var propNames = new List<string>();
         foreach (var propName in Props.Keys)
         {
-            list.Add(propName);
+            propNames.Add(propName);
         }
-        return list;
+        return propNames;
     }
     /// <summary>
     /// The same Prop object moves to the new key, so its settings and any instances carry over.
@@ -225,9 +225,9 @@ public partial class ActionBase : MonoBehaviour
         if (Card) {
             CanBeBlocked = true;
             List<DealDamage> all_damage_cards = Card.GetEffectsToCast<DealDamage>();
-            foreach (DealDamage d in all_damage_cards)
+            foreach (DealDamage damage in all_damage_cards)
             {
-                if (d.damageType == Card.ECardDamageType.Pierce)
+                if (damage.damageType == Card.ECardDamageType.Pierce)
                 {
                     // Pierce damage can't be blocked
                     CanBeBlocked = false;
@@ -242,9 +242,9 @@ public partial class ActionBase : MonoBehaviour
 
             IsSplash = false;
             List<Targeting> all_target_cards = Card.GetEffectsToCast<Targeting>();
-            foreach (Targeting t in all_target_cards)
+            foreach (Targeting targeting in all_target_cards)
             {
-                if (t.TargetMode == Targeting.ETargetMode.Splash)
+                if (targeting.TargetMode == Targeting.ETargetMode.Splash)
                 {
                     IsSplash = true;
                 }
@@ -354,19 +354,19 @@ public partial class ActionBase : MonoBehaviour
                 }
                 else if (value.AttachToTarget)
                 {
-                    foreach (Performer t in TargetList)
+                    foreach (Performer target in TargetList)
                     {
                         if (Card && Card.CardType == Card.ECardType.Attack)
                         {
                             // For attack cards, ignore targeting our teammates (if there any)
-                            if (t.Combatant.Faction != Performer.Combatant.Faction)
+                            if (target.Combatant.Faction != Performer.Combatant.Faction)
                             {
-                                ActionCreateProp(prop.Key, value, t);
+                                ActionCreateProp(prop.Key, value, target);
                             }
                         }
                         else
                         {
-                            ActionCreateProp(prop.Key, value, t);
+                            ActionCreateProp(prop.Key, value, target);
                         }
                     }
                 }
@@ -402,11 +402,11 @@ public partial class ActionBase : MonoBehaviour
                     ActionCreateProp(prop.Key, value, Performer);
                 }
 
-                foreach (var go in value.PropInstances)
+                foreach (var prop_instance in value.PropInstances)
                 {
-                    if (go)
+                    if (prop_instance)
                     {
-                        value.DrivenComponents = go.GetComponents<Prop_DrivenTransform>();
+                        value.DrivenComponents = prop_instance.GetComponents<Prop_DrivenTransform>();
                     }
                 }
             }
@@ -434,19 +434,19 @@ public partial class ActionBase : MonoBehaviour
                 {
                     value.DestroyInstances();
 
-                    foreach (Performer t in TargetList)
+                    foreach (Performer target in TargetList)
                     {
                         if (Card && Card.CardType == Card.ECardType.Attack)
                         {
                             // For attack cards, ignore targeting our teammates (if there any)
-                            if (t.Combatant.Faction != Performer.Combatant.Faction)
+                            if (target.Combatant.Faction != Performer.Combatant.Faction)
                             {
-                                ActionCreateProp(prop.Key, value, t);
+                                ActionCreateProp(prop.Key, value, target);
                             }
                         }
                         else
                         {
-                            ActionCreateProp(prop.Key, value, t);
+                            ActionCreateProp(prop.Key, value, target);
                         }
                     }
                 }
@@ -482,19 +482,19 @@ public partial class ActionBase : MonoBehaviour
                     {
                         value.DestroyInstances();
                         
-                        foreach (Performer t in TargetList)
+                        foreach (Performer target in TargetList)
                         {
                             if (Card && Card.CardType == Card.ECardType.Attack)
                             {
                                 // For attack cards, ignore targeting our teammates (if there any)
-                                if (t.Combatant.Faction != Performer.Combatant.Faction)
+                                if (target.Combatant.Faction != Performer.Combatant.Faction)
                                 {
-                                    ActionCreateProp(prop.Key, value, t);
+                                    ActionCreateProp(prop.Key, value, target);
                                 }
                             }
                             else
                             {
-                                ActionCreateProp(prop.Key, value, t);
+                                ActionCreateProp(prop.Key, value, target);
                             }
                         }
                     }
@@ -573,12 +573,12 @@ public partial class ActionBase : MonoBehaviour
         bool second = (prop.PropInstances.Count == 0) ? false : true;
         // Only the first instance of a prop keeps its Light components; every later copy has them
         // destroyed, so a prop spawned once per target does not multiply the scene lighting.
-        GameObject go = Instantiate(prop_prefab) as GameObject;
-        go.SetActive(prop.BeginEnabled);
-        prop.PropInstances.Add(go);
+        GameObject prop_instance = Instantiate(prop_prefab) as GameObject;
+        prop_instance.SetActive(prop.BeginEnabled);
+        prop.PropInstances.Add(prop_instance);
         if (second)
         {
-            Light[] lights = go.GetComponentsInChildren<Light>(true);
+            Light[] lights = prop_instance.GetComponentsInChildren<Light>(true);
             foreach (Light light in lights)
             {
                 Destroy(light);
@@ -587,12 +587,12 @@ public partial class ActionBase : MonoBehaviour
         // InstanceFlags stays index-aligned with PropInstances. DoPropSounds reads flag i for
         // instance i, and an instance with no flag counts as neither missed nor blocked.
         prop.InstanceFlags.Add(new Prop.InstanceFlagSet{Miss=instead_of_miss, Blocked = instead_of_block});
-        Game.Instance.RegisterLights(go);
+        Game.Instance.RegisterLights(prop_instance);
         // Attach
         if (prop.Party)
         {
-                go.transform.localRotation = Quaternion.identity;
-                go.transform.localScale = Vector3.one;
+                prop_instance.transform.localRotation = Quaternion.identity;
+                prop_instance.transform.localScale = Vector3.one;
 
             List<Combatant> allies = Game.Instance.GetAllies(performer.Combatant.Faction);
             if (allies.Count > 0)
@@ -606,13 +606,13 @@ public partial class ActionBase : MonoBehaviour
                 // allies at x = 0 and x = 4 place it at x = 2. It is not parented, so it stays put
                 // if they move.
                 pos /= allies.Count;
-                go.transform.position = pos;
+                prop_instance.transform.position = pos;
             
             }
             else
             {
                 Transform attach_start = performer.GetAttachment(prop.AttachTo);
-                go.transform.position = attach_start.position;
+                prop_instance.transform.position = attach_start.position;
             }
         }
         else
@@ -633,17 +633,17 @@ public partial class ActionBase : MonoBehaviour
                     // Attach particles to the actual weapon transform
                     attach_start = weapon_attacher.ParticleAttachPoint;
                 }
-                go.transform.parent = attach_start;
-                go.transform.localPosition = Vector3.zero;
-                go.transform.localRotation = Quaternion.identity;
-                go.transform.localScale = Vector3.one;
+                prop_instance.transform.parent = attach_start;
+                prop_instance.transform.localPosition = Vector3.zero;
+                prop_instance.transform.localRotation = Quaternion.identity;
+                prop_instance.transform.localScale = Vector3.one;
                 if (instead_of_miss) {
                     float offset_z = 3.0f;
                     float offset_x = 0.5f;
                     // Worked numbers: the forward distance is 3 + Lerp(-0.5, 0.5, r) × 0.5, so it
                     // falls between 2.75 and 3.25. The sideways offset falls between -0.5 and 0.5.
-                    go.transform.localPosition = Vector3.forward*(offset_z + Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value)*0.5f);
-                    go.transform.localPosition += Vector3.right*Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value);
+                    prop_instance.transform.localPosition = Vector3.forward*(offset_z + Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value)*0.5f);
+                    prop_instance.transform.localPosition += Vector3.right*Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value);
                 }
                 if (instead_of_block) {
                     float offset_x = 0.5f;
@@ -651,9 +651,9 @@ public partial class ActionBase : MonoBehaviour
                     float offset_z = 1.5f;
                     // Worked numbers: the block effect sits 1.5 forward, -0.5 to 0.5 sideways, and
                     // 0.5 to 1.5 up.
-                    go.transform.localPosition = Vector3.forward*(offset_z);
-                    go.transform.localPosition += Vector3.right*Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value);
-                    go.transform.localPosition += Vector3.up*(offset_y) + Vector3.up*Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value);
+                    prop_instance.transform.localPosition = Vector3.forward*(offset_z);
+                    prop_instance.transform.localPosition += Vector3.right*Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value);
+                    prop_instance.transform.localPosition += Vector3.up*(offset_y) + Vector3.up*Mathf.Lerp(-offset_x, offset_x, UnityEngine.Random.value);
                 }
             }
             else
@@ -678,9 +678,9 @@ public partial class ActionBase : MonoBehaviour
         targetList = targets;
         if (Performer) {
             List<Performer> enemies = new List<Performer>();
-            foreach (var t in targets) {
-                if (t.Combatant && Performer.Combatant && t.Combatant.Faction != Performer.Combatant.Faction) {
-                    enemies.Add(t);
+            foreach (var target in targets) {
+                if (target.Combatant && Performer.Combatant && target.Combatant.Faction != Performer.Combatant.Faction) {
+                    enemies.Add(target);
                 }
             }
             if (enemies.Count == 1) {
@@ -800,17 +800,17 @@ public partial class ActionBase : MonoBehaviour
                     // Wait until all participants are ready
                     List<Performer> people_to_check = new List<Performer>(TargetList);
                     people_to_check.Add(Performer);
-                    foreach (var p in people_to_check)
+                    foreach (var participant in people_to_check)
                     {
-                        if (p.IsHitReacting())
+                        if (participant.IsHitReacting())
                         {
                             all_participants_ready = false;
                         }
-                        if (p.Combatant && p.Combatant.GetComponent<HealthComponent>().Resurrecting && !p.IsFullyDead())
+                        if (participant.Combatant && participant.Combatant.GetComponent<HealthComponent>().Resurrecting && !participant.IsFullyDead())
                         {
                             all_participants_ready = false;
                         }
-                        if (p.Combatant && p.Combatant.UI && !p.Combatant.UI.IsHidden())
+                        if (participant.Combatant && participant.Combatant.UI && !participant.Combatant.UI.IsHidden())
                         {
                             all_participants_ready = false;
                         }
@@ -845,13 +845,13 @@ public partial class ActionBase : MonoBehaviour
 
                     // Destroyed Unity objects compare equal to null, so projectiles that have
                     // finished and destroyed themselves drop out here.
-                    ActiveProjectiles.RemoveAll(x => {
-                        if (x == null)
+                    ActiveProjectiles.RemoveAll(projectile => {
+                        if (projectile == null)
                         {
                             return true;
                         }
 
-                        var weapon_attacher = x.GetComponent<WeaponAttacher>();
+                        var weapon_attacher = projectile.GetComponent<WeaponAttacher>();
                         if (weapon_attacher && weapon_attacher.IsSheathed())
                         {
                             return true;
@@ -936,8 +936,8 @@ public partial class ActionBase : MonoBehaviour
     void RegenerateTargetList() {
         var target_combatant_list = Card.Sequencer.ForceCardToReAcquireTargets(true);
         List<Performer> performers = new List<Performer>();
-        foreach (var c in target_combatant_list) {
-            Combatant combatant = c.GetComponent<Combatant>();
+        foreach (var target_object in target_combatant_list) {
+            Combatant combatant = target_object.GetComponent<Combatant>();
             if (combatant && combatant.Performer) {
                 performers.Add(combatant.Performer);
             }
@@ -972,7 +972,7 @@ public partial class ActionBase : MonoBehaviour
             if (!validate_targets) {
                 if (Card && Card.Sequencer && Performer && Performer.Combatant) {
                     List<Combatant> possible_enemy_targets = Game.Instance.GetEnemies(Performer.Combatant.Faction);
-                    possible_enemy_targets.RemoveAll(x=>x==null || !x.GetComponent<HealthComponent>().IsAlive());
+                    possible_enemy_targets.RemoveAll(enemy=>enemy==null || !enemy.GetComponent<HealthComponent>().IsAlive());
                     if (possible_enemy_targets.Count > 0) {
                         Performer.Combatant.TargetCombatant = possible_enemy_targets[UnityEngine.Random.Range(0, possible_enemy_targets.Count)];
                     }
@@ -1596,37 +1596,37 @@ public partial class ActionBase : MonoBehaviour
     /// perked prop with PlayBothSoundsWhenPerked plays both clips. Otherwise the perk clip is
     /// preferred when perked.
     /// </summary>
-    void DoPropSounds(Prop p)
+    void DoPropSounds(Prop prop)
     {
-        for (int i = 0; i < p.PropInstances.Count; i++)
+        for (int i = 0; i < prop.PropInstances.Count; i++)
         {
-            var prop = p.PropInstances[i];
+            var prop_instance = prop.PropInstances[i];
             var miss = false;
             var blocked = false;
-            if (i < p.InstanceFlags.Count) {
-                Prop.InstanceFlagSet set = p.InstanceFlags[i];
+            if (i < prop.InstanceFlags.Count) {
+                Prop.InstanceFlagSet set = prop.InstanceFlags[i];
                 miss = set.Miss;
                 blocked = set.Blocked;
             }
 
-            if (prop && !miss)
+            if (prop_instance && !miss)
             {
                 if (blocked && Globals.Instance.genericBlockedSound) {
-                    Performer.PlaySound(Globals.Instance.genericBlockedSound, prop.transform.position, 0.0f);
-                } else if (p.PlayBothSoundsWhenPerked && Perked) {
-                    if (p.PerkSoundEffect)
+                    Performer.PlaySound(Globals.Instance.genericBlockedSound, prop_instance.transform.position, 0.0f);
+                } else if (prop.PlayBothSoundsWhenPerked && Perked) {
+                    if (prop.PerkSoundEffect)
                     {
-                        Performer.PlaySound(p.PerkSoundEffect, prop.transform.position, 0.0f);
+                        Performer.PlaySound(prop.PerkSoundEffect, prop_instance.transform.position, 0.0f);
                     }
-                    if (p.SoundEffect)
+                    if (prop.SoundEffect)
                     {
-                        Performer.PlaySound(p.SoundEffect, prop.transform.position, 0.0f);
+                        Performer.PlaySound(prop.SoundEffect, prop_instance.transform.position, 0.0f);
                     }
                 } else {
-                    AudioClip sound = (Perked && p.PerkSoundEffect) ? p.PerkSoundEffect : p.SoundEffect;
+                    AudioClip sound = (Perked && prop.PerkSoundEffect) ? prop.PerkSoundEffect : prop.SoundEffect;
                     if (sound)
                     {
-                        Performer.PlaySound(sound, prop.transform.position, 0.0f);
+                        Performer.PlaySound(sound, prop_instance.transform.position, 0.0f);
                     }
                 }
             }
@@ -1717,9 +1717,9 @@ public partial class ActionBase : MonoBehaviour
                     else
                     {
                         // If we don't use it directly, just shut down the emission and let it fade
-                        foreach (var ps in prop_instance.GetComponentsInChildren<ParticleSystem>())
+                        foreach (var particle_system in prop_instance.GetComponentsInChildren<ParticleSystem>())
                         {
-                            ps.Stop();
+                            particle_system.Stop();
                         }
                     }
                 }
@@ -1776,8 +1776,8 @@ public partial class ActionBase : MonoBehaviour
                     float target_distance_sqr = (target_performer.Slot.transform.position - arena_centre.position).magnitude;
                     target_distance_sqr *= 1.2f;
                     if (distance_sqr < target_distance_sqr || upper_body_distance_sqr < target_distance_sqr) {
-                        List<CombatantAttackResponse> filter = target_performer.Combatant.GetActiveEffectsOfType<CombatantAttackResponse>(true);
-                        foreach (CombatantAttackResponse effect in filter) {
+                        List<CombatantAttackResponse> attack_responses = target_performer.Combatant.GetActiveEffectsOfType<CombatantAttackResponse>(true);
+                        foreach (CombatantAttackResponse effect in attack_responses) {
                             effect.OnBreached(Performer.Combatant, target_performer.Combatant);
                         }
                         HasBreached = true;
