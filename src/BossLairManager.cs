@@ -1449,8 +1449,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{
 			Debug.Log("Server  response: " + response);
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			if (respObject.TryGetValue("keys", out jsonToken))
 			{
@@ -1514,8 +1514,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{			
 			Debug.Log("Server  response: " + response);
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			
 			if (respObject.TryGetValue("gems", out jsonToken))
@@ -1527,32 +1527,32 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 			
 			if (respObject.TryGetValue("archetypeCooldownTimestamps", out jsonToken))
 			{
-				JArray array2 = respObject["archetypeCooldownTimestamps"] as JArray;
+				JArray archetypeCooldownTimestampsJson = respObject["archetypeCooldownTimestamps"] as JArray;
 				// The cached array is only reallocated when the server sends more entries than it
 				// can hold. A shorter reply overwrites just the leading slots.
-				if (archetypeCooldownTimestamps == null || archetypeCooldownTimestamps.Length < array2.Count)
+				if (archetypeCooldownTimestamps == null || archetypeCooldownTimestamps.Length < archetypeCooldownTimestampsJson.Count)
 				{
-					archetypeCooldownTimestamps = new long[array2.Count];
+					archetypeCooldownTimestamps = new long[archetypeCooldownTimestampsJson.Count];
 				}
-				int x = 0;
-				foreach (JToken token in array2)
+				int index = 0;
+				foreach (JToken token in archetypeCooldownTimestampsJson)
 				{
-					archetypeCooldownTimestamps[x] = token.Value<long>();
-					++x;
+					archetypeCooldownTimestamps[index] = token.Value<long>();
+					++index;
 				}
 			}
 			if (respObject.TryGetValue("archetypeTimesPushed", out jsonToken))
 			{
-				JArray array2 = respObject["archetypeTimesPushed"] as JArray;
-				if (archetypeTimesPushed == null || archetypeTimesPushed.Length < array2.Count)
+				JArray archetypeTimesPushedJson = respObject["archetypeTimesPushed"] as JArray;
+				if (archetypeTimesPushed == null || archetypeTimesPushed.Length < archetypeTimesPushedJson.Count)
 				{
-					archetypeTimesPushed = new int[array2.Count];
+					archetypeTimesPushed = new int[archetypeTimesPushedJson.Count];
 				}
-				int x = 0;
-				foreach (JToken token in array2)
+				int index = 0;
+				foreach (JToken token in archetypeTimesPushedJson)
 				{
-					archetypeTimesPushed[x] = token.Value<int>();
-					++x;
+					archetypeTimesPushed[index] = token.Value<int>();
+					++index;
 				}
 			}
 			Analytics.OnBuyBossLairBuyHeroPush(gemCost);
@@ -1586,8 +1586,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{			
 			Debug.Log("Server  response: " + response);
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			bool cardsAdded = false;
 			if (respObject.TryGetValue("result", out jsonToken))
@@ -1730,8 +1730,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 				Debug.Log(LOG_PREFIX + "Server  response: " + response);
 			}
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			if (respObject.TryGetValue("keys", out jsonToken))
 			{
@@ -1747,16 +1747,16 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 			}
 			if (respObject.TryGetValue("archetypeCooldownTimestamps", out jsonToken))
 			{
-				JArray array2 = respObject["archetypeCooldownTimestamps"] as JArray;
-				if (archetypeCooldownTimestamps == null || archetypeCooldownTimestamps.Length < array2.Count)
+				JArray archetypeCooldownTimestampsJson = respObject["archetypeCooldownTimestamps"] as JArray;
+				if (archetypeCooldownTimestamps == null || archetypeCooldownTimestamps.Length < archetypeCooldownTimestampsJson.Count)
 				{
-					archetypeCooldownTimestamps = new long[array2.Count];
+					archetypeCooldownTimestamps = new long[archetypeCooldownTimestampsJson.Count];
 				}
-				int x = 0;
-				foreach (JToken token in array2)
+				int index = 0;
+				foreach (JToken token in archetypeCooldownTimestampsJson)
 				{
-					archetypeCooldownTimestamps[x] = token.Value<long>();
-					++x;
+					archetypeCooldownTimestamps[index] = token.Value<long>();
+					++index;
 				}
 			}
 
@@ -1856,8 +1856,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 
 			Analytics.OnBossLairBattleOver("win");
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			if (respObject.TryGetValue("cooldownTimeRemaining", out jsonToken))
 			{
@@ -1927,8 +1927,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 			Debug.Log("Server  response: " + response);
 
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			if (respObject.TryGetValue("cooldownTimeRemaining", out jsonToken))
 			{
@@ -1978,8 +1978,8 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{			
 			Debug.Log("Server  response: " + response);
 
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			if (respObject.TryGetValue("gems", out jsonToken))
 			{
@@ -2053,21 +2053,21 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{
 			// Every ability is instanced under the boss, with an identity local transform. That
 			// way it belongs to the boss and is destroyed along with it.
-			GameObject go = (GameObject)Instantiate(bossEvent.auraAbility.gameObject);
-			go.transform.parent = preparedBossCombatant.transform;
-			go.transform.localScale = Vector3.one;
-			go.transform.localPosition = Vector3.zero;
-			go.transform.localRotation = Quaternion.identity;
+			GameObject auraObject = (GameObject)Instantiate(bossEvent.auraAbility.gameObject);
+			auraObject.transform.parent = preparedBossCombatant.transform;
+			auraObject.transform.localScale = Vector3.one;
+			auraObject.transform.localPosition = Vector3.zero;
+			auraObject.transform.localRotation = Quaternion.identity;
 		}
 
 		// add fury
 		if (furyAbility != null)
 		{
-			GameObject go = (GameObject)Instantiate(furyAbility.gameObject);
-			go.transform.parent = preparedBossCombatant.transform;
-			go.transform.localScale = Vector3.one;
-			go.transform.localPosition = Vector3.zero;
-			go.transform.localRotation = Quaternion.identity;
+			GameObject furyObject = (GameObject)Instantiate(furyAbility.gameObject);
+			furyObject.transform.parent = preparedBossCombatant.transform;
+			furyObject.transform.localScale = Vector3.one;
+			furyObject.transform.localPosition = Vector3.zero;
+			furyObject.transform.localRotation = Quaternion.identity;
 		}
 
 		// add debuff resistance
@@ -2092,13 +2092,13 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 
 			if (!hasImmune)
 			{
-				GameObject go = (GameObject)Instantiate(debuffResistanceAbility.gameObject);
-				go.transform.parent = preparedBossCombatant.transform;
-				go.transform.localScale = Vector3.one;
-				go.transform.localPosition = Vector3.zero;
-				go.transform.localRotation = Quaternion.identity;
+				GameObject resistanceObject = (GameObject)Instantiate(debuffResistanceAbility.gameObject);
+				resistanceObject.transform.parent = preparedBossCombatant.transform;
+				resistanceObject.transform.localScale = Vector3.one;
+				resistanceObject.transform.localPosition = Vector3.zero;
+				resistanceObject.transform.localRotation = Quaternion.identity;
 
-				DefenseUp debuffResist = go.GetComponentInChildren<DefenseUp>(true);
+				DefenseUp debuffResist = resistanceObject.GetComponentInChildren<DefenseUp>(true);
 				// The resistance comes from a per-level table. Levels past the end reuse the last
 				// entry.
 				debuffResist.PercentageValue = resistancePerLevel[Mathf.Clamp(bossLevel, 0, resistancePerLevel.Length - 1)];
@@ -2531,21 +2531,21 @@ public class BossLairManager : Singleton<BossLairManager>, IConfigResource
 		{	
 			Debug.Log("Server  response: " + response);
 			
-			JArray array = response as JArray;
-			JObject respObject = array[0]["resp"] as JObject;
+			JArray responseArray = response as JArray;
+			JObject respObject = responseArray[0]["resp"] as JObject;
 			JToken jsonToken = null;
 			if (respObject.TryGetValue("chatMessageTimestamps", out jsonToken))
 			{
-				JArray array2 = respObject["chatMessageTimestamps"] as JArray;
-				if (chatMessageTimestamps == null || chatMessageTimestamps.Length < array2.Count)
+				JArray chatMessageTimestampsJson = respObject["chatMessageTimestamps"] as JArray;
+				if (chatMessageTimestamps == null || chatMessageTimestamps.Length < chatMessageTimestampsJson.Count)
 				{
-					chatMessageTimestamps = new long[array2.Count];
+					chatMessageTimestamps = new long[chatMessageTimestampsJson.Count];
 				}
-				int x = 0;
-				foreach (JToken token in array2)
+				int index = 0;
+				foreach (JToken token in chatMessageTimestampsJson)
 				{
-					chatMessageTimestamps[x] = token.Value<long>();
-					++x;
+					chatMessageTimestamps[index] = token.Value<long>();
+					++index;
 				}
 			}
 			return true;
