@@ -42,8 +42,8 @@ public partial class CampaignNodeUI : MonoBehaviour
         {
             Object.Destroy(this.dungeon.gameObject);
         }
-        GameObject gameObject = Object.Instantiate<GameObject>(dungeon_prefab.gameObject);
-        this.dungeon = gameObject.GetComponent<DungeonBase>();
+        GameObject dungeonObject = Object.Instantiate<GameObject>(dungeon_prefab.gameObject);
+        this.dungeon = dungeonObject.GetComponent<DungeonBase>();
         this.dungeon.transform.SetParent(base.transform);
         List<Card.ECardElement> enemyElements = this.dungeon.EnemyElements;
         // Colour precedence: the sequence's own colour, then the lone enemy element in amethyst
@@ -103,27 +103,27 @@ public partial class CampaignNodeUI : MonoBehaviour
         }
         // Stars are a bitmask with three bits per difficulty: normal bits 0-2, elite 3-5, epic
         // 6-8. For example, elite star index 1 is 1 << 1 << 3 = 16.
-        int num = Singleton<DungeonManager>.Instance.GetDungeonStars(this.dungeon);
+        int earnedStars = Singleton<DungeonManager>.Instance.GetDungeonStars(this.dungeon);
         for (int i = 0; i < this.FilledStars.Length; i++)
         {
-            int num2 = 1 << i;
+            int starBit = 1 << i;
             if (Singleton<DungeonFlow>.Instance.Difficulty == DungeonBase.EDungeonDifficulty.ELITE)
             {
-                num2 <<= 3;
+                starBit <<= 3;
             }
             else if (Singleton<DungeonFlow>.Instance.Difficulty == DungeonBase.EDungeonDifficulty.EPIC)
             {
-                num2 <<= 6;
+                starBit <<= 6;
             }
-            this.FilledStars[i].gameObject.SetActive((num2 & num) != 0);
+            this.FilledStars[i].gameObject.SetActive((starBit & earnedStars) != 0);
         }
-        Button component = base.gameObject.GetComponent<Button>();
-        if (component)
+        Button tapButton = base.gameObject.GetComponent<Button>();
+        if (tapButton)
         {
             // Clearing first keeps repeated Initialise calls from stacking OnTapped handlers. It
             // also drops any listeners set in the inspector.
-            component.onClick.RemoveAllListeners();
-            component.onClick.AddListener(delegate ()
+            tapButton.onClick.RemoveAllListeners();
+            tapButton.onClick.AddListener(delegate ()
             {
                 this.OnTapped();
             });
@@ -132,7 +132,7 @@ public partial class CampaignNodeUI : MonoBehaviour
             {
                 UIDesaturate uidesaturate = base.gameObject.AddComponent<UIDesaturate>();
                 uidesaturate.SetDesaturation(1f);
-                component.interactable = false;
+                tapButton.interactable = false;
             }
         }
         if (seq.amethystSequence)
@@ -180,30 +180,30 @@ public partial class CampaignNodeUI : MonoBehaviour
             if (k < rewardIcons.Key.Count)
             {
                 this.LootIcons[k].sprite = rewardIcons.Key[k];
-                Color color2 = this.LootIcons[k].color;
+                Color iconColor = this.LootIcons[k].color;
                 // Alpha is restored because an earlier Initialise may have hidden this slot.
-                color2.a = 1f;
-                this.LootIcons[k].color = color2;
+                iconColor.a = 1f;
+                this.LootIcons[k].color = iconColor;
             }
             else if (k - rewardIcons.Key.Count < rewardIcons.Value.Count)
             {
-                SpriteStreamer component2 = this.LootIcons[k].GetComponent<SpriteStreamer>();
-                if (component2 == null)
+                SpriteStreamer streamer = this.LootIcons[k].GetComponent<SpriteStreamer>();
+                if (streamer == null)
                 {
-                    component2 = this.LootIcons[k].gameObject.AddComponent<SpriteStreamer>();
+                    streamer = this.LootIcons[k].gameObject.AddComponent<SpriteStreamer>();
                 }
-                waiting_for_graphics.Add(component2);
-                component2.Sprite = rewardIcons.Value[k - rewardIcons.Key.Count];
-                Color color3 = this.LootIcons[k].color;
-                color3.a = 1f;
-                this.LootIcons[k].color = color3;
+                waiting_for_graphics.Add(streamer);
+                streamer.Sprite = rewardIcons.Value[k - rewardIcons.Key.Count];
+                Color iconColor = this.LootIcons[k].color;
+                iconColor.a = 1f;
+                this.LootIcons[k].color = iconColor;
             }
             else
             {
                 this.LootIcons[k].sprite = null;
-                Color color4 = this.LootIcons[k].color;
-                color4.a = 0f;
-                this.LootIcons[k].color = color4;
+                Color iconColor = this.LootIcons[k].color;
+                iconColor.a = 0f;
+                this.LootIcons[k].color = iconColor;
             }
         }
         for (int l = 0; l < this.WeaknessIcons.Length; l++)
