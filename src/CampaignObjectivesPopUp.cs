@@ -34,17 +34,17 @@ public partial class CampaignObjectivesPopUp : MonoBehaviour, IBackButtonClosabl
                 // 6.
                 for (int i = 0; i < 3; i++)
                 {
-                    int num = 1 << i;
+                    int starBit = 1 << i;
                     if (Singleton<DungeonFlow>.Instance.Difficulty == DungeonBase.EDungeonDifficulty.ELITE)
                     {
-                        num <<= 3;
+                        starBit <<= 3;
                     }
                     else if (Singleton<DungeonFlow>.Instance.Difficulty == DungeonBase.EDungeonDifficulty.EPIC)
                     {
-                        num <<= 6;
+                        starBit <<= 6;
                     }
-                    this.ObjectiveStars[i].gameObject.SetActive((num & dungeonStars) != 0);
-                    this.TopStars[i].gameObject.SetActive((num & dungeonStars) != 0);
+                    this.ObjectiveStars[i].gameObject.SetActive((starBit & dungeonStars) != 0);
+                    this.TopStars[i].gameObject.SetActive((starBit & dungeonStars) != 0);
                 }
                 // Objective texts are in order: completion, turn limit, health percentage.
                 this.ObjectiveText[0].text = string.Format("DC_COMPLETE_STAR".Localise(), new object[0]);
@@ -63,9 +63,9 @@ public partial class CampaignObjectivesPopUp : MonoBehaviour, IBackButtonClosabl
                         // reward level.
                         if (guaranteedMaterialRewards.ContainsKey(reward.craftingMaterial))
                         {
-                            Dictionary<CraftingMaterial, int> dictionary;
-                            CraftingMaterial key;
-                            (dictionary = guaranteedMaterialRewards)[key = reward.craftingMaterial] = dictionary[key] + reward.GetReward(dungeonBase.GetRewardLevel(Singleton<DungeonFlow>.Instance.Difficulty));
+                            Dictionary<CraftingMaterial, int> materialRewards;
+                            CraftingMaterial material;
+                            (materialRewards = guaranteedMaterialRewards)[material = reward.craftingMaterial] = materialRewards[material] + reward.GetReward(dungeonBase.GetRewardLevel(Singleton<DungeonFlow>.Instance.Difficulty));
                         }
                         else
                         {
@@ -83,9 +83,9 @@ public partial class CampaignObjectivesPopUp : MonoBehaviour, IBackButtonClosabl
                     }
                     else if (guaranteedRewards.ContainsKey(reward.rewardType))
                     {
-                        Dictionary<Reward.RewardType, int> dictionary2;
-                        Reward.RewardType key2;
-                        (dictionary2 = guaranteedRewards)[key2 = reward.rewardType] = dictionary2[key2] + reward.GetReward(dungeonBase.GetRewardLevel(Singleton<DungeonFlow>.Instance.Difficulty));
+                        Dictionary<Reward.RewardType, int> typeRewards;
+                        Reward.RewardType rewardType;
+                        (typeRewards = guaranteedRewards)[rewardType = reward.rewardType] = typeRewards[rewardType] + reward.GetReward(dungeonBase.GetRewardLevel(Singleton<DungeonFlow>.Instance.Difficulty));
                     }
                     else
                     {
@@ -103,32 +103,32 @@ public partial class CampaignObjectivesPopUp : MonoBehaviour, IBackButtonClosabl
                         }
                     }
                 }
-                List<CraftingMaterialReward> list = new List<CraftingMaterialReward>();
+                List<CraftingMaterialReward> wholeMaterialRewards = new List<CraftingMaterialReward>();
                 foreach (CraftingMaterialReward craftingMaterialReward in dungeonBase.GetRewards<CraftingMaterialReward>(Singleton<DungeonFlow>.Instance.Difficulty))
                 {
                     // Flagged rewards are passed whole instead of being expanded into their
                     // materials.
                     if (craftingMaterialReward.dontShowIndividualMaterials)
                     {
-                        list.Add(craftingMaterialReward);
+                        wholeMaterialRewards.Add(craftingMaterialReward);
                     }
                     else
                     {
-                        foreach (DropRateBasedReward<CraftingMaterial>.DropRate dropRate2 in craftingMaterialReward.dropRates)
+                        foreach (DropRateBasedReward<CraftingMaterial>.DropRate materialDropRate in craftingMaterialReward.dropRates)
                         {
                             // This runs after the guaranteed pass, so a summed guaranteed amount
                             // is never overwritten by -1.
-                            if (!guaranteedMaterialRewards.ContainsKey(dropRate2.reward))
+                            if (!guaranteedMaterialRewards.ContainsKey(materialDropRate.reward))
                             {
-                                guaranteedMaterialRewards.Add(dropRate2.reward, -1);
+                                guaranteedMaterialRewards.Add(materialDropRate.reward, -1);
                             }
                         }
                     }
                 }
-                List<PreviewableCraftingMaterialReward> list2 = dungeonBase.GetRewards<PreviewableCraftingMaterialReward>(Singleton<DungeonFlow>.Instance.Difficulty);
+                List<PreviewableCraftingMaterialReward> previewableRewards = dungeonBase.GetRewards<PreviewableCraftingMaterialReward>(Singleton<DungeonFlow>.Instance.Difficulty);
                 // Cleared first so the previous dungeon's rewards do not linger.
                 this.rewardCollection.Clear();
-                this.rewardCollection.Initialise(guaranteedRewards, null, possibleFeedersRewards, null, null, guaranteedMaterialRewards, null, list2, list, null, true, true);
+                this.rewardCollection.Initialise(guaranteedRewards, null, possibleFeedersRewards, null, null, guaranteedMaterialRewards, null, previewableRewards, wholeMaterialRewards, null, true, true);
             }
             else
             {
