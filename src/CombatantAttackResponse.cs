@@ -86,8 +86,8 @@ public partial class CombatantAttackResponse : CardEffectBase
     /// </summary>
     public bool UpdateModifiers(List<BuffType> buff_types)
     {
-        List<string> list = new List<string>();
-        list.AddRange(this.ModifierTypes);
+        List<string> previousModifierTypes = new List<string>();
+        previousModifierTypes.AddRange(this.ModifierTypes);
         this.ModifierTypes.Clear();
         if (buff_types != null)
         {
@@ -103,23 +103,23 @@ public partial class CombatantAttackResponse : CardEffectBase
                 }
             }
         }
-        using (List<BuffType>.Enumerator enumerator2 = this.BuffTypes.GetEnumerator())
+        using (List<BuffType>.Enumerator ownBuffEnumerator = this.BuffTypes.GetEnumerator())
         {
-            while (enumerator2.MoveNext())
+            while (ownBuffEnumerator.MoveNext())
             {
-                string tag2 = enumerator2.Current.GetTag();
-                if (tag2 != string.Empty)
+                string ownTag = ownBuffEnumerator.Current.GetTag();
+                if (ownTag != string.Empty)
                 {
-                    this.ModifierTypes.Add(tag2);
+                    this.ModifierTypes.Add(ownTag);
                 }
             }
         }
-        bool result = false;
-        if (!this.ModifierTypes.SequenceEqual(list))
+        bool modifiersChanged = false;
+        if (!this.ModifierTypes.SequenceEqual(previousModifierTypes))
         {
-            result = true;
+            modifiersChanged = true;
         }
-        return result;
+        return modifiersChanged;
     }
 
     public override bool ShouldBeTerminatedBy(CardEffectBase incoming_effect)
@@ -156,30 +156,30 @@ public partial class CombatantAttackResponse : CardEffectBase
             }));
             // The clone, not the template, is attached to the attacker, so the template on this
             // card is never consumed.
-            GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.TriggeredEffect.gameObject);
-            gameObject.transform.parent = attacker.transform;
-            gameObject.SetActive(true);
+            GameObject clone = UnityEngine.Object.Instantiate<GameObject>(this.TriggeredEffect.gameObject);
+            clone.transform.parent = attacker.transform;
+            clone.SetActive(true);
             // Against a boss lair boss, the clone is levelled to the boss combat level before the
             // attacker is told about it.
             if (this.Owner.IsBossLairBoss)
             {
-                ICardLevelUp cardLevelUp = gameObject.GetComponent(typeof(ICardLevelUp)) as ICardLevelUp;
+                ICardLevelUp cardLevelUp = clone.GetComponent(typeof(ICardLevelUp)) as ICardLevelUp;
                 cardLevelUp.ComputeLevelValues(Singleton<BossLairManager>.Instance.BossCombatLevel);
             }
-            attacker.OnEffectAdded(gameObject);
-            CardEffectBase component = gameObject.GetComponent<CardEffectBase>();
+            attacker.OnEffectAdded(clone);
+            CardEffectBase cloneEffect = clone.GetComponent<CardEffectBase>();
             if (this.Owner.IsBossLairBoss)
             {
-                gameObject.SetActive(true);
+                clone.SetActive(true);
             }
-            if (component)
+            if (cloneEffect)
             {
-                component.OnApply(attacker.gameObject);
+                cloneEffect.OnApply(attacker.gameObject);
             }
             if (this.ParticleEffectPrefab && defender && defender.Performer && defender.Performer.Slot)
             {
-                GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(this.ParticleEffectPrefab);
-                if (gameObject2)
+                GameObject particleObject = UnityEngine.Object.Instantiate<GameObject>(this.ParticleEffectPrefab);
+                if (particleObject)
                 {
                     // Placed at the arena centre height and rotation, but moved to the attacker's
                     // hip on x.
@@ -188,21 +188,21 @@ public partial class CombatantAttackResponse : CardEffectBase
                     {
                         Vector3 position = attachment.position;
                         position.x = attacker.Performer.GetAttachment(AttachmentPoint.Hip).position.x;
-                        gameObject2.transform.position = position;
-                        gameObject2.transform.rotation = attachment.rotation;
+                        particleObject.transform.position = position;
+                        particleObject.transform.rotation = attachment.rotation;
                     }
                     else
                     {
                         // Without an arena centre attachment, the effect falls back to the
                         // defender's slot.
-                        gameObject2.transform.position = defender.Performer.Slot.transform.position;
-                        gameObject2.transform.rotation = defender.Performer.Slot.transform.rotation;
+                        particleObject.transform.position = defender.Performer.Slot.transform.position;
+                        particleObject.transform.rotation = defender.Performer.Slot.transform.rotation;
                     }
-                    ParticleSystemAutoDestroy particleSystemAutoDestroy = gameObject2.GetComponent<ParticleSystemAutoDestroy>();
+                    ParticleSystemAutoDestroy particleSystemAutoDestroy = particleObject.GetComponent<ParticleSystemAutoDestroy>();
                     // Makes sure the spawned particle object removes itself.
                     if (particleSystemAutoDestroy == null)
                     {
-                        gameObject2.AddComponent<ParticleSystemAutoDestroy>();
+                        particleObject.AddComponent<ParticleSystemAutoDestroy>();
                     }
                 }
             }
@@ -253,34 +253,34 @@ public partial class CombatantAttackResponse : CardEffectBase
                     " with ",
                     this.TriggeredEffect
                 }));
-                GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.TriggeredEffect.gameObject);
-                gameObject.transform.parent = attacker.transform;
+                GameObject clone = UnityEngine.Object.Instantiate<GameObject>(this.TriggeredEffect.gameObject);
+                clone.transform.parent = attacker.transform;
                 if (this.Owner.IsBossLairBoss)
                 {
-                    ICardLevelUp cardLevelUp = gameObject.GetComponent(typeof(ICardLevelUp)) as ICardLevelUp;
+                    ICardLevelUp cardLevelUp = clone.GetComponent(typeof(ICardLevelUp)) as ICardLevelUp;
                     cardLevelUp.ComputeLevelValues(Singleton<BossLairManager>.Instance.BossCombatLevel);
                 }
-                attacker.OnEffectAdded(gameObject);
-                CardEffectBase component = gameObject.GetComponent<CardEffectBase>();
+                attacker.OnEffectAdded(clone);
+                CardEffectBase cloneEffect = clone.GetComponent<CardEffectBase>();
                 if (this.Owner.IsBossLairBoss)
                 {
-                    gameObject.SetActive(true);
+                    clone.SetActive(true);
                 }
-                if (component)
+                if (cloneEffect)
                 {
-                    component.OnApply(attacker.gameObject);
+                    cloneEffect.OnApply(attacker.gameObject);
                 }
                 if (this.ParticleEffectPrefab && defender && defender.Performer && defender.Performer.Slot)
                 {
-                    GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(this.ParticleEffectPrefab);
-                    if (gameObject2)
+                    GameObject particleObject = UnityEngine.Object.Instantiate<GameObject>(this.ParticleEffectPrefab);
+                    if (particleObject)
                     {
-                        gameObject2.transform.position = defender.Performer.Slot.transform.position;
-                        gameObject2.transform.rotation = defender.Performer.Slot.transform.rotation;
-                        ParticleSystemAutoDestroy particleSystemAutoDestroy = gameObject2.GetComponent<ParticleSystemAutoDestroy>();
+                        particleObject.transform.position = defender.Performer.Slot.transform.position;
+                        particleObject.transform.rotation = defender.Performer.Slot.transform.rotation;
+                        ParticleSystemAutoDestroy particleSystemAutoDestroy = particleObject.GetComponent<ParticleSystemAutoDestroy>();
                         if (particleSystemAutoDestroy == null)
                         {
-                            gameObject2.AddComponent<ParticleSystemAutoDestroy>();
+                            particleObject.AddComponent<ParticleSystemAutoDestroy>();
                         }
                     }
                 }
