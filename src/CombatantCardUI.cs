@@ -41,10 +41,10 @@ public partial class CombatantCardUI : AnimationStateManager
 		// The charging effect is created once here and kept for the object's lifetime.
 		// DontActuallyDestroy is set so that stopping it in Update does not remove it, because
 		// Update plays and stops it again on later frames.
-		GameObject gameObject = UnityEngine.Object.Instantiate(LimitBreakChargingPrefab);
-		gameObject.transform.SetParent(LimitBreakChargeFill.transform, false);
-		gameObject.transform.localPosition = Vector3.zero;
-		LimitBreakChargingParticles = gameObject.GetComponent<ParticleSystemAutoDestroy>();
+		GameObject chargingEffect = UnityEngine.Object.Instantiate(LimitBreakChargingPrefab);
+		chargingEffect.transform.SetParent(LimitBreakChargeFill.transform, false);
+		chargingEffect.transform.localPosition = Vector3.zero;
+		LimitBreakChargingParticles = chargingEffect.GetComponent<ParticleSystemAutoDestroy>();
 		LimitBreakChargingParticles.DontActuallyDestroy = true;
 		if ((bool)LimitBreakChargeFill)
 		{
@@ -63,10 +63,10 @@ public partial class CombatantCardUI : AnimationStateManager
 
 	private void CreateLimitBreakChargedParticles()
 	{
-		GameObject gameObject = UnityEngine.Object.Instantiate(LimitBreakChargedPrefab);
-		gameObject.transform.SetParent(LimitBreakChargeFill.transform, false);
-		gameObject.transform.localPosition = Vector3.zero;
-		LimitBreakChargedParticles = gameObject.GetComponent<ParticleSystemAutoDestroy>();
+		GameObject chargedEffect = UnityEngine.Object.Instantiate(LimitBreakChargedPrefab);
+		chargedEffect.transform.SetParent(LimitBreakChargeFill.transform, false);
+		chargedEffect.transform.localPosition = Vector3.zero;
+		LimitBreakChargedParticles = chargedEffect.GetComponent<ParticleSystemAutoDestroy>();
 	}
 
 	public void ResetValues()
@@ -87,10 +87,10 @@ public partial class CombatantCardUI : AnimationStateManager
 	/// </summary>
 	public void SetUpUI(CombatTeamMember member)
 	{
-		int num = 0;
+		int handSize = 0;
 		if (member != null)
 		{
-			num = member.Combatant.HandSize;
+			handSize = member.Combatant.HandSize;
 			if ((bool)member.Archetype)
 			{
 				HeroIcon.sprite = member.Archetype.archetypeIcon;
@@ -107,26 +107,26 @@ public partial class CombatantCardUI : AnimationStateManager
 			cardSlot.Destroy();
 		}
 		CardSlots.Clear();
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < handSize; i++)
 		{
-			CardSlot cardSlot2 = new CardSlot();
-			cardSlot2.SlotContainer = (GameObject)UnityEngine.Object.Instantiate(CardSlotPrefab);
+			CardSlot newSlot = new CardSlot();
+			newSlot.SlotContainer = (GameObject)UnityEngine.Object.Instantiate(CardSlotPrefab);
 			// The first Image under the slot prefab, inactive ones included, serves as the
 			// empty-slot placeholder.
-			Image[] componentsInChildren = cardSlot2.SlotContainer.GetComponentsInChildren<Image>(true);
-			if (componentsInChildren.Length > 0)
+			Image[] slotImages = newSlot.SlotContainer.GetComponentsInChildren<Image>(true);
+			if (slotImages.Length > 0)
 			{
-				cardSlot2.EmptyImage = componentsInChildren[0].gameObject;
+				newSlot.EmptyImage = slotImages[0].gameObject;
 			}
-			if (i < num)
+			if (i < handSize)
 			{
-				cardSlot2.SlotContainer.transform.SetParent(CardList.transform, false);
+				newSlot.SlotContainer.transform.SetParent(CardList.transform, false);
 			}
-			CardSlots.Add(cardSlot2);
+			CardSlots.Add(newSlot);
 			// Cards are parented to this inner object. The show/hide tweens move the Slot, while
 			// LateUpdate eases the card's own local position inside it, so both offsets add up.
-			cardSlot2.Slot = new GameObject();
-			cardSlot2.Slot.transform.SetParent(cardSlot2.SlotContainer.transform, false);
+			newSlot.Slot = new GameObject();
+			newSlot.Slot.transform.SetParent(newSlot.SlotContainer.transform, false);
 		}
 		if (Combatant.GetLimitBreakCardPrefab() == null)
 		{
@@ -194,17 +194,17 @@ public partial class CombatantCardUI : AnimationStateManager
 	{
 		if ((bool)slot.Slot)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate(CardPrefab);
-			gameObject.AddComponent<CardButtonMovement>();
-			CardButton cardButton = gameObject.GetComponent<CardButton>();
+			GameObject cardObject = UnityEngine.Object.Instantiate(CardPrefab);
+			cardObject.AddComponent<CardButtonMovement>();
+			CardButton cardButton = cardObject.GetComponent<CardButton>();
 			if ((bool)cardButton)
 			{
 				cardButton.SetCard(c);
 				cardButton.levelAndXP.SetActive(false);
 				slot.CardUI = cardButton;
 			}
-			gameObject.transform.SetParent(slot.Slot.transform, false);
-			gameObject.transform.localPosition = Vector3.zero;
+			cardObject.transform.SetParent(slot.Slot.transform, false);
+			cardObject.transform.localPosition = Vector3.zero;
 			// Each slot settles vertically at its own rate. For example, Random.value 0.5 gives
 			// 1.0 and 0.9 gives 1.15.
 			slot.SpeedModifier = UnityEngine.Mathf.Lerp(0.75f, 1.25f, UnityEngine.Random.value);
@@ -215,10 +215,10 @@ public partial class CombatantCardUI : AnimationStateManager
 			{
 				y = CardOffscreenPos;
 			}
-			gameObject.transform.localPosition = new Vector3(0f, y, 0f);
+			cardObject.transform.localPosition = new Vector3(0f, y, 0f);
 			if (c.LimitBreak)
 			{
-				gameObject.SetActive(false);
+				cardObject.SetActive(false);
 				LimitBreakName.text = c.Title;
 				LimitBreakName.color = Combatant.Archetype.textColor;
 				LimitBreakBanner.sprite = Combatant.Archetype.achetypeBanner;
@@ -267,13 +267,13 @@ public partial class CombatantCardUI : AnimationStateManager
 		{
 			return;
 		}
-		int num = 0;
+		int slotIndex = 0;
 		foreach (CardSlot cardSlot in CardSlots)
 		{
             // This is evaluated per slot, so a draw that changes readiness affects the slots that
             // follow.
-            bool flag = Game.Instance.IsCombatantReadyToPlayCard(Combatant) && IsInState(State.Showing);
-			if (flag && cardSlot.CardUI == null)
+            bool readyToPlay = Game.Instance.IsCombatantReadyToPlayCard(Combatant) && IsInState(State.Showing);
+			if (readyToPlay && cardSlot.CardUI == null)
 			{
 				Combatant.TakeCardFromDeck();
 				// This is true only if the draw just filled this particular slot. GetFreeSlot
@@ -287,26 +287,26 @@ public partial class CombatantCardUI : AnimationStateManager
 			if ((bool)cardSlot.CardUI && (bool)cardSlot.Slot && cardSlot.CardUI.transform.parent == cardSlot.Slot.transform)
 			{
 				float cameraShake = GameCamera.GetCameraShake();
-				Vector3 zero = Vector3.zero;
+				Vector3 targetPosition = Vector3.zero;
 				// Perlin noise is sampled at time plus card position. The offsets 10, 66 and 101
 				// keep x and y from moving together, and subtracting 0.5 centres each axis around
 				// zero. For example, noise 0.7 with ShakeMagnitude 100 and camera shake 0.2 gives
 				// 0.2 * 100 * 0.2 = 4 units.
-				Vector3 vector = new Vector3((UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 10f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f, UnityEngine.Mathf.PerlinNoise(((Time.timeSinceLevelLoad + 66f + cardSlot.CardUI.transform.position.x) * ShakeSpeed), ((Time.timeSinceLevelLoad + 101f + cardSlot.CardUI.transform.position.y) * ShakeSpeed)) - 0.5f, 0f));
-				zero += vector * ShakeMagnitude * cameraShake;
+				Vector3 shakeNoise = new Vector3((UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 10f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f, UnityEngine.Mathf.PerlinNoise(((Time.timeSinceLevelLoad + 66f + cardSlot.CardUI.transform.position.x) * ShakeSpeed), ((Time.timeSinceLevelLoad + 101f + cardSlot.CardUI.transform.position.y) * ShakeSpeed)) - 0.5f, 0f));
+				targetPosition += shakeNoise * ShakeMagnitude * cameraShake;
 				if ((bool)InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
 				{
 					// The card shown in the info box is lifted 30 units and scaled to 1.1 below.
-					zero.y += 30f;
+					targetPosition.y += 30f;
 				}
 				Vector3 localPosition = cardSlot.CardUI.transform.localPosition;
-				float num2 = 10f;
-				// num is the slot index. A slot the game should not show sends its card off-screen
+				float easeSpeed = 10f;
+				// slotIndex is the slot index. A slot the game should not show sends its card off-screen
 				// and shows the empty placeholder instead.
-				if (!Game.Instance.GameManager.ShouldShowCard(num))
+				if (!Game.Instance.GameManager.ShouldShowCard(slotIndex))
 				{
 					cardSlot.EmptyImage.SetActive(true);
-					zero = new Vector3(0f, CardOffscreenPos, 0f);
+					targetPosition = new Vector3(0f, CardOffscreenPos, 0f);
 				}
 				else
 				{
@@ -316,38 +316,38 @@ public partial class CombatantCardUI : AnimationStateManager
 				{
 					// x eases at 20 per second, y at 10 times SpeedModifier, and z at 10. At a
 					// delta time of 0.016, x closes 32% of the gap that frame.
-					localPosition.x = UnityEngine.Mathf.Lerp(localPosition.x, zero.x, Time.deltaTime * num2 * 2f);
-					localPosition.y = UnityEngine.Mathf.Lerp(localPosition.y, zero.y, Time.deltaTime * num2 * cardSlot.SpeedModifier);
-					localPosition.z = UnityEngine.Mathf.Lerp(localPosition.z, zero.z, Time.deltaTime * num2);
+					localPosition.x = UnityEngine.Mathf.Lerp(localPosition.x, targetPosition.x, Time.deltaTime * easeSpeed * 2f);
+					localPosition.y = UnityEngine.Mathf.Lerp(localPosition.y, targetPosition.y, Time.deltaTime * easeSpeed * cardSlot.SpeedModifier);
+					localPosition.z = UnityEngine.Mathf.Lerp(localPosition.z, targetPosition.z, Time.deltaTime * easeSpeed);
 					cardSlot.CardUI.transform.localPosition = localPosition;
 					if ((bool)cardSlot.CardUI.Card)
 					{
-						PerkActivator component = cardSlot.CardUI.Card.GetComponent<PerkActivator>();
+						PerkActivator perkActivator = cardSlot.CardUI.Card.GetComponent<PerkActivator>();
 						// The perk notice fires once, only after the card is within 1 unit of its
 						// target and its front is at rest. Clearing NeedsToInformOfPerk stops it
 						// from repeating.
-						if ((bool)component && component.PerkedUp && component.NeedsToInformOfPerk && (localPosition - zero).sqrMagnitude < 1f && cardSlot.CardUI.Front.transform.localPosition.sqrMagnitude < 1f)
+						if ((bool)perkActivator && perkActivator.PerkedUp && perkActivator.NeedsToInformOfPerk && (localPosition - targetPosition).sqrMagnitude < 1f && cardSlot.CardUI.Front.transform.localPosition.sqrMagnitude < 1f)
 						{
-							component.NeedsToInformOfPerk = false;
+							perkActivator.NeedsToInformOfPerk = false;
 							Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.PERK_ACTIVATED);
 							cardSlot.CardUI.ShowPerked();
 							Vector3 position = cardSlot.CardUI.transform.position + Vector3.up * 120f;
 							CombatantLog.InstantiateFloater(null, position, Game.FloatyTextType.Generic, "EFFECT_PERK_ACTIVATE".Localise(), 0f, 0.3f, 0.7f, 0.3f);
 						}
 					}
-					cardSlot.CardUI.Front.transform.localPosition = Vector3.Lerp(cardSlot.CardUI.Front.transform.localPosition, Vector3.zero, Time.deltaTime * num2);
+					cardSlot.CardUI.Front.transform.localPosition = Vector3.Lerp(cardSlot.CardUI.Front.transform.localPosition, Vector3.zero, Time.deltaTime * easeSpeed);
 				}
-				Vector3 one = Vector3.one;
+				Vector3 targetScale = Vector3.one;
 				if ((bool)InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
 				{
-					one = Vector3.one * 1.1f;
+					targetScale = Vector3.one * 1.1f;
 				}
-				cardSlot.CardUI.transform.localScale = Vector3.Lerp(cardSlot.CardUI.transform.localScale, one, Time.deltaTime * num2);
+				cardSlot.CardUI.transform.localScale = Vector3.Lerp(cardSlot.CardUI.transform.localScale, targetScale, Time.deltaTime * easeSpeed);
 				// At full camera shake with ShakeRotation 10, the tilt stays within ±5 degrees.
-				float z = cameraShake * ShakeRotation * (UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + 36f + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 191f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f);
-				cardSlot.CardUI.transform.localRotation = Quaternion.AngleAxis(z, Vector3.forward);
+				float tiltAngle = cameraShake * ShakeRotation * (UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + 36f + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 191f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f);
+				cardSlot.CardUI.transform.localRotation = Quaternion.AngleAxis(tiltAngle, Vector3.forward);
 			}
-			num++;
+			slotIndex++;
 		}
 	}
 
@@ -366,27 +366,27 @@ public partial class CombatantCardUI : AnimationStateManager
 			active = true;
 		}
 		SwitchHeroButton.gameObject.SetActive(active);
-		bool flag = Game.Instance.GameManager.IsCombatantReadyToPlayCard(Combatant);
+		bool readyToPlay = Game.Instance.GameManager.IsCombatantReadyToPlayCard(Combatant);
 		if (IsInState(State.Hidden))
 		{
-			if (flag)
+			if (readyToPlay)
 			{
 				// The hand shows only if no other player hero's hand is out of the Hidden state. A
 				// hand still animating counts as visible, so only one hand is up at a time.
-				bool flag2 = true;
+				bool otherHandsHidden = true;
 				List<CombatTeamMember> playerControlledHeroes = Singleton<DungeonFlow>.Instance.PlayerTeam.GetPlayerControlledHeroes();
 				using (List<CombatTeamMember>.Enumerator enumerator = playerControlledHeroes.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
-						CombatTeamMember current = enumerator.Current;
-						if (current.Combatant != Combatant && (bool)current.Combatant.CardUI && !current.Combatant.CardUI.IsInState(State.Hidden))
+						CombatTeamMember hero = enumerator.Current;
+						if (hero.Combatant != Combatant && (bool)hero.Combatant.CardUI && !hero.Combatant.CardUI.IsInState(State.Hidden))
 						{
-							flag2 = false;
+							otherHandsHidden = false;
 						}
 					}
 				}
-				if (flag2)
+				if (otherHandsHidden)
 				{
 					SetTrigger("Show");
 				}
@@ -396,11 +396,11 @@ public partial class CombatantCardUI : AnimationStateManager
 				SetTrigger("Show");
 			}
 		}
-		else if (IsInState(State.Showing) && !flag && (Game.Instance.GameManager.IsTeamMatePlayingCard(Combatant) || !Game.Instance.GameManager.IsAllyWhoseHandShouldBeShown(Combatant) || !Game.Instance.GameManager.ShouldShowCards()))
+		else if (IsInState(State.Showing) && !readyToPlay && (Game.Instance.GameManager.IsTeamMatePlayingCard(Combatant) || !Game.Instance.GameManager.IsAllyWhoseHandShouldBeShown(Combatant) || !Game.Instance.GameManager.ShouldShowCards()))
 		{
 			SetTrigger("Hide");
 		}
-		if (flag && IsInState(State.Showing))
+		if (readyToPlay && IsInState(State.Showing))
 		{
 			if (Singleton<DungeonFlow>.Instance.PlayerTeam.GetNumberPlayerControlledHeroes() > 1)
 			{
@@ -411,18 +411,18 @@ public partial class CombatantCardUI : AnimationStateManager
 				CardListCG.alpha = 1f;
 				CardListCG.blocksRaycasts = true;
 			}
-			int num = 0;
-			bool flag3 = true;
+			int playableCount = 0;
+			bool cardsInteractable = true;
 			// Until the DragCard onboarding step is complete, every card button and the
 			// limit-break button stay non-interactable.
 			if (!Singleton<Onboarding.OnboardingManager>.Instance.HasCompleted("DragCard"))
 			{
-				flag3 = false;
+				cardsInteractable = false;
 			}
-			LimitBreakButton.interactable = flag3;
-			foreach (CardSlot cardSlot2 in CardSlots)
+			LimitBreakButton.interactable = cardsInteractable;
+			foreach (CardSlot cardSlot in CardSlots)
 			{
-				CardButton cardUI = cardSlot2.CardUI;
+				CardButton cardUI = cardSlot.CardUI;
 				if ((bool)cardUI)
 				{
 					cardUI.WantsToShowDeckEffect = false;
@@ -430,7 +430,7 @@ public partial class CombatantCardUI : AnimationStateManager
 				if ((bool)cardUI && cardUI.Card != null)
 				{
 					Button button = cardUI.Button;
-					if (!flag3)
+					if (!cardsInteractable)
 					{
 						button.interactable = false;
 					}
@@ -451,7 +451,7 @@ public partial class CombatantCardUI : AnimationStateManager
 								cardUI.Card.CardButton.Desaturate = false;
 							}
 							button.interactable = true;
-							num++;
+							playableCount++;
 						}
 					}
 					else
@@ -465,7 +465,7 @@ public partial class CombatantCardUI : AnimationStateManager
 				}
 			}
 			// This event is sent on every frame where more than one card is playable.
-			if (num > 1)
+			if (playableCount > 1)
 			{
 				Singleton<Onboarding.OnboardingManager>.Instance.SendEvent("CardsReady");
 			}
@@ -475,18 +475,18 @@ public partial class CombatantCardUI : AnimationStateManager
 			// In any other case all buttons are locked. Desaturation is cleared only when Hidden,
 			// so the hand reappears at full colour.
 			LimitBreakButton.interactable = false;
-			foreach (CardSlot cardSlot4 in CardSlots)
+			foreach (CardSlot cardSlot in CardSlots)
 			{
-				if ((bool)cardSlot4.CardUI)
+				if ((bool)cardSlot.CardUI)
 				{
-					Button button3 = cardSlot4.CardUI.Button;
-					if ((bool)button3)
+					Button button = cardSlot.CardUI.Button;
+					if ((bool)button)
 					{
-						if (IsInState(State.Hidden) && (bool)cardSlot4.CardUI && (bool)cardSlot4.CardUI.Card && (bool)cardSlot4.CardUI.Card.CardButton)
+						if (IsInState(State.Hidden) && (bool)cardSlot.CardUI && (bool)cardSlot.CardUI.Card && (bool)cardSlot.CardUI.Card.CardButton)
 						{
-							cardSlot4.CardUI.Card.CardButton.Desaturate = false;
+							cardSlot.CardUI.Card.CardButton.Desaturate = false;
 						}
-						button3.interactable = false;
+						button.interactable = false;
 					}
 				}
 			}
@@ -494,10 +494,10 @@ public partial class CombatantCardUI : AnimationStateManager
         bool LimitBreakCharge = false;
         float TimeUntilLimitBreakCharged = 0f;
         int RemainingCharge = 0;
-        float num3 = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge, ref TimeUntilLimitBreakCharged, ref RemainingCharge);
+        float limitBreakCharge = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge, ref TimeUntilLimitBreakCharged, ref RemainingCharge);
 		// The charging effect plays while the target charge leads the displayed fill by more than
 		// 0.01, that is, while the meter is still climbing.
-		if (num3 > this.LimitBreakChargeFill.fillAmount + 0.01f)
+		if (limitBreakCharge > this.LimitBreakChargeFill.fillAmount + 0.01f)
 		{
 			if (this.LimitBreakChargingParticles.isStopped)
 			{
@@ -514,26 +514,26 @@ public partial class CombatantCardUI : AnimationStateManager
 			// down.
 			if (LimitBreakCharge)
 			{
-				if (num3 > 0f)
+				if (limitBreakCharge > 0f)
 				{
-					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num3, Time.deltaTime * TraitFillSpeed);
+					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, limitBreakCharge, Time.deltaTime * TraitFillSpeed);
 				}
 				else
 				{
-					LimitBreakChargeFill.fillAmount = num3;
+					LimitBreakChargeFill.fillAmount = limitBreakCharge;
 				}
 			}
-			else if (num3 >= 1f)
+			else if (limitBreakCharge >= 1f)
 			{
-				LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num3, Time.deltaTime * 10f);
+				LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, limitBreakCharge, Time.deltaTime * 10f);
 			}
 			else
 			{
-				LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num3, Time.deltaTime * 10f);
+				LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, limitBreakCharge, Time.deltaTime * 10f);
 			}
 			// Lerp only approaches its target, so once within 0.01 of full the fill is set to
 			// exactly 1.
-			if (num3 >= 1f && LimitBreakChargeFill.fillAmount > 0.99f)
+			if (limitBreakCharge >= 1f && LimitBreakChargeFill.fillAmount > 0.99f)
 			{
 				LimitBreakChargeFill.fillAmount = 1f;
 			}
@@ -554,7 +554,7 @@ public partial class CombatantCardUI : AnimationStateManager
 			}
 			// At full charge, or outside charge mode, the ready icon is shown. The text is blanked
 			// in charge mode or while a limit-break card is in play.
-			if (LimitBreakCharge && num3 >= 1f || !LimitBreakCharge)
+			if (LimitBreakCharge && limitBreakCharge >= 1f || !LimitBreakCharge)
 			{
 				if ((bool)Combatant && (bool)Combatant.Archetype)
 				{
@@ -572,12 +572,12 @@ public partial class CombatantCardUI : AnimationStateManager
 				LimitBreakChargeFillDesat.sprite = Combatant.Archetype.limitBreakChargeFill;
 			}
 		}
-		bool flag5 = false;
-		if (LimitBreakCharge && num3 >= 1f && flag)
+		bool limitBreakReady = false;
+		if (LimitBreakCharge && limitBreakCharge >= 1f && readyToPlay)
 		{
-			flag5 = true;
+			limitBreakReady = true;
 		}
-		if (flag5)
+		if (limitBreakReady)
 		{
 			// A null reference marks the first ready frame, so the effect and the TRAIT_READY
 			// sound start once. Dropping the reference below re-arms them for the next time the
@@ -594,55 +594,55 @@ public partial class CombatantCardUI : AnimationStateManager
 			LimitBreakChargedParticles.Stop();
 			LimitBreakChargedParticles = null;
 		}
-		foreach (CardSlot cardSlot5 in CardSlots)
+		foreach (CardSlot cardSlot in CardSlots)
 		{
-			if (!cardSlot5.CardUI || !cardSlot5.Slot)
+			if (!cardSlot.CardUI || !cardSlot.Slot)
 			{
 				continue;
 			}
 			// Each active DestroyCard effect is advanced once per frame, and the perk badge is
 			// hidden while it runs.
-			List<DestroyCard> activeEffectsOfType = cardSlot5.CardUI.Card.GetActiveEffectsOfType<DestroyCard>(false);
+			List<DestroyCard> activeEffectsOfType = cardSlot.CardUI.Card.GetActiveEffectsOfType<DestroyCard>(false);
 			for (int i = 0; i < activeEffectsOfType.Count; i++)
 			{
 				activeEffectsOfType[i].UpdateDestruction();
-				cardSlot5.CardUI.HidePerked();
+				cardSlot.CardUI.HidePerked();
 			}
-			if (!cardSlot5.LimitBreak)
+			if (!cardSlot.LimitBreak)
 			{
 				continue;
 			}
-			Charge component = cardSlot5.CardUI.Card.GetComponent<Charge>();
-			if (!component)
+			Charge charge = cardSlot.CardUI.Card.GetComponent<Charge>();
+			if (!charge)
 			{
 				continue;
 			}
 			bool LimitBreakCharge2 = false;
 			float TimeUntilLimitBreakCharged2 = 0f;
 			int RemainingCharge2 = 0;
-			float num4 = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge2, ref TimeUntilLimitBreakCharged2, ref RemainingCharge2);
+			float slotLimitBreakCharge = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge2, ref TimeUntilLimitBreakCharged2, ref RemainingCharge2);
 			if ((bool)LimitBreakChargeFill)
 			{
 				if (LimitBreakCharge2)
 				{
-					if (num4 > 0f)
+					if (slotLimitBreakCharge > 0f)
 					{
-						LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num4, Time.deltaTime * 10f);
+						LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, slotLimitBreakCharge, Time.deltaTime * 10f);
 					}
 					else
 					{
-						LimitBreakChargeFill.fillAmount = num4;
+						LimitBreakChargeFill.fillAmount = slotLimitBreakCharge;
 					}
 				}
-				else if (num4 >= 1f)
+				else if (slotLimitBreakCharge >= 1f)
 				{
-					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num4, Time.deltaTime * 10f);
+					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, slotLimitBreakCharge, Time.deltaTime * 10f);
 				}
 				else
 				{
-					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, num4, Time.deltaTime * 10f);
+					LimitBreakChargeFill.fillAmount = UnityEngine.Mathf.Lerp(LimitBreakChargeFill.fillAmount, slotLimitBreakCharge, Time.deltaTime * 10f);
 				}
-				if (num4 >= 1f && LimitBreakChargeFill.fillAmount > 0.99f)
+				if (slotLimitBreakCharge >= 1f && LimitBreakChargeFill.fillAmount > 0.99f)
 				{
 					LimitBreakChargeFill.fillAmount = 1f;
 				}
@@ -659,12 +659,12 @@ public partial class CombatantCardUI : AnimationStateManager
 					LimitBreakChargeText.text = string.Format(format: "{0:0.0}", arg0: TimeUntilLimitBreakCharged2);
 				}
 			}
-			bool flag6 = false;
-			if (LimitBreakCharge2 && num4 >= 1f && flag)
+			bool slotLimitBreakReady = false;
+			if (LimitBreakCharge2 && slotLimitBreakCharge >= 1f && readyToPlay)
 			{
-				flag6 = true;
+				slotLimitBreakReady = true;
 			}
-			if (flag6)
+			if (slotLimitBreakReady)
 			{
 				if ((bool)LimitBreakChargedParticles && LimitBreakChargedParticles.isStopped)
 				{
@@ -691,11 +691,11 @@ public partial class CombatantCardUI : AnimationStateManager
 		{
 			return;
 		}
-		List<Card> list = Combatant.GetComponentsInChildren<Card>().ToList();
-		list.RemoveAll((Card x) => x.CurrentState != Card.ECardState.Inactive);
-		foreach (Card item in list)
+		List<Card> inactiveCards = Combatant.GetComponentsInChildren<Card>().ToList();
+		inactiveCards.RemoveAll((Card x) => x.CurrentState != Card.ECardState.Inactive);
+		foreach (Card card in inactiveCards)
 		{
-			CreateCard(item);
+			CreateCard(card);
 		}
 	}
 
@@ -759,16 +759,16 @@ public partial class CombatantCardUI : AnimationStateManager
 	/// </summary>
 	private void DoAppearAnimation()
 	{
-		float num = 0f;
+		float delay = 0f;
 		iTween.MoveTo(HeroInfo, iTween.Hash("position", HeroInfoDefaultPos, "islocal", true, "easetype", iTween.EaseType.easeInOutCubic, "time", AppearTime));
 		iTween.ValueTo(BoardBG, iTween.Hash("from", 0f, "to", 1f, "time", AppearTime, "onupdate", "UpdateBoardAlpha", "onupdatetarget", base.gameObject, "easetype", iTween.EaseType.easeInOutCubic));
 		foreach (CardSlot cardSlot in CardSlots)
 		{
 			if ((bool)cardSlot.CardUI)
 			{
-				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f, 0f), "time", AppearTime, "delay", num, "easetype", iTween.EaseType.easeOutBack, "islocal", true));
+				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f, 0f), "time", AppearTime, "delay", delay, "easetype", iTween.EaseType.easeOutBack, "islocal", true));
 			}
-			num += AppearTime * AppearOverlap;
+			delay += AppearTime * AppearOverlap;
 		}
 		// The state stays Appearing until this tween completes and calls OnAppear.
 		iTween.MoveTo(LimitBreakContainer, iTween.Hash("position", LimitBreakInfoDefaultPos, "islocal", true, "easetype", iTween.EaseType.easeOutBack, "time", AppearTime, "oncomplete", "OnAppear", "oncompletetarget", base.gameObject));
@@ -783,7 +783,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	private void DoHideAnimation()
 	{
 		CurrentState = State.Hiding;
-		float num = 0f;
+		float delay = 0f;
 		iTween.MoveTo(HeroInfo, iTween.Hash("position", HeroInfoDefaultPos - new Vector3(HeroInfoOffscreenPos, 0f, 0f), "time", AppearTime, "easetype", iTween.EaseType.easeInOutExpo, "islocal", true, "oncompletetarget", base.gameObject));
 		iTween.ValueTo(BoardBG, iTween.Hash("from", 1f, "to", 0f, "time", AppearTime, "onupdate", "UpdateBoardAlpha", "onupdatetarget", base.gameObject, "easetype", iTween.EaseType.easeInOutCubic));
 		// time stays 0, so every card move has zero length and the per-slot delay never grows past
@@ -794,9 +794,9 @@ public partial class CombatantCardUI : AnimationStateManager
 			if ((bool)cardSlot.CardUI)
 			{
 				// 0 - CardOffScreenPos puts the slot at y = -500 with the default value.
-				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f - CardOffScreenPos, 0f), "time", time, "delay", num, "easetype", iTween.EaseType.easeInSine, "islocal", true));
+				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f - CardOffScreenPos, 0f), "time", time, "delay", delay, "easetype", iTween.EaseType.easeInSine, "islocal", true));
 			}
-			num += time * AppearOverlap;
+			delay += time * AppearOverlap;
 		}
 		// Hidden is set when this tween finishes, after AppearTime * 0.25, which is 0.05 s by
 		// default.
@@ -807,10 +807,10 @@ public partial class CombatantCardUI : AnimationStateManager
 	{
 		if ((bool)BoardBG)
 		{
-			CanvasGroup component = BoardBG.GetComponent<CanvasGroup>();
-			if ((bool)component)
+			CanvasGroup boardCanvasGroup = BoardBG.GetComponent<CanvasGroup>();
+			if ((bool)boardCanvasGroup)
 			{
-				component.alpha = alpha;
+				boardCanvasGroup.alpha = alpha;
 			}
 		}
 	}
@@ -834,9 +834,9 @@ public partial class CombatantCardUI : AnimationStateManager
 				// The activation burst is spawned only if the charged effect is currently present.
 				if ((bool)LimitBreakChargedParticles)
 				{
-					GameObject obj = UnityEngine.Object.Instantiate(LimitActivateParticlePrefab);
-					obj.transform.SetParent(Game.Instance.CardUI.transform, false);
-					obj.transform.position = LimitBreakChargeFill.transform.position;
+					GameObject activateEffect = UnityEngine.Object.Instantiate(LimitActivateParticlePrefab);
+					activateEffect.transform.SetParent(Game.Instance.CardUI.transform, false);
+					activateEffect.transform.position = LimitBreakChargeFill.transform.position;
 				}
 			}
 			else if (!InfoBoxUI.Instance || InfoBoxUI.Instance.InfoCard != Combatant.LimitBreakCard)
