@@ -236,12 +236,12 @@ public partial class CraftingUI : Singleton<CraftingUI>
             Destroy(child.gameObject);
         }
 
-        var list = Singleton<ConfigResourceManager>.Instance.GetResources<Wildcard>();
+        var wildcardConfigs = Singleton<ConfigResourceManager>.Instance.GetResources<Wildcard>();
     	// The comparer never returns 0, so equal rarities get no fixed order. The result is
     	// ascending rarity.
-    	list.Sort((Wildcard x, Wildcard y) => { return x.rarity >= y.rarity ? 1 : -1; });
+    	wildcardConfigs.Sort((Wildcard x, Wildcard y) => { return x.rarity >= y.rarity ? 1 : -1; });
 
-    	foreach(var card in list)
+    	foreach(var card in wildcardConfigs)
     	{
     		var wildcard = card;
 			GameObject wildcardButton = Instantiate(OwnedWCPrefab);
@@ -475,16 +475,16 @@ if (reward) reward.SetQuantityActive(false);
             // The count badge appears only when more than one is owned. It shows "selected/owned"
             // once any are picked and "owned" otherwise.
             wildcardButton.amountLeft.SetActive(wildcards.Count > 1);
-            var text = wildcardButton.amountLeft.GetComponentInChildren<TextMeshProUGUI>(true);
-            if (text != null && wildcards.Count > 1)
+            var amountText = wildcardButton.amountLeft.GetComponentInChildren<TextMeshProUGUI>(true);
+            if (amountText != null && wildcards.Count > 1)
             {
                 if (selectedCards.ContainsKey(wildcards[0].Id) && selectedCards[wildcards[0].Id] > 0)
                 {
-                    text.text = string.Format("{0}/{1}", selectedCards[wildcards[0].Id], wildcards.Count);
+                    amountText.text = string.Format("{0}/{1}", selectedCards[wildcards[0].Id], wildcards.Count);
                 }
                 else
                 {
-                    text.text = string.Format("{0}", wildcards.Count);
+                    amountText.text = string.Format("{0}", wildcards.Count);
                 }
             }
 
@@ -527,8 +527,8 @@ if (reward) reward.SetQuantityActive(false);
             allCards[wildcards[0].Id] = wildcards.Count;
         }
 
-        var list = Singleton<CardManagement>.Instance.GetCardsForCrafting(SelectedWildcard.rarity - 1);
-    	foreach(var card in list)
+        var craftableCards = Singleton<CardManagement>.Instance.GetCardsForCrafting(SelectedWildcard.rarity - 1);
+    	foreach(var card in craftableCards)
     	{
             // allCards is filled before the proxy is created, because OnButtonVisible reads it
             // without checking.
@@ -640,16 +640,16 @@ if (reward) reward.SetQuantityActive(false);
         int numCards = allCards[cardButton.Content.Id];
 
         cb.quantity.SetActive(numCards > 1);
-        var text = cb.quantity.GetComponentInChildren<TextMeshProUGUI>(true);
-        if (text != null && numCards > 1)
+        var quantityText = cb.quantity.GetComponentInChildren<TextMeshProUGUI>(true);
+        if (quantityText != null && numCards > 1)
         {
             if (selectedCards.ContainsKey(cardButton.Content.Id) && selectedCards[cardButton.Content.Id] > 0)
             {
-                text.text = string.Format("{0}/{1}", selectedCards[cardButton.Content.Id], numCards);
+                quantityText.text = string.Format("{0}/{1}", selectedCards[cardButton.Content.Id], numCards);
             }
             else
             {
-                text.text = string.Format("{0}", numCards);
+                quantityText.text = string.Format("{0}", numCards);
             }
         }
 
@@ -767,14 +767,14 @@ if (reward) reward.SetQuantityActive(false);
         {
             var wildcardButton = go.GetComponentInChildren<WildcardButton>();
 
-            var text = wildcardButton.amountLeft.GetComponentInChildren<TextMeshProUGUI>(true);
+            var amountText = wildcardButton.amountLeft.GetComponentInChildren<TextMeshProUGUI>(true);
             if (selectedCards.ContainsKey(wildcardButton.Card.Id) && selectedCards[wildcardButton.Card.Id] > 0)
             {
-                text.text = string.Format("{0}/{1}", selectedCards[wildcardButton.Card.Id], allCards[wildcardButton.Card.Id]);
+                amountText.text = string.Format("{0}/{1}", selectedCards[wildcardButton.Card.Id], allCards[wildcardButton.Card.Id]);
             }
             else
             {
-                text.text = string.Format("{0}", allCards[wildcardButton.Card.Id]);
+                amountText.text = string.Format("{0}", allCards[wildcardButton.Card.Id]);
             }
 
             wildcardButton.removeButton.gameObject.SetActive(selectedCards.ContainsKey(wildcardButton.Card.Id) && selectedCards[wildcardButton.Card.Id] > 0);
