@@ -59,12 +59,12 @@ public partial class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
         }
         else
         {
-            string text = "DealBaseDamagePercentage is missing a base damage: " + base.name;
+            string errorMessage = "DealBaseDamagePercentage is missing a base damage: " + base.name;
             if (base.transform.parent != null)
             {
-                text = text + " (parent: " + base.transform.parent.name + ")";
+                errorMessage = errorMessage + " (parent: " + base.transform.parent.name + ")";
             }
-            Debug.LogError(text);
+            Debug.LogError(errorMessage);
         }
     }
 
@@ -75,33 +75,33 @@ public partial class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
             // Sign is flipped from BuffedValue, and modifiers are taken over from the base damage.
             this.CachedAmount = -this.BaseDamage.BuffedValue;
             this.AdditionalModifiers = this.BaseDamage.AdditionalModifiers;
-            List<string> list = new List<string>();
-            list.AddRange(this.ModifierTypes);
+            List<string> unsharedModifierTypes = new List<string>();
+            unsharedModifierTypes.AddRange(this.ModifierTypes);
             // Only this effect's tags that BaseDamage does not already carry are used to pick
             // extra buffs.
-            list.RemoveAll((string x) => this.BaseDamage.ModifierTypes.Contains(x));
-            List<HealthModificationScaler> activeEffectsOfType = this.Card.GetActiveEffectsOfType<HealthModificationScaler>(true);
-            List<CardStatsModifier> activeEffectsOfType2 = this.Card.GetActiveEffectsOfType<CardStatsModifier>(true);
-            List<HealthModificationScaler> list2 = new List<HealthModificationScaler>();
-            List<CardStatsModifier> list3 = new List<CardStatsModifier>();
-            foreach (HealthModificationScaler healthModificationScaler in activeEffectsOfType)
+            unsharedModifierTypes.RemoveAll((string modifierType) => this.BaseDamage.ModifierTypes.Contains(modifierType));
+            List<HealthModificationScaler> activeScalers = this.Card.GetActiveEffectsOfType<HealthModificationScaler>(true);
+            List<CardStatsModifier> activeStatModifiers = this.Card.GetActiveEffectsOfType<CardStatsModifier>(true);
+            List<HealthModificationScaler> matchingScalers = new List<HealthModificationScaler>();
+            List<CardStatsModifier> matchingStatModifiers = new List<CardStatsModifier>();
+            foreach (HealthModificationScaler healthModificationScaler in activeScalers)
             {
                 // Scalers with no types are left out, because Match would accept them for any
                 // tags. Only scalers acting on dealt damage count.
-                if (healthModificationScaler.ModifierTypes.Count > 0 && healthModificationScaler.Match(list) && healthModificationScaler.Direction == HealthModificationScaler.ModifierDirection.Dealing)
+                if (healthModificationScaler.ModifierTypes.Count > 0 && healthModificationScaler.Match(unsharedModifierTypes) && healthModificationScaler.Direction == HealthModificationScaler.ModifierDirection.Dealing)
                 {
-                    list2.Add(healthModificationScaler);
+                    matchingScalers.Add(healthModificationScaler);
                 }
             }
-            foreach (CardStatsModifier cardStatsModifier in activeEffectsOfType2)
+            foreach (CardStatsModifier cardStatsModifier in activeStatModifiers)
             {
-                if (cardStatsModifier.ModifierTypes.Count > 0 && cardStatsModifier.Match(list))
+                if (cardStatsModifier.ModifierTypes.Count > 0 && cardStatsModifier.Match(unsharedModifierTypes))
                 {
-                    list3.Add(cardStatsModifier);
+                    matchingStatModifiers.Add(cardStatsModifier);
                 }
             }
-            this.BuffFactor = HealthModificationScaler.GetCombinedFactor(list2) * CardStatsModifier.GetCombinedFactor(list3);
-            this.BuffAbsolute = HealthModificationScaler.GetCombinedAbsoluteValue(list2) + CardStatsModifier.GetCombinedAbsoluteValue(list3);
+            this.BuffFactor = HealthModificationScaler.GetCombinedFactor(matchingScalers) * CardStatsModifier.GetCombinedFactor(matchingStatModifiers);
+            this.BuffAbsolute = HealthModificationScaler.GetCombinedAbsoluteValue(matchingScalers) + CardStatsModifier.GetCombinedAbsoluteValue(matchingStatModifiers);
             // Registers for later damage changes, then drops BaseDamage so Amount uses the cached
             // value from now on.
             this.BaseDamage.AddItemToNotifyOfDamageChange(this);
@@ -121,8 +121,8 @@ public partial class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
         {
             // Mathf.Round sends .5 to the even number: Amount 42 at Percentage 25 is 10.5, which
             // rounds to 10, so Value is -10.
-            int num = -(int)Mathf.Round((float)this.Amount * this.Percentage * 0.01f);
-            return num;
+            int percentValue = -(int)Mathf.Round((float)this.Amount * this.Percentage * 0.01f);
+            return percentValue;
         }
     }
 
@@ -146,8 +146,8 @@ public partial class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
         if (this.BaseDamage)
         {
             // Previews the value at the given level without changing Percentage.
-            int num = -(int)Mathf.Round((float)this.BaseDamage.GetBuffedValue(level) * this.levelUpData.ComputeLevelValue(level, this.Percentage) * 0.01f);
-            return base.GetNameAndValue(level) + " (" + num + ")";
+            int previewValue = -(int)Mathf.Round((float)this.BaseDamage.GetBuffedValue(level) * this.levelUpData.ComputeLevelValue(level, this.Percentage) * 0.01f);
+            return base.GetNameAndValue(level) + " (" + previewValue + ")";
         }
         return base.GetNameAndValue(level);
     }
