@@ -140,17 +140,17 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 			}
 			if (availability != 0)
 			{
-				GameObject gameObject = Instantiate(AvailabilityTabPrefab);
-				gameObject.transform.SetParent(AvailabilityContainer.transform, false);
-				DuplicateAvailabilityTabUI component = gameObject.GetComponent<DuplicateAvailabilityTabUI>();
+				GameObject shopTabObject = Instantiate(AvailabilityTabPrefab);
+				shopTabObject.transform.SetParent(AvailabilityContainer.transform, false);
+				DuplicateAvailabilityTabUI shopTab = shopTabObject.GetComponent<DuplicateAvailabilityTabUI>();
 				// Only the text is guarded. A prefab without the component would still fail at the
 				// button lines below.
-				if ((bool)component && (bool)component.AvailabilityText)
+				if ((bool)shopTab && (bool)shopTab.AvailabilityText)
 				{
-					component.AvailabilityText.GetComponent<TextTag>().Tag = ConvertAvailabilityToLocalisedString(availability);
-					component.AvailabilityText.GetComponent<TextTag>().SetText();
+					shopTab.AvailabilityText.GetComponent<TextTag>().Tag = ConvertAvailabilityToLocalisedString(availability);
+					shopTab.AvailabilityText.GetComponent<TextTag>().SetText();
 				}
-				Button availabilityButton = component.AvailabilityButton;
+				Button availabilityButton = shopTab.AvailabilityButton;
 				if ((bool)availabilityButton)
 				{
 					// Listeners are cleared so a prefab with clicks already wired only opens the
@@ -161,39 +161,39 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 						Singleton<Shop>.Instance.OpenShop(ShopUI.ShopContentFilter.Cards, "evolution");
 					});
 				}
-				component.ButtonText.GetComponent<TextTag>().Tag = "SHOP_TITLE";
-				component.ButtonText.GetComponent<TextTag>().SetText();
+				shopTab.ButtonText.GetComponent<TextTag>().Tag = "SHOP_TITLE";
+				shopTab.ButtonText.GetComponent<TextTag>().SetText();
 			}
-			bool flag = Singleton<Shop>.Instance.IsCardAvailableInWishingWell(cardButton.Card);
-			if (flag)
+			bool availableInWishingWell = Singleton<Shop>.Instance.IsCardAvailableInWishingWell(cardButton.Card);
+			if (availableInWishingWell)
 			{
-				GameObject gameObject2 = Instantiate(AvailabilityTabPrefab);
-				gameObject2.transform.SetParent(AvailabilityContainer.transform, false);
-				DuplicateAvailabilityTabUI component2 = gameObject2.GetComponent<DuplicateAvailabilityTabUI>();
-				if ((bool)component2 && (bool)component2.AvailabilityText)
+				GameObject wishingWellTabObject = Instantiate(AvailabilityTabPrefab);
+				wishingWellTabObject.transform.SetParent(AvailabilityContainer.transform, false);
+				DuplicateAvailabilityTabUI wishingWellTab = wishingWellTabObject.GetComponent<DuplicateAvailabilityTabUI>();
+				if ((bool)wishingWellTab && (bool)wishingWellTab.AvailabilityText)
 				{
-					component2.AvailabilityText.GetComponent<TextTag>().Tag = "EVO_DUPES_WISHING_WELL";
-					component2.AvailabilityText.GetComponent<TextTag>().SetText();
+					wishingWellTab.AvailabilityText.GetComponent<TextTag>().Tag = "EVO_DUPES_WISHING_WELL";
+					wishingWellTab.AvailabilityText.GetComponent<TextTag>().SetText();
 				}
-				Button availabilityButton2 = component2.AvailabilityButton;
-				if ((bool)availabilityButton2)
+				Button wishingWellButton = wishingWellTab.AvailabilityButton;
+				if ((bool)wishingWellButton)
 				{
-					availabilityButton2.onClick.RemoveAllListeners();
-					availabilityButton2.onClick.AddListener(delegate
+					wishingWellButton.onClick.RemoveAllListeners();
+					wishingWellButton.onClick.AddListener(delegate
 					{
 						Singleton<Shop>.Instance.OpenShop(ShopUI.ShopContentFilter.GachaBox, "evolution");
 					});
 				}
-				component2.ButtonText.GetComponent<TextTag>().Tag = "FEATURE_NAME_GACHA_BOX01";
-				component2.ButtonText.GetComponent<TextTag>().SetText();
+				wishingWellTab.ButtonText.GetComponent<TextTag>().Tag = "FEATURE_NAME_GACHA_BOX01";
+				wishingWellTab.ButtonText.GetComponent<TextTag>().SetText();
 			}
 		}
 		if ((bool)ButtonContainer)
 		{
-			GameObject gameObject3 = Instantiate(WildcardButtonPrefab);
-			gameObject3.transform.SetParent(ButtonContainer.transform, false);
-			gameObject3.GetComponent<Button>().onClick.RemoveAllListeners();
-			gameObject3.GetComponent<Button>().onClick.AddListener(delegate
+			GameObject craftingButtonObject = Instantiate(WildcardButtonPrefab);
+			craftingButtonObject.transform.SetParent(ButtonContainer.transform, false);
+			craftingButtonObject.GetComponent<Button>().onClick.RemoveAllListeners();
+			craftingButtonObject.GetComponent<Button>().onClick.AddListener(delegate
 			{
 				CloseArena();
 				// Crafting is opened only when its singleton exists. The other shortcuts assume
@@ -203,30 +203,30 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 					Singleton<CraftingUI>.Instance.Activate();
 				}
 			});
-			TextTag componentInChildren = gameObject3.GetComponentInChildren<TextTag>();
-			if ((bool)componentInChildren)
+			TextTag craftingLabel = craftingButtonObject.GetComponentInChildren<TextTag>();
+			if ((bool)craftingLabel)
 			{
-				componentInChildren.Tag = "CRAFTING_BUTTON_WILDCARDS";
-				componentInChildren.SetText();
+				craftingLabel.Tag = "CRAFTING_BUTTON_WILDCARDS";
+				craftingLabel.SetText();
 			}
-			GameObject gameObject4 = Instantiate(WildcardButtonPrefab);
-			gameObject4.transform.SetParent(ButtonContainer.transform, false);
-			gameObject4.GetComponent<Button>().onClick.RemoveAllListeners();
-			gameObject4.GetComponent<Button>().onClick.AddListener(delegate
+			GameObject dailyLoginButtonObject = Instantiate(WildcardButtonPrefab);
+			dailyLoginButtonObject.transform.SetParent(ButtonContainer.transform, false);
+			dailyLoginButtonObject.GetComponent<Button>().onClick.RemoveAllListeners();
+			dailyLoginButtonObject.GetComponent<Button>().onClick.AddListener(delegate
 			{
 				CloseArena();
 				Singleton<DailyLoginUI>.Instance.Activate();
 			});
-			TextTag componentInChildren2 = gameObject4.GetComponentInChildren<TextTag>();
-			if ((bool)componentInChildren2)
+			TextTag dailyLoginLabel = dailyLoginButtonObject.GetComponentInChildren<TextTag>();
+			if ((bool)dailyLoginLabel)
 			{
-				componentInChildren2.Tag = "DAILY_LOGIN_BUTTON";
-				componentInChildren2.SetText();
+				dailyLoginLabel.Tag = "DAILY_LOGIN_BUTTON";
+				dailyLoginLabel.SetText();
 			}
-			GameObject gameObject5 = Instantiate(WildcardButtonPrefab);
-			gameObject5.transform.SetParent(ButtonContainer.transform, false);
-			gameObject5.GetComponent<Button>().onClick.RemoveAllListeners();
-			gameObject5.GetComponent<Button>().onClick.AddListener(delegate
+			GameObject arenaButtonObject = Instantiate(WildcardButtonPrefab);
+			arenaButtonObject.transform.SetParent(ButtonContainer.transform, false);
+			arenaButtonObject.GetComponent<Button>().onClick.RemoveAllListeners();
+			arenaButtonObject.GetComponent<Button>().onClick.AddListener(delegate
 			{
 				CloseArena();
 				// Arena and survival also close this screen and the evolution screen, so they are
@@ -235,35 +235,35 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				Singleton<EvolutionUI>.Instance.Deactivate();
 				Singleton<Pit>.Instance.ShowUI();
 			});
-			TextTag componentInChildren3 = gameObject5.GetComponentInChildren<TextTag>();
-			if ((bool)componentInChildren3)
+			TextTag arenaLabel = arenaButtonObject.GetComponentInChildren<TextTag>();
+			if ((bool)arenaLabel)
 			{
-				componentInChildren3.Tag = "MS_ARENA";
-				componentInChildren3.SetText();
+				arenaLabel.Tag = "MS_ARENA";
+				arenaLabel.SetText();
 			}
-			GameObject gameObject6 = Instantiate(WildcardButtonPrefab);
-			gameObject6.transform.SetParent(ButtonContainer.transform, false);
-			gameObject6.GetComponent<Button>().onClick.RemoveAllListeners();
-			gameObject6.GetComponent<Button>().onClick.AddListener(delegate
+			GameObject survivalButtonObject = Instantiate(WildcardButtonPrefab);
+			survivalButtonObject.transform.SetParent(ButtonContainer.transform, false);
+			survivalButtonObject.GetComponent<Button>().onClick.RemoveAllListeners();
+			survivalButtonObject.GetComponent<Button>().onClick.AddListener(delegate
 			{
 				CloseArena();
 				Close();
 				Singleton<EvolutionUI>.Instance.Deactivate();
 				Singleton<Catacombs>.Instance.ActivateUI(-1);
 			});
-			TextTag componentInChildren4 = gameObject6.GetComponentInChildren<TextTag>();
-			if ((bool)componentInChildren4)
+			TextTag survivalLabel = survivalButtonObject.GetComponentInChildren<TextTag>();
+			if ((bool)survivalLabel)
 			{
-				componentInChildren4.Tag = "MS_SURVIVAL";
-				componentInChildren4.SetText();
+				survivalLabel.Tag = "MS_SURVIVAL";
+				survivalLabel.SetText();
 			}
 		}
 		if ((bool)CardPosition)
 		{
 			// A copy of the clicked card is shown, so the caller's button keeps its own place and
 			// parent.
-			CardButton cardButton2 = Instantiate(cardButton);
-			cardButton2.gameObject.transform.SetParent(CardPosition.transform, false);
+			CardButton cardCopy = Instantiate(cardButton);
+			cardCopy.gameObject.transform.SetParent(CardPosition.transform, false);
 		}
 	}
 }
