@@ -59,19 +59,19 @@ public partial class FeederCard : MonoBehaviour, IConfigResource, ICardFeeder
 	{
 		// Always builds a fresh config, ignoring any object passed in.
 		o = new FeederCardConfig();
-		FeederCardConfig obj = o as FeederCardConfig;
-		obj.baseValue = baseValue;
-		obj.cardName = cardName;
-		obj.rarity = rarity;
-		obj.feedingCost = feedingCost;
+		FeederCardConfig feederCardConfig = o as FeederCardConfig;
+		feederCardConfig.baseValue = baseValue;
+		feederCardConfig.cardName = cardName;
+		feederCardConfig.rarity = rarity;
+		feederCardConfig.feedingCost = feedingCost;
 		// Copies entries one by one so the config does not share the component's dictionaries.
-		foreach (Archetype.Class key in classMultipliers.Keys)
+		foreach (Archetype.Class archetypeClass in classMultipliers.Keys)
 		{
-			obj.classMultipliers[key] = classMultipliers[key];
+			feederCardConfig.classMultipliers[archetypeClass] = classMultipliers[archetypeClass];
 		}
-		foreach (Card.ECardElement key2 in elementalMultipliers.Keys)
+		foreach (Card.ECardElement element in elementalMultipliers.Keys)
 		{
-			obj.elementalMultipliers[key2] = elementalMultipliers[key2];
+			feederCardConfig.elementalMultipliers[element] = elementalMultipliers[element];
 		}
 	}
 
@@ -85,14 +85,14 @@ public partial class FeederCard : MonoBehaviour, IConfigResource, ICardFeeder
 		// Replaces the dictionaries instead of merging, so keys absent from the config are
 		// dropped.
 		classMultipliers = new ClassMultipliersDictionary();
-		foreach (Archetype.Class key in feederCardConfig.classMultipliers.Keys)
+		foreach (Archetype.Class archetypeClass in feederCardConfig.classMultipliers.Keys)
 		{
-			classMultipliers[key] = feederCardConfig.classMultipliers[key];
+			classMultipliers[archetypeClass] = feederCardConfig.classMultipliers[archetypeClass];
 		}
 		elementalMultipliers = new ElementalMultipliersDictionary();
-		foreach (Card.ECardElement key2 in feederCardConfig.elementalMultipliers.Keys)
+		foreach (Card.ECardElement element in feederCardConfig.elementalMultipliers.Keys)
 		{
-			elementalMultipliers[key2] = feederCardConfig.elementalMultipliers[key2];
+			elementalMultipliers[element] = feederCardConfig.elementalMultipliers[element];
 		}
 	}
 
@@ -128,17 +128,17 @@ public partial class FeederCard : MonoBehaviour, IConfigResource, ICardFeeder
 	/// </summary>
 	public int GetExperienceFeedValue(Card card)
 	{
-		float num = baseValue;
+		float experience = baseValue;
 		// A missing element or class entry leaves the value unscaled rather than zeroing it.
 		if (elementalMultipliers.ContainsKey(card.CardElement))
 		{
-			num *= elementalMultipliers[card.CardElement];
+			experience *= elementalMultipliers[card.CardElement];
 		}
 		if (classMultipliers.ContainsKey(card.archetypeClass))
 		{
-			num *= classMultipliers[card.archetypeClass];
+			experience *= classMultipliers[card.archetypeClass];
 		}
-		return (int)Mathf.Floor(num);
+		return (int)Mathf.Floor(experience);
 	}
 
 	public int GetFeedingCost()
