@@ -215,12 +215,12 @@ public partial class GameCamera : MonoBehaviour
         {
             HashSet<GameObject> objects = CameraPool[prefab.name];
             //try get inactive one first
-            foreach (GameObject o in objects)
+            foreach (GameObject cam in objects)
             {
-                if (!o.activeSelf)
+                if (!cam.activeSelf)
                 {
-                    o.SetActive(true);
-                    return o;
+                    cam.SetActive(true);
+                    return cam;
                 }
             }
 
@@ -258,9 +258,9 @@ public partial class GameCamera : MonoBehaviour
             if (!keep_active)
             {
 
-                foreach (GameObject o in objects)
+                foreach (GameObject cam in objects)
                 {
-                    DestroyCamera(o);
+                    DestroyCamera(cam);
                 }
             }
         }
@@ -431,8 +431,8 @@ public partial class GameCamera : MonoBehaviour
         // An emptied pool is removed so a later CreateCamera call can rebuild it.
         if (camera_key != string.Empty)
         {
-            HashSet<GameObject> hs = CameraPool[camera_key];
-            if (hs.Count == 0)
+            HashSet<GameObject> pool = CameraPool[camera_key];
+            if (pool.Count == 0)
             {
                 CameraPool.Remove(camera_key);
             }
@@ -548,8 +548,8 @@ public partial class GameCamera : MonoBehaviour
     {
         if (CameraStack.Count > 0)
         {
-            CameraEntry ce1 = CameraStack[0];
-            if (ce1 != null && ce1.CameraObject == this)
+            CameraEntry main_entry = CameraStack[0];
+            if (main_entry != null && main_entry.CameraObject == this)
             {
                 if (TrackTarget)
                 {
@@ -581,7 +581,7 @@ public partial class GameCamera : MonoBehaviour
 
                 float weight = 1f;
 
-                if (CameraStack.Count > 1 && ce1.CameraObject)
+                if (CameraStack.Count > 1 && main_entry.CameraObject)
                 {
                     float total_weight = 0f;
                     int num_to_throw = 0;
@@ -621,11 +621,11 @@ public partial class GameCamera : MonoBehaviour
                         Quaternion next_orient = Quaternion.identity;
                         CameraStack[i].GetTransform(out next_pos, out next_orient);
 
-                        float a = CameraStack[i].Alpha;
+                        float alpha = CameraStack[i].Alpha;
 
-                        pos = Vector3.Lerp(pos, next_pos, Mathf.SmoothStep(0f, 1f, a));
-                        orient = Quaternion.Slerp(orient, next_orient, Mathf.SmoothStep(0f, 1f, a));
-                        total_a += a;
+                        pos = Vector3.Lerp(pos, next_pos, Mathf.SmoothStep(0f, 1f, alpha));
+                        orient = Quaternion.Slerp(orient, next_orient, Mathf.SmoothStep(0f, 1f, alpha));
+                        total_a += alpha;
                     }
 
                     total_a = Mathf.Clamp01(total_a);
@@ -635,23 +635,23 @@ public partial class GameCamera : MonoBehaviour
 
                     // The main camera moves toward the blended shot by the clamped total alpha. At
                     // a total of 1 it matches the shot fully.
-                    ce1.CameraObject.transform.position = Vector3.Lerp(ce1.CameraObject.transform.position, pos, Mathf.SmoothStep(0f, 1f, total_a));
-                    ce1.CameraObject.transform.rotation = Quaternion.Slerp(ce1.CameraObject.transform.rotation, orient, Mathf.SmoothStep(0f, 1f, total_a));
+                    main_entry.CameraObject.transform.position = Vector3.Lerp(main_entry.CameraObject.transform.position, pos, Mathf.SmoothStep(0f, 1f, total_a));
+                    main_entry.CameraObject.transform.rotation = Quaternion.Slerp(main_entry.CameraObject.transform.rotation, orient, Mathf.SmoothStep(0f, 1f, total_a));
 
                 }
 
                 if (Game.Instance)
                 {
-                    var p = ce1.CameraObject.transform;
-                    IdlePos = p.position + p.forward;
+                    var main_transform = main_entry.CameraObject.transform;
+                    IdlePos = main_transform.position + main_transform.forward;
 
                     // During an animator transition, the idle clip's share of the blend becomes
                     // the idle weight.
                     if (CameraStack[0].CameraAnimator.IsInTransition(0))
                     {
                         // process logic for interpolating beween 2 states....
-                        var curr_clipinfo = ce1.CameraAnimator.GetCurrentAnimatorClipInfo(0);
-                        var next_clipinfo = ce1.CameraAnimator.GetNextAnimatorClipInfo(0);
+                        var curr_clipinfo = main_entry.CameraAnimator.GetCurrentAnimatorClipInfo(0);
+                        var next_clipinfo = main_entry.CameraAnimator.GetNextAnimatorClipInfo(0);
                         if (curr_clipinfo[0].clip && curr_clipinfo[0].clip.name == IdleAnimName)
                         {
                             IdleWeight = curr_clipinfo[0].weight;
@@ -686,34 +686,34 @@ public partial class GameCamera : MonoBehaviour
                     {
                         if (AdjustCameraOrientation)
                         {
-                            Quaternion old_quat = p.rotation;
+                            Quaternion old_quat = main_transform.rotation;
                             float old_y = old_quat.eulerAngles.y;
 
 
-                            Vector3 look_dir = CurrLookPos - p.position;
+                            Vector3 look_dir = CurrLookPos - main_transform.position;
                             Quaternion look_rot = Quaternion.LookRotation(look_dir);
 
-                            Quaternion temp = p.rotation;
+                            Quaternion cur_quat = main_transform.rotation;
                             // ToEulerAngles and EulerAngles work in radians, while eulerAngles
                             // works in degrees.
-                            Vector3 euler_quat = temp.ToEulerAngles();
+                            Vector3 euler_quat = cur_quat.ToEulerAngles();
 
                             Vector3 euler_look = look_rot.ToEulerAngles();
 
                             //only change y axis...
                             euler_quat.y = Mathf.Lerp(euler_quat.y, euler_look.y, (MaxAdjustTowardActivePlayer * IdleWeight));
 
-                            p.rotation = Quaternion.EulerAngles(euler_quat);
+                            main_transform.rotation = Quaternion.EulerAngles(euler_quat);
 
                             // calc the difference to adjust the camera pos
-                            Quaternion new_quat = p.rotation;
+                            Quaternion new_quat = main_transform.rotation;
                             float new_y = new_quat.eulerAngles.y;
                             // diff_y is in degrees. A 10 degree turn moves the camera sideways by
                             // 10 times AngleToTranslation.
                             float diff_y = Mathf.DeltaAngle(old_y, new_y);
 
                             // now adjust the pos by the amount we rotated... this will be perpendicular to where we are heading...
-                            p.position += (p.right * diff_y) * AngleToTranslation;
+                            main_transform.position += (main_transform.right * diff_y) * AngleToTranslation;
                         }
 
                         float _mult = weight;
@@ -770,13 +770,13 @@ public partial class GameCamera : MonoBehaviour
                         // snapping.
                         CamHeightAdjust = Mathf.Lerp(CamHeightAdjust, tgt_adjust, Time.deltaTime * CamHeightAdjustSpeed);
 
-                        Vector3 new_pos = p.position;
+                        Vector3 new_pos = main_transform.position;
                         new_pos.y += Mathf.Lerp(0f, MaxHeightOffset, CamHeightAdjust * _mult);
-                        p.position = new_pos;
+                        main_transform.position = new_pos;
 
                         float ang_x = Mathf.Lerp(0f, MaxAngleOffset, CamHeightAdjust * _mult);
                         // The pitch is in radians because EulerAngles is used.
-                        p.rotation *= Quaternion.EulerAngles(ang_x, 0f, 0f);
+                        main_transform.rotation *= Quaternion.EulerAngles(ang_x, 0f, 0f);
 
 
 
@@ -805,13 +805,13 @@ public partial class GameCamera : MonoBehaviour
 
 
 
-                        ce1.CameraObject.transform.rotation *= noise_quat;
+                        main_entry.CameraObject.transform.rotation *= noise_quat;
                     }
                     if (PosShake)
                     {
                         // One full up-and-down cycle takes PosShakeTime seconds.
                         float angle = Mathf.Sin(Time.time * Mathf.PI * 2f / PosShakeTime);
-                        ce1.CameraObject.transform.position += new Vector3(0f, CameraShake * PosShakeMaxY * angle, 0f);
+                        main_entry.CameraObject.transform.position += new Vector3(0f, CameraShake * PosShakeMaxY * angle, 0f);
                     }
                 }
 
