@@ -13,8 +13,8 @@ public partial class GoldenMonster : MonoBehaviour, IConfigResource
     {
         // Replaces whatever o held with a new config that carries only the multiplier.
         o = new RewardConfig();
-        var obj = o as RewardConfig;
-        obj.damageToGoldMultiplier = DamageToGoldMultiplier;
+        var rewardConfig = o as RewardConfig;
+        rewardConfig.damageToGoldMultiplier = DamageToGoldMultiplier;
     }
 
     public void LoadConfig(object o)
@@ -63,8 +63,8 @@ public partial class GoldenMonster : MonoBehaviour, IConfigResource
                     // attachment.
                     if (projectile)
                     {
-                        GameObject gameObject = Instantiate(Game.Instance.GoldenMonsterImpact);
-                        gameObject.transform.position = projectile.position;
+                        GameObject impact = Instantiate(Game.Instance.GoldenMonsterImpact);
+                        impact.transform.position = projectile.position;
                     }
                 }
             }
