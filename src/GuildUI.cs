@@ -150,7 +150,7 @@ public partial class GuildUI : Singleton<GuildUI>
         blockInvitesToggle.isOn = Singleton<Session>.Instance.Player.BlockInvites;
         // The listener is added only after isOn is set from the player's stored value, so the
         // initial assignment is not sent back to the controller.
-        blockInvitesToggle.onValueChanged.AddListener(b => { Singleton<GuildController>.Instance.SetBlockInvites(b); });
+        blockInvitesToggle.onValueChanged.AddListener(blockInvites => { Singleton<GuildController>.Instance.SetBlockInvites(blockInvites); });
     }
 
     private void Update()
@@ -158,12 +158,12 @@ public partial class GuildUI : Singleton<GuildUI>
         activation.Update();
         // The target alpha is 0 while sprites load or the OpenGuild onboarding step is incomplete,
         // and 1 otherwise.
-        var a = onDemandReferenceLoader != null ? 0f : 1f;
+        var targetAlpha = onDemandReferenceLoader != null ? 0f : 1f;
         if (!Singleton<OnboardingManager>.Instance.HasCompleted("OpenGuild"))
-            a = 0f;
+            targetAlpha = 0f;
         // This eases toward the target; at 60 fps each frame closes about a sixth of the remaining
         // gap.
-        uiCanvas.alpha = Mathf.Lerp(uiCanvas.alpha, a, Time.deltaTime * 10f);
+        uiCanvas.alpha = Mathf.Lerp(uiCanvas.alpha, targetAlpha, Time.deltaTime * 10f);
 
         // The loader is polled until HasLoaded, then dropped; a null loader is the signal that
         // loading has finished.
@@ -252,14 +252,14 @@ public partial class GuildUI : Singleton<GuildUI>
         {
             windowTitle.text = "GUILD_BANNER_FIND_A_GUILD".Localise();
 
-            foreach (Transform transform in this.guildList)
-                Destroy(transform.gameObject);
+            foreach (Transform child in this.guildList)
+                Destroy(child.gameObject);
 
             // A SearchGuild to SearchGuild transition runs the query; arriving from any other
             // state only resets the filters.
             if (change.From == "SearchGuild")
             {
-                var text = searchInput.text.Trim();
+                var query = searchInput.text.Trim();
                 var labelForLanguage = Singleton<LocalisationManager>.Instance.LanguageInLocalToLanguageInEnglish(
                     searchGuildLanguage.text);
                 var minFameLevel = searchMinFame;
@@ -271,7 +271,7 @@ public partial class GuildUI : Singleton<GuildUI>
                 // The button stays hidden until results arrive, so the button can start only one
                 // search at a time.
                 searchButton.gameObject.SetActive(false);
-                Singleton<GuildController>.Instance.SearchForGuild(text, searchJoinableToggle.isOn, labelForLanguage,
+                Singleton<GuildController>.Instance.SearchForGuild(query, searchJoinableToggle.isOn, labelForLanguage,
                     minFameLevel, maxFameLevel,
                     (List<Guild> results) =>
                     {
@@ -310,9 +310,9 @@ public partial class GuildUI : Singleton<GuildUI>
             onDemandReferenceLoader = new OnDemandReferenceLoader();
 
             // zoom in to the guild banner
-            var ml = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Guild);
-            if (ml != null)
-                ml.ZoomIn();
+            var guildLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Guild);
+            if (guildLocation != null)
+                guildLocation.ZoomIn();
 
             foreach (var crestIcon in crestIcons)
                 onDemandReferenceLoader.AddReference(crestIcon, null);
@@ -327,11 +327,11 @@ public partial class GuildUI : Singleton<GuildUI>
             guildInfo.SM.SendEvent("Quit");
 
             // zoom out
-            var ml = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Guild);
-            if (ml != null)
+            var guildLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Guild);
+            if (guildLocation != null)
             {
                 Singleton<WorldMap>.Instance.UpdateCameraActivation();
-                ml.ZoomOut(false);
+                guildLocation.ZoomOut(false);
             }
 
             // unload sprites
@@ -347,8 +347,8 @@ public partial class GuildUI : Singleton<GuildUI>
     {
         // Destroy takes effect at the end of the frame, so childCount still counts the old buttons
         // during this frame.
-        foreach (Transform transform in this.guildList)
-            Destroy(transform.gameObject);
+        foreach (Transform child in this.guildList)
+            Destroy(child.gameObject);
         // Scrolls the rebuilt list back to the top.
         this.guildList.anchoredPosition = Vector2.zero;
 
@@ -356,9 +356,9 @@ public partial class GuildUI : Singleton<GuildUI>
         {
             // A per-iteration local, so each button's closures keep their own guild.
             var guild = guild_list[i];
-            var gameObject = Instantiate(guildButtonPrefab);
-            gameObject.transform.SetParent(this.guildList, false);
-            var guildButton = gameObject.GetComponent<GuildButton>();
+            var buttonObject = Instantiate(guildButtonPrefab);
+            buttonObject.transform.SetParent(this.guildList, false);
+            var guildButton = buttonObject.GetComponent<GuildButton>();
             guildButton.Guild = guild;
 
             // While guildInfo is in its search state, a tap only loads details into the open
@@ -447,21 +447,21 @@ public partial class GuildUI : Singleton<GuildUI>
     public void NextMembershipType(ref EGuildAccess membership_type)
     {
         // Cycles 0→1→2→0, so EGuildAccess is treated as having exactly the values 0 to 2.
-        var num = (int)membership_type;
-        num++;
-        if (num > 2)
-            num = 0;
-        membership_type = (EGuildAccess)num;
+        var accessValue = (int)membership_type;
+        accessValue++;
+        if (accessValue > 2)
+            accessValue = 0;
+        membership_type = (EGuildAccess)accessValue;
     }
 
     public void PrevMembershipType(ref EGuildAccess membership_type)
     {
         // Cycles 0→2→1→0 over the same three values.
-        var num = (int)membership_type;
-        num--;
-        if (num < 0)
-            num = 2;
-        membership_type = (EGuildAccess)num;
+        var accessValue = (int)membership_type;
+        accessValue--;
+        if (accessValue < 0)
+            accessValue = 2;
+        membership_type = (EGuildAccess)accessValue;
     }
 
     public void NextMinFameLevel()
@@ -574,10 +574,10 @@ public partial class GuildUI : Singleton<GuildUI>
                     toggle.isOn = selectedLanguage == string.Empty;
                 else
                 {
-                    var text = toggle.GetComponentInChildren<Text>();
-                    if (text)
+                    var label = toggle.GetComponentInChildren<Text>();
+                    if (label)
                     {
-                        if (text) toggle.isOn = text.text == selectedLanguage;
+                        if (label) toggle.isOn = label.text == selectedLanguage;
                     }
                     else
                     {
@@ -604,15 +604,15 @@ public partial class GuildUI : Singleton<GuildUI>
                     SearchLanguage = string.Empty;
                 else
                 {
-                    var text = toggle.GetComponentInChildren<Text>();
-                    if (text)
+                    var label = toggle.GetComponentInChildren<Text>();
+                    if (label)
                     {
-                        if (text)
+                        if (label)
                         {
                             if (guildInfo.IsInEditMode())
-                                editingLanguage = text.text;
+                                editingLanguage = label.text;
                             else
-                                SearchLanguage = text.text;
+                                SearchLanguage = label.text;
                         }
                     }
                     else
