@@ -34,8 +34,8 @@ public class GuildWarBattleMemberButton : GuildMemberInfoBase
 			}
 			// At most three strike marks are lit, however many strikes are recorded, and the list
 			// must then hold at least that many images.
-			int num = (score.strikes <= 3) ? score.strikes : 3;
-			for (int i = 0; i < num; i++)
+			int litStrikeCount = (score.strikes <= 3) ? score.strikes : 3;
+			for (int i = 0; i < litStrikeCount; i++)
 			{
 				this.Strikes[i].gameObject.SetActive(true);
 			}
