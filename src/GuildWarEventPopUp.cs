@@ -171,9 +171,9 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		// loaded yet.
 		if (change.To == "Inactive" && change.From != string.Empty && change.From != "Inactive")
 		{
-			foreach (OnDemandSprite onDemandSprite2 in Singleton<GuildUI>.Instance.crestIcons)
+			foreach (OnDemandSprite crestIcon in Singleton<GuildUI>.Instance.crestIcons)
 			{
-				onDemandSprite2.Unload(true);
+				crestIcon.Unload(true);
 			}
 			// Clearing Ready makes the next entry to "MainScreen" rebuild the featured card and
 			// best reward.
@@ -250,7 +250,7 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		GuildMember guildMember = (Singleton<GuildController>.Instance.PlayerGuild == null) ? null : Singleton<GuildController>.Instance.PlayerGuild.GetMember(Singleton<Session>.Instance.PlayerId);
 		// True only for a leader or co-leader of the player's guild; only they get the sign-up
 		// button.
-		bool flag = guildMember != null && (guildMember.position == EGuildPosition.Leader || guildMember.position == EGuildPosition.CoLeader);
+		bool isLeaderOrCoLeader = guildMember != null && (guildMember.position == EGuildPosition.Leader || guildMember.position == EGuildPosition.CoLeader);
 		if (this.backButton != null)
 		{
 			// Listeners are removed before adding, because this method runs on every entry to the
@@ -284,16 +284,16 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 			{
 				this.OpenGuildWarGachaBox();
 			});
-			UIDesaturate component = this.helpButton.GetComponent<UIDesaturate>();
+			UIDesaturate helpDesaturate = this.helpButton.GetComponent<UIDesaturate>();
 			// The help button is only greyed out, not disabled; OpenGuildWarGachaBox shows the
 			// fame message when the level is too low.
 			if (Singleton<Session>.Instance.Player.FameLevel >= Singleton<Shop>.Instance.requiredFameLevelForCardsDownload)
 			{
-				component.SetDesaturation(0f);
+				helpDesaturate.SetDesaturation(0f);
 			}
 			else
 			{
-				component.SetDesaturation(1f);
+				helpDesaturate.SetDesaturation(1f);
 			}
 		}
 		if (this.warButton != null)
@@ -318,7 +318,7 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		}
 		if (this.signUpButton != null)
 		{
-			this.signUpButton.gameObject.SetActive(Singleton<GuildController>.Instance.PlayerGuild != null && !Singleton<GuildWarController>.Instance.SignedUp && flag);
+			this.signUpButton.gameObject.SetActive(Singleton<GuildController>.Instance.PlayerGuild != null && !Singleton<GuildWarController>.Instance.SignedUp && isLeaderOrCoLeader);
 			this.signUpButton.onClick.RemoveAllListeners();
 			this.signUpButton.onClick.AddListener(delegate()
 			{
@@ -345,25 +345,25 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 				}
 			});
 		}
-		bool flag2;
+		bool showGoToGuild;
 		if (this.goToGuildButton != null)
 		{
-			flag2 = false;
+			showGoToGuild = false;
 			if (Singleton<GuildController>.Instance.PlayerGuild != null)
 			{
 				if (Singleton<GuildWarController>.Instance.ThereIsAnActiveGuildWarEvent())
 				{
-					if (!Singleton<GuildWarController>.Instance.SignedUp && !flag)
+					if (!Singleton<GuildWarController>.Instance.SignedUp && !isLeaderOrCoLeader)
 					{
-						flag2 = true;
+						showGoToGuild = true;
 					}
 				}
-				else if (Singleton<GuildWarController>.Instance.SignedUp || !flag)
+				else if (Singleton<GuildWarController>.Instance.SignedUp || !isLeaderOrCoLeader)
 				{
-					flag2 = true;
+					showGoToGuild = true;
 				}
 			}
-			this.goToGuildButton.gameObject.SetActive(flag2);
+			this.goToGuildButton.gameObject.SetActive(showGoToGuild);
 			this.goToGuildButton.onClick.RemoveAllListeners();
 			this.goToGuildButton.onClick.AddListener(delegate()
 			{
@@ -394,7 +394,7 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 					this.importantInfoContainer.SetActive(true);
 					this.importantInfoText.text = "GW_BE_IN_GUILD".Localise();
 				}
-				else if (!flag)
+				else if (!isLeaderOrCoLeader)
 				{
 					this.extraInfoText.gameObject.SetActive(true);
 					this.extraInfoText.text = "GW_TELL_TO_DECLARE".Localise();
@@ -428,7 +428,7 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 				this.importantInfoContainer.SetActive(true);
 				this.importantInfoText.text = "GW_BE_IN_GUILD".Localise();
 			}
-			else if (!flag)
+			else if (!isLeaderOrCoLeader)
 			{
 				this.extraInfoText.gameObject.SetActive(true);
 				this.extraInfoText.text = "GW_TELL_TO_DECLARE".Localise();
@@ -463,50 +463,50 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		// Pop below.
 		Singleton<ConnectingUI>.Instance.Push();
 		// Children are cleared first so that repeat setups do not stack cards.
-		foreach (object obj in this.helpCardPosition.transform)
+		foreach (object childObj in this.helpCardPosition.transform)
 		{
-			Transform transform = (Transform)obj;
-			UnityEngine.Object.Destroy(transform.gameObject);
+			Transform child = (Transform)childObj;
+			UnityEngine.Object.Destroy(child.gameObject);
 		}
-		GameObject gameObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
-		if (gameObject)
+		GameObject cardObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
+		if (cardObject)
 		{
-			gameObject.transform.SetParent(this.helpCardPosition.transform, false);
-			gameObject.transform.localPosition = Vector3.zero;
+			cardObject.transform.SetParent(this.helpCardPosition.transform, false);
+			cardObject.transform.localPosition = Vector3.zero;
 			// The card's own EventTrigger is removed so the only tap action left is opening the
 			// war box.
-			UnityEngine.Object.Destroy(gameObject.GetComponent<EventTrigger>());
-			Button componentInChildren = gameObject.GetComponentInChildren<Button>();
-			if (componentInChildren)
+			UnityEngine.Object.Destroy(cardObject.GetComponent<EventTrigger>());
+			Button button = cardObject.GetComponentInChildren<Button>();
+			if (button)
 			{
-				componentInChildren.onClick.RemoveAllListeners();
-				componentInChildren.onClick.AddListener(delegate()
+				button.onClick.RemoveAllListeners();
+				button.onClick.AddListener(delegate()
 				{
 					this.OpenGuildWarGachaBox();
 				});
 			}
-			CardButton componentInChildren2 = gameObject.GetComponentInChildren<CardButton>();
-			if (componentInChildren2)
+			CardButton cardButton = cardObject.GetComponentInChildren<CardButton>();
+			if (cardButton)
 			{
 				if (Singleton<Session>.Instance.Player.FameLevel >= Singleton<Shop>.Instance.requiredFameLevelForCardsDownload)
 				{
-					componentInChildren2.Desaturate = false;
+					cardButton.Desaturate = false;
 				}
 				else
 				{
-					componentInChildren2.Desaturate = true;
+					cardButton.Desaturate = true;
 				}
 			}
 		}
-		foreach (object obj2 in this.bestRewardPosition.transform)
+		foreach (object rewardChildObj in this.bestRewardPosition.transform)
 		{
-			Transform transform2 = (Transform)obj2;
-			UnityEngine.Object.Destroy(transform2.gameObject);
+			Transform rewardChild = (Transform)rewardChildObj;
+			UnityEngine.Object.Destroy(rewardChild.gameObject);
 		}
 		RewardContainer bestReward = relevantEvent.GetBestReward();
-		GameObject gameObject2 = bestReward.CreateRewardGO(false, true);
-		gameObject2.transform.SetParent(this.bestRewardPosition.transform, false);
-		gameObject2.transform.localPosition = Vector3.zero;
+		GameObject bestRewardObject = bestReward.CreateRewardGO(false, true);
+		bestRewardObject.transform.SetParent(this.bestRewardPosition.transform, false);
+		bestRewardObject.transform.localPosition = Vector3.zero;
 		Singleton<ConnectingUI>.Instance.Pop();
 		this.Ready = true;
 	}
@@ -530,13 +530,13 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 			});
 		}
 		GuildWarEvent relevantEvent = Singleton<GuildWarController>.Instance.GetRelevantEvent();
-		string text = string.Format("GW_EVENT_ENDED".Localise(), relevantEvent.eventName.Localise());
-		string text2 = "GW_WINNER_ANNOUNCED_SOON".Localise();
+		string eventEndedText = string.Format("GW_EVENT_ENDED".Localise(), relevantEvent.eventName.Localise());
+		string winnerSoonText = "GW_WINNER_ANNOUNCED_SOON".Localise();
 		this.endGuildmasterText.text = string.Concat(new string[]
 		{
-			text,
+			eventEndedText,
 			" ",
-			text2,
+			winnerSoonText,
 			" ",
 			"GW_PEACETIME".Localise()
 		});
@@ -561,15 +561,15 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 			});
 		}
 		GuildWarEvent relevantEvent = Singleton<GuildWarController>.Instance.GetRelevantEvent();
-		string text = string.Format("GW_WINNERS_ANNOUNCED".Localise(), relevantEvent.eventName.Localise()) + "\n";
+		string congratsText = string.Format("GW_WINNERS_ANNOUNCED".Localise(), relevantEvent.eventName.Localise()) + "\n";
 		// A rank of -1 in either field means no reward: the text says so and the rewards button is
 		// greyed out and disabled.
 		if (Singleton<GuildWarController>.Instance.Rank == -1L || Singleton<GuildWarController>.Instance.RankWithinGuild == -1)
 		{
-			text += "GW_NOT_IN_GUILD_REWARD".Localise();
-			UIDesaturate component = this.winnersRewardsButton.GetComponent<UIDesaturate>();
+			congratsText += "GW_NOT_IN_GUILD_REWARD".Localise();
+			UIDesaturate rewardsDesaturate = this.winnersRewardsButton.GetComponent<UIDesaturate>();
 			float desaturation = 1f;
-			component.SetDesaturation(desaturation);
+			rewardsDesaturate.SetDesaturation(desaturation);
 			this.winnersRewardsButton.enabled = false;
 		}
 		else
@@ -579,35 +579,35 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 			{
 				if (guildRewardsTier.isPercentage)
 				{
-					text += string.Format("GW_ACHIEVED_REWARD_TIER".Localise(), guildRewardsTier.maxPercentage, guildRewardsTier.GetTierTitle());
+					congratsText += string.Format("GW_ACHIEVED_REWARD_TIER".Localise(), guildRewardsTier.maxPercentage, guildRewardsTier.GetTierTitle());
 				}
 				else
 				{
 					// Rank starts at 0, so it is shown as Rank + 1, e.g. a rank of 0 reads as 1st.
-					text += string.Format("GW_ACHIEVED_RANKED_TIER".Localise(), Singleton<GuildWarController>.Instance.Rank + 1L, guildRewardsTier.GetTierTitle());
+					congratsText += string.Format("GW_ACHIEVED_RANKED_TIER".Localise(), Singleton<GuildWarController>.Instance.Rank + 1L, guildRewardsTier.GetTierTitle());
 				}
 			}
-			UIDesaturate component2 = this.winnersRewardsButton.GetComponent<UIDesaturate>();
-			float desaturation2 = 0f;
-			component2.SetDesaturation(desaturation2);
+			UIDesaturate rewardsDesaturate = this.winnersRewardsButton.GetComponent<UIDesaturate>();
+			float desaturation = 0f;
+			rewardsDesaturate.SetDesaturation(desaturation);
 			this.winnersRewardsButton.enabled = true;
 		}
-		this.winnersCongratsText.text = text;
-		foreach (object obj in this.topWinnersEntries.transform)
+		this.winnersCongratsText.text = congratsText;
+		foreach (object childObj in this.topWinnersEntries.transform)
 		{
-			Transform transform = (Transform)obj;
-			UnityEngine.Object.Destroy(transform.gameObject);
+			Transform child = (Transform)childObj;
+			UnityEngine.Object.Destroy(child.gameObject);
 		}
 		// Only the first three winners get an entry; any more are left out.
-		int num = 0;
+		int shownCount = 0;
 		foreach (GuildWarController.LeaderboardEntry leaderboardEntry in Singleton<GuildWarController>.Instance.EventWinners)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.topWinnersPrefab);
-			gameObject.transform.SetParent(this.topWinnersEntries.transform, false);
-			GuildWarTopGuild component3 = gameObject.GetComponent<GuildWarTopGuild>();
-			component3.LeaderboardEntry = leaderboardEntry;
-			num++;
-			if (num >= 3)
+			GameObject entryObject = UnityEngine.Object.Instantiate<GameObject>(this.topWinnersPrefab);
+			entryObject.transform.SetParent(this.topWinnersEntries.transform, false);
+			GuildWarTopGuild topGuild = entryObject.GetComponent<GuildWarTopGuild>();
+			topGuild.LeaderboardEntry = leaderboardEntry;
+			shownCount++;
+			if (shownCount >= 3)
 			{
 				break;
 			}
@@ -637,11 +637,11 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		this.guildmasterText.text = string.Format("GW_PARTICIPATING".Localise(), Singleton<GuildController>.Instance.PlayerGuild.name, relevantEvent.eventName.Localise());
 		this.pointsMultiplierText.text = string.Format("GW_BRAG_CARD_QUICK_SELL".Localise(), relevantEvent.bragCardBonusPointsPercentage);
 		// Unlike SetUpCards, old children under bragCardPosition are not removed here first.
-		GameObject gameObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
-		if (gameObject)
+		GameObject cardObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
+		if (cardObject)
 		{
-			gameObject.transform.SetParent(this.bragCardPosition.transform, false);
-			gameObject.transform.localPosition = Vector3.zero;
+			cardObject.transform.SetParent(this.bragCardPosition.transform, false);
+			cardObject.transform.localPosition = Vector3.zero;
 		}
 		TimeSpan t = new TimeSpan(0, 0, Singleton<GuildWarController>.Instance.SecondsToEventStart);
 		this.eventStartCountdownText.text = string.Format("GW_EVENT_BEGINS_IN".Localise(), t);
@@ -664,14 +664,14 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 		{
 			this.OpenGuildWarGachaBox();
 		});
-		UIDesaturate component = this.warBoxButton.GetComponent<UIDesaturate>();
+		UIDesaturate warBoxDesaturate = this.warBoxButton.GetComponent<UIDesaturate>();
 		if (Singleton<Session>.Instance.Player.FameLevel >= Singleton<Shop>.Instance.requiredFameLevelForCardsDownload)
 		{
-			component.SetDesaturation(0f);
+			warBoxDesaturate.SetDesaturation(0f);
 		}
 		else
 		{
-			component.SetDesaturation(1f);
+			warBoxDesaturate.SetDesaturation(1f);
 		}
 		this._SM.SendEvent("ShowDeclaredPopUp");
 	}
@@ -703,12 +703,12 @@ public partial class GuildWarEventPopUp : MonoBehaviour
 
 	private void ShowRewardsWheel()
 	{
-		GameObject gameObject = Singleton<GuildWarController>.Instance.InstantiateRewardWheelUI();
-		if (gameObject)
+		GameObject wheelObject = Singleton<GuildWarController>.Instance.InstantiateRewardWheelUI();
+		if (wheelObject)
 		{
-			GuildWarRewardWheelUI component = gameObject.GetComponent<GuildWarRewardWheelUI>();
-			component.RewardsTier = Singleton<GuildWarController>.Instance.GetGuildRewardsTier();
-			component.Populate();
+			GuildWarRewardWheelUI wheelUI = wheelObject.GetComponent<GuildWarRewardWheelUI>();
+			wheelUI.RewardsTier = Singleton<GuildWarController>.Instance.GetGuildRewardsTier();
+			wheelUI.Populate();
 		}
 	}
 
