@@ -10,11 +10,11 @@ public partial class HealthData : MonoBehaviour, IConfigResource
     {
         // Replaces o with a fresh config. LoadConfig reads nothing back.
         o = new HealthDataConfig();
-        var obj = o as HealthDataConfig;
+        var healthDataConfig = o as HealthDataConfig;
 
-        obj.baseValueCategory = baseValueCategory;
-        obj.baseValueOffset = baseValueOffset;
-        obj.levelUpData = levelUpData;
+        healthDataConfig.baseValueCategory = baseValueCategory;
+        healthDataConfig.baseValueOffset = baseValueOffset;
+        healthDataConfig.levelUpData = levelUpData;
     }
 
     public void LoadConfig(object o)
