@@ -102,21 +102,21 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	/// </summary>
 	private int GetMaxShieldValue()
 	{
-		int num = 0;
-		Combatant componentInParent = GetComponentInParent<Combatant>();
-		if ((bool)componentInParent)
+		int maxShieldHealth = 0;
+		Combatant parentCombatant = GetComponentInParent<Combatant>();
+		if ((bool)parentCombatant)
 		{
-			List<Shield> activeEffectsOfType = componentInParent.GetActiveEffectsOfType<Shield>();
-			for (int i = 0; i < activeEffectsOfType.Count; i++)
+			List<Shield> shields = parentCombatant.GetActiveEffectsOfType<Shield>();
+			for (int i = 0; i < shields.Count; i++)
 			{
-				int currentHealth = activeEffectsOfType[i].CurrentHealth;
-				if (currentHealth > num)
+				int currentHealth = shields[i].CurrentHealth;
+				if (currentHealth > maxShieldHealth)
 				{
-					num = currentHealth;
+					maxShieldHealth = currentHealth;
 				}
 			}
 		}
-		return (int)((float)num * PercentageValue * 0.01);
+		return (int)((float)maxShieldHealth * PercentageValue * 0.01);
 	}
 
 	public int GetAbsoluteOrShieldValue(int level)
@@ -141,8 +141,8 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	/// </summary>
 	public bool UpdateModifiers(List<BuffType> buff_types)
 	{
-		List<string> list = new List<string>();
-		list.AddRange(ModifierTypes);
+		List<string> oldModifierTypes = new List<string>();
+		oldModifierTypes.AddRange(ModifierTypes);
 		ModifierTypes.Clear();
 		if (buff_types != null)
 		{
@@ -157,13 +157,13 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 		}
 		foreach (BuffType buffType in BuffTypes)
 		{
-			string tag2 = buffType.GetTag();
-			if (tag2 != string.Empty)
+			string ownTag = buffType.GetTag();
+			if (ownTag != string.Empty)
 			{
-				ModifierTypes.Add(tag2);
+				ModifierTypes.Add(ownTag);
 			}
 		}
-		return !ModifierTypes.SequenceEqual(list);
+		return !ModifierTypes.SequenceEqual(oldModifierTypes);
 	}
 
 	protected override void Reset()
@@ -259,19 +259,19 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	/// </summary>
 	public static int GetCombinedAbsoluteValue(List<HealthModificationScaler> scalers)
 	{
-		int num = 0;
+		int combinedValue = 0;
 		foreach (HealthModificationScaler scaler in scalers)
 		{
 			if (scaler.UseCurrentShieldValue)
 			{
-				num -= scaler.GetMaxShieldValue();
+				combinedValue -= scaler.GetMaxShieldValue();
 			}
 			else if (scaler.UseAbsoluteValue)
 			{
-				num += scaler.Damage;
+				combinedValue += scaler.Damage;
 			}
 		}
-		return num;
+		return combinedValue;
 	}
 
 	/// <summary>
@@ -280,15 +280,15 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	/// </summary>
 	public static float GetCombinedFactor(List<HealthModificationScaler> scalers)
 	{
-		float num = 1f;
+		float combinedFactor = 1f;
 		foreach (HealthModificationScaler scaler in scalers)
 		{
 			if (!scaler.UseAbsoluteValue && !scaler.UseCurrentShieldValue)
 			{
-				num += scaler.Factor - 1f;
+				combinedFactor += scaler.Factor - 1f;
 			}
 		}
-		return Mathf.Max(0f, num);
+		return Mathf.Max(0f, combinedFactor);
 	}
 
 	/// <summary>
@@ -323,8 +323,8 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	{
 		if (UseCurrentShieldValue)
 		{
-			int num = levelUpData.ComputeLevelValue(level, GetMaxShieldValue());
-			return num.ToString();
+			int levelledShieldValue = levelUpData.ComputeLevelValue(level, GetMaxShieldValue());
+			return levelledShieldValue.ToString();
 		}
 		if (UseAbsoluteValue)
 		{
@@ -337,54 +337,54 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	{
 		// A non-empty InfoOverride replaces the whole description and takes the value as its
 		// format argument.
-		string text = (InfoOverride == null || !(InfoOverride != string.Empty)) ? string.Empty : InfoOverride;
-		if (text != string.Empty)
+		string overrideFormat = (InfoOverride == null || !(InfoOverride != string.Empty)) ? string.Empty : InfoOverride;
+		if (overrideFormat != string.Empty)
 		{
 			if (UseCurrentShieldValue)
 			{
-				return string.Format(text.Localise(), GetMaxShieldValue());
+				return string.Format(overrideFormat.Localise(), GetMaxShieldValue());
 			}
 			if (IsAbsolute())
 			{
-				return string.Format(text.Localise(), AbsoluteValue);
+				return string.Format(overrideFormat.Localise(), AbsoluteValue);
 			}
-			string text2 = PercentageValue.ToString("0.#");
-			return string.Format(text.Localise(), text2 + "%");
+			string percentageText = PercentageValue.ToString("0.#");
+			return string.Format(overrideFormat.Localise(), percentageText + "%");
 		}
-		string text3 = string.Empty;
+		string effectInfo = string.Empty;
 		if (permanent && BuffTypes.Count > 0 && Direction == ModifierDirection.Attack)
 		{
 			// The title is used as a format string for the health threshold; otherwise an
 			// element-specific key is used.
-			text3 = ((BuffTypes[0].TargetType != BuffType.EBuffType.HealthBelowThreshold) ? ("EFFECT_ATTACK_UP_" + BuffTypes[0].Element.ToString().ToUpper()).Localise() : string.Format(title.Localise(), BuffTypes[0].HealthPercentThreshold));
+			effectInfo = ((BuffTypes[0].TargetType != BuffType.EBuffType.HealthBelowThreshold) ? ("EFFECT_ATTACK_UP_" + BuffTypes[0].Element.ToString().ToUpper()).Localise() : string.Format(title.Localise(), BuffTypes[0].HealthPercentThreshold));
 		}
 		else
 		{
-			text3 = base.GetEffectInfo(targeting, level, active);
+			effectInfo = base.GetEffectInfo(targeting, level, active);
 		}
-		if (text3 != string.Empty)
+		if (effectInfo != string.Empty)
 		{
 			if (UseCurrentShieldValue)
 			{
-				return string.Format("{0} +{1}", text3, GetMaxShieldValue());
+				return string.Format("{0} +{1}", effectInfo, GetMaxShieldValue());
 			}
 			if (IsAbsolute())
 			{
 				// Zero and negative values get no plus sign; negatives carry their own minus sign.
 				if (AbsoluteValue > 0)
 				{
-					return string.Format("{0} +{1}", text3, AbsoluteValue);
+					return string.Format("{0} +{1}", effectInfo, AbsoluteValue);
 				}
-				return string.Format("{0} {1}", text3, AbsoluteValue);
+				return string.Format("{0} {1}", effectInfo, AbsoluteValue);
 			}
-			string text4 = PercentageValue.ToString("0.#");
+			string percentageText = PercentageValue.ToString("0.#");
 			if (PercentageValue > 0f)
 			{
-				return string.Format("{0} +{1}%", text3, text4);
+				return string.Format("{0} +{1}%", effectInfo, percentageText);
 			}
-			return string.Format("{0} {1}%", text3, text4);
+			return string.Format("{0} {1}%", effectInfo, percentageText);
 		}
-		return text3;
+		return effectInfo;
 	}
 
 	/// <summary>
