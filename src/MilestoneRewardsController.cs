@@ -58,9 +58,9 @@ public partial class MilestoneRewardsController : MonoBehaviour
   /// </summary>
   public float GetProgress(float counting)
   {
-    float num = (float) this.Milestones.FindAll((Predicate<MilestoneReward>) (x => (double) x.score <= (double) counting)).Count;
+    float reachedCount = (float) this.Milestones.FindAll((Predicate<MilestoneReward>) (x => (double) x.score <= (double) counting)).Count;
     float fraction = (counting - (float) this.GetPreviousMilestoneScore((int) counting)) / (float) (this.GetNextMilestoneScore((int) counting) - this.GetPreviousMilestoneScore((int) counting));
-    return (num + fraction) / (float) this.Milestones.Count;
+    return (reachedCount + fraction) / (float) this.Milestones.Count;
   }
 
   public void IncrementScore(int s)
@@ -97,13 +97,13 @@ public partial class MilestoneRewardsController : MonoBehaviour
   /// </summary>
   private int GetPreviousMilestoneScore(int s)
   {
-    MilestoneReward milestoneReward = (MilestoneReward) null;
+    MilestoneReward previousMilestone = (MilestoneReward) null;
     foreach (MilestoneReward milestone in this.Milestones)
     {
-      if (milestone.score <= s && ((UnityEngine.Object) milestoneReward == (UnityEngine.Object) null || milestone.score > milestoneReward.score))
-        milestoneReward = milestone;
+      if (milestone.score <= s && ((UnityEngine.Object) previousMilestone == (UnityEngine.Object) null || milestone.score > previousMilestone.score))
+        previousMilestone = milestone;
     }
-    return !((UnityEngine.Object) milestoneReward == (UnityEngine.Object) null) ? milestoneReward.score : 0;
+    return !((UnityEngine.Object) previousMilestone == (UnityEngine.Object) null) ? previousMilestone.score : 0;
   }
 
   /// <summary>
@@ -111,13 +111,13 @@ public partial class MilestoneRewardsController : MonoBehaviour
   /// </summary>
   private int GetNextMilestoneScore(int s)
   {
-    MilestoneReward milestoneReward = (MilestoneReward) null;
+    MilestoneReward nextMilestone = (MilestoneReward) null;
     foreach (MilestoneReward milestone in this.Milestones)
     {
-      if (milestone.score > s && ((UnityEngine.Object) milestoneReward == (UnityEngine.Object) null || milestone.score < milestoneReward.score))
-        milestoneReward = milestone;
+      if (milestone.score > s && ((UnityEngine.Object) nextMilestone == (UnityEngine.Object) null || milestone.score < nextMilestone.score))
+        nextMilestone = milestone;
     }
-    return !((UnityEngine.Object) milestoneReward == (UnityEngine.Object) null) ? milestoneReward.score : 0;
+    return !((UnityEngine.Object) nextMilestone == (UnityEngine.Object) null) ? nextMilestone.score : 0;
   }
 
   public int PreviousMilestoneScore => this.GetPreviousMilestoneScore(this.score);
@@ -130,16 +130,16 @@ public partial class MilestoneRewardsController : MonoBehaviour
   {
     get
     {
-      MilestoneReward milestoneReward1 = (MilestoneReward) null;
-      MilestoneReward milestoneReward2 = (MilestoneReward) null;
+      MilestoneReward nextMilestone = (MilestoneReward) null;
+      MilestoneReward highestMilestone = (MilestoneReward) null;
       foreach (MilestoneReward milestone in this.Milestones)
       {
-        if (milestone.score > this.score && ((UnityEngine.Object) milestoneReward1 == (UnityEngine.Object) null || milestone.score < milestoneReward1.score))
-          milestoneReward1 = milestone;
-        if ((UnityEngine.Object) milestoneReward2 == (UnityEngine.Object) null || (double) milestoneReward2.score < (double) milestone.score)
-          milestoneReward2 = milestone;
+        if (milestone.score > this.score && ((UnityEngine.Object) nextMilestone == (UnityEngine.Object) null || milestone.score < nextMilestone.score))
+          nextMilestone = milestone;
+        if ((UnityEngine.Object) highestMilestone == (UnityEngine.Object) null || (double) highestMilestone.score < (double) milestone.score)
+          highestMilestone = milestone;
       }
-      return !((UnityEngine.Object) milestoneReward1 == (UnityEngine.Object) null) ? milestoneReward1 : milestoneReward2;
+      return !((UnityEngine.Object) nextMilestone == (UnityEngine.Object) null) ? nextMilestone : highestMilestone;
     }
   }
 
@@ -156,18 +156,18 @@ public partial class MilestoneRewardsController : MonoBehaviour
   {
     // Canvas lookup order: front end canvas, then the game's main canvas, then any canvas in the
     // scene.
-    Canvas canvas1 = (Canvas) null;
+    Canvas canvas = (Canvas) null;
     if ((bool) (UnityEngine.Object) Singleton<FrontEnd>.Instance)
-      canvas1 = Singleton<FrontEnd>.Instance.FrontEndCanvas;
+      canvas = Singleton<FrontEnd>.Instance.FrontEndCanvas;
     else if ((bool) (UnityEngine.Object) Game.Instance)
-      canvas1 = Game.Instance.MainCanvas;
+      canvas = Game.Instance.MainCanvas;
     else
-      canvas1 = UnityEngine.Object.FindObjectOfType<Canvas>();
-    if ((UnityEngine.Object) canvas1 == (UnityEngine.Object) null)
+      canvas = UnityEngine.Object.FindObjectOfType<Canvas>();
+    if ((UnityEngine.Object) canvas == (UnityEngine.Object) null)
       UnityEngine.Debug.LogError((object) "Couldn't find canvas to put rewards ui into");
-    GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(prefab);
-    gameObject.transform.SetParent(canvas1.transform, false);
-    return gameObject;
+    GameObject uiObject = UnityEngine.Object.Instantiate<GameObject>(prefab);
+    uiObject.transform.SetParent(canvas.transform, false);
+    return uiObject;
   }
 
   public void OnStateMachineStateChange(StateMachine.StateChange change)
@@ -177,46 +177,46 @@ public partial class MilestoneRewardsController : MonoBehaviour
       // A new UI is created on every entry to Count, so the listeners below are attached to fresh
       // buttons and never pile up.
       this.UI = this.InstantiateUI(this.uiPrefab);
-      MilestoneRewardsUI co = this.UI.GetComponent<MilestoneRewardsUI>();
-      co.bankRewards.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.BankRewards()));
-      co.doLargeWildcards = this.isBossLair;
+      MilestoneRewardsUI milestoneUI = this.UI.GetComponent<MilestoneRewardsUI>();
+      milestoneUI.bankRewards.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.BankRewards()));
+      milestoneUI.doLargeWildcards = this.isBossLair;
       if (this.isBossLair)
-        co.SetPointsIcon(Singleton<Globals>.Instance.bossLairPointsIcon);
-      co.Controller = this;
-      co.Milestones = this.Milestones;
-      co.Score = this.Score;
-      co.MaxScore = this.MaxScore;
+        milestoneUI.SetPointsIcon(Singleton<Globals>.Instance.bossLairPointsIcon);
+      milestoneUI.Controller = this;
+      milestoneUI.Milestones = this.Milestones;
+      milestoneUI.Score = this.Score;
+      milestoneUI.MaxScore = this.MaxScore;
       // The bar starts at the old score so the tween below can animate the climb to the new one.
-      co.CountingScore = (float) this.PreviousScore;
+      milestoneUI.CountingScore = (float) this.PreviousScore;
       if ((UnityEngine.Object) this.GetComponent<Pit>() != (UnityEngine.Object) null)
       {
-        co.GameMode = MilestoneRewardsUI.Mode.Pit;
-        PitEvent eventF = (PitEvent) null;
+        milestoneUI.GameMode = MilestoneRewardsUI.Mode.Pit;
+        PitEvent pitEvent = (PitEvent) null;
         if ((UnityEngine.Object) Singleton<Pit>.Instance.PlayerEvent != (UnityEngine.Object) null)
-          eventF = Singleton<Pit>.Instance.PlayerEvent;
+          pitEvent = Singleton<Pit>.Instance.PlayerEvent;
         else if ((UnityEngine.Object) Singleton<Pit>.Instance.CurrentEvent != (UnityEngine.Object) null)
-          eventF = Singleton<Pit>.Instance.CurrentEvent;
-        if ((UnityEngine.Object) eventF != (UnityEngine.Object) null)
-          co.title.text = string.Format("Arena - {0}".Localise("ARENA_REWARDS_TITLE"), (object) eventF.eventName.Localise());
+          pitEvent = Singleton<Pit>.Instance.CurrentEvent;
+        if ((UnityEngine.Object) pitEvent != (UnityEngine.Object) null)
+          milestoneUI.title.text = string.Format("Arena - {0}".Localise("ARENA_REWARDS_TITLE"), (object) pitEvent.eventName.Localise());
       }
       else if ((UnityEngine.Object) this.GetComponent<Catacombs>() != (UnityEngine.Object) null)
       {
-        co.GameMode = MilestoneRewardsUI.Mode.Catacombs;
-        co.title.text = string.Format("Gauntlet - {0}".Localise("GAUNTLET_REWARDS_TITLE"), (object) Singleton<Catacombs>.Instance.CurrentLevel.name.Localise());
+        milestoneUI.GameMode = MilestoneRewardsUI.Mode.Catacombs;
+        milestoneUI.title.text = string.Format("Gauntlet - {0}".Localise("GAUNTLET_REWARDS_TITLE"), (object) Singleton<Catacombs>.Instance.CurrentLevel.name.Localise());
       }
       // The bank button shows only when rewards are not auto-given, the score is below max,
       // banking is allowed and at least one milestone is reached.
       if (this.giveRewardsAutomatically || this.MaxScore == this.Score)
-        co.bankRewards.gameObject.SetActive(false);
+        milestoneUI.bankRewards.gameObject.SetActive(false);
       else if (!this.AllowBanking)
-        co.bankRewards.gameObject.SetActive(false);
+        milestoneUI.bankRewards.gameObject.SetActive(false);
       else if (this.Milestones.Find((Predicate<MilestoneReward>) (x => x.score <= this.Score)) == null)
-        co.bankRewards.gameObject.SetActive(false);
+        milestoneUI.bankRewards.gameObject.SetActive(false);
       else
-        co.bankRewards.gameObject.SetActive(true);
-      co.continueButton.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.Deactivate()));
-      co.backButton.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.Deactivate()));
-      co.dimmerButton.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.Deactivate()));
+        milestoneUI.bankRewards.gameObject.SetActive(true);
+      milestoneUI.continueButton.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.Deactivate()));
+      milestoneUI.backButton.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.Deactivate()));
+      milestoneUI.dimmerButton.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.Deactivate()));
       // iTween calls OnUpdateCount and OnCompleteCount by name, so renaming either method stops
       // the count. With no score change there is nothing to animate, so completion runs at once.
       if (this.PreviousScore != this.Score)
@@ -226,25 +226,25 @@ public partial class MilestoneRewardsController : MonoBehaviour
     }
     else if (change.To == "ReceivedRewards")
     {
-      bool flag1 = false;
-      List<MilestoneReward> list1 = this.Milestones.FindAll((Predicate<MilestoneReward>) (x => x.score <= this.score));
+      bool hasFragments = false;
+      List<MilestoneReward> reachedMilestones = this.Milestones.FindAll((Predicate<MilestoneReward>) (x => x.score <= this.score));
       // Without automatic rewards, every reached milestone is given here at once. The bar is then
       // reset to 0, matching the progress reset.
       if (!this.giveRewardsAutomatically)
       {
         // Cleared first so the received screen lists only the rewards given in this pass.
         Singleton<ReceivedRewardsManager>.Instance.Clear();
-        foreach (MilestoneReward milestoneReward in list1)
+        foreach (MilestoneReward milestoneReward in reachedMilestones)
         {
           milestoneReward.GiveRewards(this.rewardCategory, this.isBossLair);
           if (milestoneReward.ContainsFragments())
-            flag1 = true;
+            hasFragments = true;
         }
         this.UI.GetComponent<MilestoneRewardsUI>().CountingScore = 0.0f;
         this.UI.GetComponent<MilestoneRewardsUI>().Score = 0;
       }
-      else if (list1.Count > 0 && list1[list1.Count - 1].ContainsFragments())
-        flag1 = true;
+      else if (reachedMilestones.Count > 0 && reachedMilestones[reachedMilestones.Count - 1].ContainsFragments())
+        hasFragments = true;
       this.UI.GetComponent<MilestoneRewardsUI>().bankRewards.gameObject.SetActive(false);
       if (Singleton<ReceivedRewardsManager>.Instance.HasRewards(this.rewardCategory))
       {
@@ -257,7 +257,7 @@ public partial class MilestoneRewardsController : MonoBehaviour
         this.RewardsReceivedUI.GetComponent<RewardsReceivedUI>().GenerateUI(this.rewardCategory);
         // Cleared after GenerateUI has read the rewards, so a later showing does not repeat them.
         Singleton<ReceivedRewardsManager>.Instance.Clear(this.rewardCategory);
-        if (flag1)
+        if (hasFragments)
           Singleton<OnboardingManager>.Instance.SendEvent("FragmentsIntro1");
         if ((UnityEngine.Object) this.GetComponent<Catacombs>() != (UnityEngine.Object) null)
           this.RewardsReceivedUI.GetComponent<RewardsReceivedUI>().SetupDismissButtons((Action) (() =>
@@ -336,9 +336,9 @@ public partial class MilestoneRewardsController : MonoBehaviour
     this.GetComponent<StateMachine>().SendEvent("Activate");
   }
 
-  private void OnUpdateCount(float f)
+  private void OnUpdateCount(float countingScore)
   {
-    this.UI.GetComponent<MilestoneRewardsUI>().CountingScore = f;
+    this.UI.GetComponent<MilestoneRewardsUI>().CountingScore = countingScore;
   }
 
   private void OnCompleteCount()
