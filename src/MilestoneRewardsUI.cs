@@ -81,13 +81,13 @@ public partial class MilestoneRewardsUI : MonoBehaviour
     }
     if (!(bool) (UnityEngine.Object) this.progress)
       return;
-    RectTransform transform1 = this.progress.transform.parent as RectTransform;
-    RectTransform transform2 = this.progress.transform as RectTransform;
-    float x = transform1.sizeDelta.x;
-    Vector2 sizeDelta = transform2.sizeDelta;
+    RectTransform barParent = this.progress.transform.parent as RectTransform;
+    RectTransform barTransform = this.progress.transform as RectTransform;
+    float parentWidth = barParent.sizeDelta.x;
+    Vector2 sizeDelta = barTransform.sizeDelta;
     // Bar width is the parent's width scaled by overall progress.
-    sizeDelta.x = x * this.Controller.GetProgress(this.countingScore);
-    transform2.sizeDelta = sizeDelta;
+    sizeDelta.x = parentWidth * this.Controller.GetProgress(this.countingScore);
+    barTransform.sizeDelta = sizeDelta;
     this.score.text = ((int) this.countingScore).ToString();
   }
 
@@ -95,27 +95,27 @@ public partial class MilestoneRewardsUI : MonoBehaviour
   {
     if (!(bool) (UnityEngine.Object) this.Controller)
       return;
-    foreach (MilestoneRewardUI componentsInChild in this.GetComponentsInChildren<MilestoneRewardUI>())
+    foreach (MilestoneRewardUI milestoneUI in this.GetComponentsInChildren<MilestoneRewardUI>())
     {
       // Reached milestones show a tick instead of their title. Arena milestones are also
       // desaturated.
-      if ((double) this.countingScore >= (double) componentsInChild.MilestoneReward.score)
+      if ((double) this.countingScore >= (double) milestoneUI.MilestoneReward.score)
       {
         if (this.GameMode == MilestoneRewardsUI.Mode.Pit)
-          componentsInChild.SetDesaturation(componentsInChild.inactiveDesat);
-        componentsInChild.title.gameObject.SetActive(false);
-        componentsInChild.tick.gameObject.SetActive(true);
-        componentsInChild.pointsIcon.gameObject.SetActive(false);
+          milestoneUI.SetDesaturation(milestoneUI.inactiveDesat);
+        milestoneUI.title.gameObject.SetActive(false);
+        milestoneUI.tick.gameObject.SetActive(true);
+        milestoneUI.pointsIcon.gameObject.SetActive(false);
       }
       else if (this.GameMode == MilestoneRewardsUI.Mode.Pit)
       {
-        componentsInChild.title.text = string.Format("{0}", (object) componentsInChild.MilestoneReward.score);
-        componentsInChild.pointsIcon.gameObject.SetActive(true);
+        milestoneUI.title.text = string.Format("{0}", (object) milestoneUI.MilestoneReward.score);
+        milestoneUI.pointsIcon.gameObject.SetActive(true);
       }
       else
       {
-        componentsInChild.title.text = string.Format("Dungeon {0}".Localise("GAUNTLET_MILESTONE_TITLE"), (object) componentsInChild.MilestoneReward.score);
-        componentsInChild.pointsIcon.gameObject.SetActive(false);
+        milestoneUI.title.text = string.Format("Dungeon {0}".Localise("GAUNTLET_MILESTONE_TITLE"), (object) milestoneUI.MilestoneReward.score);
+        milestoneUI.pointsIcon.gameObject.SetActive(false);
       }
     }
   }
@@ -126,61 +126,61 @@ public partial class MilestoneRewardsUI : MonoBehaviour
     this.milestoneContainerCanvas = ((Component) this.milestoneContentContainer).GetComponent<CanvasGroup>();
     if ((UnityEngine.Object) this.milestoneContainerCanvas == (UnityEngine.Object) null)
       this.milestoneContainerCanvas = ((Component) this.milestoneContentContainer).gameObject.AddComponent<CanvasGroup>();
-    RectTransform rt = (RectTransform) null;
+    RectTransform scrollTarget = (RectTransform) null;
     for (int index = 0; index < this.Milestones.Count; ++index)
     {
-      MilestoneReward x = this.Milestones[index];
-      GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.milestonePrefab);
-      gameObject.transform.SetParent(this.milestoneContainer, false);
-      MilestoneRewardUI component = gameObject.GetComponent<MilestoneRewardUI>();
-      component.doLargeWildcards = this.doLargeWildcards;
+      MilestoneReward milestone = this.Milestones[index];
+      GameObject milestoneObject = UnityEngine.Object.Instantiate<GameObject>(this.milestonePrefab);
+      milestoneObject.transform.SetParent(this.milestoneContainer, false);
+      MilestoneRewardUI milestoneUI = milestoneObject.GetComponent<MilestoneRewardUI>();
+      milestoneUI.doLargeWildcards = this.doLargeWildcards;
       if ((UnityEngine.Object) this.pointsIconOverride != (UnityEngine.Object) null)
-        component.SetPointsIcon(this.pointsIconOverride);
-      this.waitingForGraphics.Add((IOnDemandDisplayStatus) component);
-      component.MilestoneReward = x;
-      component.Populate();
+        milestoneUI.SetPointsIcon(this.pointsIconOverride);
+      this.waitingForGraphics.Add((IOnDemandDisplayStatus) milestoneUI);
+      milestoneUI.MilestoneReward = milestone;
+      milestoneUI.Populate();
       if (this.milestoneBackgroundTints.Count > 0)
-        component.background.color = this.milestoneBackgroundTints[index % this.milestoneBackgroundTints.Count];
+        milestoneUI.background.color = this.milestoneBackgroundTints[index % this.milestoneBackgroundTints.Count];
       // The scroll target is the first unreached milestone, or the last one when all are reached.
-      if ((UnityEngine.Object) rt == (UnityEngine.Object) null && (this.Score < x.score || index == this.Milestones.Count - 1))
-        rt = gameObject.transform as RectTransform;
+      if ((UnityEngine.Object) scrollTarget == (UnityEngine.Object) null && (this.Score < milestone.score || index == this.Milestones.Count - 1))
+        scrollTarget = milestoneObject.transform as RectTransform;
     }
-    if ((bool) (UnityEngine.Object) rt)
+    if ((bool) (UnityEngine.Object) scrollTarget)
     {
-      RectTransform rect1 = ((Component) this.scroll).transform as RectTransform;
-      RectTransform rectTransform = ((Component) this.milestoneContentContainer).transform as RectTransform;
+      RectTransform scrollTransform = ((Component) this.scroll).transform as RectTransform;
+      RectTransform contentTransform = ((Component) this.milestoneContentContainer).transform as RectTransform;
       // Extra canvas width beyond 2048 is split between both sides and scaled into the container's
       // space. Example: width 2560 at scale 1 adds 256 to each side.
-      int num1 = (int) (((double) ((RectTransform) ((Component) Singleton<FrontEnd>.Instance.FrontEndCanvas).transform).rect.width - 2048.0) / (2.0 * (double) ((Transform) rectTransform).localScale.x));
-      LayoutGroup component = ((Component) rectTransform).gameObject.GetComponent<LayoutGroup>();
-      if ((bool) (UnityEngine.Object) component)
+      int sidePadding = (int) (((double) ((RectTransform) ((Component) Singleton<FrontEnd>.Instance.FrontEndCanvas).transform).rect.width - 2048.0) / (2.0 * (double) ((Transform) contentTransform).localScale.x));
+      LayoutGroup layoutGroup = ((Component) contentTransform).gameObject.GetComponent<LayoutGroup>();
+      if ((bool) (UnityEngine.Object) layoutGroup)
       {
-        component.padding.left += num1;
-        component.padding.right += num1;
+        layoutGroup.padding.left += sidePadding;
+        layoutGroup.padding.right += sidePadding;
       }
-      LayoutRebuilder.ForceRebuildLayoutImmediate(rectTransform);
-      Vector2 sizeDelta1 = this.frameRect.sizeDelta;
-      Vector2 sizeDelta2 = (((Component) this.milestoneContainer).transform as RectTransform).sizeDelta;
-      sizeDelta1.x = sizeDelta2.x + 10f;
-      this.frameRect.sizeDelta = sizeDelta1;
-      Vector2 sizeDelta3 = this.progressRect.sizeDelta;
-      Vector2 sizeDelta4 = (((Component) this.milestoneContainer).transform as RectTransform).sizeDelta;
-      sizeDelta3.x = sizeDelta4.x;
-      this.progressRect.sizeDelta = sizeDelta3;
-      float x = ((Transform) rt).localPosition.x * ((Transform) rectTransform).localScale.x;
+      LayoutRebuilder.ForceRebuildLayoutImmediate(contentTransform);
+      Vector2 frameSize = this.frameRect.sizeDelta;
+      Vector2 frameContainerSize = (((Component) this.milestoneContainer).transform as RectTransform).sizeDelta;
+      frameSize.x = frameContainerSize.x + 10f;
+      this.frameRect.sizeDelta = frameSize;
+      Vector2 progressSize = this.progressRect.sizeDelta;
+      Vector2 progressContainerSize = (((Component) this.milestoneContainer).transform as RectTransform).sizeDelta;
+      progressSize.x = progressContainerSize.x;
+      this.progressRect.sizeDelta = progressSize;
+      float targetX = ((Transform) scrollTarget).localPosition.x * ((Transform) contentTransform).localScale.x;
       // Half of how far the scaled content overflows the scroll view. It is 0 when the content
       // fits, which keeps the content centred.
-      float num2 = (rectTransform.rect.width * ((Transform) rectTransform).localScale.x - rect1.rect.width) * 0.5f;
-      if ((double) num2 < 0.0)
-        num2 = 0.0f;
+      float maxOffset = (contentTransform.rect.width * ((Transform) contentTransform).localScale.x - scrollTransform.rect.width) * 0.5f;
+      if ((double) maxOffset < 0.0)
+        maxOffset = 0.0f;
       // Clamped so centring on the target never scrolls the content past either edge.
-      if ((double) x > (double) num2)
-        x = num2;
-      else if ((double) x < -(double) num2)
-        x = -num2;
-      Vector3 localPosition = ((Transform) rectTransform).localPosition;
-      localPosition.x = -x;
-      ((Transform) rectTransform).localPosition = localPosition;
+      if ((double) targetX > (double) maxOffset)
+        targetX = maxOffset;
+      else if ((double) targetX < -(double) maxOffset)
+        targetX = -maxOffset;
+      Vector3 localPosition = ((Transform) contentTransform).localPosition;
+      localPosition.x = -targetX;
+      ((Transform) contentTransform).localPosition = localPosition;
     }
     this.Update();
     if (this.Score == this.MaxScore)
@@ -189,33 +189,33 @@ public partial class MilestoneRewardsUI : MonoBehaviour
     }
     else
     {
-      // num is the first milestone score strictly above Score, or 0 when none is left. Example:
+      // nextMilestoneScore is the first milestone score strictly above Score, or 0 when none is left. Example:
       // milestones 5, 10, 20 and Score 12 give 20, so the next milestone is 8 points away.
       List<int> scores = new List<int>();
-      this.Milestones.ForEach((Action<MilestoneReward>) (x => scores.Add(x.score)));
+      this.Milestones.ForEach((Action<MilestoneReward>) (milestone => scores.Add(milestone.score)));
       scores.Add(this.Score);
       scores.Sort();
-      int num = 0;
+      int nextMilestoneScore = 0;
       for (int index = 0; index < scores.Count; ++index)
       {
         if (scores[index] > this.Score)
         {
-          num = scores[index];
+          nextMilestoneScore = scores[index];
           break;
         }
       }
       if (this.GameMode == MilestoneRewardsUI.Mode.Pit)
       {
-        if (num == 0)
+        if (nextMilestoneScore == 0)
           this.subTitle.text = string.Format("ARENA_CURRENT_SCORE".Localise(), (object) this.Score);
         else
-          this.subTitle.text = string.Format("Current Score: {0}. Next milestone in {1} points".Localise("ARENA_MILESTONES_UI_TITLE"), (object) this.Score, (object) (num - this.Score));
+          this.subTitle.text = string.Format("Current Score: {0}. Next milestone in {1} points".Localise("ARENA_MILESTONES_UI_TITLE"), (object) this.Score, (object) (nextMilestoneScore - this.Score));
         this.rankItems.SetActive(true);
         this.infoItems.SetActive(false);
       }
       else
       {
-        this.subTitle.text = string.Format("Complete Dungeon {0} for next reward".Localise("GAUNTLET_MILESTONES_UI_TITLE"), (object) num);
+        this.subTitle.text = string.Format("Complete Dungeon {0} for next reward".Localise("GAUNTLET_MILESTONES_UI_TITLE"), (object) nextMilestoneScore);
         this.rankItems.SetActive(false);
         this.infoItems.SetActive(true);
       }
@@ -241,7 +241,7 @@ public partial class MilestoneRewardsUI : MonoBehaviour
     // Stored so milestone rows created later in Start get the same icon.
     this.pointsIconOverride = newPointsIcon;
     this.pointsIcon.sprite = newPointsIcon;
-    foreach (MilestoneRewardUI componentsInChild in this.GetComponentsInChildren<MilestoneRewardUI>())
-      componentsInChild.SetPointsIcon(newPointsIcon);
+    foreach (MilestoneRewardUI milestoneUI in this.GetComponentsInChildren<MilestoneRewardUI>())
+      milestoneUI.SetPointsIcon(newPointsIcon);
   }
 }
