@@ -68,11 +68,11 @@ public class ModifyPerkChance : CardEffectBase, ICardLevelUp
 		// int, e.g. 12.9 shows as 12.
 		if (InfoOverride != string.Empty)
 		{
-			Charge component = GetComponent<Charge>();
-			if (component != null)
+			Charge charge = GetComponent<Charge>();
+			if (charge != null)
 			{
-				int num = (int)component.EndValue;
-				return string.Format(InfoOverride.Localise(), num);
+				int chargeEndValue = (int)charge.EndValue;
+				return string.Format(InfoOverride.Localise(), chargeEndValue);
 			}
 		}
 		// With no override or no Charge component, the text comes from the base.
