@@ -116,8 +116,8 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 
 	protected bool IsDailyQuest()
 	{
-		global::Quest component = base.GetComponent<global::Quest>();
-		return component && component.IsDailyQuest();
+		global::Quest quest = base.GetComponent<global::Quest>();
+		return quest && quest.IsDailyQuest();
 	}
 
 	protected bool UsesBrag()
@@ -156,20 +156,20 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 	{
 		if (amount > 0)
 		{
-			int num = this.Progress;
+			int previousProgress = this.Progress;
 			this.Progress += amount;
 			if (this.Progress > this.quantity)
 			{
 				this.Progress = this.quantity;
 			}
-			int num2 = this.Progress - num;
-			if (this.Progress > num)
+			int gained = this.Progress - previousProgress;
+			if (this.Progress > previousProgress)
 			{
 				if (ToastNotifier.Instance)
 				{
-					ToastNotifier.Instance.AddToast(this, num, this.Progress);
+					ToastNotifier.Instance.AddToast(this, previousProgress, this.Progress);
 				}
-				return num2;
+				return gained;
 			}
 		}
 		return 0;
@@ -203,8 +203,8 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 		}
 		if (global::Singleton<DungeonCompletion>.Instance != null)
 		{
-			StateMachine component = global::Singleton<DungeonCompletion>.Instance.GetComponent<global::StateMachine>();
-			if (component != null && component.CurrentState == "DungeonCrawling")
+			StateMachine completionStateMachine = global::Singleton<DungeonCompletion>.Instance.GetComponent<global::StateMachine>();
+			if (completionStateMachine != null && completionStateMachine.CurrentState == "DungeonCrawling")
 			{
 				return false;
 			}
@@ -219,10 +219,10 @@ public abstract partial class ObjectiveBase : MonoBehaviour, IConfigResource
 	{
 		if (global::Singleton<FrontEnd>.Instance.teamOrderWindow.IsOpen())
 		{
-			global::Quest component = base.GetComponent<global::Quest>();
-			if (component)
+			global::Quest quest = base.GetComponent<global::Quest>();
+			if (quest)
 			{
-				global::Singleton<FrontEnd>.Instance.teamOrderWindow.Quest = component;
+				global::Singleton<FrontEnd>.Instance.teamOrderWindow.Quest = quest;
 			}
 		}
 	}
