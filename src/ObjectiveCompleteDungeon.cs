@@ -112,100 +112,100 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 	/// </summary>
 	private string GetRegularQuestDescription()
 	{
-		string text = string.Empty;
+		string description = string.Empty;
 		if (this.autoPlay)
 		{
 			if (this.specificDungeon == null)
 			{
-				string arg = string.Empty;
+				string difficultySuffix = string.Empty;
 				if (this.difficulty != global::DungeonBase.EDungeonDifficulty.NORMAL)
 				{
-					arg = "_" + this.difficulty.ToString();
+					difficultySuffix = "_" + this.difficulty.ToString();
 				}
 				if (this.quantity > 1)
 				{
-					string format = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS_AUTO_PLAY", arg);
-					text = string.Format(format.Localise(), this.quantity);
+					string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS_AUTO_PLAY", difficultySuffix);
+					description = string.Format(textKey.Localise(), this.quantity);
 				}
 				else
 				{
-					string format2 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON_AUTO_PLAY", arg);
-					text = string.Format(format2.Localise(), this.quantity);
+					string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON_AUTO_PLAY", difficultySuffix);
+					description = string.Format(textKey.Localise(), this.quantity);
 				}
 			}
 			else if (this.quantity > 1)
 			{
-				text = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES_AUTO_PLAY".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), this.quantity);
+				description = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES_AUTO_PLAY".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), this.quantity);
 			}
 			else
 			{
-				text = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_AUTO_PLAY".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
+				description = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_AUTO_PLAY".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
 			}
 		}
 		else if (this.raid)
 		{
 			if (this.specificDungeon == null)
 			{
-				string arg2 = string.Empty;
+				string difficultySuffix = string.Empty;
 				if (this.difficulty != global::DungeonBase.EDungeonDifficulty.NORMAL)
 				{
-					arg2 = "_" + this.difficulty.ToString();
+					difficultySuffix = "_" + this.difficulty.ToString();
 				}
 				if (this.quantity > 1)
 				{
-					string format3 = string.Format("OBJECTIVE_RAID{0}_DUNGEONS", arg2);
-					text = string.Format(format3.Localise(), this.quantity);
+					string textKey = string.Format("OBJECTIVE_RAID{0}_DUNGEONS", difficultySuffix);
+					description = string.Format(textKey.Localise(), this.quantity);
 				}
 				else
 				{
-					string format4 = string.Format("OBJECTIVE_RAID{0}_DUNGEON", arg2);
-					text = string.Format(format4.Localise(), this.quantity);
+					string textKey = string.Format("OBJECTIVE_RAID{0}_DUNGEON", difficultySuffix);
+					description = string.Format(textKey.Localise(), this.quantity);
 				}
 			}
 			else if (this.quantity > 1)
 			{
-				text = string.Format("OBJECTIVE_RAID_SPECIFIC_DUNGEON_TIMES".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), this.quantity);
+				description = string.Format("OBJECTIVE_RAID_SPECIFIC_DUNGEON_TIMES".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), this.quantity);
 			}
 			else
 			{
-				text = string.Format("OBJECTIVE_RAID_SPECIFIC_DUNGEON".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
+				description = string.Format("OBJECTIVE_RAID_SPECIFIC_DUNGEON".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
 			}
 		}
 		else if (this.specificDungeon == null)
 		{
-			string arg3 = string.Empty;
+			string difficultySuffix = string.Empty;
 			if (this.difficulty != global::DungeonBase.EDungeonDifficulty.NORMAL)
 			{
-				arg3 = "_" + this.difficulty.ToString();
+				difficultySuffix = "_" + this.difficulty.ToString();
 			}
 			if (this.quantity > 1)
 			{
-				string format5 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS", arg3);
-				text = string.Format(format5.Localise(), this.quantity);
+				string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS", difficultySuffix);
+				description = string.Format(textKey.Localise(), this.quantity);
 			}
 			else
 			{
-				string format6 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON", arg3);
-				text = string.Format(format6.Localise(), this.quantity);
+				string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON", difficultySuffix);
+				description = string.Format(textKey.Localise(), this.quantity);
 			}
 		}
 		else if (this.quantity > 1)
 		{
-			text = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), this.quantity);
+			description = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), this.quantity);
 		}
 		else
 		{
-			text = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
+			description = string.Format("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON".Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
 		}
 		if (this.wholePartyAlive)
 		{
-			text = text + global::ObjectiveBase.LINE_BREAK + "OBJECTIVE_COMPLETE_DUNGEON_SURVIVE".Localise();
+			description = description + global::ObjectiveBase.LINE_BREAK + "OBJECTIVE_COMPLETE_DUNGEON_SURVIVE".Localise();
 		}
 		if (this.minPartyHealth > 0)
 		{
-			text = text + global::ObjectiveBase.LINE_BREAK + string.Format("OBJECTIVE_COMPLETE_DUNGEON_HEALTH_LEFT".Localise(), this.minPartyHealth);
+			description = description + global::ObjectiveBase.LINE_BREAK + string.Format("OBJECTIVE_COMPLETE_DUNGEON_HEALTH_LEFT".Localise(), this.minPartyHealth);
 		}
-		return text;
+		return description;
 	}
 
 	/// <summary>
@@ -216,129 +216,129 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 	/// </summary>
 	private string GetDailyQuestDescription()
 	{
-		string str = string.Empty;
-		string arg = string.Empty;
-		Quest component = base.GetComponent<Quest>();
+		string description = string.Empty;
+		string textKey = string.Empty;
+		Quest quest = base.GetComponent<Quest>();
 		if (this.specificDungeon == null)
 		{
 			// This is an ordering test on the enum, unlike the != Normal test in the regular
 			// description.
 			if (this.difficulty > global::DungeonBase.EDungeonDifficulty.NORMAL)
 			{
-				arg = string.Format("DM_COMPLETE_{0}_DUNGEONS", this.difficulty.ToString());
+				textKey = string.Format("DM_COMPLETE_{0}_DUNGEONS", this.difficulty.ToString());
 			}
 			else
 			{
-				arg = "DM_COMPLETE_DUNGEONS";
+				textKey = "DM_COMPLETE_DUNGEONS";
 			}
 			if (this.withBrag && this.brag != null)
 			{
-				arg = arg + "_" + this.brag.TextTag;
-				if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+				textKey = textKey + "_" + this.brag.TextTag;
+				if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 				{
-					arg += "_HERO";
+					textKey += "_HERO";
 					if (this.autoPlay)
 					{
-						arg += "_AUTO";
+						textKey += "_AUTO";
 					}
-					str = string.Format(arg.Localise(), this.quantity, component.archetype.archetypeName.Localise());
+					description = string.Format(textKey.Localise(), this.quantity, quest.archetype.archetypeName.Localise());
 				}
 				else
 				{
 					if (this.autoPlay)
 					{
-						arg += "_AUTO";
+						textKey += "_AUTO";
 					}
 					// An elemental brag passes its element as the second format argument.
 					if (this.brag is SpecificElementalDamageBrag)
 					{
-						str = string.Format(arg.Localise(), this.quantity, (this.brag as SpecificElementalDamageBrag).GetLocalisedElement());
+						description = string.Format(textKey.Localise(), this.quantity, (this.brag as SpecificElementalDamageBrag).GetLocalisedElement());
 					}
 					else
 					{
-						str = string.Format(arg.Localise(), this.quantity);
+						description = string.Format(textKey.Localise(), this.quantity);
 					}
 				}
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 			{
-				arg += "_HERO";
+				textKey += "_HERO";
 				if (this.autoPlay)
 				{
-					arg += "_AUTO";
+					textKey += "_AUTO";
 				}
-				str = string.Format(arg.Localise(), this.quantity, component.archetype.archetypeName.Localise());
+				description = string.Format(textKey.Localise(), this.quantity, quest.archetype.archetypeName.Localise());
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
 			{
-				arg += "_HERO_CLASS";
+				textKey += "_HERO_CLASS";
 				if (this.autoPlay)
 				{
-					arg += "_AUTO";
+					textKey += "_AUTO";
 				}
-				str = string.Format(arg.Localise(), this.quantity, component.archetypeClass.ToString().Localise());
+				description = string.Format(textKey.Localise(), this.quantity, quest.archetypeClass.ToString().Localise());
 			}
 			else
 			{
-				str = this.GetRegularQuestDescription();
+				description = this.GetRegularQuestDescription();
 			}
 		}
 		else
 		{
-			arg = "DM_COMPLETE_SPECIFIC_DUNGEON";
+			textKey = "DM_COMPLETE_SPECIFIC_DUNGEON";
 			if (this.withBrag && this.brag != null)
 			{
-				arg = arg + "_" + this.brag.TextTag;
-				if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+				textKey = textKey + "_" + this.brag.TextTag;
+				if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 				{
-					arg += "_HERO";
+					textKey += "_HERO";
 					if (this.autoPlay)
 					{
-						arg += "_AUTO";
+						textKey += "_AUTO";
 					}
-					str = string.Format(arg.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), component.archetype.archetypeName.Localise());
+					description = string.Format(textKey.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), quest.archetype.archetypeName.Localise());
 				}
 				else
 				{
 					if (this.autoPlay)
 					{
-						arg += "_AUTO";
+						textKey += "_AUTO";
 					}
 					if (this.brag is SpecificElementalDamageBrag)
 					{
-						str = string.Format(arg.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), (this.brag as SpecificElementalDamageBrag).GetLocalisedElement());
+						description = string.Format(textKey.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), (this.brag as SpecificElementalDamageBrag).GetLocalisedElement());
 					}
 					else
 					{
-						str = string.Format(arg.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
+						description = string.Format(textKey.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty));
 					}
 				}
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 			{
-				arg += "_HERO";
+				textKey += "_HERO";
 				if (this.autoPlay)
 				{
-					arg += "_AUTO";
+					textKey += "_AUTO";
 				}
-				str = string.Format(arg.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), component.archetype.archetypeName.Localise());
+				description = string.Format(textKey.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), quest.archetype.archetypeName.Localise());
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
 			{
-				arg += "_HERO_CLASS";
+				textKey += "_HERO_CLASS";
 				if (this.autoPlay)
 				{
-					arg += "_AUTO";
+					textKey += "_AUTO";
 				}
-				str = string.Format(arg.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), component.archetypeClass.ToString().Localise());
+				description = string.Format(textKey.Localise(), this.specificDungeon.DungeonNameWithDifficulty(this.difficulty), quest.archetypeClass.ToString().Localise());
 			}
 			else
 			{
-				str = this.GetRegularQuestDescription();
+				description = this.GetRegularQuestDescription();
 			}
 		}
 		// An empty result falls back to the regular description.
-		return (!(str != string.Empty)) ? this.GetRegularQuestDescription() : str;
+		return (!(description != string.Empty)) ? this.GetRegularQuestDescription() : description;
 	}
 
 	public override string Description
@@ -384,17 +384,17 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 		}
 		if (this.specificDungeon == null || d.Id == this.specificDungeon.Id)
 		{
-			bool flag = false;
+			bool runCounts = false;
 			// With a brag set, the run counts only if the brag was completed.
 			if (this.withBrag && this.brag != null)
 			{
-				flag = this.brag.Completed;
+				runCounts = this.brag.Completed;
 			}
 			else
 			{
-				flag = true;
+				runCounts = true;
 			}
-			if (flag)
+			if (runCounts)
 			{
 				return this.AddProgress(1);
 			}
@@ -420,10 +420,10 @@ public partial class ObjectiveCompleteDungeon : ObjectiveBase
 		}
 		else
 		{
-			List<global::DungeonBase> list = global::Singleton<DungeonManager>.Instance.OpenDungeons(this.difficulty);
+			List<global::DungeonBase> openDungeons = global::Singleton<DungeonManager>.Instance.OpenDungeons(this.difficulty);
 			// A specific dungeon that is not open at this difficulty shows a locked message
 			// instead.
-			if (list.Contains(this.specificDungeon))
+			if (openDungeons.Contains(this.specificDungeon))
 			{
 				global::Singleton<DungeonFlow>.Instance.Difficulty = this.difficulty;
 				GoToRelevantDungeonUI.Open(delegate
