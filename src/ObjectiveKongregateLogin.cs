@@ -15,15 +15,15 @@ public class ObjectiveKongregateLogin : ObjectiveBase
 		// gain.
 		if (!Complete && Session.ShouldCompleteKongregateLoginObjective)
 		{
-			int num = AddProgress(1);
+			int progressGained = AddProgress(1);
 
-			if (num > 0)
+			if (progressGained > 0)
 			{
 				Quest q = GetComponent<Quest>();
 
 				if (q != null)
 				{
-					q.OnObjectiveProgress(this, num);
+					q.OnObjectiveProgress(this, progressGained);
 				}
 			}
 		}
