@@ -66,39 +66,39 @@ public class ObjectiveUpgradeAbility : ObjectiveBase
     {
         get
         {
-            string text = string.Empty;
+            string description = string.Empty;
             if (this.ability != null)
             {
-                text = string.Format("Upgrade {0}".Localise("QS_UPGRADE_SPECIFIC_ABILITY"), this.ability.abilityName.Localise());
+                description = string.Format("Upgrade {0}".Localise("QS_UPGRADE_SPECIFIC_ABILITY"), this.ability.abilityName.Localise());
             }
             else
             {
                 // Hero rules are shown only when no ability is named, unlike the unlock objective.
-                text = string.Format("Upgrade a Hero Ability".Localise("QS_UPGRADE_ANY_ABILITY"), this.quantity);
+                description = string.Format("Upgrade a Hero Ability".Localise("QS_UPGRADE_ANY_ABILITY"), this.quantity);
                 if (base.GetComponent<Quest>().partyRequirement == Quest.PartyRequirement.ArchetypeClass)
                 {
-                    text += ObjectiveBase.LINE_BREAK;
-                    text += string.Format("-{0}".Localise("QS_HERO_REQUIREMENT_CLASS"), Archetype.GetArchetypeClassString(base.GetComponent<Quest>().archetypeClass));
+                    description += ObjectiveBase.LINE_BREAK;
+                    description += string.Format("-{0}".Localise("QS_HERO_REQUIREMENT_CLASS"), Archetype.GetArchetypeClassString(base.GetComponent<Quest>().archetypeClass));
                 }
                 else if (base.GetComponent<Quest>().partyRequirement == Quest.PartyRequirement.ArchetypeElement)
                 {
-                    text += ObjectiveBase.LINE_BREAK;
-                    text += string.Format("-{0}".Localise("QS_HERO_REQUIREMENT_ELEMENT"), Card.GetElementString(base.GetComponent<Quest>().archetypeElement));
+                    description += ObjectiveBase.LINE_BREAK;
+                    description += string.Format("-{0}".Localise("QS_HERO_REQUIREMENT_ELEMENT"), Card.GetElementString(base.GetComponent<Quest>().archetypeElement));
                 }
                 else if (base.GetComponent<Quest>().partyRequirement == Quest.PartyRequirement.SpecificArchetype)
                 {
-                    text += ObjectiveBase.LINE_BREAK;
-                    text += string.Format("-{0}".Localise("QS_HERO_REQUIREMENT_SPECIFIC"), base.GetComponent<Quest>().archetype.archetypeName.Localise());
+                    description += ObjectiveBase.LINE_BREAK;
+                    description += string.Format("-{0}".Localise("QS_HERO_REQUIREMENT_SPECIFIC"), base.GetComponent<Quest>().archetype.archetypeName.Localise());
                 }
             }
             // The repeat line appears only for quantities above one, so a single upgrade shows no
             // count.
             if (this.quantity > 1)
             {
-                text += ObjectiveBase.LINE_BREAK;
-                text += string.Format("-{0} times".Localise("QS_N_TIMES"), this.quantity);
+                description += ObjectiveBase.LINE_BREAK;
+                description += string.Format("-{0} times".Localise("QS_N_TIMES"), this.quantity);
             }
-            return text;
+            return description;
         }
     }
 
@@ -108,14 +108,14 @@ public class ObjectiveUpgradeAbility : ObjectiveBase
     /// </summary>
     public int OnRefreshAbilities()
     {
-        Quest component = base.GetComponent<Quest>();
-        if (component)
+        Quest quest = base.GetComponent<Quest>();
+        if (quest)
         {
             if (this.ability)
             {
                 foreach (Archetype archetype in Singleton<Session>.Instance.Player.Archetypes)
                 {
-                    if (component.IsHeroCorrect(archetype) && archetype.Level == Singleton<Session>.Instance.Player.ArchetypeLevelCap)
+                    if (quest.IsHeroCorrect(archetype) && archetype.Level == Singleton<Session>.Instance.Player.ArchetypeLevelCap)
                     {
                         foreach (ArchetypeAbility archetypeAbility in archetype.Abilities)
                         {
@@ -132,23 +132,23 @@ public class ObjectiveUpgradeAbility : ObjectiveBase
             else
             {
                 // Set when any capped, qualifying hero still has an ability below its cap.
-                bool flag = false;
-                foreach (Archetype archetype2 in Singleton<Session>.Instance.Player.Archetypes)
+                bool hasUncappedAbility = false;
+                foreach (Archetype archetype in Singleton<Session>.Instance.Player.Archetypes)
                 {
-                    if (component.IsHeroCorrect(archetype2) && archetype2.Level == Singleton<Session>.Instance.Player.ArchetypeLevelCap)
+                    if (quest.IsHeroCorrect(archetype) && archetype.Level == Singleton<Session>.Instance.Player.ArchetypeLevelCap)
                     {
-                        foreach (ArchetypeAbility archetypeAbility2 in archetype2.Abilities)
+                        foreach (ArchetypeAbility archetypeAbility in archetype.Abilities)
                         {
-                            if (archetypeAbility2.Level < archetypeAbility2.LevelCap)
+                            if (archetypeAbility.Level < archetypeAbility.LevelCap)
                             {
-                                flag = true;
+                                hasUncappedAbility = true;
                             }
                         }
                     }
                 }
                 // Progress is given only when no such ability remains, including when no hero
                 // qualifies at all.
-                if (!flag)
+                if (!hasUncappedAbility)
                 {
                     return this.AddProgress(1);
                 }
