@@ -4,16 +4,16 @@ public class ObjectiveUpgradeCards : ObjectiveCards
 	{
 		get
 		{
-			string text = string.Empty;
+			string description = string.Empty;
 			if (this.quantity > 1)
 			{
-				text = string.Format("Level Up ACTION cards {0} times".Localise("QS_UPGRADE_CARDS_TIMES"), this.quantity);
+				description = string.Format("Level Up ACTION cards {0} times".Localise("QS_UPGRADE_CARDS_TIMES"), this.quantity);
 			}
 			else
 			{
-				text = "Level Up an ACTION card".Localise("QS_UPGRADE_CARD");
+				description = "Level Up an ACTION card".Localise("QS_UPGRADE_CARD");
 			}
-			return ((!(this.GetRequirementString() == string.Empty)) ? (text + this.GetRequirementString()) : text);
+			return ((!(this.GetRequirementString() == string.Empty)) ? (description + this.GetRequirementString()) : description);
 		}
 	}
 
@@ -23,12 +23,12 @@ public class ObjectiveUpgradeCards : ObjectiveCards
 	/// </summary>
 	public int OnUpgradeCard(Card card, int levels)
 	{
-		int num = base.Progress;
+		int newProgress = base.Progress;
 		if (base.Match(card))
 		{
-			num += levels;
+			newProgress += levels;
 		}
-		return base.AddProgress(num - base.Progress);
+		return base.AddProgress(newProgress - base.Progress);
 	}
 
 	public override void Go()
