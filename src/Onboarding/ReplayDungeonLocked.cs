@@ -41,12 +41,12 @@ namespace Onboarding
         }
 		protected override void Update()
 		{
-			bool flag = false;
+			bool dungeonCompleted = false;
 			if (Singleton<Session>.Instance.Player.HasCompletedDungeon(this.needToCompleteDungeon))
 			{
-				flag = true;
+				dungeonCompleted = true;
 			}
-			if (flag)
+			if (dungeonCompleted)
 			{
 				Singleton<OnboardingManager>.Instance.CompleteStep(this, null);
 				// Destroying the object ends further Update calls, so completion is reported once
