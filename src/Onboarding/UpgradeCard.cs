@@ -151,10 +151,10 @@ namespace Onboarding
 				{
 					return;
 				}
-				StateMachine component=((Component)CardManagement.Instance).GetComponent<StateMachine>();
+				StateMachine cardManagementStateMachine=((Component)CardManagement.Instance).GetComponent<StateMachine>();
 				// The conversation is only advanced while one is still left; the last one's
 				// callback sends "Finished", which ends and destroys the step.
-				if (component.CurrentState == "ChooseHero" && CurrentConversation < Converstations.Count)
+				if (cardManagementStateMachine.CurrentState == "ChooseHero" && CurrentConversation < Converstations.Count)
 				{
 					RemovePulse(((Component)CardManagement.Instance.backButton).gameObject);
 					CreateNextConversation(delegate
@@ -173,46 +173,46 @@ namespace Onboarding
 		{
 			if ((bool)CardManagement.Instance)
 			{
-				StateMachine component=((Component)CardManagement.Instance).GetComponent<StateMachine>();
-				if ((bool)component)
+				StateMachine cardManagementStateMachine=((Component)CardManagement.Instance).GetComponent<StateMachine>();
+				if ((bool)cardManagementStateMachine)
 				{
-					if (component.CurrentState == "ChooseHero")
+					if (cardManagementStateMachine.CurrentState == "ChooseHero")
 					{
-						CardButton[] componentsInChildren=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
-						CardButton[] array=componentsInChildren;
-						foreach (CardButton cardButton in array)
+						CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
+						CardButton[] cardButtons=deckCardButtons;
+						foreach (CardButton cardButton in cardButtons)
 						{
 							if ((bool)cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
 							{
 								// Removing drag-and-drop leaves tapping as the only way to use the
 								// target card; repeating this on later frames finds nothing to
 								// remove.
-								CardButtonDragAndDrop component2=((Component)cardButton).GetComponent<CardButtonDragAndDrop>();
-								if ((bool)component2)
+								CardButtonDragAndDrop dragAndDrop=((Component)cardButton).GetComponent<CardButtonDragAndDrop>();
+								if ((bool)dragAndDrop)
 								{
-									UnityEngine.Object.Destroy(component2);
+									UnityEngine.Object.Destroy(dragAndDrop);
 								}
 								AddPulse(((Component)cardButton).gameObject);
 							}
 						}
 						return EMessageState.TapCard;
 					}
-					if (component.CurrentState == "CardDetails")
+					if (cardManagementStateMachine.CurrentState == "CardDetails")
 					{
-						CardButton[] componentsInChildren2=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
-						CardButton[] array2=componentsInChildren2;
-						foreach (CardButton cardButton2 in array2)
+						CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
+						CardButton[] cardButtons=deckCardButtons;
+						foreach (CardButton cardButton in cardButtons)
 						{
-							if ((bool)cardButton2.Card && cardButton2.Card.Id == forceUpgradeCard.Id)
+							if ((bool)cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
 							{
-								RemovePulse(((Component)cardButton2).gameObject);
+								RemovePulse(((Component)cardButton).gameObject);
 							}
 						}
 						// Card details show no message, but the target card's pulse is cleared so
 						// it does not keep pulsing behind the details view.
 						return EMessageState.Invalid;
 					}
-					if (component.CurrentState == "Upgrade")
+					if (cardManagementStateMachine.CurrentState == "Upgrade")
 					{
 						if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.upgradeUI && (bool)CardManagement.Instance.upgradeUI.collection)
 						{
@@ -226,17 +226,17 @@ namespace Onboarding
 								// The feeder pulse is added only before any feeder is used and
 								// removed once one is, so running this every frame leaves at most
 								// one pulse.
-								UIPulse uIPulse=((Component)feederCardButton).GetComponent<UIPulse>();
-								if (uIPulse == null)
+								UIPulse feederPulse=((Component)feederCardButton).GetComponent<UIPulse>();
+								if (feederPulse == null)
 								{
 									if (!CardManagement.Instance.upgradeUI.HasUsedAnyCards())
 									{
-										uIPulse = ((Component)feederCardButton).gameObject.AddComponent<UIPulse>();
+										feederPulse = ((Component)feederCardButton).gameObject.AddComponent<UIPulse>();
 									}
 								}
 								else if (CardManagement.Instance.upgradeUI.HasUsedAnyCards())
 								{
-									uIPulse.Remove();
+									feederPulse.Remove();
 								}
 							}
 							// The confirm button pulses only once at least one feeder card is in
@@ -324,9 +324,9 @@ namespace Onboarding
 				((Selectable)((Component)CardManagement.Instance.upgradeUI).GetComponent<Button>()).interactable = false;
 				CardManagement.Instance.DisableChangingArchetype();
 				AddPulse(((Component)CardManagement.Instance.cardDetails.GetComponent<CardDetails>().upgradeButton).gameObject);
-				CardButton[] componentsInChildren=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
-				CardButton[] array=componentsInChildren;
-				foreach (CardButton cardButton in array)
+				CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
+				CardButton[] cardButtons=deckCardButtons;
+				foreach (CardButton cardButton in cardButtons)
 				{
 					if ((bool)cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
 					{
@@ -339,18 +339,18 @@ namespace Onboarding
 			{
 				if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.deckList)
 				{
-					CardButton[] componentsInChildren2=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
-					CardButton[] array2=componentsInChildren2;
-					foreach (CardButton cardButton2 in array2)
+					CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
+					CardButton[] cardButtons=deckCardButtons;
+					foreach (CardButton cardButton in cardButtons)
 					{
 						// Every other card is made non-interactable, leaving the target card as
 						// the only choice; "Outro" turns them back on.
-						if ((bool)cardButton2.Card && cardButton2.Card.Id != forceUpgradeCard.Id)
+						if ((bool)cardButton.Card && cardButton.Card.Id != forceUpgradeCard.Id)
 						{
-							Button component=((Component)cardButton2).GetComponent<Button>();
-							if ((bool)component)
+							Button button=((Component)cardButton).GetComponent<Button>();
+							if ((bool)button)
 							{
-								((Selectable)component).interactable = false;
+								((Selectable)button).interactable = false;
 							}
 						}
 					}
@@ -382,9 +382,9 @@ namespace Onboarding
 				}
 				if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.deckList)
 				{
-					CardButton[] componentsInChildren=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
-					CardButton[] array=componentsInChildren;
-					foreach (CardButton cardButton in array)
+					CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
+					CardButton[] cardButtons=deckCardButtons;
+					foreach (CardButton cardButton in cardButtons)
 					{
 						// Buttons with no card are skipped, neither unlocked nor unpulsed.
 						if (!cardButton.Card)
@@ -393,30 +393,30 @@ namespace Onboarding
 						}
 						if (cardButton.Card.Id == forceUpgradeCard.Id)
 						{
-							UIPulse component2=((Component)cardButton).gameObject.GetComponent<UIPulse>();
-							if ((bool)component2)
+							UIPulse targetPulse=((Component)cardButton).gameObject.GetComponent<UIPulse>();
+							if ((bool)targetPulse)
 							{
-								component2.Remove();
+								targetPulse.Remove();
 							}
 							continue;
 						}
-						Button component3=((Component)cardButton).GetComponent<Button>();
-						if ((bool)component3)
+						Button button=((Component)cardButton).GetComponent<Button>();
+						if ((bool)button)
 						{
-							((Selectable)component3).interactable = true;
+							((Selectable)button).interactable = true;
 						}
 					}
 				}
 				// Pulses are cleared from every feeder button, including inactive ones, since each
 				// may have received one during the upgrade.
-				FeederCardButton[] componentsInChildren2=((Component)CardManagement.Instance.upgradeUI.collection).GetComponentsInChildren<FeederCardButton>(true);
-				FeederCardButton[] array2=componentsInChildren2;
-				foreach (FeederCardButton feederCardButton in array2)
+				FeederCardButton[] collectionFeederButtons=((Component)CardManagement.Instance.upgradeUI.collection).GetComponentsInChildren<FeederCardButton>(true);
+				FeederCardButton[] feederButtons=collectionFeederButtons;
+				foreach (FeederCardButton feederCardButton in feederButtons)
 				{
-					UIPulse component4=((Component)feederCardButton).GetComponent<UIPulse>();
-					if ((bool)component4)
+					UIPulse feederPulse=((Component)feederCardButton).GetComponent<UIPulse>();
+					if ((bool)feederPulse)
 					{
-						component4.Remove();
+						feederPulse.Remove();
 					}
 				}
 			}
