@@ -155,10 +155,10 @@ public partial class ParticleProjectile : MonoBehaviour
     {
         if (this.AutoCharge)
         {
-            WeaponAttacher component = base.GetComponent<WeaponAttacher>();
+            WeaponAttacher weaponAttacher = base.GetComponent<WeaponAttacher>();
             // Objects carrying a WeaponAttacher are not auto-equipped here and need an explicit
             // Equip call.
-            if (component == null)
+            if (weaponAttacher == null)
             {
                 this.Equip();
             }
@@ -175,20 +175,20 @@ public partial class ParticleProjectile : MonoBehaviour
         }
         if (prefab)
         {
-            GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(prefab);
+            GameObject particleEffect = UnityEngine.Object.Instantiate<GameObject>(prefab);
             if (Game.Instance)
             {
-                Game.Instance.RegisterLights(gameObject);
+                Game.Instance.RegisterLights(particleEffect);
             }
-            gameObject.transform.parent = base.transform;
-            gameObject.transform.localPosition = Vector3.zero;
-            gameObject.transform.localRotation = Quaternion.identity;
-            gameObject.transform.localScale = Vector3.one;
+            particleEffect.transform.parent = base.transform;
+            particleEffect.transform.localPosition = Vector3.zero;
+            particleEffect.transform.localRotation = Quaternion.identity;
+            particleEffect.transform.localScale = Vector3.one;
             if (this.Animator)
             {
                 this.Animator.speed = this.VariedSpeed;
             }
-            this.AttachedParticleEffect = gameObject;
+            this.AttachedParticleEffect = particleEffect;
         }
     }
 
@@ -202,22 +202,22 @@ public partial class ParticleProjectile : MonoBehaviour
 
     private void ShutdownParticles(GameObject root, GameObject replacement_prefab)
     {
-        ParticleSystem[] componentsInChildren = root.GetComponentsInChildren<ParticleSystem>();
-        for (int i = 0; i < componentsInChildren.Length; i++)
+        ParticleSystem[] particleSystems = root.GetComponentsInChildren<ParticleSystem>();
+        for (int i = 0; i < particleSystems.Length; i++)
         {
-            componentsInChildren[i].Stop();
+            particleSystems[i].Stop();
         }
-        SkinnedMeshRenderer[] componentsInChildren2 = root.GetComponentsInChildren<SkinnedMeshRenderer>();
-        if (componentsInChildren2 != null)
+        SkinnedMeshRenderer[] skinnedRenderers = root.GetComponentsInChildren<SkinnedMeshRenderer>();
+        if (skinnedRenderers != null)
         {
-            foreach (SkinnedMeshRenderer skinnedRenderer in componentsInChildren2)
+            foreach (SkinnedMeshRenderer skinnedRenderer in skinnedRenderers)
             {
                 UnityEngine.Object.Destroy(skinnedRenderer);
             }
         }
         // Roots that carry particle systems are only stopped, so particles already emitted can
         // finish. A root without any is destroyed at once.
-        if (componentsInChildren.Length == 0)
+        if (particleSystems.Length == 0)
         {
             UnityEngine.Object.Destroy(root);
         }
@@ -226,11 +226,11 @@ public partial class ParticleProjectile : MonoBehaviour
         // frame, so the root can still be searched here.
         if (replacement_prefab)
         {
-            Light[] componentsInChildren3 = root.GetComponentsInChildren<Light>();
-            Light[] componentsInChildren4 = replacement_prefab.GetComponentsInChildren<Light>(true);
-            if (componentsInChildren3.Length > 0 && componentsInChildren4.Length > 0)
+            Light[] oldLights = root.GetComponentsInChildren<Light>();
+            Light[] replacementLights = replacement_prefab.GetComponentsInChildren<Light>(true);
+            if (oldLights.Length > 0 && replacementLights.Length > 0)
             {
-                foreach (Light light in componentsInChildren3)
+                foreach (Light light in oldLights)
                 {
                     UnityEngine.Object.Destroy(light);
                 }
@@ -250,16 +250,16 @@ public partial class ParticleProjectile : MonoBehaviour
         {
             // These read Effects directly, so the miss variant never affects charge sounds. The
             // base sounds play for perked projectiles only with PlayBothChargeSounds.
-            foreach (AudioClip sound in Effects[1].ChargingSoundEffects)
+            foreach (AudioClip perkedSound in Effects[1].ChargingSoundEffects)
             {
-                Performer.PlaySound(sound, base.transform.position, 0f);
+                Performer.PlaySound(perkedSound, base.transform.position, 0f);
             }
         }
         if (!this.Perked || this.PlayBothChargeSounds)
         {
-            foreach (AudioClip sound2 in Effects[0].ChargingSoundEffects)
+            foreach (AudioClip baseSound in Effects[0].ChargingSoundEffects)
             {
-                Performer.PlaySound(sound2, base.transform.position, 0f);
+                Performer.PlaySound(baseSound, base.transform.position, 0f);
             }
         }
     }
@@ -274,9 +274,9 @@ public partial class ParticleProjectile : MonoBehaviour
         // Without a Game instance, the Performer on Target becomes the only target.
         if (!Game.Instance)
         {
-            Performer component = this.Target.GetComponent<Performer>();
+            Performer targetPerformer = this.Target.GetComponent<Performer>();
             this.TargetPerformers = new List<Performer>();
-            this.TargetPerformers.Add(component);
+            this.TargetPerformers.Add(targetPerformer);
         }
         // Unparented so the flight runs in world space, independent of the thrower's movement.
         base.transform.parent = null;
@@ -303,23 +303,23 @@ public partial class ParticleProjectile : MonoBehaviour
         this.PlantedAngle = Mathf.Lerp(0.1745329f, 0.6981317f, UnityEngine.Random.value);
         if (this.Miss)
         {
-            float num = 2.5f;
-            float d = 1f;
+            float missDistance = 2.5f;
+            float missSpread = 1f;
             // A miss lands 2.5 ± 0.5 units in front of the first target and up to 1 unit to the
             // side. It sinks PlantDepth below ground, which overrides LockToGround. This needs at
             // least one entry in TargetPerformers.
-            this.EndPos += this.TargetPerformers[0].transform.forward * (num + Mathf.Lerp(-d, d, UnityEngine.Random.value) * 0.5f);
-            this.EndPos += this.TargetPerformers[0].transform.right * Mathf.Lerp(-d, d, UnityEngine.Random.value);
+            this.EndPos += this.TargetPerformers[0].transform.forward * (missDistance + Mathf.Lerp(-missSpread, missSpread, UnityEngine.Random.value) * 0.5f);
+            this.EndPos += this.TargetPerformers[0].transform.right * Mathf.Lerp(-missSpread, missSpread, UnityEngine.Random.value);
             this.EndPos.y = -this.PlantDepth;
         }
         if (this.CanBeBlocked && this.TargetPerformers.Count > 0)
         {
-            float d2 = 1.5f;
+            float blockDistance = 1.5f;
             if (this.TargetPerformers[0].HasShieldEffect)
             {
                 // A shielded first target stops the projectile 1.5 units in front of it, scaled by
                 // the target's z scale.
-                this.EndPos += this.TargetPerformers[0].transform.forward * d2 * (this.TargetPerformers[0].transform.localScale.z);
+                this.EndPos += this.TargetPerformers[0].transform.forward * blockDistance * (this.TargetPerformers[0].transform.localScale.z);
                 this.Blocked = true;
             }
         }
@@ -342,17 +342,17 @@ public partial class ParticleProjectile : MonoBehaviour
             base.transform.rotation *= this.RotationOffset;
             this.BaseRotation = base.transform.rotation;
         }
-        WeaponAttacher component2 = base.GetComponent<WeaponAttacher>();
-        if (component2)
+        WeaponAttacher weaponAttacher = base.GetComponent<WeaponAttacher>();
+        if (weaponAttacher)
         {
-            component2.CreateWeaponTrail();
+            weaponAttacher.CreateWeaponTrail();
         }
         // The projectile is placed on its path before the trail is updated, so the trail starts
         // from the right point.
         this.UpdatePos();
-        if (component2)
+        if (weaponAttacher)
         {
-            component2.UpdateWeaponProjectileTrail();
+            weaponAttacher.UpdateWeaponProjectileTrail();
         }
     }
 
@@ -382,20 +382,20 @@ public partial class ParticleProjectile : MonoBehaviour
                         this.CreateAndAttachParticles(this.TravelEffectPrefab);
                         if (this.AttachedParticleEffect)
                         {
-                            LineDrawerBase componentInChildren = this.AttachedParticleEffect.GetComponentInChildren<LineDrawerBase>();
-                            if (componentInChildren)
+                            LineDrawerBase lineDrawer = this.AttachedParticleEffect.GetComponentInChildren<LineDrawerBase>();
+                            if (lineDrawer)
                             {
-                                componentInChildren.startPos = this.StartPos;
-                                bool flag = false;
+                                lineDrawer.startPos = this.StartPos;
+                                bool targetShielded = false;
                                 if (this.CanBeBlocked && this.TargetPerformers.Count > 0 && this.TargetPerformers[0].HasShieldEffect)
                                 {
-                                    flag = true;
+                                    targetShielded = true;
                                 }
-                                if (!this.Miss && !flag)
+                                if (!this.Miss && !targetShielded)
                                 {
-                                    componentInChildren.destination = this.Target.transform;
+                                    lineDrawer.destination = this.Target.transform;
                                 }
-                                componentInChildren.targetPos = this.EndPos;
+                                lineDrawer.targetPos = this.EndPos;
                                 this.LightningHack = true;
                             }
                         }
@@ -412,31 +412,31 @@ public partial class ParticleProjectile : MonoBehaviour
     private void UpdatePos()
     {
         this.CurrentTime += Time.deltaTime;
-        float num = this.CurrentTime / this.TotalTime;
+        float progress = this.CurrentTime / this.TotalTime;
         // With ArcRepeat above 1 the arc phase wraps while the straight-line progress does not.
         // Example: ArcRepeat 3 at half time gives 1.5, wrapped to 0.5, so the path makes three
         // hops.
-        float num2 = num;
+        float arcPhase = progress;
         if (this.ArcRepeat > 1f)
         {
-            num2 *= this.ArcRepeat;
-            num2 -= (int)Mathf.Floor(num2);
+            arcPhase *= this.ArcRepeat;
+            arcPhase -= (int)Mathf.Floor(arcPhase);
         }
         // The height offset is zero at both ends of each hop and peaks at RiseAmount in the
         // middle.
-        float num3 = this.RiseAmount * Mathf.Sin(num2 * 3.14159274f);
+        float arcHeight = this.RiseAmount * Mathf.Sin(arcPhase * 3.14159274f);
         if (this.Animator == null || this.Animator.transform != base.transform)
         {
             // The cosine pitches the projectile nose-up at the start of a hop and nose-down at the
             // end. Quaternion.EulerAngles takes radians.
-            float num4 = Mathf.Cos(num2 * 3.14159274f) * this.RiseAmount * this.RotateAmount;
-            base.transform.rotation = this.BaseRotation * Quaternion.EulerAngles(-num4, 0f, 0f);
+            float pitch = Mathf.Cos(arcPhase * 3.14159274f) * this.RiseAmount * this.RotateAmount;
+            base.transform.rotation = this.BaseRotation * Quaternion.EulerAngles(-pitch, 0f, 0f);
         }
         // A line drawer renders the bolt, so the transform stays put. The timer still runs and
         // triggers the hit.
         if (!this.LightningHack)
         {
-            base.transform.position = Vector3.Lerp(this.StartPos, this.EndPos, num) + Vector3.up * num3;
+            base.transform.position = Vector3.Lerp(this.StartPos, this.EndPos, progress) + Vector3.up * arcHeight;
         }
         if (this.CurrentTime >= this.TotalTime)
         {
@@ -453,14 +453,14 @@ public partial class ParticleProjectile : MonoBehaviour
                 Game.Instance.GameManager.LookAtTarget = null;
             }
             this.HasHit = true;
-            WeaponAttacher component = base.GetComponent<WeaponAttacher>();
+            WeaponAttacher weaponAttacher = base.GetComponent<WeaponAttacher>();
             if (this.AttachedParticleEffect)
             {
                 // A weapon keeps its object and loses only the effect. Otherwise the whole
                 // projectile is removed.
                 if (this.LightningHack)
                 {
-                    if (component)
+                    if (weaponAttacher)
                     {
                         UnityEngine.Object.Destroy(this.AttachedParticleEffect.gameObject);
                     }
@@ -471,10 +471,10 @@ public partial class ParticleProjectile : MonoBehaviour
                 }
                 else
                 {
-                    ParticleSystemAutoDestroy component2 = this.AttachedParticleEffect.GetComponent<ParticleSystemAutoDestroy>();
-                    if (component2)
+                    ParticleSystemAutoDestroy autoDestroy = this.AttachedParticleEffect.GetComponent<ParticleSystemAutoDestroy>();
+                    if (autoDestroy)
                     {
-                        component2.FadeOutLights(15f);
+                        autoDestroy.FadeOutLights(15f);
                     }
                     // The effect is detached so it outlives the projectile and its lights can fade
                     // after this object is destroyed.
@@ -492,43 +492,43 @@ public partial class ParticleProjectile : MonoBehaviour
                 {
                     if (this.Miss)
                     {
-                        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.ImpactEffectPrefab);
-                        gameObject.transform.position = this.EndPos;
-                        gameObject.transform.rotation = Quaternion.identity;
+                        GameObject impactEffect = UnityEngine.Object.Instantiate<GameObject>(this.ImpactEffectPrefab);
+                        impactEffect.transform.position = this.EndPos;
+                        impactEffect.transform.rotation = Quaternion.identity;
                     }
                     else
                     {
                         GameObject effectPrefab = this.ImpactEffectPrefab;
-                        bool flag = performer.HasShieldEffect && this.CanBeBlocked;
-                        float d = 1.5f;
-                        if (flag && Globals.Instance.genericBlockedEffectPrefab)
+                        bool isBlocked = performer.HasShieldEffect && this.CanBeBlocked;
+                        float blockDistance = 1.5f;
+                        if (isBlocked && Globals.Instance.genericBlockedEffectPrefab)
                         {
                             effectPrefab = Globals.Instance.genericBlockedEffectPrefab;
                         }
-                        Transform transform = performer.GetAttachment(this.AttachImpactEffectTo);
-                        if (flag)
+                        Transform attachPoint = performer.GetAttachment(this.AttachImpactEffectTo);
+                        if (isBlocked)
                         {
-                            transform = performer.GetAttachment(AttachmentPoint.ProjectileTarget);
+                            attachPoint = performer.GetAttachment(AttachmentPoint.ProjectileTarget);
                         }
                         // With AttachmentPoint.Invalid or no attachment found, the effect spawns
                         // at the projectile's position instead. A blocked hit uses EndPos.
-                        if (transform && this.AttachImpactEffectTo != AttachmentPoint.Invalid)
+                        if (attachPoint && this.AttachImpactEffectTo != AttachmentPoint.Invalid)
                         {
-                            GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(effectPrefab);
-                            gameObject2.transform.position = transform.position;
-                            if (flag)
+                            GameObject impactEffect = UnityEngine.Object.Instantiate<GameObject>(effectPrefab);
+                            impactEffect.transform.position = attachPoint.position;
+                            if (isBlocked)
                             {
-                                gameObject2.transform.position += performer.transform.forward * d * performer.transform.localScale.z;
+                                impactEffect.transform.position += performer.transform.forward * blockDistance * performer.transform.localScale.z;
                             }
                         }
                         else
                         {
-                            GameObject gameObject3 = UnityEngine.Object.Instantiate<GameObject>(effectPrefab);
-                            gameObject3.transform.position = base.transform.position;
-                            gameObject3.transform.rotation = Quaternion.identity;
-                            if (flag)
+                            GameObject impactEffect = UnityEngine.Object.Instantiate<GameObject>(effectPrefab);
+                            impactEffect.transform.position = base.transform.position;
+                            impactEffect.transform.rotation = Quaternion.identity;
+                            if (isBlocked)
                             {
-                                gameObject3.transform.position = this.EndPos;
+                                impactEffect.transform.position = this.EndPos;
                             }
                         }
                     }
@@ -548,33 +548,33 @@ public partial class ParticleProjectile : MonoBehaviour
                 }
                 this.Owner.DoShutdownParticles("WeaponParticles");
             }
-            if (component)
+            if (weaponAttacher)
             {
-                if (component.MeleeWeaponTrail && !this.Miss)
+                if (weaponAttacher.MeleeWeaponTrail && !this.Miss)
                 {
-                    component.MeleeWeaponTrail.HackAddPoint(base.transform.position);
+                    weaponAttacher.MeleeWeaponTrail.HackAddPoint(base.transform.position);
                 }
                 // Yaw jitter for a planted weapon is ±30 degrees, converted to radians below.
-                float num = 30f;
-                if (component.Owner)
+                float yawJitter = 30f;
+                if (weaponAttacher.Owner)
                 {
                     // A planted miss stays stuck for one second before being sheathed.
                     if (this.Miss && this.PlantDepth > 0f)
                     {
-                        component.DetatchWeaponTrail();
+                        weaponAttacher.DetatchWeaponTrail();
                         if (this.Animator)
                         {
                             this.Animator.Play("Idle");
                         }
-                        base.transform.rotation = this.BaseRotation * Quaternion.EulerAngles(this.PlantedAngle, Mathf.Lerp(-num * 0.0174532924f, num * 0.0174532924f, UnityEngine.Random.value), 0f);
+                        base.transform.rotation = this.BaseRotation * Quaternion.EulerAngles(this.PlantedAngle, Mathf.Lerp(-yawJitter * 0.0174532924f, yawJitter * 0.0174532924f, UnityEngine.Random.value), 0f);
                         base.Invoke("DelayedSheathe", 1f);
                     }
                     else
                     {
-                        component.Sheathe();
-                        if (component.WeaponType == WeaponClass.ThrowLight)
+                        weaponAttacher.Sheathe();
+                        if (weaponAttacher.WeaponType == WeaponClass.ThrowLight)
                         {
-                            component.HideWeapon(true);
+                            weaponAttacher.HideWeapon(true);
                             if (this.Animator)
                             {
                                 this.Animator.Play("Idle");
@@ -584,14 +584,14 @@ public partial class ParticleProjectile : MonoBehaviour
                 }
                 else
                 {
-                    component.DetatchWeaponTrail();
+                    weaponAttacher.DetatchWeaponTrail();
                     if (this.Animator)
                     {
                         this.Animator.Play("Idle");
                     }
                     if (this.Miss && this.PlantDepth > 0f)
                     {
-                        base.transform.rotation = this.BaseRotation * Quaternion.EulerAngles(this.PlantedAngle, Mathf.Lerp(-num * 0.0174532924f, num * 0.0174532924f, UnityEngine.Random.value), 0f);
+                        base.transform.rotation = this.BaseRotation * Quaternion.EulerAngles(this.PlantedAngle, Mathf.Lerp(-yawJitter * 0.0174532924f, yawJitter * 0.0174532924f, UnityEngine.Random.value), 0f);
                         UnityEngine.Object.Destroy(base.gameObject, 1f);
                     }
                     else
@@ -625,37 +625,37 @@ public partial class ParticleProjectile : MonoBehaviour
         }
         // The generic block sound plays only when every target is shielded. With no targets it
         // follows CanBeBlocked alone.
-        bool flag = this.CanBeBlocked;
+        bool allShielded = this.CanBeBlocked;
         foreach (Performer performer in this.TargetPerformers)
         {
             if (!performer.HasShieldEffect)
             {
-                flag = false;
+                allShielded = false;
             }
         }
-        if (!flag || !Globals.Instance.genericBlockedSound)
+        if (!allShielded || !Globals.Instance.genericBlockedSound)
         {
             // The base impact sounds always play here, and the perked ones only on a hit.
             if (this.PlayBothImpactSounds && this.Perked)
             {
-                foreach (AudioClip sound in this.Effects[0].ImpactSoundEffects)
+                foreach (AudioClip baseSound in this.Effects[0].ImpactSoundEffects)
                 {
-                    Performer.PlaySound(sound, base.transform.position, pitchOffset);
+                    Performer.PlaySound(baseSound, base.transform.position, pitchOffset);
                 }
                 if (!this.Miss)
                 {
-                    foreach (AudioClip sound2 in this.Effects[1].ImpactSoundEffects)
+                    foreach (AudioClip perkedSound in this.Effects[1].ImpactSoundEffects)
                     {
-                        Performer.PlaySound(sound2, base.transform.position, pitchOffset);
+                        Performer.PlaySound(perkedSound, base.transform.position, pitchOffset);
                     }
                 }
             }
             else
             {
                 List<AudioClip> impactSoundEffects = this.ImpactSoundEffects;
-                foreach (AudioClip sound3 in impactSoundEffects)
+                foreach (AudioClip impactSound in impactSoundEffects)
                 {
-                    Performer.PlaySound(sound3, base.transform.position, pitchOffset);
+                    Performer.PlaySound(impactSound, base.transform.position, pitchOffset);
                 }
             }
         }
@@ -669,11 +669,11 @@ public partial class ParticleProjectile : MonoBehaviour
     {
         // Assumes a WeaponAttacher, which holds when this is invoked from HitTarget's owner
         // branch.
-        WeaponAttacher component = base.GetComponent<WeaponAttacher>();
-        component.Sheathe();
-        if (component.WeaponType == WeaponClass.ThrowLight)
+        WeaponAttacher weaponAttacher = base.GetComponent<WeaponAttacher>();
+        weaponAttacher.Sheathe();
+        if (weaponAttacher.WeaponType == WeaponClass.ThrowLight)
         {
-            component.HideWeapon(true);
+            weaponAttacher.HideWeapon(true);
         }
     }
 
