@@ -29,10 +29,10 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 	{
 		// Always builds a fresh config, ignoring any object passed in.
 		o = new PerkActivatorConfig();
-		PerkActivatorConfig obj = o as PerkActivatorConfig;
-		obj.probability = Probability;
-		obj.levelUpData = levelUpData;
-		obj.perkType = perkType;
+		PerkActivatorConfig config = o as PerkActivatorConfig;
+		config.probability = Probability;
+		config.levelUpData = levelUpData;
+		config.perkType = perkType;
 	}
 
 	public void LoadConfig(object o)
@@ -89,32 +89,32 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 		{
 			// The roll is 0 to 100; a perk happens when it is below the chance, so 100 or more
 			// always perks.
-			float num = Random.value * 100f;
-			float num2 = GetProbability(GetComponent<Card>().Level);
-			Card component = GetComponent<Card>();
-			if (global::ActionDebugger.IsActive() && (bool)component)
+			float roll = Random.value * 100f;
+			float perkChance = GetProbability(GetComponent<Card>().Level);
+			Card card = GetComponent<Card>();
+			if (global::ActionDebugger.IsActive() && (bool)card)
 			{
 				// With the debugger active the chance is forced to 0 or 100, though perk-chance
 				// effects are still added after.
-				num2 = ((!global::ActionDebugger.Instance.ShouldAlwaysPerk(component.Owner)) ? 0f : 100f);
+				perkChance = ((!global::ActionDebugger.Instance.ShouldAlwaysPerk(card.Owner)) ? 0f : 100f);
 			}
-			if ((bool)component)
+			if ((bool)card)
 			{
-				float num3 = 0f;
-				global::System.Collections.Generic.List<ModifyPerkChance> activeEffectsOfType = component.GetActiveEffectsOfType<ModifyPerkChance>();
-				for (int i = 0; i < activeEffectsOfType.Count; i++)
+				float chanceBonus = 0f;
+				global::System.Collections.Generic.List<ModifyPerkChance> perkChanceEffects = card.GetActiveEffectsOfType<ModifyPerkChance>();
+				for (int i = 0; i < perkChanceEffects.Count; i++)
 				{
-					num3 += activeEffectsOfType[i].GetDirectedAmount();
+					chanceBonus += perkChanceEffects[i].GetDirectedAmount();
 				}
-				num2 += num3;
+				perkChance += chanceBonus;
 			}
-			_PerkedUp = num < num2;
+			_PerkedUp = roll < perkChance;
 			if (_PerkedUp)
 			{
 				NeedsToInformOfPerk = true;
-				if ((bool)component && (bool)component.CardButton)
+				if ((bool)card && (bool)card.CardButton)
 				{
-					component.CardButton.UpdateAppearance();
+					card.CardButton.UpdateAppearance();
 				}
 			}
 		}
@@ -124,10 +124,10 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 	{
 		_PerkedUp = true;
 		NeedsToInformOfPerk = true;
-		Card component = GetComponent<Card>();
-		if ((bool)component && (bool)component.CardButton)
+		Card card = GetComponent<Card>();
+		if ((bool)card && (bool)card.CardButton)
 		{
-			component.CardButton.UpdateAppearance();
+			card.CardButton.UpdateAppearance();
 		}
 	}
 
@@ -135,20 +135,20 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 	{
 		get
 		{
-			float num = BaseProbability;
-			Card componentInParent = GetComponentInParent<Card>();
-			if (componentInParent != null)
+			float evolvedProbability = BaseProbability;
+			Card card = GetComponentInParent<Card>();
+			if (card != null)
 			{
-				for (int i = 0; i < componentInParent.EvolutionLevel; i++)
+				for (int i = 0; i < card.EvolutionLevel; i++)
 				{
-					if (componentInParent.GetEvolutionResult(Id, i, out var result))
+					if (card.GetEvolutionResult(Id, i, out var result))
 					{
-						componentInParent.GetEvolutionMinMax(i, Id, out var min, out var max);
-						num += (float)min + (float)(max - min) * result;
+						card.GetEvolutionMinMax(i, Id, out var min, out var max);
+						evolvedProbability += (float)min + (float)(max - min) * result;
 					}
 				}
 			}
-			return (int)num;
+			return (int)evolvedProbability;
 		}
 	}
 
