@@ -818,12 +818,12 @@ public partial class PitUI : Singleton<PitUI>
                 leaderboard_entry.transform.SetParent(leaderboardEntries.transform, false);
 
                 
-                var obj = leaderboard_entry.GetComponent<ArenaLeaderboardEntryUI>();
+                var entry_ui = leaderboard_entry.GetComponent<ArenaLeaderboardEntryUI>();
                 // Ranks are zero-based, so rank 0 is shown as "#1".
-                obj.playerRank.text = string.Format("#{0} :", entry.rank + 1);
-                obj.playerName.text = entry.name;
-                obj.score.text = entry.score.ToString();
-                obj.SetCurrentPlayer(Session.Instance.PlayerId == entry.id, entry.premiumTime);
+                entry_ui.playerRank.text = string.Format("#{0} :", entry.rank + 1);
+                entry_ui.playerName.text = entry.name;
+                entry_ui.score.text = entry.score.ToString();
+                entry_ui.SetCurrentPlayer(Session.Instance.PlayerId == entry.id, entry.premiumTime);
             }
 
             // Show a place to scroll down 
