@@ -43,12 +43,12 @@ public partial class TargetingLine : MonoBehaviour
                 // At least 4 sections are made, which keeps the divisor in UpdateParts above zero.
                 // For example, with 10 m, MarginDist 1 and 2 per metre, (10 - 2) * 2 gives 16
                 // sections.
-                int num = (int)Mathf.Max(4f, (dist - 2f * MarginDist) * SectionsPerMetre);
-                for (int i = 0; i < num; i++)
+                int section_count = (int)Mathf.Max(4f, (dist - 2f * MarginDist) * SectionsPerMetre);
+                for (int i = 0; i < section_count; i++)
                 {
-                    GameObject obj = Instantiate(SectionPrefab);
-                    new_target.Sections.Add(obj);
-                    obj.transform.SetParent(base.transform, false);
+                    GameObject section = Instantiate(SectionPrefab);
+                    new_target.Sections.Add(section);
+                    section.transform.SetParent(base.transform, false);
                 }
                 new_target.Head = Instantiate(HeadPrefab);
                 new_target.Head.transform.SetParent(base.transform, false);
@@ -77,17 +77,17 @@ public partial class TargetingLine : MonoBehaviour
         if (components.Source && components.Target)
         {
             Vector3 diff = components.Source.position - components.Target.position;
-            float num = diff.magnitude;
-            float num2 = !components.SplashTarget ? ArcAmount : ArcAmount;
+            float dist = diff.magnitude;
+            float arcAmount = !components.SplashTarget ? ArcAmount : ArcAmount;
             Vector3 vector = Vector3.Lerp(components.Source.position, components.Target.position, interp);
             // The arc peaks at interp 0.5 at a height of dist * ArcAmount above the straight line.
-            vector.y += Mathf.Sin(interp * 3.1415927f) * num * num2;
+            vector.y += Mathf.Sin(interp * 3.1415927f) * dist * arcAmount;
             t.position = vector;
             // The pitch runs from +180*ArcAmount at the source to -180*ArcAmount at the target, so
             // each part tilts to follow the arc.
-            float num3 = Mathf.Cos(interp * 3.1415927f) * 90f * num2 * 2f;
-            Quaternion b = Quaternion.AngleAxis(num3, Vector3.right);
-            t.rotation = Quaternion.LookRotation(diff) * b;
+            float pitch = Mathf.Cos(interp * 3.1415927f) * 90f * arcAmount * 2f;
+            Quaternion pitchRotation = Quaternion.AngleAxis(pitch, Vector3.right);
+            t.rotation = Quaternion.LookRotation(diff) * pitchRotation;
         }
     }
 
@@ -97,34 +97,34 @@ public partial class TargetingLine : MonoBehaviour
         {
             TargetLineComponents component = Components[i];
             component.Reticule.transform.position = component.TargetBase.transform.position;
-            Renderer[] componentsInChildren = component.Reticule.GetComponentsInChildren<Renderer>();
-            foreach (Renderer renderer in componentsInChildren)
+            Renderer[] reticuleRenderers = component.Reticule.GetComponentsInChildren<Renderer>();
+            foreach (Renderer renderer in reticuleRenderers)
             {
-                Color value = BaseTargetColor;
-                value.a = ReticuleFade;
+                Color reticuleColor = BaseTargetColor;
+                reticuleColor.a = ReticuleFade;
                 // In RandomTarget mode only the reticule at index RandomSection is visible.
                 if (RandomTarget && RandomSection != i)
-                    value.a = 0f;
-                renderer.material.SetColor("_Color", value);
+                    reticuleColor.a = 0f;
+                renderer.material.SetColor("_Color", reticuleColor);
             }
             component.Reticule.transform.rotation = Quaternion.EulerAngles(0f, CurrentTime, 0f);
             if (!JustReticule)
             {
-                float num = Mathf.Lerp(component.Margin, 1f - component.Margin, component.HeadInterp);
-                SetTransform(component, component.Head.transform, num);
-                Renderer[] componentsInChildren2 = component.Head.GetComponentsInChildren<Renderer>();
-                foreach (Renderer renderer2 in componentsInChildren2)
+                float headPos = Mathf.Lerp(component.Margin, 1f - component.Margin, component.HeadInterp);
+                SetTransform(component, component.Head.transform, headPos);
+                Renderer[] headRenderers = component.Head.GetComponentsInChildren<Renderer>();
+                foreach (Renderer headRenderer in headRenderers)
                 {
-                    Color value2 = BaseTargetColor;
+                    Color headColor = BaseTargetColor;
                     if (component.HeadInterp <= 0f)
-                        value2.a = 0f;
+                        headColor.a = 0f;
                     else
-                        value2.a = LineFade;
-                    renderer2.material.SetColor("_Color", value2);
+                        headColor.a = LineFade;
+                    headRenderer.material.SetColor("_Color", headColor);
                 }
                 // Sections before this fraction are hidden. As LineFade falls to 0, the line
                 // erases from the source end.
-                float num2 = 1f - LineFade;
+                float visibleFrom = 1f - LineFade;
                 for (int j = 0; j < component.Sections.Count; j++)
                 {
                     // The sections are spread evenly over 0..1, scrolled with time and wrapped by
@@ -132,24 +132,24 @@ public partial class TargetingLine : MonoBehaviour
                     float interp = (float)j / (float)(component.Sections.Count - 1);
                     interp += Time.unscaledTime * ScrollSpeed;
                     interp -= Mathf.Floor(interp);
-                    float num3 = Mathf.Lerp(component.Margin, 1f - component.Margin, interp);
-                    Renderer component2 = component.Sections[j].GetComponent<Renderer>();
-                    if (component2)
+                    float sectionPos = Mathf.Lerp(component.Margin, 1f - component.Margin, interp);
+                    Renderer sectionRenderer = component.Sections[j].GetComponent<Renderer>();
+                    if (sectionRenderer)
                     {
                         // The sine is doubled and clamped, so sections are fully opaque for interp
                         // 1/6..5/6 and fade out at the wrap point.
-                        float f = Mathf.Sin(interp * 3.1415927f);
-                        f *= 2f;
-                        f = Mathf.Clamp01(f);
+                        float alpha = Mathf.Sin(interp * 3.1415927f);
+                        alpha *= 2f;
+                        alpha = Mathf.Clamp01(alpha);
                         // Sections beyond the head are hidden, so the line grows behind the head
                         // as it travels.
-                        if (num3 > num || num3 < num2)
-                            f = 0f;
-                        Color value3 = BaseTargetColor;
-                        value3.a = f * LineFade;
-                        component2.material.SetColor("_Color", value3);
+                        if (sectionPos > headPos || sectionPos < visibleFrom)
+                            alpha = 0f;
+                        Color sectionColor = BaseTargetColor;
+                        sectionColor.a = alpha * LineFade;
+                        sectionRenderer.material.SetColor("_Color", sectionColor);
                     }
-                    SetTransform(component, component.Sections[j].transform, num3);
+                    SetTransform(component, component.Sections[j].transform, sectionPos);
                 }
             }
         }
@@ -160,14 +160,14 @@ public partial class TargetingLine : MonoBehaviour
         CurrentTime = 0f;
         LineFade = 1f;
         ReticuleFade = 0f;
-        float num = TotalTime;
+        float cycleTime = TotalTime;
         // The random target is chosen cyclically, one per Fire, and wraps to 0. It is also 0 when
         // there are no components.
         RandomSection++;
         if (RandomSection > Components.Count - 1)
             RandomSection = 0;
         if (RandomTarget)
-            num *= 0.5f;
+            cycleTime *= 0.5f;
         for (int i = 0; i < Components.Count; i++)
         {
             Components[i].HeadInterp = 0f;
@@ -175,17 +175,17 @@ public partial class TargetingLine : MonoBehaviour
             {
                 // Splash heads wait until the primary head has finished travelling, then start
                 // from the primary target.
-                float delay = !Components[i].SplashTarget ? 0f : num * LineMoveEnd;
+                float delay = !Components[i].SplashTarget ? 0f : cycleTime * LineMoveEnd;
                 // The tween packs the component index in x and progress in y, so one callback
                 // serves every target.
-                iTween.ValueTo(base.gameObject, iTween.Hash("from", new Vector3(i, 0f, 0f), "to", new Vector3((float)i, 1f, 0f), "time", num * LineMoveEnd, "delay", delay, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateHeadPos", "ignoretimescale", true, "easetype", iTween.EaseType.easeOutCubic));
+                iTween.ValueTo(base.gameObject, iTween.Hash("from", new Vector3(i, 0f, 0f), "to", new Vector3((float)i, 1f, 0f), "time", cycleTime * LineMoveEnd, "delay", delay, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateHeadPos", "ignoretimescale", true, "easetype", iTween.EaseType.easeOutCubic));
             }
         }
-        float delay2 = num * ReticuleFadeIn.min;
-        float num2 = num * (ReticuleFadeIn.max - ReticuleFadeIn.min);
+        float reticuleDelay = cycleTime * ReticuleFadeIn.min;
+        float reticuleFadeTime = cycleTime * (ReticuleFadeIn.max - ReticuleFadeIn.min);
         if (JustReticule)
-            delay2 = 0f;
-        iTween.ValueTo(base.gameObject, iTween.Hash("from", 0f, "to", 1f, "time", num2, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateReticuleFade", "delay", delay2));
+            reticuleDelay = 0f;
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 0f, "to", 1f, "time", reticuleFadeTime, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateReticuleFade", "delay", reticuleDelay));
         // The fade-out is scheduled together with the fade-in; ShowForever only defers it until
         // FadeOut is called explicitly.
         if (!ShowForever)
@@ -194,22 +194,22 @@ public partial class TargetingLine : MonoBehaviour
 
     public void FadeOut(float line_fade_out_pct = 0f, float reticule_fade_out_pct = 0f)
     {
-        float delay = TotalTime * line_fade_out_pct;
-        float num = TotalTime * (LineFadeOut.max - LineFadeOut.min);
-        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", num, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateLineFade", "delay", delay));
-        float delay2 = TotalTime * reticule_fade_out_pct;
-        float num2 = TotalTime * (ReticuleFadeOut.max - ReticuleFadeOut.min);
-        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", num2, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateReticuleFade", "delay", delay2));
+        float line_delay = TotalTime * line_fade_out_pct;
+        float line_fade_time = TotalTime * (LineFadeOut.max - LineFadeOut.min);
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", line_fade_time, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateLineFade", "delay", line_delay));
+        float reticule_delay = TotalTime * reticule_fade_out_pct;
+        float reticule_fade_time = TotalTime * (ReticuleFadeOut.max - ReticuleFadeOut.min);
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", reticule_fade_time, "ignoretimescale", true, "onupdatetarget", base.gameObject, "onupdate", "OnUpdateReticuleFade", "delay", reticule_delay));
         // This no-op tween runs as long as the later-ending fade, so OnFinished fires exactly once
         // after both fades.
-        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", Mathf.Max(num2 + delay2, delay + num), "onupdatetarget", base.gameObject, "onupdate", "Dummy", "oncompletetarget", base.gameObject, "oncomplete", "OnFinished"));
+        iTween.ValueTo(base.gameObject, iTween.Hash("from", 1f, "to", 0f, "time", Mathf.Max(reticule_fade_time + reticule_delay, line_delay + line_fade_time), "onupdatetarget", base.gameObject, "onupdate", "Dummy", "oncompletetarget", base.gameObject, "oncomplete", "OnFinished"));
         ShowForever = false;
     }
 
     private void OnUpdateHeadPos(Vector3 head_pos)
     {
-        int num = (int)Mathf.Round(head_pos.x);
-        Components[num].HeadInterp = head_pos.y;
+        int index = (int)Mathf.Round(head_pos.x);
+        Components[index].HeadInterp = head_pos.y;
     }
 
     private void OnUpdateLineFade(float fade)
@@ -236,19 +236,19 @@ public partial class TargetingLine : MonoBehaviour
         {
             foreach (TargetLineComponents component in Components)
             {
-                Renderer[] componentsInChildren = component.Reticule.GetComponentsInChildren<Renderer>();
-                foreach (Renderer renderer in componentsInChildren)
+                Renderer[] renderers = component.Reticule.GetComponentsInChildren<Renderer>();
+                foreach (Renderer renderer in renderers)
                     DestroyImmediate(renderer.material);
                 if (!JustReticule)
                 {
-                    componentsInChildren = component.Head.GetComponentsInChildren<Renderer>();
-                    foreach (Renderer renderer2 in componentsInChildren)
-                        DestroyImmediate(renderer2.material);
+                    renderers = component.Head.GetComponentsInChildren<Renderer>();
+                    foreach (Renderer headRenderer in renderers)
+                        DestroyImmediate(headRenderer.material);
                     for (int j = 0; j < component.Sections.Count; j++)
                     {
-                        Renderer component2 = component.Sections[j].GetComponent<Renderer>();
-                        if ((bool)component2)
-                            DestroyImmediate(component2.material);
+                        Renderer sectionRenderer = component.Sections[j].GetComponent<Renderer>();
+                        if ((bool)sectionRenderer)
+                            DestroyImmediate(sectionRenderer.material);
                     }
                 }
             }
