@@ -262,9 +262,9 @@ public partial class TeamOrderWindow : MonoBehaviour
 		if (game_mode == DungeonFlow.EGameMode.Catacombs && Singleton<Catacombs>.Instance.CurrentAttempt != null)
 		{
 			TeamLocked = true;
-			foreach (Archetype archetype3 in Singleton<Catacombs>.Instance.CurrentAttempt.archetypes)
+			foreach (Archetype attemptArchetype in Singleton<Catacombs>.Instance.CurrentAttempt.archetypes)
 			{
-				AddArchetypeToTeam(archetype3);
+				AddArchetypeToTeam(attemptArchetype);
 			}
 		}
 		// When the roster exactly fills the team, the team is filled automatically.
@@ -332,10 +332,10 @@ public partial class TeamOrderWindow : MonoBehaviour
 		displaying = false;
 		if ((bool)EnterBattleButton)
 		{
-			UIPulse uIPulse = EnterBattleButton.GetComponent<UIPulse>();
-			if (uIPulse != null)
+			UIPulse pulse = EnterBattleButton.GetComponent<UIPulse>();
+			if (pulse != null)
 			{
-				uIPulse.Remove();
+				pulse.Remove();
 			}
 		}
 	}
@@ -347,7 +347,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	private List<Card.ECardElement> GetOpponentElements()
 	{
-		List<Card.ECardElement> list = new List<Card.ECardElement>();
+		List<Card.ECardElement> opponentElements = new List<Card.ECardElement>();
 		if (gameMode == DungeonFlow.EGameMode.MainDungeon)
 		{
 			if ((bool)Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon)
@@ -359,17 +359,17 @@ public partial class TeamOrderWindow : MonoBehaviour
 		{
 			if ((bool)Singleton<PitUI>.Instance)
 			{
-				Singleton<PitUI>.Instance.GetOpponentElements(ref list);
+				Singleton<PitUI>.Instance.GetOpponentElements(ref opponentElements);
 			}
 		}
 		else if (gameMode == DungeonFlow.EGameMode.GuildDuel || gameMode == DungeonFlow.EGameMode.GuildWarBattle)
 		{
 			if ((bool)Singleton<GuildController>.Instance)
 			{
-				Singleton<GuildController>.Instance.GetOpponentElements(ref list);
+				Singleton<GuildController>.Instance.GetOpponentElements(ref opponentElements);
 			}
 		}
-		return list;
+		return opponentElements;
 	}
 
 	/// <summary>
@@ -388,19 +388,19 @@ public partial class TeamOrderWindow : MonoBehaviour
 			SelectedTeam.Add(null);
 			PreviewTeam.Add(null);
 		}
-		foreach (Transform item in CollectionList.transform)
+		foreach (Transform collectionChild in CollectionList.transform)
 		{
-			UnityEngine.Object.Destroy(item.gameObject);
+			UnityEngine.Object.Destroy(collectionChild.gameObject);
 		}
-		foreach (Transform item2 in TeamList.transform)
+		foreach (Transform teamChild in TeamList.transform)
 		{
-			UnityEngine.Object.Destroy(item2.gameObject);
+			UnityEngine.Object.Destroy(teamChild.gameObject);
 		}
 		for (int j = 0; j < Archetypes.Count; j++)
 		{
-			GameObject obj = UnityEngine.Object.Instantiate(CollectionItemPrefab);
-			obj.transform.SetParent(CollectionList.transform, false);
-			HeroCollectionItem heroCollectionItem = obj.GetComponent<HeroCollectionItem>();
+			GameObject collectionItemObject = UnityEngine.Object.Instantiate(CollectionItemPrefab);
+			collectionItemObject.transform.SetParent(CollectionList.transform, false);
+			HeroCollectionItem heroCollectionItem = collectionItemObject.GetComponent<HeroCollectionItem>();
 			heroCollectionItem.Archetype = Archetypes[j];
 			CollectionItems.Add(heroCollectionItem);
 			List<Card.ECardElement> opponentElements = GetOpponentElements();
@@ -413,33 +413,33 @@ public partial class TeamOrderWindow : MonoBehaviour
 		}
 		for (int k = 0; k < max_team_size; k++)
 		{
-			GameObject obj2 = UnityEngine.Object.Instantiate(TeamItemPrefab);
-			obj2.transform.SetParent(TeamList.transform, false);
-			NewHeroTeamItem component2 = obj2.GetComponent<NewHeroTeamItem>();
+			GameObject teamItemObject = UnityEngine.Object.Instantiate(TeamItemPrefab);
+			teamItemObject.transform.SetParent(TeamList.transform, false);
+			NewHeroTeamItem teamItem = teamItemObject.GetComponent<NewHeroTeamItem>();
 			if (AllowEditingTeam())
 			{
-				component2.HeroDetails.gameObject.AddComponent<HeroTeamMemberDragDrop>();
+				teamItem.HeroDetails.gameObject.AddComponent<HeroTeamMemberDragDrop>();
 			}
-			component2.Index = k;
-			TeamItems.Add(component2);
-			if (gameMode == DungeonFlow.EGameMode.Catacombs && component2.HeroDetails.levelGroup != null && component2.HeroDetails.levelBarParent != null && component2.HeroDetails.healthBarParent != null)
+			teamItem.Index = k;
+			TeamItems.Add(teamItem);
+			if (gameMode == DungeonFlow.EGameMode.Catacombs && teamItem.HeroDetails.levelGroup != null && teamItem.HeroDetails.levelBarParent != null && teamItem.HeroDetails.healthBarParent != null)
 			{
-				component2.HeroDetails.levelGroup.SetActive(false);
-				component2.HeroDetails.levelBarParent.SetActive(false);
-				component2.HeroDetails.healthBarParent.SetActive(true);
+				teamItem.HeroDetails.levelGroup.SetActive(false);
+				teamItem.HeroDetails.levelBarParent.SetActive(false);
+				teamItem.HeroDetails.healthBarParent.SetActive(true);
 			}
 		}
-		int num = 0;
+		int slotIndex = 0;
 		// The saved order is restored for every mode but Pit. Saved nulls keep their slot
 		// positions, and entries past max_team_size are dropped.
 		if (GameMode != DungeonFlow.EGameMode.Pit && Singleton<Session>.Instance.Player.TeamOrders.ContainsKey(GameMode) && Singleton<Session>.Instance.Player.TeamOrders[GameMode] != null)
 		{
-			foreach (Archetype item3 in Singleton<Session>.Instance.Player.TeamOrders[GameMode])
+			foreach (Archetype savedArchetype in Singleton<Session>.Instance.Player.TeamOrders[GameMode])
 			{
-				if (num < max_team_size)
+				if (slotIndex < max_team_size)
 				{
-					SelectedTeam[num] = item3 != null ? new TeamMember(item3) : null;
-					num++;
+					SelectedTeam[slotIndex] = savedArchetype != null ? new TeamMember(savedArchetype) : null;
+					slotIndex++;
 				}
 			}
 		}
@@ -453,8 +453,8 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	public void RefreshRating()
 	{
-		HeroCollectionItem[] componentsInChildren = CollectionList.GetComponentsInChildren<HeroCollectionItem>();
-		foreach (HeroCollectionItem heroCollectionItem in componentsInChildren)
+		HeroCollectionItem[] heroItems = CollectionList.GetComponentsInChildren<HeroCollectionItem>();
+		foreach (HeroCollectionItem heroCollectionItem in heroItems)
 		{
 			heroCollectionItem.RateAgainstElements(GetOpponentElements());
 		}
@@ -462,9 +462,9 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	public bool IsInTeam(Archetype archetype)
 	{
-		foreach (TeamMember item in SelectedTeam)
+		foreach (TeamMember teamMember in SelectedTeam)
 		{
-			if (item != null && item.Archetype == archetype)
+			if (teamMember != null && teamMember.Archetype == archetype)
 			{
 				return true;
 			}
@@ -513,45 +513,45 @@ public partial class TeamOrderWindow : MonoBehaviour
 		}
 		for (int j = 0; j < Archetypes.Count; j++)
 		{
-			Button component = CollectionItems[j].GetComponent<Button>();
-			bool flag = false;
+			Button collectionButton = CollectionItems[j].GetComponent<Button>();
+			bool alreadyPlaced = false;
 			if ((bool)draggingTeamMember)
 			{
 				if (Archetypes[j] == draggingTeamMember || PreviewTeam.Contains(Archetypes[j]))
 				{
-					flag = true;
+					alreadyPlaced = true;
 				}
 			}
 			else
 			{
-				flag = IsInTeam(Archetypes[j]);
+				alreadyPlaced = IsInTeam(Archetypes[j]);
 			}
 			// A hero is disabled if it is already placed, fails the party restriction, or, while
 			// no team member meets the quest yet, fails the quest itself. Once one member meets
 			// the quest, other heroes become selectable again.
-			if (flag || !DoesArchetypeSatisfyCurrentRestriction(Archetypes[j]) || (!DoesTeamSatisfyQuestRequirements() && !DoesArchetypeSatisfyQuestRequirements(Archetypes[j])))
+			if (alreadyPlaced || !DoesArchetypeSatisfyCurrentRestriction(Archetypes[j]) || (!DoesTeamSatisfyQuestRequirements() && !DoesArchetypeSatisfyQuestRequirements(Archetypes[j])))
 			{
-				UIDesaturate component2 = CollectionItems[j].GetComponent<UIDesaturate>();
-				if ((bool)component2)
+				UIDesaturate desaturate = CollectionItems[j].GetComponent<UIDesaturate>();
+				if ((bool)desaturate)
 				{
-					component2.SetDesaturation(1f);
+					desaturate.SetDesaturation(1f);
 				}
-				component.interactable = false;
+				collectionButton.interactable = false;
 			}
 			else
 			{
-				UIDesaturate component3 = CollectionItems[j].GetComponent<UIDesaturate>();
-				if ((bool)component3)
+				UIDesaturate desaturate = CollectionItems[j].GetComponent<UIDesaturate>();
+				if ((bool)desaturate)
 				{
-					component3.SetDesaturation(0f);
+					desaturate.SetDesaturation(0f);
 				}
 				if (TeamLocked)
 				{
-					component.interactable = true;
+					collectionButton.interactable = true;
 				}
 				else
 				{
-					component.interactable = true;
+					collectionButton.interactable = true;
 				}
 			}
 		}
@@ -565,66 +565,66 @@ public partial class TeamOrderWindow : MonoBehaviour
 		}
 	}
 
-	private void SetUpTeamItem(NewHeroTeamItem item, Archetype team_member)
+	private void SetUpTeamItem(NewHeroTeamItem teamItem, Archetype team_member)
 	{
 		if (team_member != null)
 		{
-			item.SetArchetype(team_member);
+			teamItem.SetArchetype(team_member);
 			List<Card.ECardElement> opponentElements = GetOpponentElements();
-			item.RateAgainstElements(opponentElements);
-			item.EditDeckButton.onClick.RemoveAllListeners();
+			teamItem.RateAgainstElements(opponentElements);
+			teamItem.EditDeckButton.onClick.RemoveAllListeners();
 			if (Singleton<OnboardingManager>.Instance.GetStep<UpgradeCard>() == null)
 			{
-				item.EditDeckButton.onClick.AddListener(delegate
+				teamItem.EditDeckButton.onClick.AddListener(delegate
 				{
 					EditDeck(team_member);
 				});
 			}
 			else
 			{
-				UIDesaturate uIDesaturate = item.EditDeckButton.gameObject.AddComponent<UIDesaturate>();
-				uIDesaturate.SetDesaturation(1f);
-				item.EditDeckButton.interactable = false;
+				UIDesaturate editDeckDesaturate = teamItem.EditDeckButton.gameObject.AddComponent<UIDesaturate>();
+				editDeckDesaturate.SetDesaturation(1f);
+				teamItem.EditDeckButton.interactable = false;
 			}
-			item.HeroDetailsButton.onClick.RemoveAllListeners();
+			teamItem.HeroDetailsButton.onClick.RemoveAllListeners();
 			if (Singleton<OnboardingManager>.Instance.GetStep<UnlockTrait>() == null)
 			{
-				item.HeroDetailsButton.onClick.AddListener(delegate
+				teamItem.HeroDetailsButton.onClick.AddListener(delegate
 				{
 					EditHero(team_member);
 				});
 			}
 			else
 			{
-				UIDesaturate uIDesaturate2 = item.HeroDetailsButton.gameObject.AddComponent<UIDesaturate>();
-				uIDesaturate2.SetDesaturation(1f);
-				item.HeroDetailsButton.interactable = false;
+				UIDesaturate heroDetailsButtonDesaturate = teamItem.HeroDetailsButton.gameObject.AddComponent<UIDesaturate>();
+				heroDetailsButtonDesaturate.SetDesaturation(1f);
+				teamItem.HeroDetailsButton.interactable = false;
 			}
 			// Everything below only sets the Catacombs health bar.
-			if (!(item.HeroDetails.healthBar != null) || !(Singleton<Catacombs>.Instance != null) || gameMode != DungeonFlow.EGameMode.Catacombs)
+			if (!(teamItem.HeroDetails.healthBar != null) || !(Singleton<Catacombs>.Instance != null) || gameMode != DungeonFlow.EGameMode.Catacombs)
 			{
 				return;
 			}
 			Debug.Log(string.Concat(team_member, " ", Singleton<Catacombs>.Instance.GetHealth(team_member)));
 			// The bar shows current health over max health. For example, 30 of 120 gives 0.25. A
 			// hero at 0 is greyed out.
-			item.HeroDetails.healthBar.fillAmount = (float)Singleton<Catacombs>.Instance.GetHealth(team_member) / (float)team_member.Health;
-			UIDesaturate uIDesaturate3 = item.HeroDetails.GetComponent<UIDesaturate>();
-			if (uIDesaturate3 != null)
+			teamItem.HeroDetails.healthBar.fillAmount = (float)Singleton<Catacombs>.Instance.GetHealth(team_member) / (float)team_member.Health;
+			UIDesaturate heroDetailsDesaturate = teamItem.HeroDetails.GetComponent<UIDesaturate>();
+			if (heroDetailsDesaturate != null)
 			{
-				if (item.HeroDetails.healthBar.fillAmount <= 0f)
+				if (teamItem.HeroDetails.healthBar.fillAmount <= 0f)
 				{
-					uIDesaturate3.SetDesaturation(1f);
+					heroDetailsDesaturate.SetDesaturation(1f);
 				}
 				else
 				{
-					uIDesaturate3.SetDesaturation(0f);
+					heroDetailsDesaturate.SetDesaturation(0f);
 				}
 			}
 		}
 		else
 		{
-			item.SetArchetype(null);
+			teamItem.SetArchetype(null);
 		}
 	}
 
@@ -810,8 +810,8 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		if ((bool)draggingTeamMember)
 		{
-			bool flag = false;
-			bool flag2 = false;
+			bool hasGapAfter = false;
+			bool hasGapBefore = false;
 			if (PreviewTeam[i] == null)
 			{
 				return;
@@ -822,39 +822,39 @@ public partial class TeamOrderWindow : MonoBehaviour
 				{
 					if (j < i)
 					{
-						flag2 = true;
+						hasGapBefore = true;
 					}
 					else if (j > i)
 					{
-						flag = true;
+						hasGapAfter = true;
 					}
 				}
 			}
-			if (flag2)
+			if (hasGapBefore)
 			{
-				Archetype value = PreviewTeam[i];
+				Archetype carried = PreviewTeam[i];
 				PreviewTeam[i] = null;
-				for (int num = i; num > 0; num--)
+				for (int slot = i; slot > 0; slot--)
 				{
-					Archetype value2 = PreviewTeam[num - 1];
-					PreviewTeam[num - 1] = value;
-					value = value2;
-					if (!(value != null))
+					Archetype displaced = PreviewTeam[slot - 1];
+					PreviewTeam[slot - 1] = carried;
+					carried = displaced;
+					if (!(carried != null))
 					{
 						break;
 					}
 				}
 			}
-			else if (flag)
+			else if (hasGapAfter)
 			{
-				Archetype value3 = PreviewTeam[i];
+				Archetype carried = PreviewTeam[i];
 				PreviewTeam[i] = null;
-				for (int num2 = i; num2 < PreviewTeam.Count - 1; num2++)
+				for (int slot = i; slot < PreviewTeam.Count - 1; slot++)
 				{
-					Archetype value4 = PreviewTeam[num2 + 1];
-					PreviewTeam[num2 + 1] = value3;
-					value3 = value4;
-					if (!(value3 != null))
+					Archetype displaced = PreviewTeam[slot + 1];
+					PreviewTeam[slot + 1] = carried;
+					carried = displaced;
+					if (!(carried != null))
 					{
 						break;
 					}
@@ -876,19 +876,19 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		if ((bool)draggingTeamMember)
 		{
-			int num = -1;
+			int sourceIndex = -1;
 			for (int i = 0; i < PreviewTeam.Count; i++)
 			{
 				if (PreviewTeam[i] == a)
 				{
-					num = i;
+					sourceIndex = i;
 				}
 			}
-			if (num >= 0)
+			if (sourceIndex >= 0)
 			{
 				Archetype archetype = PreviewTeam[dest_index];
-				PreviewTeam[dest_index] = PreviewTeam[num];
-				PreviewTeam[num] = archetype;
+				PreviewTeam[dest_index] = PreviewTeam[sourceIndex];
+				PreviewTeam[sourceIndex] = archetype;
 			}
 		}
 		UpdateTeamList();
@@ -989,40 +989,40 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		get
 		{
-			int num = 0;
+			int count = 0;
 			for (int i = 0; i < SelectedTeam.Count; i++)
 			{
 				if (SelectedTeam[i] == null || SelectedTeam[i].Archetype == null)
 				{
 					continue;
 				}
-				num++;
+				count++;
 			}
-			return num;
+			return count;
 		}
 	}
 
 	private void LateUpdate()
 	{
-		bool activeSelf = MaskRect.gameObject.activeSelf;
+		bool maskWasActive = MaskRect.gameObject.activeSelf;
 		Activation.Update();
 		// When the mask turns visible, the scroll is toggled so its layout is rebuilt.
-		if (!activeSelf && MaskRect.gameObject.activeSelf)
+		if (!maskWasActive && MaskRect.gameObject.activeSelf)
 		{
 			TeamScroll.gameObject.SetActive(false);
 			TeamScroll.gameObject.SetActive(true);
 		}
-		CanvasGroup component = GetComponent<CanvasGroup>();
-		if ((bool)component)
+		CanvasGroup canvasGroup = GetComponent<CanvasGroup>();
+		if ((bool)canvasGroup)
 		{
-			component.alpha = 1f;
+			canvasGroup.alpha = 1f;
 			if (Singleton<FrontEnd>.Instance.dungeons.CurrentState != "Inactive")
 			{
-				CanvasGroup component2 = Singleton<FrontEnd>.Instance.dungeonsUI.ui.GetComponent<CanvasGroup>();
-				if ((bool)component2)
+				CanvasGroup dungeonsCanvasGroup = Singleton<FrontEnd>.Instance.dungeonsUI.ui.GetComponent<CanvasGroup>();
+				if ((bool)dungeonsCanvasGroup)
 				{
 					// The window fades together with the dungeons UI and the choose-team canvas.
-					component.alpha = component2.alpha * Singleton<FrontEnd>.Instance.dungeonsUI.chooseTeamCanvas.alpha;
+					canvasGroup.alpha = dungeonsCanvasGroup.alpha * Singleton<FrontEnd>.Instance.dungeonsUI.chooseTeamCanvas.alpha;
 				}
 			}
 		}
@@ -1038,19 +1038,19 @@ public partial class TeamOrderWindow : MonoBehaviour
 			{
 				EnterBattleButton.interactable = true;
 				EnterBattleButton.GetComponent<Image>().material = null;
-				UIPulse component = EnterBattleButton.GetComponent<UIPulse>();
-				if (component == null)
+				UIPulse pulse = EnterBattleButton.GetComponent<UIPulse>();
+				if (pulse == null)
 				{
 					EnterBattleButton.gameObject.AddComponent<UIPulse>();
 				}
-				UIDesaturate uIDesaturate = EnterBattleButton.gameObject.GetComponent<UIDesaturate>();
-				if (uIDesaturate == null)
+				UIDesaturate desaturate = EnterBattleButton.gameObject.GetComponent<UIDesaturate>();
+				if (desaturate == null)
 				{
-					uIDesaturate = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
+					desaturate = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
 				}
-				if ((bool)uIDesaturate)
+				if ((bool)desaturate)
 				{
-					uIDesaturate.SetDesaturation(0f);
+					desaturate.SetDesaturation(0f);
 				}
 			}
 			else
@@ -1059,19 +1059,19 @@ public partial class TeamOrderWindow : MonoBehaviour
 				{
 					EnterBattleButton.interactable = false;
 				}
-				UIDesaturate uIDesaturate2 = EnterBattleButton.gameObject.GetComponent<UIDesaturate>();
-				if (uIDesaturate2 == null)
+				UIDesaturate desaturate = EnterBattleButton.gameObject.GetComponent<UIDesaturate>();
+				if (desaturate == null)
 				{
-					uIDesaturate2 = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
+					desaturate = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
 				}
-				if ((bool)uIDesaturate2)
+				if ((bool)desaturate)
 				{
-					uIDesaturate2.SetDesaturation(1f);
+					desaturate.SetDesaturation(1f);
 				}
-				UIPulse component2 = EnterBattleButton.GetComponent<UIPulse>();
-				if (component2 != null)
+				UIPulse pulse = EnterBattleButton.GetComponent<UIPulse>();
+				if (pulse != null)
 				{
-					component2.Remove();
+					pulse.Remove();
 				}
 			}
 		}
@@ -1093,49 +1093,49 @@ public partial class TeamOrderWindow : MonoBehaviour
 		}
 		if (gameMode == DungeonFlow.EGameMode.Pit)
 		{
-			foreach (HeroCollectionItem collectionItem2 in CollectionItems)
+			foreach (HeroCollectionItem collectionItem in CollectionItems)
 			{
-				if (IsInTeam(collectionItem2.Archetype))
+				if (IsInTeam(collectionItem.Archetype))
 				{
-					collectionItem2.IconDesat.gameObject.SetActive(false);
-					collectionItem2.GetComponent<UIDesaturate>().SetDesaturation(1f);
+					collectionItem.IconDesat.gameObject.SetActive(false);
+					collectionItem.GetComponent<UIDesaturate>().SetDesaturation(1f);
 				}
-				else if ((bool)collectionItem2.IconDesat)
+				else if ((bool)collectionItem.IconDesat)
 				{
-					collectionItem2.IconDesat.gameObject.SetActive(true);
-					collectionItem2.IconDesat.fillAmount = Singleton<Pit>.Instance.GetArchetypeCooldownPercent(collectionItem2.Archetype);
+					collectionItem.IconDesat.gameObject.SetActive(true);
+					collectionItem.IconDesat.fillAmount = Singleton<Pit>.Instance.GetArchetypeCooldownPercent(collectionItem.Archetype);
 				}
 			}
 		}
 		if (gameMode == DungeonFlow.EGameMode.BossLair)
 		{
-			foreach (HeroCollectionItem collectionItem3 in CollectionItems)
+			foreach (HeroCollectionItem collectionItem in CollectionItems)
 			{
-				if (IsInTeam(collectionItem3.Archetype))
+				if (IsInTeam(collectionItem.Archetype))
 				{
-					if (collectionItem3.IconDesat != null)
+					if (collectionItem.IconDesat != null)
 					{
-						collectionItem3.IconDesat.gameObject.SetActive(false);
+						collectionItem.IconDesat.gameObject.SetActive(false);
 					}
-					if (collectionItem3.CooldownObjects != null)
+					if (collectionItem.CooldownObjects != null)
 					{
-						collectionItem3.CooldownObjects.SetActive(false);
+						collectionItem.CooldownObjects.SetActive(false);
 					}
-					collectionItem3.GetComponent<UIDesaturate>().SetDesaturation(1f);
+					collectionItem.GetComponent<UIDesaturate>().SetDesaturation(1f);
 				}
-				else if (collectionItem3.IconDesat != null)
+				else if (collectionItem.IconDesat != null)
 				{
-					collectionItem3.IconDesat.gameObject.SetActive(true);
+					collectionItem.IconDesat.gameObject.SetActive(true);
 					// The fill is 1 minus this value. For example, 0.25 gives 0.75. The cooldown
 					// label only shows while the value is below 1.
-					float archetypeCooldownAsDecimal = Singleton<BossLairManager>.Instance.GetArchetypeCooldownAsDecimal(collectionItem3.Archetype);
-					collectionItem3.IconDesat.fillAmount = Mathf.Clamp01(1f - archetypeCooldownAsDecimal);
-					if (collectionItem3.CooldownObjects != null)
+					float archetypeCooldownAsDecimal = Singleton<BossLairManager>.Instance.GetArchetypeCooldownAsDecimal(collectionItem.Archetype);
+					collectionItem.IconDesat.fillAmount = Mathf.Clamp01(1f - archetypeCooldownAsDecimal);
+					if (collectionItem.CooldownObjects != null)
 					{
-						collectionItem3.CooldownObjects.SetActive(archetypeCooldownAsDecimal < 1f);
+						collectionItem.CooldownObjects.SetActive(archetypeCooldownAsDecimal < 1f);
 						if (archetypeCooldownAsDecimal < 1f)
 						{
-							collectionItem3.CooldownLabel.text = $"{new TimeSpan(0, 0, Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(collectionItem3.Archetype)):c}";
+							collectionItem.CooldownLabel.text = $"{new TimeSpan(0, 0, Singleton<BossLairManager>.Instance.GetArchetypeCooldownSeconds(collectionItem.Archetype)):c}";
 						}
 					}
 				}
@@ -1186,12 +1186,12 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		if (SelectedTeam != null)
 		{
-			List<Archetype> list = new List<Archetype>();
-			foreach (TeamMember item in SelectedTeam)
+			List<Archetype> teamOrder = new List<Archetype>();
+			foreach (TeamMember teamMember in SelectedTeam)
 			{
-				list.Add(item != null ? item.Archetype : null);
+				teamOrder.Add(teamMember != null ? teamMember.Archetype : null);
 			}
-			Singleton<Session>.Instance.Player.SetTeamOrder(GameMode, list);
+			Singleton<Session>.Instance.Player.SetTeamOrder(GameMode, teamOrder);
 		}
 	}
 
@@ -1247,15 +1247,15 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		if ((bool)quest)
 		{
-			bool flag = false;
-			foreach (TeamMember selectedTeam in Singleton<FrontEnd>.Instance.teamOrderWindow.SelectedTeam)
+			bool anyMemberQualifies = false;
+			foreach (TeamMember teamMember in Singleton<FrontEnd>.Instance.teamOrderWindow.SelectedTeam)
 			{
-				if (selectedTeam != null && DoesArchetypeSatisfyQuestRequirements(selectedTeam.Archetype))
+				if (teamMember != null && DoesArchetypeSatisfyQuestRequirements(teamMember.Archetype))
 				{
-					flag = true;
+					anyMemberQualifies = true;
 				}
 			}
-			return flag;
+			return anyMemberQualifies;
 		}
 		return true;
 	}
@@ -1293,17 +1293,17 @@ public partial class TeamOrderWindow : MonoBehaviour
 				}
 				else if (quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass || quest.partyRequirement == Quest.PartyRequirement.ArchetypeElement)
 				{
-					List<Archetype> list = new List<Archetype>();
-					foreach (HeroCollectionItem collectionItem2 in CollectionItems)
+					List<Archetype> qualifying = new List<Archetype>();
+					foreach (HeroCollectionItem collectionItem in CollectionItems)
 					{
-						if (DoesArchetypeSatisfyQuestRequirements(collectionItem2.Archetype))
+						if (DoesArchetypeSatisfyQuestRequirements(collectionItem.Archetype))
 						{
-							list.Add(collectionItem2.Archetype);
+							qualifying.Add(collectionItem.Archetype);
 						}
 					}
-					if (list.Count == 1)
+					if (qualifying.Count == 1)
 					{
-						AddArchetypeToTeam(list[0]);
+						AddArchetypeToTeam(qualifying[0]);
 						UpdateTeamList();
 					}
 				}
