@@ -52,13 +52,13 @@ public abstract partial class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 			o = new TurnSpeedModifierConfig();
 		}
 		base.GetConfig(ref o);
-		// Assumes o is a TurnSpeedModifierConfig; a different config type makes obj null and the
+		// Assumes o is a TurnSpeedModifierConfig; a different config type makes turnSpeedModifierConfig null and the
 		// assignments throw.
-		TurnSpeedModifierConfig obj = o as TurnSpeedModifierConfig;
-		obj.percentageValue = percentageValue;
-		obj.numNotches = numNotches;
-		obj.levelUpData = levelUpData;
-		obj.useNotches = UseNotches;
+		TurnSpeedModifierConfig turnSpeedModifierConfig = o as TurnSpeedModifierConfig;
+		turnSpeedModifierConfig.percentageValue = percentageValue;
+		turnSpeedModifierConfig.numNotches = numNotches;
+		turnSpeedModifierConfig.levelUpData = levelUpData;
+		turnSpeedModifierConfig.useNotches = UseNotches;
 	}
 
 	public override void LoadConfig(object o)
@@ -95,13 +95,13 @@ public abstract partial class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 	/// </summary>
 	public static float GetCombinedFactor(List<TurnSpeedModifier> modifiers)
 	{
-		float num = 1f;
+		float combinedFactor = 1f;
 		for (int i = 0; i < modifiers.Count; i++)
 		{
 			TurnSpeedModifier turnSpeedModifier = modifiers[i];
-			num += turnSpeedModifier.Factor - 1f;
+			combinedFactor += turnSpeedModifier.Factor - 1f;
 		}
-		return Mathf.Max(0f, num);
+		return Mathf.Max(0f, combinedFactor);
 	}
 
 	/// <summary>
@@ -109,13 +109,13 @@ public abstract partial class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 	/// </summary>
 	public static int GetCombinedNotches(List<TurnSpeedModifier> modifiers)
 	{
-		int num = 0;
+		int combinedNotches = 0;
 		for (int i = 0; i < modifiers.Count; i++)
 		{
 			TurnSpeedModifier turnSpeedModifier = modifiers[i];
-			num += turnSpeedModifier.directedNotches;
+			combinedNotches += turnSpeedModifier.directedNotches;
 		}
-		return num;
+		return combinedNotches;
 	}
 
 	/// <summary>
@@ -143,8 +143,8 @@ public abstract partial class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 	{
 		if (UseNotches)
 		{
-			int num = levelUpData.ComputeLevelValue(level, numNotches);
-			return string.Format("NOTCHES_DURATION".Localise(), num);
+			int levelledNotches = levelUpData.ComputeLevelValue(level, numNotches);
+			return string.Format("NOTCHES_DURATION".Localise(), levelledNotches);
 		}
 		// Percentage mode shows the raw number with a percent sign, not a localised string.
 		return levelUpData.ComputeLevelValue(level, percentageValue) + "%";
