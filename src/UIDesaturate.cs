@@ -49,10 +49,10 @@ public partial class UIDesaturate : MonoBehaviour
 			OriginalColor = original;
 			// Luminance is the dot product with the weights (0.222, 0.707, 0.071), which sum to 1.
 			// Pure red (1,0,0) gives 0.222, and white gives 1.
-			float num = Vector3.Dot(new Vector3(original.r, original.g, original.b), new Vector3(0.222f, 0.707f, 0.071f));
+			float luminance = Vector3.Dot(new Vector3(original.r, original.g, original.b), new Vector3(0.222f, 0.707f, 0.071f));
 			// The grey level scales the tint, and alpha is kept, so a half-transparent element
 			// stays half-transparent when greyed.
-			DesaturatedColor = new Color(num * tint.r, num * tint.g, num * tint.b, original.a);
+			DesaturatedColor = new Color(luminance * tint.r, luminance * tint.g, luminance * tint.b, original.a);
 		}
 	}
 
@@ -94,29 +94,29 @@ public partial class UIDesaturate : MonoBehaviour
 		ImageMaterials = new Dictionary<Image, MaterialDesaturateColorPair>();
 		// With excludeChildren set, only this object's own Images are tracked; otherwise inactive
 		// children are included too.
-		Image[] array = ((!excludeChildren) ? GetComponentsInChildren<Image>(includeInactive: true) : GetComponents<Image>());
-		foreach (Image image in array)
+		Image[] images = ((!excludeChildren) ? GetComponentsInChildren<Image>(includeInactive: true) : GetComponents<Image>());
+		foreach (Image image in images)
 		{
-			UIDesaturateMaterialModifier uIDesaturateMaterialModifier = image.GetComponent<UIDesaturateMaterialModifier>();
-			if (uIDesaturateMaterialModifier == null)
+			UIDesaturateMaterialModifier imageModifier = image.GetComponent<UIDesaturateMaterialModifier>();
+			if (imageModifier == null)
 			{
 				// Every Image gets a modifier so it can find this component; one marked
 				// ignoreDesaturate is left out of the dictionary.
-				uIDesaturateMaterialModifier = image.gameObject.AddComponent<UIDesaturateMaterialModifier>();
+				imageModifier = image.gameObject.AddComponent<UIDesaturateMaterialModifier>();
 			}
-			if ((bool)uIDesaturateMaterialModifier && !uIDesaturateMaterialModifier.ignoreDesaturate)
+			if ((bool)imageModifier && !imageModifier.ignoreDesaturate)
 			{
-				uIDesaturateMaterialModifier.UIDesaturate = this;
+				imageModifier.UIDesaturate = this;
 				// Dictionary.Add throws on a duplicate key, so this must run only on freshly
 				// created dictionaries.
 				ImageMaterials.Add(image, new MaterialDesaturateColorPair(image.material, image.color, DesaturatedTint));
 			}
 		}
-		TextMeshProUGUI[] array2 = (excludeChildren ? GetComponents<TextMeshProUGUI>() : GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true));
-		foreach (TextMeshProUGUI textMeshProUGUI in array2)
+		TextMeshProUGUI[] texts = (excludeChildren ? GetComponents<TextMeshProUGUI>() : GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true));
+		foreach (TextMeshProUGUI textMeshProUGUI in texts)
 		{
-			UIDesaturateMaterialModifier uIDesaturateMaterialModifier2 = textMeshProUGUI.GetComponent<UIDesaturateMaterialModifier>();
-			if (uIDesaturateMaterialModifier2 == null || !uIDesaturateMaterialModifier2.ignoreDesaturate)
+			UIDesaturateMaterialModifier textModifier = textMeshProUGUI.GetComponent<UIDesaturateMaterialModifier>();
+			if (textModifier == null || !textModifier.ignoreDesaturate)
 			{
 				TextColors.Add(textMeshProUGUI, new DesaturateColorPair(textMeshProUGUI.color, DesaturatedTint));
 			}
@@ -134,33 +134,33 @@ public partial class UIDesaturate : MonoBehaviour
 			StoreDefaultState();
 		}
 		// Children are always scanned here, even when excludeChildren is set.
-		Image[] componentsInChildren = GetComponentsInChildren<Image>(includeInactive: true);
-		foreach (Image image in componentsInChildren)
+		Image[] images = GetComponentsInChildren<Image>(includeInactive: true);
+		foreach (Image image in images)
 		{
 			if (ImageMaterials.ContainsKey(image))
 			{
 				continue;
 			}
-			UIDesaturateMaterialModifier uIDesaturateMaterialModifier = image.GetComponent<UIDesaturateMaterialModifier>();
-			if (uIDesaturateMaterialModifier == null)
+			UIDesaturateMaterialModifier imageModifier = image.GetComponent<UIDesaturateMaterialModifier>();
+			if (imageModifier == null)
 			{
-				uIDesaturateMaterialModifier = image.gameObject.AddComponent<UIDesaturateMaterialModifier>();
+				imageModifier = image.gameObject.AddComponent<UIDesaturateMaterialModifier>();
 			}
-			if ((bool)uIDesaturateMaterialModifier && !uIDesaturateMaterialModifier.ignoreDesaturate)
+			if ((bool)imageModifier && !imageModifier.ignoreDesaturate)
 			{
-				uIDesaturateMaterialModifier.UIDesaturate = this;
+				imageModifier.UIDesaturate = this;
 				ImageMaterials.Add(image, new MaterialDesaturateColorPair(image.material, image.color, DesaturatedTint));
 			}
 		}
-		TextMeshProUGUI[] componentsInChildren2 = GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true);
-		foreach (TextMeshProUGUI textMeshProUGUI in componentsInChildren2)
+		TextMeshProUGUI[] texts = GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true);
+		foreach (TextMeshProUGUI textMeshProUGUI in texts)
 		{
 			if (TextColors.ContainsKey(textMeshProUGUI))
 			{
 				continue;
 			}
-			UIDesaturateMaterialModifier uIDesaturateMaterialModifier2 = textMeshProUGUI.GetComponent<UIDesaturateMaterialModifier>();
-			if (uIDesaturateMaterialModifier2 == null || !uIDesaturateMaterialModifier2.ignoreDesaturate)
+			UIDesaturateMaterialModifier textModifier = textMeshProUGUI.GetComponent<UIDesaturateMaterialModifier>();
+			if (textModifier == null || !textModifier.ignoreDesaturate)
 			{
 				DesaturateColorPair desaturateColorPair = new DesaturateColorPair(textMeshProUGUI.color, DesaturatedTint);
 				TextColors.Add(textMeshProUGUI, desaturateColorPair);
