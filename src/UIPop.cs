@@ -19,9 +19,9 @@ public partial class UIPop : MonoBehaviour
 	/// </summary>
 	public static float BackEaseOut(float t, float b, float c, float d)
 	{
-		float num = c;
-		float num2 = (t = t / d - 1f);
-		return num * (num2 * t * (2.70158f * t + 1.70158f) + 1f) + b;
+		float change = c;
+		float shiftedTime = (t = t / d - 1f);
+		return change * (shiftedTime * t * (2.70158f * t + 1.70158f) + 1f) + b;
 	}
 
 	public static float BackEaseOut(float t)
@@ -31,9 +31,9 @@ public partial class UIPop : MonoBehaviour
 
 	public static float BackEaseIn(float t, float b, float c, float d)
 	{
-		float num = c;
-		float num2 = (t = t / d);
-		return num * num2 * t * (2.70158f * t - 1.70158f) + b;
+		float change = c;
+		float scaledTime = (t = t / d);
+		return change * scaledTime * t * (2.70158f * t - 1.70158f) + b;
 	}
 
 	public static float BackEaseIn(float t)
@@ -43,20 +43,20 @@ public partial class UIPop : MonoBehaviour
 
 	public static float BackEaseInOut(float t, float b, float c, float d)
 	{
-		float num = 1.70158f;
+		float overshoot = 1.70158f;
 		if ((t = t / (d / 2f)) < 1f)
 		{
-			float num2 = c / 2f;
-			float num3 = t * t;
-			// Overshoot constant 1.70158 × 1.525 ≈ 2.5949, stored back into num and used in the
+			float firstHalfChange = c / 2f;
+			float timeSquared = t * t;
+			// Overshoot constant 1.70158 × 1.525 ≈ 2.5949, stored back into overshoot and used in the
 			// same expression.
-			float num4 = (num = num * 1.525f);
-			return num2 * (num3 * ((num4 + 1f) * t - num)) + b;
+			float firstScaledOvershoot = (overshoot = overshoot * 1.525f);
+			return firstHalfChange * (timeSquared * ((firstScaledOvershoot + 1f) * t - overshoot)) + b;
 		}
-		float num5 = c / 2f;
-		float num6 = (t = t - 2f) * t;
-		float num7 = (num = (num *= 1.525f));
-		return num5 * (num6 * ((num7 + 1f) * t + num) + 2f) + b;
+		float secondHalfChange = c / 2f;
+		float shiftedTimeSquared = (t = t - 2f) * t;
+		float secondScaledOvershoot = (overshoot = (overshoot *= 1.525f));
+		return secondHalfChange * (shiftedTimeSquared * ((secondScaledOvershoot + 1f) * t + overshoot) + 2f) + b;
 	}
 
 	public static float BackEaseInOut(float t)
@@ -71,8 +71,8 @@ public partial class UIPop : MonoBehaviour
 			// Scale follows the CanvasGroup alpha, so a fader on the same object drives the pop.
 			// Alpha 0 gives zero scale, and rising alpha overshoots before settling at
 			// DefaultScale.
-			float num = BackEaseOut(CG.alpha, 0f, 1f, 1f);
-			base.transform.localScale = LerpWithoutClamp(Vector3.zero, DefaultScale, num);
+			float easedAlpha = BackEaseOut(CG.alpha, 0f, 1f, 1f);
+			base.transform.localScale = LerpWithoutClamp(Vector3.zero, DefaultScale, easedAlpha);
 		}
 	}
 
