@@ -831,7 +831,7 @@ public partial class Card : EffectTarget, IConfigResource, ICardFeeder {
 			Debug.LogError("Trying to cast a card that isn't in the correct state (" + CurrentState + ") [" + Title + "]");
 		}
 
-		if (LimitBreak && (bool)Game.Instance.LimitBreakAnnounce)
+		if (LimitBreak && Game.Instance.LimitBreakAnnounce)
 		{
             bool playSFX = false;
             if (Owner && Owner.Archetype != null)

@@ -46,11 +46,11 @@ public partial class CombatantCardUI : AnimationStateManager
 		chargingEffect.transform.localPosition = Vector3.zero;
 		LimitBreakChargingParticles = chargingEffect.GetComponent<ParticleSystemAutoDestroy>();
 		LimitBreakChargingParticles.DontActuallyDestroy = true;
-		if ((bool)LimitBreakChargeFill)
+		if (LimitBreakChargeFill)
 		{
 			LimitBreakChargeFill.fillAmount = 0f;
 		}
-		if ((bool)LimitBreakChargeText)
+		if (LimitBreakChargeText)
 		{
 			LimitBreakChargeText.text = "0%";
 		}
@@ -75,7 +75,7 @@ public partial class CombatantCardUI : AnimationStateManager
 
 	private void PlayShowHideAudio()
 	{
-		if ((bool)ShowHideAudio)
+		if (ShowHideAudio)
 		{
 			ShowHideAudio.PlayOneShot(ShowHideAudio.clip);
 		}
@@ -91,7 +91,7 @@ public partial class CombatantCardUI : AnimationStateManager
 		if (member != null)
 		{
 			handSize = member.Combatant.HandSize;
-			if ((bool)member.Archetype)
+			if (member.Archetype)
 			{
 				HeroIcon.sprite = member.Archetype.archetypeIcon;
 				PlayerName.text = member.Archetype.archetypeName.Localise();
@@ -151,7 +151,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	{
 		foreach (CardSlot cardSlot in CardSlots)
 		{
-			if ((bool)cardSlot.CardUI && cardSlot.CardUI.Card == card)
+			if (cardSlot.CardUI && cardSlot.CardUI.Card == card)
 			{
 				return cardSlot;
 			}
@@ -192,12 +192,12 @@ public partial class CombatantCardUI : AnimationStateManager
 
 	private void CreateCardInSlot(Card c, CardSlot slot, bool deal_card)
 	{
-		if ((bool)slot.Slot)
+		if (slot.Slot)
 		{
 			GameObject cardObject = UnityEngine.Object.Instantiate(CardPrefab);
 			cardObject.AddComponent<CardButtonMovement>();
 			CardButton cardButton = cardObject.GetComponent<CardButton>();
-			if ((bool)cardButton)
+			if (cardButton)
 			{
 				cardButton.SetCard(c);
 				cardButton.levelAndXP.SetActive(false);
@@ -240,7 +240,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	{
 		foreach (CardSlot cardSlot in CardSlots)
 		{
-			if ((bool)cardSlot.CardUI && cardSlot.CardUI.Card == c)
+			if (cardSlot.CardUI && cardSlot.CardUI.Card == c)
 			{
 				UnityEngine.Object.Destroy(cardSlot.CardUI.gameObject);
 				cardSlot.CardUI = null;
@@ -252,7 +252,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	{
 		foreach (CardSlot cardSlot in CardSlots)
 		{
-			if ((bool)cardSlot.CardUI)
+			if (cardSlot.CardUI)
 			{
 				UnityEngine.Object.Destroy(cardSlot.CardUI.gameObject);
 				cardSlot.CardUI = null;
@@ -278,13 +278,13 @@ public partial class CombatantCardUI : AnimationStateManager
 				Combatant.TakeCardFromDeck();
 				// This is true only if the draw just filled this particular slot. GetFreeSlot
 				// hands out the first free slot in list order.
-				if ((bool)cardSlot.CardUI)
+				if (cardSlot.CardUI)
 				{
 					iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f, 0f), "time", AppearTime, "delay", 0f, "easetype", iTween.EaseType.easeOutBack, "islocal", true));
 				}
 			}
 			// Cards that have been reparented away from their slot are left alone.
-			if ((bool)cardSlot.CardUI && (bool)cardSlot.Slot && cardSlot.CardUI.transform.parent == cardSlot.Slot.transform)
+			if (cardSlot.CardUI && cardSlot.Slot && cardSlot.CardUI.transform.parent == cardSlot.Slot.transform)
 			{
 				float cameraShake = GameCamera.GetCameraShake();
 				Vector3 targetPosition = Vector3.zero;
@@ -294,7 +294,7 @@ public partial class CombatantCardUI : AnimationStateManager
 				// 0.2 * 100 * 0.2 = 4 units.
 				Vector3 shakeNoise = new Vector3((UnityEngine.Mathf.PerlinNoise((Time.timeSinceLevelLoad + cardSlot.CardUI.transform.position.x) * ShakeSpeed, (Time.timeSinceLevelLoad + 10f + cardSlot.CardUI.transform.position.y) * ShakeSpeed) - 0.5f, UnityEngine.Mathf.PerlinNoise(((Time.timeSinceLevelLoad + 66f + cardSlot.CardUI.transform.position.x) * ShakeSpeed), ((Time.timeSinceLevelLoad + 101f + cardSlot.CardUI.transform.position.y) * ShakeSpeed)) - 0.5f, 0f));
 				targetPosition += shakeNoise * ShakeMagnitude * cameraShake;
-				if ((bool)InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
+				if (InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
 				{
 					// The card shown in the info box is lifted 30 units and scaled to 1.1 below.
 					targetPosition.y += 30f;
@@ -320,13 +320,13 @@ public partial class CombatantCardUI : AnimationStateManager
 					localPosition.y = UnityEngine.Mathf.Lerp(localPosition.y, targetPosition.y, Time.deltaTime * easeSpeed * cardSlot.SpeedModifier);
 					localPosition.z = UnityEngine.Mathf.Lerp(localPosition.z, targetPosition.z, Time.deltaTime * easeSpeed);
 					cardSlot.CardUI.transform.localPosition = localPosition;
-					if ((bool)cardSlot.CardUI.Card)
+					if (cardSlot.CardUI.Card)
 					{
 						PerkActivator perkActivator = cardSlot.CardUI.Card.GetComponent<PerkActivator>();
 						// The perk notice fires once, only after the card is within 1 unit of its
 						// target and its front is at rest. Clearing NeedsToInformOfPerk stops it
 						// from repeating.
-						if ((bool)perkActivator && perkActivator.PerkedUp && perkActivator.NeedsToInformOfPerk && (localPosition - targetPosition).sqrMagnitude < 1f && cardSlot.CardUI.Front.transform.localPosition.sqrMagnitude < 1f)
+						if (perkActivator && perkActivator.PerkedUp && perkActivator.NeedsToInformOfPerk && (localPosition - targetPosition).sqrMagnitude < 1f && cardSlot.CardUI.Front.transform.localPosition.sqrMagnitude < 1f)
 						{
 							perkActivator.NeedsToInformOfPerk = false;
 							Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.PERK_ACTIVATED);
@@ -338,7 +338,7 @@ public partial class CombatantCardUI : AnimationStateManager
 					cardSlot.CardUI.Front.transform.localPosition = Vector3.Lerp(cardSlot.CardUI.Front.transform.localPosition, Vector3.zero, Time.deltaTime * easeSpeed);
 				}
 				Vector3 targetScale = Vector3.one;
-				if ((bool)InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
+				if (InfoBoxUI.Instance && cardSlot.CardUI.Card == InfoBoxUI.Instance.InfoCard)
 				{
 					targetScale = Vector3.one * 1.1f;
 				}
@@ -380,7 +380,7 @@ public partial class CombatantCardUI : AnimationStateManager
 					while (enumerator.MoveNext())
 					{
 						CombatTeamMember hero = enumerator.Current;
-						if (hero.Combatant != Combatant && (bool)hero.Combatant.CardUI && !hero.Combatant.CardUI.IsInState(State.Hidden))
+						if (hero.Combatant != Combatant && hero.Combatant.CardUI && !hero.Combatant.CardUI.IsInState(State.Hidden))
 						{
 							otherHandsHidden = false;
 						}
@@ -423,11 +423,11 @@ public partial class CombatantCardUI : AnimationStateManager
 			foreach (CardSlot cardSlot in CardSlots)
 			{
 				CardButton cardUI = cardSlot.CardUI;
-				if ((bool)cardUI)
+				if (cardUI)
 				{
 					cardUI.WantsToShowDeckEffect = false;
 				}
-				if ((bool)cardUI && cardUI.Card != null)
+				if (cardUI && cardUI.Card != null)
 				{
 					Button button = cardUI.Button;
 					if (!cardsInteractable)
@@ -438,7 +438,7 @@ public partial class CombatantCardUI : AnimationStateManager
 					{
 						if (cardUI.Card.IsDisabled())
 						{
-							if ((bool)cardUI.Card.CardButton)
+							if (cardUI.Card.CardButton)
 							{
 								cardUI.Card.CardButton.Desaturate = true;
 							}
@@ -446,7 +446,7 @@ public partial class CombatantCardUI : AnimationStateManager
 						}
 						else
 						{
-							if ((bool)cardUI.Card.CardButton)
+							if (cardUI.Card.CardButton)
 							{
 								cardUI.Card.CardButton.Desaturate = false;
 							}
@@ -456,7 +456,7 @@ public partial class CombatantCardUI : AnimationStateManager
 					}
 					else
 					{
-						if ((bool)cardUI.Card.CardButton)
+						if (cardUI.Card.CardButton)
 						{
 							cardUI.Card.CardButton.Desaturate = true;
 						}
@@ -477,12 +477,12 @@ public partial class CombatantCardUI : AnimationStateManager
 			LimitBreakButton.interactable = false;
 			foreach (CardSlot cardSlot in CardSlots)
 			{
-				if ((bool)cardSlot.CardUI)
+				if (cardSlot.CardUI)
 				{
 					Button button = cardSlot.CardUI.Button;
-					if ((bool)button)
+					if (button)
 					{
-						if (IsInState(State.Hidden) && (bool)cardSlot.CardUI && (bool)cardSlot.CardUI.Card && (bool)cardSlot.CardUI.Card.CardButton)
+						if (IsInState(State.Hidden) && cardSlot.CardUI && cardSlot.CardUI.Card && cardSlot.CardUI.Card.CardButton)
 						{
 							cardSlot.CardUI.Card.CardButton.Desaturate = false;
 						}
@@ -556,12 +556,12 @@ public partial class CombatantCardUI : AnimationStateManager
 			// in charge mode or while a limit-break card is in play.
 			if (LimitBreakCharge && limitBreakCharge >= 1f || !LimitBreakCharge)
 			{
-				if ((bool)Combatant && (bool)Combatant.Archetype)
+				if (Combatant && Combatant.Archetype)
 				{
 					LimitBreakChargeFill.sprite = Combatant.Archetype.limitBreakIcon;
 					LimitBreakChargeFillDesat.sprite = Combatant.Archetype.limitBreakIcon;
 				}
-				if (LimitBreakCharge || (bool)Combatant.CardInPlay && Combatant.CardInPlay.LimitBreak)
+				if (LimitBreakCharge || Combatant.CardInPlay && Combatant.CardInPlay.LimitBreak)
 				{
 					LimitBreakChargeText.text = string.Empty;
 				}
@@ -589,7 +589,7 @@ public partial class CombatantCardUI : AnimationStateManager
 				Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.TRAIT_READY);
 			}
 		}
-		else if ((bool)LimitBreakChargedParticles)
+		else if (LimitBreakChargedParticles)
 		{
 			LimitBreakChargedParticles.Stop();
 			LimitBreakChargedParticles = null;
@@ -621,7 +621,7 @@ public partial class CombatantCardUI : AnimationStateManager
 			float TimeUntilLimitBreakCharged2 = 0f;
 			int RemainingCharge2 = 0;
 			float slotLimitBreakCharge = this.Combatant.GetLimitBreakCharge(ref LimitBreakCharge2, ref TimeUntilLimitBreakCharged2, ref RemainingCharge2);
-			if ((bool)LimitBreakChargeFill)
+			if (LimitBreakChargeFill)
 			{
 				if (LimitBreakCharge2)
 				{
@@ -666,12 +666,12 @@ public partial class CombatantCardUI : AnimationStateManager
 			}
 			if (slotLimitBreakReady)
 			{
-				if ((bool)LimitBreakChargedParticles && LimitBreakChargedParticles.isStopped)
+				if (LimitBreakChargedParticles && LimitBreakChargedParticles.isStopped)
 				{
 					LimitBreakChargedParticles.Play();
 				}
 			}
-			else if ((bool)LimitBreakChargedParticles && !LimitBreakChargedParticles.isStopped)
+			else if (LimitBreakChargedParticles && !LimitBreakChargedParticles.isStopped)
 			{
 				LimitBreakChargedParticles.Stop();
 			}
@@ -705,7 +705,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	/// </summary>
 	public bool IsInState(State state)
 	{
-		if ((bool)Animator && Animator.enabled)
+		if (Animator && Animator.enabled)
 		{
 			switch (state)
 			{
@@ -727,7 +727,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	/// </summary>
 	public override void SetTrigger(string trigger)
 	{
-		if ((bool)Animator && Animator.enabled)
+		if (Animator && Animator.enabled)
 		{
 			base.SetTrigger(trigger);
 		}
@@ -764,7 +764,7 @@ public partial class CombatantCardUI : AnimationStateManager
 		iTween.ValueTo(BoardBG, iTween.Hash("from", 0f, "to", 1f, "time", AppearTime, "onupdate", "UpdateBoardAlpha", "onupdatetarget", base.gameObject, "easetype", iTween.EaseType.easeInOutCubic));
 		foreach (CardSlot cardSlot in CardSlots)
 		{
-			if ((bool)cardSlot.CardUI)
+			if (cardSlot.CardUI)
 			{
 				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f, 0f), "time", AppearTime, "delay", delay, "easetype", iTween.EaseType.easeOutBack, "islocal", true));
 			}
@@ -791,7 +791,7 @@ public partial class CombatantCardUI : AnimationStateManager
 		float time = 0f;
 		foreach (CardSlot cardSlot in CardSlots)
 		{
-			if ((bool)cardSlot.CardUI)
+			if (cardSlot.CardUI)
 			{
 				// 0 - CardOffScreenPos puts the slot at y = -500 with the default value.
 				iTween.MoveTo(cardSlot.Slot.gameObject, iTween.Hash("position", new Vector3(0f, 0f - CardOffScreenPos, 0f), "time", time, "delay", delay, "easetype", iTween.EaseType.easeInSine, "islocal", true));
@@ -805,10 +805,10 @@ public partial class CombatantCardUI : AnimationStateManager
 
 	public void UpdateBoardAlpha(float alpha)
 	{
-		if ((bool)BoardBG)
+		if (BoardBG)
 		{
 			CanvasGroup boardCanvasGroup = BoardBG.GetComponent<CanvasGroup>();
-			if ((bool)boardCanvasGroup)
+			if (boardCanvasGroup)
 			{
 				boardCanvasGroup.alpha = alpha;
 			}
@@ -821,7 +821,7 @@ public partial class CombatantCardUI : AnimationStateManager
 	/// </summary>
 	public void DoLimitBreak()
 	{
-		if ((bool)Combatant.LimitBreakCard)
+		if (Combatant.LimitBreakCard)
 		{
 			bool LimitBreakCharge = false;
 			float TimeUntilLimitBreakCharged = 0f;
@@ -832,7 +832,7 @@ public partial class CombatantCardUI : AnimationStateManager
 				Singleton<SoundManager>.Instance.PlaySound(SoundManager.ESound.TRAIT_ACTIVATED);
 				Combatant.SendMessage("UseCard", Combatant.LimitBreakCard);
 				// The activation burst is spawned only if the charged effect is currently present.
-				if ((bool)LimitBreakChargedParticles)
+				if (LimitBreakChargedParticles)
 				{
 					GameObject activateEffect = UnityEngine.Object.Instantiate(LimitActivateParticlePrefab);
 					activateEffect.transform.SetParent(Game.Instance.CardUI.transform, false);

@@ -31,7 +31,7 @@ public partial class DailyQuestButton : MonoBehaviour
 			quest = value;
 			title.text = value.LocalisedQuestName;
 			Sprite icon = quest.Icon;
-			if ((bool)icon)
+			if (icon)
 			{
 				this.icon.sprite = icon;
 			}

@@ -145,13 +145,13 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				DuplicateAvailabilityTabUI shopTab = shopTabObject.GetComponent<DuplicateAvailabilityTabUI>();
 				// Only the text is guarded. A prefab without the component would still fail at the
 				// button lines below.
-				if ((bool)shopTab && (bool)shopTab.AvailabilityText)
+				if (shopTab && shopTab.AvailabilityText)
 				{
 					shopTab.AvailabilityText.GetComponent<TextTag>().Tag = ConvertAvailabilityToLocalisedString(availability);
 					shopTab.AvailabilityText.GetComponent<TextTag>().SetText();
 				}
 				Button availabilityButton = shopTab.AvailabilityButton;
-				if ((bool)availabilityButton)
+				if (availabilityButton)
 				{
 					// Listeners are cleared so a prefab with clicks already wired only opens the
 					// shop.
@@ -170,13 +170,13 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				GameObject wishingWellTabObject = Instantiate(AvailabilityTabPrefab);
 				wishingWellTabObject.transform.SetParent(AvailabilityContainer.transform, false);
 				DuplicateAvailabilityTabUI wishingWellTab = wishingWellTabObject.GetComponent<DuplicateAvailabilityTabUI>();
-				if ((bool)wishingWellTab && (bool)wishingWellTab.AvailabilityText)
+				if (wishingWellTab && wishingWellTab.AvailabilityText)
 				{
 					wishingWellTab.AvailabilityText.GetComponent<TextTag>().Tag = "EVO_DUPES_WISHING_WELL";
 					wishingWellTab.AvailabilityText.GetComponent<TextTag>().SetText();
 				}
 				Button wishingWellButton = wishingWellTab.AvailabilityButton;
-				if ((bool)wishingWellButton)
+				if (wishingWellButton)
 				{
 					wishingWellButton.onClick.RemoveAllListeners();
 					wishingWellButton.onClick.AddListener(delegate
@@ -188,7 +188,7 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				wishingWellTab.ButtonText.GetComponent<TextTag>().SetText();
 			}
 		}
-		if ((bool)ButtonContainer)
+		if (ButtonContainer)
 		{
 			GameObject craftingButtonObject = Instantiate(WildcardButtonPrefab);
 			craftingButtonObject.transform.SetParent(ButtonContainer.transform, false);
@@ -204,7 +204,7 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				}
 			});
 			TextTag craftingLabel = craftingButtonObject.GetComponentInChildren<TextTag>();
-			if ((bool)craftingLabel)
+			if (craftingLabel)
 			{
 				craftingLabel.Tag = "CRAFTING_BUTTON_WILDCARDS";
 				craftingLabel.SetText();
@@ -218,7 +218,7 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				Singleton<DailyLoginUI>.Instance.Activate();
 			});
 			TextTag dailyLoginLabel = dailyLoginButtonObject.GetComponentInChildren<TextTag>();
-			if ((bool)dailyLoginLabel)
+			if (dailyLoginLabel)
 			{
 				dailyLoginLabel.Tag = "DAILY_LOGIN_BUTTON";
 				dailyLoginLabel.SetText();
@@ -236,7 +236,7 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				Singleton<Pit>.Instance.ShowUI();
 			});
 			TextTag arenaLabel = arenaButtonObject.GetComponentInChildren<TextTag>();
-			if ((bool)arenaLabel)
+			if (arenaLabel)
 			{
 				arenaLabel.Tag = "MS_ARENA";
 				arenaLabel.SetText();
@@ -252,13 +252,13 @@ public partial class DuplicateEvolutionUI : MonoBehaviour
 				Singleton<Catacombs>.Instance.ActivateUI(-1);
 			});
 			TextTag survivalLabel = survivalButtonObject.GetComponentInChildren<TextTag>();
-			if ((bool)survivalLabel)
+			if (survivalLabel)
 			{
 				survivalLabel.Tag = "MS_SURVIVAL";
 				survivalLabel.SetText();
 			}
 		}
-		if ((bool)CardPosition)
+		if (CardPosition)
 		{
 			// A copy of the clicked card is shown, so the caller's button keeps its own place and
 			// parent.

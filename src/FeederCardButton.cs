@@ -53,7 +53,7 @@ public partial class FeederCardButton : MonoBehaviour, IOnDemandDisplayStatus
 				streamer.Sprite = card.onDemandSprite;
 				// The rarity value indexes both the icon set and its filled icon.
 				rarity.sprite = Singleton<CardManager>.Instance.rarityIcons[(int)value.rarity].filledIcons[(int)value.rarity];
-				if ((bool)elementGem)
+				if (elementGem)
 				{
 					// Element value 0 hides the gem, but the tints below still index that
 					// element's sprites.
@@ -68,28 +68,28 @@ public partial class FeederCardButton : MonoBehaviour, IOnDemandDisplayStatus
 					}
 				}
 				border.color = Singleton<CardManager>.Instance.ElementSprites[(int)value.Element].feederBorderTint;
-				if ((bool)titleBG)
+				if (titleBG)
 				{
 					titleBG.color = Singleton<CardManager>.Instance.ElementSprites[(int)value.Element].feederTitleTint;
 				}
-				if ((bool)rarityBG)
+				if (rarityBG)
 				{
 					rarityBG.color = Singleton<CardManager>.Instance.ElementSprites[(int)value.Element].feederRarityTint;
 				}
-				if ((bool)glow)
+				if (glow)
 				{
 					glow.color = Singleton<CardManager>.Instance.ElementSprites[(int)value.Element].feederGlowTint;
 				}
 				// Records the tinted colours as defaults so desaturation can restore them.
 				UIDesaturate component = GetComponent<UIDesaturate>();
-				if ((bool)component)
+				if (component)
 				{
 					component.SetDefaultColor(border, border.color);
-					if ((bool)titleBG)
+					if (titleBG)
 					{
 						component.SetDefaultColor(titleBG, titleBG.color);
 					}
-					if ((bool)rarityBG)
+					if (rarityBG)
 					{
 						component.SetDefaultColor(rarityBG, rarityBG.color);
 					}
@@ -100,7 +100,7 @@ public partial class FeederCardButton : MonoBehaviour, IOnDemandDisplayStatus
 
 	private void LateUpdate()
 	{
-		if ((bool)FrontCanvas)
+		if (FrontCanvas)
 		{
 			float y = base.transform.eulerAngles.y;
 			// Front is shown only while facing within 90 degrees of forward; otherwise the back
@@ -109,7 +109,7 @@ public partial class FeederCardButton : MonoBehaviour, IOnDemandDisplayStatus
 			{
 				// A front-facing card stays invisible until its sprite has streamed in.
 				FrontCanvas.alpha = (isReadyToDisplay ? 1 : 0);
-				if ((bool)Back)
+				if (Back)
 				{
 					Back.SetActive(value: false);
 				}
@@ -117,7 +117,7 @@ public partial class FeederCardButton : MonoBehaviour, IOnDemandDisplayStatus
 			else
 			{
 				FrontCanvas.alpha = 0f;
-				if ((bool)Back)
+				if (Back)
 				{
 					Back.SetActive(value: true);
 				}

@@ -104,7 +104,7 @@ public abstract partial class HealthModificationScaler : CardEffectBase, ICardLe
 	{
 		int maxShieldHealth = 0;
 		Combatant parentCombatant = GetComponentInParent<Combatant>();
-		if ((bool)parentCombatant)
+		if (parentCombatant)
 		{
 			List<Shield> shields = parentCombatant.GetActiveEffectsOfType<Shield>();
 			for (int i = 0; i < shields.Count; i++)

@@ -50,9 +50,9 @@ public partial class Interrupt : CardEffectBase
 	protected void DoInterrupt()
 	{
 		Combatant componentInParent = base.transform.GetComponentInParent<Combatant>();
-		if ((bool)componentInParent)
+		if (componentInParent)
 		{
-			if ((bool)componentInParent.FrozenCharge)
+			if (componentInParent.FrozenCharge)
 			{
 				if (NumNotches >= 0)
 				{

@@ -92,13 +92,13 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 			float roll = Random.value * 100f;
 			float perkChance = GetProbability(GetComponent<Card>().Level);
 			Card card = GetComponent<Card>();
-			if (global::ActionDebugger.IsActive() && (bool)card)
+			if (global::ActionDebugger.IsActive() && card)
 			{
 				// With the debugger active the chance is forced to 0 or 100, though perk-chance
 				// effects are still added after.
 				perkChance = ((!global::ActionDebugger.Instance.ShouldAlwaysPerk(card.Owner)) ? 0f : 100f);
 			}
-			if ((bool)card)
+			if (card)
 			{
 				float chanceBonus = 0f;
 				global::System.Collections.Generic.List<ModifyPerkChance> perkChanceEffects = card.GetActiveEffectsOfType<ModifyPerkChance>();
@@ -112,7 +112,7 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 			if (_PerkedUp)
 			{
 				NeedsToInformOfPerk = true;
-				if ((bool)card && (bool)card.CardButton)
+				if (card && card.CardButton)
 				{
 					card.CardButton.UpdateAppearance();
 				}
@@ -125,7 +125,7 @@ public partial class PerkActivator : EvolutionTarget, ICardLevelUp, IConfigResou
 		_PerkedUp = true;
 		NeedsToInformOfPerk = true;
 		Card card = GetComponent<Card>();
-		if ((bool)card && (bool)card.CardButton)
+		if (card && card.CardButton)
 		{
 			card.CardButton.UpdateAppearance();
 		}

@@ -53,7 +53,7 @@ public partial class SpriteStreamer : MonoBehaviour, IOnDemandDisplayStatus
         get
         {
             // Ready only when the loaded sprite is the one actually placed in the Image.
-            if (this.loadingState == LoadingState.Loaded && Sprite.GetReference() != null && (bool)this.image && this.image.sprite == Sprite.GetReference())
+            if (this.loadingState == LoadingState.Loaded && Sprite.GetReference() != null && this.image && this.image.sprite == Sprite.GetReference())
             {
                 return true;
             }

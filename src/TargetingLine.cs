@@ -28,7 +28,7 @@ public partial class TargetingLine : MonoBehaviour
         new_target.TargetBase = target.Performer.GetAttachment(AttachmentPoint.Root);
         // If either attachment point is missing, the target is dropped without any error, and
         // HasTarget stays false when nothing was added.
-        if ((bool)new_target.Target && (bool)new_target.TargetBase)
+        if (new_target.Target && new_target.TargetBase)
         {
             new_target.Sections = new List<GameObject>();
             if (!JustReticule)
@@ -232,7 +232,7 @@ public partial class TargetingLine : MonoBehaviour
     /// </summary>
     private void OnFinished()
     {
-        if ((bool)Game.Instance)
+        if (Game.Instance)
         {
             foreach (TargetLineComponents component in Components)
             {
@@ -247,7 +247,7 @@ public partial class TargetingLine : MonoBehaviour
                     for (int j = 0; j < component.Sections.Count; j++)
                     {
                         Renderer sectionRenderer = component.Sections[j].GetComponent<Renderer>();
-                        if ((bool)sectionRenderer)
+                        if (sectionRenderer)
                             DestroyImmediate(sectionRenderer.material);
                     }
                 }

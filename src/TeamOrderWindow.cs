@@ -74,7 +74,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		{
 			// While the Pit leaderboard is up, the window counts as hidden even if displaying is
 			// still set.
-			if ((bool)Singleton<PitUI>.Instance && Singleton<PitUI>.Instance.showLeaderboard)
+			if (Singleton<PitUI>.Instance && Singleton<PitUI>.Instance.showLeaderboard)
 			{
 				return false;
 			}
@@ -90,7 +90,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		get
 		{
-			if ((bool)Singleton<PitUI>.Instance && (Singleton<PitUI>.Instance.SM.CurrentState == "ChooseOpponent" || Singleton<PitUI>.Instance.SM.CurrentState == "MatchMaking"))
+			if (Singleton<PitUI>.Instance && (Singleton<PitUI>.Instance.SM.CurrentState == "ChooseOpponent" || Singleton<PitUI>.Instance.SM.CurrentState == "MatchMaking"))
 			{
 				return true;
 			}
@@ -115,7 +115,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		Activation = new ActivationController();
 		Activation.Add(EditTeamButton.gameObject, () => AllowEditingTeam() && !EditingTeam);
 		Activation.Add(InfoPanel.gameObject, () => AllowEditingTeam() && EditingTeam);
-		if ((bool)CollectionPanel)
+		if (CollectionPanel)
 		{
 			Activation.Add(CollectionPanel.gameObject, () => IsHeroCollectionActive());
 		}
@@ -220,7 +220,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 			{
 				return false;
 			}
-			if ((bool)Singleton<FrontEnd>.Instance.dungeonsUI && (bool)Singleton<FrontEnd>.Instance.dungeonsUI.DungeonSequence && Singleton<FrontEnd>.Instance.dungeonsUI.DungeonSequence.Id == Singleton<DungeonManager>.Instance.dungeonSequences[0].Id)
+			if (Singleton<FrontEnd>.Instance.dungeonsUI && Singleton<FrontEnd>.Instance.dungeonsUI.DungeonSequence && Singleton<FrontEnd>.Instance.dungeonsUI.DungeonSequence.Id == Singleton<DungeonManager>.Instance.dungeonSequences[0].Id)
 			{
 				return false;
 			}
@@ -291,7 +291,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		MaskRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, layout_transform.rect.height);
 		MaskRect.position = layout_transform.position;
 		RectTransform rectTransform = TeamScroll.transform as RectTransform;
-		if ((bool)rectTransform)
+		if (rectTransform)
 		{
 			rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, layout_transform.rect.width);
 		}
@@ -310,10 +310,10 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	public void OnEnable()
 	{
-		if ((bool)TeamScroll && (bool)TeamRect)
+		if (TeamScroll && TeamRect)
 		{
 			RectTransform rectTransform = MaskRect.transform as RectTransform;
-			if ((bool)rectTransform)
+			if (rectTransform)
 			{
 				LayoutRebuilder.ForceRebuildLayoutImmediate(TeamRect);
 				Vector3 localPosition = TeamRect.transform.localPosition;
@@ -330,7 +330,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	public void Close()
 	{
 		displaying = false;
-		if ((bool)EnterBattleButton)
+		if (EnterBattleButton)
 		{
 			UIPulse pulse = EnterBattleButton.GetComponent<UIPulse>();
 			if (pulse != null)
@@ -350,21 +350,21 @@ public partial class TeamOrderWindow : MonoBehaviour
 		List<Card.ECardElement> opponentElements = new List<Card.ECardElement>();
 		if (gameMode == DungeonFlow.EGameMode.MainDungeon)
 		{
-			if ((bool)Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon)
+			if (Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon)
 			{
 				return Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon.EnemyElements;
 			}
 		}
 		else if (gameMode == DungeonFlow.EGameMode.Pit)
 		{
-			if ((bool)Singleton<PitUI>.Instance)
+			if (Singleton<PitUI>.Instance)
 			{
 				Singleton<PitUI>.Instance.GetOpponentElements(ref opponentElements);
 			}
 		}
 		else if (gameMode == DungeonFlow.EGameMode.GuildDuel || gameMode == DungeonFlow.EGameMode.GuildWarBattle)
 		{
-			if ((bool)Singleton<GuildController>.Instance)
+			if (Singleton<GuildController>.Instance)
 			{
 				Singleton<GuildController>.Instance.GetOpponentElements(ref opponentElements);
 			}
@@ -493,7 +493,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		Singleton<BountiesUI>.Instance.ClearArchetypes();
 		for (int i = 0; i < TeamItems.Count; i++)
 		{
-			if ((bool)draggingTeamMember)
+			if (draggingTeamMember)
 			{
 				SetUpTeamItem(TeamItems[i], PreviewTeam[i]);
 			}
@@ -515,7 +515,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		{
 			Button collectionButton = CollectionItems[j].GetComponent<Button>();
 			bool alreadyPlaced = false;
-			if ((bool)draggingTeamMember)
+			if (draggingTeamMember)
 			{
 				if (Archetypes[j] == draggingTeamMember || PreviewTeam.Contains(Archetypes[j]))
 				{
@@ -532,7 +532,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 			if (alreadyPlaced || !DoesArchetypeSatisfyCurrentRestriction(Archetypes[j]) || (!DoesTeamSatisfyQuestRequirements() && !DoesArchetypeSatisfyQuestRequirements(Archetypes[j])))
 			{
 				UIDesaturate desaturate = CollectionItems[j].GetComponent<UIDesaturate>();
-				if ((bool)desaturate)
+				if (desaturate)
 				{
 					desaturate.SetDesaturation(1f);
 				}
@@ -541,7 +541,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 			else
 			{
 				UIDesaturate desaturate = CollectionItems[j].GetComponent<UIDesaturate>();
-				if ((bool)desaturate)
+				if (desaturate)
 				{
 					desaturate.SetDesaturation(0f);
 				}
@@ -669,7 +669,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		if (IsAchetypeValidInSlot(slot, archetype))
 		{
 			Singleton<OnboardingManager>.Instance.SendEvent("AddTeamMember");
-			if ((bool)draggingTeamMember)
+			if (draggingTeamMember)
 			{
 				if (PreviewTeam[slot] == null)
 				{
@@ -746,7 +746,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	{
 		for (int i = 0; i < PreviewTeam.Count; i++)
 		{
-			if ((bool)PreviewTeam[i])
+			if (PreviewTeam[i])
 			{
 				SelectedTeam[i] = new TeamMember(PreviewTeam[i]);
 			}
@@ -761,7 +761,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	public void RemoveArchetypeFromTeam(Archetype archetype)
 	{
 		EditingTeam = true;
-		if ((bool)draggingTeamMember)
+		if (draggingTeamMember)
 		{
 			for (int i = 0; i < PreviewTeam.Count; i++)
 			{
@@ -786,7 +786,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	public bool IsTeamSlotFilled(int i)
 	{
-		if ((bool)draggingTeamMember)
+		if (draggingTeamMember)
 		{
 			if (i >= 0 && i < PreviewTeam.Count && PreviewTeam[i] != null)
 			{
@@ -808,7 +808,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	/// </summary>
 	public void MakeSpaceAtSlot(int i)
 	{
-		if ((bool)draggingTeamMember)
+		if (draggingTeamMember)
 		{
 			bool hasGapAfter = false;
 			bool hasGapBefore = false;
@@ -874,7 +874,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	/// </summary>
 	public void SwapTeamMemberIntoIndex(Archetype a, int dest_index)
 	{
-		if ((bool)draggingTeamMember)
+		if (draggingTeamMember)
 		{
 			int sourceIndex = -1;
 			for (int i = 0; i < PreviewTeam.Count; i++)
@@ -903,7 +903,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 		set
 		{
 			draggingTeamMember = value;
-			if ((bool)draggingTeamMember)
+			if (draggingTeamMember)
 			{
 				ResetPreviewTeam();
 			}
@@ -1013,13 +1013,13 @@ public partial class TeamOrderWindow : MonoBehaviour
 			TeamScroll.gameObject.SetActive(true);
 		}
 		CanvasGroup canvasGroup = GetComponent<CanvasGroup>();
-		if ((bool)canvasGroup)
+		if (canvasGroup)
 		{
 			canvasGroup.alpha = 1f;
 			if (Singleton<FrontEnd>.Instance.dungeons.CurrentState != "Inactive")
 			{
 				CanvasGroup dungeonsCanvasGroup = Singleton<FrontEnd>.Instance.dungeonsUI.ui.GetComponent<CanvasGroup>();
-				if ((bool)dungeonsCanvasGroup)
+				if (dungeonsCanvasGroup)
 				{
 					// The window fades together with the dungeons UI and the choose-team canvas.
 					canvasGroup.alpha = dungeonsCanvasGroup.alpha * Singleton<FrontEnd>.Instance.dungeonsUI.chooseTeamCanvas.alpha;
@@ -1030,7 +1030,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	private void Update()
 	{
-		if ((bool)EnterBattleButton)
+		if (EnterBattleButton)
 		{
 			// The button is only enabled here once the CanEnterBattle onboarding step is complete.
 			// After that, an unready team only greys the button and leaves interactable as it is.
@@ -1048,7 +1048,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 				{
 					desaturate = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
 				}
-				if ((bool)desaturate)
+				if (desaturate)
 				{
 					desaturate.SetDesaturation(0f);
 				}
@@ -1064,7 +1064,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 				{
 					desaturate = EnterBattleButton.gameObject.AddComponent<UIDesaturate>();
 				}
-				if ((bool)desaturate)
+				if (desaturate)
 				{
 					desaturate.SetDesaturation(1f);
 				}
@@ -1084,7 +1084,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 					collectionItem.IconDesat.gameObject.SetActive(false);
 					collectionItem.GetComponent<UIDesaturate>().SetDesaturation(1f);
 				}
-				else if ((bool)collectionItem.IconDesat)
+				else if (collectionItem.IconDesat)
 				{
 					collectionItem.IconDesat.gameObject.SetActive(true);
 					collectionItem.IconDesat.fillAmount = Singleton<BountyManager>.Instance.GetArchetypeCooldownPercent(collectionItem.Archetype);
@@ -1100,7 +1100,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 					collectionItem.IconDesat.gameObject.SetActive(false);
 					collectionItem.GetComponent<UIDesaturate>().SetDesaturation(1f);
 				}
-				else if ((bool)collectionItem.IconDesat)
+				else if (collectionItem.IconDesat)
 				{
 					collectionItem.IconDesat.gameObject.SetActive(true);
 					collectionItem.IconDesat.fillAmount = Singleton<Pit>.Instance.GetArchetypeCooldownPercent(collectionItem.Archetype);
@@ -1209,7 +1209,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 
 	private bool DoesArchetypeSatisfyQuestRequirements(Archetype dude)
 	{
-		if ((bool)quest)
+		if (quest)
 		{
 			if (quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype)
 			{
@@ -1245,7 +1245,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 	/// </summary>
 	private bool DoesTeamSatisfyQuestRequirements()
 	{
-		if ((bool)quest)
+		if (quest)
 		{
 			bool anyMemberQualifies = false;
 			foreach (TeamMember teamMember in Singleton<FrontEnd>.Instance.teamOrderWindow.SelectedTeam)
@@ -1280,7 +1280,7 @@ public partial class TeamOrderWindow : MonoBehaviour
 				UpdateTeamList();
 				// The quest's required hero, or the only hero that qualifies, is added
 				// automatically.
-				if ((bool)quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype)
+				if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype)
 				{
 					foreach (HeroCollectionItem collectionItem in CollectionItems)
 					{

@@ -40,7 +40,7 @@ public class TerminateCharge : CardEffectBase
 	{
 		// Targets without a Charge component are skipped silently.
 		Charge component = target.GetComponent<Charge>();
-		if ((bool)component)
+		if (component)
 		{
 			// Adds exactly the remaining distance to the end value, e.g. end 10 and current 4 adds
 			// 6, completing the charge.

@@ -104,7 +104,7 @@ public partial class UIDesaturate : MonoBehaviour
 				// ignoreDesaturate is left out of the dictionary.
 				imageModifier = image.gameObject.AddComponent<UIDesaturateMaterialModifier>();
 			}
-			if ((bool)imageModifier && !imageModifier.ignoreDesaturate)
+			if (imageModifier && !imageModifier.ignoreDesaturate)
 			{
 				imageModifier.UIDesaturate = this;
 				// Dictionary.Add throws on a duplicate key, so this must run only on freshly
@@ -146,7 +146,7 @@ public partial class UIDesaturate : MonoBehaviour
 			{
 				imageModifier = image.gameObject.AddComponent<UIDesaturateMaterialModifier>();
 			}
-			if ((bool)imageModifier && !imageModifier.ignoreDesaturate)
+			if (imageModifier && !imageModifier.ignoreDesaturate)
 			{
 				imageModifier.UIDesaturate = this;
 				ImageMaterials.Add(image, new MaterialDesaturateColorPair(image.material, image.color, DesaturatedTint));

@@ -7,7 +7,7 @@ public partial class UIFader : MonoBehaviour
 		FadeTime = 0f;
 		DisplayTime = -1f;
 		CG = GetComponent<CanvasGroup>();
-		if ((bool)CG)
+		if (CG)
 		{
 			// Any visible starting alpha is raised to 1, so a panel starts either fully hidden or
 			// fully shown.

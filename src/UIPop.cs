@@ -66,7 +66,7 @@ public partial class UIPop : MonoBehaviour
 
 	private void Update()
 	{
-		if ((bool)CG)
+		if (CG)
 		{
 			// Scale follows the CanvasGroup alpha, so a fader on the same object drives the pop.
 			// Alpha 0 gives zero scale, and rising alpha overshoots before settling at

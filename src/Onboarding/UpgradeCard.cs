@@ -75,7 +75,7 @@ namespace Onboarding
 
 		public override void ApplyConfigPatches()
 		{
-			if ((bool)ConfigPatchManager.Instance)
+			if (ConfigPatchManager.Instance)
 			{
 				ConfigPatchManager.Instance.ApplyConfigPatches<UpgradeCardConfig>(this, false);
 			}
@@ -94,7 +94,7 @@ namespace Onboarding
 					return false;
 				}
 			}
-			if ((bool)DungeonFlow.Instance && (bool)DungeonFlow.Instance.Dungeon)
+			if (DungeonFlow.Instance && DungeonFlow.Instance.Dungeon)
 			{
 				DungeonFlow instance = DungeonFlow.Instance;
 				// While this step is still "Inactive", events raised from inside any dungeon other
@@ -171,10 +171,10 @@ namespace Onboarding
 		/// </summary>
 		private EMessageState GetMessageState()
 		{
-			if ((bool)CardManagement.Instance)
+			if (CardManagement.Instance)
 			{
 				StateMachine cardManagementStateMachine=((Component)CardManagement.Instance).GetComponent<StateMachine>();
-				if ((bool)cardManagementStateMachine)
+				if (cardManagementStateMachine)
 				{
 					if (cardManagementStateMachine.CurrentState == "ChooseHero")
 					{
@@ -182,13 +182,13 @@ namespace Onboarding
 						CardButton[] cardButtons=deckCardButtons;
 						foreach (CardButton cardButton in cardButtons)
 						{
-							if ((bool)cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
+							if (cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
 							{
 								// Removing drag-and-drop leaves tapping as the only way to use the
 								// target card; repeating this on later frames finds nothing to
 								// remove.
 								CardButtonDragAndDrop dragAndDrop=((Component)cardButton).GetComponent<CardButtonDragAndDrop>();
-								if ((bool)dragAndDrop)
+								if (dragAndDrop)
 								{
 									UnityEngine.Object.Destroy(dragAndDrop);
 								}
@@ -203,7 +203,7 @@ namespace Onboarding
 						CardButton[] cardButtons=deckCardButtons;
 						foreach (CardButton cardButton in cardButtons)
 						{
-							if ((bool)cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
+							if (cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
 							{
 								RemovePulse(((Component)cardButton).gameObject);
 							}
@@ -214,14 +214,14 @@ namespace Onboarding
 					}
 					if (cardManagementStateMachine.CurrentState == "Upgrade")
 					{
-						if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.upgradeUI && (bool)CardManagement.Instance.upgradeUI.collection)
+						if (CardManagement.Instance && CardManagement.Instance.upgradeUI && CardManagement.Instance.upgradeUI.collection)
 						{
 							FeederCardButton feederCardButton=null;
 							if (feederCardButton == null)
 							{
 								feederCardButton = ((Component)CardManagement.Instance.upgradeUI.collection).GetComponentInChildren<FeederCardButton>();
 							}
-							if ((bool)feederCardButton)
+							if (feederCardButton)
 							{
 								// The feeder pulse is added only before any feeder is used and
 								// removed once one is, so running this every frame leaves at most
@@ -274,7 +274,7 @@ namespace Onboarding
 			base.OnStateMachineStateChange(change);
 			if (change.To == "GetFeeders")
 			{
-				if ((bool)Game.Instance && (bool)Game.Instance.completionUI)
+				if (Game.Instance && Game.Instance.completionUI)
 				{
 					Game.Instance.completionUI.tapToContinue.SetActive(false);
 				}
@@ -294,7 +294,7 @@ namespace Onboarding
 				EnableButton(FrontEnd.Instance.cardManagementButton);
 				// The deck list is used as the test for whether card management is ready; without
 				// it the inner buttons are left alone.
-				if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.deckList)
+				if (CardManagement.Instance && CardManagement.Instance.deckList)
 				{
 					DisableButton(((Component)CardManagement.Instance.editDeckButton).gameObject);
 					DisableButton(((Component)CardManagement.Instance.heroAbilitiesButton).gameObject);
@@ -328,7 +328,7 @@ namespace Onboarding
 				CardButton[] cardButtons=deckCardButtons;
 				foreach (CardButton cardButton in cardButtons)
 				{
-					if ((bool)cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
+					if (cardButton.Card && cardButton.Card.Id == forceUpgradeCard.Id)
 					{
 						((Component)cardButton).transform.parent.SetAsFirstSibling();
 					}
@@ -337,7 +337,7 @@ namespace Onboarding
 			}
 			if (change.To == "CardManagement")
 			{
-				if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.deckList)
+				if (CardManagement.Instance && CardManagement.Instance.deckList)
 				{
 					CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
 					CardButton[] cardButtons=deckCardButtons;
@@ -345,10 +345,10 @@ namespace Onboarding
 					{
 						// Every other card is made non-interactable, leaving the target card as
 						// the only choice; "Outro" turns them back on.
-						if ((bool)cardButton.Card && cardButton.Card.Id != forceUpgradeCard.Id)
+						if (cardButton.Card && cardButton.Card.Id != forceUpgradeCard.Id)
 						{
 							Button button=((Component)cardButton).GetComponent<Button>();
-							if ((bool)button)
+							if (button)
 							{
 								((Selectable)button).interactable = false;
 							}
@@ -373,14 +373,14 @@ namespace Onboarding
 				((Selectable)CardManagement.Instance.deckManagementUI.GetComponent<Button>()).interactable = true;
 				((Selectable)((Component)CardManagement.Instance.upgradeUI).GetComponent<Button>()).interactable = true;
 				CardManagement.Instance.EnableChangingArchetype();
-				if ((bool)CardManagement.Instance)
+				if (CardManagement.Instance)
 				{
 					EnableButton(((Component)CardManagement.Instance.editDeckButton).gameObject);
 					EnableButton(((Component)CardManagement.Instance.heroAbilitiesButton).gameObject);
 					EnableButton(((Component)CardManagement.Instance.collectionButton).gameObject);
 					RemovePulse(((Component)CardManagement.Instance.cardDetails.GetComponent<CardDetails>().upgradeButton).gameObject);
 				}
-				if ((bool)CardManagement.Instance && (bool)CardManagement.Instance.deckList)
+				if (CardManagement.Instance && CardManagement.Instance.deckList)
 				{
 					CardButton[] deckCardButtons=((Component)CardManagement.Instance.deckList).GetComponentsInChildren<CardButton>(true);
 					CardButton[] cardButtons=deckCardButtons;
@@ -394,14 +394,14 @@ namespace Onboarding
 						if (cardButton.Card.Id == forceUpgradeCard.Id)
 						{
 							UIPulse targetPulse=((Component)cardButton).gameObject.GetComponent<UIPulse>();
-							if ((bool)targetPulse)
+							if (targetPulse)
 							{
 								targetPulse.Remove();
 							}
 							continue;
 						}
 						Button button=((Component)cardButton).GetComponent<Button>();
-						if ((bool)button)
+						if (button)
 						{
 							((Selectable)button).interactable = true;
 						}
@@ -414,7 +414,7 @@ namespace Onboarding
 				foreach (FeederCardButton feederCardButton in feederButtons)
 				{
 					UIPulse feederPulse=((Component)feederCardButton).GetComponent<UIPulse>();
-					if ((bool)feederPulse)
+					if (feederPulse)
 					{
 						feederPulse.Remove();
 					}
