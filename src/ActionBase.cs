@@ -1771,11 +1771,11 @@ public partial class ActionBase : MonoBehaviour
             if (arena_centre) {
                 Performer target_performer = TargetList[0];
                 if (target_performer && target_performer.Slot && Performer && Performer.Combatant && target_performer.Combatant && target_performer.Combatant.Faction != Performer.Combatant.Faction) {
-                    float distance_sqr = (target_performer.Slot.transform.position - Performer.GetAttachment(AttachmentPoint.Hip).position).magnitude;
-                    float upper_body_distance_sqr = (target_performer.Slot.transform.position - Performer.GetAttachment(AttachmentPoint.Head).position).magnitude;
-                    float target_distance_sqr = (target_performer.Slot.transform.position - arena_centre.position).magnitude;
-                    target_distance_sqr *= 1.2f;
-                    if (distance_sqr < target_distance_sqr || upper_body_distance_sqr < target_distance_sqr) {
+                    float distance = (target_performer.Slot.transform.position - Performer.GetAttachment(AttachmentPoint.Hip).position).magnitude;
+                    float upper_body_distance = (target_performer.Slot.transform.position - Performer.GetAttachment(AttachmentPoint.Head).position).magnitude;
+                    float target_distance = (target_performer.Slot.transform.position - arena_centre.position).magnitude;
+                    target_distance *= 1.2f;
+                    if (distance < target_distance || upper_body_distance < target_distance) {
                         List<CombatantAttackResponse> attack_responses = target_performer.Combatant.GetActiveEffectsOfType<CombatantAttackResponse>(true);
                         foreach (CombatantAttackResponse effect in attack_responses) {
                             effect.OnBreached(Performer.Combatant, target_performer.Combatant);
