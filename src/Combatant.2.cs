@@ -1094,6 +1094,7 @@ public partial class Combatant : EffectTarget, IConfigResource
         if(prefab == null)
         {
             Debug.LogError(this.name + " has a null card in their card list.");
+            return null;
         }
         GameObject go = (GameObject)Instantiate(prefab);
         // Each instance is given the weapon reference of its prefab, which is what CreateWeapons
