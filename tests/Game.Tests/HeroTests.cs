@@ -96,15 +96,7 @@ namespace Game.Tests
                 AddHero(game.Server, "hero_mage", 0, "card_mage_bolt", "card_mage_ward", "card_mage_frost");
                 AddHero(game.Server, "hero_archer", 0, "card_archer_shot", "card_archer_volley", "card_archer_dodge");
                 game.Server.PlayerState["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 7, ["dungeon_meadow_2"] = 7 };
-                game.BootToMap();
-                Tap(game, FrontEnd.MapLocation.Campaign);
-                game.RunUntil(() => false, 0.5f);
-                WorldMap.Instance.dungeonSequenceLocations.Find(x => x.dungeonSequence.Id == "sequence_forest").SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
-                Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>() != null, 5f));
-                FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>().GetComponent<Button>().onClick.Invoke();
-                TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
-                Assert.True(game.RunUntil(team.IsOpen, 5f));
-                game.RunUntil(() => false, 0.5f);
+                TeamOrderWindow team = OpenForestTeamWindow(game);
                 Assert.Equal(new[] { "hero_knight", null }, Team(team));
 
                 // The heroes are rated against the dungeon's goblins.
@@ -132,15 +124,7 @@ namespace Game.Tests
                 AddHero(game.Server, "hero_mage", 0, "card_mage_bolt", "card_mage_ward", "card_mage_frost");
                 game.Server.PlayerState["teamOrders"]["Campaign"] = new JArray("hero_knight", JValue.CreateNull());
                 game.Server.PlayerState["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 7, ["dungeon_meadow_2"] = 7 };
-                game.BootToMap();
-                Tap(game, FrontEnd.MapLocation.Campaign);
-                game.RunUntil(() => false, 0.5f);
-                WorldMap.Instance.dungeonSequenceLocations.Find(x => x.dungeonSequence.Id == "sequence_forest").SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
-                Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>() != null, 5f));
-                FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>().GetComponent<Button>().onClick.Invoke();
-                TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
-                Assert.True(game.RunUntil(team.IsOpen, 5f));
-                game.RunUntil(() => false, 0.5f);
+                TeamOrderWindow team = OpenForestTeamWindow(game);
                 Assert.Equal(new[] { "hero_knight", "hero_mage" }, Team(team));
             }
         }
@@ -153,14 +137,7 @@ namespace Game.Tests
                 AddHero(game.Server, "hero_mage", 0, "card_mage_bolt", "card_mage_ward", "card_mage_frost");
                 game.Server.PlayerState["teamOrders"]["Campaign"] = new JArray("hero_mage", "hero_knight");
                 game.Server.PlayerState["dungeonStars"] = new JObject { ["dungeon_meadow_1"] = 7, ["dungeon_meadow_2"] = 7 };
-                game.BootToMap();
-                Tap(game, FrontEnd.MapLocation.Campaign);
-                game.RunUntil(() => false, 0.5f);
-                WorldMap.Instance.dungeonSequenceLocations.Find(x => x.dungeonSequence.Id == "sequence_forest").SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
-                Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>() != null, 5f));
-                FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>().GetComponent<Button>().onClick.Invoke();
-                Assert.True(game.RunUntil(FrontEnd.Instance.teamOrderWindow.IsOpen, 5f));
-                game.RunUntil(() => false, 0.5f);
+                OpenForestTeamWindow(game);
 
                 NewHeroTeamItem[] slots = FrontEnd.Instance.teamOrderWindow.TeamList.GetComponentsInChildren<NewHeroTeamItem>();
                 slots[0].HeroDetailsButton.onClick.Invoke();
@@ -689,6 +666,21 @@ namespace Game.Tests
         }
 
         /// <summary>A finger drags a hero up out of its place and lets it go over a team slot.</summary>
+        /// <summary>Boots to the map and opens the forest's first dungeon: its team window.</summary>
+        static TeamOrderWindow OpenForestTeamWindow(GameHost game)
+        {
+            game.BootToMap();
+            Tap(game, FrontEnd.MapLocation.Campaign);
+            game.RunUntil(() => false, 0.5f);
+            WorldMap.Instance.dungeonSequenceLocations.Find(x => x.dungeonSequence.Id == "sequence_forest").SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+            Assert.True(game.RunUntil(() => FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>() != null, 5f));
+            FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentInChildren<CampaignNodeUI>().GetComponent<Button>().onClick.Invoke();
+            TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+            Assert.True(game.RunUntil(team.IsOpen, 5f));
+            game.RunUntil(() => false, 0.5f);
+            return team;
+        }
+
         static void DragHero(HeroCollectionItem from, NewHeroTeamItem to)
         {
             GameObject target = to.EmptyItems.activeInHierarchy ? to.EmptyItems : to.HeroDetails.Icon.gameObject;
