@@ -892,7 +892,7 @@ public partial class QuestUI : Singleton<QuestUI>
 		Singleton<FrontEnd>.Instance.activeRewardsReceivedUI = go;
 
 		rewardCollection.Clear();
-		rewardCollection.Initialise(rewards, null, levelCardRewards, null, null, cmRewards, null, null, null, null, true, true, true);
+		rewardCollection.Initialise(rewards, null, levelCardRewards, null, null, cmRewards, cardRewards, null, null, null, true, true, true);
 		rewardCollection.Layout();
 
 		rewardCollection.Reveal(rewardsReceivedUI.RewardAppearTime, rewardsReceivedUI.PerRewardDelay, rewardsReceivedUI.RewardAudio, rewardCollection.transform, () => { });

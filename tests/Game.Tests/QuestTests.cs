@@ -192,6 +192,11 @@ namespace Game.Tests
                     Assert.Equal(new[] { "chapter_1" }, game.Server.PlayerState["missions"]["completedChapters"].Values<string>());
                     Assert.Equal(70, (int)game.Server.PlayerState["gems"]);
                 }
+
+                // Closing the quest's rewards fills the chapter's bar, and the chapter's panel shows its card.
+                quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+                Assert.True(game.RunUntil(() => FrontEnd.Instance.activeRewardsReceivedUI != null, 5f));
+                Assert.Contains(FrontEnd.Instance.activeRewardsReceivedUI.GetComponentsInChildren<CardButton>(true), x => x.Card.Id == "card_knight_cleave");
                 Assert.Empty(game.Errors);
             }
         }
