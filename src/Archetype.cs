@@ -176,6 +176,7 @@ public partial class Archetype : TimedResource, IConfigResource
         description = config.description;
 
         initialCards.Clear();
+        onDemandInitialCards.Clear();
         foreach (var i in config.initialCards)
         {
             var card = ConfigResourceManager.Instance.GetResource<Card>(i);
