@@ -23,13 +23,13 @@ public partial class GachaBoxButton : MonoBehaviour
 			if (box)
 			{
 				box.GetBestItem(itemContainer, true);
+
+				title.text = !box.warBox ? "FEATURE_NAME_GACHA_BOX01".Localise() : "GW_WARBOX_TITLE".Localise();
+
+				cost.text = Box.dipPrice.ToString();
+
+				timeRemaining.text = Box.GetTimeRemainingString();
 			}
-
-			title.text = !box.warBox ? "FEATURE_NAME_GACHA_BOX01".Localise() : "GW_WARBOX_TITLE".Localise();
-
-			cost.text = Box.dipPrice.ToString();
-
-			timeRemaining.text = Box.GetTimeRemainingString();
 		}
 	}
 
