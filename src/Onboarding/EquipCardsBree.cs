@@ -94,9 +94,8 @@ namespace Onboarding
         {
             base.Update();
 
-            // The step finishes only once every follow-on step is completed; with no follow-on
-            // steps it finishes on the first Update.
-            bool completed = true;
+            // The step finishes only once it has follow-on steps and every one is completed.
+            bool completed = FollowOnSteps.Count > 0;
             for (int i = 0; i < FollowOnSteps.Count; ++i)
             {
                 if (!Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(FollowOnSteps[i]))
