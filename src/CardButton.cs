@@ -1072,6 +1072,10 @@ public partial class CardButton : MonoBehaviour, IOnDemandDisplayStatus
     public GameObject CreateDetatchedParticleEffect(string name, bool persistent = true)
     {
         GameObject part = CreateParticleEffect(name, persistent);
+        if (part == null)
+        {
+            return null;
+        }
         // Passing true keeps the world position while moving the effect under the main canvas.
         // Clearing Instance below takes it out of ShutdownParticleEffect's reach and lets the next
         // create make a fresh one.
