@@ -154,39 +154,42 @@ public partial class EventStreaming : MonoBehaviour
     }
 
     /// <summary>
-    /// This check-then-add on logged has no lock although it runs on several threads.
+    /// This runs on several threads, so the check-then-add on logged is done under its lock.
     /// </summary>
     private static void Log(string type, string message, string stack_trace)
     {
         string messageHash = HTTPRequestManager.GetValidationHash(message);
         string stackTraceHash = HTTPRequestManager.GetValidationHash(stack_trace);
 
-        if(!logged.ContainsKey(messageHash))
+        lock (logged)
         {
-            logged[messageHash] = new HashSet<string>();
-        }
+            if(!logged.ContainsKey(messageHash))
+            {
+                logged[messageHash] = new HashSet<string>();
+            }
 
-        if(!logged[messageHash].Contains(stackTraceHash))
-        {
-            logged[messageHash].Add(stackTraceHash);
+            if(!logged[messageHash].Contains(stackTraceHash))
+            {
+                logged[messageHash].Add(stackTraceHash);
 
-            var payload = new Dictionary<string, object>();
-            payload["message"] = message;
-            payload["type"] = type.ToString();
-            payload["stack_trace"] = stack_trace;
-            payload["message_hash"] = messageHash;
-            payload["stack_trace_hash"] = stackTraceHash;
-            if (Session.Instance != null && Session.Instance.DeviceId != null)
-                payload["device_id"] = Session.Instance.DeviceId;
-            if (Session.Instance != null && Session.Instance.PlayerId != null)
-                payload["player_id"] = Session.Instance.PlayerId;
-            payload["version"] = Session.version;
-            payload["platform"] = platform;
-            payload["debug"] = debugBuild;
-            // Unix epoch milliseconds in UTC.
-            payload["timestamp"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
+                var payload = new Dictionary<string, object>();
+                payload["message"] = message;
+                payload["type"] = type.ToString();
+                payload["stack_trace"] = stack_trace;
+                payload["message_hash"] = messageHash;
+                payload["stack_trace_hash"] = stackTraceHash;
+                if (Session.Instance != null && Session.Instance.DeviceId != null)
+                    payload["device_id"] = Session.Instance.DeviceId;
+                if (Session.Instance != null && Session.Instance.PlayerId != null)
+                    payload["player_id"] = Session.Instance.PlayerId;
+                payload["version"] = Session.version;
+                payload["platform"] = platform;
+                payload["debug"] = debugBuild;
+                // Unix epoch milliseconds in UTC.
+                payload["timestamp"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
 
-            logger.Log(payload);
+                logger.Log(payload);
+            }
         }
     }
 	
