@@ -161,6 +161,7 @@ public partial class EventStreaming : MonoBehaviour
         string messageHash = HTTPRequestManager.GetValidationHash(message);
         string stackTraceHash = HTTPRequestManager.GetValidationHash(stack_trace);
 
+        bool isNew = false;
         lock (logged)
         {
             if(!logged.ContainsKey(messageHash))
@@ -171,25 +172,29 @@ public partial class EventStreaming : MonoBehaviour
             if(!logged[messageHash].Contains(stackTraceHash))
             {
                 logged[messageHash].Add(stackTraceHash);
-
-                var payload = new Dictionary<string, object>();
-                payload["message"] = message;
-                payload["type"] = type.ToString();
-                payload["stack_trace"] = stack_trace;
-                payload["message_hash"] = messageHash;
-                payload["stack_trace_hash"] = stackTraceHash;
-                if (Session.Instance != null && Session.Instance.DeviceId != null)
-                    payload["device_id"] = Session.Instance.DeviceId;
-                if (Session.Instance != null && Session.Instance.PlayerId != null)
-                    payload["player_id"] = Session.Instance.PlayerId;
-                payload["version"] = Session.version;
-                payload["platform"] = platform;
-                payload["debug"] = debugBuild;
-                // Unix epoch milliseconds in UTC.
-                payload["timestamp"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
-
-                logger.Log(payload);
+                isNew = true;
             }
+        }
+
+        if(isNew)
+        {
+            var payload = new Dictionary<string, object>();
+            payload["message"] = message;
+            payload["type"] = type.ToString();
+            payload["stack_trace"] = stack_trace;
+            payload["message_hash"] = messageHash;
+            payload["stack_trace_hash"] = stackTraceHash;
+            if (Session.Instance != null && Session.Instance.DeviceId != null)
+                payload["device_id"] = Session.Instance.DeviceId;
+            if (Session.Instance != null && Session.Instance.PlayerId != null)
+                payload["player_id"] = Session.Instance.PlayerId;
+            payload["version"] = Session.version;
+            payload["platform"] = platform;
+            payload["debug"] = debugBuild;
+            // Unix epoch milliseconds in UTC.
+            payload["timestamp"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds;
+
+            logger.Log(payload);
         }
     }
 	
